@@ -1,0 +1,14 @@
+namespace PelbeTor.Desktop.SmallMolecules;
+
+/// <summary>
+/// Code carries the failure category as a string alongside the message.
+/// </summary>
+internal sealed class StructurePredictionException : Exception
+{
+    public StructurePredictionException(string code, string message) : base(message)
+    {
+        Code = code;
+    }
+
+    public string Code { get; }
+}

@@ -1,0 +1,11 @@
+namespace PelbeTor.Core;
+
+/// <summary>
+/// Holds the range of experiment numbers from FirstExperiment to LastExperiment that the exception
+/// refers to.
+/// </summary>
+public sealed class AmbiguousAcquisitionTrainException : InvalidOperationException
+{
+    public int FirstExperiment { get; }
+    public int LastExperiment { get; }
+}

@@ -1,0 +1,5 @@
+namespace PelbeTor.Core;
+
+public static partial class GaussianFieldDictionary
+{
+}

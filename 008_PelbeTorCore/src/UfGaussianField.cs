@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+namespace PelbeTor.Core;
+public sealed class UfGaussianField{public const string CurrentSchema="pelbetor.uf-gaussian-field.v1";public const string CurrentAlgorithm="native-nonnegative-local-support-LM-logD-logT2-v1";public const string DisplayPolicy="G + max(O-G,0) = max(O,G); descriptive signal-preserving envelope";
+public string Schema{get;set;}="pelbetor.uf-gaussian-field.v1";public string Algorithm{get;set;}="native-nonnegative-local-support-LM-logD-logT2-v1";public string SourceFingerprint{get;set;}="";public string FieldFingerprint{get;set;}="";public UfGaussianFieldOptions Options{get;set;}=new();public double RelativeError{get;set;}
+public double RelativeAreaError{get;set;}
+public double PreservedAreaFraction{get;set;}
+public double AddedAreaFraction{get;set;}
+public double MaximumOriginalDensity{get;set;}
+public double ElapsedSeconds{get;set;}public double[] DSi{get;set;}=Array.Empty<double>();public double[] EffectiveT2Seconds{get;set;}=Array.Empty<double>();public double[] LogWidthsD{get;set;}=Array.Empty<double>();public double[] LogWidthsT2{get;set;}=Array.Empty<double>();public UfGaussianFieldComponent[] Components{get;set;}=Array.Empty<UfGaussianFieldComponent>();public double[][] OriginalAmplitudesDByT2{get;set;}=Array.Empty<double[]>();public double[][] OriginalDensity{get;set;}=Array.Empty<double[]>();public double[][] ModelDensity{get;set;}=Array.Empty<double[]>();public double[][] DisplayDensity{get;set;}=Array.Empty<double[]>();public double[][] ResidualDensity{get;set;}=Array.Empty<double[]>();public double[] OriginalDProjectionDensity{get;set;}=Array.Empty<double>();public double[] ModelDProjectionDensity{get;set;}=Array.Empty<double>();public double[] DisplayDProjectionDensity{get;set;}=Array.Empty<double>();public double[] OriginalT2ProjectionDensity{get;set;}=Array.Empty<double>();public double[] ModelT2ProjectionDensity{get;set;}=Array.Empty<double>();public double[] DisplayT2ProjectionDensity{get;set;}=Array.Empty<double>();public string Status{get;set;}="not_fitted";
+public double Value(double logD,double logT2)=>Components.Sum(c=>c.Value(logD,logT2));
+/// <summary>
+/// The "\0" separates InputHash from Method, so their concatenation cannot collide. Each array is
+/// hashed with a length prefix, so row boundaries are part of the hash. The doubles are hashed as
+/// raw bytes, so -0.0 and 0.0 give different fingerprints.
+/// </summary>
+public static string Fingerprint(UfSeparableResult source){ValidateSource(source);using var h=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);h.AppendData(Encoding.UTF8.GetBytes(source.InputHash));h.AppendData(Encoding.UTF8.GetBytes("\0"+source.Method));h.AppendData(BitConverter.GetBytes(source.AmplitudesDByT2.Length));foreach(var r in (new[]{source.DSi,source.EffectiveT2Seconds}).Concat(source.AmplitudesDByT2)){h.AppendData(BitConverter.GetBytes(r.Length));h.AppendData(MemoryMarshal.AsBytes(r.AsSpan()));}return Convert.ToHexString(h.GetHashAndReset());}
+/// <summary>
+/// Density is amplitude divided by the cell area in log10 D × log10 T₂. If every amplitude is zero,
+/// scale is 0, no components are fitted and the status is "empty".
+/// </summary>
+public static UfGaussianField Fit(UfSeparableResult source,UfGaussianFieldOptions? options=null,CancellationToken ct=default,IProgress<string>? progress=null){ct.ThrowIfCancellationRequested();ValidateSource(source);options??=new();options.Validate();var started=Stopwatch.StartNew();int nd=source.DSi.Length,nt=source.EffectiveT2Seconds.Length;var x=source.DSi.Select(Math.Log10).ToArray();var y=source.EffectiveT2Seconds.Select(Math.Log10).ToArray();var dx=StrictLogWidths(source.DSi);var dy=StrictLogWidths(source.EffectiveT2Seconds);var density=source.AmplitudesDByT2.Select((row,i)=>row.Select((a,j)=>a/dx[i]/dy[j]).ToArray()).ToArray();if(density.SelectMany(r=>r).Any(v=>!double.IsFinite(v)))throw new ArithmeticException("Desbordamiento de densidad UF: revise ejes y amplitudes originales.");double scale=density.SelectMany(r=>r).Max();var result=new UfGaussianField{SourceFingerprint=Fingerprint(source),Options=AnalysisRunner.Clone(options),DSi=source.DSi.ToArray(),EffectiveT2Seconds=source.EffectiveT2Seconds.ToArray(),LogWidthsD=dx,LogWidthsT2=dy,OriginalAmplitudesDByT2=source.AmplitudesDByT2.Select(r=>r.ToArray()).ToArray(),OriginalDensity=density,MaximumOriginalDensity=scale};var components=new List<UfGaussianFieldComponent>();if(scale>0){
+var target=density.SelectMany(r=>r).Select(v=>v/scale).ToArray();var weights=dx.SelectMany(a=>dy.Select(b=>a*b)).ToArray();var residual=target.ToArray();double initialCost=Cost(target,weights),cost=initialCost;double sxMax=Math.Min(options.MaximumSigmaLog10D,(x.Max()-x.Min())/6),syMax=Math.Min(options.MaximumSigmaLog10T2,(y.Max()-y.Min())/6);
+// Each component is taken out, refitted against the residual without it, and put back. The refit
+// is accepted only if the total cost drops, so refinement never makes the fit worse. The width cap
+// here comes from the component's own support window, a quarter of its span, limited by
+// sxMax/syMax.
+void Refine(int sweeps){for(int sweep=0;sweep<sweeps;sweep++)for(int i=0;i<components.Count;i++){ct.ThrowIfCancellationRequested();var old=components[i];var without=Subtract(residual,old,x,y,1,ct);int ni=Enumerable.Range(0,nd).MinBy(k=>Math.Abs(x[k]-old.Log10D)),nj=Enumerable.Range(0,nt).MinBy(k=>Math.Abs(y[k]-old.Log10T2));var refined=Optimize(old,without,weights,x,y,dx[ni]*.55,dy[nj]*.55,Math.Max(dx[ni]*.55,Math.Min(sxMax,(old.MaximumLog10D-old.MinimumLog10D)/4)),Math.Max(dy[nj]*.55,Math.Min(syMax,(old.MaximumLog10T2-old.MinimumLog10T2)/4)),ct);var candidateResidual=Subtract(without,refined,x,y,-1,ct);double residualCost=Cost(candidateResidual,weights);if(residualCost<cost){components[i]=refined;residual=candidateResidual;cost=residualCost;}}}
+// The peak index is flat, id·nt+it. The walks extend along the peak's row and column while the
+// residual stays above half the peak value, giving the half-max extent used to seed the widths.
+string stop="component_limit";for(int c=0;c<options.MaximumComponents;c++){ct.ThrowIfCancellationRequested();progress?.Report($"Campo gaussiano D–T₂: {c}/{options.MaximumComponents} · error {Math.Sqrt(cost/initialCost):P1}");int peak=SupportedPeak(residual,nd,nt,options.MinimumPeakFraction);if(peak<0){stop="unresolved_support_retained";break;}int id=peak/nt,it=peak%nt;double half=residual[peak]*.5;int l=id,rr=id,dn=it,up=it;while(l>0&&residual[(l-1)*nt+it]>half)l--;while(rr+1<nd&&residual[(rr+1)*nt+it]>half)rr++;while(dn>0&&residual[id*nt+dn-1]>half)dn--;while(up+1<nt&&residual[id*nt+up+1]>half)up++;
+double seedWidthD=dx[id]*.55,seedWidthT2=dy[it]*.55;double capD=Math.Max(seedWidthD,Math.Min(sxMax,(Math.Abs(x[rr]-x[l])+dx[id])/1.177));double capT2=Math.Max(seedWidthT2,Math.Min(syMax,(Math.Abs(y[up]-y[dn])+dy[it])/1.177));double seedSigmaD=Math.Clamp((Math.Abs(x[rr]-x[l])+dx[id])/2.355,seedWidthD,capD);double seedSigmaT2=Math.Clamp((Math.Abs(y[up]-y[dn])+dy[it])/2.355,seedWidthT2,capT2);
+// The support window is ±max(4σ, 3 bins), clipped to the axis range. Optimize only sees cells
+// inside it. A component is kept only if it lowers the cost by more than 1e-8 of the initial cost.
+// Otherwise the loop stops, so cost never rises as components are added.
+var seed=new UfGaussianFieldComponent(residual[peak],x[id],y[it],seedSigmaD,seedSigmaT2,Math.Max(x.Min(),x[id]-Math.Max(4*seedSigmaD,3*dx[id])),Math.Min(x.Max(),x[id]+Math.Max(4*seedSigmaD,3*dx[id])),Math.Max(y.Min(),y[it]-Math.Max(4*seedSigmaT2,3*dy[it])),Math.Min(y.Max(),y[it]+Math.Max(4*seedSigmaT2,3*dy[it])),false) ;var fitted=Optimize(seed,residual,weights,x,y,seedWidthD,seedWidthT2,capD,capT2,ct);var candidate=Subtract(residual,fitted,x,y,-1,ct);double candidateCost=Cost(candidate,weights);if(cost-candidateCost<=initialCost*1e-8){stop="no_further_improvement";break;}components.Add(fitted);residual=candidate;cost=candidateCost;
+// From the second component onwards, two refinement sweeps follow every addition.
+if(c>0)Refine(2);
+if(Math.Sqrt(cost/initialCost)<=options.TargetRelativeError){stop="target_reached";break;}
+}Refine(1);result.Status=stop;result.Components=components.Select(c=>c with{Amplitude=c.Amplitude*scale}).ToArray();}else result.Status="empty";
+// The display keeps the larger of original and model in every cell, as DisplayPolicy states, so no
+// original signal is hidden. The status is overwritten with target_reached when the recomputed
+// full-grid error meets the target.
+result.ModelDensity=x.Select(a=>y.Select(b=>result.Value(a,b)).ToArray()).ToArray();result.DisplayDensity=density.Select((r,i)=>r.Select((v,j)=>Math.Max(v,result.ModelDensity[i][j])).ToArray()).ToArray();result.ResidualDensity=density.Select((r,i)=>r.Select((v,j)=>v-result.ModelDensity[i][j]).ToArray()).ToArray();result.ComputeProjections();result.ComputeDiagnostics();if(result.RelativeError<=options.TargetRelativeError&&scale>0)result.Status="target_reached";result.ElapsedSeconds=started.Elapsed.TotalSeconds;result.FieldFingerprint=result.ComputeFieldFingerprint();result.Validate(source);return result;}
+/// <summary>
+/// Axes and amplitudes must match exactly, not within tolerance.
+/// </summary>
+public void Validate(UfSeparableResult source){Validate();if(Fingerprint(source)!=SourceFingerprint||!DSi.SequenceEqual(source.DSi)||!EffectiveT2Seconds.SequenceEqual(source.EffectiveT2Seconds)||OriginalAmplitudesDByT2==null||OriginalAmplitudesDByT2.Length!=source.AmplitudesDByT2.Length||OriginalAmplitudesDByT2.Where((r,i)=>r==null||!r.SequenceEqual(source.AmplitudesDByT2[i])).Any())throw new System.IO.InvalidDataException("El campo gaussiano UF pertenece a otros ejes/amplitudes o ha cambiado la fuente; vuelva a modelar.");}
+/// <summary>
+/// The sigma cap is rebuilt from the widest bin, and the fit's per-component caps never exceed it.
+/// The 1e-12 relative slack absorbs rounding. ResidualDensity is signed, so it is left out of the
+/// non-negative check.
+/// </summary>
+public void Validate(){if(Options==null||DSi==null||EffectiveT2Seconds==null||Components==null||LogWidthsD==null||LogWidthsT2==null||OriginalAmplitudesDByT2==null||OriginalDensity==null||ModelDensity==null||DisplayDensity==null||ResidualDensity==null)throw new System.IO.InvalidDataException("Campo gaussiano UF incompleto: faltan opciones, ejes, componentes o densidades.");Options.Validate();int nd=DSi.Length,nt=EffectiveT2Seconds.Length;if(nd<3||nd>1024||nt<3||nt>1024||(long)nd*nt>262144)throw new System.IO.InvalidDataException("Campo gaussiano UF: tamaño de rejilla guardada fuera del límite seguro.");var dx=StrictLogWidths(DSi);var dy=StrictLogWidths(EffectiveT2Seconds);var logD=DSi.Select(Math.Log10).ToArray();var logT=EffectiveT2Seconds.Select(Math.Log10).ToArray();double cD=Math.Max(dx.Max()*.55,Math.Min(Options.MaximumSigmaLog10D,(logD.Max()-logD.Min())/6)),cT=Math.Max(dy.Max()*.55,Math.Min(Options.MaximumSigmaLog10T2,(logT.Max()-logT.Min())/6));if(Schema!=CurrentSchema||Algorithm!=CurrentAlgorithm||!IsHash(SourceFingerprint)||!IsHash(FieldFingerprint)||FieldFingerprint!=ComputeFieldFingerprint()||Components.Length>Options.MaximumComponents||!LogWidthsD.SequenceEqual(dx)||!LogWidthsT2.SequenceEqual(dy)||Components.Any(c=>c==null||!double.IsFinite(c.Amplitude+c.Log10D+c.Log10T2+c.SigmaLog10D+c.SigmaLog10T2+c.MinimumLog10D+c.MaximumLog10D+c.MinimumLog10T2+c.MaximumLog10T2)||c.Amplitude<0||c.SigmaLog10D<=0||c.SigmaLog10T2<=0||c.MinimumLog10D>=c.MaximumLog10D||c.MinimumLog10T2>=c.MaximumLog10T2||c.SigmaLog10D>cD*1.000000000001||c.SigmaLog10T2>cT*1.000000000001||c.Log10D<c.MinimumLog10D||c.Log10D>c.MaximumLog10D||c.Log10T2<c.MinimumLog10T2||c.Log10T2>c.MaximumLog10T2||c.MinimumLog10D<logD.Min()||c.MaximumLog10D>logD.Max()||c.MinimumLog10T2<logT.Min()||c.MaximumLog10T2>logT.Max())||(new[]{OriginalAmplitudesDByT2,OriginalDensity,ModelDensity,DisplayDensity,ResidualDensity}).Any(m=>m.Length!=nd||m.Any(r=>r==null||r.Length!=nt||r.Any(v=>!double.IsFinite(v))))||(OriginalAmplitudesDByT2.Concat(OriginalDensity).Concat(ModelDensity).Concat(DisplayDensity).Any(r=>r.Any(v=>v<0)))||!double.IsFinite(RelativeError+RelativeAreaError+PreservedAreaFraction+AddedAreaFraction+MaximumOriginalDensity+ElapsedSeconds)||RelativeError<0||PreservedAreaFraction is < 0 or>1||AddedAreaFraction<0||MaximumOriginalDensity<0||ElapsedSeconds<0||(MaximumOriginalDensity==0&&Components.Length>0))throw new System.IO.InvalidDataException("Campo gaussiano UF guardado no válido: parámetros, densidades o huella incoherentes.");
+for(int i=0;i<nd;i++)for(int j=0;j<nt;j++)if(!NearlyEqual(OriginalDensity[i][j],OriginalAmplitudesDByT2[i][j]/dx[i]/dy[j])||!NearlyEqual(ModelDensity[i][j],Value(logD[i],logT[j]))||!NearlyEqual(DisplayDensity[i][j],Math.Max(OriginalDensity[i][j],ModelDensity[i][j]))||!NearlyEqual(ResidualDensity[i][j],OriginalDensity[i][j]-ModelDensity[i][j]))throw new System.IO.InvalidDataException("La vista UF no conserva la señal original o sus residuos son incoherentes.");
+var projections=new[]{OriginalDProjectionDensity,ModelDProjectionDensity,DisplayDProjectionDensity,OriginalT2ProjectionDensity,ModelT2ProjectionDensity,DisplayT2ProjectionDensity};var expected=new[]{ProjectD(OriginalDensity),ProjectD(ModelDensity),ProjectD(DisplayDensity),ProjectT2(OriginalDensity),ProjectT2(ModelDensity),ProjectT2(DisplayDensity)};if(projections.Where((p,i)=>p==null||p.Length!=expected[i].Length||p.Where((v,j)=>!NearlyEqual(v,expected[i][j])).Any()).Any())throw new System.IO.InvalidDataException("Las proyecciones UF no pertenecen al mismo campo activo.");var diagnostics=CalculateDiagnostics();if(!NearlyEqual(RelativeError,diagnostics.RelativeError)||!NearlyEqual(RelativeAreaError,diagnostics.RelativeAreaError)||!NearlyEqual(PreservedAreaFraction,diagnostics.Preserved)||!NearlyEqual(AddedAreaFraction,diagnostics.Added)||!NearlyEqual(MaximumOriginalDensity,diagnostics.Maximum))throw new System.IO.InvalidDataException("Los diagnósticos UF no corresponden al campo guardado.");}
+public string Summary(string language)=>language=="es"?$"Campo gaussiano D–T₂ · {Components.Length} gaussianas · error descriptivo {RelativeError:P1} · residuo positivo conservado {PreservedAreaFraction:P1} · área visual añadida {AddedAreaFraction:P1}. D exploratoria y T₂ efectivo. No cambia la inversión ni calcula especies, concentraciones o Mw; las anchuras son descriptivas.":$"D–T₂ Gaussian field · {Components.Length} Gaussians · descriptive error {RelativeError:P1} · positive residual retained {PreservedAreaFraction:P1} · visual added area {AddedAreaFraction:P1}. Exploratory D and effective T₂. Inversion unchanged; no species, concentrations or Mw inferred, widths are descriptive.";
+public async Task ExportAsync(UfSeparableResult source,string folder,CancellationToken ct=default){ct.ThrowIfCancellationRequested();Validate(source);Directory.CreateDirectory(folder);await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(folder,"uf_gaussian_field.json"),new{Field=this,Policy=DisplayPolicy,Summary=Summary("en")},ct);await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(folder,"uf_original_inversion.json"),source,ct);
+// The "R" format with the invariant culture round-trips each double and always uses '.' so it does
+// not clash with the comma separator.
+var cells=Path.Combine(folder,"uf_gaussian_cells.csv");using(var w=new StreamWriter(cells)){await w.WriteLineAsync("D_m2_s,T2_effective_s,original_amplitude_per_bin,original_density_per_logD_logT2,gaussian_density,positive_residual_retained,display_density,signed_original_minus_model");for(int i=0;i<DSi.Length;i++)for(int j=0;j<EffectiveT2Seconds.Length;j++){ct.ThrowIfCancellationRequested();await w.WriteLineAsync(string.Join(',',(new[]{DSi[i],EffectiveT2Seconds[j],OriginalAmplitudesDByT2[i][j],OriginalDensity[i][j],ModelDensity[i][j],Math.Max(0,ResidualDensity[i][j]),DisplayDensity[i][j],ResidualDensity[i][j]}).Select(FormatNumber)));}}
+// The manifest is written after the other files and leaves itself out of the list, so it hashes
+// every other export.
+string manifest=Path.Combine(folder,"uf_gaussian_manifest.json");var ds=await new TraceabilityService().CreateDirectoryManifestAsync(folder,p=>Path.GetFileName(p)!=Path.GetFileName(manifest),ct);await TraceabilityService.WriteJsonAndHashAsync(manifest,ds,ct);}
+/// <summary>
+/// Hex digits are accepted in either case.
+/// </summary>
+static bool IsHash(string? value)=>value?.Length==64&&value.All(Uri.IsHexDigit);
+static void ValidateSource(UfSeparableResult source){ArgumentNullException.ThrowIfNull(source);if(!IsHash(source.InputHash)||string.IsNullOrWhiteSpace(source.Method)||source.DSi==null||source.EffectiveT2Seconds==null||source.AmplitudesDByT2==null||source.DSi.Length<3||source.DSi.Length>1024||source.EffectiveT2Seconds.Length<3||source.EffectiveT2Seconds.Length>1024||(long)source.DSi.Length*source.EffectiveT2Seconds.Length>262144||source.AmplitudesDByT2.Length!=source.DSi.Length||source.AmplitudesDByT2.Any(r=>r==null||r.Length!=source.EffectiveT2Seconds.Length||r.Any(v=>!double.IsFinite(v)||v<0)))throw new System.IO.InvalidDataException("Campo UF: se requiere una inversión original no negativa finita, ejes D y T₂ completos y procedencia válida.");StrictLogWidths(source.DSi);StrictLogWidths(source.EffectiveT2Seconds);}
+/// <summary>
+/// Both increasing and decreasing axes are accepted. A duplicate bin gives a zero step and is
+/// rejected.
+/// </summary>
+static double[] StrictLogWidths(double[] axis){if(axis==null||axis.Length<3||axis.Any(v=>!double.IsFinite(v)||v<=0))throw new System.IO.InvalidDataException("Campo UF: los ejes D y T₂ deben ser finitos, estrictamente positivos y monótonos.");var logs=axis.Select(Math.Log10).ToArray();var d=logs.Zip(logs.Skip(1),(a,b)=>b-a).ToArray();if(!d.All(v=>v>0)&&!d.All(v=>v<0))throw new System.IO.InvalidDataException("Campo UF: no se admiten bins duplicados o ejes no monótonos.");return DosyGaussianField.LogWidths(axis);}
+string ComputeFieldFingerprint()=>ScientificReliability.Hash(new{Schema,Algorithm,SourceFingerprint,Options,DSi,EffectiveT2Seconds,Components});
+void ComputeProjections(){OriginalDProjectionDensity=ProjectD(OriginalDensity);ModelDProjectionDensity=ProjectD(ModelDensity);DisplayDProjectionDensity=ProjectD(DisplayDensity);OriginalT2ProjectionDensity=ProjectT2(OriginalDensity);ModelT2ProjectionDensity=ProjectT2(ModelDensity);DisplayT2ProjectionDensity=ProjectT2(DisplayDensity);}
+/// <summary>
+/// Each projection integrates over the other axis, weighting by its log-bin widths.
+/// </summary>
+double[] ProjectD(double[][] density)=>density.Select(row=>row.Select((v,j)=>v*LogWidthsT2[j]).Sum()).ToArray();double[] ProjectT2(double[][] density)=>Enumerable.Range(0,EffectiveT2Seconds.Length).Select(j=>density.Select((row,i)=>row[j]*LogWidthsD[i]).Sum()).ToArray();
+void ComputeDiagnostics(){var d=CalculateDiagnostics();RelativeError=d.RelativeError;RelativeAreaError=d.RelativeAreaError;PreservedAreaFraction=d.Preserved;AddedAreaFraction=d.Added;MaximumOriginalDensity=d.Maximum;}
+(double RelativeError,double RelativeAreaError,double Preserved,double Added,double Maximum)CalculateDiagnostics(){double deviation=0,density=0,originalArea=0,modelArea=0,preserved=0,added=0;double maximum=OriginalDensity.SelectMany(r=>r).Max();double peak=maximum>0?maximum:1;for(int i=0;i<DSi.Length;i++)for(int j=0;j<EffectiveT2Seconds.Length;j++){double o=OriginalDensity[i][j]/peak,m=ModelDensity[i][j]/peak,delta=o-m,area=LogWidthsD[i]*LogWidthsT2[j];deviation+=delta*delta*area;density+=o*o*area;originalArea+=o*area;modelArea+=m*area;preserved+=Math.Max(0,delta)*area;added+=Math.Max(0,-delta)*area;}return(density>0?Math.Sqrt(deviation/density):0,originalArea>0?modelArea/originalArea-1:0,originalArea>0?preserved/originalArea:0,originalArea>0?added/originalArea:0,maximum);}
+/// <summary>
+/// Only interior cells can be picked. Each must beat the threshold and every 4-neighbour. Along
+/// both axes, the lowest value on each side must fall at least 10% below the peak. For example, a
+/// peak of 1.0 whose row never drops under 0.95 on one side is skipped. This keeps plateaus and
+/// shoulders from seeding components. Returns -1 when no cell qualifies.
+/// </summary>
+static double Cost(double[] values,double[] weights){double s=0;for(int i=0;i<values.Length;i++)s+=values[i]*values[i]*weights[i];return s;}static int SupportedPeak(double[] residual,int nd,int nt,double threshold){int best=-1;double value=threshold;for(int i=1;i<nd-1;i++)for(int j=1;j<nt-1;j++){int k=i*nt+j;double v=residual[k];if(v<=value)continue;if(residual[k-nt]>v||residual[k+nt]>v||residual[k-1]>v||residual[k+1]>v)continue;double a=v,b=v,c=v,d=v;for(int q=i-1;q>=0;q--)a=Math.Min(a,residual[q*nt+j]);for(int q=i+1;q<nd;q++)b=Math.Min(b,residual[q*nt+j]);for(int q=j-1;q>=0;q--)c=Math.Min(c,residual[i*nt+q]);for(int q=j+1;q<nt;q++)d=Math.Min(d,residual[i*nt+q]);if(v-Math.Max(a,b)<v*.1||v-Math.Max(c,d)<v*.1)continue;best=k;value=v;}return best;}
+static double[] Subtract(double[] residual,UfGaussianFieldComponent c,double[] x,double[] y,int sign,CancellationToken ct){var r=residual.ToArray();for(int i=0;i<x.Length;i++){ct.ThrowIfCancellationRequested();for(int j=0;j<y.Length;j++)r[i*y.Length+j]+=sign*c.Value(x[i],y[j]);}return r;}
+/// <summary>
+/// If fewer than 3 grid points fall inside either window, the seed is returned unfitted and flagged
+/// BoundaryLimited.
+/// </summary>
+static UfGaussianFieldComponent Optimize(UfGaussianFieldComponent seed,double[] target,double[] weights,double[] x,double[] y,double sxFloor,double syFloor,double sxCap,double syCap,CancellationToken ct){var xx=Enumerable.Range(0,x.Length).Where(i=>x[i]>=seed.MinimumLog10D&&x[i]<=seed.MaximumLog10D).ToArray();var yy=Enumerable.Range(0,y.Length).Where(j=>y[j]>=seed.MinimumLog10T2&&y[j]<=seed.MaximumLog10T2).ToArray();if(xx.Length<3||yy.Length<3)return seed with{BoundaryLimited=true};
+// p: log amplitude, muD, muT2, log sigmaD, log sigmaT2.
+var p=new[]{Math.Log(Math.Max(1e-12,seed.Amplitude)),seed.Log10D,seed.Log10T2,Math.Log(seed.SigmaLog10D),Math.Log(seed.SigmaLog10T2)};var lo=new[]{Math.Log(1e-12),seed.MinimumLog10D,seed.MinimumLog10T2,Math.Log(sxFloor),Math.Log(syFloor)};var hi=new[]{Math.Log(10),seed.MaximumLog10D,seed.MaximumLog10T2,Math.Log(sxCap),Math.Log(syCap)};for(int i=0;i<p.Length;i++)p[i]=Math.Clamp(p[i],lo[i],hi[i]);
+// Levenberg–Marquardt on the five parameters, using the Gauss–Newton Hessian from Eval. Eval fills
+// only the lower triangle, so it is mirrored here before damping. The damping scales each diagonal
+// entry, with a floor of 1e-16 so flat directions still get damped. A step that lowers the cost is
+// kept and lambda is divided by 3, down to 1e-10. A rejected step multiplies lambda by 5. The loop
+// stops after 45 iterations, when lambda passes 1e12, on a non-finite trial, or when the gain
+// falls below 1e-10 of the cost. Each trial is clamped to lo/hi, so parameters never leave their
+// bounds.
+double cost=Eval(p,null,null);double lambda=1e-3;for(int iteration=0;iteration<45;iteration++){ct.ThrowIfCancellationRequested();var h=new double[5,5];var g=new double[5];Eval(p,h,g);for(int i=0;i<5;i++){for(int j=0;j<i;j++)h[j,i]=h[i,j];h[i,i]+=lambda*Math.Max(h[i,i],1e-16);}var step=MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.DenseOfArray(h).Svd(true).Solve(MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(g).Multiply(-1));var trial=Enumerable.Range(0,5).Select(k=>Math.Clamp(p[k]+step[k],lo[k],hi[k])).ToArray();if(trial.Any(v=>!double.IsFinite(v)))break;double trialCost=Eval(trial,null,null);if(trialCost<cost){double gain=cost-trialCost;p=trial;cost=trialCost;lambda=Math.Max(1e-10,lambda/3);if(gain<1e-10*Math.Max(cost,1e-12))break;}else{lambda*=5;if(lambda>1e12)break;}}
+// The flag is set when the ±3σ extent leaves the grid, or a sigma sits within 1% of its floor or
+// cap.
+double sigmaD=Math.Exp(p[3]),sigmaT2=Math.Exp(p[4]);bool boundary=p[1]-3*sigmaD<x.Min()||p[1]+3*sigmaD>x.Max()||p[2]-3*sigmaT2<y.Min()||p[2]+3*sigmaT2>y.Max()||sigmaD<=sxFloor*1.01||sigmaT2<=syFloor*1.01||sigmaD>=sxCap*.99||sigmaT2>=syCap*.99;return seed with{Amplitude=Math.Exp(p[0]),Log10D=p[1],Log10T2=p[2],SigmaLog10D=sigmaD,SigmaLog10T2=sigmaT2,BoundaryLimited=boundary};
+// This is the weighted squared error over the support window only. The entries of q are the
+// derivatives of m with respect to log a, muD, muT2, log sigmaD and log sigmaT2. For example,
+// dm/dmuD is m·u/σ and dm/dlogσ is m·u². Because of the log parametrisation, the amplitude and
+// widths stay positive.
+double Eval(double[] v,double[,]? H,double[]? g){double a=Math.Exp(v[0]),muD=v[1],muT2=v[2],sxc=Math.Exp(v[3]),syc=Math.Exp(v[4]);double J=0;var grad=new double[5];foreach(int i in xx){ct.ThrowIfCancellationRequested();double u=(x[i]-muD)/sxc,eu=Math.Exp(-.5*u*u);foreach(int j in yy){double z=(y[j]-muT2)/syc,ez=Math.Exp(-.5*z*z),m=a*eu*ez,r=m-target[i*y.Length+j],w=weights[i*y.Length+j];J+=r*r*w;if(H!=null&&g!=null){var q=new[]{m,m*u/sxc,m*z/syc,m*u*u,m*z*z};for(int aI=0;aI<5;aI++){grad[aI]+=w*q[aI]*r;for(int b=0;b<=aI;b++)H[aI,b]+=w*q[aI]*q[b];}}}}if(g!=null)Array.Copy(grad,g,5);return J;}}
+/// <summary>
+/// This is a relative tolerance of 1e-10. Any non-finite value compares unequal, and zero equals
+/// only zero.
+/// </summary>
+internal static bool NearlyEqual(double a,double b)=>double.IsFinite(a)&&double.IsFinite(b)&&(a==b||Math.Abs(a-b)<=1e-10*Math.Max(Math.Abs(a),Math.Abs(b)));
+internal static string FormatNumber(double v)=>v.ToString("R",CultureInfo.InvariantCulture);
+}

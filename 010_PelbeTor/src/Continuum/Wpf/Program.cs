@@ -1,0 +1,16 @@
+using System.Windows;
+
+namespace PelbeTor.Continuum.Wpf;
+
+public partial class App : Application
+{
+    /// <summary>
+    /// Builds and shows the main window directly; the App markup defines no startup URI.
+    /// </summary>
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        MainWindow = new MainWindow();
+        MainWindow.Show();
+    }
+}
