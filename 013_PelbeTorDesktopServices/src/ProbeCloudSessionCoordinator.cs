@@ -4,12 +4,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 
-public interface IProbeCloudClock
-{
-    DateTimeOffset UtcNow { get; }
-    Task DelayAsync(TimeSpan delay, CancellationToken cancellation);
-}
-
 public interface IProbeCloudSessionStore
 {
     ProbeCloudSession? Load();
@@ -41,7 +35,7 @@ public sealed class ProbeCloudSessionCoordinator
         this.clock = clock ?? new SystemProbeCloudClock();
         Session = store.Load();
         // A stored session that has already expired makes construction throw.
-        Session?.Validate(this.clock.UtcNow, requireUnexpired: true);
+        Session?.Validate(this.clock.UtcNow, allowExpired: false);
     }
 
     public Task<ProbeCloudPairing> BeginPairingAsync(string deviceName, CancellationToken cancellation = default) =>
@@ -77,7 +71,7 @@ public sealed class ProbeCloudSessionCoordinator
             var session = Session ?? throw new ProbeCloudException("researcher_reconnect", 401);
             // Expiry is not enforced here, so an expired session still reaches the server's
             // refresh call.
-            session.Validate(clock.UtcNow, requireUnexpired: false);
+            session.Validate(clock.UtcNow, allowExpired: true);
             try
             {
                 return await client.RefreshAsync(session, cancellation).ConfigureAwait(false);

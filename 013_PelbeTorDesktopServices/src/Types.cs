@@ -37,10 +37,10 @@ public sealed class InstallationState
     public long PolicyIssuedAt { get; set; }
     public DateTimeOffset LastObservedUtc { get; set; }
     public bool ClockReviewRequired { get; set; }
-    public DateTimeOffset PendingRequestCreatedAt { get; set; }
+    public DateTimeOffset? PendingRequestCreatedAt { get; set; }
 }
 
-public sealed record AccessDecision(bool Allowed, string Status, string Message, DateTimeOffset? ExpiresAt);
+public sealed record AccessDecision(bool Allowed, string Status, string Message, DateTimeOffset? ExpiresAt = null);
 
 public sealed class DesktopServiceException(System.Net.HttpStatusCode code, string message) : Exception(message)
 {

@@ -2,8 +2,8 @@ namespace DraleVel.Types;
 
 public enum AcceptedResult
 {
-    EditAccepted,
-    ViewAccepted,
+    Saved,
+    SavedAndApplied,
     Cancelled,
 }
 

@@ -19,6 +19,10 @@ public sealed class DiffusionProblem {
   public double[] Sigma{get;}
   /// <summary>Symmetric positive definite acquisition noise covariance.</summary>
   public Matrix<double>? Covariance{get;}
+  /// <summary>True when B only labels the rows and the kernel comes as an explicit measured operator.</summary>
+  public bool BDisplayOnly{get;private init;}
+  /// <summary>A problem whose b values are display labels; fit it with an explicit operator (Solvers.FitOperator).</summary>
+  public static DiffusionProblem FromOperator(double[] b,double[,] y,double sigma=1,double[]? sigmaByAcquisition=null,double[,]? covariance=null)=>new(b,y,sigma,sigmaByAcquisition,covariance){BDisplayOnly=true};
   /// <summary>Constructs and validates a problem.</summary>
   public DiffusionProblem(double[] b,double[,] y,double sigma=1,double[]? sigmaByAcquisition=null,double[,]? covariance=null){B=(double[])b.Clone();Y=Matrix<double>.Build.DenseOfArray(y);Sigma=sigmaByAcquisition==null?Enumerable.Repeat(sigma,b.Length).ToArray():(double[])sigmaByAcquisition.Clone();
     // At least two distinct weightings are required, e.g. {0,0} is rejected but {0,1000} is

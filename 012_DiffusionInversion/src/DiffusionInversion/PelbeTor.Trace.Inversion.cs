@@ -155,6 +155,14 @@ public static class Solvers
         }
         return f;
     }
+    /// <summary>Fits with an explicit measured operator (rows = acquisitions, columns = D nodes) in place of the b kernel.</summary>
+    public static FitResult FitOperator(DiffusionProblem p, double[] d, double[,] kernel, GridOptions? config = null)
+    {
+        var a = M.DenseOfArray(kernel);
+        if (a.RowCount != p.Y.RowCount || a.ColumnCount != d.Length || a.Enumerate().Any(v => !Double.IsFinite(v)))
+            throw new ArgumentException("Explicit operator must match measured observations and D nodes");
+        return FitGridCore(p, d, config, a);
+    }
     static FitResult FitGridCore(DiffusionProblem p, double[] d, GridOptions? config, Matrix<double> kernel)
     {
         config ??= new(); var watch = System.Diagnostics.Stopwatch.StartNew();

@@ -13,11 +13,9 @@ namespace DraleVel.Controls;
 /// active one. An editor view is built lazily per editor view-model and cached
 /// while the set stays bound.
 /// </summary>
-public class GraphicRegionSetView : UserControl
+public partial class GraphicRegionSetView : UserControl
 {
     private GraphicRegionSetViewModel? _set;
-
-    internal ContentControl EditorHost = null!;
 
     /// <summary>View-model -> view cache, one editor per region.</summary>
     private readonly Dictionary<GraphicRegionEditorViewModel, GraphicRegionEditorView> _views = new();
@@ -63,16 +61,5 @@ public class GraphicRegionSetView : UserControl
         }
 
         EditorHost.Content = view;
-    }
-
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        EditorHost = this.FindNameScope()?.Find<ContentControl>("EditorHost")!;
     }
 }

@@ -8,19 +8,10 @@ namespace DraleVel.Controls;
 /// Modal overlay asking for a new name. Save and Cancel are bound to the
 /// data context's CommitCommand / CancelCommand.
 /// </summary>
-public class RenamePromptView : UserControl
+public partial class RenamePromptView : UserControl
 {
 	public RenamePromptView()
 	{
 		InitializeComponent();
-	}
-
-	[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.19.0"), ExcludeFromCodeCoverage]
-	public void InitializeComponent(bool loadXaml = true)
-	{
-		if (loadXaml)
-		{
-			AvaloniaXamlLoader.Load(this);
-		}
 	}
 }

@@ -10,7 +10,7 @@ namespace DraleVel.Controls;
 /// <summary>
 /// Compiled bindings expect a ToolModulePrompt DataContext; it stays hidden unless IsOpen.
 /// </summary>
-public class ToolModulePromptView : UserControl
+public partial class ToolModulePromptView : UserControl
 {
     public ToolModulePromptView()
     {

@@ -9,7 +9,7 @@ namespace DraleVel.Views;
 /// color and maintenance of the most-recently-used list. Save and Cancel
 /// are bound to commands on the data context.
 /// </summary>
-public class AppSettingsView : UserControl
+public partial class AppSettingsView : UserControl
 {
     public AppSettingsView()
     {
@@ -19,9 +19,4 @@ public class AppSettingsView : UserControl
     /// <summary>
     /// Passing false skips loading the markup, leaving the view with no content or bindings.
     /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
-    }
 }

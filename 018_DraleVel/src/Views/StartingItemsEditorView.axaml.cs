@@ -6,20 +6,10 @@ using DraleVel.Controls;
 
 namespace DraleVel.Views;
 
-public class StartingItemsEditorView : UserControl
+public partial class StartingItemsEditorView : UserControl
 {
     public StartingItemsEditorView()
     {
         InitializeComponent();
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.19.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

@@ -33,7 +33,7 @@ public static class TraceInversion
         if (selected == "CONTIN")
         {
             var contin = ContinSolver.Solve(b, y, minD, maxD, bins);
-            return BuildResult(contin.Grid, contin.Distribution, contin.Predicted, y, scale, true, 0, "CONTIN Provencher · CHOSEN SOLUTION · cuadratura en rejilla logarítmica · iteraciones internas no comunicadas");
+            return BuildResult(contin.D, contin.F, contin.Fit, y, scale, true, 0, "CONTIN Provencher · CHOSEN SOLUTION · cuadratura en rejilla logarítmica · iteraciones internas no comunicadas");
         }
         var grid = new double[bins + 1];
         var weights = new double[bins];
