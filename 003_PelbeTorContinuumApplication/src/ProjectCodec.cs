@@ -30,7 +30,7 @@ public static class ProjectCodec
         foreach (AnalysisRevision revision in project.Revisions) { if (revision is null || !ids.Add(revision.RevisionId)) throw new InvalidDataException("Duplicate or missing revision."); ScientificEngine.VerifyRevision(revision); }
         // An empty project must have no active id; a non-empty one must name one of its own
         // revisions.
-        if ((project.Revisions.Length == 0 && project.ActiveRevisionId is not null) || (project.Revisions.Length > 0 && (project.ActiveRevisionId is null || !ids.Contains(project.ActiveRevisionId)))) throw new InvalidDataException("Active revision does not belong to this project.");
+        if ((project.Revisions.Length == 0 && project.ActiveRevisionId is not (null or "")) || (project.Revisions.Length > 0 && (project.ActiveRevisionId is null || !ids.Contains(project.ActiveRevisionId)))) throw new InvalidDataException("Active revision does not belong to this project.");
     }
 
     /// <summary>Validated serialization; rejects an over-budget project.</summary>

@@ -100,7 +100,7 @@ public static class AutomaticConvectionAssessmentService
             if(!DeclaredMatches(copy,selected)) prereq=prereq.Append("missing_selected_signal").Distinct(StringComparer.Ordinal).ToArray();
             if(prereq.Length>0){rows.Add(new(signal.Label,signal.Ppm,signal.IsReference,"inconclusive",prereq));continue;}
             if(progress is not null)progress.Report((UiText.Language=="es"?"Comprobando convección: ":"Assessing convection: ")+signal.Label);
-            var diag=ConvectionDiagnostics.Analyze(signal,includePlots:true,ct); diagnoses.Add(diag);
+            var diag=ConvectionDiagnostics.Analyze(signal,true,ct); diagnoses.Add(diag);
             // Any detection state outside the allowed set is treated as inconclusive, and Validate
             // applies the same rule, so the two must stay identical.
             string state=diag.Detection?.State is {} detected && AllowedStates.Contains(detected)?detected:"inconclusive";

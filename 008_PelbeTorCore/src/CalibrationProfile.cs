@@ -62,6 +62,9 @@ public sealed class CalibrationProfile : NotifyingModel
     /// With recovery taken from the acquisition, d16 in seconds becomes ms; otherwise the stored ms
     /// value is used unchanged.
     /// </summary>
+    /// <summary>The profile in force: the one given, or the built-in defaults (1 ms recovery) when none is supplied.</summary>
+    public static CalibrationProfile Resolved(CalibrationProfile? profile) => profile ?? new CalibrationProfile();
+    [JsonIgnore] public double RecoverySeconds => ExperimentalRecoveryMs / 1000;
     private double RecoveryMs(NumericExperimentInfo acquisition) => ExperimentalRecoveryFromAcquisition ? acquisition.RecoverySeconds * 1000 : ExperimentalRecoveryMs;
 
     public string Name { get => _name; set { if (EqualityComparer<string>.Default.Equals(_name, value)) return; Set(ref _name, value); Reviewed = false; } }

@@ -116,7 +116,7 @@ public sealed class ComponentRevisionService
         }
         else
         {
-            var result = await new MatlabAnalysisService().RunAsync(matlabExecutable, coreRoot, request, progress, cancellationToken, true, includeAtOnceExports: false, deferContractArchive: false);
+            var result = await new MatlabAnalysisService().RunAsync(matlabExecutable, coreRoot, request, progress, cancellationToken, true);
             if (result.ExitCode != 0 || !result.Status.Success)
                 throw new InvalidOperationException($"Component revision failed. See {result.LogPath}");
         }

@@ -102,14 +102,14 @@ public static class ControlMolecularService
                 foreach (var selection in selected)
                 {
                     ct.ThrowIfCancellationRequested();
-                    selection.Review?.Validate(original, selection, requireConfirmed: true);
+                    selection.Review?.Validate(original, selection);
                     // Key uses round-trip invariant formatting so the same label and radius always
                     // map to one entry regardless of culture.
                     var key = selection.Label + "|" + selection.KnownRadiusAngstrom.ToString("R", CultureInfo.InvariantCulture);
                     // The first sample that resolves a standard becomes its source, so later
                     // samples propagate from that control sample rather than from their own
                     // original.
-                    var source = standards.GetValueOrDefault(key, (original, selection));
+                    var source = standards.GetValueOrDefault(key, (Source: original, Selection: selection));
                     try
                     {
                         var explicitSelection = ReferencePropagation.Resolve(scan, source.Selection, settings.PeakSearchRadiusPpm,

@@ -84,7 +84,7 @@ public sealed class DosyMapResult
         // The settings are cloned so that changing the calibration mode and the correction flag
         // leaves the project settings untouched.
         var s = AnalysisRunner.Clone(viewSettings ?? Project.Settings); s.MolecularCalibration = mode; s.ApplyConcentrationCorrection = concentration; var sample = Project.Sample; if (concentration && (sample.PreparationRequiresReview || sample.PreparationConflictingTitles || !double.IsFinite(sample.SoluteMassMg + sample.SolventMassMg) || sample.SoluteMassMg <= 0 || sample.SolventMassMg <= 0)) throw new InvalidOperationException("Review preparation and enter positive solute / solvent masses for the empirical concentration model.");
-        return NativeScience.Map(d, s, concentration ? sample.SoluteMassMg / sample.SolventMassMg : 0).Axis;
+        return NativeScience.Map(d, s, concentration ? sample.SoluteMassMg / sample.SolventMassMg : 0).Item1;
     }
     /// <summary>
     /// Weights is flattened spectral-column-major: bin i of column j sits at j * MeasuredD.Length +

@@ -172,7 +172,7 @@ public static class DosyNativeHistorical
         {
             ct.ThrowIfCancellationRequested();
             var grad = 4 * eta.PointwiseMultiply(gram * start - ky);
-            var s = DenseVector.Create(n, 0); var r = grad.Clone(); var p = -r;
+            Vector<double> s = DenseVector.Create(n, 0); var r = grad.Clone(); var p = -r;
             for (int inner = 0; inner < 100; inner++)
             {
                 var hp = 8 * eta.PointwiseMultiply(gram * eta.PointwiseMultiply(p));

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using MathNet.Numerics;
 using MathNet.Numerics.LinearAlgebra.Double;
-using PelbeTor.Core.DiffusionAlgorithms;
 
 namespace PelbeTor.Core;
 

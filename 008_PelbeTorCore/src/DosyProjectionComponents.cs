@@ -168,7 +168,7 @@ public static class DosyProjectionComponents
             // The centroid is withheld for censored bands, for bands not accepted or not at the
             // boundary, for censored-continuous bands, and when assigned area is zero or missing.
             // It is the axis mean weighted by width×density, counting only finite positive Q.
-            double? centroid = shape.IsAxisCensored || shape.Status is not ProjectionBandStatus.Accepted and not ProjectionBandStatus.Boundary || band.IsCensoredContinuous
+            double? centroid = shape.IsAxisCensored || shape.Status is not ProjectionBandStatus.ObservedSupported and not ProjectionBandStatus.Boundary || band.IsCensoredContinuous
                 || assignedProfile is null || assignedArea is not > 0
                 ? null
                 : Positive(assignedProfile.Select((v, i) => double.IsFinite(model.Axis[i]) && model.Axis[i] > 0

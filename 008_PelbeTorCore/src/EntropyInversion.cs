@@ -15,7 +15,7 @@ public static class EntropyInversion
     /// Solves each column independently by Newton steps on the dual variable, then maps the result
     /// back through f = m exp(-Aᵀν/λ), so f is always positive.
     /// </summary>
-    public static FitResult Fit(DiffusionProblem problem, double[] d, double lambda, int limit, double tolerance,
+    public static DiffusionInversion.FitResult Fit(DiffusionProblem problem, double[] d, double lambda, int limit, double tolerance,
         CancellationToken ct, Matrix<double>? measuredOperator = null)
     {
         if (!double.IsFinite(lambda) || lambda <= 0)
@@ -118,7 +118,7 @@ public static class EntropyInversion
         // The objective is reported in whitened units, while the fitted values and residuals are
         // in the original units.
         var objective = .5 * (ah * f - yh).Enumerate().Sum(v => v * v) + lambda * f.Enumerate().Sum(v => v > 0 ? v * (Math.Log(v / reference) - 1) : 0);
-        return new FitResult("maxent", d, f.ToArray(), fitted.ToArray(), residual.ToArray(), objective, converged, iterations,
+        return new DiffusionInversion.FitResult("maxent", d, f.ToArray(), fitted.ToArray(), residual.ToArray(), objective, converged, iterations,
             new Dictionary<string, object?> { ["implementation"] = Version, ["modified_from_upstream"] = true,
                 ["reference_mass_per_bin"] = reference, ["lambda_entropy"] = lambda, ["columns"] = diagnostics,
                 ["objective"] = "0.5 ||Kf-y||2 + lambda sum f(log(f/m)-1)", ["normalization"] = "caller signed maxabs; amplitudes rescaled by caller" }, "atoms");

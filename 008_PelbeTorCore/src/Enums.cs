@@ -17,7 +17,10 @@ public enum Bruker2DDataKind
 public enum Bruker2DIssueScope
 {
     Read,
-    Calculate
+    Calculate,
+    // Names that callers of another version use for the same values.
+    InputReadability = Read,
+    Source = Read
 }
 
 public enum Bruker2DIssueSeverity
@@ -36,7 +39,8 @@ public enum BrukerEncodingEvidenceState
     Unknown,
     Known,
     Coherent,
-    Conflict
+    Conflict,
+    NotRequired
 }
 
 /// <summary>
@@ -58,18 +62,40 @@ public enum BrukerGradientUnit
     GaussPerCentimeter,
     TeslaPerMeter,
     Percent,
-    Fraction
+    Fraction,
+    // Names that callers of another version use for the same values.
+    Unknown = Undeclared
 }
 
 public enum GradientShape
 {
     Rectangular,
     Sine,
-    Smsq
+    Smsq,
+    // Names that callers of another version use for the same values.
+    ConstantTrapezoid = Rectangular,
+    SineBell = Sine,
+    Sine100 = Sine,
+    Sinusoidal = Sine,
+    SmsqOff = Smsq,
+    SquareWave = Smsq,
+    Smsq10_100 = Smsq,
+    SmoothedSmsq10100 = Smsq,
+    Trapezoidal = Smsq,
+    ConstantSquare = Smsq,
+    BppLorentzChordSquared = Smsq
 }
 
 public enum PulseSequence
 {
     Pgse,
-    SteBpp
+    SteBpp,
+    // Names that callers of another version use for the same values.
+    NormalBpp = Pgse,
+    Ste = Pgse,
+    PgseStimulatingEcho = Pgse,
+    StimulatedEcho = SteBpp,
+    DoubleEcho = SteBpp,
+    BipolarPulsePair = SteBpp,
+    PgsteBipolarLongitudinalEddyCurrentDelay = SteBpp
 }

@@ -22,7 +22,11 @@ public sealed record FamilyCalibrationPartition
     public string AssignmentHash { get; init; } = "";
 }
 
-public sealed record FamilyCalibrationValidationPoint(string Id, string Role, string State, double D9, double ReferenceMassDa, double? EstimatedMassDa, double? ErrorLog10Mass, double? RelativeMassError, bool SharesTrainingErrors, string Notice);
+public sealed record FamilyCalibrationValidationPoint(string Id, string Role, string State, double D9, double ReferenceMassDa, double? EstimatedMassDa, double? ErrorLog10Mass, double? RelativeMassError, bool SharesTrainingErrors, string Notice)
+{
+    /// <summary>Points outside the calibrated domain carry no estimate.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public bool InDomain => State != "outside-domain-not-estimated";
+}
 public sealed record FamilyCalibrationValidation(string Role, int Total, int InDomain, int OutsideDomain, double? RmseLog10Mass, double? MeanErrorLog10Mass, double? MaximumAbsoluteRelativeError, string Status);
 
 public sealed record MolecularFamilyContext

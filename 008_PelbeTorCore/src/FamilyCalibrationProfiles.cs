@@ -671,7 +671,7 @@ public static class FamilyCalibrationProfiles
             double minDTransform=Math.Pow(10,r*Math.Log10(maxMass)+b), maxDTransform=Math.Pow(10,r*Math.Log10(minMass)+b);
             double minD=Math.Max(ToD9(profile.Input.Domain.MinimumD,profile.Input.Metadata.DiffusionUnit),Math.Max(training.Min(s=>ToD9(s.D,profile.Input.Metadata.DiffusionUnit)),minDTransform));
             double maxD=Math.Min(ToD9(profile.Input.Domain.MaximumD,profile.Input.Metadata.DiffusionUnit),Math.Min(training.Max(s=>ToD9(s.D,profile.Input.Metadata.DiffusionUnit)),maxDTransform));
-            double p=Math.Clamp(1-MathNet.Numerics.Distributions.ChiSquared.CDF(profile.DegreesOfFreedom.Value,profile.Objective.Value),0,1);
+            double pValue=Math.Clamp(1-MathNet.Numerics.Distributions.ChiSquared.CDF(profile.DegreesOfFreedom,profile.Objective.Value),0,1);
             double displayIntercept=b+r*Math.Log10(ToMassDa(1,profile.Input.Metadata.MassUnit))-Math.Log10(ToD9(1,profile.Input.Metadata.DiffusionUnit));
             // Near uses a purely relative tolerance of 1e-10, floored at 1e-300. Same uses an
             // absolute floor of 1, so values near zero are compared much more loosely there.
@@ -679,8 +679,8 @@ public static class FamilyCalibrationProfiles
             static string R(double v) => v.ToString("R", CultureInfo.InvariantCulture);
             if (!Near(profile.MinimumD9,minD) || !Near(profile.MaximumD9,maxD) ||
                 !Near(profile.MinimumMassDa,minMass) || !Near(profile.MaximumMassDa,maxMass) ||
-                Math.Abs(profile.CompatibilityPValue.Value-p)>1e-10 ||
-                profile.NoiseCompatibility!=(p<0.01?"incompatible-declared-noise":"compatible-declared-log-noise") ||
+                Math.Abs(profile.CompatibilityPValue.Value-pValue)>1e-10 ||
+                profile.NoiseCompatibility!=(pValue<0.01?"incompatible-declared-noise":"compatible-declared-log-noise") ||
                 profile.CanonicalEquation!="log10(D[1e-9 m2/s]) = "+R(r)+" * log10(M[Da]) + "+R(b) ||
                 profile.Equation!=$"log10(D[{profile.Input.Metadata.DiffusionUnit}]) = {R(r)} * log10(M[{profile.Input.Metadata.MassUnit}]) + {R(displayIntercept)}" ||
                 (profile.ParameterCovariance is not null && (profile.Identifiability!="locally-resolvable" || profile.ParameterCovarianceStatus!="conditional-local-fisher-known-log-covariance")) ||

@@ -100,7 +100,7 @@ public static class FlowAcquisitionGrid
                 // Clearing the bounds keeps a half-filled set out of the result, so the status
                 // falls back to diagnostic_only.
                 if (low is null || high is null) { findings.Add("anchor_feasible_set_empty_or_numerically_unresolved"); bounds.Clear(); break; }
-                bounds.Add(new(q, -low.Value.Value, high.Value.Value, low.Value.Solution, high.Value.Solution));
+                bounds.Add(new(q, -low.Value.Objective, high.Value.Objective, low.Value.Point, high.Value.Point));
             }
         }
         var status = bounds.Count > 0 ? "conditional_anchor_bounds_not_mass" : "diagnostic_only";

@@ -76,7 +76,7 @@ public static class FlowReviewReadiness
                 {
                     if (standard.Review is null)
                         throw new InvalidOperationException(standard.Label + ": " + (es ? "falta evidencia de referencia" : "reference evidence missing"));
-                    standard.Review.Validate(sample, standard, requireEffective: true);
+                    standard.Review.Validate(sample, standard);
                 }
         }
         catch (Exception e) { issues.Add((es ? "Referencias seleccionadas: " : "Selected standards: ") + e.Message); }

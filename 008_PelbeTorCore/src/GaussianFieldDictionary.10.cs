@@ -458,6 +458,5 @@ public static partial class GaussianFieldDictionary
         return true;
     }
 
-    private sealed partial record Column(double X, double Width, int Segment, int[] Indices,
-        double Lower, double Upper);
+    // Column is declared once, in GaussianFieldDictionary.11.cs.
 }

@@ -252,5 +252,5 @@ public static partial class GaussianFieldDictionary
         }
     }
     private sealed record QpCertificate(double Primal,double Dual,double Stationarity,double Complementarity,double Kkt,double[] Multipliers);
-    private sealed partial record QpSolution(double[] Coefficients,QpCertificate Certificate,int Iterations,bool Converged);
+    // QpSolution is declared once, in GaussianFieldDictionary.13.cs.
 }

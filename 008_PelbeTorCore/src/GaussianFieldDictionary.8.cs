@@ -1,4 +1,3 @@
-using PelbeTor.DiffusionInversion;
 using MathNet.Numerics.LinearAlgebra;
 using System;
 using System.Collections.Generic;

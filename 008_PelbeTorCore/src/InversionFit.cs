@@ -32,7 +32,7 @@ public sealed record InversionFit(
     /// <summary>
     /// Null unless the solver ran an NNLS stage whose diagnostics it keeps.
     /// </summary>
-    public Nnls.NnlsResult? NnlsDiagnostics { get; init; }
+    public NnlsResult? NnlsDiagnostics { get; init; }
     /// <summary>Returned coefficients are multiplied by this to undo TRAIn's internal
     /// max(signal) scaling. It is 1 for DNMR and NativeTrain.</summary>
     public double InputNormalizationScale { get; init; } = 1d;

@@ -9,6 +9,8 @@ public sealed record ResinDistributionContractEntry(
         "M-from-independent-monoexponential-D; not Mn or Mw";
     [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     public bool? ResponseBasisDocumented { get; init; }
+    /// <summary>Where the distribution came from; the archive writes resin contracts from the embedded run basis.</summary>
+    public string Basis { get; init; } = DistributionContractEntry.EmbeddedResinBasis;
 }
 
 public sealed record ResinForwardNoiseEntry(

@@ -348,7 +348,7 @@ public sealed partial class NativeAnalysisService
         double effectiveConcentrationMassRatio = s.ApplyConcentrationCorrection
             ? sample.SoluteMassMg / sample.SolventMassMg : 0;
         var mapped = NativeScience.Map(kernelUsed, s, effectiveConcentrationMassRatio);
-        InversionSupportPreflightAudit? supportPreflight = null;
+        SupportPreflightAudit? supportPreflight = null;
         InversionBatch inversions;
         // Without automatic support the loop inverts once. With it, the planner decides after each
         // inversion whether to widen the bounds and run again.

@@ -1,5 +1,4 @@
 using DiffusionInversion;
-using Nnls;
 using MathNet.Numerics.LinearAlgebra;
 
 namespace PelbeTor.Core;

@@ -1,6 +1,6 @@
 namespace PelbeTor.Core;
 
-public sealed record PhysicalPeakWindow(double AnchorPpm, double MinimumPpm, double MaximumPpm, double SearchMinimumPpm, double SearchMaximumPpm, string? SourceName, string? SourcePath, int ApexSampleIndex);
+// PhysicalPeakWindow is declared once, in PhysicalPeakWindow.cs (the fuller copy).
 public static class PhysicalPeakTracker
 {
     public const double ManualSearchRadiusPpm = .02;

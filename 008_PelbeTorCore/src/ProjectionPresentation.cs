@@ -99,20 +99,20 @@ public sealed record ProjectionPresentation(
                 && evidence.MatchedControls <= evidence.TotalControls;
             // The checks run in order, so a discrete band or a censored continuous band is
             // classified before any audit evidence is read.
-            var status = b.Kind == "discrete" ? ProjectionBandStatus.DiscreteEvidenceBand
-                : b.IsCensoredContinuous ? ProjectionBandStatus.AxisCensoredAssociatedBand
-                : evidence is null || !b.IsClosedLobe ? ProjectionBandStatus.Unavailable
-                : !evidence.OriginalModeMatched || evidence.MorphologyStatus == "model_only_candidate" ? ProjectionBandStatus.UnmatchedModelOnly
-                : axisCensored || evidence.MorphologyStatus == "axis_censored" ? ProjectionBandStatus.AxisCensoredAssociatedBand
+            var status = b.Kind == "discrete" ? ProjectionBandStatus.Discrete
+                : b.IsCensoredContinuous ? ProjectionBandStatus.Censored
+                : evidence is null || !b.IsClosedLobe ? ProjectionBandStatus.Unverified
+                : !evidence.OriginalModeMatched || evidence.MorphologyStatus == "model_only_candidate" ? ProjectionBandStatus.FitOnly
+                : axisCensored || evidence.MorphologyStatus == "axis_censored" ? ProjectionBandStatus.Censored
                 : evidence.MorphologyStatus == "stable_morphological_candidate"
                   && matchedMaximum is not null && evidence.ActiveModeMatched
                   && evidence.LeftHalfHeightClosed && evidence.RightHalfHeightClosed
                   && !evidence.GridResolutionLimited && complete
                   && evidence.MatchedControls == evidence.TotalControls
-                    ? ProjectionBandStatus.CompleteRepressedLikeAssociation
+                    ? ProjectionBandStatus.ObservedSupported
                   : evidence.MorphologyStatus == "representation_sensitive"
-                    ? ProjectionBandStatus.RepresentationSensitive
-                    : ProjectionBandStatus.Unavailable;
+                    ? ProjectionBandStatus.Sensitive
+                    : ProjectionBandStatus.Unverified;
             return new BandPresentation(
                 b.Id, status, b.Center, matchedMaximum,
                 complete ? evidence.MatchedControls : null,

@@ -8,7 +8,6 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using MathNet.Numerics;
 using MathNet.Numerics.LinearAlgebra;
-using DiffusionInversion.LinearRegularization;
 using PelbeTor.Core;
 
 namespace PelbeTor.Core;

@@ -4,8 +4,7 @@ using System.Text.Json;
 
 namespace PelbeTor.Core;
 
-public sealed record RecoveryEntry(string Id, DateTimeOffset CreatedUtc, string Reason, string Sha256, long Length);
-public sealed record RecoveryCandidate<T>(string Folder, RecoveryEntry Entry, T State);
+// RecoveryEntry and RecoveryCandidate<T> are declared once, in LocalRecovery.cs.
 
 // A bounded undo history with one cursor. UndoTarget/RedoTarget name the neighbouring committed revision so an
 // editor can swap its complete state at once. Hash equality coalesces unchanged captures.

@@ -38,6 +38,8 @@ public sealed record StructuralRegion(
 
     public string PublishedMultiplicity { get; init; }
 
+    public string PublishedSite { get; init; }
+
     public string SourceLocator { get; init; }
 }
 

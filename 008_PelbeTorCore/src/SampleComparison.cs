@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text.Json;
 using PelbeTor.Core.Analysis;
-using PelbeTor.Core.Json;
 
 namespace PelbeTor.Core;
 

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 
-using DiffusionInversion.Benchmarking;
 
 namespace PelbeTor.Core;
 

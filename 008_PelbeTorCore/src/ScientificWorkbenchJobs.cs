@@ -1,5 +1,4 @@
 using System.Text.Json;
-using PelbeTor.Core.Serialization;
 using DiffusionInversion;
 
 namespace PelbeTor.Core;

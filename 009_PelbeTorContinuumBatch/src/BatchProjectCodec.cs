@@ -8,6 +8,8 @@ using PelbeTor.Continuum.Scientific;
 namespace PelbeTor.Continuum.Batch;
 public static class BatchProjectCodec {
  public const int MaximumBytes=16*1024*1024,MaximumMembers=64,MaximumRevisions=20;
+ /// <summary>Historical fixed Rh convention (T=293 K, η in Pa·s) that BatchFrozenReport prints.</summary>
+ public const double YmazPaS=TtmsReferenceService.HistoricalViscosityPaS,YmazTemperatureK=293;
  /// <summary>
  /// The byte budget is checked before deserializing, so an oversized payload is rejected without
  /// being parsed.
@@ -73,5 +75,5 @@ public static class BatchProjectCodec {
  /// The plan is hashed with Mode blanked, so changing only Mode does not alter the scientific hash.
  /// The correction is projected field by field, so its other members are left out of the hash.
  /// </summary>
- public static string ScientificHash(BatchRunRevision run)=>BatchJson.Hash(new{run.Schema,Plan=run.Plan with{Mode=""},Results=run.Results.Select(r=>new{r.MemberId,r.Status,r.Member.SourceHash,r.Member.BValues,r.Member.TemperaturesK,r.Member.SignalWindows,r.Member.Signals,r.Member.SignalWindowsReviewed,ScientificHash=r.MeasuredRevision?.ScientificHash,Correction=r.Correction is null?null:new{r.Correction.Protocol,r.Correction.ReferenceMode,r.Correction.ReferenceFactor,r.Correction.TemperatureK,r.Correction.TemperatureFactor,r.Correction.TotalFactor,r.Correction.ReferenceTemperatureK},r.CorrectedDiffusionAxis,r.CorrectedCellEdges,r.Signals,r.Diagnostics}).ToArray()});
+ public static string ScientificHash(BatchRunRevision run)=>BatchJson.Hash(new{run.Schema,Plan=run.Plan with{Mode=""},Results=run.Results.Select(r=>new{r.MemberId,r.Status,r.Member.SourceHash,r.Member.BValues,r.Member.TemperaturesK,r.Member.SignalWindows,r.Member.Signals,r.Member.SignalWindowsReviewed,ScientificHash=r.MeasuredRevision?.ScientificHash,Correction=r.Correction is null?null:new{r.Correction.Protocol,r.Correction.ReferenceMode,r.Correction.ReferenceFactor,r.Correction.TemperatureK,r.Correction.TemperatureFactor,r.Correction.TotalFactor,r.Correction.ReferenceTemperatureK},r.CorrectedDiffusionAxis,r.CorrectedCellEdges,CorrectedSignals=r.Signals,r.Diagnostics}).ToArray()});
 }

@@ -5,7 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
-namespace PelbeTor.DesktopUi;
+namespace PelbeTor.Core;
 
 /// <summary>
 /// Strings.json maps Spanish source text to English. Spanish output is either the source itself or

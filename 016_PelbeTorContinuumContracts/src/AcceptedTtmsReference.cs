@@ -42,7 +42,7 @@ public sealed record AcceptedTtmsReference
 public sealed record ReferenceDecision
 {
     public string Mode { get; init; } = "pending";
-    public string SourceReferenceId { get; init; } = "";
+    public string? SourceReferenceId { get; init; } = "";
     /// <summary>
     /// Null means no manual factor was given, which is distinct from an entered value of zero.
     /// </summary>

@@ -73,7 +73,7 @@ namespace PelbeTor.Continuum.Contracts
         /// it has no initializer, so a document built in code leaves it null until set.
         /// </summary>
         [System.Text.Json.Serialization.JsonRequired]
-        public string ActiveRevisionId { get; init; }
+        public string? ActiveRevisionId { get; init; }
         public string DocumentHash { get; init; } = "";
     }
     /// <summary>

@@ -17,8 +17,8 @@ public enum RomValueKind
 
 public class TextTables
 {
-    public List<string> StdTable { get; init; } = [];
-    public List<string> DteTable { get; init; } = [];
+    public List<string> StdTable { get; set; } = [];
+    public List<string> DteTable { get; set; } = [];
 }
 
 public class RomValue

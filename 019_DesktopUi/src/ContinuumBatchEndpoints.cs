@@ -80,7 +80,9 @@ internal static class ContinuumBatchEndpoints {
         LocalBatchSession session = new();
         ReportPreviewCache reportPreviews = new(TimeProvider.System);
         app.MapGet("/api/batch/state", () => ((IResult)BatchState()));
-        app.MapPost("/api/bruker/import", (HttpContext context) => IsolatedCalculation(() => BrukerImport(context), context));
+        // Typed as Delegate so the endpoint writes the returned IResult; as a bare (HttpContext) => Task
+        // lambda it would bind as a RequestDelegate and the result would be thrown away.
+        app.MapPost("/api/bruker/import", (Delegate)((HttpContext context) => IsolatedCalculation(() => BrukerImport(context), context)));
         app.MapPost("/api/batch/region-snr", (BatchRegion request, HttpContext context) => IsolatedCalculation(() => {
             // The import must match the client's hash exactly; a null import also fails here,
             // because null never equals a supplied hash.

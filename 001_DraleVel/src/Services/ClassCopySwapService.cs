@@ -267,7 +267,7 @@ public static class ClassCopySwapService
             ? SwapNames(rom, ctx, src, dst)
             : PasteName(rom, ctx, src, dst);
 
-        if (result.Kind == InGameTextResultKind.Success) return result;
+        if (result.Kind == InGameTextResultKind.Ok) return result;
 
         // Any other result restores the whole ROM, including a swap whose first write already
         // succeeded.
@@ -323,7 +323,7 @@ public static class ClassCopySwapService
         var result = InGameTextEngine.StoreBytesAt(rom, ctx,
             InGameTextEngine.ResolveOffset(rom, ctx, firstClass), first.Length, second, false);
         // A failed first store returns at once, and CopySwapNames then rolls back the ROM.
-        if (result.Kind != InGameTextResultKind.Success) return result;
+        if (result.Kind != InGameTextResultKind.Ok) return result;
 
         return InGameTextEngine.StoreBytesAt(rom, ctx,
             InGameTextEngine.ResolveOffset(rom, ctx, secondClass), second.Length, first, false);

@@ -106,7 +106,7 @@ public static class DialogueMarkerRegistry
             // label instead of reading past the table.
             if (i >= context.Count) return label;
             int offset = InGameTextEngine.ReadPointerOffset(rom, context.PtrOffset, context.PtrAdd, i);
-            string text = InGameTextEngine.ReadRawText(rom, offset, data.TextTables);
+            string text = InGameTextEngine.ReadRawText(rom, offset, data.TextTables, data.EditorSettings.GetBool("text", context.Context.DteSettingKey(), context.Context.DefaultViewDte()));
             return DialogueTextPreview.Format(label, text, show, length);
         }).ToList();
     }

@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Reflection;
 using DraleVel.Types;
 using Wasmtime;
+using Module = Wasmtime.Module;
 
 namespace DraleVel.Services;
 
@@ -136,9 +137,7 @@ public static class DischBuildService
             {
                 var wasi = new WasiConfiguration()
                     .WithArgs([toolName, .. arguments])
-                    .WithPreopenedDirectory(workingDirectory, ".",
-                        WasiDirectoryPermissions.Read | WasiDirectoryPermissions.Write,
-                        WasiFilePermissions.Read | WasiFilePermissions.Write)
+                    .WithPreopenedDirectory(workingDirectory, ".", mutable: true)
                     .WithStandardOutput(stdoutPath)
                     .WithStandardError(stderrPath);
 

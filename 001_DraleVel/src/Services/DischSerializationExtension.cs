@@ -17,7 +17,7 @@ public sealed class DischSerializationExtension : ISerializationExtension, IExte
     public string DisplayName => "Disch 1.0";
     // The "Type" shown for ASM projects - "ASM", not this serializer's own DisplayName.
     public string TypeDisplayName => "ASM";
-    public ProjectType Type => ProjectType.ASM;
+    public ProjectType Type => ProjectType.Asm;
     public string Description => DisplayName;
     // .zip first - the disassembly archive itself - then all files.
     public IReadOnlyList<FilePickerFileTypeDto> PrototypeFileTypeFilter { get; } = new[]

@@ -64,7 +64,7 @@ public static class MagicRomReader
 
         // The effect type decides whether byte 1 holds flags or a damage value, so only one of
         // EffectFlags and Damage is filled.
-        if (MagicEffectTypes.UsesChecks(effectType))
+        if (MagicEffectTypes.UsesChecks(effectType) != 0)
         {
             record.EffectFlags = RomBinary.GetByteFlags(effectByte);
         }

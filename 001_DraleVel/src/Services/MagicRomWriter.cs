@@ -28,7 +28,7 @@ public static class MagicRomWriter
         rom[offset + 0] = (byte)record.Accuracy;
         // Byte 1 is written as flags or as damage by the same effect-type test the reader uses.
         // Changing EffectType therefore changes which field survives a round trip.
-        rom[offset + 1] = (byte)(MagicEffectTypes.UsesChecks(record.EffectType)
+        rom[offset + 1] = (byte)(MagicEffectTypes.UsesChecks(record.EffectType) != 0
             ? RomBinary.SetByteFlags(record.EffectFlags)
             : record.Damage);
         rom[offset + 2] = RomBinary.SetByteFlags(record.Elements);

@@ -14,9 +14,9 @@ public static class ProjectFileManifest
     /// </summary>
     public static IReadOnlyList<string> GetFiles(ProjectType type, string projectName) => type switch
     {
-        ProjectType.AllRom =>
+        ProjectType.Rom =>
         [
-            projectName + ProjectFileService.GetExtension(ProjectType.AllRom),
+            projectName + ProjectFileService.GetExtension(ProjectType.Rom),
             projectName + ".ff1d",
             projectName + ".ff1s",
             projectName + ".dialogue",
@@ -24,9 +24,9 @@ public static class ProjectFileManifest
             "sharedextensionsettings.json",
             "privateextensionsettings.json"
         ],
-        ProjectType.Assembly =>
+        ProjectType.Asm =>
         [
-            projectName + ProjectFileService.GetExtension(ProjectType.Assembly),
+            projectName + ProjectFileService.GetExtension(ProjectType.Asm),
             projectName + ".ff1d",
             projectName + ".ff1s",
             projectName + ".dialogue",
@@ -42,8 +42,8 @@ public static class ProjectFileManifest
     /// </summary>
     public static IReadOnlyList<string> GetFolders(ProjectType type) => type switch
     {
-        ProjectType.AllRom => ["extensions"],
-        ProjectType.Assembly => ["asm", "extensions"],
+        ProjectType.Rom => ["extensions"],
+        ProjectType.Asm => ["asm", "extensions"],
         _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
     };
 

@@ -31,8 +31,8 @@ public static class ProjectFileService
     /// </summary>
     public static string GetExtension(ProjectType type) => type switch
     {
-        ProjectType.ROM => ".ff1r",
-        ProjectType.ASM => ".ff1a",
+        ProjectType.Rom => ".ff1r",
+        ProjectType.Asm => ".ff1a",
         _ => throw new ArgumentOutOfRangeException(nameof(type)),
     };
 
@@ -49,7 +49,7 @@ public static class ProjectFileService
     public static void SaveRom(Project project)
     {
         // Does nothing for ASM projects or when no ROM is loaded.
-        if (project.Type != ProjectType.ROM || project.Rom is null) return;
+        if (project.Type != ProjectType.Rom || project.Rom is null) return;
         Directory.CreateDirectory(project.ProjectFolder);
         File.WriteAllBytes(project.WorkingRomPath, project.Rom);
     }

@@ -17,9 +17,9 @@ namespace PelbeTor.Desktop.Dialogs;
 public partial class PeakIdentificationDialog : Window
 {
     /// <summary>Candidate row shown in the result list.</summary>
-    public sealed class PeakChoice(PeakRegion region, PeakMatch? match)
+    public sealed class PeakChoice(StructuralRegion region, PeakMatch? match)
     {
-        public PeakRegion Region { get; } = region;
+        public StructuralRegion Region { get; } = region;
         public PeakMatch? Match { get; } = match;
         public string CandidateTitle => Region.TitleEs;
         /// <summary>
@@ -54,7 +54,7 @@ public partial class PeakIdentificationDialog : Window
     private IReadOnlyList<PeakMatch> validMatches = Array.Empty<PeakMatch>();
     private IReadOnlyList<PeakChoice> rows = Array.Empty<PeakChoice>();
     private bool ready;
-    private PeakSource? selectedSource;
+    private RegionSource? selectedSource;
 
     public PeakAssignment? Selection { get; private set; }
     public IReadOnlyList<PeakChoice> MatchRows => rows;
@@ -324,7 +324,7 @@ public partial class PeakIdentificationDialog : Window
     /// A region whose minimum equals its maximum is a single published shift and is printed as one
     /// value rather than a range.
     /// </summary>
-    private static string Range(PeakRegion region) => region.MinPpm == region.MaxPpm
+    private static string Range(StructuralRegion region) => region.MinPpm == region.MaxPpm
         ? "δ " + region.MinPpm.ToString("G6", CultureInfo.InvariantCulture) + " ppm"
         : $"δ {region.MinPpm.ToString("G6", CultureInfo.InvariantCulture)}–{region.MaxPpm.ToString("G6", CultureInfo.InvariantCulture)} ppm";
 

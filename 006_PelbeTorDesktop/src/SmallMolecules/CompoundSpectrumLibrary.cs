@@ -5,13 +5,12 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using PelbeTor.Core;
-using PelbeTor.Desktop.SmallMolecules;
 using PelbeTor.Shared;
 using Microsoft.Data.Sqlite;
 
-namespace PelbeTor.Desktop.SmallMolecules;
+namespace PelbeTor.DesktopUi;
 
-internal sealed class CompoundSpectrumLibrary
+public sealed class CompoundSpectrumLibrary
 {
     private readonly string connectionString;
     public IReadOnlyDictionary<string, int> Counts { get; }

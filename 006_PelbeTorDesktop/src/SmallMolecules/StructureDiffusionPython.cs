@@ -3,11 +3,11 @@ using System.Text.Json;
 using PelbeTor.Shared;
 using System.Diagnostics;
 
-namespace PelbeTor.Desktop.SmallMolecules;
+namespace PelbeTor.DesktopUi;
 
-internal static class StructureDiffusionPython
+public static class StructureDiffusionPython
 {
-    internal static readonly string ModelDirectory = Path.Combine(AppContext.BaseDirectory, "SmallMoleculeDiffusion");
+    public static readonly string ModelDirectory = Path.Combine(AppContext.BaseDirectory, "SmallMoleculeDiffusion");
 
     /// <summary>
     /// Lookup order is bundled runtime, then the environment variable, then the per-user venv, then

@@ -1,9 +1,9 @@
-namespace PelbeTor.Desktop.SmallMolecules;
+namespace PelbeTor.DesktopUi;
 
 /// <summary>
 /// Code carries the failure category as a string alongside the message.
 /// </summary>
-internal sealed class StructurePredictionException : Exception
+public sealed class StructurePredictionException : Exception
 {
     public StructurePredictionException(string code, string message) : base(message)
     {

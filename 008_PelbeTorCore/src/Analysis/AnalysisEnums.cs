@@ -11,27 +11,46 @@ public enum AttenuationTailStatus
     InvalidData,
     NoTail,
     Ambiguous,
-    Detected
+    Detected,
+    // Names that callers of another version use for the same values.
+    Proposed = Detected
 }
 
 public enum MolecularMassConcentrationLaw
 {
     Family,
-    Constant
+    Constant,
+    // Names that callers of another version use for the same values.
+    PolystyreneMathiesen = Family,
+    Reciprocal = Family,
+    FixedK = Constant
 }
 
 public enum MolecularMassCurve
 {
     Unspecified,
     Polystyrene,
-    PolypropyleneGlycol
+    PolypropyleneGlycol,
+    // Names that callers of another version use for the same values.
+    None = Unspecified,
+    Generic = Unspecified,
+    Ps = Polystyrene,
+    PsHighDilution = Polystyrene,
+    PolystyreneDilution = Polystyrene,
+    PolystyreneBenzene = Polystyrene,
+    PolypropyleneGlycolDioxaneChlorinated = PolypropyleneGlycol
 }
 
 public enum MolecularMassMethod
 {
     Disabled,
     HighDilution,
-    ConcentrationEmpirical
+    ConcentrationEmpirical,
+    // Names that callers of another version use for the same values.
+    Concentration = ConcentrationEmpirical,
+    Common = ConcentrationEmpirical,
+    ConcentrationOriginalCommon = ConcentrationEmpirical,
+    CustomK = ConcentrationEmpirical
 }
 
 /// <summary>
@@ -43,7 +62,16 @@ public enum MolecularMassStatus
     Disabled,
     Estimated,
     OutsideNumericalSupport,
-    DiscontinuousModelGap
+    DiscontinuousModelGap,
+    // Names that callers of another version use for the same values.
+    Available = Estimated,
+    EstimateAvailable = Estimated,
+    NotEstimated = Disabled,
+    BelowNumericalRange = OutsideNumericalSupport,
+    AboveNumericalRange = OutsideNumericalSupport,
+    OutsideCalibrationDomain = OutsideNumericalSupport,
+    DiscontinuityGap = DiscontinuousModelGap,
+    ConcentrationModelGap = DiscontinuousModelGap
 }
 
 public enum MolecularShapeClass
@@ -52,14 +80,21 @@ public enum MolecularShapeClass
     SphereLike,
     Prolate,
     Oblate,
-    Triaxial
+    Triaxial,
+    // Names that callers of another version use for the same values.
+    Unknown = Undetermined
 }
 
 public enum MolecularShapeEvidenceKind
 {
     ManualAxes,
     StructuralAxes,
-    GyrationEigenvalues
+    GyrationEigenvalues,
+    // Names that callers of another version use for the same values.
+    UserEstimate = ManualAxes,
+    ManualSemiAxes = ManualAxes,
+    GeneratedStructure = StructuralAxes,
+    StructuralRotationalTensor = GyrationEigenvalues
 }
 
 /// <summary>
@@ -73,13 +108,27 @@ public enum OverlapAnalysisStatus
     Unresolved,
     MonoexponentialCompatible,
     BiexponentialEvidence,
-    TriexponentialEvidence
+    TriexponentialEvidence,
+    // Names that callers of another version use for the same values.
+    Insufficient = InsufficientData,
+    InvalidInput = InvalidData,
+    Ambiguous = InvalidData,
+    ResolvedSingle = MonoexponentialCompatible,
+    ExternalReferenceRequired = MonoexponentialCompatible,
+    ResolvedOverlap2 = BiexponentialEvidence,
+    ResolvedOverlap3 = TriexponentialEvidence
 }
 
 public enum OverlapAxisKind
 {
     NormalizedGradientSquared,
-    DiffusionWeightingSI
+    DiffusionWeightingSI,
+    // Names that callers of another version use for the same values.
+    Relative = NormalizedGradientSquared,
+    GradientPercentSquared = NormalizedGradientSquared,
+    Physical = DiffusionWeightingSI,
+    Diffusion = DiffusionWeightingSI,
+    Logarithmic = DiffusionWeightingSI
 }
 
 /// <summary>
@@ -89,12 +138,18 @@ public enum TemperatureCorrectionMode
 {
     None,
     TemperatureOnlyConstantViscosity,
-    StokesEinsteinViscosity
+    StokesEinsteinViscosity,
+    // Names that callers of another version use for the same values.
+    TemperatureOnly = TemperatureOnlyConstantViscosity,
+    TemperatureAndViscosity = StokesEinsteinViscosity
 }
 
 public enum TriaxialApproximation
 {
     None,
     Prolate,
-    Oblate
+    Oblate,
+    // Names that callers of another version use for the same values.
+    PairedProlate = Prolate,
+    PairedOblate = Oblate
 }

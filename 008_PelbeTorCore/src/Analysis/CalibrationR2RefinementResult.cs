@@ -1,5 +1,3 @@
-using PelbeTor.Core.Diagnostics;
-using PelbeTor.Core.Diff;
 
 namespace PelbeTor.Core.Analysis;
 

@@ -1,3 +1,4 @@
+using PelbeTor.Core.Storage;
 using System.Text.RegularExpressions;
 
 namespace PelbeTor.Core.Analysis;

@@ -467,7 +467,7 @@ public static class ResultDiagnostics
         ArgumentNullException.ThrowIfNull(observations);
         // The 1e-12 slack keeps window edges inclusive under rounding. An explicit padding
         // replaces each region's own search padding.
-        bool InWindow(PelbeTor.Core.Storage.PeakRegion r, double ppm) =>
+        bool InWindow(StructuralRegion r, double ppm) =>
             ppm >= r.MinPpm - (padding ?? r.SearchPaddingPpm) - 1e-12 &&
             ppm <= r.MaxPpm + (padding ?? r.SearchPaddingPpm) + 1e-12;
         // Explicit padding must be finite and within 0 to 0.2 ppm.

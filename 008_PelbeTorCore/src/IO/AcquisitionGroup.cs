@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
-using PelbeTor.Core.Source;
 
 namespace PelbeTor.Core.IO;
 

@@ -72,10 +72,12 @@ public static class AcquisitionGrouping
             // The group is copied before the label and indices are set, so the record built in
             // CreateGroup stays unchanged. Ramp numbers count only ramp blocks, 1 to N, in output
             // order, and other blocks get RampIndex 0.
-            AcquisitionGroup copy = group with { };
-            copy.Label = group.IsRamp ? $"Rampa {++rampIndex} · {group.Label}" : group.Label;
-            copy.RampIndex = group.IsRamp ? rampIndex : 0;
-            copy.RampCount = rampCount;
+            AcquisitionGroup copy = group with
+            {
+                Label = group.IsRamp ? $"Rampa {++rampIndex} · {group.Label}" : group.Label,
+                RampIndex = group.IsRamp ? rampIndex : 0,
+                RampCount = rampCount
+            };
             return copy;
         }).ToArray();
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography;
 using System.Text.Json;
-using PelbeTor.Core.Acquisition;
 
 namespace PelbeTor.Core.IO;
 

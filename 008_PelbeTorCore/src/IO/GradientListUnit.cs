@@ -8,5 +8,11 @@ public enum GradientListUnit
     Percent,
     Fraction,
     GaussPerCentimeter,
-    TeslaPerMeter
+    TeslaPerMeter,
+    /// <summary>Percent of a calibrated maximum gradient.</summary>
+    MaxPercent,
+    /// <summary>Fraction (1 = 100 %) of a calibrated maximum gradient.</summary>
+    MaxFraction,
+    /// <summary>Percent values whose 100 % is given in mT/m.</summary>
+    PercentMilliTeslaPerMeter
 }

@@ -11,13 +11,13 @@ namespace PelbeTor.Core.Storage;
 /// <summary>Regiones documentales versionadas para recordar, nunca para clasificar una muestra.</summary>
 public sealed class PeakCatalog
 {
-    public IReadOnlyList<PeakRegion> Regions { get; }
-    public IReadOnlyDictionary<string, PeakSource> Sources { get; }
+    public IReadOnlyList<StructuralRegion> Regions { get; }
+    public IReadOnlyDictionary<string, RegionSource> Sources { get; }
     public IReadOnlyList<PeakCatalogFile> SourceFiles { get; }
 
     private PeakCatalog(
-        IReadOnlyList<PeakRegion> regions,
-        IReadOnlyDictionary<string, PeakSource> sources,
+        IReadOnlyList<StructuralRegion> regions,
+        IReadOnlyDictionary<string, RegionSource> sources,
         IReadOnlyList<PeakCatalogFile> files)
     {
         Regions = regions;
@@ -26,15 +26,15 @@ public sealed class PeakCatalog
     }
 
     public static PeakCatalog Empty { get; } = new(
-        Array.Empty<PeakRegion>(),
-        new Dictionary<string, PeakSource>(),
+        Array.Empty<StructuralRegion>(),
+        new Dictionary<string, RegionSource>(),
         Array.Empty<PeakCatalogFile>());
 
     public static PeakCatalog Load(string folder)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(folder);
-        var regions = new List<PeakRegion>();
-        var sources = new Dictionary<string, PeakSource>(StringComparer.Ordinal);
+        var regions = new List<StructuralRegion>();
+        var sources = new Dictionary<string, RegionSource>(StringComparer.Ordinal);
         var files = new List<PeakCatalogFile>();
 
         foreach (var fileName in new[] { "impurity_regions.json", "structural_regions.json" })
@@ -57,10 +57,10 @@ public sealed class PeakCatalog
                 && !policy.GetProperty("ExpertReviewed").GetBoolean(),
                 $"{fileName}: política de candidatas incompatible.");
 
-            var loadedSources = JsonSerializer.Deserialize<PeakSource[]>(root.GetProperty("Sources"), JsonFileStore.SerializerOptions)
-                ?? Array.Empty<PeakSource>();
-            var loadedRegions = JsonSerializer.Deserialize<PeakRegion[]>(root.GetProperty("Regions"), JsonFileStore.SerializerOptions)
-                ?? Array.Empty<PeakRegion>();
+            var loadedSources = JsonSerializer.Deserialize<RegionSource[]>(root.GetProperty("Sources"), JsonFileStore.SerializerOptions)
+                ?? Array.Empty<RegionSource>();
+            var loadedRegions = JsonSerializer.Deserialize<StructuralRegion[]>(root.GetProperty("Regions"), JsonFileStore.SerializerOptions)
+                ?? Array.Empty<StructuralRegion>();
             Require(loadedSources.Length > 0 && loadedRegions.Length > 0, $"{fileName}: faltan fuentes o regiones.");
 
             foreach (var source in loadedSources)
@@ -127,7 +127,7 @@ public sealed class PeakCatalog
         // Region ids are checked only after both files load, and across both catalogs.
         Require(regions.Select(region => region.Id).Distinct(StringComparer.Ordinal).Count() == regions.Count,
             "Identificador de región duplicado entre catálogos.");
-        return new PeakCatalog(regions.AsReadOnly(), new ReadOnlyDictionary<string, PeakSource>(sources), files.AsReadOnly());
+        return new PeakCatalog(regions.AsReadOnly(), new ReadOnlyDictionary<string, RegionSource>(sources), files.AsReadOnly());
     }
 
     private static void Require(bool condition, string message)
@@ -138,12 +138,12 @@ public sealed class PeakCatalog
 
 /// <summary>Coincidencia candidata local; no es una probabilidad ni una identidad confirmada.</summary>
 public sealed record PeakMatch(
-    PeakRegion Region,
-    PeakSource Source,
+    StructuralRegion Region,
+    RegionSource Source,
     double DistancePpm,
     int MatchedCompanionCount,
     int ExpectedCompanionCount,
-    IReadOnlyList<PeakRegion> CompanionRegions,
+    IReadOnlyList<StructuralRegion> CompanionRegions,
     string Summary)
 {
     /// <summary>
@@ -244,7 +244,7 @@ public static class PeakMatching
             .ToArray();
     }
 
-    public static IReadOnlyList<PeakRegion> Search(PeakCatalog catalog, string? query = null, string? nucleus = null, string? solvent = null, bool includeDocumentary = true, bool includeLaboratory = true)
+    public static IReadOnlyList<StructuralRegion> Search(PeakCatalog catalog, string? query = null, string? nucleus = null, string? solvent = null, bool includeDocumentary = true, bool includeLaboratory = true)
     {
         ArgumentNullException.ThrowIfNull(catalog);
         var nucleusKey = NormalizeNucleus(nucleus);
@@ -253,7 +253,7 @@ public static class PeakMatching
         // results.
         if ((!string.IsNullOrWhiteSpace(nucleus) && nucleusKey.Length == 0)
             || (!string.IsNullOrWhiteSpace(solvent) && solventKey.Length == 0))
-            return Array.Empty<PeakRegion>();
+            return Array.Empty<StructuralRegion>();
         var term = (query ?? "").Trim();
         // A comma decimal separator is accepted, so "1,25" searches 1.25 ppm using each region's
         // padding. Any other text is matched as an accent- and case-insensitive substring.
@@ -277,7 +277,7 @@ public static class PeakMatching
             .ToArray();
     }
 
-    private static bool Contains(PeakRegion region, double ppm, double? padding)
+    private static bool Contains(StructuralRegion region, double ppm, double? padding)
     {
         var extra = padding ?? region.SearchPaddingPpm;
         // Bounds are inclusive. The 1e-12 slack keeps a shift that lands on a bound after
@@ -289,7 +289,7 @@ public static class PeakMatching
     /// Distance ignores padding. With window 1.20–1.30, padding 0.05 and ppm 1.33, the region
     /// matches with distance 0.03. Inside the window the distance is 0.
     /// </summary>
-    private static double Distance(PeakRegion region, double ppm)
+    private static double Distance(StructuralRegion region, double ppm)
     {
         if (ppm < region.MinPpm) return region.MinPpm - ppm;
         if (ppm > region.MaxPpm) return ppm - region.MaxPpm;

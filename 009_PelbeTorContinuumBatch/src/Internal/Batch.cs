@@ -96,20 +96,3 @@ public static class NativeScience
         return new MonoFit(rate, sigma, r2, x.Select(v => amp * Math.Exp(-rate * v)).ToArray());
     }
 }
-internal static class ReferenceHash
-{
-    public static string Hash<T>(T value) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(value))).ToLowerInvariant();
-}
-internal static class ReferenceArchive
-{
-    public static void Validate(ReferencePointSelectionEvidence evidence, double[] b, double[] signal, double[] sigma, int[] experiments)
-    {
-        evidence.Policy.Validate();
-        if (b.Length != signal.Length || sigma.Length != b.Length || experiments.Length != b.Length || evidence.Used.Length != b.Length || evidence.Reasons.Length != b.Length) throw new InvalidDataException("Reference archive arrays have inconsistent shapes.");
-        // Sorting by b and then by experiment makes the hash independent of input order, and the
-        // anonymous property names form part of the hashed JSON.
-        string path = ReferenceHash.Hash(Enumerable.Range(0, b.Length).OrderBy(i => b[i]).ThenBy(i => experiments[i]).Select(i => new { experiment = experiments[i], b = b[i], signal = signal[i], uncertainty = sigma[i] }).ToArray());
-        // Both the inputs and the serialized policy must match the archived SHA-256 values.
-        if (evidence.InputSha256 != path || evidence.PolicySha256 != ReferenceHash.Hash(evidence.Policy)) throw new InvalidDataException("Reference archive inputs or frozen policy changed.");
-    }
-}

@@ -1,3 +1,5 @@
+using PelbeTor.Core;
+
 namespace PelbeTor.Continuum.Batch.Internal;
 
 /// <summary>Operational, censored, group-respecting reference-point selection. Reported uncertainty is conditional on this data-dependent selection and is not a complete covariance model.</summary>

@@ -1,6 +1,6 @@
 using System;
 using System.Numerics;
-namespace PelbeTor.Continuum.Batch.Internal;
+namespace PelbeTor.Core;
 /// <summary>Separately versioned, conservative reference acceptance policy.</summary>
 public sealed record ReferencePointSelectionPolicy
 {

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
-using Continuum.Scientific;
 
-namespace PelbeTor.Continuum.Batch.Internal;
+namespace PelbeTor.Core;
 
 /// <summary>Statistics of one distinct-b regression over reference observations.</summary>
 public sealed record ReferencePointFitStatistics
@@ -31,10 +30,10 @@ public sealed record ReferencePointFitStatistics
     public double? InformationRatio { get; init; }
 
     /// <summary>Noiseless-regression value for each original observation at its measured b; never a retained flag.</summary>
-    public required double[] Prediction { get; init; } = [];
+    public double[] Prediction { get; init; } = [];
 
     /// <summary>Non-empty only for an unreproduced archived fit.</summary>
-    public required string Error { get; init; } = "";
+    public string Error { get; init; } = "";
 }
 
 /// <summary>Deterministic, reproducible evidence for operational reference-point selection.
@@ -112,7 +111,7 @@ public sealed record ReferencePointSelectionEvidence
     public required bool Accepted { get; init; }
 
     /// <summary>Operator explicitly chose an eligible subset and that exact choice was revalidated.</summary>
-    public required bool ManualSelection { get; init; }
+    public bool ManualSelection { get; init; }
 
     /// <summary>Selection outcome; <c>requires_review</c> unless the selection was accepted.</summary>
     public required string Status { get; init; }
@@ -127,13 +126,13 @@ public sealed record ReferencePointSelectionEvidence
     public required string PolicySha256 { get; init; }
 
     /// <summary>Noise compatibility assessment; <c>unknown</c> by default.</summary>
-    public required string NoiseCompatibility { get; init; } = "unknown";
+    public string NoiseCompatibility { get; init; } = "unknown";
 
     /// <summary>
     /// Fixed disclosure carried in every record. It is part of the hashed record, so editing this
     /// text makes earlier archived records fail Validate.
     /// </summary>
-    public required string Notice { get; init; } =
+    public string Notice { get; init; } =
         "Operational signed mono-exponential reference-point selection. The first failed distinct-b signal/SNR level censors that level and every later level; this is not a claim that those observations are erroneous. Replicates move together. Only independently leave-one-b-group-out flagged, isolated outliers may be removed, within the frozen count/span budget. Maximum retained count takes precedence over R2. Full and selected fits and every original observation must be retained. Selected-fit SE is conditional on this data-dependent selection and uses an operational spectral-noise proxy, not a covariance model or total uncertainty. Noise compatibility, chemical identity, absence of convection and experimental validation remain unknown. No historical calibration or result is changed by this assessment.";
 
     /// <summary>Validate this assessment against the original archived observations, not a downstream report.</summary>

@@ -103,3 +103,12 @@ public static partial class FocusRingClip
 		return clip?.Translate(new Vector(-ring.Margin.Left, -ring.Margin.Top));
 	}
 }
+
+public static partial class FocusRingClip
+{
+	/// <summary>
+	/// Clips the ring to the area its adorned control's clipping ancestors leave visible; no clip when nothing clips.
+	/// </summary>
+	private static void Update(Control ring)
+		=> ring.Clip = VisibleArea(ring) is { } area ? new Avalonia.Media.RectangleGeometry(area) : null;
+}

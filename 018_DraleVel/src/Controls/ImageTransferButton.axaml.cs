@@ -156,7 +156,7 @@ public partial class ImageTransferButton : UserControl
 			FileTypeChoices = [png, bmp8, bmp4],
 			SuggestedFileType = png,
 			ShowOverwritePrompt = true,
-			SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(provider, PreferredFolderKind.Images),
+			SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(provider, PreferredFolderKind.ImageImportExport),
 		});
 
 		var target = file.File;
@@ -214,7 +214,7 @@ public partial class ImageTransferButton : UserControl
 				: [ new FilePickerFileType($"Tile sheet (*.{transfer.ExtensionPrefix}.png, *.{transfer.ExtensionPrefix}.bmp)")
 					{ Patterns = [ "*." + transfer.ExtensionPrefix + ".png", "*." + transfer.ExtensionPrefix + ".bmp" ] },
 				  images, everything ],
-			SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(provider, PreferredFolderKind.Images),
+			SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(provider, PreferredFolderKind.ImageImportExport),
 		});
 		// An empty result means the picker was cancelled.
 		if (file.Count == 0) return;
@@ -322,7 +322,7 @@ public partial class ImageTransferButton : UserControl
 			FileTypeChoices = [raw],
 			SuggestedFileType = raw,
 			ShowOverwritePrompt = true,
-			SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(provider, PreferredFolderKind.Images),
+			SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(provider, PreferredFolderKind.ImageImportExport),
 		});
 
 		var target = file.File;
@@ -356,7 +356,7 @@ public partial class ImageTransferButton : UserControl
 			Title = "Import " + noun,
 			AllowMultiple = false,
 			FileTypeFilter = [ raw, everything ],
-			SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(provider, PreferredFolderKind.Images),
+			SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(provider, PreferredFolderKind.ImageImportExport),
 		});
 		if (file.Count == 0) return;
 
@@ -462,7 +462,7 @@ public partial class ImageTransferButton : UserControl
 			FileTypeChoices = [ png, jpg ],
 			SuggestedFileType = png,
 			ShowOverwritePrompt = true,
-			SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(provider, PreferredFolderKind.Images),
+			SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(provider, PreferredFolderKind.ImageImportExport),
 		});
 
 		var target = file.File;

@@ -30,7 +30,7 @@ public class KeyboardShortcutsButton : Button
         Padding = new Thickness(4);
         ToolTip.SetTip(this, "Keyboard Shortcuts (Ctrl+`)");
 
-        Content = new Svg(new Uri("avares://DraleVel.Features/"))
+        Content = new Avalonia.Svg.Skia.Svg(new Uri("avares://DraleVel.Features/"))
         {
             Path = "avares://DraleVel.Features/Assets/Icons/iconmonstr-keyboard-9.svg",
             Width = 24,

@@ -18,14 +18,14 @@ public sealed class TileGridNavigation : AvaloniaObject
 {
     /// <summary>The selection this host moves.</summary>
     public static readonly AttachedProperty<ITileGridSelection?> SelectionProperty =
-      AvaloniaProperty.RegisterAttached<TileGridNavigation, Control, ITileGridSelection?>(nameof(Selection));
+      AvaloniaProperty.RegisterAttached<TileGridNavigation, Control, ITileGridSelection?>("Selection");
 
     /// <summary>
     /// The grid's width in tiles, used for vertical movement. The default is
     /// sixteen columns.
     /// </summary>
     public static readonly AttachedProperty<int> ColumnsProperty =
-      AvaloniaProperty.RegisterAttached<TileGridNavigation, Control, int>(nameof(Columns), 16);
+      AvaloniaProperty.RegisterAttached<TileGridNavigation, Control, int>("Columns", 16);
 
     /// <summary>
     /// What Space does to the selected tile. Optional: selections implementing
@@ -33,7 +33,7 @@ public sealed class TileGridNavigation : AvaloniaObject
     /// </summary>
     public static readonly AttachedProperty<System.Windows.Input.ICommand?> ActivateCommandProperty =
       AvaloniaProperty.RegisterAttached<TileGridNavigation, Control, System.Windows.Input.ICommand?>(
-        nameof(ActivateCommand));
+        "ActivateCommand");
 
     /// <summary>
     /// Per-host flag so repeated selection changes never add duplicate handlers.

@@ -85,14 +85,14 @@ public partial class BackdropGraphicViewModel : ObservableObject, IPixelPainter
         }
 
         GraphicSelection = new TileGridSelection(
-            count: () => GraphicCells.Count,
-            currentIndex: () => _selectedCellIndex,
-            select: SelectCell);
+            tileCount: () => GraphicCells.Count,
+            selectedTileIndex: () => _selectedCellIndex,
+            selectTile: SelectCell);
 
         PaletteSelection = new TileGridSelection(
-            count: () => PaletteSwatches.Count,
-            currentIndex: () => SelectedPaletteIndex - 1,
-            select: i => SelectPalette(i + 1),
+            tileCount: () => PaletteSwatches.Count,
+            selectedTileIndex: () => SelectedPaletteIndex - 1,
+            selectTile: i => SelectPalette(i + 1),
             activate: _ => OpenNesPalettePicker());
 
         // The swatches are coloured and slot 1 is marked before the first cell selection renders

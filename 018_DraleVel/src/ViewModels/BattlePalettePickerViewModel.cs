@@ -47,7 +47,7 @@ public partial class BattlePalettePickerViewModel : ObservableObject
             s.Color3 = ToBrush(NesPalette.Colors[rom[o + 3]]);
         }
 
-        uint[] frame = FingerGraphicReader.Decode(rom, data);
+        byte[] frame = FingerGraphicReader.Decode(rom, data);
         Finger = BitmapBuilder.CreateBitmap(frame, 16, 16);
 
         // The stored index is a byte up to 255, so values past 63 mark the last swatch instead of

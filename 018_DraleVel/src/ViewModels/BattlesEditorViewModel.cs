@@ -83,7 +83,7 @@ public partial class BattlesEditorViewModel : EditorPageViewModelBase
         if (i < 0 || i >= BattleLabels.Count) return;
         // The callback captures i, so the rename targets the battle selected when the prompt
         // opened, even if the selection changes meanwhile.
-        RenamePrompt.Open("Rename Battle", BattleLabels[i], maxLen: 30, newName =>
+        RenamePrompt.Open("Rename Battle", BattleLabels[i], maxLength: 30, newName =>
         {
             BattleLabels[i] = newName;
             Shell.CurrentSession!.Data.Labels.Battle[i] = newName;
@@ -95,7 +95,7 @@ public partial class BattlesEditorViewModel : EditorPageViewModelBase
         if (row is null) return;
         int i = row.PatternTableIndex;
         if (i < 0 || i >= PatternTableLabels.Count) return;
-        RenamePrompt.Open("Rename Pattern Table", PatternTableLabels[i], maxLen: 40, newName =>
+        RenamePrompt.Open("Rename Pattern Table", PatternTableLabels[i], maxLength: 40, newName =>
         {
             PatternTableLabels[i] = newName;
             Shell.CurrentSession!.Data.Labels.BattlePatternTable[i] = newName;

@@ -79,10 +79,10 @@ public partial class ClassLevelEntryViewModel : ObservableObject
         {
             int captured = displayIdx;
             SaivlFlags.Add(new FlagChipViewModel(
-                fixedLabel: SaivlLabels[captured],
-                hoverLabel: SaivlLabels[captured],
-                initialValue: entry.SaivlFlags[captured],
-                setter: isSet =>
+                label: SaivlLabels[captured],
+                tooltip: SaivlLabels[captured],
+                isSet: entry.SaivlFlags[captured],
+                onChanged: isSet =>
                 {
                     // Writes straight into the shared entry, then recalculates so SetTotals
                     // refreshes every total cell.
@@ -94,10 +94,10 @@ public partial class ClassLevelEntryViewModel : ObservableObject
         // Strong flag — kept apart from the SAIVL chips and rendered
         // on its own as a single chip.
         StrongFlag = new FlagChipViewModel(
-            fixedLabel: SaivlLabels[StrongIndex],
-            hoverLabel: SaivlLabels[StrongIndex],
-            initialValue: entry.SaivlFlags[StrongIndex],
-            setter: isSet =>
+            label: SaivlLabels[StrongIndex],
+            tooltip: SaivlLabels[StrongIndex],
+            isSet: entry.SaivlFlags[StrongIndex],
+            onChanged: isSet =>
             {
                 // Same write-then-recalc path as the SAIVL chips, but for the Strong slot at index
                 // 5.
@@ -113,10 +113,10 @@ public partial class ClassLevelEntryViewModel : ObservableObject
             string fixedLabel = $"{i + 1}M";
             string hoverLabel = $"Level {i + 1} spell charge";
             SpellFlags.Add(new FlagChipViewModel(
-                fixedLabel: fixedLabel,
-                hoverLabel: hoverLabel,
-                initialValue: entry.SpellFlags[i],
-                setter: isSet =>
+                label: fixedLabel,
+                tooltip: hoverLabel,
+                isSet: entry.SpellFlags[i],
+                onChanged: isSet =>
                 {
                     entry.SpellFlags[captured] = isSet;
                     _recalc();

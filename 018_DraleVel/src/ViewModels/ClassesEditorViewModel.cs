@@ -502,7 +502,7 @@ public partial class ClassesEditorViewModel : EditorPageViewModelBase, INotifyDa
 			_activeMapmanBitmap,
 			blockCount: 16,
 			buildBlockImage: BuildMapmanBlockImage,
-			resolveBlockBrush: pixelValue => ResolveMapmanColor(editorRef?.SelectedBlockIndex ?? 0, pixelValue));
+			resolveColor: pixelValue => ResolveMapmanColor(editorRef?.SelectedBlockIndex ?? 0, pixelValue));
 		editorRef = editor;
 		editor.PropertyChanged += OnMapmanGraphicEditorPropertyChanged;
 		ActiveMapmanGraphicEditor = editor;
@@ -511,14 +511,14 @@ public partial class ClassesEditorViewModel : EditorPageViewModelBase, INotifyDa
 		MapmanTopColorSelection = MapmanColorRowSelection(editor, rowOffset: 0);
 		MapmanBottomColorSelection = MapmanColorRowSelection(editor, rowOffset: 4);
 		MapmanImageTransfer = new ChrImageTransfer(
-			name: () => selected.Name + " Mapman",
-			bitmap: () => _activeMapmanBitmap,
-			layout: () => ChrImageLayout.Sequential(
+			suggestedName: () => selected.Name + " Mapman",
+			getBitmap: () => _activeMapmanBitmap,
+			getLayout: () => ChrImageLayout.Sequential(
 				8,
 				2,
 				i => (byte)(LocalSpriteGraphicReader.IsBottomHalfDisplayPosition(i) ? 1 : 0)),
-			palette: () => ChrImageTransfer.ResolveNesPalette(_activeMapmanPalette!, i => i % 4 == 0),
-			replaceBitmap: editor.ReplaceBitmap);
+			getPalette: () => ChrImageTransfer.ResolveNesPalette(_activeMapmanPalette!, i => i % 4 == 0),
+			apply: editor.ReplaceBitmap);
 		IsMapmanGraphicEditorOverlayVisible = true;
 		RefreshMapmanPaintColors();
 	}
@@ -580,10 +580,10 @@ public partial class ClassesEditorViewModel : EditorPageViewModelBase, INotifyDa
 
 	private TileGridSelection MapmanColorRowSelection(ChrBlockPixelEditorViewModel editor, int rowOffset) =>
 		new(
-			colCount: () => 3,
-			get: () => editor.SelectedColorSlot - 1,
-			select: i => editor.SelectedColorSlot = i + 1,
-			onSecondaryInvoked: i => OpenMapmanColorPicker(rowOffset + i + 1));
+			tileCount: () => 3,
+			selectedTileIndex: () => editor.SelectedColorSlot - 1,
+			selectTile: i => editor.SelectedColorSlot = i + 1,
+			activate: i => OpenMapmanColorPicker(rowOffset + i + 1));
 
 	private void OnMapmanColorPicked(int paletteIndex, byte nesIndex)
 	{
@@ -727,7 +727,7 @@ public partial class ClassesEditorViewModel : EditorPageViewModelBase, INotifyDa
 			_activeBattlePicBitmap,
 			blockCount: 32,
 			buildBlockImage: BuildBattlePicBlockImage,
-			resolveBlockBrush: ResolveBattlePicColor);
+			resolveColor: ResolveBattlePicColor);
 		editor.PropertyChanged += OnBattlePicEditorPropertyChanged;
 		BattlePicBlockCells.Clear();
 		ReadOnlySpan<byte> formation = ClassBattlePicReader.PicFormation;
@@ -742,15 +742,15 @@ public partial class ClassesEditorViewModel : EditorPageViewModelBase, INotifyDa
 		// Reset so the previous picture's cell choice is not reused.
 		_battlePicCellIndex = 0;
 		BattlePicBlockSelection = new TileGridSelection(
-			colCount: () => BattlePicBlockCells.Count,
-			get: SelectedBattlePicCell,
-			select: SelectBattlePicCell);
+			tileCount: () => BattlePicBlockCells.Count,
+			selectedTileIndex: SelectedBattlePicCell,
+			selectTile: SelectBattlePicCell);
 		BattlePicImageTransfer = new ChrImageTransfer(
-			name: () => selected.Name + " Battle Pic",
-			bitmap: () => _activeBattlePicBitmap,
-			layout: BuildBattlePicImageLayout,
-			palette: () => ChrImageTransfer.ResolveNesPalette(_activeBattlePicPalette!),
-			replaceBitmap: editor.ReplaceBitmap);
+			suggestedName: () => selected.Name + " Battle Pic",
+			getBitmap: () => _activeBattlePicBitmap,
+			getLayout: BuildBattlePicImageLayout,
+			getPalette: () => ChrImageTransfer.ResolveNesPalette(_activeBattlePicPalette!),
+			apply: editor.ReplaceBitmap);
 		IsBattlePicEditorOverlayVisible = true;
 		RefreshBattlePicPaintColors();
 	}
@@ -1018,7 +1018,7 @@ public partial class ClassesEditorViewModel : EditorPageViewModelBase, INotifyDa
 			// Names are handled first, so a failure here can return before anything else has been
 			// changed.
 			InGameTextResult result = ClassCopySwapService.CopySwapNames(rom, data, src, dst, swap);
-			if (result.Kind != InGameTextResultKind.Success)
+			if (result.Kind != InGameTextResultKind.Ok)
 			{
 				Shell.ShowToast("Nothing was changed. " + result.Message);
 				return;
@@ -1034,24 +1034,24 @@ public partial class ClassesEditorViewModel : EditorPageViewModelBase, INotifyDa
 				srcRow.ReloadStartupFields();
 		}
 		// Same-group pairs are skipped again here, because the prompt only marks them as blocked.
-		if ((targets & (ClassPasteTargets.Sai | ClassPasteTargets.SpellChrg)) != 0 && _classGroupMap[src] != _classGroupMap[dst])
+		if ((targets & (ClassPasteTargets.SaivlLevelData | ClassPasteTargets.SpellLevelData)) != 0 && _classGroupMap[src] != _classGroupMap[dst])
 		{
 			ClassLevelUpGroup srcGroup = srcRow.LevelUpGroup, dstGroup = dstRow.LevelUpGroup;
-			ClassCopySwapService.CopySwapLevelData(srcGroup, dstGroup, targets.HasFlag(ClassPasteTargets.Sai), targets.HasFlag(ClassPasteTargets.SpellChrg), swap);
+			ClassCopySwapService.CopySwapLevelData(srcGroup, dstGroup, targets.HasFlag(ClassPasteTargets.SaivlLevelData), targets.HasFlag(ClassPasteTargets.SpellLevelData), swap);
 			// Every row that shares a rewritten group is rebuilt, not only the source and
 			// destination.
 			foreach (ClassRowViewModel row in Classes.Where(r => r.LevelUpGroup == dstGroup || (swap && r.LevelUpGroup == srcGroup)))
 				row.RebuildLevels();
 		}
-		if (targets.HasFlag(ClassPasteTargets.BattleGfx))
+		if (targets.HasFlag(ClassPasteTargets.BattleGraphics))
 			ClassCopySwapService.CopySwapBattleGraphics(rom, data, src, dst, swap);
-		if (targets.HasFlag(ClassPasteTargets.MapmanGfx))
+		if (targets.HasFlag(ClassPasteTargets.MapmanGraphics))
 			ClassCopySwapService.CopySwapMapmanGraphics(rom, data, src, dst, swap);
 		if (targets.HasFlag(ClassPasteTargets.MapmanPalette))
 			ClassCopySwapService.CopySwapMapmanPalette(rom, data, src, dst, swap);
-		if (targets.HasFlag(ClassPasteTargets.WeaponPerms)) { ClassCopySwapService.CopySwapWeaponPermissions(rom, data, src, dst, swap); _pastedSaveTargets.Add("WeaponPermsOffset"); }
-		if (targets.HasFlag(ClassPasteTargets.ArmorPerms)) { ClassCopySwapService.CopySwapArmorPermissions(rom, data, src, dst, swap); _pastedSaveTargets.Add("ArmorPermsOffset"); }
-		if (targets.HasFlag(ClassPasteTargets.MagicPerms)) { ClassCopySwapService.CopySwapMagicPermissions(rom, data, src, dst, swap); _pastedSaveTargets.Add("MagicPermissionsOffset"); }
+		if (targets.HasFlag(ClassPasteTargets.WeaponPermissions)) { ClassCopySwapService.CopySwapWeaponPermissions(rom, data, src, dst, swap); _pastedSaveTargets.Add("WeaponPermsOffset"); }
+		if (targets.HasFlag(ClassPasteTargets.ArmorPermissions)) { ClassCopySwapService.CopySwapArmorPermissions(rom, data, src, dst, swap); _pastedSaveTargets.Add("ArmorPermsOffset"); }
+		if (targets.HasFlag(ClassPasteTargets.MagicPermissions)) { ClassCopySwapService.CopySwapMagicPermissions(rom, data, src, dst, swap); _pastedSaveTargets.Add("MagicPermissionsOffset"); }
 	}
 
 	private void RefreshClassNames(byte[] rom, ProjectData data)

@@ -104,15 +104,15 @@ public partial class DialogueElementRowViewModel : ObservableObject, INotifyData
         _definition = DialogueMarkerRegistry.Markers[element.Marker];
         // Ordinal comparison keeps the "hc" prefix check independent of culture.
         IsShared = element.Marker.StartsWith("hc", StringComparison.Ordinal);
-        IsRawValue = _definition.Source is DialogueOptionSource.String or DialogueOptionSource.FormatStr;
+        IsRawValue = _definition.Source is DialogueOptionSource.RawHex or DialogueOptionSource.RawDecimal;
 
         int currentValue = SpriteDialogueRom.GetElementValue(rom, data, element, bankAddr, spriteIndex);
         if (IsRawValue)
         {
             Options = [];
-            // A String source shows two hex digits (26 becomes "1A"). A FormatStr source shows
+            // A RawHex source shows two hex digits (26 becomes "1A"). A RawDecimal source shows
             // decimal ("26"). SetValueText parses each back the same way.
-            _valueText = _definition.Source == DialogueOptionSource.String
+            _valueText = _definition.Source == DialogueOptionSource.RawHex
                 ? currentValue.ToString("X2")
                 : currentValue.ToString();
             // Raw values have no options, so SelectedOption stays null and HasUnrecognizedValue
@@ -121,7 +121,7 @@ public partial class DialogueElementRowViewModel : ObservableObject, INotifyData
         }
 
         List<DialogueOptionViewModel> options = [.. GetOptions(element.Marker, rom, data)
-            .Select(o => new DialogueOptionViewModel(o.Name, o.Value))];
+            .Select(o => new DialogueOptionViewModel(o.Label, o.Value))];
         Options = options;
         // FindIndex gives -1 when the stored value isn't listed. Setting the field directly skips
         // OnSelectedOptionIndexChanged, so building the row never writes to the ROM.
@@ -135,7 +135,7 @@ public partial class DialogueElementRowViewModel : ObservableObject, INotifyData
         _valueText = value;
         OnPropertyChanged(nameof(ValueText));
 
-        bool hex = _definition.Source == DialogueOptionSource.String;
+        bool hex = _definition.Source == DialogueOptionSource.RawHex;
         NumberStyles styles = hex ? NumberStyles.HexNumber : NumberStyles.Integer;
         // Accepts 0-255 only. In hex, "1A" gives 26 and "100" gives 256, which is rejected. A
         // decimal "-5" parses but fails the lower bound.

@@ -72,7 +72,7 @@ public partial class EditorSettingRowViewModel : ObservableObject
 		=> Kind switch
 		{
 			EditorSettingKind.Bool => BoolValue ? "true" : "false",
-			EditorSettingKind.TextNum => (int.TryParse(TextValue, out var n) ? n : 0).ToString(),
+			EditorSettingKind.Int => (int.TryParse(TextValue, out var n) ? n : 0).ToString(),
 			_ => TextValue,
 		};
 }

@@ -91,7 +91,7 @@ public sealed class ExternalEditorSource : IEditorSource
 
     private static void Apply(ShellViewModel shell, ProjectSession session, ProjectData data, EditorResult result)
     {
-        if (result.Outcome != AcceptedResult.Commit)
+        if (result.Outcome == AcceptedResult.Cancelled)
             return;
 
         byte[] rom = session.Project.Rom;
@@ -113,7 +113,7 @@ public sealed class ExternalEditorSource : IEditorSource
         session.Serialization.Save(session.Project, data, rom, result.SavedTargetNames);
         ProjectFileService.SaveData(session.Project, data);
 
-        if (result.SavedTargetNames.Count == 0 && session.Project.Type == ProjectType.Library)
+        if (result.SavedTargetNames.Count == 0 && session.Project.Type == ProjectType.Asm)
             shell.ShowToast("This editor reported no records to save, so nothing was written to the assembly source.");
     }
 

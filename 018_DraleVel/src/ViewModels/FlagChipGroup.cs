@@ -1,3 +1,4 @@
+using DraleVel.Core.Helpers;
 using System.Collections.Generic;
 
 namespace DraleVel.ViewModels;
@@ -6,7 +7,7 @@ namespace DraleVel.ViewModels;
 public static class FlagChipGroup
 {
     /// <param name="specifiedWidth">The width every chip gets under <see cref="FlagChipSizing.Specified"/>.</param>
-    public static void Configure(IReadOnlyList<FlagChipViewModel> chips, FlagChipSizing sizing, double? specifiedWidth = null)
+    public static void Configure(IReadOnlyList<FlagChipViewModel> chips, FlagChipSizing sizing = FlagChipSizing.Default, double? specifiedWidth = null)
     {
         // Default and WidestLabel give the same state: the short label at natural width. Widest
         // and Specified show the tooltip text instead. Unknown values leave the chips unchanged.

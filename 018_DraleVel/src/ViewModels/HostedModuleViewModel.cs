@@ -23,6 +23,9 @@ public sealed partial class HostedModuleViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(HasContent))]
     public partial PlatformHandleDto? Content { get; set; }
 
+    /// <summary>Whether a payload is attached.</summary>
+    public bool HasContent => Content is not null;
+
     public string HeadingText { get; }
 
     /// <summary>Optional background color for this entry's viewport.</summary>

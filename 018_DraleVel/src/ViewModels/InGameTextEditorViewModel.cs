@@ -43,12 +43,12 @@ public partial class InGameTextEditorViewModel : EditorPageViewModelBase
     /// Defaults to true with no context selected, while ShowFind defaults to false.
     /// </summary>
     public bool HasPointerTable => CurrentDefinition?.HasPointerTable ?? true;
-    public bool ShowStoryControls => CurrentDefinition?.Context == InGameTextContext.Prologue;
+    public bool ShowStoryControls => CurrentDefinition?.Context == InGameTextContext.Story;
     public bool ShowDialogueLabelButton => CurrentDefinition?.Context == InGameTextContext.Dialogue;
     // The Credits page editor replaces the flat-list + Update pane for that context alone;
     // every other context keeps the flat-list + Update layout.
     public bool ShowRunEditor => CurrentDefinition?.HasRunStructure == true;
-    public bool IsScreenTextEdit => CurrentDefinition?.Context is InGameTextContext.Enemy or InGameTextContext.Prologue;
+    public bool IsScreenTextEdit => CurrentDefinition?.Context is InGameTextContext.Enemies or InGameTextContext.Story;
     // Two distinct multiline variants: the plain multiline editor, and the screen editor for
     // the screen-text contexts.
     public bool ShowSingleLineEditor => !IsMultilineEdit && !ShowRunEditor;
@@ -217,7 +217,7 @@ public partial class InGameTextEditorViewModel : EditorPageViewModelBase
             OnPropertyChanged(nameof(NasirCrcDisplay));
             OnPropertyChanged(nameof(CanNewSlot));
 
-            if (ctx.Context == InGameTextContext.Prologue)
+            if (ctx.Context == InGameTextContext.Story)
             {
                 PrologueLastPage = _rom[_data.RomValues.GetOffset("PrologueLastPageOffset")];
                 EpilogueDisplay = $"Epilogue Last Page: {_rom[_data.RomValues.GetOffset("EpilogueLastPageOffset")]}";
@@ -426,7 +426,7 @@ public partial class InGameTextEditorViewModel : EditorPageViewModelBase
 
         switch (result.Kind)
         {
-            case InGameTextResultKind.Success:
+            case InGameTextResultKind.Ok:
                 _isDirty = false;
                 RebuildTextEntries(SelectedContextIndex);
                 KabFreeBytes = InGameTextEngine.FindKab(_rom, ctx);
@@ -438,7 +438,7 @@ public partial class InGameTextEditorViewModel : EditorPageViewModelBase
                     OnPropertyChanged(nameof(NasirCrcDisplay));
                 }
                 break;
-            case InGameTextResultKind.Error:
+            case InGameTextResultKind.Failed:
                 Shell.ShowToast(result.Message ?? "Could not save this text.");
                 // Manual Update keeps the edit dirty so it can be corrected and retried.
                 // Autoupdate drops it so the same toast does not repeat on every switch.
@@ -447,7 +447,7 @@ public partial class InGameTextEditorViewModel : EditorPageViewModelBase
                     _isDirty = false;
                 }
                 break;
-            case InGameTextResultKind.WouldOverwriteConfirmation:
+            case InGameTextResultKind.NeedsConfirmation:
                 // The edit stays dirty until the prompt is answered. The closure reuses the
                 // captured index, text and runs.
                 if (interactive)
@@ -456,7 +456,7 @@ public partial class InGameTextEditorViewModel : EditorPageViewModelBase
                         () =>
                         {
                             var forced = Write(true);
-                            if (forced.Kind == InGameTextResultKind.Success)
+                            if (forced.Kind == InGameTextResultKind.Ok)
                             {
                                 _isDirty = false;
                                 RebuildTextEntries(SelectedContextIndex);
@@ -558,7 +558,7 @@ public partial class InGameTextEditorViewModel : EditorPageViewModelBase
         }
 
         var result = InGameTextEngine.ChangePointer(_rom, ctx, SelectedTextIndex, newOffset);
-        if (result.Kind != InGameTextResultKind.Success)
+        if (result.Kind != InGameTextResultKind.Ok)
         {
             Shell.ShowToast(result.Message ?? "Could not change pointer.");
             // The rejected text is still in the box, so it is reloaded from the ROM.
@@ -591,7 +591,7 @@ public partial class InGameTextEditorViewModel : EditorPageViewModelBase
         // added.
         var freeOffset = ctx.TextEnd - KabFreeBytes;
         var result = InGameTextEngine.ChangePointer(_rom, ctx, SelectedTextIndex, freeOffset);
-        if (result.Kind != InGameTextResultKind.Success)
+        if (result.Kind != InGameTextResultKind.Ok)
         {
             Shell.ShowToast(result.Message ?? "Could not create a new slot.");
             return;
@@ -617,7 +617,7 @@ public partial class InGameTextEditorViewModel : EditorPageViewModelBase
             () =>
             {
                 var result = InGameTextEngine.DeleteSlot(_rom, ctx, index);
-                if (result.Kind != InGameTextResultKind.Success)
+                if (result.Kind != InGameTextResultKind.Ok)
                 {
                     Shell.ShowToast(result.Message ?? "Could not delete this slot.");
                     return;
@@ -768,7 +768,7 @@ public partial class InGameTextEditorViewModel : EditorPageViewModelBase
     {
         // The guard skips the write when LoadContext reads this value from the ROM, and when
         // another context is shown.
-        if (IsLoading || _rom is null || _data is null || CurrentDefinition?.Context != InGameTextContext.Prologue)
+        if (IsLoading || _rom is null || _data is null || CurrentDefinition?.Context != InGameTextContext.Story)
         {
             return;
         }

@@ -723,8 +723,8 @@ public partial class LocalMapsEditorViewModel : TileMapPaintingViewModelBase, IE
             return;
 
         // Half select 0 (normal, slots 0-15) / 1 (rooms, slots 16-31).
-        ReadOnlySpan<byte> normalPalette = LocalMapReader.SelectPaletteHalf(_backgroundPalette, rooms: false);
-        ReadOnlySpan<byte> roomsPalette = LocalMapReader.SelectPaletteHalf(_backgroundPalette, rooms: true);
+        ReadOnlySpan<byte> normalPalette = LocalMapReader.SelectPaletteHalf(_backgroundPalette, showRooms: false);
+        ReadOnlySpan<byte> roomsPalette = LocalMapReader.SelectPaletteHalf(_backgroundPalette, showRooms: true);
 
         // Both halves share the tileset's tint row (tileset + 1) and tint variant.
         uint[][] normalPal = NesTintPalette.Build(NesTintPalette.GetTintVariant(_data, _currentTileset + 1));

@@ -183,7 +183,7 @@ public partial class MagicEditorViewModel : EditorPageViewModelBase
 
         // The reader takes the label index, one less than the row entry, together with the row's
         // current palette.
-        WeaponMagicGraphic graphic = WeaponMagicGraphicReader.Read(rom, data, row.SelectedGraphicIndex - 1, row.Record.PaletteIndex);
+        WeaponMagicGraphicData graphic = WeaponMagicGraphicReader.Read(rom, data, row.SelectedGraphicIndex - 1, row.Record.PaletteIndex, false);
         this.ActiveWeaponMagicGraphic = new WeaponMagicGraphicViewModel(graphic, this.CommitWeaponMagicGraphicEditor, this.CloseWeaponMagicGraphicOverlay);
         this.IsWeaponMagicGraphicOverlayVisible = true;
     }

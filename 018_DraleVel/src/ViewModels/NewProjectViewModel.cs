@@ -211,7 +211,7 @@ namespace DraleVel.ViewModels
 
             // Every serializer from one DLL shares this source path, so the id is what tells them
             // apart in Matches and in the duplicate check.
-            var sourcePath = SerializerReference.Format(pickedPath);
+            var sourcePath = SerializerReference.Format(pickedPath, null);
 
             var newlyDiscovered = loaded
                 .Select(s => new SerializerCandidate(sourcePath, s))

@@ -18,7 +18,7 @@ public partial class PreferredFoldersPromptViewModel : ObservableObject
         (PreferredFolderKind.MapImportExport, "Map Import/Export Folder"),
         (PreferredFolderKind.ProjectParent, "Project Parent Folder"),
         (PreferredFolderKind.Extensions, "Extensions Folder"),
-        (PreferredFolderKind.NewProjectPrototype, "New Project Clean/Prototype Folder"),
+        (PreferredFolderKind.CleanPrototype, "New Project Clean/Prototype Folder"),
     ];
 
     // (IsEnabled, Path) captured at open time: Save keeps the edits already made on the rows;

@@ -58,7 +58,7 @@ public class RomValueRowViewModel : ObservableObject, INotifyDataErrorInfo
         set => SetTextField(ref _valueText, value, parsed => _romValue.Value = parsed);
     }
 
-    private bool IsHex => _romValue.Kind == RomValueKind.Hex;
+    private bool IsHex => _romValue.Kind == RomValueKind.Offset;
 
     /// <summary>Parses to an <see cref="int"/> under this row's radix - a hex field takes a signed "-3FF0" as well as a bare "20010".</summary>
     private bool TryParseValue(string text, out int value)
@@ -73,7 +73,7 @@ public class RomValueRowViewModel : ObservableObject, INotifyDataErrorInfo
     /// negative like -1 doesn't come out as "FFFFFFFF" (which wouldn't round-trip through
     /// <see cref="HexNumber.TryParse"/>).
     /// </summary>
-    public static string FormatValue(int value, RomValueKind kind) => kind == RomValueKind.Hex
+    public static string FormatValue(int value, RomValueKind kind) => kind == RomValueKind.Offset
         ? HexNumber.Format(value)
         : value.ToString(CultureInfo.InvariantCulture);
     /// <summary>

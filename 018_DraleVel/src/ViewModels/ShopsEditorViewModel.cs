@@ -301,7 +301,7 @@ public partial class ShopsEditorViewModel : EditorPageViewModelBase
         // boundary warning.
         var result = ShopRomService.RemoveOrAddItemSlot(
             _rom, _offsets!, _currentPtrTableOffset, id, _currentNumItems, false);
-        if (result == ShopRomService.ShopSlotActionResult.Warning)
+        if (result == ShopRomService.ShopSlotActionResult.NeedsBoundaryConfirmation)
         {
             void doRemoveOrAdd()
             {
@@ -317,7 +317,7 @@ public partial class ShopsEditorViewModel : EditorPageViewModelBase
             return;
         }
 
-        if (result == ShopRomService.ShopSlotActionResult.KabInsufficient)
+        if (result == ShopRomService.ShopSlotActionResult.NotEnoughKab)
         {
             Shell.ShowToast("Don't have enough KAB. Could not increase shop size.");
             return;
@@ -333,10 +333,10 @@ public partial class ShopsEditorViewModel : EditorPageViewModelBase
             _rom, _offsets!, _currentPtrTableOffset);
         switch (check)
         {
-            case ShopRomService.ShopSlotActionResult.LastSlot:
+            case ShopRomService.ShopSlotActionResult.LastSlotCannotDelete:
                 Shell.ShowToast("This is the last slot. Cannot delete the last slot.");
                 return;
-            case ShopRomService.ShopSlotActionResult.OutOfBounds:
+            case ShopRomService.ShopSlotActionResult.NotInStandardBoundaries:
                 Shell.ShowToast("The slot is not in the standard shop boundaries. Cannot remove slot.");
                 return;
         }
@@ -356,7 +356,7 @@ public partial class ShopsEditorViewModel : EditorPageViewModelBase
     private void NewSlot()
     {
         if (ShopRomService.NewSlot(_rom, _offsets!, _currentPtrTableOffset, HasPriceMode)
-            == ShopRomService.ShopSlotActionResult.KabInsufficient)
+            == ShopRomService.ShopSlotActionResult.NotEnoughKab)
         {
             Shell.ShowToast("Not enough KAB. Cannot create a new slot.");
             return;

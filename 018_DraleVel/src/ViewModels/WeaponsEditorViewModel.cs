@@ -302,7 +302,7 @@ namespace DraleVel.ViewModels
             WeaponRomWriter.WriteAll(rom, Weapons.Select(row => row.Record).ToList(), session.Data);
             session.Serialization.Save(session.Project, session.Data, rom, new[]
             {
-                nameof(ProjectData.WeaponDataOffset), nameof(ProjectData.WeaponPermsOffset), nameof(ProjectData.WeaponPriceOffset), nameof(ProjectData.Bank09Data2Offset),
+                "WeaponDataOffset", "WeaponPermsOffset", "WeaponPriceOffset", "Bank09Data2Offset",
             });
 
             MarkSessionSaved();

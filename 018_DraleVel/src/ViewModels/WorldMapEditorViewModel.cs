@@ -280,11 +280,11 @@ public partial class WorldMapEditorViewModel : TileMapPaintingViewModelBase, IEd
         MinimapImage = BitmapBuilder.CreateBitmap(minimapPixels, GridWidth, GridHeight);
 
         SourceTilesImageTransfer = new ChrImageTransfer(
-            getTitle: static () => "Overworld Tiles",
-            getPatternTable: () => SourceTileSheet.Read(rom, data).PatternTableBitmap,
-            getLayout: () => SourceTileSheet.Read(rom, data).Layout,
+            suggestedName: static () => "Overworld Tiles",
+            getBitmap: () => SourceTileSheet.Read(rom, data, null).PatternTableBitmap,
+            getLayout: () => SourceTileSheet.Read(rom, data, null).Layout,
             getPalette: () => ChrImageTransfer.ResolveNesPalette(_paletteIndices.AsSpan(0, 16)),
-            commit: bitmap =>
+            apply: bitmap =>
             {
                 // The tile images and the map are rebuilt right after the write, so the editor
                 // shows the new graphics.

@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.Input;
 using DraleVel.Models;
 using DraleVel.Services;
 using DraleVel.Types;
-using DraleVel.Views;
 using Project = DraleVel.Types.Project;
 
 namespace DraleVel.ViewModels;

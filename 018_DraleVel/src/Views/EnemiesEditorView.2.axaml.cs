@@ -34,10 +34,10 @@ public partial class EnemiesEditorView : UserControl
         var banner = new TopBanner();
         DockPanel.SetDock(banner, Dock.Top);
         banner.Bind(TopBanner.IsBannerTextVisibleProperty, new Binding("IsBannerTextVisible"));
-        banner.Bind(TopBanner.ClientTitleProperty, new Binding("ClientTitle"));
+        banner.Bind(TopBanner.ClientTitleProperty, new Binding("DisplayName"));
         banner.Bind(TopBanner.BackgroundColorHexProperty, new Binding("BackgroundColorHex"));
-        banner.Bind(TopBanner.GearCommandProperty, new Binding("GearCommand"));
-        banner.Bind(TopBanner.HelpCommandProperty, new Binding("HelpCommand"));
+        banner.Bind(TopBanner.GearCommandProperty, new Binding("OpenEditorSettingsCommand"));
+        banner.Bind(TopBanner.HelpCommandProperty, new Binding("OpenAboutCommand"));
         main.Children.Add(banner);
 
         // The message and the editor both sit in row 0 and overlap. Their IsUnavailable and
@@ -57,14 +57,14 @@ public partial class EnemiesEditorView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        message.Bind(TextBlock.TextProperty, new Binding("UnavailableMessage"));
-        message.Bind(IsVisibleProperty, new Binding("IsUnavailable"));
+        message.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+        message.Bind(IsVisibleProperty, new Binding("HasError"));
         BindResource(message, TextBlock.FontFamilyProperty, "BodyMainFont");
         BindResource(message, TextBlock.ForegroundProperty, "FontAccentBrush");
         body.Children.Add(message);
 
         var editor = new Panel();
-        editor.Bind(IsVisibleProperty, new Binding("!IsUnavailable"));
+        editor.Bind(IsVisibleProperty, new Binding("!HasError"));
         body.Children.Add(editor);
 
         var content = new DockPanel { Margin = new Thickness(16) };
@@ -76,15 +76,15 @@ public partial class EnemiesEditorView : UserControl
 
         var list = new ListBox();
         Grid.SetColumn(list, 0);
-        list.Bind(ItemsControl.ItemsSourceProperty, new Binding("Enemies"));
-        list.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedIndex"));
+        list.Bind(ItemsControl.ItemsSourceProperty, new Binding("EnemyNames"));
+        list.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedEnemyIndex"));
         columns.Children.Add(list);
 
         var detail = new Border();
         Grid.SetColumn(detail, 2);
         // Hides the whole detail pane when no enemy is selected, so its enemy-relative bindings
         // have nothing to show.
-        detail.Bind(IsVisibleProperty, new Binding("HasSelection"));
+        detail.Bind(IsVisibleProperty, new Binding("HasSelectedEnemy"));
         columns.Children.Add(detail);
 
         var scroller = new ScrollViewer();
@@ -113,7 +113,7 @@ public partial class EnemiesEditorView : UserControl
         editor.Children.Add(renamePrompt);
 
         var patternTableEditor = new BattlePatternTableEditorView();
-        patternTableEditor.Bind(DataContextProperty, new Binding("PatternTableEditor"));
+        patternTableEditor.Bind(DataContextProperty, new Binding("BattlePatternTableEditor"));
         editor.Children.Add(patternTableEditor);
 
         var viewUsage = new ViewUsageView();
@@ -141,8 +141,8 @@ public partial class EnemiesEditorView : UserControl
         var settings = new Button { Padding = new Thickness(4) };
         settings.Classes.Add("iconOption");
         settings.Bind(Button.CommandProperty, new Binding("OpenEditorSettingsCommand"));
-        settings.Bind(IsVisibleProperty, new Binding("!IsUnavailable"));
-        settings.Bind(ToolTip.TipProperty, new Binding("EditorSettingsToolTip"));
+        settings.Bind(IsVisibleProperty, new Binding("!HasError"));
+        settings.Bind(ToolTip.TipProperty, new Binding("EditorSettingsTooltip"));
         // Path is an absolute avares URI, so the base URI passed to the constructor does not
         // change which asset loads.
         settings.Content = new Avalonia.Svg.Skia.Svg(new Uri("avares://DraleVel.Features/"))
@@ -155,7 +155,7 @@ public partial class EnemiesEditorView : UserControl
 
         var save = new Button { Content = "Save" };
         CommitKey.SetIsCommit(save, true);
-        save.Bind(Button.CommandProperty, new Binding("SaveCommand"));
+        save.Bind(Button.CommandProperty, new Binding("CommitCommand"));
         bar.Items.Add(save);
 
         var cancel = new Button { Content = "Cancel" };
@@ -170,25 +170,25 @@ public partial class EnemiesEditorView : UserControl
         var column = new StackPanel { Spacing = 8 };
 
         column.Children.Add(Section(StatRow(
-            StatField("HP", "Hp"),
-            StatField("Exp", "Exp"),
-            StatField("Gold", "Gold"))));
+            StatField("HP", "HpText"),
+            StatField("Exp", "ExpText"),
+            StatField("Gold", "GoldText"))));
         column.Children.Add(Section(StatRow(
-            StatField("Damage", "Damage"),
-            StatField("Hits", "Hits"),
-            StatField("Hit %", "HitRate"),
-            StatField("Critical", "Critical"))));
+            StatField("Damage", "StrengthText"),
+            StatField("Hits", "HitsText"),
+            StatField("Hit %", "HitPercentText"),
+            StatField("Critical", "CriticalText"))));
         column.Children.Add(Section(StatRow(
-            StatField("Defense", "Defense"),
-            StatField("Resist", "Resist"),
-            StatField("Agility", "Agility"),
-            StatField("Morale", "Morale"))));
+            StatField("Defense", "DefenseText"),
+            StatField("Resist", "MagicDefenseText"),
+            StatField("Agility", "AgilityText"),
+            StatField("Morale", "MoraleText"))));
 
         column.Children.Add(Section(BuildAttackElement()));
-        column.Children.Add(FlagSection("Ailment Effectiveness", "AilmentFlags", BuildAilmentPanel, BuildAilmentChip));
-        column.Children.Add(FlagSection("Hurt Category", "HurtCategoryFlags", BuildHurtCategoryPanel, BuildHurtCategoryChip));
+        column.Children.Add(FlagSection("Ailment Effectiveness", "EffFlags", BuildAilmentPanel, BuildAilmentChip));
+        column.Children.Add(FlagSection("Hurt Category", "CategoryFlags", BuildHurtCategoryPanel, BuildHurtCategoryChip));
         column.Children.Add(FlagSection("Weakness", "WeaknessFlags", BuildWeaknessPanel, BuildWeaknessChip));
-        column.Children.Add(FlagSection("Resistance", "ResistanceFlags", BuildResistancePanel, BuildResistanceChip));
+        column.Children.Add(FlagSection("Resistance", "ResistFlags", BuildResistancePanel, BuildResistanceChip));
 
         return column;
     }
@@ -199,23 +199,23 @@ public partial class EnemiesEditorView : UserControl
 
         var label = new TextBlock { FontWeight = FontWeight.Bold };
         // For example, a label "Attack Element" renders as "Attack Element (hex)".
-        label.Bind(TextBlock.TextProperty, new Binding("AttackElementLabel") { StringFormat = "{0} (hex)" });
+        label.Bind(TextBlock.TextProperty, new Binding("Byte15Name") { StringFormat = "{0} (hex)" });
         // The hex label and textbox show when ShowFlagChips is false; the title and chips show
         // when it is true. The two sets never appear together.
-        label.Bind(IsVisibleProperty, new Binding("!ShowFlagChips"));
+        label.Bind(IsVisibleProperty, new Binding("!Byte15AsFlags"));
         stack.Children.Add(label);
 
         var hex = new TextBox { Width = 60, HorizontalAlignment = HorizontalAlignment.Left };
-        hex.Bind(TextBox.TextProperty, new Binding("AttackElementHex"));
-        hex.Bind(IsVisibleProperty, new Binding("!ShowFlagChips"));
+        hex.Bind(TextBox.TextProperty, new Binding("Byte15HexText"));
+        hex.Bind(IsVisibleProperty, new Binding("!Byte15AsFlags"));
         stack.Children.Add(hex);
 
         var title = new TextBlock { Text = "Attack Element", FontWeight = FontWeight.Bold };
-        title.Bind(IsVisibleProperty, new Binding("ShowFlagChips"));
+        title.Bind(IsVisibleProperty, new Binding("Byte15AsFlags"));
         stack.Children.Add(title);
 
-        var chips = TemplatedItems<FlagChipViewModel>("AttackElementFlags", BuildAttackElementPanel, BuildAttackElementChip);
-        chips.Bind(IsVisibleProperty, new Binding("ShowFlagChips"));
+        var chips = TemplatedItems<FlagChipViewModel>("Byte15Flags", BuildAttackElementPanel, BuildAttackElementChip);
+        chips.Bind(IsVisibleProperty, new Binding("Byte15AsFlags"));
         stack.Children.Add(chips);
 
         return stack;
@@ -227,8 +227,8 @@ public partial class EnemiesEditorView : UserControl
 
         var tools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var viewUsage = new Button { Content = "View Usage" };
-        viewUsage.Bind(Button.CommandProperty, RootBinding("ViewUsageCommand"));
-        viewUsage.Bind(IsVisibleProperty, RootBinding("IsViewUsageVisible"));
+        viewUsage.Bind(Button.CommandProperty, RootBinding("OpenViewUsageCommand"));
+        viewUsage.Bind(IsVisibleProperty, RootBinding("ShowViewUsage"));
         tools.Children.Add(viewUsage);
 
         var graphic = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
@@ -251,14 +251,14 @@ public partial class EnemiesEditorView : UserControl
             Width = 60
         });
         var aiPicker = new ComboBox { MinWidth = 180, VerticalAlignment = VerticalAlignment.Center };
-        aiPicker.Bind(ItemsControl.ItemsSourceProperty, RootBinding("AiNames"));
+        aiPicker.Bind(ItemsControl.ItemsSourceProperty, RootBinding("AiComboLabels"));
         // The choices come from the editor (AiNames), but the chosen index is stored on the enemy
         // (AiIndex).
-        aiPicker.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("AiIndex"));
+        aiPicker.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedAiComboIndex"));
         ai.Children.Add(aiPicker);
         var renameAi = new Button { Content = "Rename...", VerticalAlignment = VerticalAlignment.Center };
         renameAi.Bind(IsEnabledProperty, new Binding("HasAi"));
-        renameAi.Bind(Button.CommandProperty, RootBinding("RenameAiCommand"));
+        renameAi.Bind(Button.CommandProperty, RootBinding("RenameAiLabelCommand"));
         ai.Children.Add(renameAi);
         column.Children.Add(Section(ai));
 
@@ -266,14 +266,14 @@ public partial class EnemiesEditorView : UserControl
         // Disabling the panel disables every rate box in it when the enemy has no AI. The slot
         // lists below follow the same rule.
         rates.Bind(IsEnabledProperty, new Binding("HasAi"));
-        rates.Children.Add(RateField("Magic Rate:", "MagicRate"));
-        rates.Children.Add(RateField("Ability Rate:", "AbilityRate"));
+        rates.Children.Add(RateField("Magic Rate:", "MagicRateText"));
+        rates.Children.Add(RateField("Ability Rate:", "AbilityRateText"));
         column.Children.Add(Section(rates));
 
         var slots = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         slots.Bind(IsEnabledProperty, new Binding("HasAi"));
         slots.Children.Add(SlotList("Magic", "MagicSlots", BuildMagicSlotsPanel, BuildMagicSlot));
-        slots.Children.Add(SlotList("Special Attacks", "SpecialAttackSlots", BuildSpecialAttackSlotsPanel, BuildSpecialAttackSlot));
+        slots.Children.Add(SlotList("Special Attacks", "AbilitySlots", BuildSpecialAttackSlotsPanel, BuildSpecialAttackSlot));
         column.Children.Add(Section(slots));
 
         return column;

@@ -87,7 +87,7 @@ public static class ScientificEngine
         foreach (SignalSeries series in request.Data.Signals)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            SignalResult result = Solve(kernel, penalty, series, plan, cancellationToken);
+            SignalResult result = Solve(kernel, penalty, axis, series, plan, cancellationToken);
             signals.Add(result);
             if (result.NoSignal)
                 issues.Add(new Diagnostic("signal.no-signal", "info", $"{series.Id}: sin amplitud no negativa que ajustar.", $"{series.Id}: no nonnegative amplitude to fit."));
@@ -165,7 +165,7 @@ public static class ScientificEngine
         return r;
     }
 
-    private static SignalResult Solve(Matrix<double> kernel, Matrix<double>? penalty, SignalSeries series, AnalysisPlan plan, CancellationToken token)
+    private static SignalResult Solve(Matrix<double> kernel, Matrix<double>? penalty, double[] axis, SignalSeries series, AnalysisPlan plan, CancellationToken token)
     {
         double[] y = series.Values; int m = y.Length, n = kernel.ColumnCount;
         double scale = y.Max(Math.Abs);
@@ -188,14 +188,13 @@ public static class ScientificEngine
         double total = amplitudes.Sum(), peak = amplitudes.Max();
         double norm = Math.Sqrt(y.Sum(v => v * v));
         int mode = Array.IndexOf(amplitudes, peak);
-        double[] axis = Enumerable.Range(0, n).Select(j => kernel.RowCount > 0 ? -Math.Log(kernel[RowWithPositiveB(kernel), j]) : 0).ToArray();
         return new SignalResult
         {
             Id = series.Id, Ppm = series.Ppm,
             IntegratedAmplitudes = amplitudes, Prediction = prediction, Residual = residual,
             TotalAmplitude = total,
-            MeanD = total > 0 ? amplitudes.Select((v, j) => v * D(kernel, j)).Sum() / total : null,
-            ModeD = total > 0 ? D(kernel, mode) : null,
+            MeanD = total > 0 ? amplitudes.Select((v, j) => v * axis[j]).Sum() / total : null,
+            ModeD = total > 0 ? axis[mode] : null,
             RelativeResidual = Math.Sqrt(residual.Sum(v => v * v)) / norm,
             ProjectedGradientNorm = projected,
             Converged = converged,
@@ -203,5 +202,46 @@ public static class ScientificEngine
             BoundaryReview = peak > 0 && (amplitudes[0] >= 0.01 * peak || amplitudes[^1] >= 0.01 * peak),
             NoSignal = total == 0
         };
+    }
+
+    /// <summary>
+    /// Lawson–Hanson active-set NNLS. A cell enters the free set while its gradient exceeds the KKT
+    /// tolerance relative to |Aᵀy|∞; each free-set least-squares solve counts against the budget.
+    /// </summary>
+    private static (Vector<double> X, int Iterations, bool BudgetReached) Nnls(Matrix<double> a, Vector<double> y, double tolerance, int budget, CancellationToken token)
+    {
+        int n = a.ColumnCount, iterations = 0;
+        var x = Vector<double>.Build.Dense(n);
+        var free = new bool[n];
+        double threshold = tolerance * Math.Max(a.TransposeThisAndMultiply(y).AbsoluteMaximum(), double.Epsilon);
+        var blocked = new bool[n];
+        while (true)
+        {
+            token.ThrowIfCancellationRequested();
+            Vector<double> w = a.TransposeThisAndMultiply(y - a * x);
+            int enter = -1; double best = threshold;
+            for (int j = 0; j < n; j++) if (!free[j] && !blocked[j] && w[j] > best) { best = w[j]; enter = j; }
+            if (enter < 0) return (x, iterations, false);
+            free[enter] = true;
+            for (bool first = true; ; first = false)
+            {
+                if (++iterations > budget) return (x, iterations - 1, true);
+                int[] ids = Enumerable.Range(0, n).Where(j => free[j]).ToArray();
+                Vector<double> solution = Matrix<double>.Build.Dense(a.RowCount, ids.Length, (i, k) => a[i, ids[k]]).Svd(true).Solve(y);
+                var candidate = Vector<double>.Build.Dense(n);
+                for (int k = 0; k < ids.Length; k++) candidate[ids[k]] = solution[k];
+                if (ids.All(j => candidate[j] > 0)) { x = candidate; break; }
+                // In exact arithmetic the entering cell moves up; when rounding says otherwise it
+                // waits until another cell has changed the solution, instead of cycling.
+                if (first && candidate[enter] <= 0) { free[enter] = false; blocked[enter] = true; break; }
+                // Step from x toward the candidate only as far as every free cell stays nonnegative.
+                double alpha = 1; int leaving = -1;
+                foreach (int j in ids) if (candidate[j] <= 0 && x[j] / (x[j] - candidate[j]) < alpha) { alpha = x[j] / (x[j] - candidate[j]); leaving = j; }
+                x += alpha * (candidate - x);
+                if (leaving >= 0) x[leaving] = 0;
+                foreach (int j in ids) if (x[j] <= 0) { x[j] = 0; free[j] = false; }
+            }
+            if (!blocked[enter]) Array.Clear(blocked);
+        }
     }
 }

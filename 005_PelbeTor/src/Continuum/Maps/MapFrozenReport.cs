@@ -2,7 +2,6 @@ using System.Text;
 using System.Net;
 using System.Collections.Immutable;
 using System.Globalization;
-using PelbeTor.Prime.Core;
 using PelbeTor.Continuum.Contracts;
 using PelbeTor.Continuum.Scientific;
 using PelbeTor.Prime.App;

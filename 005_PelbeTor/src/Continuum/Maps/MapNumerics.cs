@@ -20,7 +20,7 @@ public static class MapNumerics
         }).ToArray();
     }
 
-    public static void ValidateMass(MapMassCalibration? mass, bool requireReviewed)
+    public static void ValidateMass(MapMassCalibration? mass, bool requireReviewed = false)
     {
         // The reviewed check also applies when Reviewed is set but not required, so a flagged
         // calibration always needs at least 10 non-blank provenance characters.

@@ -48,7 +48,7 @@ public sealed class MapWorkspaceService
         if(batch.Project.DocumentHash!=source.DocumentHash) throw new InvalidOperationException("Source batch changed during map calculation; no revision appended to another editor state.");
         // The sealed project is serialized before it is assigned, so a document that fails
         // serialization is never stored.
-        lock(gate){ if(generation!=expected) throw new InvalidOperationException("Map editor changed during calculation; no revision appended."); var d=snapshot with{}; d.Revisions=[..snapshot.Revisions,calculation]; d.ActiveRevisionId=calculation.Id; var sealed1=MapProjectCodec.Seal(d); _=MapProjectCodec.Serialize(sealed1); project=sealed1; generation++; return BatchJson.Clone(calculation); }
+        lock(gate){ if(generation!=expected) throw new InvalidOperationException("Map editor changed during calculation; no revision appended."); var d=snapshot with{Revisions=[..snapshot.Revisions,calculation],ActiveRevisionId=calculation.Id}; var sealed1=MapProjectCodec.Seal(d); _=MapProjectCodec.Serialize(sealed1); project=sealed1; generation++; return BatchJson.Clone(calculation); }
     }
     private static MapRunRevision Execute(BatchProjectDocument source,MapPlan plan,string[] ids,Dictionary<string,BrukerRamp> raws,IProgress<MapProgress>? progress,CancellationToken ct)
     {

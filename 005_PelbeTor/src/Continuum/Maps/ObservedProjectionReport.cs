@@ -12,7 +12,7 @@ public static class ObservedProjectionReport
     /// entry than PpmAxis.
     /// </summary>
     private static (MapFrame f,double[] centers,double[] edges,bool[] reference) Source(MapRunRevision r,string target)
-    { MapNumerics.ValidateMass(r.Plan.Mass,allowMissingDiffusion:true); var f=r.SampleAverages.SingleOrDefault(a=>a.Id==target)?.Map??r.Results.SingleOrDefault(m=>m.MemberId==target&&m.Status=="completed")?.Map??throw new InvalidDataException("Unknown archived map target."); var centers=MapNumerics.ToMass(f.DiffusionAxis,r.Plan.Mass); var edges=MapNumerics.ToMass(f.CellEdges,r.Plan.Mass); var reference=Enumerable.Range(0,f.PpmAxis.Length).Select(i=>f.ReferencePpm.Where((p,k)=>f.PpmEdges[i]<p+f.ReferenceHalfWidths[k]&&f.PpmEdges[i+1]>p-f.ReferenceHalfWidths[k]).Any()).ToArray();return (f,centers,edges,reference);}
+    { MapNumerics.ValidateMass(r.Plan.Mass,true); var f=r.SampleAverages.SingleOrDefault(a=>a.Id==target)?.Map??r.Results.SingleOrDefault(m=>m.MemberId==target&&m.Status=="completed")?.Map??throw new InvalidDataException("Unknown archived map target."); var centers=MapNumerics.ToMass(f.DiffusionAxis,r.Plan.Mass); var edges=MapNumerics.ToMass(f.CellEdges,r.Plan.Mass); var reference=Enumerable.Range(0,f.PpmAxis.Length).Select(i=>f.ReferencePpm.Where((p,k)=>f.PpmEdges[i]<p+f.ReferenceHalfWidths[k]&&f.PpmEdges[i+1]>p-f.ReferenceHalfWidths[k]).Any()).ToArray();return (f,centers,edges,reference);}
     /// <summary>
     /// Each mass cell sums the integrated amplitudes of all non-reference ppm columns. Excluded
     /// columns add nothing.

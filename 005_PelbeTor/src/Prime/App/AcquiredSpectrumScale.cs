@@ -1,29 +1,29 @@
 namespace PelbeTor.Prime.App;
 
-internal readonly record struct AcquiredYBounds(double Low, double High)
+public readonly record struct AcquiredYBounds(double Low, double High)
 {
     /// <summary>
     /// Finite ends alone are not enough: the span itself must be finite, so bounds near opposite
     /// double limits are rejected.
     /// </summary>
-    internal bool Valid =>
+    public bool Valid =>
         double.IsFinite(Low)
         && double.IsFinite(High)
         && High > Low
         && double.IsFinite(High - Low);
 }
 
-internal sealed record AcquiredScaleView(
+public sealed record AcquiredScaleView(
     AcquiredYBounds Bounds,
     bool AutomaticDetail,
     double[] ClippedHighPpm,
     double[] ClippedLowPpm);
 
-internal static class AcquiredSpectrumScale
+public static class AcquiredSpectrumScale
 {
-    internal const double NearZeroHalfWidth = 0.1;
+    public const double NearZeroHalfWidth = 0.1;
 
-    internal static AcquiredScaleView Resolve(
+    public static AcquiredScaleView Resolve(
         double[] ppm,
         double[][] rows,
         int[] visible,
@@ -69,7 +69,7 @@ internal static class AcquiredSpectrumScale
         bool detailed = false;
         // Zoom needs at least 8 columns away from zero, at least one near zero, and a full range
         // at least 4 times the detail range.
-        if (mode == AcquiredYMode.Fit && allBounds.Valid && offScaleMagnitudes.Count >= 8
+        if (mode == AcquiredYMode.Auto && allBounds.Valid && offScaleMagnitudes.Count >= 8
             && offScaleMagnitudes.Count < visible.Length && highDetail > lowDetail
             && (highAll - lowAll) / (highDetail - lowDetail) >= 4)
         {

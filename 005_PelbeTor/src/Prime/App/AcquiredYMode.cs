@@ -1,6 +1,6 @@
 namespace PelbeTor.Prime.App;
 
-internal enum AcquiredYMode
+public enum AcquiredYMode
 {
     /// <summary>
     /// The values are part of the type's contract; keep them stable.

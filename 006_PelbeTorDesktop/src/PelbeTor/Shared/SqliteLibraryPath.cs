@@ -1,5 +1,5 @@
 namespace PelbeTor.Shared{
- internal static class SqliteLibraryPath{
+ public static class SqliteLibraryPath{
  /// <summary>
  /// On Windows, prefixes the full path with \\?\ (or \\?\UNC\ for \\server paths) unless already
  /// prefixed; elsewhere the path is returned unchanged.

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace PelbeTor.DesktopUi;
 
-internal sealed record CompoundSpectrumRecord(
+public sealed record CompoundSpectrumRecord(
     long Id,
     string Kind,
     string NuclearSpecies,

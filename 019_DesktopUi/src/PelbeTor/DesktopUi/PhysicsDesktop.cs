@@ -6,7 +6,7 @@ namespace PelbeTor.DesktopUi;
 /// <summary>
 /// Ppm may be null while PpmMin and PpmMax are always present.
 /// </summary>
-internal sealed record CompoundSpectrumPoint(
+public sealed record CompoundSpectrumPoint(
     double? Ppm,
     double PpmMin,
     double PpmMax,
@@ -19,9 +19,9 @@ internal sealed record CompoundSpectrumPoint(
 /// Record equality compares these arrays by reference, so two traces with identical values are
 /// unequal unless they share the same array instances.
 /// </summary>
-internal sealed record CompoundSpectrumTrace(double[] Ppm, double[] Intensity);
+public sealed record CompoundSpectrumTrace(double[] Ppm, double[] Intensity);
 
-internal sealed record CompoundDiffusionReference(
+public sealed record CompoundDiffusionReference(
     string Table,
     int Row,
     string Doi,
@@ -32,7 +32,7 @@ internal sealed record CompoundDiffusionReference(
     double PrintedTheoryM2S,
     string Variant);
 
-internal sealed record SpectrumSourceLink(
+public sealed record SpectrumSourceLink(
     string Source,
     string Identifier,
     string Url,

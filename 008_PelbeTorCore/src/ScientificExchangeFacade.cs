@@ -1,0 +1,241 @@
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace PelbeTor.Core;
+
+/// <summary>
+/// Builds, revises, copies and checks scientific exchange packages. The archive and replay layers
+/// only ever read a package through these rules.
+/// </summary>
+public static class ScientificExchange
+{
+    const string SignalId = "signal";
+    const string SignalFormat = "pelbetor-workbench-signal-json";
+    const string EngineName = "shared-signed-maxabs-v4-descent-checked";
+    const string EngineSource = "1d2656377a95833c4f7b0b5da2e3b6aca908f9f0";
+
+    public static void Require(bool condition, string message)
+    {
+        if (!condition) throw new InvalidDataException(message);
+    }
+
+    /// <summary>Upper-case SHA-256, the form ScientificReliability.Hash and TraceabilityService write.</summary>
+    public static string BytesHash(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
+
+    public static bool IsHash(string? value) => value is { Length: 64 } && value.All(Uri.IsHexDigit);
+
+    public static bool IsSupportedSchema(string? schema) =>
+        schema is ScientificExchangeManifest.CurrentSchema or ScientificExchangeManifest.ProcessedSchema;
+
+    /// <summary>
+    /// Checks one text field: present, at most <paramref name="maximum"/> characters and, unless
+    /// <paramref name="allowControl"/>, free of control characters other than line breaks and tabs.
+    /// </summary>
+    public static string Text(string? value, int maximum, bool allowControl)
+    {
+        Require(value is not null && value.Length <= maximum
+            && (allowControl || value.All(c => !char.IsControl(c) || c is '\n' or '\r' or '\t')),
+            "Exchange text is missing, too long or holds control characters.");
+        return value!;
+    }
+
+    /// <summary>Deep copy through the exchange JSON form, so later edits to either side stay apart.</summary>
+    public static T Copy<T>(T value) =>
+        JsonSerializer.Deserialize<T>(JsonSerializer.SerializeToUtf8Bytes(value, JsonDefaults.Options), JsonDefaults.Options)
+        ?? throw new InvalidDataException("Exchange value cannot be copied.");
+
+    public static ScientificExchangeNumericalEnvironment CurrentNumericalEnvironment() => new(
+        MathNet.Numerics.Providers.LinearAlgebra.LinearAlgebraControl.Provider.ToString() ?? "unknown",
+        MathNet.Numerics.Control.MaxDegreeOfParallelism,
+        RuntimeInformation.FrameworkDescription,
+        RuntimeInformation.ProcessArchitecture.ToString(),
+        RuntimeInformation.OSArchitecture.ToString(),
+        RuntimeInformation.OSDescription,
+        Environment.ProcessorCount);
+
+    public static void ValidateNumericalEnvironment(ScientificExchangeNumericalEnvironment environment)
+    {
+        Require(environment is not null
+            && new[] { environment.NumericalProvider, environment.FrameworkDescription, environment.ProcessArchitecture,
+                environment.OSArchitecture, environment.OSDescription }.All(s => !string.IsNullOrWhiteSpace(s) && s.Length <= 1024)
+            && environment.MaxDegreeOfParallelism >= 1 && environment.ProcessorCount >= 1,
+            "Invalid numerical environment record.");
+    }
+
+    public static ScientificExchangeEngine CurrentEngine() =>
+        new(ScientificReliability.Hash(new { ScientificReliability.Version, Engine = EngineName, Source = EngineSource }),
+            ScientificReliability.Version, EngineName, EngineSource)
+        { NumericalEnvironment = CurrentNumericalEnvironment() };
+
+    public static void ValidateRecipe(ScientificExchangeRecipe recipe)
+    {
+        Require(recipe?.Methods is { Length: >= 1 and <= 8 } && recipe.Methods.All(m => m is not null && !string.IsNullOrWhiteSpace(m.InversionMethod)),
+            "The exchange recipe needs one to eight solver configurations.");
+    }
+
+    /// <summary>Preserves a validated signal, with its recipe and the correction factors it was measured under.</summary>
+    public static ScientificExchangePackage Capture(WorkbenchSignal signal, ScientificExchangeRecipe recipe, bool sourceSynthetic = false)
+    {
+        ArgumentNullException.ThrowIfNull(signal);
+        signal.Validate();
+        ValidateRecipe(recipe);
+        var exact = signal.Snapshot();
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(exact, JsonDefaults.Options);
+        var manifest = new ScientificExchangeManifest(ScientificExchangeManifest.CurrentSchema, Guid.NewGuid().ToString("N"),
+            DateTimeOffset.UtcNow, sourceSynthetic, "attenuation-preserved-v1", SignalId, exact.Fingerprint, Copy(recipe),
+            new ScientificExchangeMetadata(), ScientificExchangeCalibration.FromSignal(exact), CurrentEngine(),
+            [new ScientificExchangeOriginal(SignalId, "signal.json", SignalFormat, "exact-attenuation", bytes.LongLength, BytesHash(bytes), true)],
+            [], []);
+        var package = new ScientificExchangePackage(manifest, new(StringComparer.Ordinal) { [SignalId] = bytes });
+        package.Validate();
+        return package.Snapshot();
+    }
+
+    public static ScientificExchangePackage Snapshot(ScientificExchangePackage package)
+    {
+        ArgumentNullException.ThrowIfNull(package);
+        var payloads = new Dictionary<string, byte[]>(StringComparer.Ordinal);
+        foreach (var (id, bytes) in package.Payloads) payloads[id] = bytes.ToArray();
+        return new ScientificExchangePackage(Copy(package.Manifest), payloads);
+    }
+
+    public static WorkbenchSignal ReadSignal(ScientificExchangePackage package, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        Require(package?.Manifest is not null && package.Payloads is not null
+            && package.Payloads.TryGetValue(package.Manifest.SignalPayloadId, out _), "The exchange package holds no signal payload.");
+        WorkbenchSignal? signal;
+        try { signal = JsonSerializer.Deserialize<WorkbenchSignal>(package.Payloads[package.Manifest.SignalPayloadId], JsonDefaults.Options); }
+        catch (JsonException e) { throw new InvalidDataException("The retained signal payload is corrupt.", e); }
+        Require(signal is not null, "The retained signal payload is empty.");
+        signal!.Validate();
+        return signal;
+    }
+
+    public static void Validate(ScientificExchangePackage package, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        Require(package?.Manifest is not null && package.Payloads is not null, "Missing exchange manifest or payloads.");
+        var m = package.Manifest;
+        Require(IsSupportedSchema(m.Schema) && Guid.TryParseExact(m.Id, "N", out _) && m.CreatedUtc != default
+            && m.ReplayLevel is "attenuation-preserved-v1" or "processed-original-extraction-v2"
+            && (m.ProcessedExtraction is null || m.Schema == ScientificExchangeManifest.ProcessedSchema),
+            "Unsupported exchange schema, identifier, date or replay level.");
+        Require(m.Originals is { Length: >= 1 and <= 256 } && m.Originals.All(o => o is not null)
+            && m.Originals.Select(o => o.Id).Distinct(StringComparer.Ordinal).Count() == m.Originals.Length
+            && package.Payloads.Count == m.Originals.Length, "Original inventory and payloads differ.");
+        foreach (var original in m.Originals)
+        {
+            ct.ThrowIfCancellationRequested();
+            Require(package.Payloads.TryGetValue(original.Id, out var bytes) && bytes.LongLength == original.Length
+                && string.Equals(BytesHash(bytes), original.Sha256, StringComparison.OrdinalIgnoreCase),
+                "Original payload length or SHA-256 differs from the manifest.");
+            Text(original.LogicalPath, 4096, false); Text(original.Format, 256, false); Text(original.Role, 256, false);
+        }
+        Require(m.Originals.Any(o => o.Id == m.SignalPayloadId), "The signal payload is not declared.");
+        var signal = ReadSignal(package, ct);
+        Require(IsHash(m.InputHash) && signal.Fingerprint == m.InputHash, "Retained signal differs from the manifest input hash.");
+        ValidateRecipe(m.Recipe);
+        Require(m.Metadata is not null && m.Calibration is not null && IsHash(m.Calibration.ContentHash)
+            && new[] { m.Calibration.ReferenceFactor, m.Calibration.TemperatureFactor, m.Calibration.TotalFactor }.All(v => double.IsFinite(v) && v > 0),
+            "Invalid exchange metadata or calibration.");
+        Require(m.Engine is not null && IsHash(m.Engine.Fingerprint), "Invalid exchange engine record.");
+        if (m.Engine!.NumericalEnvironment is not null) ValidateNumericalEnvironment(m.Engine.NumericalEnvironment);
+        Require(m.RetainedReviews is { Length: <= 256 } && m.RetainedReviews.All(r => r is not null)
+            && m.Diagnostics is { Length: <= 512 } && m.Diagnostics.All(d => d is not null), "Invalid retained reviews or diagnostics.");
+        foreach (var d in m.Diagnostics) { Text(d.Code, 256, false); Text(d.Message, 20000, false); }
+        Require(m.Parent is null || Guid.TryParseExact(m.Parent.Id, "N", out _) && m.Parent.Id != m.Id && IsHash(m.Parent.ManifestHash)
+            && !string.IsNullOrWhiteSpace(m.Parent.Relationship), "Invalid exchange parent.");
+    }
+
+    /// <summary>Links a new revision to the package it was derived from.</summary>
+    public static ScientificExchangePackage RetainParent(ScientificExchangePackage revision, ScientificExchangePackage parent) =>
+        revision with { Manifest = revision.Manifest with { Parent = new(parent.Manifest.Id, parent.Manifest.Fingerprint, "revision") } };
+
+    /// <summary>
+    /// A new revision with another recipe, metadata, calibration or signal. The source package is
+    /// left as it was; the signal and calibration are replaced together or not at all.
+    /// </summary>
+    public static ScientificExchangePackage Revise(ScientificExchangePackage package, ScientificExchangeRecipe recipe,
+        ScientificExchangeMetadata? metadata = null, ScientificExchangeCalibration? calibration = null, WorkbenchSignal? signal = null)
+    {
+        package.Validate();
+        ValidateRecipe(recipe);
+        var source = package.Snapshot();
+        var payloads = source.Payloads;
+        var originals = source.Manifest.Originals;
+        var inputHash = source.Manifest.InputHash;
+        if (signal is not null)
+        {
+            signal.Validate();
+            var exact = signal.Snapshot();
+            var bytes = JsonSerializer.SerializeToUtf8Bytes(exact, JsonDefaults.Options);
+            payloads[source.Manifest.SignalPayloadId] = bytes;
+            originals = originals.Select(o => o.Id == source.Manifest.SignalPayloadId ? o with { Length = bytes.LongLength, Sha256 = BytesHash(bytes) } : o).ToArray();
+            inputHash = exact.Fingerprint;
+        }
+        var revised = RetainParent(source, package) with
+        {
+            Payloads = payloads,
+            Manifest = RetainParent(source, package).Manifest with
+            {
+                Id = Guid.NewGuid().ToString("N"), CreatedUtc = DateTimeOffset.UtcNow, Recipe = Copy(recipe),
+                Metadata = metadata is null ? source.Manifest.Metadata : Copy(metadata),
+                Calibration = calibration ?? source.Manifest.Calibration, Originals = originals, InputHash = inputHash
+            }
+        };
+        revised.Validate();
+        return revised;
+    }
+
+    /// <summary>Binds retained vendor files to a package as a new revision; the signal itself is unchanged.</summary>
+    public static ScientificExchangePackage WithOriginals(ScientificExchangePackage package, Dictionary<string, byte[]> files,
+        ScientificExchangeMetadata metadata, string format)
+    {
+        package.Validate();
+        Require(files is { Count: >= 1 } && package.Manifest.Originals.Length + files.Count <= 256, "No original files, or too many, to retain.");
+        var source = package.Snapshot();
+        var payloads = source.Payloads;
+        var originals = source.Manifest.Originals.ToList();
+        foreach (var (name, bytes) in files.OrderBy(f => f.Key, StringComparer.Ordinal))
+        {
+            var id = Guid.NewGuid().ToString("N");
+            payloads[id] = bytes.ToArray();
+            originals.Add(new ScientificExchangeOriginal(id, name, format, "retained-original", bytes.LongLength, BytesHash(bytes)));
+        }
+        var revised = source with
+        {
+            Payloads = payloads,
+            Manifest = source.Manifest with
+            {
+                Id = Guid.NewGuid().ToString("N"), CreatedUtc = DateTimeOffset.UtcNow, Metadata = Copy(metadata),
+                Originals = originals.ToArray(), Parent = new(package.Manifest.Id, package.Manifest.Fingerprint, "originals-bound")
+            }
+        };
+        revised.Validate();
+        return revised;
+    }
+
+    /// <summary>
+    /// Reads one original file below <paramref name="root"/>, refusing paths that leave it, links,
+    /// oversized files and files that change while they are read.
+    /// </summary>
+    public static byte[] ReadRetainedOriginal(string root, string relativePath, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        var baseDirectory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)) + Path.DirectorySeparatorChar;
+        var path = Path.GetFullPath(Path.Combine(baseDirectory, relativePath));
+        Require(path.StartsWith(baseDirectory, StringComparison.Ordinal), "Original file lies outside its acquisition folder.");
+        var info = new FileInfo(path);
+        Require(info.Exists && (info.Attributes & FileAttributes.ReparsePoint) == 0, "Original file is missing or is a link: " + relativePath);
+        Require(info.Length <= 67_108_864L, "Original file exceeds the exchange limit: " + relativePath);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        Require(stream.Length == info.Length, "Original file changed during capture: " + relativePath);
+        var bytes = new byte[stream.Length];
+        stream.ReadExactly(bytes);
+        Require(stream.ReadByte() == -1, "Original file changed during capture: " + relativePath);
+        ct.ThrowIfCancellationRequested();
+        return bytes;
+    }
+}

@@ -1,0 +1,58 @@
+using System.Globalization;
+using Avalonia;
+using Avalonia.Data.Converters;
+using Avalonia.Media;
+
+namespace DraleVel.Converters;
+
+/// <summary>A selected swatch or tile gets a border; an unselected one none.</summary>
+public sealed class BoolToBorderThicknessConverter : IValueConverter
+{
+    public static readonly BoolToBorderThicknessConverter Instance = new();
+
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => new Thickness(value is true ? 2 : 0);
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>A selected region gets a thick border, an unselected one a thin one (keyed resource).</summary>
+public sealed class BoolToSelectedThicknessConverter : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => new Thickness(value is true ? 2 : 1);
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>A region with a validation error gets a red border, others the accent colour (keyed resource).</summary>
+public sealed class BoolToValidationBrushConverter : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => value is true ? Brushes.Red : Brushes.Gold;
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>True when a count is above zero (keyed resource).</summary>
+public sealed class CountToBoolConverter : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => value is IConvertible && System.Convert.ToInt32(value, CultureInfo.InvariantCulture) > 0;
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>Visible when a count is above zero (keyed resource; Avalonia visibility is a bool).</summary>
+public sealed class CountToVisibilityConverter : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => value is IConvertible && System.Convert.ToInt32(value, CultureInfo.InvariantCulture) > 0;
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}

@@ -1,0 +1,88 @@
+using System.Globalization;
+using Avalonia;
+using Avalonia.Data.Converters;
+using Avalonia.Input;
+
+namespace DraleVel.Converters;
+
+/// <summary>
+/// Formats a number into a key gesture with the parameter as format ("Alt+D{0}" with 3 gives Alt+D3); null when the
+/// result is no gesture.
+/// </summary>
+public sealed class KeyGestureFormatConverter : IValueConverter
+{
+    public static readonly KeyGestureFormatConverter Instance = new();
+
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        if (value is null || parameter is not string format)
+            return null;
+        var text = string.Format(CultureInfo.InvariantCulture, format, value);
+        try
+        {
+            return targetType == typeof(string) ? text : KeyGesture.Parse(text);
+        }
+        catch (ArgumentException)
+        {
+            return null;
+        }
+    }
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>
+/// Tiles to pixels (8 per tile). With a parameter "l;t;r;b" it gives a Thickness whose sides are the tile count times
+/// each factor ("0;8;8;0" gives a top and right of 8 px per tile).
+/// </summary>
+public sealed class TileSizeIntConverter : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        if (value is not IConvertible)
+            return parameter is string ? new Thickness(0) : 0.0;
+        double tiles = System.Convert.ToDouble(value, CultureInfo.InvariantCulture);
+        if (parameter is string sides)
+        {
+            var f = sides.Split(';').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+            return new Thickness(tiles * f[0], tiles * f[1], tiles * f[2], tiles * f[3]);
+        }
+        return tiles * DraleVel.ViewModels.ImageUtilities.TileSizePx;
+    }
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>
+/// Scales a region's span (in image pixels) to the displayed size: span × displayed size / intrinsic size. Bindings:
+/// span, intrinsic size, displayed size.
+/// </summary>
+public sealed class RegionSpanSizeConverter : IMultiValueConverter
+{
+    public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
+        => RegionScale.Scale(values);
+}
+
+/// <summary>
+/// Places a region at its scaled X offset as a left margin. Bindings: X, intrinsic width, displayed width.
+/// </summary>
+public sealed class RegionPositionMarginConverter : IMultiValueConverter
+{
+    public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
+        => new Thickness(RegionScale.Scale(values), 0, 0, 0);
+}
+
+internal static class RegionScale
+{
+    /// <summary>values[0] × values[2] / values[1]; the unscaled value while the sizes are unknown.</summary>
+    public static double Scale(IList<object?> values)
+    {
+        static double Number(object? v) => v is IConvertible ? System.Convert.ToDouble(v, CultureInfo.InvariantCulture) : 0;
+        if (values.Count < 3)
+            return 0;
+        double span = Number(values[0]), intrinsic = Number(values[1]), displayed = Number(values[2]);
+        return intrinsic > 0 && displayed > 0 ? span * displayed / intrinsic : span;
+    }
+}
