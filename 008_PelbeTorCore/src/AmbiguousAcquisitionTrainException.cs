@@ -8,4 +8,11 @@ public sealed class AmbiguousAcquisitionTrainException : InvalidOperationExcepti
 {
     public int FirstExperiment { get; }
     public int LastExperiment { get; }
+
+    public AmbiguousAcquisitionTrainException(int firstExperiment, int lastExperiment)
+        : base($"Experiments {firstExperiment}–{lastExperiment} repeat a gradient level inside one acquisition train; split the train explicitly.")
+    {
+        FirstExperiment = firstExperiment;
+        LastExperiment = lastExperiment;
+    }
 }

@@ -177,7 +177,7 @@ public sealed class CalibrationProfile : NotifyingModel
     /// the bracket is 50 − 0.3903 − 0.5 = 49.1097 ms. The result is .81 · 1.44 · 49.1097 ≈ 57.28
     /// ms³.
     /// </summary>
-    public static double Timing(double deltaBig, double deltaSmall, double recovery, double a, double c, double h) => a * deltaSmall * deltaSmall * (deltaBig - c * deltaSmall - h * recovery);
+    public static double Timing(double deltaBig, double deltaSmall, double recovery, double shapeSquared, double deltaFactor, double recoveryFactor) => shapeSquared * deltaSmall * deltaSmall * (deltaBig - deltaFactor * deltaSmall - recoveryFactor * recovery);
     public string AbsoluteInputMode { get => _absoluteInputMode; set { if (_absoluteInputMode == value) return; Set(ref _absoluteInputMode, value); Reviewed = false; Changed(nameof(UsesExplicitInputs)); Changed(nameof(UsesG100)); Changed(nameof(Scenario)); } }
     private string _absoluteInputMode = "percentage";
     /// <summary>

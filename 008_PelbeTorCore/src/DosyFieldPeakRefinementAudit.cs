@@ -14,7 +14,16 @@ public sealed record DosyFieldPeakStep(
     int QpIterations,
     double RelativeError,
     double PositivePeakResidual,
-    double KktResidual);
+    double KktResidual)
+{
+    // Per-round QP certificate that ValidatePeakRefined checks (issue 8).
+    public string OptimizerStopReason { get; init; } = "iteration_budget_no_certificate";
+    public string? OptimizerReviewReason { get; init; }
+    public double PrimalViolation { get; init; }
+    public double DualViolation { get; init; }
+    public double StationarityInfinityNorm { get; init; }
+    public double ComplementarityInfinityNorm { get; init; }
+}
 
 public sealed class DosyFieldPeakRefinementAudit
 {

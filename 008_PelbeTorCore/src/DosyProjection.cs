@@ -15,7 +15,7 @@ internal static class DosyProjectionObservedSupport
         DosyProjectionOptions options,
         DosyGaussianField field,
         string representation,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
         var source = new DosyProjectionSource(map, axis, mode, field, representation);

@@ -207,7 +207,7 @@ public static partial class GaussianFieldDictionary
             }
             return y;
         }
-        public (int cell,double value) WorstCell(double[] u)
+        public (int Index,double Residual) WorstCell(double[] u)
         {
             // If no cell has a positive residual, cell 0 is returned with value 0.
             int worst=0;double value=0;
@@ -232,7 +232,7 @@ public static partial class GaussianFieldDictionary
             double err=Math.Sqrt(sse)/root/maximum;
             return new(err,worst,mass/area-1,neg/area,pos/area,.5*err*err+lambda*u.Sum());
         }
-        public (double[] A,double[] b) ConstraintRows(List<int> cuts,double margin)
+        public (double[] Rows,double[] Bounds) ConstraintRows(List<int> cuts,double margin)
         {
             var A=new double[(2*n+cuts.Count)*n];var b=new double[2*n+cuts.Count];
             // The first n rows express u>=0 and the next n rows express -u>=-1, so coefficients

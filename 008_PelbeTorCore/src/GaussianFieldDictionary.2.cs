@@ -26,7 +26,7 @@ public static partial class GaussianFieldDictionary
         for (int order = 0; order < logOrder.Length; order++) binOf[logOrder[order]] = order;
         // The chunk size is rounded up so there are at most MaximumAxisPoints bins; for example,
         // 250 usable points with a limit of 100 gives chunks of 3 and 84 bins.
-        AxisBin[] bins = logOrder.Chunk(Math.Max(1, (int)Math.Ceiling((double)logOrder.Length / options.MaximumAxisPoints))).Select(chunk => new AxisBin(Math.Exp(chunk.Average(i => Math.Log(map.MeasuredD[i]))), chunk.Sum(i => widths[i]), chunk, chunk.Min(i => Math.Log(map.MeasuredD[i])), chunk.Max(i => Math.Log(map.MeasuredD[i])))).ToArray();
+        AxisBin[] bins = logOrder.Chunk(Math.Max(1, (int)Math.Ceiling((double)logOrder.Length / options.MaximumAxisPoints))).Select(chunk => new AxisBin(Math.Exp(chunk.Average(i => Math.Log(map.MeasuredD[i]))), chunk.Sum(i => widths[i]), chunk)).ToArray();
         int eligible = Enumerable.Range(0, map.Ppm.Length).Count(i => !DosyGaussianField.SkipFit(map, i));
         int ppmGroupSize = Math.Max(1, (int)Math.Ceiling((double)eligible / options.MaximumPpmPoints));
         int originalColumn = 0; var columns = new List<Column>(); var segments = new Dictionary<int, int[]>();
@@ -134,7 +134,7 @@ public static partial class GaussianFieldDictionary
             // clamping are examined once.
             var shapes = candidates.OrderBy(t => t.Priority).ThenBy(t => t.Component.SigmaPpm).ThenBy(t => t.Component.SigmaLog10Q).Select(t => t.Component).Distinct().ToArray();
             totalTemplates += shapes.Length; sources.Add(shapes.AsEnumerable().GetEnumerator());
-            DosyFieldComponent Template(double p, double q, double sx, double sy) => new(Math.Clamp(p, col.MinPpm, col.MaxPpm), q, Math.Max(floorX, sx), Math.Max(floorY, sy), 1d);
+            DosyFieldComponent Template(double p, double q, double sx, double sy) => new(1d, Math.Clamp(p, col.Lower, col.Upper), q, Math.Max(floorX, sx), Math.Max(floorY, sy), col.Lower, col.Upper, false);
         }
         status.CandidateCenters = sources.Count;
         // Sources are visited round-robin in SpaceOrderV2 order, one template per centre per pass.
@@ -231,7 +231,7 @@ public static partial class GaussianFieldDictionary
         execution.ProjectedGradientRelative = projectedGradient / Math.Sqrt(initial);
         // Atom coefficients are in normalised grouped units; dividing by the norm and multiplying
         // by scale turns them into amplitudes of unit-height Gaussians in original density units.
-        field.Components = chosen.Select((id, order) => (Atom: atoms[id], Value: coefficients[order])).Where(p => p.Value > 0).Select(p => { var a = p.Atom.Shape; return new DosyFieldComponent(a.Ppm, a.Log10Q, a.SigmaPpm, a.SigmaLog10Q, p.Value * scale / p.Atom.Norm); }).ToArray();
+        field.Components = chosen.Select((id, order) => (Atom: atoms[id], Value: coefficients[order])).Where(p => p.Value > 0).Select(p => { var a = p.Atom.Shape; return a with { Amplitude = p.Value * scale / p.Atom.Norm }; }).ToArray();
         field.ActiveAtoms = field.Components.Length; field.SolverIterations = solverIterations;
         double err = 0, norm = 0, den = 0, fitted = 0, mapped = 0, worst = 0, fullPeakDifference = 0;
         var sampler = new DosyGaussianField.Sampler(field, axis); double[] sampledRow = new double[n];
@@ -262,7 +262,7 @@ public static partial class GaussianFieldDictionary
         void Observe(int y, int z, int iPoint, int k, bool local)
         {
             var key = (y, z); double height = Weight(iPoint, k);
-            if (!centers.TryGetValue(key, out var existing) || height > existing.Height) centers[key] = new CenterV2(y, iPoint, k, height, local);
+            if (!centers.TryGetValue(key, out var existing) || height > existing.Height) centers[key] = new CenterV2(y, z, iPoint, k, height, local);
         }
         double Weight(int i, int b) => map.Weights[i * n + b];
         static double Bell(double value, double center, double sigma) => Math.Exp(-0.5 * Math.Pow((value - center) / sigma, 2));

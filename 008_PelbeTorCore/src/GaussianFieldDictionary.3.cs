@@ -112,7 +112,7 @@ public static partial class GaussianFieldDictionary
             sum+=a[i]*b[i]*measure[i];
         return sum;
     }
-    static (double Sigma,double Amplitude) Shape(
+    static (double Width,double Peak) Shape(
         double[] y,double[] x,int peak,double width)
     {
         double lower=y[peak],upper=y[peak];

@@ -25,9 +25,9 @@ public static partial class GaussianFieldDictionary
         // Chunk size is ceil(points / MaximumAxisPoints); for example 250 points with a limit of
         // 100 give chunks of 3, so 84 bins.
         var bins = order.Chunk(Math.Max(1, (int)Math.Ceiling(
-            order.Length / (double)options.MaximumAxisPoints))).Select(indices => new AxisBin(indices)).ToArray();
+            order.Length / (double)options.MaximumAxisPoints))).Select(indices => new AxisBin(indices.Sum(i => Math.Log10(axis[i]) * widths[i]) / indices.Sum(i => widths[i]), indices.Sum(i => widths[i]), indices)).ToArray();
         int eligible = Enumerable.Range(0, map.Ppm.Length)
-            .Count(c => map.WidthPpm[c] > 0 && map.RowsPerPpm[c] > 0);
+            .Count(c => map.WidthPpm[c] > 0);
         int ppmStride = Math.Max(1, (int)Math.Ceiling(eligible / (double)options.MaximumPpmPoints));
         int segments = 0;
         var columns = new List<Column>();
@@ -49,9 +49,9 @@ public static partial class GaussianFieldDictionary
             foreach (var part in indices.Chunk(ppmStride))
             {
                 var partArray = part.ToArray();
-                double rows = partArray.Sum(i => map.RowsPerPpm[i]);
+                double rows = partArray.Sum(i => map.WidthPpm[i]);
                 // The grouped column centre is the row-weighted mean ppm of its members.
-                columns.Add(new Column(partArray.Sum(i => map.Ppm[i] * map.RowsPerPpm[i]) / rows,
+                columns.Add(new Column(partArray.Sum(i => map.Ppm[i] * map.WidthPpm[i]) / rows,
                     rows, segments, partArray, segmentLow, segmentHigh));
             }
             ++segments;
@@ -267,11 +267,11 @@ public static partial class GaussianFieldDictionary
             // Keeps grouped columns whose range lies within 4 sigma of the centre; the same fixed
             // rectangle is used on the axis below.
             var xs = Enumerable.Range(0, x.Length)
-                .Where(i => x[i].Low - shape.SigmaPpm * 4 <= shape.Center &&
-                            x[i].High + shape.SigmaPpm * 4 >= shape.Center).ToArray();
+                .Where(i => x[i].Lower - shape.SigmaPpm * 4 <= shape.Ppm &&
+                            x[i].Upper + shape.SigmaPpm * 4 >= shape.Ppm).ToArray();
             var ys = Enumerable.Range(0, M)
-                .Where(j => bins[j].Low - shape.SigmaLog10Q * 4 <= shape.Center2 &&
-                            bins[j].High + shape.SigmaLog10Q * 4 >= shape.Center2).ToArray();
+                .Where(j => bins[j].Indices.Min(w => Math.Log10(axis[w])) - shape.SigmaLog10Q * 4 <= shape.Log10Q &&
+                            bins[j].Indices.Max(w => Math.Log10(axis[w])) + shape.SigmaLog10Q * 4 >= shape.Log10Q).ToArray();
             // The 8-million budget counts factor entries (xs plus ys), not xs times ys Cartesian
             // cells; a candidate that would overflow it is skipped while later, smaller ones may
             // still fit.
@@ -279,9 +279,10 @@ public static partial class GaussianFieldDictionary
             {
                 resourceLimited = true; ++audit.SkippedCandidates; continue;
             }
-            var uncapped = xs.Select(i => Gaussian1(x[i].Center, shape.SigmaPpm, map.Ppm[i])).ToArray();
-            var uncappedOriginal = ys.Select(j => Gaussian1(bins[j].Center,
-                shape.SigmaLog10Q, Math.Log10(axis[j]))).ToArray();
+            // Factors are width-weighted means of the original-cell Gaussians of each grouped column/bin.
+            var uncapped = xs.Select(i => x[i].Indices.Sum(c => map.WidthPpm[c] * Gaussian1(shape.Ppm, shape.SigmaPpm, map.Ppm[c])) / x[i].Width).ToArray();
+            var uncappedOriginal = ys.Select(j => bins[j].Indices.Sum(w => widths[w] * Gaussian1(shape.Log10Q,
+                shape.SigmaLog10Q, Math.Log10(axis[w]))) / bins[j].Width).ToArray();
             double uncappedPpmNorm = 0, uncappedOriginalNorm = 0;
             for (int a = 0; a < xs.Length; a++) uncappedPpmNorm += x[xs[a]].Width * uncapped[a] * uncapped[a];
             for (int a = 0; a < ys.Length; a++) uncappedOriginalNorm +=
@@ -487,5 +488,21 @@ public static partial class GaussianFieldDictionary
             dictionaryStopping;
         result.ElapsedSeconds = timer.Elapsed.TotalSeconds;
         ct.ThrowIfCancellationRequested(); result.Validate(); return result;
+
+        // Original-cell density relative to the largest one (the grouped image's scale).
+        double Value(int c, int w) => map.Weights[c * n + w] / widths[w] / scale;
+        // Keeps the highest original cell per grouped (column, bin) centre.
+        void Add(int s, int j, int i, int w, bool isolated)
+        {
+            double height = Value(i, w);
+            if (!centers.TryGetValue((s, j), out var existing) || height > existing.Height) centers[(s, j)] = new CenterV2(s, j, i, w, height, isolated);
+        }
+        // A unit-amplitude candidate bounded to the ppm segment of the grouped column nearest its centre.
+        DosyFieldComponent Separable(double ppm, double log10Q, double sigmaPpm, double sigmaLog10Q)
+        {
+            var col = x.MinBy(c => Math.Abs(c.X - ppm))!;
+            return new DosyFieldComponent(1d, Math.Clamp(ppm, col.Lower, col.Upper), log10Q, sigmaPpm, sigmaLog10Q, col.Lower, col.Upper, false);
+        }
+        static double Gaussian1(double center, double sigma, double value) => Math.Exp(-0.5 * Math.Pow((value - center) / sigma, 2));
     }
 }

@@ -17,7 +17,7 @@ public static partial class GaussianFieldDictionary
   {
    ct.ThrowIfCancellationRequested(); audit.ConstraintRounds=round+1; var rows=p.ConstraintRows(cuts,audit.ConstraintInwardMargin);
    var solution=SolvePeakQp(p.Hessian,p.Correlation,options.RegularizationRelative,rows.Rows,rows.Bounds,parent.Components.Length,options.PeakRefinement.MaximumQpIterations,options.PeakRefinement.OptimalityTolerance,ct); solverIterations+=solution.Iterations; coeff=solution.Coefficients; cert=solution.Certificate;
-   var metric=p.Metrics(coeff); steps.Add(new(round+1,cuts.Count,solution.Iterations,metric.RelativeError,metric.PositivePeakResidual,cert.Kkt));
+   var metric=p.Metrics(coeff); steps.Add(new(round+1,cuts.Count,solution.Iterations,metric.RelativeError,metric.PositivePeakResidual,cert.Kkt){OptimizerStopReason=solution.Converged?"kkt_optimal":"iteration_budget_no_certificate",OptimizerReviewReason=solution.Converged?null:"QP iteration budget reached without a KKT certificate",PrimalViolation=cert.Primal,DualViolation=cert.Dual,StationarityInfinityNorm=cert.Stationarity,ComplementarityInfinityNorm=cert.Complementarity});
    progress?.Report($"Dictionary-v5 peak QP: round {round+1}, {cuts.Count} peak cuts; original-cell error {metric.RelativeError:P3}; peak {metric.PositivePeakResidual:P3}; QP KKT {cert.Kkt:G4}");
    if(!solution.Converged) { reason="qp_uncertified_requires_review"; break; }
    // Both the peak target and the global error target must hold, otherwise the candidate is

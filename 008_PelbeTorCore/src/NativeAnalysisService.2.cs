@@ -238,12 +238,11 @@ public sealed partial class NativeAnalysisService
                 }
             }
         }
-        ReferenceCombination.ValidateMatrix(sample.References, frameInfos[0].Solvent,
-            strictActiveSolvents: true);
+        ReferenceCombination.ValidateMatrix(sample.References, frameInfos[0].Solvent);
         foreach (var active in sample.References.Where(r => r.Enabled))
             (active.Review ?? throw new InvalidOperationException(
                 "Review reference evidence before calculation: " + active.Label))
-                .Validate(sample, active, requireAll: true);
+                .Validate(sample, active);
         // Rows are paired with job.References by position, which works because exactly one row was
         // added for each reference in the same order.
         var combination = ReferenceCombination.Combine(measuredRows.Select((r, i) =>
@@ -430,7 +429,7 @@ public sealed partial class NativeAnalysisService
             // The measured D grid is converted to SI here, with axis·coefficient·1e-9 in m²/s.
             var observation = ForwardObservationModel.FromMeasured(physicalAxis,
                 axis.Select(d => d * coefficient * 1e-9).ToArray(), signals[i],
-                forwardNoise, cancellationToken: ct) with
+                forwardNoise, ct: ct) with
             {
                 AcquisitionAudit = acquisitionAudit,
                 ResponseDependentSourceIndices = Enumerable.Range(0, physicalAxis.Length).ToArray()

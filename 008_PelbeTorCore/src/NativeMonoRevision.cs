@@ -127,7 +127,7 @@ public static class NativeMonoRevision {
     /// Binds the reference and temperature context that the exported coefficients depend on;
     /// Validate rejects evidence if any of it changes.
     /// </summary>
-    private static string ReferenceHash(NativeRunState s) => SharedMonoFitPolicy.Hash(new { s.Job.References, s.Job.ReferenceFactorTransfer, s.Job.NoInternalReferenceDecision, s.ReferenceExtractions, s.References, s.ReferenceFactor, s.ReferenceCI, s.Temperature });
+    private static string ReferenceHash(NativeRunState s) => SharedMonoFitPolicy.Hash(new { s.Job.References, s.Job.ReferenceFactorTransfer, s.Job.NoInternalReferenceDecision, s.ReferenceExtractions, ReferenceRows = s.References, s.ReferenceFactor, s.ReferenceCI, s.Temperature });
     private static string EvidenceHash(NativeMonoRevisionEvidence e) => SharedMonoFitPolicy.Hash(e with { EvidenceSha256 = "" });
     /// <summary>
     /// Records which source gave physical b, so evidence made from explicit b values cannot be

@@ -8,7 +8,7 @@ namespace PelbeTor.Core;
 public sealed record ProcedureUncertaintyResult
 {
     public string Schema { get; init; } = "pelbetor.procedure-uncertainty.v1"; public string Revision { get; init; } = Guid.NewGuid().ToString("N"); public string SourceRevision { get; init; } = "";
-    public string InputHash { get; init; } = ""; public string EngineFingerprint { get; init; } = ""; public WorkbenchSignal Input { get; init; } = new(); public AnalysisSettings[] CandidateRecipes { get; init; } = [];
+    public string InputHash { get; init; } = ""; public string EngineFingerprint { get; init; } = ""; public WorkbenchSignal Input { get; init; } = new([], []); public AnalysisSettings[] CandidateRecipes { get; init; } = [];
     public string Evidence { get; init; } = ""; public bool FrozenPreprocessingReviewed { get; init; } public string Mode { get; init; } = "";
     public string Scope { get; init; } = "shape-conditional-on-frozen-experimental-operator";
     public int Seed { get; init; } public int RequestedSamples { get; init; } public int AcceptedSamples { get; init; } public int RejectedSamples { get; init; }
@@ -22,7 +22,7 @@ public sealed record ProcedureUncertaintyResult
     public bool ExperimentalValidation { get; init; }
     public string[] FrozenDecisions { get; init; } = []; public string[] Limitations { get; init; } = [];
     public ForwardNoiseModel Noise { get; init; } = ForwardNoiseModel.Unknown("", "input-response");
-    public MethodReview Nominal { get; init; } = new(); public ProcedureTrial[] Trials { get; init; } = []; public ProcedureInterval[] Intervals { get; init; } = [];
+    public MethodReview Nominal { get; init; } = null!; public ProcedureTrial[] Trials { get; init; } = []; public ProcedureInterval[] Intervals { get; init; } = [];
     public int[] SelectionCounts { get; init; } = []; public double[] BinAxis { get; init; } = []; public double[] MeanIntegratedWeights { get; init; } = [];
     public double[][] IntegratedBinCovariance { get; init; } = [];
     public string IntegratedAmplitudeUnit { get; init; } = "input-response"; public string CovarianceUnit => IntegratedAmplitudeUnit + "^2";

@@ -19,7 +19,7 @@ public sealed class RalvinoStationOrchestrator
     {
         var engine = runner ?? new AnalysisRunner();
         execute = engine.RunAsync;
-        validate = project => AnalysisRunner.Validate(project, requireRun: false);
+        validate = project => AnalysisRunner.Validate(project, false);
     }
 
     /// <summary>Tests may substitute the scientific engine; production always uses AnalysisRunner.</summary>

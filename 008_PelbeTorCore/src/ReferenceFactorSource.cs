@@ -55,8 +55,8 @@ public sealed record ReferenceFactorTransferSource
     /// Live validation requires the frozen binding; ValidateArchive relaxes only that flag, so
     /// archived sources that no longer bind can still be read back.
     /// </summary>
-    public void Validate() => ReferenceFactorTransfer.ValidateSource(this, requireFrozenBinding: true);
-    public void ValidateArchive() => ReferenceFactorTransfer.ValidateSource(this, requireFrozenBinding: false);
+    public void Validate() => ReferenceFactorTransfer.ValidateSource(this, replayReferencePolicy: true);
+    public void ValidateArchive() => ReferenceFactorTransfer.ValidateSource(this, replayReferencePolicy: false);
 }
 
 /// <summary>Explicit transfer of a live source factor to a distinct target context.</summary>
@@ -85,6 +85,6 @@ public sealed record ReferenceFactorTransferDecision
     /// </summary>
     public string DecisionSha256 { get; init; } = "";
 
-    public void Validate() => ReferenceFactorTransfer.ValidateDecision(this, requireFrozenBinding: true);
-    public void ValidateArchive() => ReferenceFactorTransfer.ValidateDecision(this, requireFrozenBinding: false);
+    public void Validate() => ReferenceFactorTransfer.ValidateDecision(this, replayReferencePolicy: true);
+    public void ValidateArchive() => ReferenceFactorTransfer.ValidateDecision(this, replayReferencePolicy: false);
 }

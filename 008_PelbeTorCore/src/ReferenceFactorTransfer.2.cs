@@ -83,11 +83,11 @@ public static class ReferenceFactorTransfer
             // Every experiment in the ramp must resolve to the same probe and to a gradient
             // coefficient equal within a relative 1e-12. Otherwise a single calibration identity
             // would not describe the b-values.
-            if (resolved.Any(r => r.ProbeName != probe || Math.Abs(r.Coefficient / resolved[0].Coefficient - 1d) > 1e-12))
+            if (resolved.Any(r => r.ProbeName != probe || Math.Abs(r.NativeCoefficient / resolved[0].NativeCoefficient - 1d) > 1e-12))
                 throw new InvalidDataException("Mixed probe calibration or instrumental coefficient within a transfer context.");
             // b = (G%/100)² / coefficient · 1e9, one value per experiment, in the same order as
             // the experiments.
-            b = experiments.Select((a, i) => Math.Pow(a.GradientPercent!.Value / 100d, 2d) / resolved[i].Coefficient * 1e9d).ToArray();
+            b = experiments.Select((a, i) => Math.Pow(a.GradientPercent!.Value / 100d, 2d) / resolved[i].NativeCoefficient * 1e9d).ToArray();
         }
         var calibration = CalibrationIdentity(settings, probe);
         var context = new ReferenceFactorTransferContext

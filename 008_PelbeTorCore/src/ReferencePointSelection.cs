@@ -7,7 +7,7 @@ public static class ReferencePointSelection
     public const int MinimumTransitionGroups = 3;
     private const double TransitionLow = 0.05, TransitionHigh = 0.95, MaximumResidualSigma = 4.0;
 
-    public static ReferencePointSelectionEvidence Assess(double[] bSi, double[] intensity, double[] sigmaProxy, int[] experiments, ReferencePointSelectionPolicy? policy = null, CancellationToken ct = default)
+    public static ReferencePointSelectionEvidence Assess(double[] bSi, double[] intensity, double[] sigmaProxy, int[] experiments, ReferencePointSelectionPolicy? policy = null, CancellationToken ct = default, int[]? selectedExperiments = null)
     {
         ct.ThrowIfCancellationRequested();
         policy ??= new ReferencePointSelectionPolicy();
@@ -44,7 +44,26 @@ public static class ReferencePointSelection
         var useful = groups.Where(g => eligible[g.Rows[0]]).ToArray();
         int flaggedCount = 0, inspected = 0, leaveouts = 0; int[] flagged = Array.Empty<int>(); bool searchCompleted = true;
         string status;
-        if (anchor <= 0) status = "requires_review_anchor_not_positive";
+        bool manual = selectedExperiments is not null;
+        if (manual)
+        {
+            // An operator's explicit choice of experiments is revalidated under the same frozen
+            // policy instead of searched for: whole replicate groups, eligible rows only, the
+            // count/span budget and the same fit acceptance.
+            var chosen = selectedExperiments!.ToHashSet();
+            if (chosen.Count != selectedExperiments!.Length || !chosen.IsSubsetOf(experiments))
+                throw new ArgumentException("The manual selection must name distinct experiments of this reference series.");
+            foreach (var row in sorted) used[row] = chosen.Contains(experiments[row]);
+            var chosenGroups = groups.Where(g => used[g.Rows[0]]).ToArray();
+            var chosenRows = sorted.Where(i => used[i]).ToArray();
+            selected = Fit(chosenRows); inspected++;
+            status = groups.Any(g => g.Rows.Any(i => used[i]) && !g.Rows.All(i => used[i])) ? "requires_review_manual_partial_replicate_group"
+                : chosenRows.Any(i => !eligible[i]) ? "requires_review_manual_ineligible_rows"
+                : useful.Length - chosenGroups.Length > Math.Floor(useful.Length * policy.MaxOutlierFraction) ? "requires_review_manual_removal_budget"
+                : Span(chosenGroups) < Span(useful) * policy.MinimumBSpanFraction ? "requires_review_manual_span"
+                : acceptable(selected, chosenGroups, chosenRows) ? "accepted_manual_selection" : "requires_review_manual_selection";
+        }
+        else if (anchor <= 0) status = "requires_review_anchor_not_positive";
         else if (!sigmaProxy.Any(v => v > 0)) status = "requires_review_noise_proxy_unavailable";
         else if (useful.Length < policy.MinimumDistinctB) status = "requires_review_insufficient_distinct_b";
         else if (TransitionCount(useful) < 3) status = "requires_review_insufficient_transition";
@@ -133,7 +152,7 @@ public static class ReferencePointSelection
             }
         }
         bool accepted = status.StartsWith("accepted_", StringComparison.Ordinal);
-        if (!accepted)
+        if (!accepted && !manual)
         {
             // When not accepted, every eligible row is reported as used so the review sees the
             // whole eligible set.
@@ -143,13 +162,14 @@ public static class ReferencePointSelection
             if (selected is null && useful.Length >= MinimumTransitionGroups) selected = Fit(useful.SelectMany(g => g.Rows).ToArray());
         }
         for (int row = 0; row < reasons.Length; row++) if (used[row]) reasons[row] = accepted ? "used" : "eligible-requires-review";
+            else if (manual && eligible[row]) reasons[row] = "manually-rejected";
         // The policy is copied with "with" so later changes to the caller's instance do not alter
         // the evidence.
         return new() { Policy = policy with { }, Eligible = eligible, Used = used, Reasons = reasons, FullFit = full, SelectedFit = selected,
             EligibleRows = eligible.Count(v => v), EligibleDistinctB = useful.Length, SelectedRows = used.Count(v => v), SelectedDistinctB = groups.Count(g => used[g.Rows[0]]),
             EligibleBSpan = Span(useful), SelectedBSpan = Span(groups.Where(g => used[g.Rows[0]]).ToArray()), ExcludedRows = used.Count(v => !v),
             FlaggedGroups = flaggedCount, CandidateOutlierGroups = flagged, CandidatesInspected = inspected, LeaveOneGroupOutFits = leaveouts, SearchCompleted = searchCompleted,
-            Accepted = accepted, Status = status, PolicySha256 = ScientificReliability.Hash(policy),
+            Accepted = accepted, ManualSelection = manual, Status = status, PolicySha256 = ScientificReliability.Hash(policy),
             InputSha256 = ScientificReliability.Hash(sorted.Select(i => new { experiment = experiments[i], bSi = bSi[i], intensity = intensity[i], sigma = sigmaProxy[i] }).ToArray()) };
 
         ReferencePointFitStatistics Fit(int[] rows)

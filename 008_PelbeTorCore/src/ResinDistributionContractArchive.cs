@@ -521,7 +521,7 @@ public sealed class ResinDistributionContractArchive
         ct.ThrowIfCancellationRequested();
         // Only the mapped axis from Map is used. responseAmplitudes keeps the bin amplitudes
         // unchanged, which is what Validate checks.
-        return DistributionMeasureAdapters.TransformMapped(source, values => NativeScience.Map(values, settings, concentration).Item1, "M", "Da", ct, responseAmplitudes: true);
+        return DistributionMeasureAdapters.TransformMapped(source, values => NativeScience.Map(values, settings, concentration).Item1, "M", "Da", ct);
     }
 
     /// <summary>

@@ -34,8 +34,8 @@ public sealed record FamilyMapCalibrationRevision
     public double MomentRelativeThreshold { get; init; }
     public DistributionMeasure DiffusionProjection { get; init; } = new();
     public DistributionMeasure MolecularProjection { get; init; } = new();
-    public DistributionMomentSummary ProjectionMoments { get; init; } = new();
-    public DistributionMomentSummary FullSupportProjectionMoments { get; init; } = new();
+    public DistributionMomentSummary ProjectionMoments { get; init; } = null!;
+    public DistributionMomentSummary FullSupportProjectionMoments { get; init; } = null!;
     public FamilyMapColumnMoments[] Columns { get; init; } = Array.Empty<FamilyMapColumnMoments>();
     public FamilyMapCoefficientContribution CoefficientContribution { get; init; } = new();
     public string Interpretation { get; init; } = "apparent-family-equivalent-mass";

@@ -999,7 +999,7 @@ public static class ScientificUncertainty
         ct.ThrowIfCancellationRequested();
         // Monte Carlo also requires the source covariance to be declared, and it requires evidence
         // for the output model. If anything is missing, no trials run.
-        var missing = budget.Missing(sourceCovariance: true);
+        var missing = budget.Missing(includeProbabilityModel: true);
         if (string.IsNullOrWhiteSpace(evaluationEvidence))
             missing = [.. missing, "output-model-evidence"];
         var hash = ScientificReliability.Hash(new { method = "joint-gaussian-input-monte-carlo-v1", budget, outputs, samples, seed, evaluationEvidence });

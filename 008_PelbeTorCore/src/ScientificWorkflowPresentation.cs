@@ -448,7 +448,7 @@ public static class ScientificWorkflowPresentation
             throw new InvalidDataException("Workflow residual, boundary fraction or reserved-prediction provenance changed.");
         // Component counts exclude boundary components and must match a new separation of the
         // saved weights.
-        var separation = NativeComponents.Separate(method.Weights, method.Axis, method.Settings.MaximumGaussianComponents);
+        var separation = NativeComponents.Separate(method.Weights, method.Axis, method.Settings.MaximumGaussianComponents, CancellationToken.None);
         if (method.Components != separation.Components.Count(c => !c.Boundary) || method.Unresolved != separation.Unresolved)
             throw new InvalidDataException("Workflow descriptive components differ from the original integrated distribution.");
         if (method.ForwardDiagnostics is not null) ForwardModelDiagnostics.Validate(model, method.Weights, method.Prediction, method.Converged, method.ForwardDiagnostics);

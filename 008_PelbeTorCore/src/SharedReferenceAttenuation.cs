@@ -124,7 +124,7 @@ public static class SharedReferenceAttenuation
         {
             // Manual masks are bound to a fresh inspection of the current inputs; the selected fit
             // comes from the validated mask evidence and no statistical refit runs here.
-            var review=Inspect(spec,frames,bSi,inputs,ct); manual.ValidateBinding(review,ct,localChemicalConsent:true);
+            var review=Inspect(spec,frames,bSi,inputs,ct); manual.ValidateBinding(review,ct,true);
             var m=manual.Evidence.SelectedFit; var manualEvidence=new ReferenceExtractionEvidence{Schema="pelbetor.reference-extraction-evidence.v3",Notice=ManualNotice,
                 Spec=spec with{},IndicesZeroBased=review.IndicesZeroBased,Ppm=review.Ppm,Weights=review.Weights,Experiments=review.Experiments,BSi=review.BSi,
                 Signal=review.Signal,NormalizedSignal=review.NormalizedSignal,NormalizationScale=review.NormalizationScale,

@@ -127,7 +127,7 @@ public sealed class LocalSignalAnalysis
                 .WithObserved(observed)
                 ?? ForwardObservationModel.FromMeasured(map.BValuesSi,
                     map.MeasuredD.Select(d => d * 1e-9).ToArray(), observed,
-                    acquisitionSha256: null, operatorSha256: null,
+                    null, null,
                     "Archived measured b; unavailable acquisition metadata/noise remain unknown.", ct);
         forward.Validate();
         // The operator rows must match the archived b values exactly and in order, since observed

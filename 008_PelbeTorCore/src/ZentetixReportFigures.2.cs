@@ -168,7 +168,7 @@ public static class ZentetixReportFigures
         // never negative.
         if ((view.SelectedProjectionBand is { } band && (band < 0 || view.ProjectionSha256 is null)) || (view.SelectedCrossPeak is not null && view.SelectedProjectionBand is null)) throw new InvalidDataException("Selected report band requires its captured projection.");
         if (view.Viewport is { } viewport && (!double.IsFinite(viewport.MinimumPpm) || !double.IsFinite(viewport.MaximumPpm) || !double.IsFinite(viewport.MinimumLogQ) || !double.IsFinite(viewport.MaximumLogQ) || viewport.MinimumPpm >= viewport.MaximumPpm || viewport.MinimumLogQ >= viewport.MaximumLogQ)) throw new InvalidDataException("Invalid captured report viewport.");
-        view.SpectrumAnnotations?.Validate(new(runId.ToString("N")));
+        view.SpectrumAnnotations?.Validate([runId.ToString("N")]);
         // Annotations and their hash must both be present or both be absent, and when present the
         // hash must match.
         if ((view.SpectrumAnnotations is null) != (view.SpectrumAnnotationsSha256 is null) || view.SpectrumAnnotations?.Sha256() != view.SpectrumAnnotationsSha256) throw new InvalidDataException("ZenteTix report spectral annotations changed or belong to another ramp.");

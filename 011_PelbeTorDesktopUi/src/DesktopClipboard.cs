@@ -1,3 +1,4 @@
+using PelbeTor.Core;
 using System.Runtime.InteropServices;
 using PelbeTor.DesktopServices;
 

@@ -1,3 +1,4 @@
+using PelbeTor.Core;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;

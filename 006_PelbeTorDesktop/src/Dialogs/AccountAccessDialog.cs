@@ -1,3 +1,4 @@
+using PelbeTor.Core;
 using System;
 using System.Diagnostics;
 using System.Windows;

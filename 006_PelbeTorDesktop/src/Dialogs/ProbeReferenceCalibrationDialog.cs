@@ -1,3 +1,4 @@
+using PelbeTor.Core;
 using PelbeTor.Core.Analysis;
 using PelbeTor.Desktop.Controls;
 using PelbeTor.Desktop.Infrastructure;

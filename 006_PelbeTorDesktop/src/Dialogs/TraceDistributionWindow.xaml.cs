@@ -1,3 +1,4 @@
+using PelbeTor.Core;
 using System.Globalization;
 using System.IO;
 using System.Text;

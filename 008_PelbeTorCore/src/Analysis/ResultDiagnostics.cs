@@ -130,7 +130,7 @@ public static class ResultDiagnostics
             .Where(p => p.StandardizedResidual is not null)
             .Select(p => Math.Abs(p.StandardizedResidual!.Value)).ToArray();
         var maxStandardized = standardizedResiduals.Length == 0
-            ? null : standardizedResiduals.Max();
+            ? null : (double?)standardizedResiduals.Max();
         if (maxStandardized is > 3)
             diagnostics.Add("Hay un residuo estandarizado de magnitud > 3: inspecciona el punto. Este indicador no lo excluye automáticamente.");
         if (lag1 is { } lag && Math.Abs(lag) >= 0.5)

@@ -31,14 +31,16 @@ public sealed class AnalysisSettings
     public bool WaveformSupported { get; set; } = true;
     /// <summary>SMSQ timing: analytic-sinnaeve-2012, legacy-tbo-0.32525 or literal-probe-recipes-0.32525.</summary>
     public string SmsqTimingModel { get; set; } = "analytic-sinnaeve-2012";
-    public double AspectP { get; set; } = 2;
+    public double AspectP { get; set; }
+    /// <summary>Ellipsoid b/a; Q = 1 is the spherical limit.</summary>
     public double AspectQ { get; set; } = 1;
     public string GradientCalibrationId { get; set; } = "";
     public string GradientCalibrationEvidence { get; set; } = "";
     public string GradientCalibrationProfileSha256 { get; set; } = "";
     public double? GradientCalibrationAppliedGmax { get; set; }
     public AppliedProbeProfile? AppliedProbeProfile { get; set; }
-    public string ProbeType { get; set; } = "";
+    /// <summary>"auto" resolves the probe from PROBHD; a probe name selects it from the catalogue.</summary>
+    public string ProbeType { get; set; } = "auto";
     /// <summary>Empty for gradients and timings; "explicit-b-si" when reviewed b values replace them.</summary>
     public string BrukerEncodingMode { get; set; } = "";
     public BrukerPhysicalBReview? BrukerExplicitBReview { get; set; }
@@ -132,9 +134,11 @@ public sealed class AnalysisSettings
     public string MolecularCalibrationOrigin { get; set; } = "";
     public CalibrationProfile? CustomCalibration { get; set; }
     public bool ApplyConcentrationCorrection { get; set; }
-    public string ConcentrationLaw { get; set; } = "";
+    /// <summary>"family" (tabulated k(M), the ResinAtOnce default) or "constant" k.</summary>
+    public string ConcentrationLaw { get; set; } = "family";
     public double? ConcentrationK { get; set; }
-    public double ConcentrationNu { get; set; }
+    /// <summary>ν of Dηc = Dη∞ exp(k C^ν); the DALTAIL code uses ν = 1.</summary>
+    public double ConcentrationNu { get; set; } = 1;
     public string ConcentrationParameterSource { get; set; } = "";
     public CalibrationSourceMode CalibrationSourceMode { get; set; }
 

@@ -20,5 +20,5 @@ public sealed class DiffusionResult
     public double? EffectiveTemperatureKelvin { get; set; }
     public double? EffectiveViscosityMilliPascalSeconds { get; set; }
     public string InternalStandardSummary { get; set; } = "";
-    public List<string> Notes { get; set; } = new();
+    public string[] Notes { get; set; } = [];
 }

@@ -203,19 +203,28 @@ public static class ScientificEngine
         var friction = BoltzmannConstant * temperature / diffusion;
         var sphere = friction / (6 * Math.PI * viscosity) * 1e10;
 
+        // Cylinder (P = a/b > 1) and ellipsoid (Q = b/a > 0) keep the volume of their equivalent
+        // sphere; an aspect ratio outside its range leaves that model undefined (NaN).
         var p = settings.AspectP;
-        if (!double.IsFinite(p) || p <= 1) throw new ArgumentException("P del cilindro debe ser mayor que 1.");
-        var cylinderFactor = Math.Cbrt(2 * p * p / 3) / (Math.Log(p) + .312 + .565 / p + .1 / (p * p));
-        var cylinder = sphere / cylinderFactor;
-        var cylinderB = cylinder * Math.Cbrt(2 / (3 * p));
-
+        var cylinder = double.NaN;
+        var cylinderB = double.NaN;
+        if (double.IsFinite(p) && p > 1)
+        {
+            var cylinderFactor = Math.Cbrt(2 * p * p / 3) / (Math.Log(p) + .312 + .565 / p + .1 / (p * p));
+            cylinder = sphere / cylinderFactor;
+            cylinderB = cylinder * Math.Cbrt(2 / (3 * p));
+        }
         var q = settings.AspectQ;
-        if (!double.IsFinite(q) || q <= 0) throw new ArgumentException("Q del elipsoide debe ser positivo.");
-        var ellipsoidFactor = q == 1 ? 1
-            : q < 1 ? Math.Sqrt(1 - q * q) / (Math.Pow(q, 2d / 3) * Math.Log((1 + Math.Sqrt(1 - q * q)) / q))
-            : Math.Sqrt(q * q - 1) / (Math.Pow(q, 2d / 3) * Math.Atan(Math.Sqrt(q * q - 1)));
-        var ellipsoid = sphere / ellipsoidFactor;
-        var ellipsoidA = ellipsoid / Math.Pow(q, 2d / 3);
+        var ellipsoid = double.NaN;
+        var ellipsoidA = double.NaN;
+        if (double.IsFinite(q) && q > 0)
+        {
+            var ellipsoidFactor = q == 1 ? 1
+                : q < 1 ? Math.Sqrt(1 - q * q) / (Math.Pow(q, 2d / 3) * Math.Log((1 + Math.Sqrt(1 - q * q)) / q))
+                : Math.Sqrt(q * q - 1) / (Math.Pow(q, 2d / 3) * Math.Atan(Math.Sqrt(q * q - 1)));
+            ellipsoid = sphere / ellipsoidFactor;
+            ellipsoidA = ellipsoid / Math.Pow(q, 2d / 3);
+        }
 
         var solvent = settings.SolventRadiusAngstrom;
         return new HydrodynamicResult

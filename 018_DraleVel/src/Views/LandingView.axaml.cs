@@ -95,7 +95,7 @@ public partial class LandingView : UserControl
             ]
         };
         options.SuggestedStartLocation =
-            await PreferredFolderPicker.GetStartLocationAsync(storageProvider, PreferredFolderKind.Project);
+            await PreferredFolderPicker.GetStartLocationAsync(storageProvider, PreferredFolderKind.Archive);
 
         var result = await storageProvider.SaveFilePickerAsync(options);
 

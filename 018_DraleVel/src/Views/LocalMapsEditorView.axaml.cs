@@ -244,7 +244,7 @@ public partial class LocalMapsEditorView : UserControl
             Title = "Import Local Map",
             AllowMultiple = false,
             FileTypeFilter = viewModel.MapFileTypeFilter,
-            SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(storageProvider, Models.PreferredFolderKind.RomPack),
+            SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(storageProvider, Models.PreferredFolderKind.MapImportExport),
         };
 
         var result = await storageProvider.OpenFilePickerAsync(options);
@@ -276,7 +276,7 @@ public partial class LocalMapsEditorView : UserControl
             Title = "Export Local Map",
             SuggestedFileName = "Local Map.ffsmap",
             FileTypeChoices = viewModel.MapFileTypeFilter,
-            SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(storageProvider, Models.PreferredFolderKind.RomPack),
+            SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(storageProvider, Models.PreferredFolderKind.MapImportExport),
         };
 
         var file = await storageProvider.SaveFilePickerAsync(options);

@@ -54,7 +54,7 @@ public partial class NewProjectView : UserControl
             AllowMultiple = false,
             FileTypeFilter = viewModel.ExtensionDllFileTypeFilter,
             SuggestedStartLocation = await Controls.PreferredFolderPicker.GetStartLocationAsync(
-                storageProvider, Models.PreferredFolderKind.ExtensionFile),
+                storageProvider, Models.PreferredFolderKind.Extensions),
         };
 
         var picked = await storageProvider.OpenFilePickerAsync(options);

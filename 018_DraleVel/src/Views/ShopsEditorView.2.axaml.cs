@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using DraleVel.Models;
 using DraleVel.ViewModels;
 
 namespace DraleVel.Views;
@@ -12,19 +13,21 @@ public partial class ShopsEditorView : UserControl
     }
 
     /// <summary>
-    /// Other roles, non-Border senders or another view model leave the press unhandled, so it
+    /// A hotspot's Tag is one of the open region set's regions; clicking it makes that region the
+    /// selected one. Non-Border senders or another view model leave the press unhandled, so it
     /// bubbles up.
     /// </summary>
     private void ShopGraphicsHotspotPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         if (sender is not Border border ||
-            border.Tag is not GraphicRegionViewModel { Role: GraphicImageRegionRole.ShopNamePlate2Monster } region ||
+            border.Tag is not GraphicRegion region ||
             DataContext is not ShopsEditorViewModel viewModel)
         {
             return;
         }
 
-        viewModel.ActiveShopGraphics?.SelectRegion(region);
+        if (viewModel.ActiveShopGraphics is { } regionSet)
+            regionSet.SelectedRegion = region;
         // Marked handled even when ActiveShopGraphics is null.
         e.Handled = true;
     }

@@ -342,7 +342,7 @@ public partial class WorldMapEditorView : UserControl
             Title = "Import Overworld Map",
             AllowMultiple = false,
             FileTypeFilter = vm.MapFileTypeFilter,
-            SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(storage, Models.PreferredFolderKind.Export)
+            SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(storage, Models.PreferredFolderKind.MapImportExport)
         });
 
         // An empty result means the picker was cancelled. TryGetLocalPath returns null for items
@@ -381,7 +381,7 @@ public partial class WorldMapEditorView : UserControl
             Title = "Export Overworld Map",
             SuggestedFileName = "Overworld Map.ffomap",
             FileTypeChoices = vm.MapFileTypeFilter,
-            SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(storage, Models.PreferredFolderKind.Export)
+            SuggestedStartLocation = await PreferredFolderPicker.GetStartLocationAsync(storage, Models.PreferredFolderKind.MapImportExport)
         });
 
         // file is null when the save dialog is cancelled.

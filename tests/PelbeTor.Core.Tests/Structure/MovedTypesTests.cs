@@ -27,6 +27,16 @@ public class MovedTypesTests
         var changed = y.ToArray(); changed[3] *= 1.01;
         var error = Assert.Throws<InvalidDataException>(() => evidence.ValidateArchive(b, changed, sigma, experiments));
         Assert.Equal("Reference archive inputs or frozen policy changed.", error.Message);
+
+        // An operator's manual choice (the last level left out) is revalidated and reproduces.
+        var manual = ReferencePointSelection.Assess(b, y, sigma, experiments, null, default, experiments[..7]);
+        Assert.True(manual.ManualSelection);
+        Assert.Equal("accepted_manual_selection", manual.Status);
+        Assert.Equal("manually-rejected", manual.Reasons[7]);
+        manual.Validate(b, y, sigma, experiments);
+        evidence.Validate(b, y, sigma, experiments);
+        var tooFew = ReferencePointSelection.Assess(b, y, sigma, experiments, null, default, experiments[..5]);
+        Assert.False(tooFew.Accepted);
     }
 
     [Fact]
