@@ -9,7 +9,7 @@ using MathNet.Numerics.IntegralTransforms;
 
 namespace PelbeTor.Core;
 
-public static class ConvectionDataService
+public static partial class ConvectionDataService
 {
     public const string MeasuredExtractionProtocol = "measured-diagnostic-per-ramp-v1";
     public const string HeterogeneousEncodingReason = "heterogeneous_encoding_first_moment_unverified";

@@ -144,6 +144,8 @@ public static class ConvectionInversionService
  /// folder. A missing file or a changed hash throws. Files not listed in the manifest are not
  /// checked, and an empty or absent "files" object is rejected.
  /// </summary>
+ /// <summary>True when these results come from a flow inversion revision, whose retained review and manifest must then still verify.</summary>
+ public static bool HasRetainedProjection(ResultBundle? results)=>results is not null&&results.OutputDirectory.Length>0&&File.Exists(Path.Combine(ComponentRevisionService.OriginalDirectory(results.OutputDirectory),"flow_review.json"));
  public static void VerifyRevision(string folder){using var root=JsonDocument.Parse(File.ReadAllText(Path.Combine(folder,"COMPLETED.json")));if(!root.RootElement.TryGetProperty("files",out var files)||!files.EnumerateObject().Any())throw new InvalidDataException("This older conditional revision has no activation integrity manifest. Re-export it before using it as the final result.");foreach(var p in files.EnumerateObject()){if(Path.GetFileName(p.Name)!=p.Name)throw new InvalidDataException("Invalid revision file name.");var file=Path.Combine(folder,p.Name);if(File.Exists(file)&&TraceabilityService.ComputeFileSha256(file)==p.Value.GetString())continue;throw new InvalidDataException("Conditional result changed: "+p.Name);}} 
  static void CheckModel(FlowModelFit m,FlowSignal source){if(!ModelPassesChecks(m,source))throw new InvalidOperationException("Model-specific residual or stability gate failed: "+source.Label+" / "+m.Model);}
  /// <summary>

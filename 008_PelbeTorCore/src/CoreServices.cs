@@ -355,6 +355,8 @@ public sealed class DosyFieldOptions : System.Text.Json.Serialization.IJsonOnDes
     public DosyFieldResidualRefinementOptions? ResidualRefinement { get; set; }
     [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     public DosyFieldObservedSupportOptions? ObservedSupport { get; set; }
+    // Profile-walk rules read by the observed-support continuation (issue 8).
+    public DosyFieldFitOptions Fit { get; set; } = new();
 
     public void Validate()
     {

@@ -39,7 +39,7 @@ public sealed class DosyMapResult
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public ReferenceExtractionEvidence[]? ReferenceExtractions { get; set; }
     [JsonIgnore]
-    internal string DescriptiveGridIdentity { get; set; } = "";
+    internal string? DescriptiveGridIdentity { get; set; }
     [JsonIgnore]
     internal double[]? DescriptiveDiscreteWeights { get; set; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]

@@ -24,7 +24,7 @@ public static class DosyNativeRunner
         var root = doc.RootElement;
         var o = JsonSerializer.Deserialize<DosyOptions>(root.GetProperty("options"), JsonDefaults.Options)!; o.Validate();
         var b = ReadDoubles(root, "b"); var d = ReadDoubles(root, "d"); var ppm = ReadDoubles(root, "ppm");
-        var gradients = root.GetProperty("gradients").GetInt32(); var frequencies = root.GetProperty("frequencies").GetInt32();
+        var gradients = root.GetProperty("rows").GetInt32(); var frequencies = root.GetProperty("columns").GetInt32();
         var directory = Path.GetDirectoryName(job)!; var values = new double[gradients * frequencies];
         using (var r = new BinaryReader(File.OpenRead(Path.Combine(directory, "input.bin"))))
         {

@@ -51,7 +51,7 @@ public static partial class GaussianFieldDictionary
             // its width. The 1e-12 floor keeps an exact ppm match supported when the width is
             // zero.
             if (DosyGaussianField.SkipFit(map, p) || parent.Components.Any(
-                    c => Math.Abs(c.MemberPpm - map.Ppm[p])
+                    c => Math.Abs(c.Ppm - map.Ppm[p])
                          <= Math.Max(1e-12, .75 * map.WidthPpm[p]))) continue;
             double[] y = order.Select(i =>
                 map.Weights[p * axis.Length + i] / widths[i]).ToArray();
@@ -311,7 +311,7 @@ public static partial class GaussianFieldDictionary
         for (int round = 0; round < o.MaximumConstraintRounds; round++)
         {
             ct.ThrowIfCancellationRequested();
-            var cut = problem.Constraints(cuts);
+            var cut = problem.Constraints(cuts, 7.105427357601002e-15);
             var q = SolvePeakQp(problem.Hessian, problem.Correlation,
                 options.RegularizationRelative, cut.Rows, cut.Bounds, problem.N,
                 o.MaximumQpIterations, o.OptimalityTolerance, ct);
@@ -335,7 +335,7 @@ public static partial class GaussianFieldDictionary
             // before adding, so a cell without usable shape support stops the loop instead of
             // throwing later.
             if (worst < 0 || cuts.Contains(worst)) { stopping = "original_cell_roundoff_requires_review"; break; }
-            try { var _t = new List<int>(cuts) { worst }; problem.Constraints(_t); }
+            try { var _t = new List<int>(cuts) { worst }; problem.Constraints(_t, 7.105427357601002e-15); }
             catch (InvalidDataException) { stopping = "remaining_original_cell_without_shape_support"; break; }
             cuts.Add(worst);
         }
@@ -356,7 +356,7 @@ public static partial class GaussianFieldDictionary
             metrics = MeasurePeakField(field, map, axis, u, options.RegularizationRelative, ct);
             stopping = "certified_box_fallback_after_" + stopping;
         }
-        var finalCut = problem.Constraints(cuts);
+        var finalCut = problem.Constraints(cuts, 7.105427357601002e-15);
         // A certificate is computed here only when no round ran; in that case zero multipliers are
         // used.
         certificate ??= Certificate(problem.Hessian, problem.Correlation, options.RegularizationRelative,
@@ -387,19 +387,10 @@ public static partial class GaussianFieldDictionary
 
         DosyGaussianField Field()
         {
-            var c = new (double Center, double Width, double Amp)[u.Length];
-            // The width passed on depends only on the distance from the centre to MinLog10Q, so
-            // the geometry of each atom is kept and only the amplitude changes.
-            for (int i = 0; i < u.Length; i++) c[i] =
-                (geometry.Components[i].CenterLog10Q,
-                    2 * Math.Log10(Math.Exp(Math.Sqrt(2 * Math.Log(2))
-                        * (geometry.Components[i].CenterLog10Q
-                            - geometry.Components[i].MinLog10Q)) + 1),
-                    u[i] * problem.AmplitudeScale[i]);
-            var f = DosyGaussianField.FromCenterAmplitudeComponents(map, axis, c);
-            // Boundary-support audits are copied back by index, so they survive the rebuild.
-            for (int i = 0; i < f.Components.Length;
-                f.Components[i].ObservedBoundarySupport = geometry.Components[i].ObservedBoundarySupport, i++) ;
+            // The geometry of each atom (and its boundary-support audit) is kept and only the
+            // amplitude changes.
+            var f = AnalysisRunner.Clone(geometry);
+            f.Components = geometry.Components.Select((c, i) => c with { Amplitude = u[i] * problem.AmplitudeScale[i] }).ToArray();
             return f;
         }
     }
@@ -421,7 +412,7 @@ public static partial class GaussianFieldDictionary
         var parentGeometry = AnalysisRunner.Clone(a.ParentField);
         parentGeometry.Components = [.. a.ParentField.Components,
             .. a.GeneratedRows.Where(r => r.Eligible).Select(r => r.Shape!)];
-        var problem = new ObservedSupportProblem(map, axis, parentGeometry, field.Options);
+        var problem = new ObservedSupportProblem(map, axis, parentGeometry, field.Options, CancellationToken.None);
         var q = a.CurrentQp;
         if (!problem.Hessian.SequenceEqual(q.Hessian)
             || !problem.Correlation.SequenceEqual(q.Correlation)
@@ -435,9 +426,9 @@ public static partial class GaussianFieldDictionary
             return false;
         var captured = AnalysisRunner.Clone(field); captured.Components = [.. q.Components];
         var metrics = MeasurePeakField(captured, map, axis, q.CoefficientsUnitL2,
-            field.Options.RegularizationRelative);
+            field.Options.RegularizationRelative, CancellationToken.None);
         var before = MeasurePeakField(a.ParentField, map, axis, a.InitialCoefficientsUnitL2,
-            field.Options.RegularizationRelative);
+            field.Options.RegularizationRelative, CancellationToken.None);
         if (!PeakMetricsNear(metrics, a.Candidate) || !PeakMetricsNear(before, a.Before)) return false;
         // The peak target is recomputed here as the larger of twice the minimum fraction and 0.2
         // of the global target. For example 0.01 and 0.05 give 0.02.

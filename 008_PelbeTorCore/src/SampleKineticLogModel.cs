@@ -41,4 +41,13 @@ public sealed record SampleKineticLogModel
 
     public string IntervalScope { get; init; } =
         "conditional first-order log-GLS covariance; fixed monoexponential diffusion and multiplicative exponential response model, fixed measured b/t and reviewed Gaussian covariance; excludes temperature, viscosity, pulse timing, calibration and model uncertainty";
+
+    /// <summary>Copy whose arrays are not shared with this model.</summary>
+    public SampleKineticLogModel Snapshot() => this with
+    {
+        RetainedObservationIndices = [.. RetainedObservationIndices], IncompatibleObservationIndices = [.. IncompatibleObservationIndices],
+        FailedControls = [.. FailedControls], Prediction = [.. Prediction], LogResidual = [.. LogResidual],
+        ConditionalParameterCovariance = ConditionalParameterCovariance?.Select(row => row.ToArray()).ToArray(),
+        LogResponseCovariance = LogResponseCovariance?.Select(row => row.ToArray()).ToArray()
+    };
 }

@@ -1,6 +1,6 @@
 using System; using System.Globalization; using System.Linq; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions;
 namespace PelbeTor.Core;
-public static class ScientificHelpEngine
+public static partial class ScientificHelpEngine
 {
 public const string Version="resinatonce.help-rules.v1";
 /// <summary>

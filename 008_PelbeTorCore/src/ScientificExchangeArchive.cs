@@ -40,6 +40,9 @@ public static class ScientificExchangeArchive
                     await Add(zip, "payloads/" + original.Id + ".bin", snapshot.Payloads[original.Id], ct);
             }
             await stream.FlushAsync(ct);
+            // The handle is closed before the move: it was opened without sharing, so the move and
+            // the hash below could not otherwise reach the file.
+            await stream.DisposeAsync();
             ct.ThrowIfCancellationRequested();
             // A destination that already exists makes this throw; the finally block then removes
             // the temporary file.

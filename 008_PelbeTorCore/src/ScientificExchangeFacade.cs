@@ -63,9 +63,9 @@ public static class ScientificExchange
             "Invalid numerical environment record.");
     }
 
+    /// <summary>The running build: its fingerprint is the one review records are bound to.</summary>
     public static ScientificExchangeEngine CurrentEngine() =>
-        new(ScientificReliability.Hash(new { ScientificReliability.Version, Engine = EngineName, Source = EngineSource }),
-            ScientificReliability.Version, EngineName, EngineSource)
+        new(ScientificCheckpoint.EngineFingerprint, ScientificReliability.Version, EngineName, EngineSource)
         { NumericalEnvironment = CurrentNumericalEnvironment() };
 
     public static void ValidateRecipe(ScientificExchangeRecipe recipe)
@@ -237,5 +237,63 @@ public static class ScientificExchange
         Require(stream.ReadByte() == -1, "Original file changed during capture: " + relativePath);
         ct.ThrowIfCancellationRequested();
         return bytes;
+    }
+
+    /// <summary>
+    /// Re-reads the retained processed-frequency originals with the shared readers and extracts the
+    /// sealed signed-bin mean of every source. The extraction must reproduce the retained
+    /// attenuation within 1e-10 (relative); nothing is corrected, rescaled or refit here.
+    /// </summary>
+    public static ScientificProcessedExtractionResult ExtractProcessedOriginals(ScientificExchangePackage package, CancellationToken ct)
+    {
+        package.Validate(ct);
+        var recipe = package.Manifest.ProcessedExtraction;
+        Require(recipe is not null && recipe.Schema == ScientificProcessedExtractionRecipe.CurrentSchema
+            && recipe.ReaderProtocol == ScientificProcessedExtractionRecipe.CurrentProtocol && recipe.Extraction == "signed-bin-mean"
+            && recipe.AxisUnit == "ppm" && recipe.ResponseUnit == "input-response" && recipe.AcquisitionOrderReviewed
+            && double.IsFinite(recipe.MinimumPpm) && double.IsFinite(recipe.MaximumPpm) && recipe.MinimumPpm < recipe.MaximumPpm
+            && double.IsFinite(recipe.FixedResponseMultiplier) && recipe.FixedResponseMultiplier > 0
+            && recipe.Sources is { Length: >= 6 and <= 256 }, "The package holds no reviewed, sealed processed extraction recipe.");
+        var signal = ReadSignal(package, ct);
+        Require(signal.Intensity.Length == recipe!.Sources.Length, "The recipe names a different number of sources than the retained attenuation.");
+        var counts = new int[recipe.Sources.Length];
+        var responses = new double[recipe.Sources.Length];
+        var sourceHashes = new List<string>();
+        double worst = 0;
+        for (int i = 0; i < recipe.Sources.Length; i++)
+        {
+            ct.ThrowIfCancellationRequested();
+            var source = recipe.Sources[i];
+            Require(package.Payloads.TryGetValue(source.SpectrumPayloadId, out var spectrum), "A processed source payload is not retained.");
+            var original = package.Manifest.Originals.First(o => o.Id == source.SpectrumPayloadId);
+            sourceHashes.Add(original.Sha256);
+            double[] ppm, values;
+            switch (source.Format)
+            {
+                case "bruker-1r":
+                    Require(source.ProcessingPayloadId is { } procsId && package.Payloads.ContainsKey(procsId), "A Bruker 1r source needs its retained procs.");
+                    sourceHashes.Add(package.Manifest.Originals.First(o => o.Id == source.ProcessingPayloadId).Sha256);
+                    var bruker = BrukerSpectrumService.DecodeProcessed(package.Payloads[source.ProcessingPayloadId!], spectrum!, source.ExperimentNumber, "retained-bruker-processed", ct);
+                    ppm = bruker.Ppm; values = bruker.Intensity.Select(v => v * bruker.ProcessedIntensityScale).ToArray();
+                    break;
+                case "spinsolve-1d" or "spinsolve-csv":
+                    var name = Path.GetFileName(original.LogicalPath);
+                    var trace = source.Format == "spinsolve-1d" ? SpinsolveSpectrumService.ReadBinary(spectrum!, name) : SpinsolveSpectrumService.ReadCsv(spectrum!, name);
+                    ppm = trace.Axis; values = trace.Real;
+                    break;
+                default:
+                    throw new InvalidDataException("Unsupported processed source format: " + source.Format);
+            }
+            var bins = Enumerable.Range(0, Math.Min(ppm.Length, values.Length)).Where(j => ppm[j] >= recipe.MinimumPpm && ppm[j] <= recipe.MaximumPpm).ToArray();
+            Require(bins.Length is >= 2 and <= 10000 && bins.All(j => double.IsFinite(values[j])), "The sealed ppm region holds too few, too many or non-finite processed points.");
+            counts[i] = bins.Length;
+            responses[i] = bins.Average(j => values[j]) * recipe.FixedResponseMultiplier;
+            worst = Math.Max(worst, Math.Abs(responses[i] - signal.Intensity[i]) / Math.Max(Math.Abs(signal.Intensity[i]), double.Epsilon));
+        }
+        Require(double.IsFinite(worst) && worst <= 1e-10, "The retained originals do not reproduce the preserved attenuation; the original is kept and nothing is replayed.");
+        var evidence = new ScientificProcessedExtractionEvidence(ScientificProcessedExtractionEvidence.CurrentSchema, recipe.Fingerprint,
+            ScientificReliability.Hash(sourceHashes), recipe.ReaderProtocol, signal.Fingerprint, counts, responses, signal.Intensity.ToArray(), worst, [])
+        { OriginalAttenuationMatched = true };
+        return new ScientificProcessedExtractionResult(signal, evidence);
     }
 }

@@ -8,7 +8,7 @@ namespace PelbeTor.Core;
 /// reconstruction (plus an optional MF control), and re-derives every stored number when a result
 /// is validated.
 /// </summary>
-public static class ScientificJointReconstruction
+public static partial class ScientificJointReconstruction
 {
  public const string Protocol="experimental-ppm-attenuation-pilot-v1";
  public const string Implementation="own-signed-convex-ppm-neighbour-fista-v1";

@@ -24,7 +24,7 @@ public sealed record SpectralMnDisagreement {
     public SpectralMnPrediction Prediction { get; init; } = new();
 
     /// <summary>Held-out diffusion check, as defined by the source revision.</summary>
-    public SpectralMnDiffusionComparison Diffusion { get; init; } = new();
+    public SpectralMnDiffusionComparison Diffusion { get; init; } = null!;
 
     /// <summary>not-comparable, compatible, or review.</summary>
     public string Status { get; init; } = "not-comparable";

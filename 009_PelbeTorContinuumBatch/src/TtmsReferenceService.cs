@@ -1,6 +1,6 @@
 namespace PelbeTor.Continuum.Batch;
 
-using PelbeTor.Continuum.Batch.Internal;
+using PelbeTor.Core;
 using PelbeTor.Continuum.Contracts;
 using System;
 using System.Collections.Generic;

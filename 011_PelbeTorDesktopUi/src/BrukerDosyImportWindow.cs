@@ -886,7 +886,7 @@ public sealed class BrukerDosyImportWindow : Window
         double[] values = Enumerable.Range(0, matrix.Ppm.Length).Select(j => matrix.Intensities[index, j]).ToArray();
         spectrum.Set(matrix.Ppm, new[] { new ProjectionComponentCurve.Series(
             L("Fila ", "Row ") + row.Number, values, Colors.RoyalBlue, false) },
-            "ppm", L("Espectro de la fila seleccionada · amplitud original", "Selected-row spectrum · original amplitude"));
+            "ppm", L("Espectro de la fila seleccionada · amplitud original", "Selected-row spectrum · original amplitude"), signed: true);
     }
 
     private async Task CalculateAsync()

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using PelbeTor.Core;
 using PelbeTor.DesktopServices;
 using PelbeTor.FirstRun;
 
@@ -92,11 +93,11 @@ public sealed class DesktopAccessHost : IDisposable
             panel.Children.Add(copy); panel.Children.Add(help);
             void Render()
             {
-                recovery.Title = PelbeTor.DesktopServices.UiText.F($"{name} · recuperación de acceso");
-                explanation.Text = PelbeTor.DesktopServices.UiText.TranslateDisplay(error.Message) + "\n\n" +
-                    PelbeTor.DesktopServices.UiText.T("Sus proyectos no se han borrado. Puede copiar archivos o contactar con soporte.");
-                copy.Content = PelbeTor.DesktopServices.UiText.T("Recuperar / copiar archivos…");
-                help.Content = PelbeTor.DesktopServices.UiText.T("Abrir soporte web");
+                recovery.Title = PelbeTor.Core.UiText.F($"{name} · recuperación de acceso");
+                explanation.Text = PelbeTor.Core.UiText.TranslateDisplay(error.Message) + "\n\n" +
+                    PelbeTor.Core.UiText.T("Sus proyectos no se han borrado. Puede copiar archivos o contactar con soporte.");
+                copy.Content = PelbeTor.Core.UiText.T("Recuperar / copiar archivos…");
+                help.Content = PelbeTor.Core.UiText.T("Abrir soporte web");
             }
             var selector = new DesktopLanguageSelector(recovery, Render)
             { Margin = new System.Windows.Thickness(0, 0, 0, 16) };
@@ -140,6 +141,12 @@ public sealed class DesktopAccessHost : IDisposable
         // or more after Attach.
         nextCheck = clock().AddSeconds(service.CheckAfterSeconds); timer.Start();
     }
+
+    /// <summary>
+    /// Hands this installation's identity to a staged update through the encrypted, expiring
+    /// hand-off file, so the new version starts with the same identity (it still checks access).
+    /// </summary>
+    public void PrepareControlledUpdate(StagedDesktopUpdate staged) => DesktopIdentityHandoff.Prepare(service.State, staged);
 
     public void ShowSupport()
     {

@@ -1,6 +1,6 @@
 namespace PelbeTor.DesktopUi;
 
 /// <summary>
-/// Auto leaves the choice between numeric and text sorting to the caller.
+/// Automatic leaves the choice between numeric and text sorting to the caller.
 /// </summary>
-public enum GridSortKind { Auto, Numeric, Text }
+public enum GridSortKind { Automatic, Numeric, Text }

@@ -52,6 +52,52 @@ public static class DesktopUiLocalization
         UiText.Language = language;
     }
 
+    /// <summary>
+    /// Loads the product's saved language (a bad file leaves the current language and sets
+    /// PreferenceWarning), then translates every window as it loads and again on each language
+    /// change.
+    /// </summary>
+    public static void Install(Application application, string product)
+    {
+        preferencesPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "PelbeTor", "Language", product + ".json");
+        try { UiText.Language = LoadLanguage(UiText.Language); PreferenceWarning = null; }
+        catch (Exception error) when (error is InvalidDataException or JsonException or IOException or UnauthorizedAccessException)
+        { PreferenceWarning = error.Message; }
+        EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent,
+            new RoutedEventHandler((sender, _) => { if (sender is Window window) Refresh(window); }));
+        UiText.LanguageChanged += (_, _) => application.Dispatcher.BeginInvoke(() =>
+        {
+            foreach (Window window in application.Windows) Refresh(window);
+        });
+    }
+
+    /// <summary>
+    /// Translates the fixed texts of a window and its descendants in place. UiText.T maps Spanish
+    /// sources to English and English back to Spanish, so re-running it after a change is enough.
+    /// Elements marked Skip (and everything under them) render their own texts.
+    /// </summary>
+    public static void Refresh(Window window)
+    {
+        if (GetSkip(window)) return;
+        if (window.Title is { Length: > 0 } title) window.Title = UiText.T(title);
+        RefreshTree(window);
+    }
+
+    private static void RefreshTree(DependencyObject element)
+    {
+        if (GetSkip(element)) return;
+        switch (element)
+        {
+            case TextBlock { Inlines.Count: <= 1 } text when text.Text.Length > 0: text.Text = UiText.T(text.Text); break;
+            case HeaderedContentControl { Header: string header } headered: headered.Header = UiText.T(header); break;
+            case HeaderedItemsControl { Header: string header } headeredItems: headeredItems.Header = UiText.T(header); break;
+        }
+        if (element is ContentControl { Content: string content } control and not Window) control.Content = UiText.T(content);
+        if (element is FrameworkElement { ToolTip: string tip } framework) framework.ToolTip = UiText.T(tip);
+        foreach (var child in LogicalTreeHelper.GetChildren(element).OfType<DependencyObject>()) RefreshTree(child);
+    }
+
     private static string LoadLanguage(string fallback)
     {
         if (preferencesPath is null || !File.Exists(preferencesPath)) return fallback;

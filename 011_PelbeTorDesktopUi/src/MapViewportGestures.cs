@@ -254,13 +254,13 @@ public sealed class MapViewportGestures
                 ? Scale(view.MinimumPpm, view.MaximumPpm,
                     Math.Clamp((layout.Map.Right - p.X) / layout.Map.Width, 0, 1),
                     factor, bounds.MinimumPpm, bounds.MaximumPpm, limits.MinPpmSpan)
-                : (view.MinimumPpm, view.MaximumPpm);
+                : (Lower: view.MinimumPpm, Upper: view.MaximumPpm);
             var vertical = Math.Clamp((p.Y - layout.Map.Top) / layout.Map.Height, 0, 1);
             var distribution = axes.Y
                 ? Scale(view.MinimumLogQ, view.MaximumLogQ,
                     layout.MassDown ? vertical : 1 - vertical,
                     factor, bounds.MinimumLogQ, bounds.MaximumLogQ, limits.MinLogSpan)
-                : (view.MinimumLogQ, view.MaximumLogQ);
+                : (Lower: view.MinimumLogQ, Upper: view.MaximumLogQ);
             Commit(current, view with
             {
                 MinimumPpm = ppm.Lower,

@@ -83,7 +83,7 @@ public sealed partial class RampMapAveragePlot : FrameworkElement {
             VisualTreeHelper.GetDpi(this).PixelsPerDip).Height) + 2;
         var labels = side.PlaceLabels(model.Bands.Select((band, k) => (k, band.Id,
             side.Point(SideProjectionVisual.BandDensity(model, k, band.Center), maximum,
-                y(band.Center)))).Where(v => ProfileDataBounds.Contains(v.Item3)), maximumLabels: -1, verticalGap: labelHeight);
+                y(band.Center)))).Where(v => ProfileDataBounds.Contains(v.Item3)), selectedBand: -1, labelHeight: labelHeight);
         foreach (var label in labels) {
             var color = SideBrush(modelColors[label.Band % modelColors.Length]);
             DrawGutterLeader(dc, color, label, 0.85);

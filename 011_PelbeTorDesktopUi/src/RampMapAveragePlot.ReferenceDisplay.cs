@@ -39,7 +39,7 @@ public sealed partial class RampMapAveragePlot : FrameworkElement {
             foreach (var value in values)
                 output.Add(new AverageReferenceCoordinate(sourceIndex, source.Id, source.Label, value.Label,
                     value.Ppm,
-                    DosyReferenceCoordinate.TryGet(source.Map, value, source.Axis, ref coordinate)
+                    DosyReferenceCoordinate.TryGet(source.Map, value, source.Axis, out coordinate)
                         ? coordinate : null, value.MeasuredD, value.Reliable, SourceBinWidth(source, value.Ppm)));
             // Existing field-calibrated maps predate the schema's direct region
             // display coordinates. Their saved equation remains the only
@@ -72,7 +72,7 @@ public sealed partial class RampMapAveragePlot : FrameworkElement {
                 yield return new AverageReferenceCoordinate(sourceIndex, source.Id, source.Label,
                     name,
                     ppm,
-                    DosyReferenceCoordinate.TryGet(source.Map.MeasuredD, measured, source.Axis, ref coordinate) ? coordinate : null,
+                    DosyReferenceCoordinate.TryGet(source.Map.MeasuredD, measured, source.Axis, out coordinate) ? coordinate : null,
                     measured,
                     FiniteNumber(r, "R2") is >= .95,
                     SourceBinWidth(source, ppm));

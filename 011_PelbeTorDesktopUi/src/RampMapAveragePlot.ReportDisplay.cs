@@ -55,7 +55,7 @@ public sealed partial class RampMapAveragePlot : FrameworkElement {
         const double editorialLabelHeight = 25;
         var labels = side.PlaceLabels(model.Bands.Select((b, k) => (k, b.Id,
                 side.Point(SideProjectionVisual.BandDensity(model, k, b.Center), maximum, y(b.Center)))
-            ).Where(v => ProfileDataBounds.Contains(v.Item3)), maximumLabels: -1, verticalGap: editorialLabelHeight);
+            ).Where(v => ProfileDataBounds.Contains(v.Item3)), selectedBand: -1, labelHeight: editorialLabelHeight);
         foreach (var label in labels) {
             var color = modelColors[label.Band % modelColors.Length];
             DrawGutterLeader(dc, color, label, 0.85);

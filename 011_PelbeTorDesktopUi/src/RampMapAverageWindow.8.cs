@@ -137,7 +137,7 @@ public sealed partial class RampMapAverageWindow : Window
     private sealed class PlotFocusLayout
     {
         public RampMapAverageWindow window = null!;
-        public DosyRampProtocolOptions? initialSolver;
+        public DosyOptions? initialSolver;
         public ColumnDefinition sidebarColumn = null!;
         public Grid body = null!;
         public WrapPanel spectrumControls = null!;

@@ -27,7 +27,9 @@ public sealed partial class RampMapAverageWindow : Window
     private RampMapSource[] completed = [];
     private RampMapSource[] attempted = [];
     private string representation = "original";
+#if RAMP_MAP_AVERAGE_PLOT_FIELD // RampMapAverageWindow.cs exposes Plot as a public property (with this MinHeight)
     private readonly RampMapAveragePlot Plot = new() { MinHeight = 600 };
+#endif
     private readonly CheckBox automaticD = new() { Name = "AverageAutomaticDiffusionSupport", Margin = new Thickness(0, 0, 16, 7) };
     private readonly TextBox manualDMin = new() { Name = "AverageMinimumMeasuredD", Width = 100, Margin = new Thickness(4, 0, 12, 7) };
     private readonly TextBox manualDMax = new() { Name = "AverageMaximumMeasuredD", Width = 100, Margin = new Thickness(4, 0, 12, 7) };

@@ -20,6 +20,8 @@ namespace PelbeTor.DesktopUi;
 
 public sealed partial class RampMapAverageWindow : Window
 {
+    private static string L(string es, string en) => UiText.Language == "es" ? es : en;
+#if RAMP_MAP_AVERAGE_FIELDS_WITHOUT_INITIALIZERS // declared with their initializers in RampMapAverageWindow.CompleteState.cs (merge of the two versions)
     readonly CheckBox automaticD;
     readonly TextBox manualDMin;
     readonly TextBox manualDMax;
@@ -29,8 +31,10 @@ public sealed partial class RampMapAverageWindow : Window
     readonly TextBlock pendingDNotice;
     readonly TextBlock automaticDNotice;
     readonly Expander diffusionSupportEditor;
+#endif
     bool refreshingD;
     bool supportDraftDirty;
+#if RAMP_MAP_AVERAGE_FIELDS_WITHOUT_INITIALIZERS // declared with their initializers in RampMapAverageWindow.CompleteState.cs (merge of the two versions)
     readonly Button inspectProjectionComponents;
     readonly Button openProjectionAnalysis;
     readonly IReadOnlyList<RampMapJob> jobs;
@@ -52,11 +56,15 @@ public sealed partial class RampMapAverageWindow : Window
     readonly Button neuralReview;
     readonly Button focusPlot;
     readonly Expander modelTools;
+#endif
     bool plotFocused;
+#if RAMP_MAP_AVERAGE_FIELDS_WITHOUT_INITIALIZERS // declared with their initializers in RampMapAverageWindow.CompleteState.cs (merge of the two versions)
     readonly DosyOptions? initialSolver;
     readonly bool inheritedLibrary;
     string selectedAlgorithm;
+#endif
     DosyOptions? selectedSolverDraft;
+#if RAMP_MAP_AVERAGE_FIELDS_WITHOUT_INITIALIZERS // declared with their initializers in RampMapAverageWindow.CompleteState.cs (merge of the two versions)
     readonly ComboBox topPanelChoice;
     readonly ComboBox spectrumChoice;
     readonly ComboBox spectrumGainChoice;
@@ -98,22 +106,30 @@ public sealed partial class RampMapAverageWindow : Window
     readonly TextBox evidence;
     readonly TextBox fieldJson;
     readonly Expander advanced;
+#endif
     CancellationTokenSource? cancellation;
     bool busy;
     bool closing;
     bool refreshing;
+#if RAMP_MAP_AVERAGE_FIELDS_WITHOUT_INITIALIZERS // declared with their initializers in RampMapAverageWindow.CompleteState.cs (merge of the two versions)
     bool initialStatus;
+#endif
     long generation;
     long presentationGeneration;
+#if RAMP_MAP_AVERAGE_FIELDS_WITHOUT_INITIALIZERS // declared with their initializers in RampMapAverageWindow.CompleteState.cs (merge of the two versions)
     RampMapSource[] completed;
     RampMapSource[] attempted;
+#endif
     bool showAttempted;
     const int SpectrumMenuPageSize = 200;
     int spectrumMenuPage;
     AverageSpectrumContext? spectrumMenuContext;
+#if RAMP_MAP_AVERAGE_FIELDS_WITHOUT_INITIALIZERS // declared with their initializers in RampMapAverageWindow.CompleteState.cs (merge of the two versions)
     string representation;
+#endif
     DosyFieldOptions fieldOptions;
     DosyProjectionOptions projectionOptions;
+#if RAMP_MAP_AVERAGE_FIELDS_WITHOUT_INITIALIZERS // declared with their initializers in RampMapAverageWindow.CompleteState.cs (merge of the two versions)
     readonly Button refineLateral;
     readonly Button reviewSupport;
     readonly Button adaptObservedLateral;
@@ -121,6 +137,7 @@ public sealed partial class RampMapAverageWindow : Window
     readonly Button detailProjection;
     readonly Button addReport;
     readonly Func<ReportMapAverageCapture, IProgress<string>, CancellationToken, Task<string>>? addToReport;
+#endif
     void InitializeProjectionComponents(Panel actions)
     {
         Add(actions, inspectProjectionComponents, "InspectAverageProjectionComponents", () =>
@@ -209,7 +226,7 @@ public sealed partial class RampMapAverageWindow : Window
                 this, product, dialog.FileName)).Show();
     }
     public Average2D? Average { get; private set; }
-    public RampMapAveragePlot Plot { get; } = new();
+    public RampMapAveragePlot Plot { get; } = new() { MinHeight = 600 };
     public bool IsBusy => busy;
     public string SelectedAlgorithmId
     {

@@ -175,4 +175,6 @@ internal sealed class PointReviewPlot : FrameworkElement
 /// Provenance for one spectrum in a report. The nullable fields have no value when the acquisition
 /// does not supply them.
 /// </summary>
+#if REPORT_SPECTRUM_CONTRIBUTION_REPEAT // repeat; ReportAttenuatingSpectra.cs holds the copy in use (nullable AcqusSha256)
 public sealed record ReportSpectrumContribution(int SourceIndex, string SourceId, string SourceLabel, int RowIndex, int? ExperimentNumber, double BValueSi, double? GradientPercent, double? DeltaSeconds, string SourceFingerprint, string AcqusSha256, string IdentityEvidence);
+#endif

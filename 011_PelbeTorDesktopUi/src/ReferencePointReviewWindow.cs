@@ -244,7 +244,7 @@ public sealed class ReferencePointReviewWindow : Window
                 // The archived decision is checked against the current data, including the
                 // expected policy, before any of it is shown. Any failure other than cancellation
                 // falls back to a fresh proposal with a notice.
-                await Task.Run(() => existing.ValidateBinding(data, lifetime.Token, requireExpectedPolicy: true), lifetime.Token);
+                await Task.Run(() => existing.ValidateBinding(data, lifetime.Token), lifetime.Token);
                 if (closed) return;
                 valid = true;
             }

@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using PelbeTor.DesktopServices;
-using static PelbeTor.DesktopUi.UiText;
+using static PelbeTor.Core.UiText;
 
 namespace PelbeTor.DesktopUi;
 
@@ -27,7 +27,7 @@ public sealed record RegistrationPresentation(
         // A rejected credential check on an unregistered copy is reported as "credentials" rather
         // than offering a fresh request, since the guidance says not to create another
         // installation.
-        if (state == "unregistered" && service.LastAccessCheckOutcome == AccessCheckOutcome.CredentialsRejected)
+        if (state == "unregistered" && service.LastAccessCheckOutcome == AccessCheckOutcome.RejectedCredentials)
             state = "credentials";
         // An unregistered status becomes "unconfirmed" once the notice was accepted or the check
         // ran offline, so a request that may already have been sent is not shown as never started.
@@ -35,7 +35,7 @@ public sealed record RegistrationPresentation(
         // This runs after the remaps above, so only a signed active, pending or automatic state is
         // downgraded when the response could not be verified; blocked, expired and the rest keep
         // their own heading.
-        if (service.LastAccessCheckOutcome == AccessCheckOutcome.BadResponse
+        if (service.LastAccessCheckOutcome == AccessCheckOutcome.InvalidResponse
             && state is "active" or "pending" or "automatic")
             state = "check-unconfirmed";
         var (heading, guidance) = state switch

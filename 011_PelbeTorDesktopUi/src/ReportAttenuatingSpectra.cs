@@ -5,7 +5,9 @@ using PelbeTor.Core;
 namespace PelbeTor.DesktopUi;
 
 /// <summary>Report-only measured-spectrum composition for one G% ramp or an exact set of compatible ramps.</summary>
+#if REPORT_ATTENUATING_SPECTRUM_OTHER_VERSION // other version; callers use ReportSpectrumChart.xaml.cs's (Key, IsAverage)
 public sealed record ReportAttenuatingSpectrum(string Id, double[] Ppm, double[] WidthPpm, double[] Intensity, double? GradientPercent, double MinimumBSi, double MaximumBSi, double? MinimumDeltaSeconds, double? MaximumDeltaSeconds, ReportSpectrumContribution[] Contributions, bool IsNormalized);
+#endif
 public sealed record ReportSpectrumContribution(int SourceIndex, string SourceId, string SourceLabel, int RowIndex, int? ExperimentNumber, double BValueSi, double? GradientPercent, double? DeltaSeconds, string SourceFingerprint, string? AcqusSha256, string EvidenceSummary);
 public sealed class ReportAttenuatingSpectra
 {

@@ -72,11 +72,11 @@ public static class ReportMapRenderer
                 plot.SetPrepared(average != null ? RampMapAveragePlot.Prepare(average,
                     average.Field == null ? "original" : "model",
                     ct,
-                    adaptiveRender: !fullDeclaredRange, reportLanguage: language,
-                    minVisualFraction: visualThreshold)
+                    fitViewToSignal: !fullDeclaredRange, language: language,
+                    visualThreshold: visualThreshold)
                     : singleView != null ? RampMapAveragePlot.Prepare(source, singleView, ct)
-                    : RampMapAveragePlot.Prepare(source, ct, adaptiveRender: !fullDeclaredRange,
-                        minVisualFraction: visualThreshold));
+                    : RampMapAveragePlot.Prepare(source, ct, fitViewToSignal: !fullDeclaredRange,
+                        visualThreshold: visualThreshold));
                 // Off-screen elements get no layout pass of their own, so measure, arrange and
                 // update must run before rendering or the plot draws at zero size.
                 plot.Measure(new Size(LogicalWidth, LogicalHeight));

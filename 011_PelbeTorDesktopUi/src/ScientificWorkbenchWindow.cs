@@ -12,6 +12,7 @@ namespace PelbeTor.DesktopUi;
 
 public sealed partial class ScientificWorkbenchWindow : Window
 {
+    private static string L(string es, string en) => UiText.Language == "es" ? es : en;
     private const int BenchmarkDraftLimit = 1_048_576;
     private readonly TextBox benchmarkEditor = AppTheme.Editor("", 180);
     private readonly TextBlock benchmarkNotice = AppTheme.Text("", 12.5, false, "SurfaceAltText");

@@ -218,7 +218,7 @@ public sealed class TutorialVideosWindow : Window
             failure = narrationAvailable ? null : "narration";
             if (narrationAvailable)
             {
-                media.Close(); media.Source = new Uri(assets.Video, UriKind.Absolute);
+                media.Close(); media.Source = new Uri(assets.MediaPath, UriKind.Absolute);
                 play.IsEnabled = restart.IsEnabled = seek.IsEnabled = true;
             }
         }

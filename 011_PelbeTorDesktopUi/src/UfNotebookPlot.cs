@@ -125,7 +125,7 @@ public sealed class UfNotebookPlot : FrameworkElement
 
     public double[][] ActiveDistributionDensity
     {
-        get { EnsureDensity(); return UseGaussianField && GaussianField is { } field ? field.DisplayDensity : originalDensity!; }
+        get { EnsureDensity(); return UseGaussianField && GaussianField is { } gaussian ? gaussian.DisplayDensity : originalDensity!; }
     }
     public double[] ActiveDProjectionDensity
     { get { EnsureDensity(); return UseGaussianField && GaussianField is { } f ? f.DisplayDProjectionDensity : originalDProjection!; } }

@@ -47,7 +47,6 @@ public static class LocalPeakTracker
         for (var i = start; i <= end; i++)
             if (double.IsFinite(y[i]) && (best < 0 || y[i] > y[best])) best = i;
         if (best < 0) throw new ArgumentException($"No hay intensidades finitas en la ventana del espectro {spectrum.Name}.");
-        var windowValues = Enumerable.Range(start, end - start + 1).Select(i => y[i]).Where(double.IsFinite).ToArray();
         return new PeakTrackingResult
         {
             SpectrumName = spectrum.Name,
@@ -66,7 +65,6 @@ public static class LocalPeakTracker
             // A maximum on the window edge may belong to a neighbouring peak; it is local only when
             // both spectral neighbours are strictly lower.
             IsLocalMaximum = best > 0 && best < y.Length - 1 && y[best - 1] < y[best] && y[best + 1] < y[best],
-            Prominence = y[best] - windowValues.Min(),
             MaximumDistancePpm = limit ?? Math.Max(Math.Abs(ppm[start] - requestedPpm), Math.Abs(ppm[end] - requestedPpm))
         };
     }

@@ -198,7 +198,8 @@ public static class ProbeProfiles
         Name = recipe.Name,
         Enabled = !recipe.ComparisonOnly,
         ProbeFamily = recipe.ProbeName,
-        Gamma = recipe.GyromagneticRatioRad > 0 ? recipe.GyromagneticRatioRad : ProbeCalibration.ProtonGamma,
+        Nucleus = recipe.Nucleus,
+        Gamma = recipe.GyromagneticRatioRad,
         Mode = "reference",
         Reference = new ProbeReference
         {

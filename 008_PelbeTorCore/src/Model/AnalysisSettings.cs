@@ -82,9 +82,9 @@ public sealed class AnalysisSettings
     public double LowRankPenalty { get; set; }
     public InversionSupportPolicy? SupportPolicy { get; set; }
     public AdaptiveDiffusionSupportOptions? AutomaticSupport { get; set; }
-    public int MaximumGaussianComponents { get; set; } = 3;
+    public int MaximumGaussianComponents { get; set; } = GaussianComponentPolicy.DefaultMaximum;
     public bool ComponentsEnabled { get; set; }
-    public string? ComponentSeparationProtocol { get; set; }
+    public string? ComponentSeparationProtocol { get; set; } = NativeComponents.CurrentProtocol;
     public string PeakExtractionMode { get; set; } = "";
     public int PeakHalfWindowPoints { get; set; } = 7;
     public double PeakSearchRadiusPpm { get; set; } = .1;

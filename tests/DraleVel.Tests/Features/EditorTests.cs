@@ -1,3 +1,4 @@
+using DraleVel.Models;
 using DraleVel.Services;
 using DraleVel.ViewModels;
 
@@ -5,19 +6,124 @@ namespace DraleVel.Tests.Features;
 
 /// <summary>
 /// Each built-in editor opened from the landing page of a new project: one field edited, saved, and read back from the
-/// project's ROM on disk.
+/// project's ROM (or data file) on disk.
 /// </summary>
 public class EditorTests
 {
-    [Fact]
-    public void Armor() => Ui.Run(() =>
+    /// <summary>Opens the editor, edits it, saves it, and hands the reloaded project to the check.</summary>
+    private static void EditAndSave<T>(string editor, Action<T> edit, Action<byte[], DraleVel.Types.ProjectData> check,
+        Action<Flow>? prepare = null)
+        where T : CommitCancelPageViewModelBase => Ui.Run(() =>
     {
         using var flow = new Flow();
         flow.OpenLanding();
-        var page = flow.OpenEditor<ArmorEditorViewModel>("armor");
-        page.Armors[2].AbsorbText = "17";
+        prepare?.Invoke(flow);
+        var page = flow.OpenEditor<T>(editor);
+        edit(page);
         flow.Save(page);
         var (project, data) = flow.Reload();
-        Assert.Equal(17, ArmorRomReader.ReadAll(project.Rom!, data)[2].Absorb);
+        check(project.Rom!, data);
     });
+
+    [Fact]
+    public void Classes() => EditAndSave<ClassesEditorViewModel>("classes",
+        page => page.Classes[1].StartingHpText = "42",
+        (rom, data) => Assert.Equal(42, ClassRomReader.ReadAll(rom, data, RomText.GetClassNames(rom, data))[1].StartingHp));
+
+    [Fact]
+    public void Armor() => EditAndSave<ArmorEditorViewModel>("armor",
+        page => page.Armors[2].AbsorbText = "17",
+        (rom, data) => Assert.Equal(17, ArmorRomReader.ReadAll(rom, data)[2].Absorb));
+
+    [Fact]
+    public void Weapons() => EditAndSave<WeaponsEditorViewModel>("weapons",
+        page => page.Weapons[3].DamageText = "33",
+        (rom, data) => Assert.Equal(33, WeaponRomReader.ReadAll(rom, data)[3].Damage));
+
+    [Fact]
+    public void Magic() => EditAndSave<MagicEditorViewModel>("magic",
+        page => page.Magic[4].PriceText = "1234",
+        (rom, data) => Assert.Equal(1234, MagicRomReader.ReadAll(rom, data)[4].Price));
+
+    [Fact]
+    public void Attacks() => EditAndSave<AttacksEditorViewModel>("attacks",
+        page => page.Attacks[5].DamageText = "60",
+        (rom, data) => Assert.Equal(60, AttackRomReader.ReadAll(rom, data)[5].Damage));
+
+    [Fact]
+    public void Shops() => EditAndSave<ShopsEditorViewModel>("shops",
+        page =>
+        {
+            page.RenameShopLabelCommand.Execute(null);
+            page.RenamePrompt.Text = "Bakery";
+            page.RenamePrompt.CommitCommand.Execute(null);
+        },
+        (_, data) => Assert.Equal("Bakery", data.Labels.Shop[0]));
+
+    [Fact]
+    public void Battles() => EditAndSave<BattlesEditorViewModel>("battles",
+        page => page.Battles[6].SurpriseRateText = "9",
+        (rom, data) => Assert.Equal(9, BattleRomReader.ReadAll(rom, data)[6].SurpriseRate));
+
+    [Fact]
+    public void Enemies() => EditAndSave<EnemiesEditorViewModel>("enemies",
+        page => page.Enemies[7].HpText = "999",
+        (rom, data) => Assert.Equal(999, EnemyRomReader.ReadAll(rom, data)[7].Hp));
+
+    [Fact]
+    public void Text() => EditAndSave<InGameTextEditorViewModel>("text",
+        page =>
+        {
+            page.SelectedContextIndex = page.ContextNames.IndexOf("Items");
+            page.SelectedTextIndex = 0;
+            page.EditText = "ROPE";
+            page.UpdateEditCommand.Execute(null);
+        },
+        (rom, data) => Assert.Equal("ROPE", RomText.GetItemNames(rom, data)[0]));
+
+    [Fact]
+    public void SpriteDialogue() => EditAndSave<SpriteDialogueEditorViewModel>("spritedialogue",
+        page =>
+        {
+            page.SelectedSprite = page.Sprites[1];
+            page.SelectedRoutineIndex = 0;
+        },
+        (rom, data) => Assert.Equal(0x9234, SpriteDialogueRom.GetHandlerAddr(rom, data, 1)),
+        // The project's dialogue file describes one talk routine to assign.
+        flow => File.AppendAllText(flow.Shell.CurrentSession!.Project.DialoguePath, "\n[TalkHello]\ndesc=Says hello\nbankaddr=0x9234\n"));
+
+    [Fact]
+    public void StartingItems() => EditAndSave<StartingItemsEditorViewModel>("startingitems",
+        page => page.HasCanoe = true,
+        (rom, data) => Assert.Equal(1, rom[data.RomValues.GetOffset("HasCanoeOffset")]));
+
+    [Fact]
+    public void PartySetup() => EditAndSave<PartySetupEditorViewModel>("partysetup",
+        page => page.SelectedClass2Index = 3,
+        (rom, data) => Assert.Equal(3, rom[data.RomValues.GetOffset("PtyGenOffset") + 16]));
+
+    [Fact]
+    public void Graphics() => EditAndSave<GraphicsEditorViewModel>("graphics",
+        page => page.RegionSet!.ActiveEditor!.PaintPixel(0, erase: false),
+        (rom, data) => Assert.Contains(GraphicRegionReader.ReadBitmap(rom, data, DefaultGraphicRegions.CreateDefaults()[0]), b => b != 0));
+
+    [Fact]
+    public void WorldMap() => EditAndSave<WorldMapEditorViewModel>("worldmap",
+        page =>
+        {
+            page.TilePickerSelection.SelectTile(5);
+            page.BeginPaint(3, 4);
+            page.EndPaint();
+        },
+        (rom, data) => Assert.Equal(5, OverworldMapReader.Decompress(rom, data)[4][3]));
+
+    [Fact]
+    public void LocalMaps() => EditAndSave<LocalMapsEditorViewModel>("localmaps",
+        page =>
+        {
+            page.TilePickerSelection.SelectTile(5);
+            page.BeginPaint(3, 4);
+            page.EndPaint();
+        },
+        (rom, data) => Assert.Equal(5, LocalMapReader.Decompress(rom, data, 0)[4][3]));
 }

@@ -1,3 +1,4 @@
+using DraleVel.Models;
 using DraleVel.Services;
 using DraleVel.Tests.Core;
 using DraleVel.ViewModels;
@@ -24,7 +25,7 @@ internal sealed class Flow : IDisposable
     /// <summary>Welcome, then New Project with the given name and prototype; returns the page after Create.</summary>
     public NewProjectViewModel StartNewProject()
     {
-        File.WriteAllBytes(RomPath, TestGame.MakeRom(TestGame.NewData()));
+        File.WriteAllBytes(RomPath, MakeRom());
         Shell.NavigateToWelcome();
         var welcome = Assert.IsType<WelcomeViewModel>(Shell.CurrentPage);
         welcome.NewProjectCommand.Execute(null);
@@ -66,6 +67,25 @@ internal sealed class Flow : IDisposable
         page.CommitCommand.Execute(null);
         NoError();
         Assert.IsType<LandingViewModel>(Shell.CurrentPage);
+    }
+
+    /// <summary>
+    /// The test game, plus what the map and class editors read: every overworld row an empty run (its 0xFF end), and
+    /// every class's level-up pointer at the first level-up group.
+    /// </summary>
+    public static byte[] MakeRom()
+    {
+        var data = TestGame.NewData();
+        var rom = TestGame.MakeRom(data);
+        int table = data.RomValues.GetOffset("OverworldMapOffset"), add = data.RomValues.GetOffset("OverworldMapPtrAdd");
+        int rows = table + 256 * 2;
+        rom[rows] = 0xFF;
+        for (int row = 0; row < 256; row++)
+            RomBinary.SetLittleEndianWord(rom, table + row * 2, rows - add);
+        int classMap = data.RomValues.GetOffset("LevelUpClassMapOffset");
+        for (int cls = 0; cls < data.RomValues.GetCount("ClassCount"); cls++)
+            RomBinary.SetLittleEndianWord(rom, classMap + cls * 2, data.RomValues.GetOffset("LevelUpBankAddress"));
+        return rom;
     }
 
     public void NoError() => Assert.False(Shell.ErrorPrompt.IsVisible, Shell.ErrorPrompt.Message);

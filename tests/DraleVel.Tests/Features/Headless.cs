@@ -29,6 +29,10 @@ internal static class Ui
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.Combine(Home, "Documents"));
         Directory.CreateDirectory(Path.Combine(Home, "Documents"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(Home, recursive: true); } catch (IOException) { }
+        };
     }
 
     public static void Run(Action body)

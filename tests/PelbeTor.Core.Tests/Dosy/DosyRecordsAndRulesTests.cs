@@ -1,0 +1,122 @@
+using System.Text.Json;
+using PelbeTor.Core;
+using PelbeTor.Core.Analysis;
+
+namespace PelbeTor.Core.Tests.Dosy;
+
+/// <summary>Rules and error paths the DOSY engines, reviews and records rest on.</summary>
+public class DosyRecordsAndRulesTests
+{
+    [Fact]
+    public void TrainMf_validation_rows_follow_the_deterministic_partition()
+    {
+        double[] b = Enumerable.Range(0, 16).Select(i => (15 - i) * 1e8).ToArray(); // descending acquisition order
+        // A fixed rank holds nothing out.
+        Assert.DoesNotContain(true, TrainMfV22Solver.CreateValidationRows(b, 2, null));
+        // Automatic selection holds out every fourth row in ascending b from the third, never the
+        // lowest or highest b.
+        var reserved = TrainMfV22Solver.CreateValidationRows(b, null, null);
+        var heldB = Enumerable.Range(0, 16).Where(i => reserved[i]).Select(i => b[i]).OrderBy(v => v).ToArray();
+        Assert.Equal(new[] { 2e8, 6e8, 10e8, 14e8 }, heldB);
+        // Explicit rows must leave at least three training rows.
+        Assert.Throws<ArgumentException>(() => TrainMfV22Solver.CreateValidationRows([0, 1e8, 2e8, 3e8], null, [0, 1]));
+        Assert.Equal(new[] { false, true, false, false }, TrainMfV22Solver.CreateValidationRows([0, 1e8, 2e8, 3e8], null, [1]));
+    }
+
+    [Fact]
+    public void Signal_moments_use_the_threshold_and_stay_undefined_without_mass()
+    {
+        var m = SignalDistributionMoments.Calculate([1, 4, 9], [1, 1, .001]);
+        Assert.Equal(1, m.Peak);
+        Assert.Equal(2.5, m.Mean, 12);          // the 0.1 % bin is under the 1 % default threshold
+        Assert.Equal(1.6, m.HarmonicMean, 12);
+        var full = SignalDistributionMoments.Calculate([1, 4, 9], [1, 1, .001], 0);
+        Assert.True(full.Mean > 2.5);
+        Assert.True(double.IsNaN(SignalDistributionMoments.Calculate([1, 2], [0, 0]).Mean));
+    }
+
+    [Fact]
+    public void Mass_catalogue_profiles_come_from_the_calibration_lines_and_refuse_a_missing_curve()
+    {
+        var catalog = MolecularMassCatalog.BuiltIn;
+        var ps = catalog.Profile(MolecularMassMethod.HighDilution, MolecularMassCurve.Polystyrene);
+        Assert.Equal(MolecularCalibration.Coefficients("ps"), (ps.Log10Slope, ps.Log10Intercept));
+        Assert.Single(catalog.SourcesFor(ps));
+        Assert.Equal(64, catalog.CatalogSha256.Length);
+        Assert.Throws<ArgumentException>(() => catalog.Profile(MolecularMassMethod.HighDilution, MolecularMassCurve.Unspecified));
+    }
+
+    private sealed record State(string Name, int Value);
+
+    [Fact]
+    public async Task Recovery_finds_interrupted_sessions_and_falls_back_past_a_damaged_snapshot()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "pelbetor-recovery-" + Guid.NewGuid().ToString("N"));
+        var options = new JsonSerializerOptions();
+        try
+        {
+            string folder;
+            using (var journal = new RecoveryJournal<State>(root, "resin", options))
+            {
+                await journal.CaptureAsync(new State("a", 1), "first");
+                await journal.CaptureAsync(new State("b", 2), "second");
+                folder = journal.Folder;
+                // A live session holds its lock and is not offered.
+                Assert.Empty(RecoveryJournal<State>.FindInterrupted(root, "resin", options));
+            }
+            var found = Assert.Single(RecoveryJournal<State>.FindInterrupted(root, "resin", options));
+            Assert.Equal(new State("b", 2), found.State);
+            Assert.False(found.UsedFallback);
+            // A damaged current snapshot is not trusted: the previous committed revision is offered.
+            File.WriteAllText(Path.Combine(folder, found.Entry.Id + ".json"), "{}");
+            var fallback = Assert.Single(RecoveryJournal<State>.FindInterrupted(root, "resin", options));
+            Assert.Equal(new State("a", 1), fallback.State);
+            Assert.True(fallback.UsedFallback);
+            // Acknowledged sessions are closed: no longer interrupted, still recent.
+            await RecoveryJournal<State>.AcknowledgeAsync(fallback, "resin", options);
+            Assert.Empty(RecoveryJournal<State>.FindInterrupted(root, "resin", options));
+            Assert.Single(RecoveryJournal<State>.FindRecent(root, "resin", options));
+        }
+        finally { try { Directory.Delete(root, true); } catch (IOException) { } }
+    }
+
+    [Fact]
+    public async Task Run_content_hash_requires_the_unchanged_input_manifest()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "pelbetor-run-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        try
+        {
+            var manifest = new DatasetManifest { RawDataRoot = folder };
+            string hash = await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(folder, "input_manifest.json"), manifest);
+            var run = new RunRecord { OutputDirectory = folder, InputManifestSha256 = hash };
+            Assert.True(ScientificReviewProvenance.TryRunContentHash(run, out var content));
+            Assert.Equal(TraceabilityService.ContentFingerprint(manifest), content);
+            File.AppendAllText(Path.Combine(folder, "input_manifest.json"), " ");
+            Assert.False(ScientificReviewProvenance.TryRunContentHash(run, out _));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public void Research_rules_pick_the_warning_card_before_the_page_card()
+    {
+        var convection = new ScientificHelpContext { HasSpectrum = true, CurrentPageIndex = 3, ConvectionDetectionStates = ["suspected"] };
+        Assert.Equal("K040", ResearchKnowledgeRules.ContextualCard(convection, [], "en")?.Id);
+        var quiet = new ScientificHelpContext { HasSpectrum = true, CurrentPageIndex = 3 };
+        Assert.Equal("K030", ResearchKnowledgeRules.ContextualCard(quiet, [], "es")?.Id);
+    }
+
+    [Fact]
+    public void Embedded_data_is_read_by_its_readers()
+    {
+        Assert.Equal(InversionSettings.GridMethods.OrderBy(m => m), InversionSettings.Catalogue.Select(m => m.Id).OrderBy(m => m));
+        Assert.All(InversionSettings.GridMethods, m => Assert.Equal(m, InversionGuidance.Get(m).Id));
+        var viscosity = SolventViscosity.Estimate("CDCl3", 298.15);
+        Assert.True(viscosity.DeuteratedAnalogue);
+        Assert.InRange(viscosity.MilliPascalSeconds!.Value, .5, .58);
+        Assert.Null(SolventViscosity.Estimate("CDCl3", 400).MilliPascalSeconds); // outside the curve: not extrapolated
+        Assert.Null(StructuralRegions.LoadError);
+        Assert.True(ResearchKnowledge.Corpus.Available);
+    }
+}
