@@ -327,7 +327,7 @@ public partial class MainWindow : Window
         AutomationProperties.SetHelpText(AccessStatusButton, AccessStatusButton.ToolTip?.ToString());
     }
 
-    private void UpdateThemeButton() => ThemeButton.Content = ThemeManager.CurrentTheme == ThemeKind.Light
+    private void UpdateThemeButton() => ThemeButton.Content = ThemeManager.CurrentTheme == AppTheme.Light
         ? "☀  Modo claro" : "☾  Modo oscuro";
 
     private string? ChooseMolecularZones(MolecularZoneAnalysis analysis)

@@ -6,7 +6,7 @@ using PelbeTor.Core.Analysis;
 using PelbeTor.Core.IO;
 using PelbeTor.Core.Storage;
 using PelbeTor.Desktop.Infrastructure;
-using UiText = PelbeTor.DesktopUi.UiText;
+using UiText = PelbeTor.Core.UiText;
 
 namespace PelbeTor.Desktop;
 

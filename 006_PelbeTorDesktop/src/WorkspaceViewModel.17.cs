@@ -8,10 +8,8 @@ using System.Windows;
 using Microsoft.Win32;
 using PelbeTor.Core;
 using PelbeTor.Core.Analysis;
-using PelbeTor.Core.Imaging;
 using PelbeTor.Core.IO;
 using PelbeTor.Core.Storage;
-using PelbeTor.Core.Verification;
 using PelbeTor.Desktop.Infrastructure;
 
 namespace PelbeTor.Desktop;

@@ -41,6 +41,9 @@ public sealed class ResonanceCalculation
     public string MolecularMassSettingsSignature { get; set; } = "";
 }
 
+// Compiler-generated closure classes (decompiled lambdas of WorkspaceViewModel), kept out of the build:
+// the real methods they came from are the members of the other pieces. LEGACY_CLOSURE_CLASSES is never defined.
+#if LEGACY_CLOSURE_CLASSES
 public sealed partial class WorkspaceViewModel : ObservableObject
 {
     private sealed partial class ec
@@ -386,6 +389,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject
         public IReadOnlyList<OverlapObservation> observations;
     }
 }
+#endif
 public sealed class AcquisitionHeaderHeightConverter : System.Windows.Data.IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)

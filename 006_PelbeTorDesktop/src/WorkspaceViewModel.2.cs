@@ -7,13 +7,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Data;
 using PelbeTor.Core;
-using PelbeTor.Conversion;
 using PelbeTor.Desktop.Controls;
 using PelbeTor.Desktop.Infrastructure;
-using PelbeTor.Hadamard;
-using PelbeTor.Focus;
 using PelbeTor.Core.Analysis;
-using PelbeTor.Core.Validation;
 using PelbeTor.Core.Storage;
 
 namespace PelbeTor.Desktop;

@@ -6,7 +6,6 @@ using Microsoft.Win32;
 using Microsoft.Data.Sqlite;
 using PelbeTor.Core;
 using PelbeTor.Core.IO;
-using PelbeTor.Core.Reporting;
 using PelbeTor.Core.Storage;
 using PelbeTor.Desktop.Controls;
 using PelbeTor.Desktop.Infrastructure;

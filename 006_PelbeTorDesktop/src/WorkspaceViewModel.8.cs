@@ -15,8 +15,6 @@ using PelbeTor.Core.IO;
 using PelbeTor.Desktop.Controls;
 using PelbeTor.Desktop.Infrastructure;
 using PelbeTor.Desktop.Interchange;
-using PelbeTor.Desktop.Reporting;
-using PelbeTor.Desktop.SpectrumViewing;
 using Microsoft.Win32;
 
 namespace PelbeTor.Desktop;

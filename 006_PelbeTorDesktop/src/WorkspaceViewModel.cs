@@ -1,8 +1,6 @@
 using PelbeTor.Core;
 using PelbeTor.Core.Analysis;
 using PelbeTor.Core.IO;
-using PelbeTor.Core.Reports;
-using PelbeTor.Core.Reports.Graphics;
 using PelbeTor.Desktop.Infrastructure;
 using Microsoft.Win32;
 using System.Text.Json;

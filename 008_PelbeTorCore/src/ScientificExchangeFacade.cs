@@ -296,4 +296,99 @@ public static class ScientificExchange
         { OriginalAttenuationMatched = true };
         return new ScientificProcessedExtractionResult(signal, evidence);
     }
+
+    /// <summary>
+    /// A draft extraction recipe over the retained processed originals (Bruker 1r with its procs,
+    /// or Spinsolve processed spectra), in retained order. Order, region and evidence stay to be
+    /// reviewed: AcquisitionOrderReviewed is false and the evidence fields are empty.
+    /// </summary>
+    public static ScientificProcessedExtractionRecipe ProcessedExtractionTemplate(ScientificExchangePackage package)
+    {
+        package.Validate();
+        var retained = package.Manifest.Originals.Where(o => o.Role == "retained-original").ToArray();
+        var sources = new List<ScientificProcessedSource>();
+        foreach (var spectrum in retained)
+        {
+            var name = Path.GetFileName(spectrum.LogicalPath);
+            var folder = Path.GetDirectoryName(spectrum.LogicalPath.Replace('\\', '/'))?.Replace('\\', '/') ?? "";
+            if (name == "1r")
+            {
+                var procs = retained.FirstOrDefault(o => o.LogicalPath.Replace('\\', '/') == folder + "/procs");
+                var parts = folder.Split('/');
+                int experiment = parts.Length >= 3 && int.TryParse(parts[^3], out var e) ? e : 1;
+                if (procs is not null) sources.Add(new(parts.Length >= 3 ? parts[^3] : folder, "bruker-1r", spectrum.Id, procs.Id, experiment));
+            }
+            else if (name.StartsWith("spectrum", StringComparison.Ordinal) && (name.EndsWith(".1d", StringComparison.Ordinal) || name.EndsWith(".csv", StringComparison.Ordinal)))
+                sources.Add(new(folder.Length == 0 ? name : folder, name.EndsWith(".1d", StringComparison.Ordinal) ? "spinsolve-1d" : "spinsolve-csv", spectrum.Id));
+        }
+        var region = package.ReadSignal().SpectralRegion;
+        return new ScientificProcessedExtractionRecipe
+        {
+            Sources = sources.ToArray(),
+            MinimumPpm = region is { Ppm.Length: > 0 } ? region.Ppm.Min() : 0,
+            MaximumPpm = region is { Ppm.Length: > 0 } ? region.Ppm.Max() : 0
+        };
+    }
+
+    /// <summary>
+    /// Seals a reviewed extraction recipe into a new version-2 revision, but only after the
+    /// retained originals have been shown to reproduce the preserved attenuation.
+    /// </summary>
+    public static ScientificExchangePackage BindProcessedOriginals(ScientificExchangePackage package, ScientificProcessedExtractionRecipe recipe, CancellationToken ct)
+    {
+        package.Validate(ct);
+        Require(recipe is not null && recipe.AcquisitionOrderReviewed && !string.IsNullOrWhiteSpace(recipe.OrderEvidence)
+            && !string.IsNullOrWhiteSpace(recipe.ExtractionEvidence) && !string.IsNullOrWhiteSpace(recipe.EncodingEvidence)
+            && !string.IsNullOrWhiteSpace(recipe.ScaleEvidence), "Review acquisition order and document order, extraction, encoding and scale evidence before sealing.");
+        var source = package.Snapshot();
+        var bound = source with
+        {
+            Manifest = source.Manifest with
+            {
+                Schema = ScientificExchangeManifest.ProcessedSchema, ReplayLevel = "processed-original-extraction-v2",
+                Id = Guid.NewGuid().ToString("N"), CreatedUtc = DateTimeOffset.UtcNow,
+                Parent = new(package.Manifest.Id, package.Manifest.Fingerprint, "processed-extraction-bound"),
+                ProcessedExtraction = recipe!.Snapshot()
+            }
+        };
+        ExtractProcessedOriginals(bound, ct);
+        return bound;
+    }
+
+    /// <summary>Reads the processed Bruker originals (acqus, pulse program, procs and 1r) of the given experiments.</summary>
+    public static ScientificExchangeOriginalCapture CaptureBrukerOriginals(string folder, int[] experiments, int process, CancellationToken ct)
+    {
+        Require(experiments is { Length: >= 1 } && process > 0, "Document Bruker experiments and a positive processing number.");
+        var files = new Dictionary<string, byte[]>(StringComparer.Ordinal);
+        var diagnostics = new List<ScientificExchangeDiagnostic>();
+        string nucleus = "", solvent = "", sequence = ""; var temperatures = new List<double>();
+        foreach (var experiment in experiments)
+        {
+            ct.ThrowIfCancellationRequested();
+            var e = experiment.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var pdata = e + "/pdata/" + process.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            foreach (var relative in new[] { e + "/acqus", pdata + "/procs", pdata + "/1r" }) files[relative] = ReadRetainedOriginal(folder, relative, ct);
+            if (File.Exists(Path.Combine(folder, e, "pulseprogram"))) files[e + "/pulseprogram"] = ReadRetainedOriginal(folder, e + "/pulseprogram", ct);
+            else diagnostics.Add(new("pulse-program-not-retained", "warning", "Experiment " + e + " has no pulseprogram file; the acquisition sequence is only named in acqus."));
+            var acqus = BrukerJcampReader.Parse(System.Text.Encoding.Latin1.GetString(files[e + "/acqus"]));
+            nucleus = acqus.GetString("NUC1", nucleus).Trim('<', '>'); solvent = acqus.GetString("SOLVENT", solvent).Trim('<', '>'); sequence = acqus.GetString("PULPROG", sequence).Trim('<', '>');
+            if (acqus.GetDouble("TE") is double t && double.IsFinite(t)) temperatures.Add(t);
+        }
+        ExchangeTextField Known(string value) => value.Length > 0 ? new(value, "acquisition-file", "acqus") : new(null, "unknown");
+        var metadata = new ScientificExchangeMetadata
+        {
+            Nucleus = Known(nucleus), Solvent = Known(solvent), Sequence = Known(sequence), Format = new("bruker-processed-1r", "reader", "procs/1r"),
+            Temperature = temperatures.Count > 0 ? new(temperatures.Average(), "K", "acquisition-file", "acqus TE, mean of the experiments") : new(null, "K")
+        };
+        return new(files, metadata, diagnostics.ToArray(), ScientificProcessedExtractionRecipe.CurrentProtocol);
+    }
+
+    /// <summary>Reads the processed Spinsolve spectrum and its parameter files through the shared Spinsolve reader.</summary>
+    public static ScientificExchangeOriginalCapture CaptureSpinsolveOriginals(string folder, CancellationToken ct)
+    {
+        var trace = new SpinsolveSpectrumService().LoadProcessed(folder, null, ct);
+        var metadata = new ScientificExchangeMetadata { Format = new(trace.Format, "reader", SpinsolveSpectrumService.ReaderProtocol) };
+        return new(new Dictionary<string, byte[]>(trace.OriginalFiles, StringComparer.Ordinal), metadata,
+            trace.Diagnostics.Select(d => new ScientificExchangeDiagnostic("spinsolve-reader", "warning", d)).ToArray(), ScientificProcessedExtractionRecipe.CurrentProtocol);
+    }
 }

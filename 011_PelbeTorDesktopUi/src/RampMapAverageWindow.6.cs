@@ -59,7 +59,7 @@ public sealed partial class RampMapAverageWindow : Window
             bool frame = FitViewToSignal;
             double threshold = VisualThreshold;
             var prepared = await Task.Run(() => RampMapAveragePlot.Prepare(
-                result.Average, "model", ct, frame, threshold: threshold), ct);
+                result.Average, "model", ct, frame, visualThreshold: threshold), ct);
             // This check comes after both awaits, so a cancel that lands after Prepare finishes
             // still discards the result before any state is changed.
             ct.ThrowIfCancellationRequested();
@@ -138,7 +138,7 @@ public sealed partial class RampMapAverageWindow : Window
             // which switch to "model"; the support review leaves the projection as it is.
             string currentRepresentation = representation;
             var prepared = await Task.Run(() => RampMapAveragePlot.Prepare(
-                result.Average, currentRepresentation, ct, frame, threshold: threshold), ct);
+                result.Average, currentRepresentation, ct, frame, visualThreshold: threshold), ct);
             ct.ThrowIfCancellationRequested();
             if (closing || epoch != generation)
             {
@@ -231,7 +231,7 @@ public sealed partial class RampMapAverageWindow : Window
             bool frame = FitViewToSignal;
             double threshold = VisualThreshold;
             var prepared = await Task.Run(() => RampMapAveragePlot.Prepare(
-                child, "model", ct, frame, threshold: threshold), ct);
+                child, "model", ct, frame, visualThreshold: threshold), ct);
             ct.ThrowIfCancellationRequested();
             if (closing || epoch != generation)
             {

@@ -11,7 +11,7 @@ public sealed partial class RampMapAverageWindow : Window
         protected override void OnRender(DrawingContext dc)
         {
             base.OnRender(dc);
-            CultureInfo cf = CultureInfo.GetCultureInfo(dgp ? "es-ES" : "en-GB");
+            CultureInfo cf = CultureInfo.GetCultureInfo(es ? "es-ES" : "en-GB");
             double dip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
             Brush ink = Res("InkBrush", Brushes.DarkSlateGray);
             Brush line = Res("LineBrush", Brushes.LightGray);
@@ -21,7 +21,7 @@ public sealed partial class RampMapAverageWindow : Window
             if (ActualWidth < 225 || ActualHeight < 125) return;
             // Keeps only finite points with a positive abscissa, since the axis takes Log10 of it;
             // sorting by abscissa lets points[0] and points[^1] act as the axis ends.
-            var points = dgm.Zip(dgn, (q, v) => (q, v)).Where(x => double.IsFinite(x.q) && x.q > 0 && double.IsFinite(x.v))
+            var points = axis.Zip(signal, (q, v) => (q, v)).Where(x => double.IsFinite(x.q) && x.q > 0 && double.IsFinite(x.v))
                 .OrderBy(x => x.q).ToArray();
             double peak = points.Select(x => x.v).DefaultIfEmpty().Max();
             double lo, hi;
@@ -29,18 +29,18 @@ public sealed partial class RampMapAverageWindow : Window
             // be zero and X or Y would divide by it.
             if (points.Length < 2 || peak <= 0 || points[^1].q <= points[0].q)
             {
-                Text(dgp ? "Sin señal original disponible" : "No original signal available", 8, 8, 13, false);
+                Text(es ? "Sin señal original disponible" : "No original signal available", 8, 8, 13, false);
                 return;
             }
             lo = Math.Log10(points[0].q); hi = Math.Log10(points[^1].q);
             // Mass labels switch to kDa once the largest mass reaches 10^3, the log10 of 1000.
-            bool kda = dgo && hi >= 3;
+            bool kda = mass && hi >= 3;
             // Plot area starts at 51 px left and 30 px top; the minimum sizes keep it drawable
             // even though the early return already requires 225 by 125.
             Rect rect = new(51, 30, Math.Max(40, ActualWidth - 89), Math.Max(34, ActualHeight - 94));
             var pen = new Pen(line, 1);
             var curvePen = new Pen(accent, 2.3) { LineJoin = PenLineJoin.Round };
-            Text(dgp ? "Intensidad original (% del máximo)" : "Original intensity (% of peak)", 5, 1, 13, false);
+            Text(es ? "Intensidad original (% del máximo)" : "Original intensity (% of peak)", 5, 1, 13, false);
             for (int i = 0; i <= 4; i++)
             {
                 // Gridlines sit at 0, 25, 50, 75 and 100 percent of the peak value, matching the
@@ -77,9 +77,9 @@ public sealed partial class RampMapAverageWindow : Window
             var borderPen = new Pen(ink, 1.4);
             foreach (var p in new[] { points[0], points[^1] }) dc.DrawRectangle(panel, borderPen,
                 new Rect(X(p.q) - 3.5, Y(p.v) - 3.5, 7, 7));
-            Text((dgo ? dgp ? "Masa aparente" : "Apparent mass" : "D (10⁻⁹ m²/s, log)") + (kda ? " (kDa, log)" : dgo ? " (Da, log)" : ""),
+            Text((mass ? es ? "Masa aparente" : "Apparent mass" : "D (10⁻⁹ m²/s, log)") + (kda ? " (kDa, log)" : mass ? " (Da, log)" : ""),
                 rect.Left + rect.Width / 2, rect.Bottom + 24, 14, true);
-            Text(dgp ? "□ Primer y último punto calculados" : "□ First and last calculated points",
+            Text(es ? "□ Primer y último punto calculados" : "□ First and last calculated points",
                 rect.Left + rect.Width / 2, rect.Bottom + 44, 12, true);
 
             Brush Res(string k, Brush d) => TryFindResource(k) as Brush ?? d;

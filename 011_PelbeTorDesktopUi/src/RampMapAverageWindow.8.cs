@@ -253,7 +253,7 @@ public sealed partial class RampMapAverageWindow : Window
                 {
                     throw new ArgumentException(L("Número de nodos no válido.", "Invalid node count."));
                 }
-                window.SetManualDiffusionSupport(ParseDiffusionBound(window.manualDMin.Text), ParseDiffusionBound(window.manualDMax.Text), bins);
+                window.SetManualDiffusionSupport(DoubleText(window.manualDMin.Text), DoubleText(window.manualDMax.Text), bins);
             }
             catch (Exception ex) { window.status.Text = ex.Message; }
         }

@@ -512,7 +512,7 @@ public sealed partial class RampMapAverageWindow : Window
             min.IsEnabled = max.IsEnabled = manual;
             if (!manual)
             {
-                var next = selected == (int)AcquiredYMode.Full ? acquired.Bounds : acquired.AutomaticOutsideWater;
+                var next = selected == (int)AcquiredYMode.Full ? acquired.Bounds : Plot.AcquiredAxisBounds(AcquiredYMode.Auto);
                 min.Text = next.Low.ToString("0.###", UiText.Culture);
                 max.Text = next.High.ToString("0.###", UiText.Culture);
             }
@@ -536,7 +536,7 @@ public sealed partial class RampMapAverageWindow : Window
             string modeText = mode == AcquiredYMode.Manual ? L("Manual", "Manual")
                 : mode == AcquiredYMode.Full ? L("Completa", "Full") : L("Exterior al agua", "Outside water");
             // With no finite values there is no meaningful unit, so "N/D" is shown.
-            status.Text = string.Format(L("Escala Y aplicada a todos los espectros adquiridos: {0}. Unidad {1}; no se promedian ni se alteran las intensidades.", "Y scale applied to all acquired spectra: {0}. Unit {1}; intensities are not averaged or altered."), modeText, acquired.FiniteValueCount == 0 ? "N/D" : Plot.DisplayedSpectrumUnit);
+            status.Text = string.Format(L("Escala Y aplicada a todos los espectros adquiridos: {0}. Unidad {1}; no se promedian ni se alteran las intensidades.", "Y scale applied to all acquired spectra: {0}. Unit {1}; intensities are not averaged or altered."), modeText, Plot.AcquiredFiniteValueCount() == 0 ? "N/D" : Plot.DisplayedSpectrumUnit);
             RefreshSpectrumChoices();
             dialog.Close();
         };

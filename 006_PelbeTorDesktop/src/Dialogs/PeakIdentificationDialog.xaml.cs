@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Globalization;
 using System.Diagnostics;
+using PelbeTor.Core;
 using PelbeTor.Core.Storage;
 
 namespace PelbeTor.Desktop.Dialogs;

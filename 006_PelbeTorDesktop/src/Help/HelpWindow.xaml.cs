@@ -14,7 +14,6 @@ using System.Windows.Media;
 
 namespace PelbeTor.Desktop.Help;
 
-public enum HelpMode { Guide, Faq }
 
 public partial class HelpWindow : Window
 {

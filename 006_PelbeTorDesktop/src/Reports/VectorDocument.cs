@@ -23,7 +23,6 @@ internal readonly record struct ReportColor(double R, double G, double B)
 
 internal readonly record struct ReportPoint(double X, double Y);
 
-internal abstract record VectorCommand;
 
 internal sealed record VectorText(
     string Text,

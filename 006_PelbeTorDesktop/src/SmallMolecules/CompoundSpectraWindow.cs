@@ -5,13 +5,13 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using PelbeTor.Core;
-using PelbeTor.Desktop.Controls;
 using PelbeTor.DesktopUi;
 using Microsoft.Win32;
 
-namespace PelbeTor.Desktop.SmallMolecules;
+// Built in PelbeTor.DesktopUi (namespace of the small-molecule library), where 010's and 006's structure windows open it.
+namespace PelbeTor.DesktopUi;
 
-internal sealed class CompoundSpectraWindow : Window
+public sealed class CompoundSpectraWindow : Window
 {
     private readonly CompoundSpectrumLibrary library;
     private readonly DiffusionCompound compound;
@@ -48,14 +48,12 @@ internal sealed class CompoundSpectraWindow : Window
         IsEnabled = false,
     };
     /// <summary>
-    /// ReverseX draws ppm decreasing from left to right, the usual orientation for NMR spectra.
+    /// The "ppm" mode draws ppm decreasing from left to right, the usual orientation for NMR spectra.
     /// </summary>
-    private readonly ScientificPlot plot = new()
+    private readonly ProjectionComponentCurve plot = new()
     {
         Name = "SpectrumTrace",
         Height = 210,
-        XLabel = "δ / ppm",
-        ReverseX = true,
     };
     private readonly DataGrid points = new()
     {
@@ -174,7 +172,7 @@ internal sealed class CompoundSpectraWindow : Window
         recordLoaded = false;
         export.IsEnabled = false;
         plot.Visibility = Visibility.Collapsed;
-        plot.Series = null;
+        plot.Clear();
         points.ItemsSource = null;
         points.Columns.Clear();
         conditions.Text = "";
@@ -217,10 +215,10 @@ internal sealed class CompoundSpectraWindow : Window
             {
                 var trace = library.Trace(record);
                 var intensity = T("Intensidad", "Intensity");
-                plot.YLabel = intensity;
-                // The series name is the localized kind label, and the axis uses the same
+                // The series name is the localized kind label, and the heading is the same
                 // intensity heading as the table column.
-                plot.Series = [new PlotSeries { Name = TypeName(record.Kind), X = trace.Ppm, Y = trace.Intensity }];
+                plot.Set(trace.Ppm, [new ProjectionComponentCurve.Series(TypeName(record.Kind), trace.Intensity, Colors.SteelBlue)],
+                    "ppm", intensity, signed: true);
                 plot.Visibility = Visibility.Visible;
                 Column("δ / ppm", nameof(CompoundSpectrumTrace.Ppm));
                 Column(intensity, nameof(CompoundSpectrumTrace.Intensity));

@@ -88,6 +88,21 @@ WHERE c.smiles=$key COLLATE BINARY ORDER BY l.id
         return result;
     }
 
+    public IReadOnlyList<SpectrumSourceLink> SourceLinks(string smiles)
+    {
+        using var connection = Open(); using var command = connection.CreateCommand();
+        command.CommandText = """
+SELECT l.source_name,l.source_id,l.source_url,l.license
+FROM source_links l JOIN compounds c ON c.id=l.compound_id
+WHERE c.smiles=$key COLLATE BINARY ORDER BY l.id
+""";
+        command.Parameters.AddWithValue("$key",smiles);
+        using var reader=command.ExecuteReader();
+        var result=new List<SpectrumSourceLink>();
+        while(reader.Read()) result.Add(new SpectrumSourceLink(reader.GetString(0), reader.GetString(1), reader.GetString(2), reader.GetString(3)));
+        return result;
+    }
+
     public IReadOnlyList<CompoundSpectrumRecord> List(string smiles)
     {
         using var connection = Open();

@@ -31,31 +31,31 @@ public static class ProbeProfiles
         => Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(profile, SerializerOptions))).ToLowerInvariant();
 
     /// <summary>
-    /// K of the reference acquisition in s/T²: γ² δef² times the model's timing, with times in
-    /// seconds. sine-pgse: 4/π²·(Δ−δ/4); sine-bpp: 4/π²·(Δ−5δ/16−gap/2); smsq-bpp-literal:
-    /// 0.81·(Δ−0.32525δ−gap/2).
+    /// Timing factor Fstd of the reference acquisition in ms: the shape factor times its effective
+    /// diffusion time. sine-pgse: 4/π²·(Δ−δ/4); sine-bpp: 4/π²·(Δ−5δ/16−gap/2);
+    /// smsq-bpp-literal: 0.81·(Δ−0.32525δ−gap/2), with δ the effective lobe.
     /// </summary>
     public static double ReferenceFactor(ProbeProfile profile)
     {
         var r = profile.Reference ?? throw new ArgumentException("El perfil no tiene patrón de referencia.");
-        double delta = r.DeltaEffectiveMs / 1000, bigDelta = r.BigDeltaMs / 1000, gap = r.BppGapMs / 1000;
-        var timing = r.Model switch
+        double delta = r.DeltaEffectiveMs, bigDelta = r.BigDeltaMs, gap = r.BppGapMs;
+        var factor = r.Model switch
         {
             "sine-pgse" => 4 / (Math.PI * Math.PI) * (bigDelta - delta / 4),
             "sine-bpp" => 4 / (Math.PI * Math.PI) * (bigDelta - 5 * delta / 16 - gap / 2),
             "smsq-bpp-literal" => .81 * (bigDelta - .32525 * delta - gap / 2),
             _ => throw new ArgumentException("Modelo temporal de referencia no admitido: " + r.Model)
         };
-        var value = profile.Gamma * profile.Gamma * delta * delta * timing;
-        if (!double.IsFinite(value) || value <= 0) throw new ArgumentException("El tiempo de difusión de la referencia no es positivo.");
-        return value;
+        if (!double.IsFinite(factor) || factor <= 0) throw new ArgumentException("El tiempo de difusión de la referencia no es positivo.");
+        return factor;
     }
 
-    /// <summary>G100 = √(|mref| / (Dref·Kref)) in T/m, Dref given ×10⁻⁹ m²/s.</summary>
+    /// <summary>G100 = √(|mref| / (Dref·Kref)) in T/m, with Kref = γ² δef² Fstd in SI units and Dref given ×10⁻⁹ m²/s.</summary>
     public static double DeriveGradient(ProbeProfile profile)
     {
         var r = profile.Reference ?? throw new ArgumentException("El perfil no tiene patrón de referencia.");
-        var gradient = Math.Sqrt(r.SlopeMagnitude / (r.Diffusion1e9 * 1e-9 * ReferenceFactor(profile)));
+        var k = profile.Gamma * profile.Gamma * Math.Pow(r.DeltaEffectiveMs / 1000, 2) * ReferenceFactor(profile) / 1000;
+        var gradient = Math.Sqrt(r.SlopeMagnitude / (r.Diffusion1e9 * 1e-9 * k));
         if (!double.IsFinite(gradient) || gradient <= 0) throw new ArgumentException("El gradiente derivado del patrón no es válido.");
         return gradient;
     }

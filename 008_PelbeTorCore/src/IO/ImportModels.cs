@@ -55,13 +55,15 @@ public sealed record GradientListData
 /// </summary>
 public sealed class AcquisitionSource
 {
-    public string AcquisitionPath { get; set; } = "";
-    public string ProcessingPath { get; set; } = "";
+    // Left null when unknown: grouping then derives them from the spectrum's source path.
+    public string? AcquisitionPath { get; set; }
+    public string? ProcessingPath { get; set; }
     public int? ProcessingNumber { get; set; }
-    public string SampleRoot { get; set; } = "";
-    public string SourceKind { get; set; } = "bruker-folder";
-    /// <summary>diffusion-series-candidate, unclassified-2rr, diffusion-map, spectral-2d, or series-1d.</summary>
-    public string Classification { get; set; } = "";
+    public string? SampleRoot { get; set; }
+    /// <summary>bruker-1r or bruker-2rr.</summary>
+    public string? SourceKind { get; set; }
+    /// <summary>diffusion-series-candidate, unclassified-2rr, diffusion-map or spectral-2d; null for a plain 1D spectrum.</summary>
+    public string? Classification { get; set; }
     public string PulseProgram { get; set; } = "";
     public string ObservedNucleus { get; set; } = "";
     public string Solvent { get; set; } = "";
@@ -81,11 +83,14 @@ public sealed class AcquisitionSource
     public WaveformFileEvidence? WaveformEvidence { get; set; }
     /// <summary>"acquired", or "processing-padding" for a 2rr row beyond the acquired TD.</summary>
     public string RowRole { get; set; } = "acquired";
-    public Dictionary<string, string> ProcessingParameters { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, string>? ProcessingParameters { get; set; }
     public string PulseProgramFileSha256 { get; set; } = "";
+    /// <summary>Source fingerprint of the 2rr this row was read from (all pinned input files); empty for 1D spectra.</summary>
+    public string PhysicalSourceFingerprint { get; set; } = "";
     /// <summary>Prefix of this acquisition's keys in a workspace's metadata; empty when the folder name serves.</summary>
     public string MetadataPrefix { get; set; } = "";
-    public Dictionary<string, string> Parameters { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>acqus values as read; null when the acquisition parameters were not read.</summary>
+    public Dictionary<string, string>? Parameters { get; set; }
     public Dictionary<string, string> AdditionalEvidence { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public List<string> Evidence { get; set; } = [];
     public List<ImportDiagnostic> Diagnostics { get; set; } = [];

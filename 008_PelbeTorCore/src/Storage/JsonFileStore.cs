@@ -28,19 +28,20 @@ public static class JsonFileStore
            ?? throw new InvalidDataException($"{Path.GetFileName(path)} está vacío.");
 
     /// <summary>
-    /// Writes the document atomically. With keepBackups above zero the previous file is kept as
-    /// path.1.bak, older copies shift to .2.bak and so on, and the oldest beyond the count is removed.
+    /// Writes the document atomically. With keepBackups above zero the previous file becomes
+    /// path.bak, older copies shift to path.bak.1, path.bak.2 and so on, and the copy beyond the
+    /// count is dropped; readers try path, path.bak, path.bak.1 … in that order.
     /// </summary>
     public static void Save<T>(string path, T value, int keepBackups = 0)
     {
         var json = JsonSerializer.Serialize(value, SerializerOptions);
         if (keepBackups > 0 && File.Exists(path))
         {
-            var oldest = $"{path}.{keepBackups}.bak";
-            if (File.Exists(oldest)) File.Delete(oldest);
-            for (var i = keepBackups - 1; i >= 1; i--)
-                if (File.Exists($"{path}.{i}.bak")) File.Move($"{path}.{i}.bak", $"{path}.{i + 1}.bak");
-            File.Copy(path, $"{path}.1.bak");
+            string Backup(int i) => i == 0 ? path + ".bak" : $"{path}.bak.{i}";
+            if (File.Exists(Backup(keepBackups - 1))) File.Delete(Backup(keepBackups - 1));
+            for (var i = keepBackups - 2; i >= 0; i--)
+                if (File.Exists(Backup(i))) File.Move(Backup(i), Backup(i + 1));
+            File.Copy(path, Backup(0));
         }
         WriteAtomicText(path, json);
     }

@@ -226,7 +226,7 @@ public sealed partial class StructureDiffusionWindow : Window
         try
         {
             catalog = SmallMoleculeDiffusionCatalog.LoadApplicationCatalog(Path.Combine(StructureDiffusionPython.ModelDirectory, "data", "catalog.json"));
-            try { spectrumLibrary = CompoundSpectrumLibrary.OpenDesktop(Path.Combine(StructureDiffusionPython.ModelDirectory, "data", "compound_spectra.public.sqlite3")); }
+            try { spectrumLibrary = new CompoundSpectrumLibrary(Path.Combine(StructureDiffusionPython.ModelDirectory, "data", "compound_spectra.public.sqlite3")); }
             catch (Exception ex) { libraryError = ex.Message; }
             withSpectra.IsEnabled = spectrumLibrary is not null;
             FilterCompounds();
@@ -371,7 +371,7 @@ public sealed partial class StructureDiffusionWindow : Window
         var text = T("Referencia del artículo", "Paper reference") + $"  {N(solvent.ViscosityMpaS)} mPa·s · {N(solvent.ReferenceTemperatureK)} K";
         if (solvent.MinTemperatureK is { } low && solvent.MaxTemperatureK is { } high)
             text += T(". Intervalo de la correlación", ". Correlation range") + $"  {N(low)}–{N(high)} K.";
-        else if (solvent.ViscosityPoints.Length > 0)
+        else if (solvent.ViscosityPoints.Count > 0)
             text += T(". Otras temperaturas tabuladas", ". Other tabulated temperatures") + "  " + string.Join(", ", solvent.ViscosityPoints.Select(p => N(p.TemperatureK))) + " K.";
         else if (solvent.ViscosityLaw == "reference")
             text += T(". A otra temperatura, introduce la viscosidad.", ". At another temperature, enter the viscosity.");
@@ -437,7 +437,7 @@ public sealed partial class StructureDiffusionWindow : Window
             message3D = () => T("Generando el confórmero…", "Generating the conformer…");
             structure3DMessage.Text = message3D();
             await Task.Delay(220, operation.Token);
-            var data = await StructureDiffusionPython.PredictAsync(new("view3d", structure), operation.Token);
+            var data = await StructureDiffusionPython.PredictAsync(new { mode = "view3d", smiles = structure }, operation.Token);
             operation.Token.ThrowIfCancellationRequested();
             var atoms = data.GetProperty("atoms").EnumerateArray().Select(a => new Molecule3DAtom(
                 a.GetProperty("element").GetString()!,
@@ -476,7 +476,7 @@ public sealed partial class StructureDiffusionWindow : Window
         try
         {
             await Task.Delay(220, operation.Token);
-            var value = await StructureDiffusionPython.PredictAsync(new("depict", structure), operation.Token);
+            var value = await StructureDiffusionPython.PredictAsync(new { mode = "depict", smiles = structure }, operation.Token);
             operation.Token.ThrowIfCancellationRequested();
             var canonical = value.GetProperty("smiles").GetString()!;
             using var image = new MemoryStream(value.GetProperty("pngBase64").GetBytesFromBase64());

@@ -98,6 +98,42 @@ public class DosyRecordsAndRulesTests
         finally { Directory.Delete(folder, true); }
     }
 
+    /// <summary>A reference window of 12 acquisitions at 10 distinct b (two replicated), D = 0.25e-9 m²/s.</summary>
+    private static ReferenceAttenuationReviewData ReferenceWindow()
+    {
+        int[] level = [0, 1, 2, 2, 3, 4, 5, 5, 6, 7, 8, 9];
+        double[] b = level.Select(k => k * 1.5e9).ToArray();
+        double[] signal = b.Select(v => 1000 * Math.Exp(-v * .25e-9)).ToArray();
+        var spec = new ReferenceExtractionSpec { Protocol = ReferenceExtractionSpec.CurrentProtocol, CenterPpm = 0, HalfWidthPpm = .02 };
+        int[] experiments = Enumerable.Range(1, 12).ToArray();
+        var data = new ReferenceAttenuationReviewData
+        {
+            Spec = spec, IndicesZeroBased = [10, 11], Ppm = [.005, -.005], Weights = [.5, .5], Experiments = experiments, BSi = b,
+            Signal = signal, NormalizationScale = 1000, NormalizedSignal = signal.Select(v => v / 1000).ToArray(),
+            RowSigmaProxy = Enumerable.Repeat(.002, 12).ToArray(), SigmaProxy = .002,
+            InputSetSha256 = SharedReferenceAttenuation.InputHash([]),
+            FootprintSha256 = SharedReferenceAttenuation.FootprintHash(new ReferenceExtractionEvidence { Spec = spec, IndicesZeroBased = [10, 11], Ppm = [.005, -.005], Weights = [.5, .5], Experiments = experiments })
+        };
+        return data with { InputSha256 = ReferenceManualPointSelection.InputHash(data) };
+    }
+
+    [Fact]
+    public void Manual_reference_mask_is_accepted_whole_and_refused_when_a_replicate_is_split()
+    {
+        var data = ReferenceWindow();
+        var all = ReferenceManualPointSelection.Assess(data, data.Experiments, "all useful levels retained");
+        Assert.True(all.Accepted, string.Join(",", all.GuardReasons));
+        Assert.Equal(.25, all.SelectedFit!.MeasuredD!.Value, 6);
+        // The confirmed decision passes the independent archive validation of the same mask.
+        var decision = ReferenceManualPointSelection.Confirm(data, all, "all useful levels retained");
+        decision.ValidateArchiveBinding(data);
+        // Dropping one of two replicates at the same b splits the group: diagnostic only.
+        var split = ReferenceManualPointSelection.Assess(data, data.Experiments.Where(e => e != 4).ToArray(), "one replicate removed by hand");
+        Assert.False(split.Accepted);
+        Assert.Contains("partial-replicate-b-group", split.GuardReasons);
+        Assert.Throws<InvalidOperationException>(() => ReferenceManualPointSelection.Confirm(data, split, "one replicate removed by hand"));
+    }
+
     [Fact]
     public void Research_rules_pick_the_warning_card_before_the_page_card()
     {

@@ -10,14 +10,14 @@ namespace PelbeTor.Core.Tests.Dosy;
 public class NativeDosyEngineTests
 {
     // Diffusion coefficients in 1e-9 m²/s.
-    private const double FastD = 1.0, SlowD = 0.3;
+    private const double FastD = 1.0, SlowD = 0.3, LimitedD = 2.0;
     private static readonly double[] B = Enumerable.Range(0, 16).Select(i => i * 4e9 / 15).ToArray();
 
     /// <summary>
     /// 40 spectral columns (4.0 → 0.1 ppm); columns 6–10 decay with FastD, columns 26–30 with SlowD,
     /// and with twoComponents columns 16–20 hold both (60/40). The rest is baseline at 1e-4.
     /// </summary>
-    private static DosyMapResult Map(DosyOptions options, bool twoComponents, double[]? b = null)
+    private static DosyMapResult Map(DosyOptions options, bool twoComponents, double[]? b = null, bool limited = false)
     {
         b ??= B; int p = 40;
         double Signal(int j, double bSi)
@@ -26,6 +26,8 @@ public class NativeDosyEngineTests
             if (j is >= 6 and <= 10) return Decay(FastD);
             if (j is >= 26 and <= 30) return Decay(SlowD);
             if (twoComponents && j is >= 16 and <= 20) return .6 * Decay(FastD) + .4 * Decay(SlowD);
+            // A fast decay sampled by only seven useful levels: limited coverage, discrete route.
+            if (limited && j is >= 34 and <= 36) return Decay(LimitedD);
             return 1e-4;
         }
         var axis = options.DiffusionAxis();
@@ -61,7 +63,7 @@ public class NativeDosyEngineTests
         return Math.Exp(log / mass);
     }
 
-    private static async Task<DosyMapResult> RunAsync(DosyOptions options, bool twoComponents)
+    private static async Task<DosyMapResult> RunAsync(DosyOptions options, bool twoComponents, bool limited = false)
     {
         string root = Path.Combine(Path.GetTempPath(), "pelbetor-dosy-" + Guid.NewGuid().ToString("N"));
         string core = Path.Combine(root, "core");
@@ -70,7 +72,7 @@ public class NativeDosyEngineTests
         Directory.CreateDirectory(Path.Combine(core, "+daltail"));
         File.WriteAllText(Path.Combine(core, "+daltail", "trainInvert.m"), "% shared TRAIn source (not run by the native engine)\n");
         // The saved source map is an ordinary TRAIn map; the revision applies the engine under test.
-        try { return await new DosyService().ReprocessAsync(Map(Options("train-per-bin"), twoComponents), options, core, Path.Combine(root, "out")); }
+        try { return await new DosyService().ReprocessAsync(Map(Options("train-per-bin"), twoComponents, limited: limited), options, core, Path.Combine(root, "out")); }
         finally { try { Directory.Delete(root, true); } catch (IOException) { } }
     }
 
@@ -106,7 +108,7 @@ public class NativeDosyEngineTests
     public async Task Gaussian_field_dictionary_describes_the_native_map(string protocol)
     {
         var map = await RunAsync(Options("train-per-bin"), twoComponents: false);
-        var field = DosyFieldFitter.Fit(map, map.MeasuredD, "DOSY", new DosyFieldOptions { Protocol = protocol, Refinement = protocol == "dictionary-v4-refined" ? new DosyFieldRefinementOptions() : null });
+        var field = DosyFieldFitter.Fit(map, map.MeasuredD, "DOSY", new DosyFieldOptions { Protocol = protocol, Refinement = protocol == "dictionary-v4-refined" ? new DosyFieldRefinementOptions { MaximumIterations = 300 } : null });
         field.Validate();
         Assert.True(field.Matches(map, map.MeasuredD, "DOSY"));
         Assert.NotEmpty(field.Components);
@@ -114,6 +116,50 @@ public class NativeDosyEngineTests
         double Strongest(double lo, double hi) => field.Components.Where(c => c.Ppm <= hi && c.Ppm >= lo).MaxBy(c => c.Amplitude)!.Log10Q;
         Assert.InRange(Math.Pow(10, Strongest(3.0, 3.5)), FastD * .8, FastD * 1.25);
         Assert.InRange(Math.Pow(10, Strongest(1.0, 1.5)), SlowD * .8, SlowD * 1.25);
+    }
+
+    [Fact]
+    public async Task Peak_and_residual_continuations_of_a_refined_field_validate()
+    {
+        var map = await RunAsync(Options("train-per-bin"), twoComponents: false);
+        var parent = DosyFieldFitter.Fit(map, map.MeasuredD, "DOSY", new DosyFieldOptions { Protocol = "dictionary-v4-refined", Refinement = new DosyFieldRefinementOptions { MaximumIterations = 300 } });
+        DosyFieldOptions Continuation(string protocol)
+        {
+            var o = AnalysisRunner.Clone(parent.Options); o.Protocol = protocol; o.Refinement = null;
+            if (protocol.StartsWith("dictionary-v5", StringComparison.Ordinal)) o.PeakRefinement = new(); else o.ResidualRefinement = new();
+            return o;
+        }
+        var peak = DosyFieldFitter.ContinueExisting(map, map.MeasuredD, "DOSY", parent, Continuation("dictionary-v5-peak-constrained"));
+        peak.Validate();
+        Assert.Equal(GaussianFieldDictionary.PeakConstrainedAlgorithm, peak.Algorithm);
+        Assert.Equal(parent.Components.Length, peak.Components.Length);
+        var residual = DosyFieldFitter.ContinueResidualExisting(map, map.MeasuredD, "DOSY", parent, Continuation("dictionary-v6-residual-recycled-peak-constrained"));
+        residual.Validate();
+        Assert.Equal(GaussianFieldDictionary.ResidualRecycledAlgorithm, residual.Algorithm);
+    }
+
+    [Fact]
+    public async Task Automatic_support_regrids_the_map_and_binds_its_review()
+    {
+        var options = Options("train-per-bin");
+        options.AutomaticSupport = new AdaptiveDiffusionSupportOptions();
+        var map = await RunAsync(options, twoComponents: true);
+        map.Validate(); // includes the review's binding to these observations and this grid
+        Assert.NotNull(map.AutomaticSupportReview!.EvidenceSha256);
+        Assert.Equal(map.Options.Bins, map.MeasuredD.Length);
+        Assert.InRange(MeanD(map, 28), SlowD * .85, SlowD * 1.15);
+    }
+
+    [Fact]
+    public async Task Limited_coverage_columns_take_the_discrete_route()
+    {
+        var map = await RunAsync(Options("train-per-bin"), twoComponents: false, limited: true);
+        map.Validate();
+        var column = map.Attenuation!.Columns[35];
+        Assert.Equal("discrete", column.Route);
+        Assert.False(map.Excluded[35]);
+        Assert.InRange(column.DiscreteD.Zip(column.DiscreteAmplitudes).MaxBy(p => p.Second).First, LimitedD * .85, LimitedD * 1.15);
+        Assert.Equal("continuous", map.Attenuation.Columns[28].Route);
     }
 
     [Fact]

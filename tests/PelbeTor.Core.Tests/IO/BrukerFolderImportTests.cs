@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Text;
 using PelbeTor.Core;
+using PelbeTor.Core.IO;
 
 namespace PelbeTor.Core.Tests.IO;
 
@@ -96,6 +97,30 @@ public sealed class BrukerFolderImportTests : IDisposable
     [InlineData("", "unresolved")]
     public void Row_list_usage_follows_the_pulse_program(string program, string expected) =>
         Assert.Equal(expected, Bruker2DEncodingFirewall.RowParameterUsage(program, "VDLIST", "vdlist"));
+
+    [Fact]
+    public void Pseudo_2d_rows_import_and_take_a_signed_b_review_bound_to_their_source()
+    {
+        var result = BrukerImporter.Import(root, new BrukerImportOptions
+        {
+            ImportPseudo2D = true, GradientListUnit = GradientListUnit.GaussPerCentimeter, GradientTeslaPerMeter = 0.5
+        });
+
+        Assert.Equal(GaussPerCm.Length, result.Spectra.Count);
+        Assert.Equal(GaussPerCm.Select(g => g * 2), result.Spectra.Select(s => Math.Round(s.GradientPercent, 9)));
+        Assert.All(result.Spectra, s => Assert.Equal("diffusion-series-candidate", s.Acquisition!.Classification));
+        double[] b = GaussPerCm.Select(B).ToArray();
+        var review = LegacyBrukerPhysicalReview.Create(result.Spectra, b, "effective-area SMSQ", "tester", "made-up ramp",
+            new string('A', 64), rowsConfirmed: true, encodingConfirmed: true, []);
+        LegacyBrukerPhysicalReview.Validate(result.Spectra, review);
+        var points = result.Spectra.Select((s, i) => new DataPoint { Index = i, Intensity = s.Intensity.Max() }).ToList();
+        LegacyBrukerPhysicalReview.AttachImportedPoints(points, [.. result.Spectra], result.Spectra, review);
+        Assert.Equal(b, points.Select(p => p.BValueSi!.Value));
+
+        File.AppendAllText(Path.Combine(root, "pdata", "1", "title"), " (edited)");
+        var error = Assert.Throws<InvalidDataException>(() => LegacyBrukerPhysicalReview.Validate(result.Spectra, review));
+        Assert.Equal("The 2rr source changed after the b review; review it again.", error.Message);
+    }
 
     public void Dispose()
     {

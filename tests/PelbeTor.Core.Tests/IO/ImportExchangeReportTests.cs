@@ -145,3 +145,109 @@ public sealed class ImportExchangeReportTests : IDisposable
     public void Report_language_must_be_spanish_or_english() =>
         Assert.Throws<ArgumentException>(() => new DocxReportService("fr"));
 }
+
+public sealed class ProcessedOriginalReplayTests : IDisposable
+{
+    readonly string root = Path.Combine(Path.GetTempPath(), "core-io-originals-" + Guid.NewGuid().ToString("N"));
+    readonly double[] b = Enumerable.Range(0, 6).Select(i => i * 4e8).ToArray();
+    readonly double[] intensity = new double[6];
+
+    public ProcessedOriginalReplayTests()
+    {
+        for (int e = 0; e < 6; e++)
+        {
+            var pdata = Path.Combine(root, (10 + e).ToString(), "pdata", "1");
+            Directory.CreateDirectory(pdata);
+            File.WriteAllText(Path.Combine(root, (10 + e).ToString(), "acqus"), "##TITLE= acqus\n##$PULPROG= <ledbpgp2s1d>\n##$NUC1= <1H>\n##$SOLVENT= <CDCl3>\n##$TE= 298.2\n##END=\n");
+            File.WriteAllText(Path.Combine(pdata, "procs"), "##TITLE= procs\n##$SI= 64\n##$DTYPP= 0\n##$BYTORDP= 0\n##$NC_proc= 0\n##$OFFSET= 10\n##$SW_p= 6000\n##$SF= 600\n##END=\n");
+            var bytes = new byte[64 * 4];
+            var values = Enumerable.Range(0, 64).Select(c => (int)(1e6 * Math.Exp(-Math.Pow(c - 32, 2) / 4) * Math.Exp(-b[e] * 1e-9))).ToArray();
+            for (int c = 0; c < 64; c++) System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(bytes.AsSpan(c * 4), values[c]);
+            File.WriteAllBytes(Path.Combine(pdata, "1r"), bytes);
+            // The processed reader spans OFFSET..OFFSET-SW with SI-1 steps: ppm(c) = 10 - c * 10 / 63,
+            // so the region 4.8..5.2 ppm holds columns 31 and 32.
+            intensity[e] = Enumerable.Range(0, 64).Where(c => 10 - c * 10.0 / 63 is >= 4.8 and <= 5.2).Average(c => (double)values[c]);
+        }
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(root, true); } catch (IOException) { }
+    }
+
+    ScientificExchangePackage Bound()
+    {
+        var package = ScientificExchange.Capture(new WorkbenchSignal(b, intensity), new ScientificExchangeRecipe([ScientificReliability.Defaults("train")]));
+        var capture = ScientificExchange.CaptureBrukerOriginals(root, [10, 11, 12, 13, 14, 15], 1, default);
+        return ScientificExchange.WithOriginals(package, capture.OriginalFiles, capture.Metadata, "bruker");
+    }
+
+    [Fact]
+    public async Task Retained_processed_originals_are_sealed_and_replayed()
+    {
+        var bound = Bound();
+        var recipe = ScientificExchange.ProcessedExtractionTemplate(bound) with
+        {
+            MinimumPpm = 4.8, MaximumPpm = 5.2, AcquisitionOrderReviewed = true,
+            OrderEvidence = "experiments 10-15 in acquisition order", ExtractionEvidence = "signed mean 4.8-5.2 ppm",
+            EncodingEvidence = "made-up b list", ScaleEvidence = "input response"
+        };
+        Assert.Equal(6, recipe.Sources.Length);
+        Assert.Equal("1H", bound.Manifest.Metadata.Nucleus.Value);
+
+        var sealedPackage = ScientificExchange.BindProcessedOriginals(bound, recipe, default);
+        var replay = await ScientificExchangeReplay.RunFromOriginalsAsync(sealedPackage);
+
+        Assert.Equal("processed-original-replay", replay.DerivedPackage.Manifest.Parent!.Relationship);
+        Assert.Equal([2, 2, 2, 2, 2, 2], replay.Evidence.OriginalExtraction!.SelectedBinCounts);
+        Assert.True(replay.Evidence.OriginalExtraction.MaximumRelativeDifference <= 1e-10);
+    }
+
+    [Fact]
+    public void Recipe_over_a_region_that_does_not_reproduce_the_attenuation_is_refused()
+    {
+        var bound = Bound();
+        var recipe = ScientificExchange.ProcessedExtractionTemplate(bound) with
+        {
+            MinimumPpm = 4.0, MaximumPpm = 5.2, AcquisitionOrderReviewed = true,
+            OrderEvidence = "o", ExtractionEvidence = "e", EncodingEvidence = "c", ScaleEvidence = "s"
+        };
+
+        var error = Assert.Throws<InvalidDataException>(() => ScientificExchange.BindProcessedOriginals(bound, recipe, default));
+        Assert.Equal("The retained originals do not reproduce the preserved attenuation; the original is kept and nothing is replayed.", error.Message);
+    }
+}
+
+public sealed class CsvImportTests : IDisposable
+{
+    readonly string path = Path.Combine(Path.GetTempPath(), "core-io-decay-" + Guid.NewGuid().ToString("N") + ".csv");
+
+    public void Dispose() => File.Delete(path);
+
+    [Fact]
+    public void Decay_series_exported_as_csv_imports_back_unchanged()
+    {
+        var series = new Dictionary<string, List<DataPoint>>
+        {
+            ["CH3, 1.2 ppm"] = [new() { Index = 0, GradientPercent = 5, Intensity = 1 }, new() { Index = 1, GradientPercent = 50, Intensity = 0.4123456789, Included = false }]
+        };
+
+        CsvImporter.ExportDecaySeries(path, series);
+        var imported = CsvImporter.ImportDecaySeries(path);
+
+        var points = Assert.Single(imported.Series, s => s.Key == "CH3, 1.2 ppm").Value;
+        Assert.Equal([5d, 50d], points.Select(p => p.GradientPercent));
+        Assert.Equal(0.4123456789, points[1].Intensity);
+        Assert.False(points[1].Included);
+        Assert.Equal(Path.GetFullPath(path), Assert.Single(imported.Provenance).Path);
+    }
+
+    [Fact]
+    public void Csv_row_with_a_bad_number_is_refused_with_its_line()
+    {
+        File.WriteAllText(path, "series,index,gradient_percent,intensity,included\nA,0,5,1,true\nA,1,fifty,0.5,true\n");
+
+        var error = Assert.Throws<InvalidDataException>(() => CsvImporter.ImportDecaySeries(path));
+        Assert.Equal(path + ":3: 'fifty' is not a finite number.", error.Message);
+    }
+}

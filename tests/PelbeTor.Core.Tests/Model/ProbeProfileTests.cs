@@ -23,7 +23,9 @@ public class ProbeProfileTests
         Assert.Equal(ProbeProfiles.DeriveGradient(profile), settings.AppliedProbeProfile!.AppliedGmaxTeslaPerMeter);
         var k = ScientificEngine.TimingFactor(settings.Gamma, 1.2, 80, 1, PulseSequence.SteBpp, GradientShape.Smsq, "literal-probe-recipes-0.32525");
         var d = ProbeProfiles.Calculate(new FitResult { Slope = -2.5, Count = 3 }, settings).Diffusion;
-        Assert.Equal(2.5 * 1.902e-9 * ProbeProfiles.ReferenceFactor(profile) / (1.8875 * k), d, 1e-20);
+        var kReference = settings.Gamma * settings.Gamma * .0035 * .0035 * 4 / (Math.PI * Math.PI) * (.05 - .0035 / 4);
+        Assert.Equal(4 / (Math.PI * Math.PI) * (50 - 3.5 / 4), ProbeProfiles.ReferenceFactor(profile), 1e-12);
+        Assert.Equal(2.5 * 1.902e-9 * kReference / (1.8875 * k), d, 1e-20);
 
         settings.GradientTeslaPerMeter *= 1.01;
         Assert.Throws<ArgumentException>(() => ProbeProfiles.Calculate(new FitResult { Slope = -2.5, Count = 3 }, settings));

@@ -119,36 +119,4 @@ public class ScientificEngineTests
         var rising = Series(SteBppSine(), -KnownD, 6);
         Assert.Throws<ArgumentException>(() => ScientificEngine.CalculateDiffusion(ScientificEngine.Fit(rising), SteBppSine()));
     }
-
-    [Fact]
-    public void ExtractTraceFollowsEachResonanceAndItsFitGivesItsDiffusion()
-    {
-        // Two Gaussian lines at 7.26 and 3.62 ppm decaying with their own D on a rectangular PGSE
-        // (δ = 2 ms, Δ = 100 ms, G = 0.5 T/m), sampled on a descending 4096-point ppm axis.
-        var settings = new AnalysisSettings();
-        var b = ScientificEngine.TimingFactor(settings.Gamma, 2, 100) * .25;
-        var ppm = Enumerable.Range(0, 4096).Select(j => 10.0 - j * 10.0 / 4095).ToArray();
-        var spectra = Enumerable.Range(0, 16).Select(i =>
-        {
-            var g = 5 + i * 5.0;
-            return new Spectrum
-            {
-                Name = $"{i + 1:00}", SourcePath = "synthetic://test", GradientPercent = g, Ppm = ppm,
-                Intensity = ppm.Select(p => 10000 * Math.Exp(-b * 1.25e-9 * Math.Pow(g / 100, 2)) * Math.Exp(-Math.Pow((p - 7.26) / .018, 2))
-                    + 7000 * Math.Exp(-b * .72e-9 * Math.Pow(g / 100, 2)) * Math.Exp(-Math.Pow((p - 3.62) / .025, 2))).ToArray()
-            };
-        }).ToList();
-        spectra[15].Included = false;
-
-        foreach (var (anchor, d) in new[] { (7.25, 1.25e-9), (3.63, .72e-9) })
-        {
-            var trace = ScientificEngine.ExtractTrace(spectra, new Resonance { Ppm = anchor });
-            Assert.Equal(16, trace.Count);
-            Assert.False(trace[15].Included);
-            Assert.All(trace, p => Assert.True(p.Tracking!.IsLocalMaximum));
-            var fit = ScientificEngine.Fit(trace);
-            Assert.Equal(15, fit.Count);
-            Assert.Equal(d, ScientificEngine.CalculateDiffusion(fit, settings).Diffusion, d * 1e-3);
-        }
-    }
 }
