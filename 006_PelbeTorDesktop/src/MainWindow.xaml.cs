@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         Workspace.ShowProbeStudio = () =>
         {
             Workspace.Section = 6;
-            ProbeStudioPanel.Refresh(preferExpectedRecord: false);
+            ProbeStudioPanel.Refresh();
         };
         // Lets the view model snap a ppm to the crest visible on screen. It probes the plot at
         // that ppm's screen X and the vertical middle of the plot area, with the same pixel
@@ -174,7 +174,7 @@ public partial class MainWindow : Window
     {
         Workspace.Section = int.Parse(((Button)sender).Tag!.ToString()!);
         // The probe section is refreshed whenever it is entered, not only when it is first shown.
-        if (Workspace.Section == 6) ProbeStudioPanel.Refresh(preferExpectedRecord: false);
+        if (Workspace.Section == 6) ProbeStudioPanel.Refresh();
     }
 
     private void OnPeakLanguageChanged(object? sender, EventArgs e)
@@ -199,8 +199,7 @@ public partial class MainWindow : Window
 
     private void OpenStructurePredictor(object sender, RoutedEventArgs e)
     {
-        var dialog = new Desktop.SmallMolecules.StructureDiffusionWindow(
-            this, Workspace.StructurePredictionConditions());
+        var dialog = new DesktopUi.StructureDiffusionWindow(this);
         dialog.ShowDialog();
     }
 
@@ -874,7 +873,7 @@ public partial class MainWindow : Window
     private void EditSequenceExpressions(object sender, RoutedEventArgs e)
     {
         var entry = Workspace.SelectedCatalog?.Model;
-        if (entry is null || entry.Kind != CatalogKind.SequenceTemplate)
+        if (entry is null || entry.Kind != CatalogKind.Sequence)
         {
             Workspace.Status = "Selecciona un registro de Secuencias para editar sus expresiones.";
             return;
@@ -935,20 +934,20 @@ public partial class MainWindow : Window
         var values = new Dictionary<string, double> { ["Temperatura · K"] = entry.TemperatureKelvin };
         // Catalog times are stored in seconds and edited in ms. For example, 0.002 s shows as 2 ms
         // and is divided back on apply.
-        if (entry.Kind is CatalogKind.NmrReference or CatalogKind.SequenceTemplate)
+        if (entry.Kind is CatalogKind.Standard or CatalogKind.Sequence)
         {
             values["γ · rad/s/T"] = entry.Gamma;
             values["δ · ms por lóbulo"] = entry.SmallDelta * 1000;
             values["Δ · ms"] = entry.Delta * 1000;
             values["Separación BPP · ms"] = entry.Tau * 1000;
-            if (entry.Kind == CatalogKind.NmrReference)
+            if (entry.Kind == CatalogKind.Standard)
             {
                 values["Pendiente · (g/100)²"] = entry.Slope;
                 // D is edited in units of 10⁻⁹ m²/s. For example, 2.3e-9 m²/s shows as 2.3.
                 values["D · ×10⁻⁹ m²/s"] = entry.Diffusion * 1e9;
             }
         }
-        if (entry.Kind == CatalogKind.Solvent)
+        if (entry.Kind == CatalogKind.Viscosity)
         {
             // Viscosity is stored in Pa·s and edited in mPa·s, so 0.00089 Pa·s shows as 0.89.
             values["η manual · mPa·s"] = entry.ViscosityPas * 1000;
@@ -972,7 +971,7 @@ public partial class MainWindow : Window
         EditNumbers(entry.Name, values, v =>
         {
             entry.TemperatureKelvin = v["Temperatura · K"];
-            if (entry.Kind is CatalogKind.NmrReference or CatalogKind.SequenceTemplate)
+            if (entry.Kind is CatalogKind.Standard or CatalogKind.Sequence)
             {
                 entry.Gamma = v["γ · rad/s/T"];
                 entry.SmallDelta = v["δ · ms por lóbulo"] / 1000;
@@ -980,13 +979,13 @@ public partial class MainWindow : Window
                 entry.Tau = v["Separación BPP · ms"] / 1000;
                 entry.Sequence = settings.ReferenceSequence;
                 entry.GradientShape = settings.ReferenceShape;
-                if (entry.Kind == CatalogKind.NmrReference)
+                if (entry.Kind == CatalogKind.Standard)
                 {
                     entry.Slope = v["Pendiente · (g/100)²"];
                     entry.Diffusion = v["D · ×10⁻⁹ m²/s"] * 1e-9;
                 }
             }
-            if (entry.Kind == CatalogKind.Solvent)
+            if (entry.Kind == CatalogKind.Viscosity)
             {
                 entry.ViscosityPas = v["η manual · mPa·s"] * 0.001;
                 // The equation number is truncated toward zero, so 2.7 becomes 2. No range is
@@ -1002,7 +1001,7 @@ public partial class MainWindow : Window
             }
             Workspace.CatalogKind = Workspace.CatalogKind;
             Workspace.Status = "Parámetros del registro actualizados. Guarda la biblioteca para conservarlos.";
-        }, entry.Kind is CatalogKind.NmrReference or CatalogKind.SequenceTemplate ? settings : null);
+        }, entry.Kind is CatalogKind.Standard or CatalogKind.Sequence ? settings : null);
     }
 
     private void EditNumbers(string title, Dictionary<string, double> values, Action<Dictionary<string, double>> apply,

@@ -221,8 +221,8 @@ public sealed class CatalogRow(CatalogEntry model) : Infrastructure.ObservableOb
         get => Model.Kind switch
         {
             CatalogKind.Nucleus => Model.Gamma,
-            CatalogKind.Reference => Model.Diffusion * 1e9,
-            CatalogKind.Solvent => Model.ViscosityPas * 1000,
+            CatalogKind.Standard => Model.Diffusion * 1e9,
+            CatalogKind.Viscosity => Model.ViscosityPas * 1000,
             _ => Model.SmallDelta * 1000
         };
         // This must stay the exact inverse of the getter for every kind. Otherwise an edit written
@@ -232,8 +232,8 @@ public sealed class CatalogRow(CatalogEntry model) : Infrastructure.ObservableOb
             switch (Model.Kind)
             {
                 case CatalogKind.Nucleus: Model.Gamma = value; break;
-                case CatalogKind.Reference: Model.Diffusion = value * 1e-9; break;
-                case CatalogKind.Solvent: Model.ViscosityPas = value * 0.001; break;
+                case CatalogKind.Standard: Model.Diffusion = value * 1e-9; break;
+                case CatalogKind.Viscosity: Model.ViscosityPas = value * 0.001; break;
                 // Every kind not matched above is treated as a small delta in milliseconds, both
                 // here and in the getter and Unit.
                 default: Model.SmallDelta = value * 0.001; break;
@@ -248,8 +248,8 @@ public sealed class CatalogRow(CatalogEntry model) : Infrastructure.ObservableOb
     public string Unit => Model.Kind switch
     {
         CatalogKind.Nucleus => "rad/s/T",
-        CatalogKind.Reference => "10⁻⁹ m²/s",
-        CatalogKind.Solvent => "mPa·s",
+        CatalogKind.Standard => "10⁻⁹ m²/s",
+        CatalogKind.Viscosity => "mPa·s",
         _ => "δ · ms"
     };
     public string Notes { get => Model.Notes; set { Model.Notes = value; Notify(nameof(Notes)); } }

@@ -238,7 +238,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject
             // Replaying loads a whole snapshot, so the project path and visible section from
             // before the replay are put back afterwards. Undo changes the science, not where the
             // file lives or which page is shown.
-            LoadState(target.State, rememberLocation: false);
+            LoadState(target.State);
             ProjectPath = path;
             Section = section;
             // The state being left goes onto the opposite stack. That stack drops its oldest entry

@@ -346,7 +346,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject
         RefreshReferenceAutomation();
     }
 
-    public InternalReferenceAutoResult? PrepareInternalReference(TraceState trace, bool force = false)
+    public InternalReferenceAutoResult? PrepareInternalReference(TraceState trace, bool force = false, bool saveProject = true)
     {
         (string Source, string Type)? scope = ScopeForTrace(trace);
         // Preparation needs a scope, a target ppm, and exactly one point per spectrum. Otherwise
@@ -410,7 +410,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject
         trace.InternalReferenceAutoSelections[scope.Value.Source] = selection;
         // The cached calculation for this scope is dropped, and the project marked dirty, only
         // when the decisions changed.
-        if (resultChanged) { trace.Calculations.Remove(scope.Value.Source); MarkDirty(); }
+        if (resultChanged) { trace.Calculations.Remove(scope.Value.Source); if (saveProject) MarkDirty(); }
         RefreshReferenceAutomation();
         RefreshMonitoring(false);
         RefreshAnnotations();

@@ -29,7 +29,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject
     /// no tracked points yields true.
     /// </summary>
     private bool OriginalTrackedSamplesMatch(TraceState trace, string scopeKey) { foreach (var point in ScopePoints(trace, scopeKey)) { var tracking = point.Tracking; if (tracking is null) continue; if (point.Index < 0 || point.Index >= Spectra.Count) return false; var spectrum = Spectra[point.Index].Model; if (tracking.SampleIndex < 0 || tracking.SampleIndex >= spectrum.Ppm.Length || tracking.SampleIndex >= spectrum.Intensity.Length || spectrum.Ppm[tracking.SampleIndex] != tracking.Ppm || spectrum.Intensity[tracking.SampleIndex] != tracking.Intensity) return false; } return true; }
-    private static string ReviewText(string es, string en) => PelbeTor.DesktopUi.UiText.Language == "en" ? en : es;
+    private static string ReviewText(string es, string en) => PelbeTor.Core.UiText.Language == "en" ? en : es;
     /// <summary>
     /// Fingerprint of a saved result: SHA-256 of its input and mass-settings signatures plus D,
     /// sphere radius and mass, as uppercase hex; an absent calculation gives an empty string rather

@@ -117,40 +117,19 @@ public sealed partial class WorkspaceViewModel : ObservableObject
             }
         }
         var inspection = CurrentAttenuationInspection;
-        // Rows are numbered from 1. A component with Rate <= 0 is shown as not identified instead
-        // of a value. On the diffusion axis the value shown is Diffusion, which is assumed to be
-        // present whenever Rate > 0.
+        // Rows are numbered from 1. Slopes are shown on the plotted axis; D only on the
+        // diffusion-weighting axis, where the engine reports it.
         AttenuationComponentRows = inspection is null ? []
-            : inspection.Result.Components.Select((component, index) => new AttenuationComponentRow(
-                index + 1,
-                ReviewText(component.Role == OverlapComponentRole.AcceptedPrimary
-                    ? "Primario aceptado"
-                    : component.Role == OverlapComponentRole.CandidateOverlap
-                    ? "Solapamiento candidato"
-                    : component.Role == OverlapComponentRole.OverlapChild
-                        ? "Hijo de solapamiento"
-                        : "Variable ajustada",
-                    component.Role == OverlapComponentRole.AcceptedPrimary
-                        ? "Accepted primary"
-                        : component.Role == OverlapComponentRole.CandidateOverlap
-                        ? "Candidate overlap"
-                        : component.Role == OverlapComponentRole.OverlapChild
-                            ? "Overlap child"
-                            : "Fitted variable"),
-                NumberText(component.Amplitude, 6),
-                component.Rate <= 0
-                    ? ReviewText("No identificada", "Not identified")
-                    : NumberText(inspection.Result.AxisKind == OverlapAxisKind.Diffusion
-                        ? component.Diffusion!.Value : component.Rate, 6),
-                inspection.Result.AxisKind == OverlapAxisKind.Diffusion
-                    ? ReviewText($"{ProtocolLabel(DiffusionProtocolRegistry.CanonicalId)} · compartimento vinculado",
-                        $"{ProtocolLabel(DiffusionProtocolRegistry.CanonicalId)} · linked compartment")
-                    : ReviewText("Límite del protocolo", "Protocol boundary"),
-                component.FractionStandardError is { } se
-                    ? $"{NumberText(component.Fraction, 4)} ± {NumberText(se, 2)}"
-                    : NumberText(component.Fraction, 4),
-                $"R²={NumberText(component.RSquared, 5)}",
-                ReviewText(component.ClosedBoundary ? "Borde" : "Interior", component.ClosedBoundary ? "Boundary" : "Interior"))).ToArray();
+            : inspection.Result.Components.Select((component, index) => new AttenuationComponentRow
+            {
+                Component = ReviewText("Componente ", "Component ") + (index + 1),
+                Slope = F(-component.Rate * inspection.PlotToAnalysisScale, "G6"),
+                Fraction = F(component.Fraction * 100, "G5") + " %",
+                FractionError = component.FractionStandardError is { } f ? F(f * 100, "G5") + " pp" : "—",
+                Diffusion = inspection.Result.AxisKind == OverlapAxisKind.Logarithmic
+                    ? Optional(component.Diffusion) : ReviewText("Pendiente de b", "Awaiting b"),
+                RateError = component.RateStandardError is { } r ? Optional(r * inspection.PlotToAnalysisScale) : "—"
+            }).ToArray();
         RefreshAttenuationOverview();
         RefreshAttenuationInspectionPresentation();
     }
@@ -200,7 +179,8 @@ public sealed partial class WorkspaceViewModel : ObservableObject
             // instead of throwing on a null key.
             _ = attenuationInspectionCache.TryGetValue(request?.Key ?? "", out var cached);
             if (cached is not null && cached.InputSignature == request?.Signature) currentAttenuationReviews++;
-            bool compatible = trace.MethodVersion == LocalNumericProfile.MethodVersion;
+            // A cached conclusion from another version of the overlap method stays visible as old.
+            bool compatible = cached is null || cached.Result.SourceMethodVersion == OverlapAnalysisEngine.MethodVersion;
             // Status order: a current cached result wins; then an incompatible method version;
             // then the section and mode checks; "Calculating" only while a job for that key is
             // pending.
@@ -215,14 +195,27 @@ public sealed partial class WorkspaceViewModel : ObservableObject
             // LocalNumericProfile.MethodVersion.
             string conclusion = cached is null || cached.InputSignature != request?.Signature || compatible ? status
                 : ReviewText("Revisar conclusión anterior; sus constantes son comparativas.", "Review old conclusion: constants are comparative.");
-            // The last argument is the filter flag. The ppm value is formatted invariantly to four
-            // decimals, so a query like "1.2345" matches regardless of culture.
-            return new AttenuationResonanceRow(trace, status, conclusion,
-                TextMatches(trace.Name, Settings.QueryText) ||
-                TextMatches(trace.Ppm.ToString("F4", Invariant), Settings.QueryText) ||
+            // Rows that do not match the query are left out. The ppm value is formatted invariantly
+            // to four decimals, so a query like "1.2345" matches regardless of culture.
+            var result = cached is not null && cached.InputSignature == request?.Signature ? cached.Result : null;
+            var points = ScopePoints(trace, scope).ToArray();
+            bool visible = TextMatches(trace.Name, Settings.QueryText) ||
+                TextMatches(trace.Ppm?.ToString("F4", Invariant), Settings.QueryText) ||
                 TextMatches(status, Settings.QueryText) ||
-                TextMatches(conclusion, Settings.QueryText));
-        }).ToArray();
+                TextMatches(conclusion, Settings.QueryText);
+            return visible ? new AttenuationResonanceRow
+            {
+                TraceId = trace.Id,
+                Resonance = resonance.Display,
+                State = status,
+                Proposal = conclusion,
+                Fractions = result?.ResolvedComponentCount > 0
+                    ? string.Join(" / ", result.Components.Select(c => F(c.Fraction * 100, "G4") + " %")) : "—",
+                Curvature = result is null ? "—"
+                    : Optional(result.Curvature.ObservedQuadraticCurvature) + " · SE " + Optional(result.Curvature.ObservedQuadraticStandardError),
+                Selection = $"{points.Count(p => p.Included)} / {points.Length}"
+            } : null;
+        }).OfType<AttenuationResonanceRow>().ToArray();
         Notify(nameof(AttenuationResonanceRows));
         Notify(nameof(AttenuationInspectionProgress));
     }
@@ -377,16 +370,17 @@ public sealed partial class WorkspaceViewModel : ObservableObject
             }
             // Evaluates a fit at every distinct finite X and rescales it to intensity. Fits with
             // no positive amplitude or no reference X are skipped.
-            void AddFit(OverlapFitResult? fit, string name, Color color)
+            void AddFit(OverlapFitDiagnostics? fit, string name, Color color)
             {
-                if (fit is not { Amplitude: > 0 } || fit.EquationX is not { } reference) return;
+                if (fit is null || fit.Amplitudes.Sum() <= 0 || result.ReferenceX is not { } reference) return;
                 var x = observations.Where(p => double.IsFinite(p.X))
                     .Select(p => p.X).Distinct().Order().ToArray();
                 overlay.Add(new PlotSeries
                 {
                     Name = name,
                     X = x.ToArray(),
-                    Y = x.Select(value => fit.Evaluate(value, reference) * snapshot.NormalizationIntensity).ToArray(),
+                    Y = x.Select(value => fit.Rates.Zip(fit.Amplitudes, (rate, amplitude) => amplitude * Math.Exp(-rate * (value - reference))).Sum()
+                        * snapshot.NormalizationIntensity).ToArray(),
                     Color = color,
                     StrokeWidth = 1.7
                 });

@@ -426,7 +426,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject
                 AcquisitionMetadata = result.Metadata,
                 Diagnostics = $"Carpeta seleccionada: {importFolder}\n{BrukerDiagnosticText(result)}\n{string.Join("\n", result.Metadata.Select(m => $"{m.Key}: {m.Value}"))}"
             };
-            LoadState(loaded, replaceSourceSummary: true);
+            LoadState(loaded, newAcquisitions: true);
             // From this point the workspace already holds the new spectra. A failure after this
             // line must not be reported as a failed import with the previous project restored; the
             // catch block uses this flag to append a review note instead.

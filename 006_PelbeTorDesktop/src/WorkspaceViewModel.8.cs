@@ -172,7 +172,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject
             // Loading and conversion run off the UI thread. LoadState then runs back on the
             // caller's context because it touches bound state.
             var result = await Task.Run(() => ProjectExchange.Import(ProjectExchange.Load(path)));
-            LoadState(result.State, askForRecovery: false);
+            LoadState(result.State);
             // The imported project has no file on disk yet. The dirty mark makes a later save ask
             // for a location.
             ProjectPath = "Proyecto intercambiado todavía sin guardar";
@@ -381,7 +381,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject
         {
             suggestions = selectedPpm is { } pick
                 ? Core.Analysis.InternalStandardSuggestion.Find(InternalStandards, DeclaredPeakNucleus, DeclaredPeakSolvent,
-                    [new Core.Analysis.InternalStandardObservedPeak(-1, pick, "Pico elegido en espectro", scopeId: DisplayedScopeKey() ?? "")])
+                    [new Core.Analysis.InternalStandardObservedPeak(-1, pick, "Pico elegido en espectro", AcquisitionId: DisplayedScopeKey() ?? "")])
                 : SuggestInternalStandards();
             var chosen = ChooseInternalStandard?.Invoke(suggestions);
             // The tracking distance is copied only when the user kept the clicked position itself:

@@ -7,13 +7,10 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Diagnostics.CodeAnalysis;
 using PelbeTor.Core;
-using AtOnce = ResinAtOnce.LocalAI.AtOnce;
 using AppText = PelbeTor.Core.UiText;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using AnalysisAdvisor = PelbeTor.Core.AdvisorService;
-using LocalAssist = PelbeTor.Core.LocalAssistantService;
 using Microsoft.Win32;
 namespace PelbeTor.Prime.App;
 

@@ -5,7 +5,6 @@ using System.Windows;
 using PelbeTor.Core;
 using PelbeTor.DesktopUi;
 using Microsoft.Win32;
-using ResinAtOnce.LocalAI;
 
 namespace PelbeTor.Prime.App;
 

@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using RA = ResinAtOnce.LocalAI;
 using SWMouse = System.Windows.Input.Mouse;
 
 namespace PelbeTor.Prime.App;

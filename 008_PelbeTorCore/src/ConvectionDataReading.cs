@@ -83,10 +83,10 @@ public static partial class ConvectionDataService
                     NoiseVerified = points.All(p => p.Fid.NoiseVerified),
                     NoiseMethod = "receiver sigma from the FID tail, propagated through the window and baseline",
                     NoiseReview = string.Join("; ", points.Select(p => p.Fid.NoiseReview).Distinct()),
-                    Covariance = control?.Covariance ?? new FlowCovariance(
-                        Enumerable.Range(0, points.Length).Select(i => Enumerable.Range(0, points.Length).Select(j => i == j ? noise * noise : 0).ToArray()).ToArray(),
-                        "diagonal from propagated receiver noise; correlations not reviewed", false),
-                    ScaleControl = control?.Scale ?? new FlowScaleControl(1, 0, "normalized to the largest window magnitude of this ramp", false),
+                    // Covariance, scale and timing come only from a declared control for this signal and
+                    // ramp; without one they stay absent (isotropic noise, no absolute scale), never invented.
+                    Covariance = control?.Covariance!,
+                    ScaleControl = control?.Scale!,
                     AcquisitionSeconds = control?.AcquisitionSeconds!
                 });
             }

@@ -34,10 +34,10 @@ public static class TtmsReferenceService
     }
 
     /// <summary>
-    /// D and its SE are scaled by 1e9, so stored values are in units of 1e-9 m²/s. The
-    /// ReferenceFactor ratio in ValidateArchive relies on this scale.
+    /// The selection reports D and its SE in units of 1e-9 m²/s; they are stored in SI m²/s, the
+    /// scale that the ReferenceFactor ratio in ValidateArchive and the stored-fit check rely on.
     /// </summary>
-    private static TtmsFitStatistics? Convert(ReferencePointFitStatistics? f) => f is null ? null : new TtmsFitStatistics { Rows = f.Rows, DistinctB = f.DistinctB, MeasuredD = f.MeasuredD * 1e9, StandardErrorD = f.DStandardError * 1e9, R2 = f.R2, RelativeStandardError = f.RelativeStandardError, RelativeResidual = f.RelativeResidual, InformationRatio = f.InformationRatio, Prediction = f.Prediction.ToArray(), Error = f.Error };
+    private static TtmsFitStatistics? Convert(ReferencePointFitStatistics? f) => f is null ? null : new TtmsFitStatistics { Rows = f.Rows, DistinctB = f.DistinctB, MeasuredD = f.MeasuredD * 1e-9, StandardErrorD = f.DStandardError * 1e-9, R2 = f.R2, RelativeStandardError = f.RelativeStandardError, RelativeResidual = f.RelativeResidual, InformationRatio = f.InformationRatio, Prediction = f.Prediction.ToArray(), Error = f.Error };
 
     private static string InputHash(TtmsProposal p, string sourceHash) => BatchJson.Hash(new { sourceHash, p.CenterPpm, p.HalfWidthPpm, p.Experiments, p.BValues, p.Signal, p.SigmaProxy });
 

@@ -550,6 +550,7 @@ public sealed partial class RampMapAverageWindow : Window
         // capture thread when TrySetResult or TrySetException runs there.
         var completion = new TaskCompletionSource<(byte[], byte[])>(
             TaskCreationOptions.RunContinuationsAsynchronously);
+#if RAMP_MAP_CAPTURE_OTHER_PLOT // other version of the capture body: it calls plot members of another plot (ApplySelection, SetCapture*, RenderPngSnapshot) and never gives the plot the prepared average
         var thread = new Thread(() =>
         {
             try
@@ -651,6 +652,16 @@ public sealed partial class RampMapAverageWindow : Window
             IsBackground = true,
             Name = "Exact average report capture"
         };
+#else
+        // The capture thread runs BilingualReportRenderer (RampMapAverageWindow.8.cs), the version of
+        // this capture that draws the prepared average with the present plot; it shuts its
+        // dispatcher down when both PNGs are done.
+        var thread = new Thread(new BilingualReportRenderer { ct = ct, view = view, prepared = prepared, count = count, completion = completion }.Run)
+        {
+            IsBackground = true,
+            Name = "Exact average report capture"
+        };
+#endif
         // WPF controls need a single-threaded apartment; the capture thread builds its own plot,
         // so the UI thread keeps running while both PNGs render. IsBackground keeps a stuck
         // capture from holding the process open at exit.

@@ -146,7 +146,7 @@ public sealed partial class RampMapAverageWindow : Window
     };
     private readonly Expander advanced;
     private readonly Expander sourceDetails;
-    private readonly VisualThresholdControl visualThreshold = new()
+    private readonly VisualThresholdControl visualThreshold = new(new Slider())
     {
         Value = 0.002
     };
@@ -287,7 +287,7 @@ public sealed partial class RampMapAverageWindow : Window
         // The calculate handler is given the window itself, while the other toolbar buttons bind
         // handlers that take no argument.
         Add(toolbar, calculate, "CalculateRampAverage",
-            () => CalculateSelectedAsync(this));
+            RunCalculationAsync);
         Add(toolbar, cancel, "CancelRampAverage", CancelAsync);
         // Calculate and several model tools keep showing their tooltips while disabled, presumably
         // so the tooltip can explain why the action is unavailable.
@@ -302,7 +302,7 @@ public sealed partial class RampMapAverageWindow : Window
         this.modelTools.Content = modelTools;
         header.Children.Add(this.modelTools);
         Add(modelTools, refine, "RefineAverageGaussian", RefineGaussianAsync);
-        Add(modelTools, refinePeak, "RefineAveragePeak", RefinePeakGaussianAsync);
+        Add(modelTools, refinePeak, "RefineAveragePeak", RefineGaussianFieldAsync);
         ToolTipService.SetShowOnDisabled(refinePeak, true);
         Add(modelTools, refineLateral, "RefineAverageLateral",
             RefineLateralAsync);
@@ -325,8 +325,8 @@ public sealed partial class RampMapAverageWindow : Window
         peakRecipeChoice.SelectionChanged += (_, _) =>
         {
             selectedPeakFieldProtocol = peakRecipeChoice.SelectedIndex == 1
-                ? DosyFieldProtocols.DictionaryV5PeakFree
-                : DosyFieldProtocols.DictionaryV5PeakConstrained;
+                ? "dictionary-v6-residual-recycled-peak-constrained"
+                : ScientificGaussianRefinement.PeakFieldProtocol;
             ExportArtifacts = null;
             // ActualWidth stays 0 until the window has been laid out, so selection changes made
             // during construction do not redraw a plot that is not there yet.
@@ -379,18 +379,18 @@ public sealed partial class RampMapAverageWindow : Window
         // dimensions and resets the peak recipe to the constrained protocol before switching.
         algorithmChoice.SelectionChanged += (_, _) =>
         {
-            if (ignoreAlgorithmChange || algorithmChoice.SelectedIndex < 0)
+            if (refreshing || algorithmChoice.SelectedIndex < 0)
             {
                 return;
             }
-            string selected = ((AlgorithmOption)algorithmChoice.SelectedItem).Id;
+            string selected = (string)((ComboBoxItem)algorithmChoice.SelectedItem).Tag;
             if (selected == selectedAlgorithm)
             {
                 return;
             }
             standardDimensions = false;
-            selectedPeakFieldProtocol = DosyFieldProtocols.DictionaryV5PeakConstrained;
-            SetAlgorithm(selected, userChoice: true);
+            selectedPeakFieldProtocol = ScientificGaussianRefinement.PeakFieldProtocol;
+            SelectedAlgorithmId = selected;
         };
         header.Children.Add(BuildDiffusionSupportControls());
         // The accent style is based on the theme's implicit Button style so that it keeps the
@@ -614,6 +614,8 @@ public sealed partial class RampMapAverageWindow : Window
         rightPanel.Children.Add(spectrumPanel);
         var spectrumControls = new WrapPanel();
         spectrumPanel.Children.Add(spectrumControls);
+        focusLayout = new PlotFocusLayout { window = this, initialSolver = this.initialSolver, sidebarColumn = sidebarColumn, body = body,
+            spectrumControls = spectrumControls, leftScroll = leftScroll, spectrumPanel = spectrumPanel, algorithmPanel = algorithmPanel };
         RegisterName(spectrumNotice.Name, spectrumNotice);
         spectrumNotice.Margin = new Thickness(0, 0, 8, 3);
         spectrumPanel.Children.Add(spectrumNotice);
@@ -667,20 +669,20 @@ public sealed partial class RampMapAverageWindow : Window
             ComboBoxItem? item = sourceChoice.SelectedItem as ComboBoxItem;
             sourceIndex = item?.Tag is JsonElement selection && selection.ValueKind == JsonValueKind.Number
                 ? selection.GetInt32() : -1;
-            if (!ignoreSourceChange && !SourceSelectionLocked) UpdateView();
+            if (!refreshing && !busy) UpdateView();
         };
         // Items without a non-blank string Tag are ignored. The chosen representation is persisted
         // to user settings, and IO or invalid-operation failures while saving are swallowed so
         // that a settings write can never block the view change.
         representationChoice.SelectionChanged += (_, _) =>
         {
-            ComboBoxItem? item = representationChoice.SelectedItem as ComboBoxItem;
-            string? value = item?.Tag as string;
+            // RefreshChoices lists the representations in this order, as plain texts.
+            string? value = representationChoice.SelectedIndex switch { 0 => "original", 1 => "model", 2 => "residual", _ => null };
             if (string.IsNullOrWhiteSpace(value)) return;
             representation = value;
             Properties.Settings.Default.RampMapPeak1DVisualization = value;
             try { Properties.Settings.Default.Save(); } catch (IOException) { } catch (InvalidOperationException) { }
-            if (!ignoreSourceChange) UpdateView();
+            if (!refreshing) UpdateView();
         };
         // Window settings are saved on Closing, while the window is still intact. Transient
         // overlays are detached only after it has closed.

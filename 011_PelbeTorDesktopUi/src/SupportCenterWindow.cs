@@ -103,9 +103,11 @@ public sealed class SupportCenterWindow : Window
         check.Click += async (_, _) => await Run(CheckAsync);
         proceed.Click += (_, _) =>
         {
-            // Re-read from the service so a stale display never lets the program continue.
-            if (!service.CurrentAccess().Allowed) { Render(); return; }
-            AuthorizedToContinue = true; Close();
+            // Re-read from the service so a stale display never lets the program continue; on
+            // request (not required) the button only closes the center.
+            var allowed = service.CurrentAccess().Allowed;
+            if (required && !allowed) { Render(); return; }
+            AuthorizedToContinue = allowed; Close();
         };
         saveWork.Click += async (_, _) => await Run(async _ =>
         {

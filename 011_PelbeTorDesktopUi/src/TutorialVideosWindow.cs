@@ -12,7 +12,7 @@ using PelbeTor.Core;
 
 namespace PelbeTor.DesktopUi;
 
-public sealed class TutorialVideosWindow : Window
+public sealed partial class TutorialVideosWindow : Window
 {
     private readonly TutorialVideoCatalog catalog;
     private readonly ListBox gallery;

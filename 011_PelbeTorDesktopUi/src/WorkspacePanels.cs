@@ -138,5 +138,37 @@ public sealed class WorkspacePanels : IDisposable
     /// Copies the values first because each Close removes its entry from the dictionary.
     /// </summary>
     public void Restore() { foreach (var item in floating.Values.ToArray()) item.window.Close(); }
+    // The workspace actions of the owner's menu. They act on the owner's named layout parts
+    // (ExplorerColumn, InspectorColumn, DetailRow, InspectorPanel, and the panel that holds both
+    // Plot and ResultText); a part the owner does not name is left alone.
+    public void OpenInspector() { if (owner.FindName("InspectorPanel") is FrameworkElement panel) Toggle(panel, "Inspector"); }
+    public void OpenMapAndResults() { if (CommonPanel("Plot", "ResultText") is { } panel) Toggle(panel, "Mapa y resultados"); }
+    /// <summary>Narrows the explorer to its minimum width.</summary>
+    public void CompactExplorer() => Size(120, null, null);
+    /// <summary>Docks every floating panel and returns to the default proportions.</summary>
+    public void ResetProportions()
+    {
+        Restore();
+        var defaults = new WorkspaceLayoutState();
+        Size(defaults.ExplorerWidth, defaults.InspectorWidth, defaults.DetailHeight);
+    }
+    /// <summary>Narrows the explorer and inspector to their minimum and gives the rest to the results.</summary>
+    public void PrioritizeResults() => Size(120, 220, null);
+    private void Size(double? explorer, double? inspector, double? detail)
+    {
+        // The limits are those WorkspaceLayoutState accepts, so a saved layout stays valid.
+        if (explorer is { } e && owner.FindName("ExplorerColumn") is ColumnDefinition explorerColumn) explorerColumn.Width = new GridLength(Math.Clamp(e, 120, 600));
+        if (inspector is { } i && owner.FindName("InspectorColumn") is ColumnDefinition inspectorColumn) inspectorColumn.Width = new GridLength(Math.Clamp(i, 220, 750));
+        if (detail is { } d && owner.FindName("DetailRow") is RowDefinition detailRow) detailRow.Height = new GridLength(Math.Clamp(d, 100, 650));
+    }
+    private Panel? CommonPanel(string first, string second)
+    {
+        if (owner.FindName(first) is not DependencyObject a || owner.FindName(second) is not DependencyObject b) return null;
+        var ancestors = new HashSet<DependencyObject>();
+        for (var node = LogicalTreeHelper.GetParent(a); node is not null; node = LogicalTreeHelper.GetParent(node)) ancestors.Add(node);
+        for (var node = LogicalTreeHelper.GetParent(b); node is not null; node = LogicalTreeHelper.GetParent(node))
+            if (ancestors.Contains(node) && node is Panel { Parent: Panel } panel) return panel;
+        return null;
+    }
     public void Dispose() => Restore();
 }

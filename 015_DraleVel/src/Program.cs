@@ -2,7 +2,7 @@ using Avalonia;
 
 namespace DraleVel;
 
-internal static class Program
+public static class Program
 {
     // Avalonia is not ready before Main runs: nothing touches Avalonia types before AppMain.
     [STAThread]

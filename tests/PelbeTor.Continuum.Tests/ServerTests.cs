@@ -98,24 +98,40 @@ public class ServerTests(ContinuumServer server) : IClassFixture<ContinuumServer
         JsonNode state = await Json(await client.PostAsync("/api/bruker/import?newProject=true", zip));
         Assert.True((bool)state["imported"]!);
         string member = (string)state["project"]!["members"]![0]!["id"]!;
+        string importHash = (string)state["importSummary"]!["hash"]!;
+        JsonNode spectrum = await Json(await client.GetAsync($"/api/bruker/preview?memberId={member}&scale=auto"));
+        Assert.Equal(1024, (int)spectrum["pointCount"]!);
+        await Json(await client.PostAsJsonAsync("/api/batch/region-snr", new { importHash, memberId = member, language = "en", ppm = 3.5, half = 0.05, snr = 8.0 }));
 
         state = await Json(await client.PostAsJsonAsync("/api/batch/windows", new { memberId = member, windows = new[] { new { id = "ttms", centerPpm = 0.2, halfWidthPpm = 0.05 }, new { id = "slow", centerPpm = 3.5, halfWidthPpm = 0.05 } }, reviewed = true }));
         Assert.Equal(2, state["project"]!["members"]![0]!["signals"]!.AsArray().Count);
 
-        JsonNode proposal = await Json(await client.PostAsJsonAsync("/api/batch/ttms/propose", new { memberId = member, centerPpm = 0.2, halfWidthPpm = 0.05 }));
-        Assert.Equal(member, (string)proposal["proposal"]!["rampId"]!);
-
         state = await Json(await client.PostAsJsonAsync("/api/batch/reference/decision", new { memberIds = new[] { member }, mode = "manual", factor = 1.0, reason = "fixed factor for the test fixture", actor = "tester", confirmed = true }));
         Assert.Equal("manual", (string)state["project"]!["members"]![0]!["referenceDecision"]!["mode"]!);
+
+        // The fixture's reference line at 0.2 ppm decays with D = 1e-9 m²/s.
+        JsonNode proposal = await Json(await client.PostAsJsonAsync("/api/batch/ttms/propose", new { memberId = member, centerPpm = 0.2, halfWidthPpm = 0.05 }));
+        Assert.True((bool)proposal["proposal"]!["accepted"]!, (string?)proposal["proposal"]!["status"]);
+        Assert.InRange((double)proposal["proposal"]!["selectedFit"]!["measuredD"]!, 0.99e-9, 1.01e-9);
+        JsonNode confirmed = await Json(await client.PostAsJsonAsync("/api/batch/ttms/confirm", new { memberId = member, identityConfirmed = true, identityEvidence = "TTMS line identified in the fixture spectrum", actor = "tester", radiusAngstrom = 3.65, viscosityPaS = 0.000584794653074285 }));
+        double factor = (double)confirmed["accepted"]!["referenceFactor"]!;
+        Assert.Equal("local", (string)confirmed["project"]!["members"]![0]!["referenceDecision"]!["mode"]!);
+        // A ramp cannot take its own local factor as a transfer.
+        await Json(await client.PostAsJsonAsync("/api/batch/ttms/transfer", new { targetMemberIds = new[] { member }, sourceReferenceId = (string)confirmed["accepted"]!["id"]!, reason = "same solvent and probe", actor = "tester", acknowledged = true }), HttpStatusCode.UnprocessableEntity);
 
         var plan = new { schema = "pelbetor.continuum.analysis.v1", mode = "assisted", method = "tikhonov", minimumD = 1e-11, maximumD = 5e-9, gridSize = 48, lambda = 1e-4, regularizationOrder = 2, maximumInnerIterations = 2000, kktTolerance = 1e-8, noiseModel = "unknown", responseBasis = "unknown" };
         JsonNode calculated = await Json(await client.PostAsJsonAsync("/api/batch/calculate", new { plan, memberIds = new[] { member } }));
         var result = calculated["run"]!["results"]![0]!;
         Assert.Equal("completed", (string)result["status"]!);
-        double slow = (double)result["signals"]!.AsArray().Single(s => (string)s!["id"]! == "slow")!["measuredMeanD"]!;
-        Assert.InRange(slow, 4.0e-10 * 0.95, 4.0e-10 * 1.05);
+        var slow = result["signals"]!.AsArray().Single(s => (string)s!["id"]! == "slow")!;
+        Assert.InRange((double)slow["measuredMeanD"]!, 4.0e-10 * 0.95, 4.0e-10 * 1.05);
+        // The local factor and 293/T are applied once to the measured D.
+        Assert.Equal((double)slow["measuredMeanD"]! * factor * (293 / 298.0), (double)slow["correctedMeanD"]!, 1e-15);
 
         JsonNode batchProject = calculated["project"]!;
+        await Json(await client.PostAsJsonAsync("/api/batch/select", new { revisionId = (string)calculated["run"]!["id"]! }));
+        JsonNode ticket = await Json(await client.PostAsJsonAsync("/api/batch/report/preview", new { project = batchProject, language = "es" }));
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync((string)ticket["previewUri"]!)).StatusCode);
         state = await Json(await client.PostAsJsonAsync("/api/batch/open", batchProject));
         Assert.Equal((string)batchProject["documentHash"]!, (string)state["project"]!["documentHash"]!);
         var batchReport = await client.PostAsJsonAsync("/api/batch/report", new { project = batchProject, language = "en" });
@@ -129,8 +145,16 @@ public class ServerTests(ContinuumServer server) : IClassFixture<ContinuumServer
 
         await Json(await client.PostAsJsonAsync("/api/maps/create", new { replaceExisting = true }));
         var mapPlan = new { analysis = plan with { gridSize = 32 }, minimumPpm = -0.5, maximumPpm = 8.5, columns = 16 };
+        JsonNode support = await Json(await client.PostAsJsonAsync("/api/maps/support", new { plan = mapPlan, memberIds = new[] { member } }));
+        Assert.Single(support["ranges"]!.AsArray());
         JsonNode map = await Json(await client.PostAsJsonAsync("/api/maps/calculate", new { plan = mapPlan, memberIds = new[] { member } }));
         string revisionId = (string)map["revisionId"]!;
+        await Json(await client.GetAsync("/api/maps/progress"));
+        await Json(await client.PostAsJsonAsync("/api/maps/cancel", new { }));
+        JsonNode mapState = await Json(await client.GetAsync("/api/maps/state"));
+        await Json(await client.PostAsJsonAsync("/api/maps/open", mapState["map"]));
+        await Json(await client.PostAsJsonAsync("/api/maps/select", new { revisionId }));
+        await Json(await client.PostAsJsonAsync("/api/maps/region-snr", new { revisionId, targetId = member, language = "es", ppm = 3.5, half = 0.05, snr = 8.0 }));
         var options = new { axis = "dosy", thresholdPercent = 0.2, spectrumScale = "auto", projectionExport = "global", targetId = member };
         JsonNode view = await Json(await client.PostAsJsonAsync("/api/maps/view", new { revisionId, targetId = member, language = "en", options }));
         Assert.StartsWith("<svg", ((string)view["svg"]!).TrimStart());

@@ -269,7 +269,7 @@ public sealed class ProbeStudioRampRow : INotifyPropertyChanged
             // identity, conditions or a missing D rejects the catalog proposal.
             var check = DiffusionReferenceCatalog.Lookup(entry.Id, WorkspaceViewModel.Number(TemperatureText, "T"), SolventText, NucleusText,
                 CompositionConfirmed, CompositionConfirmed);
-            if (entry.Identity != ReferenceIdentity || !check.CanUse || check.Diffusion1e9 is null)
+            if (entry.Identity != ReferenceIdentity || !check.CanUse || check.Value is null)
                 throw new ArgumentException("La propuesta bibliográfica no corresponde a la identidad/condiciones actuales. " + check.Diagnostic);
         }
         // Refit rebuilds the slope from the checkboxes as they are now. It also clears

@@ -174,7 +174,7 @@ public sealed class ProbeStudioSection : UserControl
         synthetic.Checked+=(_,_)=>{foreach(var ramp in Ramps)ramp.InvalidateCalibration();};
         synthetic.Unchecked+=(_,_)=>{foreach(var ramp in Ramps)ramp.InvalidateCalibration();};
         literature.SelectionChanged+=(_,_)=>{if(literature.SelectedItem is not LiteratureChoice choice)return;var record=choice.Record;var source=DiffusionReferenceCatalog.Sources.First(s=>s.Id==record.SourceId);
-            literatureDetails.Text=record.Composition+"\n"+(UiText.Language=="en"?record.NotesEn:record.NotesEs)+"\n"+source.Title+" · "+source.Doi+"\n"+(record.Model is {} model?$"{model.MinTemperatureKelvin:G7}–{model.MaxTemperatureKelvin:G7} K":$"{record.TemperatureKelvin:G7} K · {L("dato puntual, sin extrapolar","fixed point, no extrapolation")}");
+            literatureDetails.Text=record.Composition+"\n"+record.NotesEs+"\n"+source.Title+" · "+source.Doi+"\n"+(record.Model is {} model?$"{model.MinTemperatureKelvin:G7}–{model.MaxTemperatureKelvin:G7} K":$"{record.TemperatureKelvin:G7} K · {L("dato puntual, sin extrapolar","fixed point, no extrapolation")}");
             if(!updating&&selected!=null) {selected.ReferenceIdentity=record.Identity;selected.CompositionConfirmed=false;}};
         RenderRefinement();
     }
@@ -513,7 +513,7 @@ public sealed class ProbeStudioSection : UserControl
         // CompositionConfirmed is passed for both confirmation arguments. Lookup decides
         // usability, and the row is changed only when CanUse is true and a value is present.
         var value=DiffusionReferenceCatalog.Lookup(record.Id,WorkspaceViewModel.Number(row.TemperatureText,"T"),row.SolventText,row.NucleusText,row.CompositionConfirmed,row.CompositionConfirmed);
-        if(!value.CanUse||value.Diffusion1e9 is not {} diffusion)throw new ArgumentException(value.Diagnostic);
+        if(!value.CanUse||value.Value is not {} diffusion)throw new ArgumentException(value.Diagnostic);
         row.DiffusionText=WorkspaceViewModel.F(diffusion,"G12");row.EvidenceText=value.Evidence;
         row.CatalogReferenceId=record.Id;
         row.Diagnostic=value.Diagnostic;
@@ -535,7 +535,7 @@ public sealed class ProbeStudioSection : UserControl
             // those not requiring a confirmed isotopologue, and the diagnostic asks the user to
             // confirm.
             var value=DiffusionReferenceCatalog.Lookup(reference.Id,Try(row.TemperatureText)??double.NaN,row.SolventText,row.NucleusText,true,true);
-            if(!value.CanUse||value.Diffusion1e9 is not {} diffusion)continue;
+            if(!value.CanUse||value.Value is not {} diffusion)continue;
             row.DiffusionText=WorkspaceViewModel.F(diffusion,"G12");row.EvidenceText=value.Evidence;row.CatalogReferenceId=reference.Id;
             row.Diagnostic=L("D bibliográfico propuesto · confirma composición, pico y condiciones antes de calibrar","Literature D suggested · confirm composition, peak and conditions before calibrating");
             return;
@@ -678,5 +678,5 @@ public sealed class ProbeStudioSection : UserControl
     }
 
     private sealed record LiteratureChoice(DiffusionLiteratureReference Record)
-    { public string Label => (UiText.Language=="en"?Record.NameEn:Record.NameEs)+" · "+Record.TemperatureKelvin.ToString("G7",System.Globalization.CultureInfo.InvariantCulture)+" K"; }
+    { public string Label => Record.Identity+" · "+Record.TemperatureKelvin.ToString("G7",System.Globalization.CultureInfo.InvariantCulture)+" K"; }
 }

@@ -40,7 +40,7 @@ public partial class InternalStandardDialog : Window
         var fullCatalog = InternalStandardSuggestion.Find(
             catalog, this.nucleus, this.solvent,
             [.. traces.Where(t => t.Ppm.HasValue).Select((t, i) => new InternalStandardObservedPeak(
-                i, t.Ppm!.Value, t.Name, acquisitionId: acquisitionId))]);
+                i, t.Ppm!.Value, t.Name, AcquisitionId: acquisitionId))]);
         // Merges the caller's candidates with the catalog's own suggestions, keeps only compatible
         // ones and drops duplicates by definition id and exact ppm, with the caller's entries
         // winning. The `with` step swaps each Definition for the catalog's entry, so details and

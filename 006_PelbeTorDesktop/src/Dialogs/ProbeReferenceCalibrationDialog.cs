@@ -44,7 +44,7 @@ public sealed class ProbeReferenceCalibrationDialog : Window
         this.workspace = workspace;
         // The context, settings and normalization are captured once. Later workspace changes are
         // not reflected in this dialog.
-        var input = workspace.ProbeReferenceInput(); context = input.Context; settings = input.Settings; normalization = input.Normalization;
+        var input = workspace.ProbeReferenceInput(); context = input.Measurement; settings = input.Settings; normalization = input.OriginalIntensity;
         rows = input.Points.Select(p => new ReferencePointRow(p)).ToArray();
         Title = L("Añadir sonda · calibrar con referencia", "Add probe · reference calibration");
         Width = Math.Min(1020, SystemParameters.WorkArea.Width * .94); Height = Math.Min(860, SystemParameters.WorkArea.Height * .92); MinWidth = 760; MinHeight = 530;
@@ -74,7 +74,7 @@ public sealed class ProbeReferenceCalibrationDialog : Window
         // A nucleus already provided by the context is locked. An empty one is left editable so
         // the user can supply it.
         temperature.Text = WorkspaceViewModel.F(context.TemperatureKelvin, "G12"); solvent.Text = context.Solvent; nucleus.Text = context.Nucleus; nucleus.IsReadOnly = context.Nucleus.Length > 0;
-        family.Text = id.Family; serial.Text = id.SerialNumber; instrument.Text = id.Instrument;
+        family.Text = id.Family; serial.Text = id.Sequence; instrument.Text = id.Instrument;
         body.Children.Add(Row(Field(L("Nombre de la sonda", "Probe name"), name), Field(L("Identidad de la referencia (H₂O / HDO / otra)", "Reference identity (H₂O / HDO / other)"), identity)));
         body.Children.Add(Row(Field(L("D documentado · ×10⁻⁹ m²/s", "Documented D · ×10⁻⁹ m²/s"), dref), Field(L("Temperatura real · K", "Actual temperature · K"), temperature), Field(L("Disolvente / composición", "Solvent / composition"), solvent)));
         body.Children.Add(Field(L("Fuente de D a esta temperatura y composición", "Source for D at this temperature and composition"), source));

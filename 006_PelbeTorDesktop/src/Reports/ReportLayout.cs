@@ -88,7 +88,7 @@ internal sealed class ReportLayout
         foreach (string line in lines) { page.Text(line, 56, y + 8, 10); y += 15; }
         y += 23;
     }
-    internal void Metrics((string Title, string Value, string Unit)[] values)
+    internal void Metrics(params (string Title, string Value, string Unit)[] values)
     {
         // Three cards per row: (507 − 20) / 3 ≈ 162.3 wide. More than three values would run past
         // the right margin.

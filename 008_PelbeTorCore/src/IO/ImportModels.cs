@@ -9,6 +9,7 @@ public sealed record SourceFile
     public string Path { get; init; } = "";
     public string Sha256 { get; init; } = "";
     public long Length { get; init; }
+    public DateTimeOffset ImportedAtUtc { get; init; }
 }
 
 /// <summary>
@@ -163,6 +164,6 @@ public static partial class BrukerImporter
         var full = System.IO.Path.GetFullPath(path);
         using var stream = File.OpenRead(full);
         var hash = Convert.ToHexString(SHA256.HashData(stream));
-        return new SourceFile { Path = full, Sha256 = hash, Length = stream.Length };
+        return new SourceFile { Path = full, Sha256 = hash, Length = stream.Length, ImportedAtUtc = DateTimeOffset.UtcNow };
     }
 }

@@ -4,7 +4,7 @@ using DraleVel.Tests.Features;
 
 // The test assembly's one headless Avalonia platform (Skia, so the view models can build their bitmaps). A headless
 // view test may replace the app type here with the program's own App.
-[assembly: AvaloniaTestApplication(typeof(FeaturesTestApp))]
+[assembly: AvaloniaTestApplication(typeof(DraleVel.Tests.Views.ProgramTestApp))]
 
 namespace DraleVel.Tests.Features;
 

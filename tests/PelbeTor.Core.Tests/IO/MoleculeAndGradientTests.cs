@@ -77,6 +77,16 @@ public sealed class MoleculeAndGradientTests : IDisposable
     }
 
     [Fact]
+    public void Rprop_pilot_runs_on_integrated_waveforms_and_revalidates()
+    {
+        var result = RpropPilot.Simulate(RpropPilot.Example());
+
+        RpropPilot.Validate(result);
+        var rprop = RpropPilot.BuildWaveform(RpropPilot.Example(), "rPROP", RpropPilot.Example().GmaxTeslaPerMeter);
+        Assert.True(GradientDesign.Integrate(rprop, default).EchoBalanced);
+    }
+
+    [Fact]
     public void Waveform_outside_its_echo_time_is_refused() =>
         Assert.Throws<ArgumentException>(() => GradientDesign.Integrate(new GradientWaveform
         {

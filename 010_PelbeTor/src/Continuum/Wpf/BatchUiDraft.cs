@@ -1,5 +1,4 @@
 using System.Globalization;
-using Continuum.Scientific;
 namespace PelbeTor.Continuum.Wpf
 {
     /// <summary>True Continuum's region/row editor semantics without WPF references or persistence.</summary>

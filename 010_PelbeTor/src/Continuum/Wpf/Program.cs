@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace PelbeTor.Continuum.Wpf;
 
-public partial class App : Application
+public partial class App : System.Windows.Application
 {
     /// <summary>
     /// Builds and shows the main window directly; the App markup defines no startup URI.

@@ -1,0 +1,115 @@
+using System.Globalization;
+using System.Text;
+
+namespace PelbeTor.Core;
+
+/// <summary>Prepares the mean-ramp figure of one sample (all ramps of that sample in a report).</summary>
+public interface IPrimeRampMeanReportFigureProvider
+{
+    Task<ReportMapPreparation> PrepareAsync(IReadOnlyList<PrimeSession> sessions, string folder, ReportMapOptions requested, IProgress<string>? progress, CancellationToken ct);
+}
+
+/// <summary>
+/// Prime's result reports. Sessions are grouped by sample (<see cref="PrimeRampMeanReport.SampleKey"/>);
+/// each group lists its ramps and, for each signal found in them, the equal-weight mean D over the
+/// ramps with its spread (the mean-ramp table). The report is written as prime_report.json and a
+/// readable prime_report.md, next to a copy of every session it was made from.
+/// </summary>
+public static class PrimeReports
+{
+    public const string Schema = "pelbetor.prime.report.v1";
+
+    public static Task ExportAsync(PrimeSession session, string folder, CancellationToken ct) =>
+        ExportBatchAsync([session], folder, ct, new ReportMapOptions { Source = "none" }, null, null);
+
+    public static async Task ExportBatchAsync(IReadOnlyList<PrimeSession> sessions, string folder, CancellationToken ct,
+        ReportMapOptions options, IPrimeRampMeanReportFigureProvider? figures, IProgress<string>? progress)
+    {
+        if (sessions.Count == 0) throw new InvalidOperationException("No hay sesiones para el informe.");
+        foreach (var session in sessions)
+        {
+            if (session.Study is null) throw new InvalidOperationException("Una sesión del informe no tiene estudio.");
+            session.Validate();
+        }
+        Directory.CreateDirectory(folder);
+        var language = UiText.Language == "en" ? "en" : "es";
+        var samples = new List<object>(); var text = new StringBuilder();
+        text.AppendLine(language == "es" ? "# Informe Prime" : "# Prime report").AppendLine();
+        int sampleIndex = 0;
+        foreach (var group in sessions.GroupBy(s => PrimeRampMeanReport.SampleKey(s.Study!), StringComparer.Ordinal))
+        {
+            ct.ThrowIfCancellationRequested();
+            var ramps = group.OrderBy(s => PrimeRampMeanReport.RampId(s.Study!), StringComparer.Ordinal).ToArray();
+            var label = ramps[0].Study!.Name;
+            progress?.Report($"{label}: {ramps.Length} rampa(s)");
+            var mean = MeanOverRamps(ramps);
+            string? figureFolder = null, figureNote = null;
+            if (figures is not null)
+            {
+                var target = Path.Combine(folder, $"sample_{++sampleIndex:00}");
+                var prepared = await figures.PrepareAsync(ramps, target, options, progress, ct).ConfigureAwait(false);
+                figureFolder = prepared.Figure is null ? null : target; figureNote = prepared.UnavailableReason;
+            }
+            samples.Add(new
+            {
+                SampleKey = group.Key, Label = label, FigureFolder = figureFolder, FigureNote = figureNote,
+                Ramps = ramps.Select(s => new
+                {
+                    RampId = PrimeRampMeanReport.RampId(s.Study!), Label = PrimeRampMeanReport.RampDisplayLabel(s.Study!, language),
+                    s.Study!.Fingerprint, s.Study.TemperatureK, s.Study.Synthetic,
+                    Peaks = Peaks(s).Select(p => new { p.CenterPpm, p.HalfWidthPpm, p.MeasuredD, p.FinalD, p.FinalStandardError, p.R2, p.Calibration.TotalFactor, p.Note }).ToArray()
+                }).ToArray(),
+                Mean = mean
+            });
+            text.AppendLine($"## {label}").AppendLine();
+            foreach (var s in ramps)
+            {
+                text.AppendLine($"### {PrimeRampMeanReport.RampDisplayLabel(s.Study!, language)}").AppendLine();
+                text.AppendLine("| δ / ppm | D / 10⁻⁹ m²/s | SE | R² |").AppendLine("|---|---|---|---|");
+                foreach (var p in Peaks(s))
+                    text.AppendLine(FormattableString.Invariant($"| {p.CenterPpm:0.####} | {p.FinalD:G5} | {p.FinalStandardError:G3} | {p.R2:0.0000} |"));
+                text.AppendLine();
+            }
+            text.AppendLine(language == "es" ? $"### Media de {ramps.Length} rampa(s), pesos iguales" : $"### Mean of {ramps.Length} ramp(s), equal weights").AppendLine();
+            text.AppendLine("| δ / ppm | D̄ / 10⁻⁹ m²/s | s | n |").AppendLine("|---|---|---|---|");
+            foreach (var m in mean)
+                text.AppendLine(FormattableString.Invariant($"| {m.Ppm:0.####} | {m.MeanD:G5} | {(m.Ramps > 1 ? m.StandardDeviation.ToString("G3", CultureInfo.InvariantCulture) : "—")} | {m.Ramps} |"));
+            text.AppendLine();
+            if (figureNote is not null) text.AppendLine(figureNote).AppendLine();
+        }
+        for (int i = 0; i < sessions.Count; i++)
+            await PrimeJson.SaveAsync(Path.Combine(folder, $"session_{i + 1:00}.prime.json"), sessions[i], ct).ConfigureAwait(false);
+        await PrimeJson.SaveAsync(Path.Combine(folder, "prime_report.json"), new { Schema, CreatedUtc = DateTimeOffset.UtcNow, Language = language, Options = options, Samples = samples }, ct).ConfigureAwait(false);
+        await File.WriteAllTextAsync(Path.Combine(folder, "prime_report.md"), text.ToString(), Encoding.UTF8, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>One row of the mean-ramp table: a signal seen in one or more ramps of a sample.</summary>
+    public sealed record RampMeanRow(double Ppm, double MeanD, double StandardDeviation, int Ramps);
+
+    static IEnumerable<PeakResult> Peaks(PrimeSession s) =>
+        (s.Peaks.Count != 0 ? s.Peaks : s.Peak is null ? [] : [s.Peak]).OrderBy(p => p.CenterPpm);
+
+    /// <summary>Signals of different ramps are the same when their centres lie within the larger
+    /// half-width; each group's D is averaged with equal weight per ramp.</summary>
+    public static RampMeanRow[] MeanOverRamps(IReadOnlyList<PrimeSession> ramps)
+    {
+        var all = ramps.SelectMany((s, ramp) => Peaks(s).Select(p => (Ramp: ramp, Peak: p))).OrderBy(x => x.Peak.CenterPpm).ToArray();
+        var rows = new List<RampMeanRow>(); var current = new List<(int Ramp, PeakResult Peak)>();
+        void Flush()
+        {
+            if (current.Count == 0) return;
+            var perRamp = current.GroupBy(x => x.Ramp).Select(g => g.Average(x => x.Peak.FinalD)).ToArray();
+            double mean = perRamp.Average();
+            double sd = perRamp.Length > 1 ? Math.Sqrt(perRamp.Sum(d => (d - mean) * (d - mean)) / (perRamp.Length - 1)) : 0;
+            rows.Add(new RampMeanRow(current.Average(x => x.Peak.CenterPpm), mean, sd, perRamp.Length));
+            current.Clear();
+        }
+        foreach (var item in all)
+        {
+            if (current.Count != 0 && item.Peak.CenterPpm - current[^1].Peak.CenterPpm > Math.Max(item.Peak.HalfWidthPpm, current[^1].Peak.HalfWidthPpm)) Flush();
+            current.Add(item);
+        }
+        Flush();
+        return rows.ToArray();
+    }
+}

@@ -1,0 +1,124 @@
+using System.Globalization;
+
+namespace PelbeTor.Core;
+
+/// <summary>A reference (standard) region of a Prime study: a signal of known diffusion coefficient
+/// at the acquisition temperature, used to scale measured D values.</summary>
+public sealed class ReferenceRegion
+{
+    public bool Enabled { get; set; } = true;
+    public string Name { get; set; } = "";
+    public double Ppm { get; set; }
+    public double HalfWidthPpm { get; set; } = 0.02;
+    /// <summary>Expected D at the acquisition temperature, 10⁻⁹ m²/s.</summary>
+    public double ExpectedDAtAcquisition { get; set; }
+    public double? RadiusAngstrom { get; set; }
+    public string Evidence { get; set; } = "";
+    public bool Reviewed { get; set; }
+    public string SourceFingerprint { get; set; } = "";
+    public string CatalogueId { get; set; } = "";
+    public ReferenceExtractionSpec? Extraction { get; set; }
+}
+
+/// <summary>Reference and temperature/viscosity corrections applied to measured D values.</summary>
+public sealed class CalibrationSettings
+{
+    public List<ReferenceRegion> References { get; set; } = [];
+    public bool UseInternalReferences { get; set; }
+    public bool CorrectTemperature { get; set; }
+    public double TargetTemperatureK { get; set; } = 298.15;
+    /// <summary>Solvent viscosity at the acquisition and target temperatures, Pa·s (0 = unknown).</summary>
+    public double ViscosityAtAcquisitionPas { get; set; }
+    public double ViscosityAtTargetPas { get; set; }
+    public string ViscosityEvidence { get; set; } = "";
+    public bool ViscosityReviewed { get; set; }
+    public ReferenceFactorTransferDecision? ReferenceFactorTransfer { get; set; }
+}
+
+/// <summary>Weighed sample preparation: solute and total mass in milligrams.</summary>
+public sealed class ConcentrationPreparation
+{
+    public double SoluteMg { get; set; }
+    public double TotalMg { get; set; }
+    public string Origin { get; set; } = "";
+    public string OriginalTitle { get; set; } = "";
+    public int? SourceExperiment { get; set; }
+
+    /// <summary>Reads "xx mg ... in yy mg" style weighings from the first acquisition title and, when
+    /// the settings have no weighings yet, proposes them (marked as read from the title).</summary>
+    public static MassSettings Propose(PrimeStudy study, MassSettings settings)
+    {
+        var next = PrimeJson.Clone(settings);
+        if (next.Weighings is { SoluteMg: > 0, TotalMg: > 0 }) return next;
+        var (title, experiment) = ReadFirstTitle(study);
+        var masses = System.Text.RegularExpressions.Regex.Matches(title, @"(\d+(?:[.,]\d+)?)\s*mg", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+            .Select(m => double.Parse(m.Groups[1].Value.Replace(',', '.'), CultureInfo.InvariantCulture)).ToArray();
+        if (masses.Length >= 2 && masses[0] > 0 && masses[1] > masses[0])
+            next.Weighings = new ConcentrationPreparation { SoluteMg = masses[0], TotalMg = masses[1], Origin = "title", OriginalTitle = title, SourceExperiment = experiment };
+        return next;
+    }
+
+    public static (string Title, int? Experiment) ReadFirstTitle(PrimeStudy study)
+    {
+        var row = study.Rows.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.Title));
+        return row is null ? ("", null) : (row.Title, row.Experiment);
+    }
+
+    /// <summary>The weighings of <paramref name="settings"/>, refused when the mass model needs a
+    /// concentration and no valid weighing is recorded.</summary>
+    public static ConcentrationPreparation Require(MassSettings settings, PrimeStudy? study)
+    {
+        var w = settings.Weighings;
+        if (w is null || !(w.SoluteMg > 0) || !(w.TotalMg > w.SoluteMg))
+            throw new InvalidOperationException("Registre la masa de soluto y la masa total pesadas (soluto > 0 y total mayor que el soluto)." +
+                (study is null ? "" : $" Estudio: {study.Name}."));
+        return w;
+    }
+}
+
+/// <summary>Molecular-mass model settings of a Prime map.</summary>
+public sealed class MassSettings
+{
+    public string Model { get; set; } = "none";
+    public string ResponseBasis { get; set; } = "number";
+    public double? ConcentrationMassRatio { get; set; }
+    public bool ApplicabilityReviewed { get; set; }
+    public string Evidence { get; set; } = "";
+    public string ViscosityConvention { get; set; } = "solvent";
+    public double? CustomSlope { get; set; }
+    public double? CustomIntercept { get; set; }
+    public ConcentrationPreparation? Weighings { get; set; }
+}
+
+/// <summary>Probe and notes the user recorded for the instrument.</summary>
+public sealed class InstrumentSettings
+{
+    public string Probe { get; set; } = "Automática";
+    public string ProbeNotes { get; set; } = "";
+}
+
+/// <summary>Everything a Prime map calculation reads: inversion solver, calibration, mass model,
+/// projection and Gaussian field options.</summary>
+public sealed class PrimeMapOptions
+{
+    public DosyOptions Solver { get; set; } = new();
+    public CalibrationSettings Calibration { get; set; } = new();
+    public MassSettings Mass { get; set; } = new();
+    public DosyProjectionOptions Projection { get; set; } = new();
+    public DosyFieldOptions Field { get; set; } = new();
+    public bool ModelField { get; set; }
+    public bool UseDiffusionInversionLibrary { get; set; }
+
+    public void Validate()
+    {
+        Solver.Validate();
+        if (!(Calibration.TargetTemperatureK > 0)) throw new InvalidOperationException("La temperatura de salida debe ser positiva.");
+        foreach (var r in Calibration.References.Where(r => r.Enabled))
+        {
+            if (!(r.HalfWidthPpm > 0)) throw new InvalidOperationException($"El patrón {r.Name} necesita una semianchura positiva.");
+            if (!(r.ExpectedDAtAcquisition > 0)) throw new InvalidOperationException($"El patrón {r.Name} necesita un D esperado positivo.");
+        }
+        if (Calibration.CorrectTemperature && !(Calibration.ViscosityAtAcquisitionPas > 0 && Calibration.ViscosityAtTargetPas > 0))
+            throw new InvalidOperationException("La corrección de temperatura necesita la viscosidad a la temperatura de adquisición y de salida.");
+    }
+}

@@ -1,0 +1,215 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Logging;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using DraleVel.Tests.Features;
+using DraleVel.ViewModels;
+using DraleVel.Views;
+
+namespace DraleVel.Tests.Views;
+
+/// <summary>
+/// The test assembly's headless platform: the program's own app builder (Program.BuildAvaloniaApp, so App.axaml with
+/// its theme, resources and view locator), drawn with Skia on the headless windowing platform.
+/// </summary>
+public static class ProgramTestApp
+{
+    public static AppBuilder BuildAvaloniaApp() => Program.BuildAvaloniaApp()
+        .UseSkia()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+}
+
+/// <summary>Collects what Avalonia logs about bindings that do not resolve.</summary>
+internal sealed class BindingErrorSink : ILogSink
+{
+    private readonly List<string> _errors = [];
+
+    public IReadOnlyList<string> Take()
+    {
+        lock (_errors)
+        {
+            var copy = _errors.ToList();
+            _errors.Clear();
+            return copy;
+        }
+    }
+
+    public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
+
+    public void Log(LogEventLevel level, string area, object? source, string messageTemplate) =>
+        Log(level, area, source, messageTemplate, []);
+
+    public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
+    {
+        if (!IsEnabled(level, area))
+            return;
+        string text = messageTemplate;
+        foreach (var value in propertyValues)
+        {
+            int open = text.IndexOf('{'), close = open < 0 ? -1 : text.IndexOf('}', open);
+            if (close < 0) break;
+            text = text[..open] + value + text[(close + 1)..];
+        }
+
+        lock (_errors)
+            _errors.Add($"{text} [{source}]");
+    }
+}
+
+/// <summary>
+/// The program started as Program starts it, and every page and editor view opened in its main window on a project
+/// made from a test ROM; each view must come up through the view locator with no binding errors.
+/// </summary>
+public class ViewTests
+{
+    private static readonly BindingErrorSink Sink = new();
+
+    /// <summary>Shows the shell's current page and returns its view, after one layout and render pass.</summary>
+    private static TView Show<TView>(Window window) where TView : Control
+    {
+        Dispatcher.UIThread.RunJobs();
+        window.CaptureRenderedFrame();
+        Dispatcher.UIThread.RunJobs();
+        var view = window.GetVisualDescendants().OfType<TView>().FirstOrDefault();
+        Assert.True(view != null, $"{typeof(TView).Name} is not shown");
+        return view!;
+    }
+
+    private static void NoBindingErrors(string where)
+    {
+        var errors = Sink.Take();
+        Assert.True(errors.Count == 0, where + ":\n" + string.Join("\n", errors));
+    }
+
+    /// <summary>A main window over a flow's shell, as App builds it, with the binding log watched.</summary>
+    private static Window OpenWindow(Flow flow)
+    {
+        Logger.Sink = Sink;
+        Sink.Take();
+        var window = new MainWindow { DataContext = flow.Shell };
+        window.Show();
+        return window;
+    }
+
+    [Fact]
+    public void AppStartsOnWelcome() => Ui.Run(() =>
+    {
+        // App's own start, as the desktop lifetime runs it: shell, main window, settings, welcome.
+        var desktop = new ClassicDesktopStyleApplicationLifetime();
+        var app = Application.Current!;
+        app.ApplicationLifetime = desktop;
+        Logger.Sink = Sink;
+        Sink.Take();
+        app.OnFrameworkInitializationCompleted();
+
+        var window = Assert.IsType<MainWindow>(desktop.MainWindow);
+        var shell = Assert.IsType<ShellViewModel>(window.DataContext);
+        window.Show();
+        Assert.IsType<WelcomeViewModel>(shell.CurrentPage);
+        Show<WelcomeView>(window);
+        NoBindingErrors("welcome");
+
+        // Escape on Welcome, with exit-on-Escape set, closes the window through ExitRequested.
+        shell.EscapeExitsApp = true;
+        shell.EscapeExitPrompts = false;
+        Assert.True(shell.HandleEscape());
+        Assert.False(window.IsVisible);
+    });
+
+    [Fact]
+    public void StartPages() => Ui.Run(() =>
+    {
+        using var flow = new Flow();
+        var window = OpenWindow(flow);
+        flow.Shell.NavigateToWelcome();
+        var welcome = Assert.IsType<WelcomeViewModel>(flow.Shell.CurrentPage);
+        Show<WelcomeView>(window);
+
+        welcome.OpenAboutCommand.Execute(null);
+        Assert.True(flow.Shell.About.IsVisible);
+        Show<DraleVel.Controls.AboutView>(window);
+        flow.Shell.About.OkCommand.Execute(null);
+
+        welcome.OpenAppSettingsCommand.Execute(null);
+        Show<AppSettingsView>(window);
+        flow.Shell.GoBack();
+
+        welcome.LoadProjectCommand.Execute(null);
+        Show<LoadProjectView>(window);
+        flow.Shell.GoBack();
+
+        flow.StartNewProject();
+        Show<NewProjectView>(window);
+        NoBindingErrors("start pages");
+        window.Close();
+    });
+
+    [Fact]
+    public void LandingAndToolPages() => Ui.Run(() =>
+    {
+        using var flow = new Flow();
+        var window = OpenWindow(flow);
+        flow.OpenLanding();
+        Show<LandingView>(window);
+        NoBindingErrors("landing");
+
+        foreach (var (tool, view) in new[]
+                 {
+                     ("projectsettings", typeof(ProjectSettingsView)), ("labels", typeof(LabelsEditorView)),
+                     ("romvalues", typeof(RomValuesEditorView)), ("ramvalues", typeof(RamValuesEditorView)),
+                 })
+        {
+            flow.OpenTool(tool);
+            Dispatcher.UIThread.RunJobs();
+            window.CaptureRenderedFrame();
+            Assert.Contains(window.GetVisualDescendants(), v => v.GetType() == view);
+            NoBindingErrors(tool);
+            flow.Save(Assert.IsAssignableFrom<CommitCancelPageViewModelBase>(flow.Shell.CurrentPage));
+            Show<LandingView>(window);
+        }
+
+        window.Close();
+    });
+
+    private static void OpenEditorsAndSave(params (string Editor, Type View)[] editors) => Ui.Run(() =>
+    {
+        using var flow = new Flow();
+        var window = OpenWindow(flow);
+        flow.OpenLanding();
+        Show<LandingView>(window);
+        foreach (var (editor, view) in editors)
+        {
+            flow.Landing.Editors.Single(e => e.LaunchKey == "editor:" + editor).OpenCommand.Execute(null);
+            flow.NoError();
+            var page = Assert.IsAssignableFrom<CommitCancelPageViewModelBase>(flow.Shell.CurrentPage);
+            Dispatcher.UIThread.RunJobs();
+            window.CaptureRenderedFrame();
+            Assert.True(window.GetVisualDescendants().Any(v => v.GetType() == view), view.Name + " is not shown");
+            NoBindingErrors(editor);
+            flow.Save(page);
+            Show<LandingView>(window);
+        }
+
+        window.Close();
+    });
+
+    [Fact]
+    public void RecordEditors() => OpenEditorsAndSave(
+        ("classes", typeof(ClassesEditorView)), ("armor", typeof(ArmorEditorView)),
+        ("weapons", typeof(WeaponsEditorView)), ("magic", typeof(MagicEditorView)),
+        ("attacks", typeof(AttacksEditorView)), ("shops", typeof(ShopsEditorView)),
+        ("battles", typeof(BattlesEditorView)), ("enemies", typeof(EnemiesEditorView)));
+
+    [Fact]
+    public void TextAndSetupEditors() => OpenEditorsAndSave(
+        ("text", typeof(InGameTextEditorView)), ("spritedialogue", typeof(SpriteDialogueEditorView)),
+        ("startingitems", typeof(StartingItemsEditorView)), ("partysetup", typeof(PartySetupEditorView)));
+
+    [Fact]
+    public void GraphicsAndMapEditors() => OpenEditorsAndSave(
+        ("graphics", typeof(GraphicsEditorView)), ("worldmap", typeof(WorldMapEditorView)),
+        ("localmaps", typeof(LocalMapsEditorView)));
+}
