@@ -43,13 +43,15 @@ public sealed partial class WorkspaceViewModel : ObservableObject
         }
     }
 
+    // The other part (WorkspaceViewModel.16.cs) is the positional declaration; these properties
+    // take its parameters of the same names.
     private sealed partial record InspectionRequest
     {
-        public string Signature { get; init; }
-        public double PlotScale { get; init; }
-        public double Normalization { get; init; }
-        public string AxisEvidence { get; init; }
-        public OverlapAnalysisInput Input { get; init; }
+        public string Signature { get; init; } = Signature;
+        public double PlotScale { get; init; } = PlotScale;
+        public double Normalization { get; init; } = Normalization;
+        public string AxisEvidence { get; init; } = AxisEvidence;
+        public OverlapAnalysisInput Input { get; init; } = Input;
     }
     private sealed record HistoryEntry(WorkspaceState State, string Signature, string Label);
     public sealed record MassSignalSummary(string Name, string Value, string Model, bool Selected, double RelativeMass);

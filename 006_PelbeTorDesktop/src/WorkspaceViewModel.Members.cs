@@ -132,7 +132,7 @@ public sealed partial class WorkspaceViewModel
     public bool ShowAllResultCards
     {
         get => showAllResultCards;
-        set { if (Set(ref showAllResultCards, value)) { RefreshAnnotations(); MarkDirty(); } }
+        set { if (Set(ref showAllResultCards, value)) MarkDirty(); }
     }
 
     public IReadOnlyList<string> GeometryModelOptions { get; } = ["Esfera", "Elipsoide", "Cilindro"];
@@ -446,11 +446,22 @@ public sealed partial class WorkspaceViewModel
         return calculation.InputSignature == CalculationSignature(trace, scope) ? calculation : null;
     }
 
-    /// <summary>SHA-256 of what a result depends on: settings, shape and friction choices, points and sources of the scope.</summary>
+    /// <summary>
+    /// SHA-256 of what a result depends on: the acquisition, physics and correction settings, the
+    /// shape and friction choices, and the points and sources of the scope (display filters such
+    /// as the query text do not count).
+    /// </summary>
     private string CalculationSignature(TraceState trace, string scope) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
         JsonSerializer.SerializeToUtf8Bytes(new
         {
-            Settings,
+            Settings = new
+            {
+                Settings.Gamma, Settings.DeltaMilliseconds, Settings.BigDeltaMilliseconds, Settings.BppGapMilliseconds, Settings.GradientTeslaPerMeter,
+                Settings.Sequence, Settings.Shape, Settings.TemperatureKelvin, Settings.ViscosityMilliPascalSeconds, Settings.AspectP, Settings.AspectQ,
+                Settings.SolventRadiusAngstrom, Settings.UseReference, Settings.ReferenceDiffusion, Settings.ReferenceSlope,
+                Settings.UseTemperatureCorrection, Settings.CorrectTemperatureViscosity, Settings.TargetTemperatureKelvin, Settings.TargetViscosityMilliPascalSeconds,
+                Settings.UseInternalStandard, Settings.InternalStandardTraceId, Probe = Settings.AppliedProbeProfile?.ProfileSha256
+            },
             Geometry = trace.ShapeRecommendation?.SelectedGeometryModel ?? selectedGeometryModel,
             Microfriction = selectedMicrofriction,
             trace.NormalizationIntensity,
@@ -567,7 +578,7 @@ public sealed partial class WorkspaceViewModel
                 Title = $"{trace.Name} · {F(trace.Ppm!.Value, "F3")} ppm",
                 Color = AnnotationColors[i % AnnotationColors.Length],
                 HasResult = result?.Diffusion is not null,
-                Lines = ShowAllResultCards || SelectedResonance?.Model.Id == trace.Id ? values : values.Take(2).ToArray(),
+                Lines = values,
                 Status = status ?? (error.Length > 0 ? error
                     : key is null ? "Elige una rampa antes de calcular."
                     : ScopeForTrace(trace) is null ? "Incluye puntos de rampas distintas. Revisa la selección de esta resonancia."
@@ -606,8 +617,10 @@ public sealed partial class WorkspaceViewModel
         selection.NoiseEvidence = detection.Reason;
         selection.ReviewedAtUtc = DateTimeOffset.UtcNow;
         trace.NoiseTailSelections[scope.Key] = selection;
+        // Spectrum inclusion counts only when the points address the spectra one to one (not for CSV series).
+        bool mapped = trace.Points.Count == Spectra.Count;
         foreach (var point in points)
-            point.Included = point.Index >= 0 && point.Index < Spectra.Count && Spectra[point.Index].Included
+            point.Included = (!mapped || point.Index >= 0 && point.Index < Spectra.Count && Spectra[point.Index].Included)
                 && !(trace.UserExcludedIndices?.Contains(point.Index) ?? false) && !IsAutomaticallyExcluded(trace, point.Index);
         foreach (var row in Points) row.RefreshInclusion();
         if (!before.SequenceEqual(selection.ExcludedIndices.Order()))

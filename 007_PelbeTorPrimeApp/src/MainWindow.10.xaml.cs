@@ -1,6 +1,5 @@
 namespace PelbeTor.Prime.App;
 using PelbeTor.Core;
-using PelbeTor.Ui.Desktop;
 using Microsoft.Win32;
 using System.IO;
 using System.Linq;

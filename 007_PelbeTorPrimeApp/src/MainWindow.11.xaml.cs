@@ -12,7 +12,6 @@ using System.Windows.Documents;
 using System.Windows.Threading;
 using PelbeTor.Core;
 using PelbeTor.DesktopUi;
-using PelbeTor.Prime.Core;
 using PelbeTor.Prime.LocalAI;
 
 namespace PelbeTor.Prime.App;

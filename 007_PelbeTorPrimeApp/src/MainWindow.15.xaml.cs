@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using PelbeTor.Core;
 using PelbeTor.DesktopUi;
-using PelbeTor.Prime.Core;
 
 namespace PelbeTor.Prime.App;
 

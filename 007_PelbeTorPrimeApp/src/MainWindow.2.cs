@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using PelbeTor.Core;
 using PelbeTor.DesktopUi;
-using PelbeTor.SharedUi;
 using Microsoft.Win32;
 
 namespace PelbeTor.Prime.App

@@ -8,9 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using PelbeTor.Core;
-using PelbeTor.Desktop;
-using PelbeTor.Desktop.Api;
-using Diffusion.LocalAI;
 using Microsoft.Win32;
 using Color = System.Windows.Media.Color;
 

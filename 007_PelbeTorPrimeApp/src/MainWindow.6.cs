@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using Core = PelbeTor.Core;
 using PelbeTor.Core;
 using PelbeTor.DesktopUi;
-using PelbeTor.Prime.Core;
 using PelbeTor.Prime.LocalAI;
 
 using Ascii = PelbeTor.DesktopUi.DesktopUiLocalization;

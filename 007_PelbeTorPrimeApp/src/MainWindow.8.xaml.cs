@@ -8,9 +8,7 @@ using System.Linq;
 using Microsoft.Win32;
 using PelbeTor.Core;
 using PelbeTor.DesktopUi;
-using PelbeTor.LocalAI;
-using PelbeTor.Prime.Core;
-using UIView = PelbeTor.DesktopUi.StudioUi;
+using UIView = PelbeTor.Prime.App.StudioUi;
 namespace PelbeTor.Prime.App;
 public partial class MainWindow : Window {
  PrimeSession session=new(){Options=FreshSupportOptions()}; AssistantSettings assistant=new();

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using PelbeTor.DesktopUi;
-using PelbeTor.SharedUi;
 using System.Text.Json;
 using PelbeTor.Core;
 

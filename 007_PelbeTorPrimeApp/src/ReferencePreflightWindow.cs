@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using PelbeTor.Core;
 using PelbeTor.DesktopUi;
-using PelbeTor.Prime.Core;
 
 namespace PelbeTor.Prime.App;
 

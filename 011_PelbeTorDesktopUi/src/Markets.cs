@@ -1,6 +1,7 @@
 using PelbeTor.Core;using PelbeTor.DesktopServices;using Microsoft.Win32;using System;using System.Diagnostics;using System.Globalization;using System.IO;using System.IO.Compression;using System.Linq;using System.Text;using System.Text.Json;using System.Threading.Tasks;using System.Windows;using System.Windows.Controls;using System.Windows.Data;using System.Windows.Input;using System.Windows.Media;using System.Windows.Threading;
 namespace PelbeTor.DesktopUi;
 public sealed partial class ScientificWorkbenchWindow:Window{
+#if WORKBENCH_UNIFIED_PROCEDURE // Another version's procedure-uncertainty run, called by nothing; it needs an API no piece defines (ProcedureUncertainty.EvaluateAsync, Scores/Picks, set, SignalLabel, CandidateDisplay ...).
 	async Task RunUnified(){var signal=ProcedureSignal();var candidates=SelectedConfigurations();
  // When the acquisition's noise model hashes differently from the window's current one, adopt the
  // acquisition's model and re-snapshot, so the request and the stored signal share the same noise.
@@ -22,6 +23,7 @@ if(published is null){lastResult=null;procedureUncertaintyOutput.Text=@"NO ESTIM
 comparison.ItemsSource=published.Scores.Where(score=>Matches(score.Configuration,picks[0])).FirstOrDefault() is {} selected?[selected]:new[]{new CandidateDisplay(published.Scores[0])};procedureUncertaintyOutput.Text=ProcedureUncertainty.Describe(published);RecordScientificReview("revision-snapshot",published);RenderPreprocessedResult();});
 // published is assigned inside the Run callback, so this check sees the value that callback left.
 if(published is not null&&published.Intervals is {Length:0})status.Text=L("Revisión ejecutada; intervalo NO ESTIMABLE. Lea ruido, evidencia, decisiones congeladas y fallos. Los resultados originales no cambian.","Review executed; interval NOT ESTIMABLE. Read noise, evidence, frozen decisions and failures. Original results are unchanged.");}
+#endif
 }
 public sealed class ScientificWorkflowDistributionPlot:FrameworkElement{
 ScientificWorkflowMethod[] methods=Array.Empty<ScientificWorkflowMethod>();

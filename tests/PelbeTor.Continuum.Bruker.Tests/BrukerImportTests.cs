@@ -8,8 +8,8 @@ public sealed class BrukerImportTests
     [Fact]
     public void ZipOfAReviewedPseudo2DRampIsReadAndItsWindowDecays()
     {
-        const double diffusion = 5e-10;
-        using var zip = BrukerFixture.Zip(BrukerFixture.Files(diffusion));
+        var peak = BrukerFixture.DefaultPeaks[1];
+        using var zip = new MemoryStream(BrukerFixture.Zip());
         var document = BrukerImportService.InspectZip(zip);
 
         var ramp = Assert.Single(document.Ramps);
@@ -18,29 +18,50 @@ public sealed class BrukerImportTests
         Assert.Equal(BrukerFixture.BValues, ramp.BValues);
         BrukerImportService.VerifyDocument(document);
 
-        var window = BrukerImportService.ExtractMeanWindow(ramp, BrukerFixture.PeakPpm, 0.4);
+        var window = BrukerImportService.ExtractMeanWindow(ramp, peak.Ppm, 0.02);
         for (int i = 1; i < window.Length; i++)
-            Assert.Equal(Math.Exp(-(BrukerFixture.BValues[i] - BrukerFixture.BValues[0]) * diffusion), window[i] / window[0], 2);
+            Assert.Equal(Math.Exp(-BrukerFixture.BValues[i] * peak.D), window[i] / window[0], 2);
     }
 
     [Fact]
     public void ChangedBytesAndNonBrukerZipsAreRefusedWithTheirOwnMessages()
     {
-        var files = BrukerFixture.Files(5e-10);
-        files["KK2-7/10/pdata/1/2rr"][0] ^= 1; // the reviewed encoding no longer binds the matrix
-        using (var zip = BrukerFixture.Zip(files))
+        using var changed = new MemoryStream();
+        changed.Write(BrukerFixture.Zip());
+        using (var archive = new ZipArchive(changed, ZipArchiveMode.Update, leaveOpen: true))
         {
-            var ramp = Assert.Single(BrukerImportService.InspectZip(zip).Ramps);
-            Assert.False(ramp.CanAnalyze);
-            Assert.Contains(ramp.Diagnostics, d => d.MessageEn.Contains("hashes do not match"));
+            var entry = archive.GetEntry("KK2-7/10/pdata/1/2rr")!;
+            byte[] bytes;
+            using (var read = entry.Open()) { using var copy = new MemoryStream(); read.CopyTo(copy); bytes = copy.ToArray(); }
+            bytes[0] ^= 1; // the reviewed encoding no longer binds the matrix
+            entry.Delete();
+            using var write = archive.CreateEntry("KK2-7/10/pdata/1/2rr").Open();
+            write.Write(bytes);
         }
+        changed.Position = 0;
+        var blocked = Assert.Single(BrukerImportService.InspectZip(changed).Ramps);
+        Assert.False(blocked.CanAnalyze);
+        Assert.Contains(blocked.Diagnostics, d => d.MessageEn.Contains("hashes do not match"));
 
-        using var other = BrukerFixture.Zip(new() { ["notes/readme.txt"] = "not NMR"u8.ToArray() });
+        using var other = Zip(("notes/readme.txt", "not NMR"u8.ToArray()));
         var document = BrukerImportService.InspectZip(other);
         Assert.Empty(document.Ramps);
         Assert.Contains(document.Diagnostics, d => d.Code == "bruker.no-processed-data" && d.MessageEn == "No 1r/2rr exists in the selected processing.");
 
-        using var traversal = BrukerFixture.Zip(new() { ["../acqus"] = "x"u8.ToArray() });
+        using var traversal = Zip(("../acqus", "x"u8.ToArray()));
         Assert.Throws<InvalidDataException>(() => BrukerImportService.InspectZip(traversal));
+    }
+
+    private static MemoryStream Zip(params (string Path, byte[] Bytes)[] files)
+    {
+        var stream = new MemoryStream();
+        using (var archive = new ZipArchive(stream, ZipArchiveMode.Create, leaveOpen: true))
+            foreach (var (path, bytes) in files)
+            {
+                using var entry = archive.CreateEntry(path).Open();
+                entry.Write(bytes);
+            }
+        stream.Position = 0;
+        return stream;
     }
 }

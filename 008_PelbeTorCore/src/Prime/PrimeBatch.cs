@@ -68,7 +68,7 @@ public static class PrimeBatchDocuments
     /// <summary>SHA-256 of a session's saved form; batch entries keep it to notice a replaced session.</summary>
     public static string SessionHash(PrimeSession session) => PrimeJson.Hash(session);
 
-    static void Validate(PrimeBatchDocument document)
+    public static void Validate(PrimeBatchDocument document)
     {
         if (document.Schema != "pelbetor.prime.batch.v1") throw new InvalidDataException($"Unsupported Prime batch schema: {document.Schema}.");
         if (document.Entries.Select(e => e.Id).Distinct(StringComparer.Ordinal).Count() != document.Entries.Count)

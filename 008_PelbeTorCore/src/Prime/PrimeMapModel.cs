@@ -60,6 +60,10 @@ public sealed class RegionDistribution
     public string Summary { get; set; } = "";
     public OriginalPointExtraction? OriginalPointExtraction { get; set; }
     public AutomaticConvectionAssessment? ConvectionAssessment { get; set; }
+    public RegionDiffusionMoments DiffusionMoments { get; set; } = new(double.NaN, double.NaN, double.NaN, null, "");
+    /// <summary>Moments on the molecular-mass axis when a mass model applies; null otherwise.</summary>
+    public SignalMoments? MolecularMoments { get; set; }
+    public RegionComponents? Components { get; set; }
 
     public void Validate(PrimeStudy study)
     {

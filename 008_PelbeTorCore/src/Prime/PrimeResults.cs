@@ -6,6 +6,7 @@ namespace PelbeTor.Core;
 public sealed record CalibrationReference(string Name, double Ppm, double HalfWidthPpm, double ExpectedD, double MeasuredD, double StandardError)
 {
     public string CatalogueId { get; init; } = "";
+    public double R2 { get; init; }
     public ReferenceExtractionEvidence? ExtractionEvidence { get; init; }
 }
 

@@ -24,6 +24,7 @@ public sealed class PrimeSession
     public List<ScientificReviewRecord> ScientificReviews { get; set; } = [];
     public List<ScientificReviewApplication> ScientificReviewApplications { get; set; } = [];
     public AlignmentAudit? AlignmentAudit { get; set; }
+    public List<FamilyMapCalibrationRevision> FamilyMapRevisions { get; set; } = [];
     public FlowAudit? Flow { get; set; }
     public string FlowCorrectionFolder { get; set; } = "";
     public string FlowCorrectionReport { get; set; } = "";

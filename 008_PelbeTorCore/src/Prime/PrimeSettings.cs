@@ -32,6 +32,16 @@ public sealed class CalibrationSettings
     public double ViscosityAtTargetPas { get; set; }
     public string ViscosityEvidence { get; set; } = "";
     public bool ViscosityReviewed { get; set; }
+    /// <summary>"stokes-einstein-viscosity" (T and η ratio) or "empirical-T-ratio" (T ratio only).</summary>
+    public string TemperatureLaw { get; set; } = "stokes-einstein-viscosity";
+    /// <summary>Solvent viscosity curve the viscosities were read from; null when typed by the user.</summary>
+    public string? ViscosityModel { get; set; }
+    /// <summary>Fixed temperature at which the viscosity was read (approximation); null = at the acquisition temperature.</summary>
+    public double? ViscosityReferenceTemperatureK { get; set; }
+    public string? ViscosityReviewNote { get; set; }
+    /// <summary>Fingerprint of the study the viscosity review was made for.</summary>
+    public string? ViscosityReviewFingerprint { get; set; }
+    public NoInternalReferenceDecision? ReferenceFreeDecision { get; set; }
     public ReferenceFactorTransferDecision? ReferenceFactorTransfer { get; set; }
 }
 
@@ -43,6 +53,9 @@ public sealed class ConcentrationPreparation
     public string Origin { get; set; } = "";
     public string OriginalTitle { get; set; } = "";
     public int? SourceExperiment { get; set; }
+    public double SolventMg => TotalMg - SoluteMg;
+    /// <summary>Concentration as solute/(total − solute), mg/mg; null unless both masses are valid.</summary>
+    public double? Ratio => SoluteMg > 0 && TotalMg > SoluteMg ? SoluteMg / SolventMg : null;
 
     /// <summary>Reads "xx mg ... in yy mg" style weighings from the first acquisition title and, when
     /// the settings have no weighings yet, proposes them (marked as read from the title).</summary>
@@ -118,7 +131,7 @@ public sealed class PrimeMapOptions
             if (!(r.HalfWidthPpm > 0)) throw new InvalidOperationException($"El patrón {r.Name} necesita una semianchura positiva.");
             if (!(r.ExpectedDAtAcquisition > 0)) throw new InvalidOperationException($"El patrón {r.Name} necesita un D esperado positivo.");
         }
-        if (Calibration.CorrectTemperature && !(Calibration.ViscosityAtAcquisitionPas > 0 && Calibration.ViscosityAtTargetPas > 0))
+        if (Calibration.CorrectTemperature && Calibration.TemperatureLaw != "empirical-T-ratio" && !(Calibration.ViscosityAtAcquisitionPas > 0 && Calibration.ViscosityAtTargetPas > 0))
             throw new InvalidOperationException("La corrección de temperatura necesita la viscosidad a la temperatura de adquisición y de salida.");
     }
 }

@@ -165,6 +165,15 @@ public static class Signals
 /// <summary>Reference and temperature corrections of a study's D values.</summary>
 public static class Calibration
 {
+    /// <summary>Stokes–Einstein D (10⁻⁹ m²/s) of a sphere of radius <paramref name="radiusAngstrom"/> (Å)
+    /// at <paramref name="temperatureK"/> in a medium of viscosity <paramref name="viscosityPas"/> (Pa·s).</summary>
+    public static double ExpectedDiffusion(double radiusAngstrom, double temperatureK, double viscosityPas)
+    {
+        if (!(radiusAngstrom > 0) || !(temperatureK > 0) || !(viscosityPas > 0))
+            throw new ArgumentOutOfRangeException(nameof(radiusAngstrom), "Radio, temperatura y viscosidad deben ser positivos.");
+        return 1.380649e-23 * temperatureK / (6 * Math.PI * viscosityPas * radiusAngstrom * 1e-10) * 1e9;
+    }
+
     public static CalibrationResult Apply(PrimeStudy study, CalibrationSettings settings) => Apply(study, settings, CancellationToken.None);
 
     /// <summary>
@@ -183,13 +192,19 @@ public static class Calibration
                 var y = Signals.Extract(study, r.Extraction?.CenterPpm ?? r.Ppm, r.Extraction?.HalfWidthPpm ?? r.HalfWidthPpm);
                 var fit = NativeScience.Fit(study.BSi.Select(b => b * 1e-9).ToArray(), y, true);
                 if (!double.IsFinite(fit.Decay) || fit.Decay <= 0) throw new InvalidOperationException($"El patrón {r.Name} no muestra una atenuación medible.");
-                references.Add(new CalibrationReference(r.Name, r.Ppm, r.HalfWidthPpm, r.ExpectedDAtAcquisition, fit.Decay, fit.DecaySE) { CatalogueId = r.CatalogueId });
+                references.Add(new CalibrationReference(r.Name, r.Ppm, r.HalfWidthPpm, r.ExpectedDAtAcquisition, fit.Decay, fit.DecaySE) { CatalogueId = r.CatalogueId, R2 = fit.R2 });
             }
         if (settings.UseInternalReferences && references.Count == 0)
             throw new InvalidOperationException("Se pidieron patrones internos, pero ninguno está activo.");
         double referenceFactor = references.Count == 0 ? 1 : references.Average(r => r.ExpectedD / r.MeasuredD);
         double temperatureFactor = 1, outputT = study.TemperatureK; double? outputEta = settings.ViscosityAtAcquisitionPas > 0 ? settings.ViscosityAtAcquisitionPas : null;
-        if (settings.CorrectTemperature)
+        if (settings.CorrectTemperature && settings.TemperatureLaw == "empirical-T-ratio")
+        {
+            if (!(settings.TargetTemperatureK > 0)) throw new InvalidOperationException("La temperatura de salida debe ser positiva.");
+            temperatureFactor = settings.TargetTemperatureK / study.TemperatureK;
+            outputT = settings.TargetTemperatureK; outputEta = settings.ViscosityAtTargetPas > 0 ? settings.ViscosityAtTargetPas : null;
+        }
+        else if (settings.CorrectTemperature)
         {
             if (!(settings.ViscosityAtAcquisitionPas > 0 && settings.ViscosityAtTargetPas > 0 && settings.TargetTemperatureK > 0))
                 throw new InvalidOperationException("La corrección de temperatura necesita viscosidades y temperatura de salida positivas.");

@@ -17,9 +17,26 @@ namespace DraleVel.Tests.Views;
 /// </summary>
 public static class ProgramTestApp
 {
-    public static AppBuilder BuildAvaloniaApp() => Program.BuildAvaloniaApp()
-        .UseSkia()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    /// <summary>The desktop lifetime App runs its start on, as StartWithClassicDesktopLifetime gives it.</summary>
+    public static readonly ClassicDesktopStyleApplicationLifetime Desktop = new();
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        // The user's folders point at the test run's own folder before App loads the app settings.
+        _ = Ui.Home;
+        var builder = AppBuilder.Configure<App>()
+            .UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        // The headless session sets the app up without a lifetime; the builder takes the desktop lifetime the way
+        // SetupWithLifetime gives it, so App's start runs its desktop branch.
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
+        var property = typeof(AppBuilder).GetProperty("LifetimeOverride", flags);
+        if (property != null)
+            property.SetValue(builder, new Func<Type, IApplicationLifetime>(_ => Desktop));
+        else
+            typeof(AppBuilder).GetField("_lifetime", flags)!.SetValue(builder, Desktop);
+        return builder;
+    }
 }
 
 /// <summary>Collects what Avalonia logs about bindings that do not resolve.</summary>
@@ -97,14 +114,11 @@ public class ViewTests
     [Fact]
     public void AppStartsOnWelcome() => Ui.Run(() =>
     {
-        // App's own start, as the desktop lifetime runs it: shell, main window, settings, welcome.
-        var desktop = new ClassicDesktopStyleApplicationLifetime();
-        var app = Application.Current!;
-        app.ApplicationLifetime = desktop;
+        // App's own start ran when the session set the app up on the desktop lifetime: shell, main window, app
+        // settings, welcome.
+        var desktop = ProgramTestApp.Desktop;
         Logger.Sink = Sink;
         Sink.Take();
-        app.OnFrameworkInitializationCompleted();
-
         var window = Assert.IsType<MainWindow>(desktop.MainWindow);
         var shell = Assert.IsType<ShellViewModel>(window.DataContext);
         window.Show();

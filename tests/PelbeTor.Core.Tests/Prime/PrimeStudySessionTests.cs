@@ -97,6 +97,22 @@ public class PrimeStudySessionTests
     }
 
     [Fact]
+    public void RegionDistributionInvertsThroughTraceEngineAndSeparatesComponents()
+    {
+        var study = PrimeImport.Demo();
+        var settings = DistributionAnalysis.Defaults();
+        settings.InversionMethod = "tikhonov";
+        var distribution = DistributionAnalysis.Calculate(study, 7.15, 0.02, settings, new CalibrationSettings(), new MassSettings());
+        distribution.Validate(study);
+        Assert.Equal(0.55, distribution.DiffusionMoments.Peak, 0.55 * 0.15);
+        Assert.True(distribution.RelativeResidual < 0.02);
+        distribution.Components = RegionComponents.Calculate(distribution, 4, CancellationToken.None, NativeComponents.CurrentProtocol);
+        Assert.NotEmpty(distribution.Components.Summaries(distribution));
+        settings.InversionMethod = "mf-nnls256";
+        Assert.Throws<InvalidOperationException>(() => DistributionAnalysis.Calculate(study, 7.15, 0.02, settings, new CalibrationSettings(), new MassSettings()));
+    }
+
+    [Fact]
     public void SignalRulesRefuseWhatTheyCannotMeasure()
     {
         var study = SmallStudy();
