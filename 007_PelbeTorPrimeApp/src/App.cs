@@ -6,6 +6,7 @@ global using System.Linq;
 global using System.Threading;
 global using System.Threading.Tasks;
 global using PelbeTor.Core;
+global using SolventViscosity = PelbeTor.Core.Analysis.SolventViscosity;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;

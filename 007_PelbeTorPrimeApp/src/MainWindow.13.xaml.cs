@@ -13,6 +13,13 @@ public partial class MainWindow : Window
 {
     private sealed partial record PreparedRecovery
     {
+        // Backing fields of the properties below, taken from the positional parameters
+        // (MainWindow.final.cs).
+        private readonly PrimeBatchDocument? buj = Batch;
+        private readonly string buk = BatchPath;
+        private readonly string bul = BatchSha256;
+        private readonly string bum = BatchUnavailableReason;
+
         /// <summary>
         /// Batch stays null when no batch file could be restored with the session;
         /// BatchUnavailableReason then carries why.

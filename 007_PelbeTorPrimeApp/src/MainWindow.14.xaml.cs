@@ -44,7 +44,7 @@ public partial class MainWindow
     async void ReviewTail(object s, RoutedEventArgs e) {
         string root = RequireProcessed(); var values=Dialogs.Values(Dialogs.Window(this,"Revisar ruido de cola", ("Experimento","60"),("start","0.8"))); if(values==null)return;
         async Task inspect(CancellationToken ct, IProgress<string> p){
-            var fid=await Task.Run(() => PelbeTor.Core.FlowNoiseInspection.ReadReceiverFid(System.IO.Path.Combine(root, int.Parse(values["experiment"]).ToString())), ct);
+            var fid=await Task.Run(() => PelbeTor.Core.FlowNoiseInspection.ReadReceiverFid(System.IO.Path.Combine(root, int.Parse(values["Experimento"]).ToString())), ct);
             // Here start is a fraction of the FID length, truncated to an index. For example, 1000
             // points with start 0.8 plot indices 800 to 999, which is 200 points.
             var start=Dialogs.Number(values["start"]); var r=FlowNoise.Estimate(fid,start,1); int[] display=Enumerable.Range((int)(fid.Length*start),fid.Length-(int)(fid.Length*start)).ToArray();

@@ -16,6 +16,7 @@ namespace PelbeTor.Prime.App;
 
 public partial class MainWindow : System.Windows.Window
 {
+#if PRIME_COMPILER_CLOSURES // compiler-generated closure class (obfuscated); its other half is not in the repo, so it stays out of the build.
     /// <summary>State and handlers of the report figure-map selection dialog.</summary>
     private sealed partial class jt
     {
@@ -133,6 +134,7 @@ public partial class MainWindow : System.Windows.Window
             window.DialogResult = true;
         }
     }
+#endif
 
     /// <summary>State and handlers of the frozen report source dialog.</summary>
     private sealed class FrozenReportChoiceDialog
@@ -519,8 +521,10 @@ public partial class MainWindow : System.Windows.Window
         }
     }
 
+#if PRIME_COMPILER_CLOSURES // compiler-generated closure class (obfuscated); its other half is not in the repo, so it stays out of the build.
     private sealed partial class kh
     {
         public string chosen;
     }
+#endif
 }

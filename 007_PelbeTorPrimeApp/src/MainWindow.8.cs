@@ -9,10 +9,6 @@ namespace PelbeTor.Prime.App;
 
 public partial class MainWindow
 {
-    /// <summary>
-    /// Starts the capture without awaiting it, so this method returns before the image is written.
-    /// </summary>
-    static void CaptureWindow(Window window,string path)=>GC.KeepAlive(ReportImages.CaptureAsync(window,path));
 
     /// <summary>
     /// Every job from this factory shares the captured reviewedBatchRecipe. Confirmation is asked

@@ -40,7 +40,7 @@ public partial class MainWindow : Window {
  /// The peak card appears only after the pointer rests for 320 ms.
  /// </summary>
  string resultsRoot; string assistantPreferencesOverride; readonly System.Windows.Threading.DispatcherTimer hoverTimer=new(){Interval=TimeSpan.FromMilliseconds(320)};
- string hoverKey=""; PlotPeakTarget? hoverTarget; PrimePeakCard? peakCard; System.Windows.Point? peakCardPoint;
+ string hoverKey=""; PlotPeakTarget? hoverTarget; System.Windows.Point? peakCardPoint;
  private readonly Button inspectProjectionComponents=new(){Name="InspectPrimeProjectionComponents"},
   openComponentAnalysis=new(){Name="OpenPrimeComponentAnalysis"};
  private readonly TextBlock scientificRecipe=new(){TextWrapping=TextWrapping.Wrap,FontSize=11},
@@ -53,14 +53,12 @@ public partial class MainWindow : Window {
  string lastMfProtocolId="signed-v2";
  bool signedMfV22Enabled,signedMfV22UsesRampColumns;
  string catalogueStudy="";
- MapScreeningSummary? lastMapScreening;
  readonly List<AssistantContext> adviceHistory=[];
  DateTime mutedUntil=DateTime.MinValue,lastPopup=DateTime.MinValue;
  RegionDistribution[] distributions=[]; AnalysisSettings distributionSettings=FreshDistributionSupport();
  ReferenceCandidate[] referenceCandidates=[];
- ValidationReport? validationReport;
  string referenceAuditKey="",mediumSummary="";
- CatalogueScan? catalogueScan;
+ RegionScan? catalogueScan;
  private readonly Button allRampsAverage=new(){Name="CalculateAllRampsAverage"};
  /// <summary>
  /// A recovery snapshot is attempted every 30 seconds, and the gate allows only one capture at a
@@ -70,7 +68,6 @@ public partial class MainWindow : Window {
  private readonly SemaphoreSlim recoveryGate=new(1,1);
  private string recoverySavedHash="";
  private bool recoveryDirty=true;
- private Document? recoveryDocument;
  private string? recoveryOwnerToken;
  private int recoveryRevision;
  private int recoverySaveSequence;
@@ -81,8 +78,6 @@ public partial class MainWindow : Window {
  /// </summary>
  private readonly TaskCompletionSource recoveryInitialized=new(
    TaskCreationOptions.RunContinuationsAsynchronously);
- public MainWindow() : this(
-   PrimeAssistantPreferences.DefaultPath()) { }
  public MainWindow(string assistantPreferencesPath) {
   resultsRoot=Path.Combine(Environment.GetFolderPath(
    Environment.SpecialFolder.MyDocuments),"PelbeTor Prime Results");

@@ -277,11 +277,6 @@ public partial class MainWindow : Window
         else Dispatcher.BeginInvoke(new Action(RefreshScientificConfigurationNotice));
     }
 
-    sealed record SupportPreviewReceipt(
-        string StudyFingerprint,
-        string SourceIdentity,
-        SampleDiffusionSupportProposal Proposal);
-
     sealed record BatchResultChoice(string Id, string Label)
     {
         /// <summary>

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace PelbeTor.Core;
 
 /// <summary>Language-complete textual mirror of typed scientific reviews. Full values and JSON are retained separately.</summary>
-public static class ScientificReviewReporting
+public static partial class ScientificReviewReporting
 {
     /// <summary>
     /// Builds the bilingual benchmark report. Full figures stay in the stored JSON, and this text

@@ -196,14 +196,6 @@ public sealed partial class ScientificWorkbenchWindow : Window
         // Earlier results are cleared before the review starts, so a failed or cancelled run never
         // leaves the previous method's tables on screen.
         InvalidatePendingReview(); lastResult = null; reliability = null; RefreshFamilyMethods(); comparison.ItemsSource = null; sensitivity.ItemsSource = null; summary.Text = "";
-        // Rows drop FittedCurve and Residuals before binding, so the result grid carries only
-        // scalar columns. lastResult keeps the full results with their curves.
-        await Run(async (cancellation) => { var r = await InversionService.RunReliabilityReviewAsync(signal!, configurations, "workbench", "Workbench", cancellation, check, useCache, attenuationProvenance, sensitivityRuns: 4); if (cancellation.IsCancellationRequested) return; reliability = r; lastResult = r.Comparison.Results; var rows = r.Comparison.Results.Select(row => row with { FittedCurve = Array.Empty<double>(), Residuals = Array.Empty<double>() }).ToArray(); var sens = r.StabilityByConfiguration.SelectMany(c => c.Runs.Select(run => new { Method = c.Results.Method, Purpose = c.Results.Purpose, PhysicalModel = c.Results.PhysicalModel, c.Results.NoiseRadius, run.SampleSize, run.SignalLengthFraction, run.NoiseScale, run.HeldOutError, run.MeanD, run.MeanRhAngstrom, run.PeakD, run.EstimatedComponentCount, run.UnresolvedCount, run.Converged })).ToArray();
-            FormatComparisonRows(rows); FormatSensitivityRows(sens, UiText.Language == "es"); UiText.Localize(summary); UiText.Localize(status);
-            // Both grids are bound to rows and then have their column lists cleared, so this
-            // header loop runs over an empty collection. Headers stay whatever the grid shows for
-            // the bound property names.
-            comparison.ItemsSource = rows; comparison.Columns.Clear(); foreach (var column in comparison.Columns) column.Header = ScientificColumnTitle(column.Header.ToString() ?? ""); sensitivity.ItemsSource = sens; sensitivity.Columns.Clear(); foreach (var column in sensitivity.Columns) column.Header = ScientificColumnTitle(column.Header.ToString() ?? "");
-            summary.Text = UiText.T(r.Nuance.Message) + Environment.NewLine + UiText.T(r.ResampledNuance.Message); tabs.SelectedIndex = 0; });
+        await Run(cancellation => RunReliabilityAsync(configurations, useCache, check, attenuationProvenance, cancellation));
     }
 }

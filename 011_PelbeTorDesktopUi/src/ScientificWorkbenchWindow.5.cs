@@ -198,15 +198,13 @@ namespace PelbeTor.DesktopUi
             TextBlock structurePrediction = Text("", 13);
             Button predictStructure = Action("", () =>
             {
-                SolutionStructurePredictionInput input = new(Value("structure-rh"), Temperature(), Viscosity(), Polymer("structure-polymer"));
-                SolutionStructurePrediction result = SolutionStructurePrediction.Predict(input);
-                structurePrediction.Text = SolutionStructurePredictionUi.Format(result);
+                OpenStructureDiffusion();
             });
             predictStructure.Name = "StructureDiffusionPredictor";
             DesktopUiLocalization.SetSkip(predictStructure, true);
             // The button label is refreshed on every language change. Skipping automatic
             // localization keeps it from being translated twice.
-            EventHandler languageChanged = (_, _) => predictStructure.Content = DesktopForm.L(this, "Predecir Rh/D", "Predict Rh/D");
+            EventHandler languageChanged = (_, _) => predictStructure.Content = L("Predecir difusión desde una estructura…", "Predict diffusion from a structure…");
             UiText.LanguageChanged += languageChanged;
             // Unsubscribes when the window closes, so the static LanguageChanged event does not
             // keep this window alive.
@@ -219,16 +217,7 @@ namespace PelbeTor.DesktopUi
             DataGrid table = Table(); TextBlock detail = Text("", 13);
             p.Children.Add(Action("Proponer b y orden de adquisición", () =>
             {
-                AcquisitionPlan plan = DosyDesign.PlanGradient(Value("slow"), Value("fast"), Integer("npoints"), Value("target"), evolving.IsChecked == true);
-                // The seed is derived from a fixed number and a fixed label, so the same plan
-                // always gives the same shuffle. A null result means no randomized order, and the
-                // plan's own step order is shown.
-                List<PowerSpectralAcquisitionStep>? order = AcquisitionScheduler.RandomizeWithinGradientBlocks(plan.Steps, SeededController.DeriveSeed(1379, "AcquisitionScheduler.RandomizeWithinGradientBlocks"), 12);
-                lastResult = plan;
-                table.ItemsSource = order ?? plan.Steps.Cast<object>();
-                // Randomization only shuffles within gradient blocks. Ordered t1 never crosses a
-                // block boundary.
-                detail.Text = order is null ? UiText.TranslateDisplay(plan.Notice) : "Adquisición aleatorizada dentro de bloques de gradiente (ordered t1 no cruza bloques). " + UiText.TranslateDisplay(plan.Notice);
+                ProposeAcquisition(evolving, table, detail);
             }));
             p.Children.Add(table); p.Children.Add(detail);
         }

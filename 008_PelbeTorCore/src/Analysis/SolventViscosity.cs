@@ -29,7 +29,7 @@ public sealed record SolventViscosityEstimate(
     public bool PressureAssumed { get; init; }
 }
 
-public static class SolventViscosity
+public static partial class SolventViscosity
 {
     /// <summary>
     /// Parsed once on first use and shared; a missing embedded resource surfaces as an exception on

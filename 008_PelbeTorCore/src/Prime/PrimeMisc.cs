@@ -115,3 +115,73 @@ public sealed class MapScreeningException(MapScreeningFailure diagnostic) : Inva
 {
     public MapScreeningFailure? Diagnostic { get; } = diagnostic;
 }
+
+/// <summary>Commit points of long Prime operations: the work runs first, and its result is only
+/// handed back to be committed if the operation was not cancelled meanwhile.</summary>
+public static class PrimeOperation
+{
+    public static async Task<T> ReadyToCommitAsync<T>(Task<T> work, CancellationToken ct = default)
+    {
+        var result = await work.ConfigureAwait(true);
+        ct.ThrowIfCancellationRequested();
+        return result;
+    }
+
+    public static async Task FinishCommitAsync(Task commit) => await commit.ConfigureAwait(true);
+}
+
+/// <summary>The D of a region taken from a separate control acquisition (for example one without
+/// convection), shown in place of the region's own fit while active.</summary>
+public sealed class PrimeControlResult
+{
+    public bool Active { get; set; } = true;
+    public double AffectedPpm { get; set; }
+    public PeakResult Result { get; set; } = new();
+    public PrimeStudy ControlStudy { get; set; } = new();
+    public string Notice { get; set; } = "";
+}
+
+/// <summary>One complete diffusion ramp found in a Bruker data folder.</summary>
+public sealed record PrimeBatchItem(string Sample, string Root, string Experiments, int ProcessNumber, int BinPoints, double DeltaMs, double TemperatureK, string Sequence)
+{
+    public bool Selected { get; init; } = true;
+}
+
+public static partial class PrimeBatch
+{
+    /// <summary>
+    /// The ramps of a Bruker folder: runs of consecutive diffusion experiments with processed
+    /// spectra that share pulse program, Δ and temperature (±0.05 K). A run needs at least four
+    /// distinct gradient levels to count as a complete ramp.
+    /// </summary>
+    public static PrimeBatchItem[] Discover(string? root, int processNumber)
+    {
+        if (string.IsNullOrWhiteSpace(root)) return [];
+        var experiments = new BrukerSpectrumService().Discover(root, processNumber).Where(e => e.RegisteredDiffusion && e.HasProcessedSpectrum).OrderBy(e => e.Number).ToArray();
+        var items = new List<PrimeBatchItem>(); var run = new List<NumericExperimentInfo>();
+        void Close()
+        {
+            if (run.Select(e => e.GradientPercent).Where(g => g is not null).Distinct().Count() >= 4)
+            {
+                var first = run[0];
+                items.Add(new PrimeBatchItem(string.IsNullOrWhiteSpace(first.Title) ? Path.GetFileName(Path.GetFullPath(root!).TrimEnd(Path.DirectorySeparatorChar)) : first.Title.Split('\n')[0].Trim(),
+                    root!, PrimeBatchDocuments.FormatExperiments(run.Select(e => e.Number)), processNumber, 1, first.BigDeltaSeconds * 1000,
+                    run.Average(e => e.TemperatureK ?? double.NaN), first.PulseProgram));
+            }
+            run.Clear();
+        }
+        foreach (var e in experiments)
+        {
+            if (run.Count > 0)
+            {
+                var last = run[^1];
+                bool same = e.Number == last.Number + 1 && e.PulseProgram == last.PulseProgram && Math.Abs(e.BigDeltaSeconds - last.BigDeltaSeconds) < 1e-9
+                    && e.TemperatureK is double t && last.TemperatureK is double u && Math.Abs(t - u) <= 0.05;
+                if (!same) Close();
+            }
+            run.Add(e);
+        }
+        Close();
+        return items.ToArray();
+    }
+}

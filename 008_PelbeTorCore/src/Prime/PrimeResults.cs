@@ -5,7 +5,7 @@ namespace PelbeTor.Core;
 /// <summary>One reference standard as it entered a calibration: measured against expected D.</summary>
 public sealed record CalibrationReference(string Name, double Ppm, double HalfWidthPpm, double ExpectedD, double MeasuredD, double StandardError)
 {
-    public string CatalogueId { get; init; } = "";
+    public string? CatalogueId { get; init; }
     public double R2 { get; init; }
     public ReferenceExtractionEvidence? ExtractionEvidence { get; init; }
 }
@@ -23,6 +23,7 @@ public sealed record CalibrationResult
     public double OutputTemperatureK { get; init; }
     public double? OutputViscosityPas { get; init; }
     public string ReferenceStatus { get; init; } = "sin patrón";
+    public string TemperatureStatus { get; init; } = "sin corrección de temperatura";
     public ReferenceFactorTransferDecision? ReferenceFactorTransfer { get; init; }
 
     /// <summary>Stokes–Einstein hydrodynamic radius (Å) of a corrected D (10⁻⁹ m²/s) at the output

@@ -26,6 +26,7 @@ public sealed class PrimeSession
     public AlignmentAudit? AlignmentAudit { get; set; }
     public List<FamilyMapCalibrationRevision> FamilyMapRevisions { get; set; } = [];
     public FlowAudit? Flow { get; set; }
+    public PrimeControlResult? Control { get; set; }
     public string FlowCorrectionFolder { get; set; } = "";
     public string FlowCorrectionReport { get; set; } = "";
     /// <summary>Unsaved editor text (for example distribution settings) restored with the session.</summary>

@@ -16,7 +16,9 @@ public sealed class ReferenceRegion
     public string Evidence { get; set; } = "";
     public bool Reviewed { get; set; }
     public string SourceFingerprint { get; set; } = "";
-    public string CatalogueId { get; set; } = "";
+    public string? CatalogueId { get; set; }
+    /// <summary>SHA-256 of the identity fields when the region was confirmed; an edit after that clears <see cref="Reviewed"/>.</summary>
+    public string ReviewedContentSha256 { get; set; } = "";
     public ReferenceExtractionSpec? Extraction { get; set; }
 }
 
@@ -112,7 +114,7 @@ public sealed class InstrumentSettings
 
 /// <summary>Everything a Prime map calculation reads: inversion solver, calibration, mass model,
 /// projection and Gaussian field options.</summary>
-public sealed class PrimeMapOptions
+public sealed record PrimeMapOptions
 {
     public DosyOptions Solver { get; set; } = new();
     public CalibrationSettings Calibration { get; set; } = new();

@@ -216,6 +216,9 @@ public static class Calibration
             References = references.ToArray(), ReferenceFactor = referenceFactor, TemperatureFactor = temperatureFactor,
             AcquisitionTemperatureK = study.TemperatureK, OutputTemperatureK = outputT, OutputViscosityPas = outputEta,
             ReferenceStatus = references.Count == 0 ? "sin patrón" : $"{references.Count} patrón(es)",
+            TemperatureStatus = !settings.CorrectTemperature ? "sin corrección de temperatura"
+                : settings.TemperatureLaw == "empirical-T-ratio" ? $"T {study.TemperatureK:G6} → {outputT:G6} K (cociente de T)"
+                : $"T {study.TemperatureK:G6} → {outputT:G6} K (Stokes–Einstein con viscosidad)",
             ReferenceFactorTransfer = settings.ReferenceFactorTransfer
         };
     }
