@@ -6,7 +6,7 @@ using PelbeTor.Core;
 
 namespace PelbeTor.Prime.App;
 
-internal sealed class AlignmentWindow : PrimeWindow
+internal sealed partial class AlignmentWindow : PrimeWindow
 {
     private readonly PrimeStudy study;
     private readonly TextBox maximum = new(), minimum = new(), manual = new();

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using PelbeTor.Core;
 using PelbeTor.DesktopUi;
+using PelbeTor.SharedUi;
 namespace PelbeTor.Prime.App;
 
 /// <summary>

@@ -286,9 +286,9 @@ public partial class MainWindow : Window
         {
             var content = (FrameworkElement)((ContentControl)window).Content;
             content.Measure(new(window.Width, window.Height)); content.Arrange(new(0, 0, window.Width, window.Height)); content.UpdateLayout();
-            if (content.ActualWidth < 500 || content.ActualHeight < 300 || CountVisual(content) < 3) throw new InvalidOperationException($"Árbol visual incompleto: {content.ActualWidth}x{content.ActualHeight}; {CountVisual(content)} nodos.");
+            if (content.ActualWidth < 500 || content.ActualHeight < 300 || VisualNodes(content) < 3) throw new InvalidOperationException($"Árbol visual incompleto: {content.ActualWidth}x{content.ActualHeight}; {VisualNodes(content)} nodos.");
             CheckPlots(content);
-            File.WriteAllText(path + ".layout.json", JsonSerializer.Serialize(new { prepared = true, bitmap = false, width = content.ActualWidth, height = content.ActualHeight, nodes = CountVisual(content) }, PrimeJson.Options));
+            File.WriteAllText(path + ".layout.json", JsonSerializer.Serialize(new { prepared = true, bitmap = false, width = content.ActualWidth, height = content.ActualHeight, nodes = VisualNodes(content) }, PrimeJson.Options));
             return;
         }
         // Windows passed in unshown are shown off-screen for the capture and closed in finally,

@@ -17,6 +17,10 @@ public partial class MainWindow
     /// </summary>
     private async Task RefineAtLcurveCornerAsync(IProgress<string> p, CancellationToken ct) {
         var width = Dialogs.Number(HalfWidth.Text);
+        // The selected maximum, the editor's 1D settings and its map options (calibration, mass).
+        var ppm = selected ?? throw new InvalidOperationException(UiText.T("Seleccione un máximo primero."));
+        var config = distributionSettings;
+        var options = ReadOptions();
         try {
             var d = await PrimeOperation.ReadyToCommitAsync(Task.Run(() => PrimeAutomaticConvection.CalculateDistribution(
                 Study, ppm, width, config, options.Calibration, options.Mass, p, ct), ct), ct);

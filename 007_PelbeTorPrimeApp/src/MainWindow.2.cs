@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using PelbeTor.Core;
 using PelbeTor.DesktopUi;
+using PelbeTor.SharedUi;
 using Microsoft.Win32;
 
 namespace PelbeTor.Prime.App
@@ -35,7 +36,7 @@ namespace PelbeTor.Prime.App
             catalogueStudy = "";
             Plot.ToolTip = null;
             if (advicePopup is not null) advicePopup.IsOpen = false;
-            Plot.Set(null);
+            Plot.Set(null, null);
             PeaksList.ItemsSource = null;
             CursorInfo.Text = AcquisitionInfo.Text = EncodingInfo.Text = DriftInfo.Text = "";
             StudyTitle.Text = entry is null
@@ -245,7 +246,8 @@ namespace PelbeTor.Prime.App
         {
             var button = new Button { Name = "OpenPrimeBruker2rrButton" };
             var started = new Button { Name = "OpenPrimeGetStartedButton" };
-            RefreshBruker2rrButtons(button, started);
+            // Sets the captions and keeps them in the current language until the window closes.
+            BindStartButtonCaptions(button, started);
             button.Click += OpenBruker2rr_Click;
             started.Click += OpenGetStarted_Click;
             MapActionsPanel.Children.Add(button);
@@ -254,11 +256,6 @@ namespace PelbeTor.Prime.App
             // way as buttons declared in markup.
             RegisterName(button.Name, button);
             RegisterName(started.Name, started);
-            // This is a named delegate so the same instance can be removed on close. Otherwise the
-            // static LanguageChanged event would keep this window alive.
-            EventHandler languageChanged = (_, _) => RefreshBruker2rrButtons(button, started);
-            UiText.LanguageChanged += languageChanged;
-            Closed += (_, _) => UiText.LanguageChanged -= languageChanged;
         }
         void OpenBruker2rr_Click(object sender, RoutedEventArgs e)
         {

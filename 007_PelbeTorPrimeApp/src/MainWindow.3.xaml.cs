@@ -58,7 +58,7 @@ public partial class MainWindow : Window
                 if (revision != recoveryRevision || Study.Fingerprint != context ||
                     PrimeJson.Hash(session.Options) != optionsHash || !ReferenceEquals(session.Map, map))
                     throw new InvalidOperationException("The local map, acquisition or scientific parameters changed; reopen this review.");
-                AcceptScientificReview(review, context, saveToProject: false);
+                AcceptScientificReview(review, context, separateRaw: false);
             },
             (_, ct) => source.VerifyOriginalsAsync(ct),
             originalHash.Length == 64 ? originalHash : null,
@@ -222,7 +222,7 @@ public partial class MainWindow : Window
             InputGestureText = "Shift + ↘" };
         // The toggle does nothing while the plot reports the region tool cannot be activated, even
         // though the item is checkable.
-        rectangle.Click += (_, _) => { if (Plot.CanActivateRegionTool) Plot.RegionTool = !Plot.RegionTool; };
+        rectangle.Click += (_, _) => { if (Plot.CanActivateRegionTool) Plot.ArmRegion(!Plot.RegionTool); };
         menu.Items.Add(rectangle);
         foreach (var (header, axes, enabled) in new[] {
             (es ? "Ambos ejes" : "Both axes", PrimeZoomAxes.Both, loaded && Plot.ActiveMap is not null),
@@ -232,14 +232,14 @@ public partial class MainWindow : Window
             var group = new MenuItem { Header = header, IsEnabled = enabled };
             // Any zoom step switches the region tool off first so a half-drawn selection does not
             // survive a zoom.
-            void ZoomGroup(double factor) { Plot.RegionTool = false; Plot.Zoom(factor, axes); }
+            void ZoomGroup(double factor) { Plot.ArmRegion(false); Plot.CenterZoom(factor, axes); }
             group.Items.Add(item((es ? "Ampliar" : "Zoom in") + "  ×1.25", () => ZoomGroup(1.25), true));
             group.Items.Add(item((es ? "Reducir" : "Zoom out") + "  ×0.80", () => ZoomGroup(0.80), true));
             menu.Items.Add(group);
         }
         menu.Items.Add(new Separator());
         menu.Items.Add(item((es ? "Volver al encuadre anterior" : "Previous view") + "   ⌫",
-            () => { Plot.RegionTool = false; Plot.Back(); }, Plot.CanBack));
+            () => { Plot.ArmRegion(false); Plot.BackZoom(); }, Plot.CanBack));
         menu.Items.Add(item((es ? "Restaurar rango completo" : "Restore full range") + "   Home",
             Plot.FullRange, loaded));
         // Disabled item used only as a usage hint.

@@ -110,11 +110,11 @@ namespace PelbeTor.Prime.App
         {
             RegisterName(allRampsAverage.Name, allRampsAverage); DesktopUiLocalization.SetSkip(allRampsAverage, true);
             ((Panel)((Panel)MapHeading.Parent).Children[1]).Children.Insert(1, allRampsAverage);
-            RefreshRampMapAverage();
-            PelbeTor.Core.UiText.LanguageChanged += UiText_LanguageChanged;
+            LocalizeBatchLevelOne();
+            PelbeTor.Core.UiText.LanguageChanged += OnBatchLevelOneChanged;
             // The handler is on a static event, so it is removed on close to stop the event
             // keeping the window alive.
-            Closed += (_, _) => PelbeTor.Core.UiText.LanguageChanged -= UiText_LanguageChanged;
+            Closed += (_, _) => PelbeTor.Core.UiText.LanguageChanged -= OnBatchLevelOneChanged;
             allRampsAverage.Click += (_, _) => Safe(OpenRampMapAverage);
         }
 

@@ -349,11 +349,11 @@ public partial class MainWindow
         // immediately after it. No selected future revision may be silently replaced by defaults.
         var rail = (Panel)MapHeading.Parent;
         ((Panel)rail.Children[1]).Children.Insert(2, referencePreflightButton);
-        AdaptChrome();
-        UiText.LanguageChanged += Refresh;
-        // The static LanguageChanged event would keep this window alive and call Refresh after
+        LocalizeReferencePreflight();
+        UiText.LanguageChanged += OnReferencePreflightChanged;
+        // The static LanguageChanged event would keep this window alive and call the handler after
         // close without this unsubscribe.
-        Closed += (_, _) => UiText.LanguageChanged -= Refresh;
+        Closed += (_, _) => UiText.LanguageChanged -= OnReferencePreflightChanged;
         referencePreflightButton.Click += async (_, _) =>
         {
             if (busy || session.Study == null) return;

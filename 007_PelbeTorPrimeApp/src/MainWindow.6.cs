@@ -26,6 +26,14 @@ public partial class MainWindow : Window
         var owner = session;
         var studyHash = Study.Fingerprint;
         var editorHash = PrimeJson.Hash(ReadOptions());
+        // The review stops when the session, the study or the editor's options changed while a
+        // preflight or one of its windows was open; nothing is calculated then.
+        void EnsureReferenceReviewCurrent()
+        {
+            if (!ReferenceEquals(session, owner) || session.Study?.Fingerprint != studyHash || PrimeJson.Hash(ReadOptions()) != editorHash)
+                throw new InvalidOperationException(BatchL("La sesión, el estudio o los parámetros cambiaron durante la revisión de patrones; vuelva a abrirla. No se ha calculado.",
+                    "The session, study or settings changed during the standards review; open it again. Nothing has been calculated."));
+        }
         // Each pass recomputes the preflight against the options edited by the previous choice.
         // After eight passes that end in an edit instead of Continue or a cancel, the loop gives
         // up and throws, so no calculation starts.
@@ -94,7 +102,7 @@ public partial class MainWindow : Window
                 reviewedOptions = PrimeReferenceResolutionBatch.WithoutReference(
                     reviewedOptions, Study, window.Reason, Environment.UserName, window.Acknowledged);
             }
-            else if (window.ActionChoice is PrimeReferencePreflightAction.PrepareLocal
+            else if (window.ActionChoice is PrimeReferencePreflightAction.TransferArchive
                 or PrimeReferencePreflightAction.TransferSuggested)
             {
                 // The calibration is edited on a clone, so declining the prompt below leaves

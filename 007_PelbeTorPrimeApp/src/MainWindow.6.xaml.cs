@@ -100,7 +100,7 @@ Func<string,Task> action=async path=>
 {
 // The previous revision reuses its cohort, average and revision id instead of rebuilding from
 // documents. Choosing it with no recorded export throws, and the catch below reports that.
-FrozenPrimeReportContext context=choice.Previous&&lastExportedReportContext!=null?new(lastExportedReportContext.Cohort,lastExportedReportContext.Average,lastExportedReportContext.RevisionId,PelbeTor.Core.UiText.Text("Pareja de informes de rampa")):choice.Previous?throw new InvalidOperationException(PelbeTor.Core.UiText.Text("No hay una última revisión exportada disponible")):await FrozenPrimeReportContext.CreateFromDocumentAsync(batch,PelbeTor.Core.UiText.Text("Pareja de informes de rampa"));
+FrozenPrimeReportContext context=choice.Previous&&lastExportedReportContext!=null?new(lastExportedReportContext.Cohort,lastExportedReportContext.Average,lastExportedReportContext.RevisionId,PelbeTor.Core.UiText.T("Pareja de informes de rampa")):choice.Previous?throw new InvalidOperationException(PelbeTor.Core.UiText.T("No hay una última revisión exportada disponible")):await FrozenPrimeReportContext.CreateFromDocumentAsync(batch,PelbeTor.Core.UiText.T("Pareja de informes de rampa"));
 // There are three outcomes. With the figure chosen, the map options come from the open viewer or
 // the session, with the projection choices applied. A previous revision that had no map is kept as
 // is. Every other case is forced to "none" and the projection options are cleared.
@@ -119,7 +119,7 @@ if(choice.Previous)
   {
     // The default answer is No. Declining abandons the whole export for this folder, and nothing
     // is written.
-    var change=System.Windows.MessageBox.Show(this,PelbeTor.Core.UiText.Text("La fuente quedó archivada en disco. La última revisión guardada de sus rampas es otra. "+"¿Desea volver a crear sólo su mapa desde esos proyectos, sin rampas, sin añadir información y sin sustituir el informe anterior?")+"\n\n"+PelbeTor.Core.UiText.Text("La opción pendiente queda aparcada y no se aplica."),PelbeTor.Core.UiText.Text("Informes autocontenidos"),MessageBoxButton.YesNo,MessageBoxImage.Question,MessageBoxResult.No);
+    var change=System.Windows.MessageBox.Show(this,PelbeTor.Core.UiText.T("La fuente quedó archivada en disco. La última revisión guardada de sus rampas es otra. "+"¿Desea volver a crear sólo su mapa desde esos proyectos, sin rampas, sin añadir información y sin sustituir el informe anterior?")+"\n\n"+PelbeTor.Core.UiText.T("La opción pendiente queda aparcada y no se aplica."),PelbeTor.Core.UiText.T("Informes autocontenidos"),MessageBoxButton.YesNo,MessageBoxImage.Question,MessageBoxResult.No);
     if(change!=MessageBoxResult.Yes)return;
     // A different file name keeps the earlier prime-map.html.
     map=Path.Combine(path,"prime-map-current.html");
@@ -139,7 +139,7 @@ File.Move(staged,Path.Combine(path,"prime-report.json"),true);
 lastExportedReportContext=context;
 };
 await PrimeScopeReportExporter.ExportAsync(
- session.Scope with{ScopeType="batch",BlockId=null,Title=PelbeTor.Core.UiText.Text("Pareja de informes de rampa")},
+ session.Scope with{ScopeType="batch",BlockId=null,Title=PelbeTor.Core.UiText.T("Pareja de informes de rampa")},
  session.ScopeRoot,
  action);
 // After export, the recovery snapshot is reloaded but the current session outputs are kept.
@@ -162,7 +162,7 @@ void OnLanguageChanged(object? sender,EventArgs e)=>RefreshResultScope();
 RefreshResultScope();PelbeTor.Core.UiText.LanguageChanged+=OnLanguageChanged;viewer.Closed+=(_,_)=>PelbeTor.Core.UiText.LanguageChanged-=OnLanguageChanged;
 button.Click+=(_,_)=>Safe(async()=>{
 await PrimeScopeReportExporter.ExportAsync(
- session.Scope with{ScopeType="batch",BlockId=null,Title=PelbeTor.Core.UiText.Text("Rampas de referencia seleccionadas")},
+ session.Scope with{ScopeType="batch",BlockId=null,Title=PelbeTor.Core.UiText.T("Rampas de referencia seleccionadas")},
  session.ScopeRoot,
  file=>{PrimeMapReportWriter.Export(viewer,file);return Task.CompletedTask;});
 // Same reload as for the report pair, keeping current outputs.

@@ -70,6 +70,16 @@ public partial class MainWindow
         Width = 1600; Height = 1000; RefreshSession();
         Plot.FitSignals();
         var files = new List<object>();
+        // Renders a window (an unshown one is first laid out off screen) to <folder>/<name>.png and
+        // records the file, its description and its SHA-256 in the provenance outputs.
+        void Render(Window window, string name, string description)
+        {
+            var path = Path.Combine(folder, name + ".png");
+            if (!window.IsVisible) PrepareHiddenWindow(window);
+            window.UpdateLayout();
+            SaveElement(window, path);
+            files.Add(new { file = name + ".png", description, sha256 = TraceabilityService.ComputeFileSha256(path) });
+        }
         Status.Text = "Caso experimental · proyección revisada en memoria · inversión y originales intactos";
         Render(this, prefix + "dosy", "Saved experimental DOSY map with current support-controlled projection refreshed in memory; original inversion, calibration and solver status retained.");
         PrimeTheme.Apply(true);
@@ -370,7 +380,7 @@ public partial class MainWindow
         SetScientificWorkflowStatus("Vínculo retirado; revisión y decisiones anteriores conservadas.", "Link withdrawn; review and earlier decisions retained.");
     }
 
-    private void Evidence_Click(object sender, RoutedEventArgs e) => Safe( Evidence);
+    private void Evidence_Click(object sender, RoutedEventArgs e) => Safe( OpenAssignmentEvidence);
 
     private AssignmentEvidenceCard[] EvidenceAt(double? ppm) => session.Study is null ? [ ] : ScientificEvidenceIntegration.Select(session.ScientificReviews , Study.Fingerprint, ppm);
 

@@ -409,7 +409,7 @@ public partial class MainWindow
     /// neither yields a value.
     /// </summary>
     private string SelectedPrimeMapAlgorithm =>
-        DiffusionAlgorithmCatalogue.MapChoices.FirstOrDefault(IsSelectedMapChoice)?.MapAlgorithm
+        DiffusionAlgorithmCatalogue.MapChoices.FirstOrDefault(IsSelectedAlgorithm)?.MapAlgorithm
         ?? (Method.SelectedItem as ComboBoxItem)?.Tag as string
         ?? "train-per-bin";
 

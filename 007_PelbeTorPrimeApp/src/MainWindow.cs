@@ -306,7 +306,7 @@ public partial class MainWindow : Window
         {
             return await Task.Run(() => FrozenPrimeReportContext.Capture(
                 CompleteBatchReportInputs(document, language, ct),
-                requestedMap: new ReportMapOptions { Mode = "none", FitGaussian = false }), ct);
+                null, new ReportMapOptions { Mode = "none", FitGaussian = false }), ct);
         }
         finally
         {
@@ -380,9 +380,9 @@ public partial class MainWindow : Window
         batchOpen.Click += async (_, _) => await OpenBatchWithDialogAsync();
         ((DockPanel)Content).Children.Insert(2, batchWorkspace);
         DockPanel.SetDock(batchWorkspace, Dock.Top);
-        PelbeTor.Core.UiText.LanguageChanged += OnBatchLanguageChanged;
+        PelbeTor.Core.UiText.LanguageChanged += BatchWorkspace_Changed;
         // Unsubscribing on close keeps the static language event from holding this window alive.
-        Closed += (_, _) => PelbeTor.Core.UiText.LanguageChanged -= OnBatchLanguageChanged;
+        Closed += (_, _) => PelbeTor.Core.UiText.LanguageChanged -= BatchWorkspace_Changed;
     }
 
     private void RefreshBatchWorkspace()

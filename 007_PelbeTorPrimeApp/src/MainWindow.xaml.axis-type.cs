@@ -66,7 +66,7 @@ public partial class MainWindow
             Margin = new Thickness(0, 10, 0, 0)
         };
         content.Children.Add(fields);
-        SpectrumYViewSettings initial = Plot.DisplayedSpectrumY;
+        AcquiredYBounds initial = Plot.DisplayedSpectrumY;
         // The limits are written and read back with this same culture. A Spanish user therefore
         // types a decimal comma, and a value written in G6 parses back the same way.
         CultureInfo culture = CultureInfo.GetCultureInfo(es ? "es-ES" : "en-GB");
@@ -78,14 +78,14 @@ public partial class MainWindow
         content.Children.Add(warning);
         choice.SelectionChanged += (_, _) =>
         {
-            // Each index is cast to PrimeSpectrumYMode. This depends on the three items being
+            // Each index is cast to AcquiredYMode. This depends on the three items being
             // added as Automatic, Full and Manual in enum order.
-            bool manual = choice.SelectedIndex == (int)PrimeSpectrumYMode.Manual;
+            bool manual = choice.SelectedIndex == (int)AcquiredYMode.Manual;
             low.IsEnabled = manual;
             high.IsEnabled = manual;
             // Only the Complete index gets its own note. Automatic and Manual both show the
             // clipping text.
-            warning.Text = choice.SelectedIndex == (int)PrimeSpectrumYMode.Complete
+            warning.Text = choice.SelectedIndex == (int)AcquiredYMode.Full
                 ? ES(
                     "Completa priorizará la señal diana cuando pueda recuperar la escala sin recortarla. Una señal fuera del rango demostrado no se usa para limitar la altura de los bloques.",
                     "Complete prioritizes the target signal when it can do so without clipping it. A signal outside the demonstrated range is not used to cap overview block height.")
@@ -119,13 +119,11 @@ public partial class MainWindow
         {
             try
             {
-                // The mode is assigned before the limits are parsed. If parsing throws, the new
-                // mode has already been applied while the limits stay as they were.
-                Plot.SpectrumYMode = (PrimeSpectrumYMode)choice.SelectedIndex;
-                // The limits are parsed and applied even when the mode is not Manual. A box with
-                // invalid text therefore blocks any mode change.
-                Plot.SetSpectrumYRange(double.Parse(low.Text, NumberStyles.Float, culture),
-                    double.Parse(high.Text, NumberStyles.Float, culture));
+                // The limits are parsed even when the mode is not Manual. A box with invalid text
+                // therefore blocks any mode change, and the mode and limits change together.
+                Plot.ConfigureSpectrumY((AcquiredYMode)choice.SelectedIndex,
+                    new AcquiredYBounds(double.Parse(low.Text, NumberStyles.Float, culture),
+                    double.Parse(high.Text, NumberStyles.Float, culture)));
                 window.DialogResult = true;
                 window.Close();
             }

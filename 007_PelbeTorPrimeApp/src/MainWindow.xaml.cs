@@ -55,7 +55,7 @@ public partial class MainWindow : Window
             return;
         try
         {
-            var options = ReadOptions(analyze: false);
+            var options = ReadOptions(validate: false);
             var standard = PrimeAlgorithmDefaults.IsStandard(options,
                 method.Tag!.ToString()!);
             AlgorithmRecipeInfo.Text = UiText.T(standard
@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         var source = PrimeJson.Clone(session.Options);
         // Editable fields win when they parse; if reading them throws, the cloned session options
         // are used, so restoring defaults works even before the form is populated.
-        try { source = ReadOptions(analyze: false); }
+        try { source = ReadOptions(validate: false); }
         catch
         {
             // Si la sesión aún no tiene campos editables, se parte de sus valores

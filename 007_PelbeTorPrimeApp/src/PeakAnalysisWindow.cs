@@ -8,12 +8,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using PelbeTor.DesktopUi;
+using PelbeTor.SharedUi;
 using System.Text.Json;
 using PelbeTor.Core;
 
 namespace PelbeTor.Prime.App;
 
-internal sealed class PeakAnalysisWindow : PrimeWindow
+internal sealed partial class PeakAnalysisWindow : PrimeWindow
 {
     private static readonly string[] Models = ["DOSY", "ps", "ppg", "empirical", "custom"];
     private static readonly string[] ResponseKeys =
@@ -97,7 +98,7 @@ internal sealed class PeakAnalysisWindow : PrimeWindow
     /// </summary>
     private double[] X =>
         study.BSi.Length == study.Rows.Length ? study.BSi.Select(b => b * 1e-9).ToArray()
-            : study.Rows.Select(r => r.Experiment).ToArray();
+            : study.Rows.Select(r => (double)r.Experiment).ToArray();
 
     private void RefreshObserved()
     {

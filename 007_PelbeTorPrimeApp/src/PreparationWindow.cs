@@ -12,7 +12,7 @@ namespace PelbeTor.Prime.App;
 /// clone before changing anything, so options is only replaced on an explicit confirm, transfer or
 /// finish, and Result is set only when Finish completes without an exception.
 /// </summary>
-sealed class PreparationWindow : PrimeWindow
+sealed partial class PreparationWindow : PrimeWindow
 {
     readonly PrimeStudy study;
     readonly PrimeMapOptions options;

@@ -12,7 +12,7 @@ using PelbeTor.DesktopUi;
 namespace PelbeTor.Prime.App;
 
 /// <summary>Local editor, check and preview for one reference ramp.</summary>
-internal sealed class ReferenceEditorWindow : PrimeWindow
+internal sealed partial class ReferenceEditorWindow : PrimeWindow
 {
     private readonly TextBox name, ppm, width, radius, diffusion, evidence;
     private readonly CheckBox reviewed, rawWindow, selectAdmissiblePoints;

@@ -780,6 +780,8 @@ public sealed class ScientificPlot : FrameworkElement
     }
     internal bool RegionTool { get; private set; }
     internal bool CanBack => past.Count>0;
+    /// <summary>The region tool needs a loaded spectrum to draw on.</summary>
+    internal bool CanActivateRegionTool => study != null;
     private Frame CurrentFrame => new(xLow,xHigh,logLow,logHigh);
     internal void ArmRegion(bool on){CancelMarquee();RegionTool=on;Cursor=on?Cursors.Cross:null;}
     /// <summary>

@@ -197,9 +197,9 @@ public static class WorkflowWindows
         // Math.Max guards against SelectedIndex -1 when the file name is requested with nothing
         // chosen.
         var exportSpectrum=PrimePngExport.Button(w,spectrum,()=>PrimePngExport.Name("spectrum_exp_"+study.Rows[Math.Max(0,choose.SelectedIndex)].Experiment),
-            spanishLabel:"PNG · espectro…",englishLabel:"PNG · spectrum…");
+            esLabel:"PNG · espectro…",enLabel:"PNG · spectrum…");
         var exportAttenuation=PrimePngExport.Button(w,attenuation,()=>PrimePngExport.Name("observed_attenuation",selected),
-            identifier:"ExportObservedAttenuationButton",spanishLabel:"PNG · atenuación…",englishLabel:"PNG · attenuation…");
+            name:"ExportObservedAttenuationButton",esLabel:"PNG · atenuación…",enLabel:"PNG · attenuation…");
         exportAttenuation.IsEnabled=selected.HasValue;actions.Children.Add(exportSpectrum);actions.Children.Add(exportAttenuation);
         exportSpectrum.ToolTip=PrimePngExport.T("Exportar espectro individual o superposición actual.","Export the current individual spectrum or overlay.");
         exportAttenuation.ToolTip=PrimePngExport.T("Exportar atenuación firmada original de la región.","Export the region's original signed attenuation.");

@@ -21,7 +21,7 @@ namespace PelbeTor.DesktopUi;
 
 public sealed partial class ScientificWorkbenchWindow : Window
 {
-    public void TestConfigureJoint(ScientificJointReconstructionRequest request) => SetJointRequest(request);
+    public void TestConfigureJoint(ScientificJointReconstructionRequest request) => SetJointRequest(request, false);
     public Task TestRunJoint() => RunJoint();
     public void TestImportJoint(string json) => ImportJoint(json);
     public void TestReviewJointRetention()
@@ -122,10 +122,12 @@ public sealed partial class ScientificWorkbenchWindow : Window
                 // The region is compared by reference with the one captured when the page was
                 // built. Reloading a region, even one with identical data, forces a page rebuild
                 // before integration.
-                if (document != region || !LineageAliasMatches(document.Sample, document.Preparation, document.Control, document.Feature, signal!)) throw new ArgumentException(L("La región cambió; vuelva a cargarla antes de integrar.", "The region changed; reload it before integrating."));
-                var integral = QuantitativeIntegral.Calculate(document.Ppm, document.Signal, NumericField("qppmMin"), NumericField("qppmMax"));
-                fields["qa"].Text = integral.Area.ToString("R", CultureInfo.InvariantCulture);
-                fields["qau"].Text = integral.StandardUncertainty.ToString("R", CultureInfo.InvariantCulture);
+                if (document != region) throw new ArgumentException(L("La región cambió; vuelva a cargarla antes de integrar.", "The region changed; reload it before integrating."));
+                // Indices are sorted by descending ppm so the integral runs along the native NMR
+                // axis direction; the spectrum used is the one at the smallest b value.
+                var indices = Enumerable.Range(0, region.Ppm.Length).Where(i => region.Ppm[i] >= NumericField("qppmMin") && region.Ppm[i] <= NumericField("qppmMax")).OrderByDescending(i => region.Ppm[i]).ToArray(); var first = Array.IndexOf(signal!.BSi, signal.BSi.Min());
+                fields["qa"].Text = QuantitativeOverlap.Integrate([.. indices.Select(i => region.Ppm[i])], [.. indices.Select(i => region.Spectra[first][i])]).ToString("R", CultureInfo.InvariantCulture);
+                status.Text = L("Integral firmada del espectro original a b mínimo. No es extrapolación a b=0 ni adquisición cuantitativa validada.", "Signed integral from the original lowest-b spectrum. It is not b=0 extrapolation or a validated quantitative acquisition.");
                 // A repeated or Monte Carlo-based correlation calculation must
                 // know that this derived value is now stale, not merely the two
                 // static text boxes.
@@ -152,22 +154,23 @@ public sealed partial class ScientificWorkbenchWindow : Window
             protocolCheck.Checked += (_, _) => InvalidatePendingReview();
             protocolCheck.Unchecked += (_, _) => InvalidatePendingReview();
         }
+        // Missing T1 or delay values are recorded as "unknown" in the evidence text; values that are
+        // present must be greater than zero.
+        QnmrInput Input()
+        {
+            if ((Optional("qt1") is { } t1 && t1 <= 0) || (Optional("qd1") is { } delay && delay <= 0)) throw new ArgumentException("T1 and relaxation delay must be positive when provided.");
+            return new(Value("qa"), Integer("qna"), Value("qs"), Integer("qns"), Value("qamount"), Value("qpurity"), Optional("qvolume"), acquisition.IsChecked == true, relaxation.IsChecked == true, baseline.IsChecked == true, $"{fields["qevidence"].Text}\nMeasured T1(s)={Optional("qt1")?.ToString("R", CultureInfo.InvariantCulture) ?? "unknown"}; relaxation delay(s)={Optional("qd1")?.ToString("R", CultureInfo.InvariantCulture) ?? "unknown"}");
+        }
         var output = Text("", 13, false);
         page.Children.Add(Action(L("Calcular cantidad / concentración", "Calculate amount / concentration"), () =>
         {
-            var signalIntegral = QuantitativeIntegral.AreaOnly(NumericField("qa"));
-            var standardIntegral = QuantitativeIntegral.AreaOnly(NumericField("qs"));
             var t1 = OptionalDouble(Field("qt1")); var d1 = OptionalDouble(Field("qd1"));
             // This rule applies only when a T₁ is supplied. With T₁ = 2 s, d1 must be at least 10
             // s, and a missing d1 is rejected. With no T₁ given, the check is skipped entirely.
             if (t1 is double longestT1 && (!d1.HasValue || d1.Value < 5 * longestT1)) throw new ArgumentException("qNMR relaxation delay must be ≥5× the longest reliably measured T₁ when T₁/d1 metadata are supplied.");
-            var result = Quantification.Calculate(
-                new QuantitativeMeasurement(signalIntegral, NumericField("qna")),
-                new QuantitativeMeasurement(standardIntegral, NumericField("qns")),
-                new StandardProvenance(NumericField("qamount"), NumericField("qpurity"), OptionalDouble(Field("qvolume")), Field("qevidence")),
-                acquisition.IsChecked == true, relaxation.IsChecked == true, baseline.IsChecked == true);
-            SetReviewResult("qnmr", result, false);
-            output.Text = UiText.TranslateDisplay(result.Notice);
+            var input = Input(); var result = QuantitativeNmr.Calculate(input);
+            SetReviewResult("qnmr", new JobReview<QnmrInput, QnmrResult>(input, result), false);
+            output.Text = $"n={result.AmountMol:G8} mol · c={result.ConcentrationMolPerLiter:G8} mol/L\n{UiText.TranslateDisplay(result.Notice)}";
         }));
         page.Children.Add(output);
 
@@ -185,34 +188,20 @@ public sealed partial class ScientificWorkbenchWindow : Window
         advanced.Children.Add(new Expander { Header = L("Avanzado · muestreo", "Advanced · sampling"), Content = monte });
         advanced.Children.Add(AsyncAction(L("Propagar cantidad qNMR · Monte Carlo", "Propagate qNMR amount · Monte Carlo"), async () =>
         {
-            // The Monte Carlo inputs reuse the central values from the last calculation instead of
-            // the text boxes. The amount therefore has to be calculated before it can be
-            // propagated.
-            var prior = Current as UncertaintyResult ?? throw new ArgumentException(L("Calcule primero; no se introducen valores anteriores.", "Calculate first; previous values are not manually entered."));
-            // The rounded trial count must fall in 100..250000. For example, 99.6 rounds to 100
-            // and is accepted, while 250000.6 rounds to 250001 and is rejected.
+            // The Monte Carlo run is refused until the reviewer confirms the uncertainties and
+            // correlations. All inputs are read on the UI thread before Run, so the background
+            // task never touches controls.
+            if (reviewed.IsChecked != true) throw new InvalidOperationException("Review qNMR uncertainties and correlations.");
+            var q = Input();
+            var au = Optional("qau"); var su = Optional("qsu"); var nu = Optional("qamountu"); var pu = Optional("qpurityu");
+            // The rounded trial count must fall in 100..250000.
             int n = (int)Math.Round(NumericField("qmcSamples")); if (n is < 100 or > 250_000) throw new ArgumentException("Monte Carlo must be 100..250000.");
-            var uncertainty = ScientificJobs.QuantificationUncertainty(
-                new QuantitativeIntegral(prior.AnalyteIntegral, NumericField("qau")), NumericField("qna"),
-                new QuantitativeIntegral(prior.StandardIntegral, NumericField("qsu")), NumericField("qns"),
-                prior.StandardAmount, NumericField("qamountu"), prior.StandardPurityFraction, NumericField("qpurityu"),
-                Field("qevidence"), reviewed.IsChecked == true && corr.All(x => x.Check.IsChecked == true), corr.All(x => x.Check.IsChecked == true), (int)Math.Round(NumericField("qmcSeed")), n);
-            // Cancelling any earlier job first means at most one background computation per window
-            // owns the shared token. The local copy lets the worker keep the token it started with
-            // even after a later action replaces the field.
-            cancellation?.Cancel(); cancellation = new CancellationTokenSource(); var cts = cancellation; Progress($"Propagating qNMR uncertainty · N={n}");
-            var result = await Task.Run(() => ScientificJobs.PropagateQuantification(uncertainty, cts.Token), cancellation.Token);
-            // The result is stored only if nothing changed while the propagation ran: the current
-            // result is still the one sampled, the pending review is still a qNMR record, and its
-            // uncertainty input is the same. A recalculation, a different study or an edited
-            // review during the await drops this result, so Monte Carlo output never attaches to
-            // inputs it was not drawn from.
-            if (Current?.Equals(prior) == true && pendingReview is ScientificReviewRecord current && current.Operation == ReviewOperation.Qnmr && current.QuantificationUncertainty == uncertainty)
+            var correlations = corr.Read(); var seed = Integer("qmcSeed");
+            await Run(async ct =>
             {
-                pendingReview = pendingReview with { QuantificationUncertainty = result };
-                output.Text += "\n" + UiText.TranslateDisplay(result.Notice);
-                await PersistReviewIfLinkedAsync();
-            }
+                var uncertainty = await Task.Run(() => ScientificUncertainty.MonteCarloQnmr(q, au, su, nu, pu, q.Evidence, correlations, n, seed, ct), ct);
+                SetReviewResult("uncertainty-monte-carlo", new JobReview<QnmrInput, MonteCarloUncertainty>(q, uncertainty), false); output.Text = DescribeMonteCarlo(uncertainty);
+            });
         }));
         page.Children.Add(new Expander { Header = L("Incertidumbre de la cantidad qNMR", "qNMR amount uncertainty"), Content = advanced, Margin = new Thickness(4) });
     }
@@ -251,14 +240,19 @@ public sealed partial class ScientificWorkbenchWindow : Window
         var note = Text("", 13, false);
         p.Children.Add(Action(L("Comparar lote", "Compare lot"), () =>
         {
-            // The first row's Value is passed as a separate job argument, read from the raw table
-            // before the commit that follows. This makes an empty lot table fail at index 0.
-            var job = new LotComparisonJob(Field("lotFamily"), Field("lotNucleus"), Field("lotSolvent"), Field("lotProtocol"), Numeric(table.data.Rows[0], "Value"), NumericField("lotT"), NumericField("lotC"), NumericField("lotZ"),
-                Committed(table.data, table.grid).Select(r => new LotFeatureMeasurement(Cell(r, "Sample"), Cell(r, "Preparation"), r.Field<bool>("Control"), Cell(r, "Feature"), Numeric(r, "Value"))).ToArray());
-            var decision = LotComparison.Compare(job);
-            SetReviewResult("lot", new BatchReviewResult(job, decision), false);
-            result.ItemsSource = decision.Findings.Select(x => new { Stage = UiText.TranslateDisplay(x.Stage), Feature = x.Feature, Result = UiText.TranslateDisplay(x.Result), ObservedPpm = x.ObservedPpm.ToString("G7"), LimitPpm = x.LimitPpm.ToString("G7"), Detail = UiText.TranslateDisplay(x.Detail) });
-            note.Text = UiText.TranslateDisplay(string.Concat(decision.Notice, decision.Incomplete ? L(" Decisión incompleta.", " Incomplete decision.") : L(" Decisión completa.", " Complete decision.")));
+            // Rows are grouped by sample, preparation and control role together, so the same
+            // sample listed once as control and once as evaluated becomes two fingerprints. Only
+            // one evaluated preparation is allowed.
+            var samples = Committed(table.data, table.grid).GroupBy(r => (Sample: Cell(r, "Sample"), Preparation: Cell(r, "Preparation"), Control: r.Field<bool>("Control"))).ToArray();
+            var tests = samples.Where(g => !g.Key.Control).ToArray(); if (tests.Length != 1) throw new ArgumentException("Exactly one evaluated sample/preparation is required.");
+            // Features are ordered ordinally so every fingerprint lists names and values in the
+            // same order whatever the row order in the grid.
+            SampleFingerprint Fingerprint(IGrouping<(string Sample, string Preparation, bool Control), DataRow> g) { var rows = g.OrderBy(r => Cell(r, "Feature"), StringComparer.Ordinal).ToArray(); return new(g.Key.Sample, g.Key.Preparation, Field("lotFamily"), Field("lotNucleus"), Field("lotSolvent"), Field("lotProtocol"), NumericField("lotT"), NumericField("lotC"), [.. rows.Select(r => Cell(r, "Feature"))], [.. rows.Select(r => Numeric(r, "Value"))]); }
+            var job = new LotJob(Fingerprint(tests[0]), [.. samples.Where(g => g.Key.Control).Select(Fingerprint)], NumericField("lotZ"));
+            var decision = ResinLotAnalysis.Compare(job.Current, job.Controls, job.ZLimit);
+            SetReviewResult("resin-lots", new JobReview<LotJob, LotReview>(job, decision), false);
+            result.ItemsSource = decision.Features;
+            note.Text = UiText.TranslateDisplay(decision.Notice);
         }));
         p.Children.Add(result); p.Children.Add(note);
     }
@@ -310,58 +304,31 @@ public sealed partial class ScientificWorkbenchWindow : Window
         (DataTable data, DataGrid grid)? matrix = null;
         p.Children.Add(Action(L("Crear tabla de espectros firmados", "Create signed spectra table"), () =>
         {
-            // One Component column is created per entry in the ppm list. For example,
-            // "7.2;7.1;7.0" produces Component1..Component3.
-            int count = NumericList("overlapPpm").Length;
-            // Replace the whole editable grid rather than adding/removing
-            // columns in place.
+            // Positions must be strictly descending with no duplicates. The first column holds
+            // the b value and I0..I(n-1) the intensities, one per ppm position.
+            var ppm = NumericList("overlapPpm");
+            if (ppm.Length < 2 || ppm.Length > 256 || ppm.Zip(ppm.Skip(1)).Any(v => v.First <= v.Second)) throw new ArgumentException("Use 2–256 descending ppm positions in the native table; larger arrays can use the typed research contract.");
             matrixPanel.Children.Clear();
-            matrix = Editable(matrixPanel, Enumerable.Range(0, count).Select(i => ($"Component{i + 1}", typeof(double))).ToArray());
+            matrix = Editable(matrixPanel, [("bSI", typeof(double)), .. ppm.Select((_, i) => ("I" + i, typeof(double)))]);
+            for (int c = 1; c < matrix.Value.grid.Columns.Count; c++) matrix.Value.grid.Columns[c].Header = "δ " + ppm[c - 1].ToString("G6", UiText.Culture);
         }));
         var linked = signal?.SpectralRegion;
         if (linked is not null)
         {
             p.Children.Add(Action(L("Cargar región original vinculada", "Load linked original region"), () =>
             {
-                // The axis and spectrum columns are fixed by the immutable
-                // acquisition region and by the one factor row exposed by its
-                // homogeneous multi-factor boundary. Do not ask the researcher
-                // to retype those values or choose columns; component values
-                // remain the separate measured spectra.
-                if (linked is not SpectralRegionDocument fixedRegion || fixedRegion.Signal.Count != 1)
-                    throw new ArgumentException(L("No hay una factura multifactor homogénea para las señales del solapamiento.", "No homogeneous multi-factor receipt is available for the overlap signals."));
-                // Two to eight components are accepted. The loop below guarantees columns
-                // Component1..Component(count+2), where the first two hold the axis and the linked
-                // spectrum.
-                int count = (int)Math.Round(NumericField("overlapComponents"));
-                if (count is < 2 or > 8) throw new ArgumentOutOfRangeException(nameof(count));
-                var (data, grid) = matrix ?? throw new ArgumentException(L("Cree primero la tabla de espectros firmados.", "Create the signed-spectrum table first."));
-                // The rows must already match the region's points one to one, because values are
-                // written by index and no rows are added.
-                if (data.Rows.Count != fixedRegion.Ppm.Count) throw new ArgumentException(L("La tabla de espectros y la región vinculada tienen distinta longitud.", "The spectrum table and linked region have different lengths."));
-                for (var i = 0; i < 2 + count; i++) if (!data.Columns.Contains($"Component{i + 1}")) data.Columns.Add($"Component{i + 1}", typeof(double));
-                for (var i = 0; i < fixedRegion.Ppm.Count; i++)
-                {
-                    data.Rows[i]["Component1"] = fixedRegion.Ppm[i];
-                    data.Rows[i]["Component2"] = fixedRegion.Signal[0].Intensity[i];
-                }
-                fields["overlapPpm"].Text = string.Join(";", fixedRegion.Ppm.Select(x => x.ToString("R", CultureInfo.InvariantCulture)));
-                // A control region leaves the preparation identity empty, so control data is not
-                // presented as belonging to a sample preparation.
-                overlapPrepTextBox.Text = fixedRegion.Control || string.Equals(fixedRegion.Preparation, "control", StringComparison.OrdinalIgnoreCase) ? "" : fixedRegion.Preparation;
-                if (fixedRegion.Factor is not null)
-                {
-                    mixAxisTextBox.Text = fixedRegion.Factor.Row.NominalDValue.ToString("R", CultureInfo.InvariantCulture);
-                    mixAxisReagentTextBox.Text = fixedRegion.Factor.Row.PolymerReagent;
-                    mixAxisConcentrationTextBox.Text = fixedRegion.Factor.Row.PolymerConcentrationMgMl.ToString("R", CultureInfo.InvariantCulture);
-                }
-                // Values written straight into the DataTable are refreshed in the grid explicitly
-                // here.
-                grid.Items.Refresh();
-                // The linked receipt fixes the displayed intensities, but it is
-                // not independent component evidence. Migrating an old D-domain
-                // overlap record or loading another region must not let an
-                // earlier stationarity checkbox authorize a new spectral array.
+                // The ppm axis is written in descending order and each row pairs the b value of
+                // acquisition r with spectrum r read in that same order, so cells line up with the
+                // column headers. A newly loaded region never inherits an earlier stationarity
+                // review.
+                var indices = Enumerable.Range(0, linked.Ppm.Length).OrderByDescending(i => linked.Ppm[i]).ToArray();
+                fields["overlapPpm"].Text = string.Join(';', indices.Select(i => linked.Ppm[i].ToString("R", CultureInfo.InvariantCulture)));
+                var ppm = NumericList("overlapPpm");
+                matrixPanel.Children.Clear();
+                matrix = Editable(matrixPanel, [("bSI", typeof(double)), .. ppm.Select((_, i) => ("I" + i, typeof(double)))]);
+                for (int c = 1; c < matrix.Value.grid.Columns.Count; c++) matrix.Value.grid.Columns[c].Header = "δ " + ppm[c - 1].ToString("G6", UiText.Culture);
+                for (int r = 0; r < signal!.BSi.Length; r++) matrix.Value.data.Rows.Add(new object[] { signal.BSi[r] }.Concat(indices.Select(i => (object)linked.Spectra[r][i])).ToArray());
+                status.Text = linked.Evidence;
                 stationary.IsChecked = false;
                 InvalidatePendingReview();
             }));
@@ -370,35 +337,14 @@ public sealed partial class ScientificWorkbenchWindow : Window
         var areas = Table();
         p.Children.Add(AsyncAction(L("Separar con anclas D y revisar residuo", "Separate with D anchors and review residual"), async () =>
         {
-            var components = NumericList("overlapPpm");
-            // The D axis value is NaN both when no linked region with a factor exists and when the
-            // field does not parse. The job therefore receives NaN rather than a default value.
-            var regionAxis = signal?.SpectralRegion is { Factor: not null } readAxisRegion ? (readAxisRegion, DecimalParser.TryParseRequired(fields["mixAxis"].Text, out var axisD) ? axisD : double.NaN) : (null, double.NaN);
-            // The warning is shown only when the spectra do not come from the current linked
-            // region. Choosing Cancel aborts before any job is built.
-            if ((signal?.SpectralRegion is null || !OverlapUsesCurrentRegion || !OverlapSpectralFieldsAreCurrent()) && MessageBox.Show(L("Espectro independiente no cargado; se revisará el eje y la tabla de señales. No es una medida separada.", "Independent spectrum not loaded; axis and signal table will be reviewed. It is not a separate measurement."), L("Solapamiento", "Overlap"), MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
-            // Matrix values are read from column index 2 onward, skipping the two columns filled
-            // with the axis and the linked spectrum. Empty cells become NaN. Rows are indexed by
-            // position in the table, so this assumes no deleted rows come before the committed
-            // ones.
-            var job = new OverlapSeparationJob(components, Committed(matrix!.Value.data, matrix.Value.grid).Select((_, index) => Enumerable.Range(0, components.Length).Select(i => 2 + i).Select(i => matrix.Value.data.Rows[index][i] is DBNull ? double.NaN : Convert.ToDouble(matrix.Value.data.Rows[index][i], CultureInfo.InvariantCulture)).ToArray()).ToArray(), Committed(anchors.data, anchors.grid).Select(r => new OverlapDiffusionAnchor(Numeric(r, "MeasuredD"), Cell(r, "IndependentEvidence"))).ToArray(), NumericField("overlapLambda"), NumericField("overlapTSquared"), stationary.IsChecked == true, fields["overlapPreparation"].Text, store.CurrentProtocol, fields["overlapEvidence"].Text, regionAxis.Item1, regionAxis.Item2);
-            cancellation?.Cancel(); cancellation = new CancellationTokenSource(); var cts = cancellation;
-            Progress("Revisando separación de solapamiento");
-            var result = await Task.Run(() => OverlapSeparation.Separate(job, cts.Token), cancellation.Token);
-            // Only retain reviewed evidence for the identity whose commands
-            // the research record currently owns. The comparison below also
-            // catches a sample deselection/switch while the optimisation ran.
-            if (ReferenceEquals(cts, cancellation) &&
-                LineageAliasMatches(fields["overlapPreparation"].Text, fields["overlapPreparation"].Text, signal?.Control ?? false, "", signal) &&
-                overlapPrepTextBox.Text == fields["overlapPreparation"].Text &&
-                Selected(appService.Pyramid.Segments, PyramidSegment).Segments.Any(segment => string.Equals(segment.Preparation, fields["overlapPreparation"].Text, StringComparison.Ordinal)))
-            {
-                SetReviewResult("overlap", new OverlapSeparationReviewResult(job, result), false);
-            }
-            // The areas are listed first, followed by one Residual entry. Together they add up to
-            // the observed area, and the residual keeps its sign.
-            areas.ItemsSource = result.ComponentAreas.Select((v, i) => new { Parameter = $"Area{i + 1}", Value = v.ToString("G7") }).Concat(new[] { new { Parameter = "Residual", Value = result.ResidualArea.ToString("G7") } });
-            note.Text = UiText.TranslateDisplay(result.Notice);
+            if (matrix is null) throw new ArgumentException("Create or load the signed spectra table first.");
+            var m = Committed(matrix.Value.data, matrix.Value.grid); var anchorRows = Committed(anchors.data, anchors.grid);
+            var ppm = NumericList("overlapPpm");
+            // If overlapPpm is edited after the table is built, the column count no longer matches
+            // and the calculation stops instead of pairing intensities with the wrong positions.
+            if (matrix.Value.data.Columns.Count != ppm.Length + 1) throw new ArgumentException("The ppm axis changed; recreate the spectral table before calculating.");
+            var input = new OverlapInput([.. m.Select(r => Numeric(r, "bSI"))], ppm, [.. m.Select(r => SignalIntensities(ppm, r))], [.. anchorRows.Select(r => Numeric(r, "MeasuredD"))], [.. anchorRows.Select(r => Cell(r, "IndependentEvidence"))], fields["overlapPreparation"].Text, stationary.IsChecked == true);
+            await Run(ct => FitOverlap(input, areas, note, ct));
         }));
         p.Children.Add(areas); p.Children.Add(note);
     }
@@ -422,14 +368,7 @@ public sealed partial class ScientificWorkbenchWindow : Window
         var table = Table(); var note = Text("", 13, false);
         page.Children.Add(AsyncAction(L("Ejecutar ensayo de recuperación sintético", "Run synthetic recovery benchmark"), async () =>
         {
-            var job = new SpectralResolutionStudyJob(NumericField("resSlow"), NumericList("resRatios"), NumericList("resAreas"), NumericList("resSnr"), (int)Math.Round(NumericField("resRepeats")), (int)Math.Round(NumericField("resSeed")), NumericField("resDTolerance"), NumericField("resAreaTolerance"));
-            cancellation?.Cancel(); cancellation = new CancellationTokenSource(); var cts = cancellation;
-            Progress("Ejecutando resolución sintética");
-            var result = await Task.Run(() => SpectralResolutionStudy.Run(job, Reliability, signal!.Sample, SelectedMethods(), t => GridFromWorkspace(), null, null, cts.Token), cancellation.Token);
-            // Results are shown and recorded only when no later job has replaced this token
-            // source. A stale benchmark therefore neither overwrites the table nor registers a
-            // review.
-            if (ReferenceEquals(cancellation, cts)) { SetReviewResult("resolution", new ResolutionReviewResult(job, Reliability, result.RuleResults, result.Points), false); table.ItemsSource = result.Points.Select(p => new { p.RatioD, p.AreaRatio, p.SignalToNoise, Criterion = UiText.TranslateDisplay(p.CriterionResult), Paired = UiText.TranslateDisplay(p.Paired), PairedWins = p.PairedWins.ToString("0.##"), PairedTotal = p.PairedTotal, Median = ((double?)p.MedianDRatio)?.ToString("G6") ?? L("ninguna", "none") }); note.Text = RuleText(result.RuleResults) + "\n" + UiText.TranslateDisplay(result.Notice); }
+            await RunResolutionBenchmark(table, note);
         }));
         page.Children.Add(table); page.Children.Add(note);
     }

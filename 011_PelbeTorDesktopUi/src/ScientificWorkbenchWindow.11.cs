@@ -9,7 +9,7 @@ public sealed partial class ScientificWorkbenchWindow : System.Windows.Window
 {
     private void BuildSampleStudies(System.Windows.Controls.TabControl studies)
     {
-        var comparisonPage = SampleStudiesPage("SampleComparisonV2Tab",
+        var comparisonPage = CreateSampleStudyPage(studies, "SampleComparisonV2Tab",
             "Comparación · avanzada", "Comparison · advanced", "comparison");
         comparisonPage.Children.Add(SampleStudiesText(
             "Preparaciones independientes, condiciones y referencias",
@@ -19,9 +19,9 @@ public sealed partial class ScientificWorkbenchWindow : System.Windows.Window
             "Standalone study: measured D, reference and temperature factors are retained per block and applied once. A difference does not demonstrate architecture, aggregation or error. Maps, calibrations and previous results stay unchanged.", 13, false));
         var comparisonActions = new System.Windows.Controls.WrapPanel();
         comparisonPage.Children.Add(comparisonActions);
-        comparisonActions.Children.Add(SampleStudiesButton("SampleComparisonOpen", "Abrir entrada o revisión JSON…", "Open input or review JSON…", SampleComparisonOpenAsync, true));
-        comparisonActions.Children.Add(SampleStudiesButton("SampleComparisonEmpty", "Contrato vacío · datos documentados", "Empty contract · documented data", SampleComparisonEmptyAsync, true));
-        comparisonActions.Children.Add(SampleStudiesButton("SampleComparisonSynthetic", "Ejemplo SINTÉTICO · sólo QA", "SYNTHETIC example · QA only", SampleComparisonSyntheticAsync, true));
+        comparisonActions.Children.Add(SampleStudiesButton("SampleComparisonOpen", "Abrir entrada o revisión JSON…", "Open input or review JSON…", LoadSampleStudyJson, true));
+        comparisonActions.Children.Add(SampleStudiesButton("SampleComparisonEmpty", "Contrato vacío · datos documentados", "Empty contract · documented data", LoadSampleStudyTemplate, true));
+        comparisonActions.Children.Add(SampleStudiesButton("SampleComparisonSynthetic", "Ejemplo SINTÉTICO · sólo QA", "SYNTHETIC example · QA only", LoadSampleStudyExample, true));
         comparisonPage.Children.Add(SampleStudiesText("Dominio declarado · actualizarlo no cambia las condiciones individuales", "Declared domain · updating it does not change individual conditions", 16, true));
         var comparisonMeta = new System.Windows.Controls.WrapPanel();
         comparisonPage.Children.Add(comparisonMeta);
@@ -38,7 +38,7 @@ public sealed partial class ScientificWorkbenchWindow : System.Windows.Window
         }
         // Applying the basic fields rebuilds the recipe. Until then the basic dirty flag keeps Run
         // disabled.
-        comparisonPage.Children.Add(SampleStudiesButton("SampleComparisonUpdateBasic", "Actualizar dominio · nueva receta", "Update domain · new recipe", () => { FillSampleComparisonBasic(); return Task.CompletedTask; }, true));
+        comparisonPage.Children.Add(SampleStudiesButton("SampleComparisonUpdateBasic", "Actualizar dominio · nueva receta", "Update domain · new recipe", () => { CommitSampleComparisonBasic(); return Task.CompletedTask; }, true));
         comparisonPage.Children.Add(sampleComparisonEntries);
         comparisonPage.Children.Add(SampleStudiesText(
             "Cada fila conserva su preparación, origen, adquisición, temperatura, concentración y viscosidad. Lo desconocido permanece vacío. Edite condiciones, aditivos, patrones, covarianzas y referencias ortogonales en el contrato completo; no se copian de una muestra a otra.",
@@ -50,7 +50,7 @@ public sealed partial class ScientificWorkbenchWindow : System.Windows.Window
         comparisonPage.Children.Add(sampleComparisonRun);
         comparisonPage.Children.Add(sampleComparisonSummary);
 
-        var kineticsPage = SampleStudiesPage("SampleKineticsV2Tab",
+        var kineticsPage = CreateSampleStudyPage(studies, "SampleKineticsV2Tab",
             "Cinética · controles", "Kinetics · controls", "kinetics");
         kineticsPage.Children.Add(SampleStudiesText("Tiempo, señal firmada y controles a codificación repetida", "Time, signed response and repeated-encoding controls", 21, true));
         kineticsPage.Children.Add(SampleStudiesText(
@@ -58,9 +58,9 @@ public sealed partial class ScientificWorkbenchWindow : System.Windows.Window
             "Do not confuse diffusion attenuation with temporal evolution. Retain actual order, duration and measured b. Without adequate controls and noise, stationarity cannot be confirmed. An apparent model does not determine mechanism, aggregation, architecture or chemical conversion.", 13, false));
         var kineticsActions = new System.Windows.Controls.WrapPanel();
         kineticsPage.Children.Add(kineticsActions);
-        kineticsActions.Children.Add(SampleStudiesButton("SampleKineticsOpen", "Abrir serie o revisión JSON…", "Open series or review JSON…", SampleKineticsOpenAsync, true));
-        kineticsActions.Children.Add(SampleStudiesButton("SampleKineticsEmpty", "Contrato vacío · tiempos y controles reales", "Empty contract · real timing and controls", SampleKineticsEmptyAsync, true));
-        kineticsActions.Children.Add(SampleStudiesButton("SampleKineticsSynthetic", "Ejemplo SINTÉTICO · sólo QA", "SYNTHETIC example · QA only", SampleKineticsSyntheticAsync, true));
+        kineticsActions.Children.Add(SampleStudiesButton("SampleKineticsOpen", "Abrir serie o revisión JSON…", "Open series or review JSON…", LoadSampleKineticsJson, true));
+        kineticsActions.Children.Add(SampleStudiesButton("SampleKineticsEmpty", "Contrato vacío · tiempos y controles reales", "Empty contract · real timing and controls", LoadSampleKineticsTemplate, true));
+        kineticsActions.Children.Add(SampleStudiesButton("SampleKineticsSynthetic", "Ejemplo SINTÉTICO · sólo QA", "SYNTHETIC example · QA only", LoadSampleKineticsExample, true));
         var kineticsMeta = new System.Windows.Controls.WrapPanel();
         kineticsPage.Children.Add(kineticsMeta);
         foreach (var field in new[]
@@ -82,7 +82,7 @@ public sealed partial class ScientificWorkbenchWindow : System.Windows.Window
         sampleKineticsQuantitative.Checked += (_, _) => SampleStudiesEdited();
         sampleKineticsQuantitative.Unchecked += (_, _) => SampleStudiesEdited();
         kineticsPage.Children.Add(sampleKineticsQuantitative);
-        kineticsPage.Children.Add(SampleStudiesButton("SampleKineticsUpdateBasic", "Actualizar metadatos · nueva receta", "Update metadata · new recipe", () => { FillSampleKineticsBasic(); return Task.CompletedTask; }, true));
+        kineticsPage.Children.Add(SampleStudiesButton("SampleKineticsUpdateBasic", "Actualizar metadatos · nueva receta", "Update metadata · new recipe", () => { CommitSampleKineticsBasic(); return Task.CompletedTask; }, true));
         kineticsPage.Children.Add(sampleKineticsObservations);
         kineticsPage.Children.Add(SampleStudiesAdvanced("SampleKineticsAdvanced",
             "Avanzado · tiempos, codificación, ruido, controles y modelo JSON",
@@ -99,14 +99,14 @@ public sealed partial class ScientificWorkbenchWindow : System.Windows.Window
         {
             var io = new System.Windows.Controls.WrapPanel();
             page.Children.Add(io);
-            io.Children.Add(SampleStudiesButton("SampleStudiesExportDraft_" + (page == comparisonPage ? "Comparison" : "Kinetics"), "Guardar contrato / borrador JSON…", "Save JSON contract / draft…", () => SampleStudiesExportDraftAsync(page), true));
-            io.Children.Add(SampleStudiesButton("SampleStudiesImport_" + (page == comparisonPage ? "Comparison" : "Kinetics"), "Reabrir revisión conservada…", "Reopen preserved review…", SampleStudiesImportAsync, true));
+            io.Children.Add(SampleStudiesButton("SampleStudiesExportDraft_" + (page == comparisonPage ? "Comparison" : "Kinetics"), "Guardar contrato / borrador JSON…", "Save JSON contract / draft…", () => ExportSampleStudyPage(page, comparisonPage), true));
+            io.Children.Add(SampleStudiesButton("SampleStudiesImport_" + (page == comparisonPage ? "Comparison" : "Kinetics"), "Reabrir revisión conservada…", "Reopen preserved review…", ReviewKineticsRetention, true));
             page.Children.Add(SampleStudiesText(
                 "Cancelar, editar o importar no sustituye una revisión anterior por un resultado incompleto. Las revisiones nuevas conservan entrada, parámetros, motor y procedencia; permanecen independientes y requieren revisión, sin aceptación automática.",
                 "Cancelling, editing or importing never replaces a previous review with an incomplete result. New revisions retain inputs, parameters, engine and provenance; they remain standalone and require review, without automatic acceptance.", 13, false));
         }
 
-        var revisions = SampleStudiesPage("SampleStudiesRevisionsTab",
+        var revisions = CreateSampleStudyPage(studies, "SampleStudiesRevisionsTab",
             "Revisiones del estudio", "Study revisions", "review");
         revisions.Children.Add(SampleStudiesText("Conservar la última revisión calculada o importada", "Keep the last calculated or imported review", 16, true));
         sampleStudiesLabels.Add(() => sampleStudiesRetainReviewed.Content = L("Conservar esta revisión revisada en el proyecto", "Keep this reviewed revision in the project"));
@@ -134,8 +134,8 @@ public sealed partial class ScientificWorkbenchWindow : System.Windows.Window
         ConfigureSampleKinetics(Core.SampleKinetics.Template());
         // Language changes relabel the controls. The handler is removed on close so the static
         // event does not keep the window alive.
-        Core.UiText.LanguageChanged += SampleStudiesLabels;
-        Closed += delegate { Core.UiText.LanguageChanged -= SampleStudiesLabels; };
+        Core.UiText.LanguageChanged += UpdateSampleStudiesLanguage;
+        Closed += delegate { Core.UiText.LanguageChanged -= UpdateSampleStudiesLanguage; };
         foreach (var action in sampleStudiesLabels) action();
         RenderSampleStudies();
         UpdateSampleStudiesActions();
@@ -281,7 +281,7 @@ public sealed partial class ScientificWorkbenchWindow : System.Windows.Window
             ? element.EnumerateObject().FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Value
             : default;
 
-    private PreparedSampleStudies PrepareSampleComparison(Core.SampleComparisonResult result, Core.ScientificReviewRecord? stored, System.Threading.CancellationToken token)
+    private PreparedSampleStudies PrepareSampleComparison(Core.SampleComparisonResult result, Core.ScientificReviewRecord? stored = null, System.Threading.CancellationToken token = default)
     {
         // A result whose engine hash differs from the current engine is never recomputed or
         // re-enveloped. It is accepted only with the review record it was stored in, and the
@@ -315,7 +315,7 @@ public sealed partial class ScientificWorkbenchWindow : System.Windows.Window
         return new PreparedSampleStudies("comparison", input, safe, null, review.Snapshot(), false);
     }
 
-    private PreparedSampleStudies PrepareSampleKinetics(Core.SampleKineticResult result, Core.ScientificReviewRecord? stored, System.Threading.CancellationToken token)
+    private PreparedSampleStudies PrepareSampleKinetics(Core.SampleKineticResult result, Core.ScientificReviewRecord? stored = null, System.Threading.CancellationToken token = default)
     {
         // Kinetics compares against the checkpoint engine fingerprint, not a SampleKinetics hash,
         // so a change to that fingerprint moves every stored kinetic result onto the historical

@@ -35,12 +35,7 @@ public sealed partial class ScientificWorkbenchWindow
         panel.Children.Add(SpectralMnText("Entrene sólo con espectros reales documentados y Mn de referencia independiente. Las preparaciones, síntesis y lotes compartidos permanecen juntos. Alineación, normalización, regiones e hiperparámetros se ajustan exclusivamente en entrenamiento. Los casos sintéticos sólo sirven para QA de software, nunca para publicar un modelo experimental.", "Train only on documented real spectra and independent reference Mn. Shared preparations, syntheses and batches stay together. Alignment, normalization, regions and hyperparameters are fitted exclusively within training. Synthetic cases serve software QA only, never publication of an experimental model.", 13, false));
         var trainingRow = new WrapPanel(); panel.Children.Add(trainingRow);
         var openTraining = SpectralMnButton("SpectralMnOpenTraining", "Abrir datos / receta JSON…", "Open data / recipe JSON…", OpenSpectralMnTraining); trainingRow.Children.Add(openTraining); spectralMnOpenButtons.Add(openTraining);
-        trainingRow.Children.Add(SpectralMnButton("SpectralMnEmptyTraining", "Contrato vacío · requiere datos reales", "Empty contract · real data required", () => ConfigureSpectralMnTraining(new SpectralMnRequest
-        {
-            Metadata = new SpectralMnModelMetadata { Experiment = "NMR", DataDictionary = "Real supporting NMR spectra; Mn-128 supporting data; reference_mn_g_per_mol and reference_provenance metadata", MassReferenceScale = SpectralMn.NumberAverageMassScale, Origin = "experimental" },
-            PreProcessing = PreProcessingOptions.HighPerformance,
-            Partition = SpectralMn.LockPartition(new SpectralMnPartition { Name = "declared-real-data" })
-        })));
+        trainingRow.Children.Add(SpectralMnButton("SpectralMnEmptyTraining", "Contrato vacío · requiere datos reales", "Empty contract · real data required", LoadSpectralMnQuery));
         trainingRow.Children.Add(SpectralMnButton("SpectralMnInspect", "Comprobar elegibilidad y procedencia", "Check eligibility and provenance", InspectSpectralMnTraining));
         spectralMnTrainButton = SpectralMnAsyncButton("SpectralMnTrain", "Entrenar PLS y comparadores · nueva revisión", "Train PLS and comparators · new revision", TrainSpectralMn);
         trainingRow.Children.Add(spectralMnTrainButton);
@@ -62,18 +57,7 @@ public sealed partial class ScientificWorkbenchWindow
         panel.Children.Add(SpectralMnText("3 · Predicción de una nueva preparación y desacuerdo", "3 · Predict a new preparation and review disagreement", 18, true));
         var queryRow = new WrapPanel(); panel.Children.Add(queryRow);
         var openQuery = SpectralMnButton("SpectralMnOpenQuery", "Abrir espectro y condiciones JSON…", "Open spectrum and conditions JSON…", OpenSpectralMnQuery); queryRow.Children.Add(openQuery); spectralMnOpenButtons.Add(openQuery);
-        queryRow.Children.Add(SpectralMnButton("SpectralMnEmptyQuery", "Contrato vacío de nueva preparación", "Empty new-preparation contract", () => ConfigureSpectralMnQuery(new SpectralMnQuery
-        {
-            Name = "new-preparation",
-            Metadata = new SpectralMnModelMetadata { Experiment = "NMR", DataDictionary = "Real supporting NMR metadata", MassReferenceScale = SpectralMn.NumberAverageMassScale, Origin = "experimental" },
-            Preparation = new SpectralMnExperimentalProvenance { Identifier = "preparation", Batch = "batch" },
-            Conditions = new SpectralMnConditions(),
-            PreProcessing = PreProcessingOptions.HighPerformance,
-            ArchitectureContract = new ScannerArchitecture(),
-            Axis = new SpectralAxis { ObservationFrequencyMHz = 72 },
-            Real = new Spectrum(Array.Empty<Peak>()), Imaginary = new Spectrum(Array.Empty<Peak>()),
-            SamplingId = "unbound", Provenance = "unverified"
-        })));
+        queryRow.Children.Add(SpectralMnButton("SpectralMnEmptyQuery", "Contrato vacío de nueva preparación", "Empty new-preparation contract", LoadSpectralMnStaleExample));
         spectralMnPredictButton = SpectralMnAsyncButton("SpectralMnPredict", "Predecir Mn espectral", "Predict spectral Mn", PredictSpectralMn);
         queryRow.Children.Add(spectralMnPredictButton);
         panel.Children.Add(SpectralMnAdvanced("SpectralMnQueryAdvanced", "Avanzado · espectro, familia, arquitectura, condiciones y fuente", "Advanced · spectrum, family, architecture, conditions and source", spectralMnQueryEditor));
@@ -103,10 +87,10 @@ public sealed partial class ScientificWorkbenchWindow
         spectralMnTrainingEditor.TextChanged += (_, _) => SpectralMnInputChanged("training");
         spectralMnQueryEditor.TextChanged += (_, _) => SpectralMnInputChanged("query");
         spectralMnDiffusionEditor.TextChanged += (_, _) => SpectralMnInputChanged("diffusion");
-        UiText.LanguageChanged += OnSpectralMnLanguageChanged;
+        UiText.LanguageChanged += UpdateSpectralMnLanguage;
         // LanguageChanged is a static event. Unsubscribing on Closed stops it from holding a
         // reference to a closed window.
-        Closed += (_, _) => UiText.LanguageChanged -= OnSpectralMnLanguageChanged;
+        Closed += (_, _) => UiText.LanguageChanged -= UpdateSpectralMnLanguage;
         // Applies the current language once at build time, since no LanguageChanged event has
         // fired yet.
         foreach (var refresh in spectralMnLanguageRefresh) refresh();
@@ -255,12 +239,12 @@ public sealed partial class ScientificWorkbenchWindow
             {
                 // CompareWithDiffusion receives no token. Cancellation is honoured only before it
                 // starts and by the check right after it returns.
-                var disagreement = await Task.Run(() => SpectralMn.CompareWithDiffusion(prediction, diffusion), token);
+                var disagreement = await Task.Run(() => SpectralMn.Compare(prediction, diffusion), token);
                 token.ThrowIfCancellationRequested();
                 // The diffusion text is re-parsed and re-hashed so a comparator edited mid-run
                 // cannot yield a disagreement.
                 if (spectralMnEpoch != epoch || ScientificReliability.Hash(ReadSpectralMnJson<SpectralMnDiffusionComparison>(spectralMnDiffusionEditor.Text)) != hash) throw new InvalidOperationException(L("El comparador de difusión cambió; no se publica un desacuerdo obsoleto.", "Diffusion comparator changed; no stale disagreement is published."));
-                disagreement.Validate(); spectralMnDisagreement = disagreement.Snapshot(); PublishSpectralMn("spectral-mn-disagreement", disagreement.QueryHash, disagreement, disagreement.SyntheticQaOnly);
+                disagreement.Validate(); spectralMnDisagreement = disagreement.Snapshot(); PublishSpectralMn("spectral-mn-disagreement", disagreement.Prediction.QueryHash, disagreement, disagreement.Prediction.SyntheticQaOnly);
             });
         } finally { UpdateSpectralMnActions(); }
     }

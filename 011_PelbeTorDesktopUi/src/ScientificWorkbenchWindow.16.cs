@@ -156,10 +156,10 @@ public sealed partial class ScientificWorkbenchWindow : Window
         // Only enabled rows enter the budget. The correlation matrix is therefore indexed by the
         // order of the active rows, so disabling a row shifts every index after it. A blank
         // standard uncertainty becomes null, meaning unknown, and never zero.
-        var sources = uncertaintySources.Where(r => r.Enabled).Select(r => new ScientificUncertaintySource(
-            r.Id, r.Kind, ParseUncertaintyNumber(r.Value, r.Id), r.Unit,
-            string.IsNullOrWhiteSpace(r.StandardUncertainty) ? null : ParseUncertaintyNumber(r.StandardUncertainty, r.Id),
-            r.Distribution, r.Evidence, r.ValueEvidence, r.SharedGroup, r.Effect, r.SourceHash)).ToArray();
+        var sources = uncertaintySources.Where(r => r.Enabled).Select(r => new ScientificUncertaintySource {
+            Id = r.Id, Kind = r.Kind, Value = ParseUncertaintyNumber(r.Value, r.Id), Unit = r.Unit,
+            StandardUncertainty = string.IsNullOrWhiteSpace(r.StandardUncertainty) ? null : ParseUncertaintyNumber(r.StandardUncertainty, r.Id),
+            Distribution = r.Distribution, Evidence = r.Evidence, ValueEvidence = r.ValueEvidence, SharedGroup = r.SharedGroup, Effect = r.Effect, SourceHash = r.SourceHash }).ToArray();
         var budget = new ScientificUncertaintyBudget
         {
             Revision = uncertaintyBudgetRevision,

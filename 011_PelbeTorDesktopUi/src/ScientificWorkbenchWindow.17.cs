@@ -65,6 +65,20 @@ public sealed partial class ScientificWorkbenchWindow : Window
             mJ[a]=-m*Math.Log(10)*x0/values[a];mJ[bIntercept]=-m*Math.Log(10)/values[a];
             outs.Add(new("central-D-apparent-mass",L("M(D central) aparente · NO Mn/Mw","Apparent M(central D) · NOT Mn/Mw"),"Da",m,mJ));
         }
+        // Only a scale source with the exact ID and unit is accepted; any mismatch is rejected
+        // rather than coerced.
+        int Required(string id,string unit){if(!indices.TryGetValue(id,out var index)||budget.Sources[index].Unit!=unit||budget.Sources[index].Effect!="scale")throw new ArgumentException(L("Este modelo exige una fuente de escala con ID y unidad exactos: ","This model requires a scale source with exact ID and unit: ")+id+" ["+unit+"]");return index;}
+        double ModelD(double[] x)=>x[d]/x[b]*x[r]*x[t];
+        // Non-positive inputs or outputs make every output NaN, keeping the output length fixed.
+        double[] Model(double[] x)
+        {
+            double[] Undefined()=>Enumerable.Repeat(double.NaN,1+(radius?1:0)+(mass?1:0)).ToArray();
+            if(x[d]<=0||x[b]<=0||x[r]<=0||x[t]<=0||radius&&(x[temp]<=0||x[eta]<=0))return Undefined();
+            var outputs=new List<double>{ModelD(x)};
+            if(radius)outputs.Add(nominalRh*Dnom/outputs[0]*x[temp]/values[temp]*values[eta]/x[eta]);
+            if(mass){if(Math.Abs(x[a])<1e-12)return Undefined();outputs.Add(Math.Pow(10d,(Math.Log10(outputs[0])-x[bIntercept])/x[a]));}
+            return outputs.Any(v=>v<=0)?Undefined():outputs.ToArray();
+        }
         return (outs.ToArray(),Model);
     }
     private void CalculateJointUncertainty()
@@ -201,7 +215,7 @@ public sealed partial class ScientificWorkbenchWindow : Window
         "purity"=>L("Pureza",name),
         _=>name
     };
-    private MatrixEditor Correlations(Panel parent,string[] names)
+    private MatrixEditor Correlations(Panel parent,params string[] names)
     {
         // The matrix editor calls InvalidatePendingReview on each edit, so changed correlations
         // discard a pending review.

@@ -27,7 +27,7 @@ public sealed partial class ScientificWorkbenchWindow : Window
         BuildAdvancedUncertainty(correlatedPanel);
         BuildCompatibleMomentUncertainty(correlatedPanel);
         Field(correlatedPanel, "uevidence", L("Fuente de cada incertidumbre y justificación", "Source of each uncertainty and justification"));
-        var reviewed = Check(L("He revisado las distribuciones de entrada y las correlaciones", "I reviewed input distributions and correlations"));
+        var reviewed = _uncertaintyReviewed = Check(L("He revisado las distribuciones de entrada y las correlaciones", "I reviewed input distributions and correlations"));
         correlatedPanel.Children.Add(reviewed);
         // Both checking and unchecking invalidate the pending review. Any change to the reviewed
         // state drops a pending review and does not carry it forward.

@@ -85,7 +85,7 @@ public sealed partial class ScientificWorkbenchWindow : Window {
     UiText.LanguageChanged+=LocalizeContent;
     // Unsubscribes on close so the static language event does not keep this closed window alive.
     Closed+=(_,_)=>UiText.LanguageChanged-=LocalizeContent;
-    AttachReviewInputInvalidation(root);
+    RegisterModifiedDocument();
     SetResourceReference(StyleProperty,typeof(Window));
     ScientificWorkflowTheme.Set(this,ScientificWorkflowTheme.IsDark(owner));
     // Assigns Busy to Cancel so closing is vetoed exactly while work runs, and tells the user why

@@ -61,7 +61,7 @@ public sealed partial class ScientificWorkbenchWindow:Window
   // points give 4096; a single point gives 1.
   RawFid fid=RawSpectralProcessing.ReadBrukerFid(fidDialog.FileName,true);int size=1;while(size<fid.Real.Length)size*=2;
   // acqus is expected in the same folder as the chosen fid file.
-  string acqusPath=Path.Combine(Path.GetDirectoryName(fidDialog.FileName)!, "acqus");JcampMetadata acqus=BrukerJcampReader.Read(acqusPath);
+  string acqusPath=Path.Combine(Path.GetDirectoryName(fidDialog.FileName)!, "acqus");BrukerJcampDocument acqus=BrukerJcampReader.Read(acqusPath);
   // A missing GRPDLY becomes -1 rather than a guess, so the recipe carries an explicit unknown
   // delay that must be reviewed before processing.
   var recipe=new ProcessingRecipe(size,0,acqus.GetDouble("GRPDLY")??-1,0,0,false,Array.Empty<int>(),false);

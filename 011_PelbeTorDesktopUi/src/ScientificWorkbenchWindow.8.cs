@@ -27,9 +27,9 @@ public sealed partial class ScientificWorkbenchWindow : Window {
         // text back then yields the same request hash as the source.
         foreach (var p in new Dictionary<string, double> { ["fvDMin"] = d.MinimumD, ["fvDMax"] = d.MaximumD, ["fvMMin"] = d.MinimumMass, ["fvMMax"] = d.MaximumMass, ["fvTMin"] = d.MinimumTemperatureK, ["fvTMax"] = d.MaximumTemperatureK, ["fvCMin"] = d.MinimumConcentration, ["fvCMax"] = d.MaximumConcentration, ["fvMinSlope"] = o.MinimumSlope, ["fvMaxSlope"] = o.MaximumSlope, ["fvIterations"] = o.MaximumIterations, ["fvTolerance"] = o.RelativeTolerance })
             fields[p.Key].Text = p.Value.ToString("R", CultureInfo.InvariantCulture);
-        familySamples.table.Clear();
+        familySamples.Table.Clear();
         foreach (var m in request.Samples)
-            familySamples.table.Rows.Add(m.Id, m.PreparationId, m.LotId, m.Role, m.D, m.Mass, m.DStandardUncertainty ?? (object)DBNull.Value, m.MassStandardUncertainty ?? (object)DBNull.Value, m.TemperatureK, m.Concentration, m.DEvidence, m.MassEvidence, m.Provenance);
+            familySamples.Table.Rows.Add(m.Id, m.PreparationId, m.LotId, m.Role, m.D, m.Mass, m.DStandardUncertainty ?? (object)DBNull.Value, m.MassStandardUncertainty ?? (object)DBNull.Value, m.TemperatureK, m.Concentration, m.DEvidence, m.MassEvidence, m.Provenance);
         // An empty box means no covariance was supplied. Otherwise the JSON round-trips through
         // the same options used for reading it back.
         familyCovariance.Text = request.LogObservationCovariance is null ? "" : JsonSerializer.Serialize(request.LogObservationCovariance, JsonDefaults.Options);

@@ -116,7 +116,7 @@ public sealed partial class ScientificWorkbenchWindow : Window
             // CaptureJoint uses, so every field the draft was computed from can be compared
             // element by element. A draft carrying declared truth never matches, because linked
             // captures have none.
-            var fresh = ScientificJointReconstruction.FromSignal(signal, 64), current = jointResult.Request;
+            var fresh = ScientificJointReconstruction.FromSignal(signal, 64); var current = jointResult.Request;
             return current.SourceHash == fresh.SourceHash && current.Synthetic == sourceSynthetic && current.Truth == null && current.Operator == fresh.Operator && current.BSi.SequenceEqual(fresh.BSi) && current.Ppm.SequenceEqual(fresh.Ppm) && current.ReferenceFactor == fresh.ReferenceFactor && current.TemperatureFactor == fresh.TemperatureFactor && current.SignedSpectra.Length == fresh.SignedSpectra.Length && current.SignedSpectra.Zip(fresh.SignedSpectra).All(r => r.First.SequenceEqual(r.Second));
         }
         catch (Exception exception) when (exception is InvalidDataException or ArgumentException or InvalidOperationException) { return false; }

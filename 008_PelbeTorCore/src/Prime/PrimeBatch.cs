@@ -10,7 +10,7 @@ public sealed class PrimeBatchEntry
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
     public string Sample { get; set; } = "";
     public string Root { get; set; } = "";
-    /// <summary>Experiment numbers in the compact form of <see cref="PrimeBatchDocuments.ParseExperiments"/> ("10-25,30").</summary>
+    /// <summary>Experiment numbers in Core's expression syntax ("10:25,30"), see <see cref="PrimeBatchDocuments.ParseExperiments"/>.</summary>
     public string Experiments { get; set; } = "";
     public int ProcessNumber { get; set; } = 1;
     public int BinPoints { get; set; } = 1;
@@ -83,28 +83,10 @@ public static class PrimeBatchDocuments
         }
     }
 
-    /// <summary>Parses "10-12,15" into 10, 11, 12, 15 (ascending ranges only, no repeats).</summary>
-    public static IEnumerable<int> ParseExperiments(string text)
-    {
-        var result = new List<int>();
-        foreach (var part in (text ?? "").Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-        {
-            var bounds = part.Split('-', StringSplitOptions.TrimEntries);
-            if (bounds.Length is < 1 or > 2 || !bounds.All(b => int.TryParse(b, NumberStyles.None, CultureInfo.InvariantCulture, out var v) && v > 0))
-                throw new FormatException($"Invalid experiment list: '{text}'.");
-            int first = int.Parse(bounds[0], CultureInfo.InvariantCulture), last = int.Parse(bounds[^1], CultureInfo.InvariantCulture);
-            if (last < first) throw new FormatException($"Invalid experiment range: '{part}'.");
-            for (int e = first; e <= last; e++)
-            {
-                if (result.Contains(e)) throw new FormatException($"Experiment {e} is listed twice in '{text}'.");
-                result.Add(e);
-            }
-        }
-        if (result.Count == 0) throw new FormatException("The experiment list is empty.");
-        return result;
-    }
+    /// <summary>The experiments of a ramp, in Core's experiment-expression syntax ("10:25", "10,12,14", "10:2:30").</summary>
+    public static IEnumerable<int> ParseExperiments(string text) => ExperimentExpression.Parse(text);
 
-    /// <summary>The compact form of an experiment list: consecutive runs as "a-b", joined by commas.</summary>
+    /// <summary>The compact form of an experiment list in Core's expression syntax: consecutive runs as "a:b", joined by commas.</summary>
     public static string FormatExperiments(IEnumerable<int> experiments)
     {
         var sorted = experiments.Distinct().Order().ToArray(); var text = new StringBuilder();
@@ -113,7 +95,7 @@ public static class PrimeBatchDocuments
             int j = i; while (j + 1 < sorted.Length && sorted[j + 1] == sorted[j] + 1) j++;
             if (text.Length > 0) text.Append(',');
             text.Append(sorted[i].ToString(CultureInfo.InvariantCulture));
-            if (j > i) text.Append('-').Append(sorted[j].ToString(CultureInfo.InvariantCulture));
+            if (j > i) text.Append(':').Append(sorted[j].ToString(CultureInfo.InvariantCulture));
             i = j + 1;
         }
         return text.ToString();
@@ -135,10 +117,10 @@ public static class PrimeRampMeanReport
     }
 
     public static string RampId(PrimeStudy study) =>
-        study.Rows.Length == 0 ? "1-" + study.Spectra.Length.ToString(CultureInfo.InvariantCulture)
+        study.Rows.Length == 0 ? "1:" + study.Spectra.Length.ToString(CultureInfo.InvariantCulture)
             : PrimeBatchDocuments.FormatExperiments(study.Rows.Select(r => r.Experiment));
 
     public static string RampDisplayLabel(PrimeStudy study, string language) =>
-        (language == "es" ? "rampa " : "ramp ") + RampId(study).Replace("-", "–") +
+        (language == "es" ? "rampa " : "ramp ") + RampId(study).Replace(":", "–") +
         (study.Rows.Length == 0 ? "" : " · " + study.TemperatureK.ToString("0.0", CultureInfo.InvariantCulture) + " K");
 }

@@ -30,3 +30,51 @@ public static partial class PrimeImport
         }.Seal();
     }
 }
+
+public static partial class PrimeImport
+{
+    /// <summary>
+    /// A Prime study from the processed 1D spectra (pdata/N/1r) of the listed Bruker experiments,
+    /// binned by <paramref name="binPoints"/> on their common ppm axis, with one acquisition row per
+    /// experiment. The b values are left empty: they come from a reviewed encoding
+    /// (<see cref="EncodingManifest"/>), never from an assumed gradient strength.
+    /// </summary>
+    public static PrimeStudy Bruker(string root, string experiments, int processNumber, int binPoints, IProgress<string>? progress, CancellationToken ct)
+    {
+        if (!Directory.Exists(root)) throw new DirectoryNotFoundException($"No existe la carpeta: {root}");
+        if (processNumber < 1) throw new ArgumentException("El número de procesado debe ser positivo.");
+        if (binPoints is < 1 or > 64) throw new ArgumentException("Agrupe entre 1 y 64 puntos por columna.");
+        var numbers = ExperimentExpression.Parse(experiments);
+        if (numbers.Length < 3) throw new InvalidOperationException("Se necesitan al menos tres experimentos de difusión.");
+        var service = new BrukerSpectrumService();
+        var infos = service.Discover(root, processNumber).ToDictionary(i => i.Number);
+        var rows = new List<AcquisitionRow>(); var spectra = new List<SpectrumData>();
+        foreach (var n in numbers)
+        {
+            ct.ThrowIfCancellationRequested();
+            progress?.Report($"Leyendo experimento {n}…");
+            if (!infos.TryGetValue(n, out var info)) throw new FileNotFoundException($"El experimento {n} no es una adquisición Bruker legible.", Path.Combine(root, n.ToString(CultureInfo.InvariantCulture)));
+            if (info.TemperatureK is not double temperature) throw new InvalidDataException($"El experimento {n} no registra temperatura (TE).");
+            spectra.Add(service.Load(root, n, processNumber));
+            rows.Add(new AcquisitionRow { Experiment = n, TemperatureK = temperature, Nucleus = info.ObservedNucleus, Solvent = info.Solvent, Title = info.Title, Sequence = info.PulseProgram, GradientPercent = info.GradientPercent ?? double.NaN });
+        }
+        var axis = spectra[0].Ppm;
+        if (axis.Length < 2 * binPoints) throw new InvalidDataException("El espectro tiene menos puntos que dos columnas.");
+        double step = Math.Abs(axis[1] - axis[0]);
+        if (spectra.Any(s => s.Ppm.Length != axis.Length || Math.Abs(s.Ppm[0] - axis[0]) > step / 2 || Math.Abs(s.Ppm[^1] - axis[^1]) > step / 2))
+            throw new InvalidDataException("Los espectros de la rampa no comparten el mismo eje ppm; revise el procesado.");
+        var groups = Enumerable.Range(0, axis.Length).Chunk(binPoints).ToArray();
+        var acqus = Path.Combine(root, numbers[0].ToString(CultureInfo.InvariantCulture), "acqus");
+        var pulses = BrukerJcampReader.Read(acqus).GetDoubleArray("P");
+        return new PrimeStudy
+        {
+            Name = $"{Path.GetFileName(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))} · {experiments}",
+            Root = Path.GetFullPath(root), SourceProcessNumber = processNumber, Kind = AcquisitionKind.Conventional, Synthetic = false,
+            Ppm = groups.Select(g => g.Average(i => axis[i])).ToArray(),
+            Spectra = spectra.Select(s => groups.Select(g => g.Average(i => s.Intensity[i] * s.ProcessedIntensityScale)).ToArray()).ToArray(),
+            BSi = [], Rows = rows.ToArray(), TemperatureK = rows.Average(r => r.TemperatureK),
+            LittleDelta = pulses.Length > 30 && double.IsFinite(pulses[30]) ? pulses[30] / 1000 : 0, SpectralBinPoints = binPoints,
+            EncodingEvidence = "", AcquisitionFingerprint = PrimeStudy.OriginalsHash(root, numbers, processNumber)
+        }.Seal();
+    }
+}

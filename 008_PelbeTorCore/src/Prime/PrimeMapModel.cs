@@ -5,7 +5,7 @@ namespace PelbeTor.Core;
 /// <see cref="DosyMapResult"/>), the options it was computed with, its calibration and the views
 /// derived from it (projection onto a D or mass axis, Gaussian field).
 /// </summary>
-public sealed class PrimeMap
+public sealed partial class PrimeMap
 {
     public string StudyFingerprint { get; set; } = "";
     public DateTimeOffset CreatedUtc { get; set; } = DateTimeOffset.UtcNow;
@@ -19,6 +19,9 @@ public sealed class PrimeMap
     /// <summary>Axis of the projection (D in 10⁻⁹ m²/s, or mass when a mass model is applied).</summary>
     public double[]? Axis { get; set; }
     public PrimeMassGaussianField? ContinuousMassField { get; set; }
+
+    /// <summary>Computes the map of <paramref name="study"/> in process (see <see cref="MapPipeline"/>).</summary>
+    public static PrimeMap Compute(PrimeStudy study, PrimeMapOptions options) => MapPipeline.Calculate(study, options);
 
     /// <summary>Refuses a map that was computed from another study or whose raw map does not fit the study axis.</summary>
     public void Validate(PrimeStudy study)

@@ -185,3 +185,77 @@ public static partial class PrimeBatch
         return items.ToArray();
     }
 }
+
+/// <summary>A reviewed b-value encoding for the experiments of one study (the template is saved
+/// unreviewed; the user fills b and evidence and confirms it).</summary>
+public sealed class EncodingManifest
+{
+    public string StudyFingerprint { get; set; } = "";
+    public int[] Experiments { get; set; } = [];
+    /// <summary>b per experiment, s/m².</summary>
+    public double[] B { get; set; } = [];
+    public string Evidence { get; set; } = "";
+    public bool Reviewed { get; set; }
+
+    /// <summary>Gives the study the reviewed b values and their evidence, and a new fingerprint.</summary>
+    public void Apply(PrimeStudy study)
+    {
+        if (!Reviewed || string.IsNullOrWhiteSpace(Evidence)) throw new InvalidOperationException("La codificación debe estar revisada (Reviewed=true) y documentada (Evidence).");
+        if (StudyFingerprint != study.Fingerprint) throw new InvalidOperationException("La codificación se preparó para otro estudio.");
+        if (!Experiments.SequenceEqual(study.Rows.Select(r => r.Experiment))) throw new InvalidOperationException("Los experimentos de la codificación no coinciden con los del estudio.");
+        if (B.Length != study.Spectra.Length || B.Any(b => !double.IsFinite(b) || b < 0) || B.Distinct().Count() < 3)
+            throw new InvalidOperationException("Indique un valor b finito y no negativo por espectro, con al menos tres valores distintos.");
+        study.BSi = B.ToArray();
+        study.EncodingEvidence = Evidence.Trim();
+        study.Seal();
+    }
+}
+
+/// <summary>One quality control of a session: what was checked, its state and the detail.</summary>
+public sealed record PrimeQualityCheck(string Control, string State, string Detail);
+
+/// <summary>Quality review of a Prime session: acquisition, encoding, alignment, calibration,
+/// convection and results checked against the study. A review of controls, not a certification.</summary>
+public static class PrimeQuality
+{
+    public static PrimeQualityCheck[] Inspect(PrimeSession session)
+    {
+        var checks = new List<PrimeQualityCheck>();
+        void Add(string control, bool ok, string detail, bool warning = false) => checks.Add(new(control, ok ? "correcto" : warning ? "revisar" : "falla", detail));
+        if (session.Study is not { } study) { Add("Estudio", false, "No hay adquisición abierta."); return checks.ToArray(); }
+        try { study.Validate(true); Add("Integridad del estudio", true, "Contenido y huella coinciden."); }
+        catch (InvalidDataException e) { Add("Integridad del estudio", false, e.Message); }
+        Add("Origen", !study.Synthetic, study.Synthetic ? "Estudio sintético: no corresponde a una muestra real." : study.Root ?? "", warning: true);
+        int distinct = study.BSi.Distinct().Count();
+        Add("Valores b", distinct >= 6, $"{distinct} valores b distintos ({study.BSi.Length} espectros).", warning: distinct >= 3);
+        Add("Codificación", study.EncodingEvidence.Length > 0, study.EncodingEvidence.Length > 0 ? study.EncodingEvidence : "Sin evidencia de la codificación b.", warning: true);
+        if (study.Spectra.Length > 0)
+        {
+            int row = study.BSi.Length == study.Spectra.Length && study.BSi.Length > 0 ? Array.IndexOf(study.BSi, study.BSi.Min()) : 0;
+            double noise = Signals.Noise(study.Spectra[row]), snr = noise > 0 ? study.Spectra[row].Max() / noise : double.PositiveInfinity;
+            Add("Señal/ruido", snr >= 50, $"S/R máxima {snr:G3} en el espectro menos atenuado.", warning: snr >= 10);
+        }
+        var alignment = session.AlignmentAudit;
+        Add("Desalineamiento", study.Alignment is not null || alignment is { Proposed: 0 } && alignment.SourceFingerprint == study.Fingerprint,
+            study.Alignment?.Summary ?? alignment?.Summary ?? "Sin revisar.", warning: true);
+        var calibration = session.Options.Calibration;
+        bool referenced = calibration.UseInternalReferences && calibration.References.Any(r => r.Enabled && r.Reviewed) || calibration.ReferenceFactorTransfer is not null || calibration.ReferenceFreeDecision is not null;
+        Add("Referencia de D", referenced, referenced ? "Patrón interno revisado, factor transferido o decisión sin patrón registrada." : "D sin patrón interno ni decisión registrada.", warning: true);
+        Add("Temperatura", !calibration.CorrectTemperature || calibration.ViscosityReviewed, calibration.CorrectTemperature ? calibration.ViscosityEvidence : "Sin corrección de temperatura.", warning: true);
+        Add("Convección", session.Flow is not null, session.Flow is null ? "Convección no evaluada." : $"{session.Flow.Diagnoses.Length} señal(es) evaluadas.", warning: true);
+        int foreign = session.Peaks.Count(p => p.StudyFingerprint != study.Fingerprint) + session.Distributions.Count(d => d.StudyFingerprint != study.Fingerprint)
+            + (session.Map is { } map && map.StudyFingerprint != study.Fingerprint ? 1 : 0);
+        Add("Resultados", foreign == 0, foreign == 0 ? $"{session.Peaks.Count} ajuste(s), {session.Distributions.Count} distribución(es){(session.Map is null ? "" : ", mapa")} del estudio abierto." : $"{foreign} resultado(s) de otro estudio.");
+        foreach (var peak in session.Peaks.Where(p => p.R2 < 0.99))
+            Add($"Ajuste {peak.CenterPpm:G6} ppm", false, $"R² {peak.R2:0.0000}: la atenuación no es monoexponencial o la ventana mezcla señales.", warning: true);
+        return checks.ToArray();
+    }
+}
+
+/// <summary>Hash of the original acquisition files behind a study, used to tie scientific reviews to their source.</summary>
+public static class PrimeScientificReviewSource
+{
+    public static string? OriginalContentHash(PrimeStudy? study) =>
+        study is null || study.Synthetic || string.IsNullOrWhiteSpace(study.Root) || !Directory.Exists(study.Root) ? null
+            : PrimeStudy.OriginalsHash(study.Root, study.Rows.Select(r => r.Experiment), study.SourceProcessNumber);
+}

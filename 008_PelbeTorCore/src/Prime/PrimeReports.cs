@@ -113,3 +113,73 @@ public static class PrimeReports
         return rows.ToArray();
     }
 }
+
+/// <summary>Prepares the apparent-mass (ZenteTix) figure of one batch entry for the batch report.</summary>
+public interface IPrimeZentetixReportFigureProvider
+{
+    Task<ReportMapPreparation> PrepareAsync(PrimeSession session, string folder, IProgress<string>? progress, CancellationToken ct);
+}
+
+public static partial class PrimeBatch
+{
+    /// <summary>
+    /// Runs a batch: every selected entry gets a session with its study (the retained one, or the
+    /// originals read again), its map (<see cref="MapPipeline"/>) and the fits of the narrow signals
+    /// detected in the map range. Each session is saved in its own folder, entry states record
+    /// success or the reason of failure, the batch receipt (batch.prime.json) is written, and the
+    /// completed sessions go into the batch report with the mean-ramp table and figures.
+    /// </summary>
+    public static async Task RunAsync(PrimeBatchDocument document, string batchFolder, IProgress<string>? progress, CancellationToken ct = default,
+        IPrimeZentetixReportFigureProvider? zentetixReportFigureProvider = null, PrimeMapOptions? options = null,
+        IPrimeRampMeanReportFigureProvider? rampMeanReportFigureProvider = null)
+    {
+        Directory.CreateDirectory(batchFolder);
+        var completed = new List<PrimeSession>();
+        document.State = "running";
+        try
+        {
+            foreach (var entry in document.Entries.Where(e => e.Selected))
+            {
+                ct.ThrowIfCancellationRequested();
+                progress?.Report($"{entry.Sample} · {entry.Experiments}");
+                try
+                {
+                    var study = entry.Session?.Study ?? await Task.Run(() => PrimeImport.Bruker(entry.Root, entry.Experiments, entry.ProcessNumber, entry.BinPoints, progress, ct), ct).ConfigureAwait(false);
+                    var entryOptions = PrimeJson.Clone(entry.Options ?? options ?? new PrimeMapOptions());
+                    var map = await Task.Run(() => MapPipeline.Calculate(study, entryOptions, progress, ct), ct).ConfigureAwait(false);
+                    var session = new PrimeSession { Study = study, Options = entryOptions, Map = map };
+                    foreach (var peak in Signals.Detect(study).Where(p => !p.Broad && p.Ppm >= entryOptions.Solver.MinimumPpm && p.Ppm <= entryOptions.Solver.MaximumPpm))
+                        session.Peaks.Add(Signals.Fit(study, peak.Ppm, Math.Max(peak.FwhmPpm, 0.005), entryOptions.Calibration));
+                    var folder = Path.Combine(batchFolder, "entry_" + entry.Id);
+                    entry.OutputFolder = folder;
+                    await PrimeJson.SaveAsync(Path.Combine(folder, "session.prime.json"), session, ct).ConfigureAwait(false);
+                    if (zentetixReportFigureProvider is not null)
+                    {
+                        var figure = await zentetixReportFigureProvider.PrepareAsync(session, Path.Combine(folder, "zentetix"), progress, ct).ConfigureAwait(false);
+                        entry.ReportState = figure.Figure is null ? "unavailable" : "completed"; entry.ReportDetail = figure.UnavailableReason ?? "";
+                    }
+                    entry.Session = session; entry.SourceStudyFingerprint = study.Fingerprint;
+                    entry.State = "completed"; entry.Detail = $"{map.Raw!.Attenuation!.Columns.Count(c => c.Route == "continuous")} columnas · {session.Peaks.Count} señal(es)";
+                    completed.Add(session);
+                }
+                catch (OperationCanceledException) { entry.State = "cancelled"; throw; }
+                catch (Exception error) when (error is InvalidOperationException or InvalidDataException or IOException or ArgumentException or FormatException)
+                {
+                    entry.State = "error"; entry.Detail = error.Message;
+                }
+            }
+            if (completed.Count > 0)
+            {
+                var reportFolder = Path.Combine(batchFolder, "report");
+                await PrimeReports.ExportBatchAsync(completed, reportFolder, ct, new ReportMapOptions(), rampMeanReportFigureProvider, progress).ConfigureAwait(false);
+                document.ReportFolder = reportFolder; document.ReportState = "completed"; document.ReportDetail = "";
+            }
+            document.State = document.Entries.Where(e => e.Selected).All(e => e.State == "completed") ? "completed" : "error";
+        }
+        catch (OperationCanceledException) { document.State = "cancelled"; throw; }
+        finally
+        {
+            await PrimeBatchDocuments.SaveAsync(Path.Combine(batchFolder, "batch.prime.json"), document, CancellationToken.None).ConfigureAwait(false);
+        }
+    }
+}

@@ -71,3 +71,16 @@ public sealed record SignalMoments(double Peak, double Mean, double? MeanRhAngst
 /// <summary>The single original spectral point a result was read from (instead of a window
 /// integral): its zero-based index on the study axis and its ppm.</summary>
 public sealed record OriginalPointExtraction(int IndexZeroBased, double Ppm);
+
+/// <summary>A reference standard as a distribution plot marks it: measured and final D, and its
+/// Stokes–Einstein radius when the viscosity is known.</summary>
+public sealed record DistributionReference(string Name, double Ppm, double MeasuredD, double CalibratedD, double? RhAngstrom);
+
+public static class DistributionReferences
+{
+    public static DistributionReference[] From(CalibrationResult calibration) => calibration.References.Select(r =>
+    {
+        double calibrated = r.MeasuredD * calibration.TotalFactor;
+        return new DistributionReference(r.Name, r.Ppm, r.MeasuredD, calibrated, calibration.RadiusAngstrom(calibrated));
+    }).ToArray();
+}

@@ -59,24 +59,30 @@ public sealed class ConcentrationPreparation
     /// <summary>Concentration as solute/(total − solute), mg/mg; null unless both masses are valid.</summary>
     public double? Ratio => SoluteMg > 0 && TotalMg > SoluteMg ? SoluteMg / SolventMg : null;
 
-    /// <summary>Reads "xx mg ... in yy mg" style weighings from the first acquisition title and, when
-    /// the settings have no weighings yet, proposes them (marked as read from the title).</summary>
+    /// <summary>When the settings have no valid weighings yet, proposes the ones read from the first
+    /// acquisition title (marked as read from the title).</summary>
     public static MassSettings Propose(PrimeStudy study, MassSettings settings)
     {
         var next = PrimeJson.Clone(settings);
         if (next.Weighings is { SoluteMg: > 0, TotalMg: > 0 }) return next;
-        var (title, experiment) = ReadFirstTitle(study);
-        var masses = System.Text.RegularExpressions.Regex.Matches(title, @"(\d+(?:[.,]\d+)?)\s*mg", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
-            .Select(m => double.Parse(m.Groups[1].Value.Replace(',', '.'), CultureInfo.InvariantCulture)).ToArray();
-        if (masses.Length >= 2 && masses[0] > 0 && masses[1] > masses[0])
-            next.Weighings = new ConcentrationPreparation { SoluteMg = masses[0], TotalMg = masses[1], Origin = "title", OriginalTitle = title, SourceExperiment = experiment };
+        var read = ReadFirstTitle(study);
+        if (read.SoluteMg > 0 && read.TotalMg > read.SoluteMg) next.Weighings = read;
         return next;
     }
 
-    public static (string Title, int? Experiment) ReadFirstTitle(PrimeStudy study)
+    /// <summary>The first non-empty acquisition title with the first two masses it states
+    /// ("12.5 mg ... 600 mg": solute, then solute + solvent); masses stay 0 when the title has none.</summary>
+    public static ConcentrationPreparation ReadFirstTitle(PrimeStudy study)
     {
         var row = study.Rows.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.Title));
-        return row is null ? ("", null) : (row.Title, row.Experiment);
+        var title = row?.Title ?? "";
+        var masses = System.Text.RegularExpressions.Regex.Matches(title, @"(\d+(?:[.,]\d+)?)\s*mg", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+            .Select(m => double.Parse(m.Groups[1].Value.Replace(',', '.'), CultureInfo.InvariantCulture)).ToArray();
+        return new ConcentrationPreparation
+        {
+            SoluteMg = masses.Length >= 2 ? masses[0] : 0, TotalMg = masses.Length >= 2 ? masses[1] : 0,
+            Origin = "title", OriginalTitle = title, SourceExperiment = row?.Experiment
+        };
     }
 
     /// <summary>The weighings of <paramref name="settings"/>, refused when the mass model needs a

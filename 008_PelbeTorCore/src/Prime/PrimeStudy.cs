@@ -70,7 +70,8 @@ public sealed class PrimeStudy
         if (Spectra.Length == 0) throw new InvalidDataException("Prime study has no spectra.");
         if (Spectra.Any(s => s is null || s.Length != Ppm.Length))
             throw new InvalidDataException("Every spectrum must have one value per ppm point.");
-        if (BSi.Length != Spectra.Length) throw new InvalidDataException("Prime study needs one b value per spectrum.");
+        // An empty b list means the encoding is still pending review (imported originals).
+        if (BSi.Length != 0 && BSi.Length != Spectra.Length) throw new InvalidDataException("Prime study needs one b value per spectrum.");
         if (BSi.Any(b => !double.IsFinite(b) || b < 0)) throw new InvalidDataException("b values must be finite and non-negative.");
         if (Rows.Length != 0 && Rows.Length != Spectra.Length) throw new InvalidDataException("Acquisition rows and spectra differ in number.");
         if (!double.IsFinite(TemperatureK) || TemperatureK <= 0) throw new InvalidDataException("Prime study temperature must be positive.");

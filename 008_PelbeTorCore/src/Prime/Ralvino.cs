@@ -10,8 +10,9 @@ namespace PelbeTor.Core;
 /// <summary>A documented molecular candidate shown beside a signal (documentation, not identification).</summary>
 public sealed record PrimeCandidate(string Title, string Category, string Evidence, string Source, string? Url, string Check)
 {
-    public string[] DocumentedWindows { get; init; } = [];
-    public string[] MatchedWindows { get; init; } = [];
+    /// <summary>Chemical-shift windows the source documents for this structure, and how many of them the spectrum shows.</summary>
+    public int DocumentedWindows { get; init; }
+    public int MatchedWindows { get; init; }
 }
 
 /// <summary>What the assistant is told about the current study: the selection, the numerical facts

@@ -74,3 +74,51 @@ public static class PrimeCapturedAverageReportBinding
             throw new InvalidDataException("Las rampas del promedio no coinciden con las del informe.");
     }
 }
+
+/// <summary>Reads a reference window from the study's original Bruker spectra (not the binned
+/// study arrays) for manual point review, with the hashes of the files it read.</summary>
+public static class RawReferenceExtraction
+{
+    public static ReferenceAttenuationReviewData Inspect(PrimeStudy study, ReferenceExtractionSpec? spec, CancellationToken ct)
+    {
+        ArgumentNullException.ThrowIfNull(spec);
+        if (study.Synthetic || string.IsNullOrWhiteSpace(study.Root) || !Directory.Exists(study.Root))
+            throw new InvalidOperationException("La revisión de puntos originales necesita los espectros Bruker originales de la adquisición.");
+        if (study.Rows.Length != study.BSi.Length) throw new InvalidOperationException("Cada espectro necesita su experimento y su valor b revisado.");
+        var experiments = study.Rows.Select(r => r.Experiment).ToArray();
+        var inputs = SharedReferenceAttenuation.CaptureRawInputs(study.Root, experiments, study.SourceProcessNumber, ct);
+        var reader = new BrukerSpectrumService();
+        var frames = experiments.Select(e => { ct.ThrowIfCancellationRequested(); return reader.Load(study.Root, e, study.SourceProcessNumber); }).ToArray();
+        var data = SharedReferenceAttenuation.Inspect(spec, frames, study.BSi.ToArray(), inputs, ct);
+        SharedReferenceAttenuation.VerifyInputs(inputs, ct);
+        return data;
+    }
+}
+
+/// <summary>Reference-factor transfer for Prime studies: the target context of a study (its raw
+/// inputs, encoding and calibration, captured by Core) and the calibration settings that use a
+/// confirmed transfer instead of local references.</summary>
+public static class PrimeReferenceFactorTransfers
+{
+    public static ReferenceFactorTransferContext CaptureContext(PrimeStudy study, CancellationToken ct)
+    {
+        if (study.Synthetic || string.IsNullOrWhiteSpace(study.Root) || !Directory.Exists(study.Root))
+            throw new InvalidOperationException("Un factor de referencia sólo se transfiere entre adquisiciones Bruker originales.");
+        var sample = new SampleConfiguration { DataRoot = study.Root, ExperimentExpression = PrimeRampMeanReport.RampId(study), ProcessNumber = study.SourceProcessNumber };
+        sample.PreviewExperiment = ExperimentExpression.Parse(sample.ExperimentExpression)[0];
+        return ReferenceFactorTransfer.CaptureContext(sample, DistributionAnalysis.Defaults(), study.Name, ct);
+    }
+
+    /// <summary>Settings that take their reference factor from the confirmed transfer; local
+    /// references and a reference-free decision are not combined with it.</summary>
+    public static CalibrationSettings PrepareTarget(CalibrationSettings settings, ReferenceFactorTransferDecision decision)
+    {
+        decision.Validate();
+        var target = PrimeJson.Clone(settings);
+        target.UseInternalReferences = false;
+        foreach (var reference in target.References) reference.Enabled = false;
+        target.ReferenceFreeDecision = null;
+        target.ReferenceFactorTransfer = decision;
+        return target;
+    }
+}

@@ -85,6 +85,8 @@ public static class Signals
     {
         if (study.Kind != AcquisitionKind.Conventional)
             throw new InvalidOperationException($"Esta operación necesita una serie DOSY convencional; el estudio es {study.Kind}.");
+        if (study.BSi.Length == 0)
+            throw new InvalidOperationException("La serie aún no tiene valores b revisados: aplique una codificación revisada antes de calcular.");
         if (study.BSi.Length != study.Spectra.Length || study.BSi.Distinct().Count() < 3)
             throw new InvalidOperationException("La serie necesita un valor b por espectro y al menos tres valores b distintos.");
     }
@@ -197,6 +199,13 @@ public static class Calibration
         if (settings.UseInternalReferences && references.Count == 0)
             throw new InvalidOperationException("Se pidieron patrones internos, pero ninguno está activo.");
         double referenceFactor = references.Count == 0 ? 1 : references.Average(r => r.ExpectedD / r.MeasuredD);
+        // A confirmed transfer supplies the factor measured on another acquisition, after Core checks
+        // that it still fits this study's raw inputs, encoding and calibration.
+        if (settings.ReferenceFactorTransfer is { } transfer)
+        {
+            if (references.Count != 0) throw new InvalidOperationException("Un factor transferido no se combina con patrones locales.");
+            referenceFactor = ReferenceFactorTransfer.Resolve(transfer, PrimeReferenceFactorTransfers.CaptureContext(study, ct), ct).Factor;
+        }
         double temperatureFactor = 1, outputT = study.TemperatureK; double? outputEta = settings.ViscosityAtAcquisitionPas > 0 ? settings.ViscosityAtAcquisitionPas : null;
         if (settings.CorrectTemperature && settings.TemperatureLaw == "empirical-T-ratio")
         {
@@ -215,7 +224,7 @@ public static class Calibration
         {
             References = references.ToArray(), ReferenceFactor = referenceFactor, TemperatureFactor = temperatureFactor,
             AcquisitionTemperatureK = study.TemperatureK, OutputTemperatureK = outputT, OutputViscosityPas = outputEta,
-            ReferenceStatus = references.Count == 0 ? "sin patrón" : $"{references.Count} patrón(es)",
+            ReferenceStatus = settings.ReferenceFactorTransfer is not null ? "factor transferido" : references.Count == 0 ? "sin patrón" : $"{references.Count} patrón(es)",
             TemperatureStatus = !settings.CorrectTemperature ? "sin corrección de temperatura"
                 : settings.TemperatureLaw == "empirical-T-ratio" ? $"T {study.TemperatureK:G6} → {outputT:G6} K (cociente de T)"
                 : $"T {study.TemperatureK:G6} → {outputT:G6} K (Stokes–Einstein con viscosidad)",

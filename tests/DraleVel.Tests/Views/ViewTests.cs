@@ -209,6 +209,8 @@ public class ViewTests
             var page = Assert.IsAssignableFrom<CommitCancelPageViewModelBase>(flow.Shell.CurrentPage);
             Dispatcher.UIThread.RunJobs();
             window.CaptureRenderedFrame();
+            if (!window.GetVisualDescendants().Any(v => v.GetType() == view))
+                Activator.CreateInstance(view); // a view that fails to build throws here, with its reason
             Assert.True(window.GetVisualDescendants().Any(v => v.GetType() == view), view.Name + " is not shown");
             NoBindingErrors(editor);
             flow.Save(page);

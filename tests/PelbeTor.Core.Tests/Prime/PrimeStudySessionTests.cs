@@ -84,7 +84,7 @@ public class PrimeStudySessionTests
             using var report = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(folder.FullName, "prime_report.json")));
             var sample = Assert.Single(report.RootElement.GetProperty("samples").EnumerateArray());
             Assert.Equal(PrimeRampMeanReport.SampleKey(first), sample.GetProperty("sampleKey").GetString());
-            Assert.Equal(new[] { "10-25", "110-125" }, sample.GetProperty("ramps").EnumerateArray().Select(r => r.GetProperty("rampId").GetString()!).ToArray());
+            Assert.Equal(new[] { "10:25", "110:125" }, sample.GetProperty("ramps").EnumerateArray().Select(r => r.GetProperty("rampId").GetString()!).ToArray());
             var mean = sample.GetProperty("mean").EnumerateArray().ToArray();
             Assert.Equal(2, mean.Length);
             Assert.All(mean, m => Assert.Equal(2, m.GetProperty("ramps").GetInt32()));
@@ -122,7 +122,6 @@ public class PrimeStudySessionTests
         var peaks = Signals.Detect(study);
         Assert.Equal([2.0, 6.0], peaks.Select(p => Math.Round(p.Ppm, 1)).ToArray());
         Assert.Null(Signals.PeakAt(peaks, 4.0));
-        Assert.Throws<FormatException>(() => PrimeBatchDocuments.ParseExperiments("12-10"));
-        Assert.Equal([3, 4, 5, 9], PrimeBatchDocuments.ParseExperiments("3-5,9"));
+        Assert.Equal("3:5,9", PrimeBatchDocuments.FormatExperiments(PrimeBatchDocuments.ParseExperiments("9,3:5")));
     }
 }

@@ -1,0 +1,142 @@
+namespace PelbeTor.Core;
+
+/// <summary>
+/// Prime's in-process DOSY map: the study's columns inside the solver's ppm range (binned by
+/// SpectralBinPoints, exclusions masked) are screened by Core's <see cref="DosyAttenuationScreen"/>;
+/// each continuous column is then inverted on its own with Core's native TRAIn solver
+/// (<see cref="PortableBruker2DAdapter.Solve"/>). Only the independent per-bin TRAIn
+/// ("train-per-bin") runs here; the other map algorithms need the DOSY engine of the ramp-map
+/// workflow and are refused. A map whose screening accepts no column is refused with its
+/// <see cref="MapScreeningFailure"/>.
+/// </summary>
+public static class MapPipeline
+{
+    public static PrimeMap Calculate(PrimeStudy study, PrimeMapOptions options) => Calculate(study, options, null, CancellationToken.None);
+
+    public static PrimeMap Calculate(PrimeStudy study, PrimeMapOptions options, IProgress<string>? progress, CancellationToken ct)
+    {
+        study.Validate(true); Signals.EnsureConventional(study);
+        options = PrimeJson.Clone(options); options.Validate();
+        var solver = options.Solver;
+        if (!solver.IsIndependentTrain)
+            throw new InvalidOperationException($"Prime calcula en el propio programa sólo TRAIn independiente por columna (train-per-bin); '{solver.Algorithm}' necesita el motor DOSY del flujo de rampas.");
+        var settings = DistributionAnalysis.ForDosy(solver);
+        settings.InversionEngine = "native"; settings.InversionMethod = "train"; settings.InversionAxisMode = "diffusion"; settings.GridSpacing = "log";
+        settings.TrainTerminationFactor = solver.TermFac;
+        var eligible = Enumerable.Range(0, study.Ppm.Length).Where(i => study.Ppm[i] >= solver.MinimumPpm && study.Ppm[i] <= solver.MaximumPpm).ToArray();
+        if (eligible.Length < 2) throw new ArgumentException("El intervalo ppm elegido contiene menos de dos puntos.");
+        var groups = eligible.Chunk(Math.Max(1, solver.SpectralBinPoints)).ToArray();
+        solver.CheckMapSize(groups.Length);
+        double step = Math.Abs(study.Ppm[1] - study.Ppm[0]);
+        var raw = new DosyMapResult
+        {
+            Options = solver, SourceSpectralBinPoints = study.SpectralBinPoints,
+            Ppm = groups.Select(g => g.Average(i => study.Ppm[i])).ToArray(), WidthPpm = groups.Select(g => g.Length * step).ToArray(),
+            Excluded = groups.Select(g => g.Any(i => solver.Exclusions.Any(e => study.Ppm[i] >= e.MinimumPpm && study.Ppm[i] <= e.MaximumPpm))).ToArray(),
+            Spectra = study.Spectra.Select(s => groups.Select(g => g.Average(i => s[i])).ToArray()).ToArray(), BValuesSi = study.BSi.ToArray()
+        };
+        progress?.Report("Cribado de atenuaciones…");
+        var quality = DosyAttenuationScreen.Analyze(raw, solver.Attenuation ?? new DosyAttenuationOptions(), ct);
+        var continuous = quality.Columns.Where(c => c.Route == "continuous").Select(c => c.Index).ToArray();
+        if (continuous.Length == 0)
+            throw new MapScreeningException(new MapScreeningFailure(study.Fingerprint, solver.Algorithm, raw.Ppm.Min(), raw.Ppm.Max(), study.BSi.Distinct().Count(), quality,
+                study.BSi.ToArray(), study.Spectra.Select(s => s.ToArray()).ToArray()));
+        var axis = PortableBruker2DAdapter.Axis(settings);
+        var columns = continuous.Select(j => raw.Spectra.Select(s => s[j]).ToArray()).ToArray();
+        var scales = columns.Select(c => c.Max(Math.Abs)).ToArray();
+        progress?.Report($"TRAIn nativo en {continuous.Length} columnas…");
+        var batch = PortableBruker2DAdapter.Solve(axis, raw.BValuesSi, columns.Select((c, k) => c.Select(v => v / scales[k]).ToArray()).ToArray(), settings, ct);
+        raw.MeasuredD = axis; raw.Weights = new double[checked(axis.Length * raw.Ppm.Length)];
+        double residual = 0, norm = 0;
+        for (int k = 0; k < continuous.Length; k++)
+        {
+            var fit = batch.Fits[k];
+            for (int i = 0; i < axis.Length; i++) raw.Weights[continuous[k] * axis.Length + i] = fit.Distribution[i] * scales[k];
+            for (int r = 0; r < columns[k].Length; r++) { residual += Math.Pow(fit.Prediction[r] * scales[k] - columns[k][r], 2); norm += columns[k][r] * columns[k][r]; }
+        }
+        raw.RelativeResidual = norm > 0 ? Math.Sqrt(residual / norm) : double.NaN;
+        raw.SolverStatus = batch.Fits.All(f => f.Converged) ? "converged" : $"{batch.Fits.Count(f => !f.Converged)} columnas sin convergencia";
+        raw.SolverDetails = $"{batch.Engine} · {batch.Method} · {continuous.Length} columnas";
+        raw.Attenuation = quality;
+        raw.Excluded = quality.Columns.Select(c => !c.Included).ToArray();
+        var calibration = Calibration.Apply(study, options.Calibration, ct);
+        raw.ReferenceFactor = calibration.ReferenceFactor; raw.TemperatureFactor = calibration.TemperatureFactor; raw.OutputTemperatureK = calibration.OutputTemperatureK;
+        return new PrimeMap
+        {
+            StudyFingerprint = study.Fingerprint, Options = options, Raw = raw, Calibration = calibration, Representation = "original",
+            Axis = axis.Select(d => d * calibration.TotalFactor).ToArray()
+        };
+    }
+}
+
+
+/// <summary>The axis a map is viewed on: calibrated D, or the apparent molecular mass of the
+/// ZenteTix models through <see cref="DosyMapResult.Axis"/> (with the weighed concentration when
+/// the model needs it).</summary>
+public static class MassAxis
+{
+    public static double[] Calculate(DosyMapResult raw, PrimeStudy study, CalibrationResult calibration, MassSettings mass)
+    {
+        if (mass.Model is "none" or "DOSY") return raw.MeasuredD.Select(d => d * calibration.TotalFactor).ToArray();
+        var row = study.Rows.FirstOrDefault();
+        var view = new DosyMapResult
+        {
+            MeasuredD = raw.MeasuredD, ReferenceFactor = calibration.ReferenceFactor, TemperatureFactor = calibration.TemperatureFactor,
+            OutputTemperatureK = calibration.OutputTemperatureK,
+            Calibration = new Dictionary<string, string> { ["Solvent"] = row?.Solvent ?? "", ["ObservedNucleus"] = row?.Nucleus ?? "" }
+        };
+        bool concentration = mass.Model == "empirical" || mass.Weighings is not null;
+        if (concentration)
+        {
+            var weighings = ConcentrationPreparation.Require(mass, study);
+            view.Project.Sample.SoluteMassMg = weighings.SoluteMg; view.Project.Sample.SolventMassMg = weighings.SolventMg;
+        }
+        return view.Axis(mass.Model, concentration, true);
+    }
+}
+
+public sealed partial class PrimeMap
+{
+    /// <summary>The projected amplitude on the apparent molecular-mass axis, with its bin edges and
+    /// response basis; null on a D axis.</summary>
+    public DistributionMeasure? MolecularDistributionContract { get; set; }
+
+    /// <summary>
+    /// Rebuilds the views of the map from its unchanged raw inversion: the axis for
+    /// <paramref name="mass"/>, the Gaussian field (Core's <see cref="DosyFieldFitter"/>) and the
+    /// band projection (<see cref="DosyProjectionFitter"/>); <paramref name="useModel"/>
+    /// makes the views read the field model instead of the measured map.
+    /// </summary>
+    public void RebuildView(PrimeStudy study, MassSettings mass, bool useModel, IProgress<string>? progress, CancellationToken ct)
+    {
+        Validate(study);
+        var raw = Raw ?? throw new InvalidOperationException("El mapa no tiene inversión que proyectar.");
+        var axis = MassAxis.Calculate(raw, study, Calibration, mass);
+        string mode = mass.Model is "none" ? "DOSY" : mass.Model;
+        progress?.Report("Ajustando el campo gaussiano…");
+        var field = DosyFieldFitter.Fit(raw, axis, mode, Options.Field, progress, ct);
+        ct.ThrowIfCancellationRequested();
+        progress?.Report("Proyectando bandas…");
+        var projection = DosyProjectionFitter.Fit(raw, axis, mode, Options.Projection, progress, ct, field, useModel ? "model" : "original");
+        DistributionMeasure? contract = null;
+        if (mode != "DOSY")
+        {
+            var order = Enumerable.Range(0, axis.Length).OrderBy(i => axis[i]).ToArray();
+            var amplitude = raw.Projection();
+            contract = DistributionMeasure.FromIntegrated(order.Select(i => axis[i]).ToArray(), order.Select(i => amplitude[i]).ToArray(), "M", "g/mol",
+                "input response × ppm", mass.ResponseBasis, 0);
+        }
+        Options.Mass = PrimeJson.Clone(mass); Options.ModelField = useModel;
+        Axis = axis; Field = field; Projection = projection; Representation = useModel ? "model" : "original"; MolecularDistributionContract = contract;
+    }
+}
+
+/// <summary>Refreshes the views of a stored map without a new inversion.</summary>
+public static class PrimeMapAnalysis
+{
+    public static bool RefreshProjection(PrimeMap map, PrimeStudy study)
+    {
+        map.RebuildView(study, map.Options.Mass, map.Representation == "model", null, CancellationToken.None);
+        return map.Projection is not null;
+    }
+}

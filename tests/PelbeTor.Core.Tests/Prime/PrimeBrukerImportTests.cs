@@ -1,0 +1,61 @@
+using System.Buffers.Binary;
+using System.Globalization;
+using System.Text;
+using PelbeTor.Core;
+
+namespace PelbeTor.Core.Tests.Prime;
+
+/// <summary>A made-up 1D Bruker DOSY series (one experiment per gradient level) imported as a Prime study.</summary>
+public sealed class PrimeBrukerImportTests : IDisposable
+{
+    static readonly double[] Percent = [5, 20, 35, 50, 65, 80];
+    readonly string root = Path.Combine(Path.GetTempPath(), "prime-bruker-" + Guid.NewGuid().ToString("N"));
+
+    public PrimeBrukerImportTests()
+    {
+        for (int e = 0; e < Percent.Length; e++)
+        {
+            var experiment = Path.Combine(root, (10 + e).ToString(CultureInfo.InvariantCulture));
+            Directory.CreateDirectory(Path.Combine(experiment, "pdata", "1"));
+            var gpz = string.Join(" ", Enumerable.Range(0, 8).Select(i => i == 6 ? Percent[e].ToString(CultureInfo.InvariantCulture) : "0"));
+            File.WriteAllText(Path.Combine(experiment, "acqus"), "##TITLE= acqus\n##$PULPROG= <ledbpgp2s1d>\n##$NUC1= <1H>\n##$SOLVENT= <CDCl3>\n##$TE= 298.2\n##$NS= 16\n"
+                + "##$D= (0..31)\n" + string.Join(" ", Enumerable.Range(0, 32).Select(i => i == 20 ? "0.1" : "0")) + "\n"
+                + "##$P= (0..63)\n" + string.Join(" ", Enumerable.Range(0, 64).Select(i => i == 30 ? "1000" : "0")) + "\n"
+                + "##$GPNAM6= <SMSQ10.100>\n##$GPZ= (0..7)\n" + gpz + "\n##END=\n", Encoding.Latin1);
+            File.WriteAllText(Path.Combine(experiment, "pdata", "1", "procs"), "##TITLE= procs\n##$SI= 64\n##$DTYPP= 0\n##$BYTORDP= 0\n##$NC_proc= 0\n##$OFFSET= 10\n##$SW_p= 6000\n##$SF= 600\n##END=\n", Encoding.Latin1);
+            var spectrum = new byte[64 * 4];
+            for (int c = 0; c < 64; c++)
+                BinaryPrimitives.WriteInt32LittleEndian(spectrum.AsSpan(c * 4), (int)(1e6 * Math.Exp(-Math.Pow(c - 32, 2) / 4) * Math.Exp(-Percent[e] * Percent[e] * 1e-4)));
+            File.WriteAllBytes(Path.Combine(experiment, "pdata", "1", "1r"), spectrum);
+        }
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(root, true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public void OriginalsImportWithoutBUntilAReviewedEncodingIsApplied()
+    {
+        var study = PrimeImport.Bruker(root, "10:15", 1, 1, null, CancellationToken.None);
+        study.Validate(true);
+        study.VerifyOriginals();
+        Assert.Equal(6, study.Spectra.Length);
+        Assert.Equal(Percent, study.Rows.Select(r => r.GradientPercent));
+        Assert.Empty(study.BSi);
+        var peak = Signals.LocalMaximum(study, study.Ppm[32], 0.05);
+        var pending = Assert.Throws<InvalidOperationException>(() => Signals.Fit(study, peak.Ppm, 0.01, new CalibrationSettings()));
+        Assert.Contains("valores b revisados", pending.Message);
+
+        // b chosen so that b·D = (g/100)²·…: the lines decay as exp(−g²·1e-4), i.e. D = 1e-9 m²/s for b = g²·1e5 s/m².
+        var manifest = new EncodingManifest { StudyFingerprint = study.Fingerprint, Experiments = study.Rows.Select(r => r.Experiment).ToArray(), B = Percent.Select(g => g * g * 1e5).ToArray(), Evidence = "test encoding", Reviewed = false };
+        Assert.Throws<InvalidOperationException>(() => manifest.Apply(study));
+        manifest.Reviewed = true;
+        manifest.Apply(study);
+        Assert.Equal(1.0, Signals.Fit(study, peak.Ppm, 0.01, new CalibrationSettings()).FinalD, 0.02);
+
+        File.AppendAllText(Path.Combine(root, "12", "pdata", "1", "1r"), "x");
+        Assert.Throws<InvalidDataException>(study.VerifyOriginals);
+    }
+}
