@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         // "lote_20240101_093000_1a2b3c4d", so two batches started in the same second still get
         // separate folders.
         var batchFolder = Path.Combine(
-            _workingSession.ResultsRoot,
+            resultsRoot,
             "lote_" +
             DateTime.Now.ToString("yyyyMMdd_HHmmss") +
             "_" +
@@ -52,8 +52,8 @@ public partial class MainWindow : Window
         // A receipt may exist even when RunAsync threw, so it is checked for after the catch
         // rather than only on success.
         var receipt = Path.Combine(batchFolder, "batch.prime.json");
-        if (File.Exists(receipt)) await _workingSession.ApplyBatchDocumentAsync(document, receipt).ConfigureAwait(true);
-        RefreshDisplay();
+        if (File.Exists(receipt)) await ApplyBatchDocumentAsync(document, receipt, default).ConfigureAwait(true);
+        RefreshBatchWorkspace();
         // Rethrown only after the receipt is applied and the display refreshed, so a cancelled or
         // failed run still shows any partial results; ExceptionDispatchInfo keeps the original
         // stack trace.

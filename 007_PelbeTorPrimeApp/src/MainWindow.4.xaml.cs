@@ -168,7 +168,7 @@ public partial class MainWindow : Window
             var r = DistributionAnalysis.Compute(session, ppm, options, config, NullProgress.Instance, ct);
             session.Distributions.Add(r);
             return Task.CompletedTask;
-        }), refresh: true);
+        }));
     }
 
     private AnalysisSettings? DistributionOptions()
@@ -214,14 +214,14 @@ public partial class MainWindow : Window
         try { _ = Study.Root; } catch { Status.Text = "Abra una adquisición primero."; return; }
         var values = Dialogs.Fields(this, "Inspección de ruido receptor", "Esta revisión examina la cola del FID sin apodizar. No sustituye un modelo de ruido coloreado ni aprueba por sí sola la corrección.", ("experiment", "Número de experimento", Study.Rows[0].Experiment.ToString()), ("start", "Inicio relativo de cola (≥0.5)", "0.75"));
         if (values is null) return;
-        await Work("Leyendo ruido receptor…", (ct, p) => Task.Run(() => session.NoiseAudit = ReceiverNoiseDiagnostics.Compute(Study.Root, Dialogs.Natural(values["experiment"]), Dialogs.Number(values["start"])), ct), refresh: true);
+        await Work("Leyendo ruido receptor…", (ct, p) => Task.Run(() => session.NoiseAudit = ReceiverNoiseDiagnostics.Compute(Study.Root, Dialogs.Natural(values["experiment"]), Dialogs.Number(values["start"])), ct));
     }
 
     private async void FlowEncoding_Click(object sender, RoutedEventArgs e)
     {
         if (busy) return;
         var dlg = new OpenFileDialog { Filter = "Primeros momentos SI revisados|*.json" };
-        if (dlg.Show(this) != true) return;
+        if (Dialogs.Show(dlg, this) != true) return;
         await Work("Comprobando primeros momentos…", async (ct,p) =>
         {
             // The input comes from the pending physical input, then the stored flow request, and
@@ -238,6 +238,6 @@ public partial class MainWindow : Window
             // cleared and the analysis must be run again.
             session.Flow = null; session.FinalCorrection = null; session.FlowCorrectionFolder = session.FlowCorrectionReport = "";
             FlowInfo.Text = "Momentos importados. Pulse Analizar rampas para repetir el diagnóstico; el ruido y la estabilidad se comprobarán de nuevo.";
-        }, refresh: true);
+        });
     }
 }

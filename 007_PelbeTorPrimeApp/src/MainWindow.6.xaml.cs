@@ -92,7 +92,7 @@ var choice=ChooseFrozenReportSources();if(choice==null)return;
 try{
 // Uses the open batch document only for the "entire batch" choice. Every other choice reads from
 // the selected paths.
-var batch=choice.All&&batchDocument!=null?batchDocument:PrimeBatchProjectStore.Read(choice.Paths);
+var batch=choice.Batch&&batchDocument!=null?batchDocument:PrimeBatchProjectStore.Read(choice.Paths);
 // Live viewer options are used only when the map viewer is open. Otherwise the session options are
 // used with the map switched off.
 var full=choice.Figure&&MapButton.Content is PelbeTor.DesktopUi.RampMapAverageWindow view?view.CurrentOptions():session.Options with{Mode="none"};
@@ -104,7 +104,7 @@ FrozenPrimeReportContext context=choice.Previous&&lastExportedReportContext!=nul
 // There are three outcomes. With the figure chosen, the map options come from the open viewer or
 // the session, with the projection choices applied. A previous revision that had no map is kept as
 // is. Every other case is forced to "none" and the projection options are cleared.
-context=choice.Figure?context.WithMapOptions(full with{IncludeSavedProjectionComponents=choice.Components,IllustrativeProjectionResponse=choice.Response},Study.AcquisitionFingerprint,Study.Ppm.Length):choice.Previous&&lastExportedReportContext.MapOptions.Mode=="none"?context:context with{MapOptions=context.MapOptions with{Mode="none",IncludeSavedProjectionComponents=false,IllustrativeProjectionResponse=null}};
+context=choice.Figure?context.WithMapOptions(full with{IncludeSavedProjectionComponents=choice.Components,IllustrativeProjectionResponse=choice.IllustrativeResponse},Study.AcquisitionFingerprint,Study.Ppm.Length):choice.Previous&&lastExportedReportContext.MapOptions.Mode=="none"?context:context with{MapOptions=context.MapOptions with{Mode="none",IncludeSavedProjectionComponents=false,IllustrativeProjectionResponse=null}};
 // A null map path means no map is produced for this export.
 string? map=context.MapOptions.Mode=="none"?null:Path.Combine(path,"prime-map.html");
 if(map!=null)

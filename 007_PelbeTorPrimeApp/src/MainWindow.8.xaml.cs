@@ -141,9 +141,9 @@ public partial class MainWindow : Window {
  /// Runs one long operation at a time: a second call while busy only updates the status and
  /// returns. The busy flag, cancellation source and panel locks are always reset in finally.
  /// Cancellation and screening failures keep the previous result, and other exceptions are shown in
- /// a dialog.
+ /// a dialog unless suppressError is set (then only on the status line).
  /// </summary>
- async Task Work(string label,Func<CancellationToken,IProgress<string>,Task> action,bool reviewAfter=true)
+ async Task Work(string label,Func<CancellationToken,IProgress<string>,Task> action,bool reviewAfter=true,bool suppressError=false)
  { if(busy){Status.Text="Hay una operación en curso. Espere o pulse Cancelar.";return;} MapScreeningFailure? screeningFailure=null; busy=true; RefreshBatchWorkspace(); RefreshFigureExport(); ClosePeakCard(); cancellation=new CancellationTokenSource(); BusyBar.Visibility=Visibility.Visible; CancelButton.IsEnabled=true; ExplorerPanel.IsEnabled=Plot.IsEnabled=InspectorPanel.IsEnabled=false; Status.Text=label;
   // The recovery snapshot is taken before the token is checked. A cancel requested during the
   // capture therefore still leaves a before-operation snapshot, and the action never starts.
@@ -151,7 +151,7 @@ public partial class MainWindow : Window {
   catch(OperationCanceledException){Status.Text="Operación cancelada. Se conserva el último resultado completo.";}
   catch(MapScreeningException cleanFailure)
   { screeningFailure=cleanFailure.Diagnostic;Status.Text="Sin mapa nuevo. Consulte los motivos del cribado; el resultado anterior se conserva.";}
-  catch(Exception x){Status.Text="No completado · "+x.Message; Dialogs.Message(this,x.Message,"PelbeTor Prime · revise este paso",MessageBoxButton.OK,MessageBoxImage.Warning);}
+  catch(Exception x){Status.Text="No completado · "+x.Message; if(!suppressError) Dialogs.Message(this,x.Message,"PelbeTor Prime · revise este paso",MessageBoxButton.OK,MessageBoxImage.Warning);}
   finally{cancellation.Dispose();cancellation=null;busy=false;RefreshBatchWorkspace();RefreshFigureExport();BusyBar.Visibility=Visibility.Collapsed;CancelButton.IsEnabled=false;ExplorerPanel.IsEnabled=Plot.IsEnabled=InspectorPanel.IsEnabled=true;RefreshAdvice();MaybeSuggest();await CaptureRecoveryAsync("after-operation");}
   // The screening dialog opens only after finally has cleared busy and taken the after-operation
   // snapshot. Options_Click and Spectra_Click can therefore run from it, which they could not

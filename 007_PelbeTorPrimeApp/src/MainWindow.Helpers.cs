@@ -91,6 +91,76 @@ public partial class MainWindow
         if (showWholeMap) Plot.FullRange();
     }
 
+    /// <summary>
+    /// Scans the open study for internal-standard candidates once per study and calibration (the
+    /// audit key). Candidates and the medium summary only feed Ralvino's facts and the preparation
+    /// advice; no reference is activated here.
+    /// </summary>
+    async Task EnsureReferenceDiscoveryAsync(CancellationToken ct, IProgress<string> progress)
+    {
+        if (session.Study is not PrimeStudy study) return;
+        var calibration = PrimeJson.Clone(session.Options.Calibration);
+        var key = PrimeJson.Hash(new { study.Fingerprint, session.Options.Calibration });
+        if (key == referenceAuditKey) return;
+        progress.Report(UiText.T("Buscando candidatas a patrón interno; no se activa ninguna…"));
+        var found = await Task.Run(() => ReferenceDiscovery.Scan(study, calibration, ct), ct);
+        ct.ThrowIfCancellationRequested();
+        var medium = SolventViscosity.Detect(study);
+        referenceCandidates = found;
+        referenceAuditKey = key;
+        mediumSummary = UiText.F($"Sonda: {session.Instrument.Probe} · disolvente {medium.Solvent} · T adquirida {study.TemperatureK:F2} K · η ") +
+            (calibration.ViscosityReviewed ? UiText.F($"{calibration.ViscosityAtAcquisitionPas:G5} Pa·s revisada") : UiText.T("sin revisar"));
+    }
+
+    /// <summary>Edits the screening's minimum decay for the next calculation only (shown and typed as a percentage).</summary>
+    void EditContinuousDecay()
+    {
+        var options = ReadOptions(false);
+        var screening = options.Screening;
+        var fields = Dialogs.Fields(this, UiText.T("Caída mínima para la inversión continua"),
+            UiText.T("Sólo cambia el cribado del próximo cálculo. El mapa guardado no cambia."),
+            ("decay", UiText.T("Caída mínima (%)"), PrimeContinuousDecayRecipe.Percent(screening.ContinuousMinimumDecay ?? .65, UiText.Language)));
+        if (fields is null) return;
+        screening.ContinuousMinimumDecay = Dialogs.Number(fields["decay"]) / 100;
+        options.Validate();
+        UpdateEditableOptions(options, "Caída mínima del cribado editada.");
+        RefreshContinuousDecay();
+    }
+
+    /// <summary>
+    /// Exports the summary and full reports of one frozen revision: the sources are chosen in the
+    /// report dialog, the destination folder next, and the export job writes and verifies both.
+    /// </summary>
+    async Task ExportSameRevisionReportsAsync()
+    {
+        if (busy) return;
+        var choice = ChooseFrozenReportSources();
+        if (choice is null) return;
+        var es = UiText.Language == "es";
+        var destination = new Microsoft.Win32.OpenFolderDialog { Title = es ? "Carpeta de los dos informes" : "Folder for both reports" };
+        if (Dialogs.Show(destination, this) != true) return;
+        var job = new FrozenReportExportJob { window = this, choice = choice, language = UiText.Language, destination = destination };
+        await Work(es ? "Exportando los dos informes de la misma revisión…" : "Exporting both reports of the same revision…", job.ExportAsync, false);
+    }
+
+    CancellationTokenSource? batchCts;
+
+    /// <summary>Progress of a running batch, shown on the status line.</summary>
+    void AddProcessingHeartbeat(string message) => Status.Text = UiText.TranslateDisplay(message);
+
+    /// <summary>
+    /// Runs the batch the manager asks for, one run at a time; the manager's Cancel reaches it
+    /// through batchCts. Results come back only through the batch receipt.
+    /// </summary>
+    async Task RunBatchAsync(PrimeBatchDocument document)
+    {
+        if (busy || batchCts is not null) throw new InvalidOperationException(UiText.T("Hay una operación en curso. Espere o pulse Cancelar."));
+        busy = true; batchCts = new CancellationTokenSource();
+        RefreshBatchWorkspace();
+        try { await ExecutePlannedBatchAsync(document, new Progress<string>(AddProcessingHeartbeat), batchCts.Token); }
+        finally { batchCts.Dispose(); batchCts = null; busy = false; RefreshBatchWorkspace(); }
+    }
+
     /// <summary>The earlier ramp of the same sample and processing among the open batch's sessions, if one qualifies.</summary>
     internal PreviousReferenceRampHint PreviousReferenceRamp(PrimeStudy study) =>
         PrimeReferenceDiagnosticContext.FindPrevious(study, batchDocument?.Entries.Select(e => e.Session).OfType<PrimeSession>() ?? []);

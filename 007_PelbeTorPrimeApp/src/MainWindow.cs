@@ -147,8 +147,7 @@ public partial class MainWindow : Window
                 Status.Text = PelbeTor.Core.UiText.Language == "es"
                     ? "Comprobación multiseñal preparada; no se ha invertido ni guardado resultado."
                     : "Multi-signal check prepared; no inversion or saved result was produced.";
-            },
-            checkpoints: true);
+            });
     }
 
     /// <summary>

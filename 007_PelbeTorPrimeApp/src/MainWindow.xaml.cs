@@ -176,6 +176,6 @@ public partial class MainWindow : Window
             session.Options.Projection = PrimeJson.Clone(copy.Options.Projection);
             Plot.Set(Study, copy, fit: true);
             UpdateMapUi(); UpdateAlgorithmRecipeInfo();
-        }, fresh: true);
+        });
     }
 }

@@ -22,8 +22,8 @@ internal sealed class PrimeBatchWindow : PrimeWindow
     public event Func<PrimeBatchEntry, Task>? OpenEntryRequestedAsync;
     public event Func<PrimeReferencePreflightItem, Task>? OpenReferenceReviewRequested;
     public event Func<PrimeBatchDocument, string, Task>? DocumentSavedOrOpenedAsync;
-    /// <summary>Runs the selected entries of the document with the options the manager was opened with.</summary>
-    public event Func<PrimeBatchDocument, PrimeMapOptions, Task>? RunRequested;
+    /// <summary>Runs the selected entries of the document.</summary>
+    public event Func<PrimeBatchDocument, Task>? RunRequested;
 
     public bool IsBusy { get; private set; }
 
@@ -47,7 +47,7 @@ internal sealed class PrimeBatchWindow : PrimeWindow
         actions.Children.Add(StudioUi.Action("Abrir resultado de la entrada", () => { var entry = Selected()!; Request(() => OpenEntryRequestedAsync?.Invoke(entry) ?? Task.CompletedTask); }));
         actions.Children.Add(StudioUi.Action("Abrir lote…", () => Request(OpenDocumentAsync)));
         actions.Children.Add(StudioUi.Action("Guardar lote…", () => Request(SaveDocumentAsync)));
-        run = StudioUi.Action("Calcular lote", () => Request(() => RunRequested?.Invoke(document, options) ?? Task.CompletedTask, cancellable: true), primary: true);
+        run = StudioUi.Action("Calcular lote", () => Request(() => RunRequested?.Invoke(document) ?? Task.CompletedTask, cancellable: true), primary: true);
         cancel = StudioUi.Action("Cancelar", CancelOperation);
         cancel.IsEnabled = false;
         actions.Children.Add(run); actions.Children.Add(cancel);
@@ -78,6 +78,8 @@ internal sealed class PrimeBatchWindow : PrimeWindow
             {
                 Sample = item.Sample, Root = item.Root, Experiments = item.Experiments, ProcessNumber = item.ProcessNumber,
                 BinPoints = item.BinPoints, DeltaMs = item.DeltaMs, TemperatureK = item.TemperatureK, Sequence = item.Sequence, Selected = item.Selected,
+                // New entries carry the recipe the manager was opened with.
+                Options = PrimeJson.Clone(options),
             });
         Refresh();
     }
