@@ -57,6 +57,14 @@ public sealed class LocalSignalWindow : Window
                 await verifyOriginals(null, CancellationToken.None);
                 summary.Text += "\n" + (es ? "Originales verificados: sin cambios." : "Originals verified: unchanged.");
             }));
+        // The column's local result on display becomes a "map-local" review of this acquisition
+        // (the context), with its column, ppm and the originals' content hash; the owner's callback
+        // decides whether it may still be applied (accepted) or only kept as research.
+        ScientificReviewRecord review() => Result is { } shown
+            ? ScientificReviewRecord.CreateForAcquisition("map-local", context ?? "", new { Column = column, Ppm = map.Ppm[column], OriginalContentSha256 = originalHash, Result = shown }, synthetic)
+            : throw new InvalidOperationException(es ? "Espere a que termine el cálculo local." : "Wait for the local calculation to finish.");
+        if (accept is not null) actions.Children.Add(Action(es ? "Aceptar revisión local" : "Accept local review", () => { accept(review()); summary.Text += "\n" + (es ? "Revisión local aceptada; el mapa global no cambia." : "Local review accepted; the global map is unchanged."); }));
+        if (retainResearch is not null) actions.Children.Add(Action(es ? "Conservar como investigación" : "Retain as research", () => { retainResearch(review()); summary.Text += "\n" + (es ? "Revisión conservada como investigación, sin aplicarla." : "Review retained as research, not applied."); }));
         actions.Children.Add(Action(es ? "Cerrar" : "Close", Close));
         var conditions = temperatureK is double outputK
             ? UiText.F($"Salida {outputK:F2} K · viscosidad {(viscosityPas is double eta ? eta.ToString("G5", UiText.Culture) : "sin revisar")} Pa·s · respuesta {responseBasis}")

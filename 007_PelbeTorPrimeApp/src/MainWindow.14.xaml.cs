@@ -52,8 +52,8 @@ public partial class MainWindow
             // Here start is a fraction of the FID length, truncated to an index. For example, 1000
             // points with start 0.8 plot indices 800 to 999, which is 200 points.
             var start=Dialogs.Number(values["start"]); var r=FlowNoise.Estimate(fid,start,1); int[] display=Enumerable.Range((int)(fid.Length*start),fid.Length-(int)(fid.Length*start)).ToArray();
-            var plot=new CurvePlot{Title=r.Acceptable?"Controles de cola superados · revisar":"Ruido pendiente · controles no superados",XLabel="Punto FID",Curves=new[]{new PlotCurve("Real",display.Select(i=>(double)i).ToArray(),display.Select(i=>fid[i].Real).ToArray(),Brushes.RoyalBlue),new PlotCurve("Imaginaria",display.Select(i=>(double)i).ToArray(),display.Select(i=>fid[i].Imaginary).ToArray(),Brushes.DarkOrange)}};
-            var text=new TextBlock{Text=r.Report+"\nRalvino: si existe correlación, importar momentos no resuelve ese bloqueo. Se mantiene el diagnóstico y los originales intactos.",TextWrapping=TextWrapping.Wrap};
+            var plot=new CurvePlot{Title=r.Verified?"Controles de cola superados · revisar":"Ruido pendiente · controles no superados",XLabel="Punto FID",Curves=new[]{new PlotCurve("Real",display.Select(i=>(double)i).ToArray(),display.Select(i=>fid[i].Real).ToArray(),Brushes.RoyalBlue),new PlotCurve("Imaginaria",display.Select(i=>(double)i).ToArray(),display.Select(i=>fid[i].Imaginary).ToArray(),Brushes.DarkOrange)}};
+            var text=new TextBlock{Text=r.Review+"\nRalvino: si existe correlación, importar momentos no resuelve ese bloqueo. Se mantiene el diagnóstico y los originales intactos.",TextWrapping=TextWrapping.Wrap};
             DockPanel.SetDock(text,Dock.Bottom);
             new Window{Owner=this,Title="Prime · ruido",Width=1000,Height=640,WindowStartupLocation=WindowStartupLocation.CenterOwner,Content=new DockPanel{Margin=new Thickness(20),Children={text,plot}}}.ShowDialog();
         }
@@ -70,7 +70,7 @@ public partial class MainWindow
             // reports the output folder instead.
             SelectedMaximum? received=null;
             var status=new Progress<string>(m=>Status.Text=m);
-            await ReportImages.CaptureAsync(this,session.Map,Study,session.Maxima,PelbeTor.Core.UiText.Language,dialog.FileName,status,CancellationToken.None,new ReportFigureSelection(
+            await ReportImages.CaptureAsync(this,session.Map,Study,session.Maxima,PelbeTor.Core.UiText.Language,dialog.FileName,status,CancellationToken.None,new ReportImages.ReportFigureSelection(
                 Map:MapMenu.IsChecked,HadamardAverage:AverageMenu.IsChecked,FittedRegion:FitReportMenu.IsChecked,
                 Stack:StackMenu.IsChecked,TwoDimensional:TwoDimensionalReportMenu.IsChecked,Integrals:IntegralsMenu.IsChecked,
                 Maximum:clicked=>received=clicked,ResponseSummary:Component.IsChecked));

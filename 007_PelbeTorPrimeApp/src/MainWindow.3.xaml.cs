@@ -49,7 +49,7 @@ public partial class MainWindow : Window
             map.Options.Mass.Model == "DOSY" ? null : values => MassAxis.Calculate(
                 new DosyMapResult { MeasuredD = values.Select(v => v / map.Calibration.TotalFactor).ToArray() },
                 source, map.Calibration, map.Options.Mass),
-            map.Options.Mass.ResponseBasis ?? (map.DistributionContract == null ? "mass_assumed" : "unknown"),
+            map.Options.Mass.ResponseBasis ?? (map.MolecularDistributionContract == null ? "mass_assumed" : "unknown"),
             context, review =>
             {
                 // Refuses the review if the recovery revision, study, options or map object

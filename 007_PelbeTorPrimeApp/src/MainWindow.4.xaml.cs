@@ -107,11 +107,21 @@ public partial class MainWindow : Window
         panel.Children.Add(actions);
         // The source fingerprint is captured now, so the alignment window can tell whether the
         // data changed after the pop-up was shown.
+#if PRIME_KNOWLEDGE_WINDOWS // PrimeAlignmentWindow/RenderPlan/NavigationPage and InternalReferenceKnowledgeWindow are another version's windows that no part defines.
         if (pending) { var source = session.AlignmentAudit!.SourceFingerprint; actions.Children.Insert(0, StudioUi.Action("Revisar / alinear…", () => { new PrimeAlignmentWindow(this, session, new RenderPlan(NavigationPage.Align, "Ver alineación pico a pico", session.AlignmentAudit!.Admissions), source).ShowDialog(); })); }
+#else
+        // The alignment review opens on its own handler, which re-audits the open study before showing it.
+        if (pending) actions.Children.Insert(0, StudioUi.Action("Revisar / alinear…", () => Alignment_Click(this, new RoutedEventArgs())));
+#endif
         // Status updates from the knowledge window are shown only while the study fingerprint
         // still matches the one captured here. This keeps a stale window from writing over the
         // status of a newly opened study.
+#if PRIME_KNOWLEDGE_WINDOWS
         if (knowledgeReview) { var source = Study.Fingerprint; actions.Children.Insert(0, StudioUi.Action("Revisar patrones / calibrar…", () => { var kr = new InternalReferenceKnowledgeWindow(this, referenceCandidates, session.Study is null ? session.Options.Calibration.InternalShiftCorrectionPpm : null, session.Options.Calibration.BasisStart, session.Options.Calibration.BasisEnd, Study.Fingerprint, report => RebindReferenceCalibration(report)); var saved = new List<InternalReference>(session.Options.Calibration.ProjectStandards.Items); kr.StatusChanged += (_, text) => { if (Study.Fingerprint == source) Status.Text = text; }; kr.ProjectStandardsChanged += (_, standards) => { var capability = standards.SoftwareVersion == ProgramInformation.Version && ProjectStandardRegistry.BuiltIns.Items.Take(InternalReferenceCatalogue.BuiltInCount).Select(r => r.Name).All(standards.Items.Concat(saved).Select(r => r.Name).Contains); if (!Ask("Actualizar patrones del proyecto", capability ? $"Use el paquete {ProgramInformation.Version} y añada {standards.NewCount} patrones fijados desde el catálogo actual. Sus condiciones, incertidumbres y procedencias se guardarán en el proyecto." : $"Use el {StandardCapability(standards, What().Standards.Source)} y añada {standards.NewCount} patrones fijados. Sus condiciones, incertidumbres y procedencias se guardarán persistentemente en este proyecto.", out _)) return; session.Options.Calibration = session.Options.Calibration with { ProjectStandards = standards }; referenceCandidates = PrimeKnowledge.Candidates(session.Study, session.Options.Calibration); UpdateCalibrationSummary(); new OptionsWindow(this, What(), SaveOptions, standards).Show(); Status.Text = UiText.T(capability ? "Catálogo de patrones del proyecto actualizado en la vista activa." : "Patrones del proyecto actualizados persistentemente en la muestra activa."); }; kr.Show(); })); }
+#else
+        // The reference candidates are reviewed on the references page of the preparation window.
+        if (knowledgeReview) actions.Children.Insert(0, StudioUi.Action("Revisar patrones / calibrar…", () => ManageReferences_Click(this, new RoutedEventArgs())));
+#endif
         var card = StudioUi.Card(panel, false);
         card.Width = 500; card.SetResourceReference(System.Windows.Documents.TextElement.ForegroundProperty, "InkBrush");
         advicePopup = new Popup { PlacementTarget = Plot, Placement = PlacementMode.Bottom, StaysOpen = false, AllowsTransparency = true, Child = card };

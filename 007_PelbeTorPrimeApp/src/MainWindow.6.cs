@@ -65,8 +65,8 @@ public partial class MainWindow : Window
                 || session.Peaks.Any(p => p.StudyFingerprint == snapshot.Fingerprint && p.OriginalPointExtraction != null);
             // The token is passed only to Task.Run, so cancelling takes effect if it happens
             // before the computation starts.
-            preflight = await Task.Run(() => PrimeReferencePreflight.Compute(
-                snapshot, reviewedOptions, archivedPath, ownRegions, hasOriginalPoint), ct);
+            preflight = await Task.Run(() => AnalyzeReferencePreflight(
+                snapshot, reviewedOptions, ownRegions, hasOriginalPoint, archivedPath, ct), ct);
             }
             catch (OperationCanceledException) { return null; }
             finally

@@ -86,6 +86,11 @@ void OnLanguageChanged(object? sender,EventArgs e)=>RefreshResultScope();
 // The language event is static, so the handler is removed when the window closes. Without this,
 // the closed window would stay referenced.
 RefreshResultScope();PelbeTor.Core.UiText.LanguageChanged+=OnLanguageChanged;Closed+=(_,_)=>PelbeTor.Core.UiText.LanguageChanged-=OnLanguageChanged;
+#if PRIME_RESULT_SCOPE_EXPORT
+// The result-scope export below was written against another version of the session and report API
+// (PrimeScopeReportExporter, PrimeRecoveryStore, PrimeBatchProjectStore, PrimeMapReportWriter, session.Scope/ScopeRoot,
+// a record FrozenPrimeReportContext); no part defines them. Until they exist the button runs the same-revision
+// report-pair export that this version has (ExportSameRevisionReportsAsync: source choice, folder, frozen export).
 button.Click+=async(_,_)=>
 {
 var choice=ChooseFrozenReportSources();if(choice==null)return;
@@ -149,6 +154,9 @@ new PelbeTor.DesktopUi.AnalyticsHandoffWindow(this,"PelbeTor Prime",session.Scop
 MarkRecoveryDirty();
 }catch(Exception ex){Warn(ex);}
 };
+#else
+button.Click+=async(_,_)=>{try{await ExportSameRevisionReportsAsync();}catch(Exception ex){Warn(ex);}};
+#endif
 }
 void AttachResultScope(PelbeTor.DesktopUi.RampMapAverageWindow viewer){
 // Expects the viewer content to be a DockPanel whose first StackPanel holds the action WrapPanel.
@@ -160,6 +168,7 @@ void RefreshResultScope(){button.Content="⌖ "+(PelbeTor.Core.UiText.Language==
 void OnLanguageChanged(object? sender,EventArgs e)=>RefreshResultScope();
 // Same unsubscribe rule, tied to the viewer's lifetime.
 RefreshResultScope();PelbeTor.Core.UiText.LanguageChanged+=OnLanguageChanged;viewer.Closed+=(_,_)=>PelbeTor.Core.UiText.LanguageChanged-=OnLanguageChanged;
+#if PRIME_RESULT_SCOPE_EXPORT // see InitializeResultScope
 button.Click+=(_,_)=>Safe(async()=>{
 await PrimeScopeReportExporter.ExportAsync(
  session.Scope with{ScopeType="batch",BlockId=null,Title=PelbeTor.Core.UiText.T("Rampas de referencia seleccionadas")},
@@ -170,6 +179,10 @@ session.ImportSnapshot(PrimeRecoveryStore.Load()!.WithOutputs(session.Outputs));
 new PelbeTor.DesktopUi.AnalyticsHandoffWindow(this,"PelbeTor Prime",session.ScopeRoot).Show();
 MarkRecoveryDirty();
 });
+#else
+// The viewer's average reaches the report pair once it is added to the report from the viewer.
+button.Click+=async(_,_)=>{try{await ExportSameRevisionReportsAsync();}catch(Exception ex){Warn(ex);}};
+#endif
 }
 internal static string? PrimeOriginalContentHash(PrimeStudy? study)=>PrimeScientificReviewSource.OriginalContentHash(study);
 /// <summary>

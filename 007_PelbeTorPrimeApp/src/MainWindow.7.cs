@@ -151,7 +151,7 @@ public partial class MainWindow : Window
             var alignmentWindow = new AlignmentWindow(this, study, alignment);
             windows.Add(alignmentWindow);
             SaveElement(alignmentWindow, Path.Combine(folder, "prime-alignment-dark.png"));
-            var distribution = await Task.Run(() => DistributionAnalysis.Analyze(study, study.TallestPeak()!.PpmValue, 0.08));
+            var distribution = await Task.Run(() => DistributionAnalysis.Analyze(study, study.TallestPeak()!.Ppm, 0.08));
             var distributionWindow = AnalysisWindows.Distribution(this, distribution, new { distribution }, null, null);
             windows.Add(distributionWindow);
             SaveElement(distributionWindow, Path.Combine(folder, "prime-distribution-dark.png"));

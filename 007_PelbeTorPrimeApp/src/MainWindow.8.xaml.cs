@@ -185,7 +185,7 @@ public partial class MainWindow : Window {
   // The batch loader runs first, and a null result means the file is an ordinary project.
   // reviewAfter is false, so opening a project never triggers the alignment or reference passes.
   // MarkRecoverySaved runs only once the opened session is installed.
-  await Work("Abriendo proyecto…",async(_,_)=>{var batch=await PrimeOperation.ReadyToCommitAsync(LoadBatchWorkspaceAsync(path,default));if(batch!=null){await PrimeOperation.FinishCommitAsync(SetBatchWorkspace(batch,path,showWholeMap));return;}var opened=await PrimeOperation.ReadyToCommitAsync(PrimeJson.OpenAsync(path,default));await PrimeOperation.FinishCommitAsync(() => {DetachBatchWorkspace();session=opened;distributionSettings=session.Distributions.LastOrDefault()?.Settings.Clone()??DistributionAnalysis.Defaults();projectPath=path;RefreshSession();MarkRecoverySaved();});},false);
+  await Work("Abriendo proyecto…",async(_,_)=>{var batch=await PrimeOperation.ReadyToCommitAsync(LoadBatchWorkspaceAsync(path,default));if(batch!=null){await PrimeOperation.FinishCommitAsync(SetBatchWorkspace(batch,path,showWholeMap));return;}var opened=await PrimeOperation.ReadyToCommitAsync(PrimeJson.OpenAsync(path,default));await PrimeOperation.FinishCommitAsync(() => {DetachBatchWorkspace();session=opened;distributionSettings=session.Distributions.LastOrDefault()?.Settings is { } lastSettings?PrimeJson.Clone(lastSettings):DistributionAnalysis.Defaults();projectPath=path;RefreshSession();MarkRecoverySaved();});},false);
  }
  async void Save_Click(object sender,RoutedEventArgs e){if(batchDocument!=null)await SaveBatchWithDialogAsync();else await SaveWorkingProjectAsync();}
  Task<bool> SaveWorkingProjectAsync()=>SaveWorkingProjectFromAsync(this);

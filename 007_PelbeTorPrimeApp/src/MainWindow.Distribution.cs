@@ -198,7 +198,7 @@ public partial class MainWindow
             // markers independently of the live panel.
             savedWindow =
                 AnalysisWindows.Distribution(
-                    this, result, new Outcome<RegionDistribution>(result));
+                    this, result, new[] { result });
             savedWindow.ShowActivated = false;
             savedWindow.ShowInTaskbar = false;
             savedWindow.WindowStartupLocation =

@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         string StudyFingerprint,
         string PrimeOptionsHash,
         string SourceIdentity,
-        AdaptiveDiffusionSupportProposal? Proposal,
+        SampleDiffusionSupportProposal? Proposal,
         DateTimeOffset CheckedUtc);
 
     private static string SupportStudyIdentity(PrimeStudy study)
@@ -125,16 +125,12 @@ public partial class MainWindow : Window
                     : "Reading time ramp…");
                 // Reading and proposing run off the UI thread. The cancellation check after them
                 // stops a cancelled run from storing a receipt or updating the display.
-                double[] time = await Task.Run(() => PrimeStudyOperations.ReadTotalTime(session.Study!, ct), ct);
-                // The preview starts from the current manual MinimumD/MaximumD and default
-                // proposal options. It never writes into session.Options.
+                PrimeStudy study = session.Study!;
+                PrimeMapOptions current = PrimeJson.Clone(session.Options);
+                // The preview starts from the current manual MinimumD/MaximumD (on a clone). It
+                // never writes into session.Options.
                 var proposal = await Task.Run(
-                    () => AdaptiveDiffusionSupport.Propose(
-                        time,
-                        session.Options.Solver.InstrumentTimeShiftSeconds,
-                        minimumD: session.Options.Solver.MinimumD,
-                        maximumD: session.Options.Solver.MaximumD,
-                        options: new AdaptiveDiffusionSupportOptions()),
+                    () => PrimeReferencePreflight.Analyze(study, current, "preview", study.Name, [], ct).DiffusionProposal,
                     ct);
                 ct.ThrowIfCancellationRequested();
                 supportPreviewReceipt = new SupportPreviewReceipt(

@@ -44,7 +44,16 @@ public sealed class PrimeBatchDocument
     public string? SelectedEntryId { get; set; }
     public List<PrimeBatchEntry> Entries { get; set; } = [];
     public List<ReferenceInputHash> ReferenceSourceArchives { get; set; } = [];
+    /// <summary>Set on a batch forked from a saved batch to apply confirmed reference-factor
+    /// transfers; names the parent file it was forked from.</summary>
+    public PrimeBatchRevision? ReferenceTransferRevision { get; set; }
+    /// <summary>Set on a batch forked from a saved batch to record reference-free decisions.</summary>
+    public PrimeBatchRevision? ReferenceFreeRevision { get; set; }
 }
+
+/// <summary>The saved parent batch (path and SHA-256) a revised batch was forked from; the parent
+/// stays unchanged.</summary>
+public sealed record PrimeBatchRevision(ReferenceInputHash ParentFile);
 
 /// <summary>Reading, checking and saving Prime batch documents.</summary>
 public static class PrimeBatchDocuments

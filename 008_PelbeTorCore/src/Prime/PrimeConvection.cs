@@ -75,3 +75,28 @@ public static class PrimeAutomaticConvection
         return AutomaticConvectionAssessmentService.Analyze(input, progress, ct);
     }
 }
+
+/// <summary>
+/// The conditional, flow-corrected result of one signal: the mean D of the distribution that
+/// Core's convection inversion exported to its revision folder (weighted by the exported total
+/// distribution on its final D axis). It stays conditional on the reviewed flow model.
+/// </summary>
+public sealed record ConditionalDiffusionResult(string StudyFingerprint, string Signal, string Model, double MeanD, string Directory)
+{
+    public static ConditionalDiffusionResult FromRevision(PrimeStudy study, FlowAudit flow, FlowInversionRequest request, string directory)
+    {
+        if (!flow.Diagnoses.Any(d => d.Input.Label == request.Signal))
+            throw new InvalidOperationException("La revisión de convección no contiene la señal " + request.Signal + ".");
+        var table = ResultLoader.LoadExact(directory).Distributions;
+        double weighted = 0, total = 0;
+        foreach (var row in table.Rows)
+        {
+            if (!row.TryGetValue("ObservedDiffusion_1e9m2s", out var d) || !row.TryGetValue("TotalDistribution", out var w)) continue;
+            double axis = double.Parse(d, CultureInfo.InvariantCulture), weight = double.Parse(w, CultureInfo.InvariantCulture);
+            if (!double.IsFinite(axis) || !double.IsFinite(weight)) continue;
+            weighted += weight * axis; total += weight;
+        }
+        if (!(total > 0)) throw new InvalidDataException("La revisión de convección no exporta una distribución con peso positivo: " + directory);
+        return new ConditionalDiffusionResult(study.Fingerprint, request.Signal, request.Model, weighted / total, directory);
+    }
+}

@@ -74,7 +74,8 @@ public static partial class PrimeImport
             Spectra = spectra.Select(s => groups.Select(g => g.Average(i => s.Intensity[i] * s.ProcessedIntensityScale)).ToArray()).ToArray(),
             BSi = [], Rows = rows.ToArray(), TemperatureK = rows.Average(r => r.TemperatureK),
             LittleDelta = pulses.Length > 30 && double.IsFinite(pulses[30]) ? pulses[30] / 1000 : 0, SpectralBinPoints = binPoints,
-            EncodingEvidence = "", AcquisitionFingerprint = PrimeStudy.OriginalsHash(root, numbers, processNumber)
+            EncodingEvidence = "", AcquisitionFingerprint = PrimeStudy.OriginalsHash(root, numbers, processNumber),
+            Inputs = PrimeStudy.OriginalInputs(root, numbers, processNumber)
         }.Seal();
     }
 }

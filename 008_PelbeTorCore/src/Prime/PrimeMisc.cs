@@ -67,6 +67,19 @@ public sealed class GradientCalibrationRequest
     public GradientCalibrationMode Mode { get; set; } = GradientCalibrationMode.None;
     public bool Reviewed { get; set; }
     public string Evidence { get; set; } = "";
+    /// <summary>New (measured) and previous maximum gradient, in <see cref="GradientUnit"/>; for
+    /// rectangular PGSE, Gmax in T/m.</summary>
+    public double Gmax { get; set; }
+    public double PreviousGmax { get; set; }
+    public string GradientUnit { get; set; } = "T/m";
+    /// <summary>Rectangular PGSE pulse length δ and separation Δ, ms.</summary>
+    public double SmallDeltaMs { get; set; }
+    public double DeltaMs { get; set; }
+    /// <summary>Solute window and its documented D (10⁻⁹ m²/s) at <see cref="ReferenceTemperatureK"/>.</summary>
+    public double Ppm { get; set; }
+    public double HalfWidthPpm { get; set; }
+    public double ExpectedD { get; set; }
+    public double ReferenceTemperatureK { get; set; }
 }
 
 /// <summary>How a saved 1D projection's amplitude is read in a report: not at all, as number or as mass response.</summary>
@@ -128,6 +141,8 @@ public static class PrimeOperation
     }
 
     public static async Task FinishCommitAsync(Task commit) => await commit.ConfigureAwait(true);
+    /// <summary>Runs a commit that is plain UI work (no awaiting), on the caller's thread.</summary>
+    public static Task FinishCommitAsync(Action commit) { commit(); return Task.CompletedTask; }
 }
 
 /// <summary>The D of a region taken from a separate control acquisition (for example one without

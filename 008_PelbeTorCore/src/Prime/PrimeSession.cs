@@ -26,6 +26,8 @@ public sealed class PrimeSession
     public AlignmentAudit? AlignmentAudit { get; set; }
     public List<FamilyMapCalibrationRevision> FamilyMapRevisions { get; set; } = [];
     public FlowAudit? Flow { get; set; }
+    /// <summary>The active conditional flow-corrected result; cleared by a new flow diagnosis.</summary>
+    public ConditionalDiffusionResult? FinalCorrection { get; set; }
     public PrimeControlResult? Control { get; set; }
     public string FlowCorrectionFolder { get; set; } = "";
     public string FlowCorrectionReport { get; set; } = "";

@@ -45,6 +45,8 @@ public sealed class CalibrationSettings
     public string? ViscosityReviewFingerprint { get; set; }
     public NoInternalReferenceDecision? ReferenceFreeDecision { get; set; }
     public ReferenceFactorTransferDecision? ReferenceFactorTransfer { get; set; }
+    /// <summary>The reviewed target medium of a transfer (cleared whenever the medium is edited by hand).</summary>
+    public string? ReferenceTransferTargetMediumReview { get; set; }
 }
 
 /// <summary>Weighed sample preparation: solute and total mass in milligrams.</summary>
@@ -100,7 +102,7 @@ public sealed class ConcentrationPreparation
 /// <summary>Molecular-mass model settings of a Prime map.</summary>
 public sealed class MassSettings
 {
-    public string Model { get; set; } = "none";
+    public string Model { get; set; } = "DOSY";
     public string ResponseBasis { get; set; } = "number";
     public double? ConcentrationMassRatio { get; set; }
     public bool ApplicabilityReviewed { get; set; }
@@ -130,6 +132,26 @@ public sealed record PrimeMapOptions
     public bool ModelField { get; set; }
     public bool UseDiffusionInversionLibrary { get; set; }
 
+    /// <summary>The attenuation screening of the next calculation (the solver's policy); created
+    /// with the historical defaults when the recipe has none, so it can be edited in place.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public DosyAttenuationOptions Screening => Solver.Attenuation ??= new DosyAttenuationOptions();
+
+    /// <summary>
+    /// Projection options adapted to the map axis (a copy): on a molecular axis the audited
+    /// lateral-modes protocol keeps the molecular protocol; on the DOSY axis, and for the
+    /// block-Gaussian protocol, no molecular protocol is kept.
+    /// </summary>
+    public static DosyProjectionOptions ProjectionForAxis(DosyProjectionOptions projection, string axis)
+    {
+        var next = PrimeJson.Clone(projection)!;
+        if (axis == "DOSY" || next.DecompositionProtocol == DosyProjectionOptions.FreeGaussianOrderProtocol)
+            next.PreserveMolecularProtocol = null;
+        else if (next.DecompositionProtocol == DosyProjectionOptions.AuditedLateralModesProtocol)
+            next.PreserveMolecularProtocol = true;
+        return next;
+    }
+
     public void Validate()
     {
         Solver.Validate();
@@ -142,4 +164,12 @@ public sealed record PrimeMapOptions
         if (Calibration.CorrectTemperature && Calibration.TemperatureLaw != "empirical-T-ratio" && !(Calibration.ViscosityAtAcquisitionPas > 0 && Calibration.ViscosityAtTargetPas > 0))
             throw new InvalidOperationException("La corrección de temperatura necesita la viscosidad a la temperatura de adquisición y de salida.");
     }
+}
+
+/// <summary>The continuous-inversion minimum decay of the screening as the percentage the editor
+/// shows and reads back.</summary>
+public static class PrimeContinuousDecayRecipe
+{
+    public static string Percent(double fraction, string language) =>
+        (fraction * 100).ToString("0.###", language == "es" ? CultureInfo.GetCultureInfo("es-ES") : CultureInfo.InvariantCulture);
 }

@@ -50,6 +50,13 @@ public sealed class PrimeStudy
     public double[]? AlignmentShiftsPpm { get; set; }
     public AlignmentAudit? Alignment { get; set; }
     public string Fingerprint { get; set; } = "";
+    /// <summary>The original files read at import with their SHA-256, so a report can check that
+    /// the retained originals are still the ones the study was calculated from.</summary>
+    public ReferenceInputHash[] Inputs { get; set; } = [];
+
+    /// <summary>The detected maximum with the largest height in the least attenuated spectrum; null
+    /// when nothing rises above the noise.</summary>
+    public DetectedPeak? TallestPeak() => Signals.Detect(this).MaxBy(p => p.Height);
 
     /// <summary>The SHA-256 of the content the fingerprint covers (axis, spectra, b values, rows,
     /// temperature, kind and alignment).</summary>
@@ -101,18 +108,27 @@ public sealed class PrimeStudy
         using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         foreach (var experiment in experiments.Distinct().Order())
         {
-            var folder = Path.Combine(root, experiment.ToString(CultureInfo.InvariantCulture));
-            if (!Directory.Exists(folder)) throw new DirectoryNotFoundException($"Experiment {experiment} is missing under {root}.");
-            var files = new[] { "acqus", "acqu2s", "fid", "ser" }.Select(f => Path.Combine(folder, f))
-                .Concat(Directory.Exists(Path.Combine(folder, "pdata", processNumber.ToString(CultureInfo.InvariantCulture)))
-                    ? Directory.GetFiles(Path.Combine(folder, "pdata", processNumber.ToString(CultureInfo.InvariantCulture))) : [])
-                .Where(File.Exists).Order(StringComparer.Ordinal);
-            foreach (var file in files)
+            foreach (var file in OriginalFiles(root, experiment, processNumber))
             {
                 sha.AppendData(System.Text.Encoding.UTF8.GetBytes(Path.GetRelativePath(root, file).Replace('\\', '/') + "\n"));
                 sha.AppendData(File.ReadAllBytes(file));
             }
         }
         return Convert.ToHexString(sha.GetHashAndReset()).ToLowerInvariant();
+    }
+
+    /// <summary>Each original file of the listed experiments (full path) with its own SHA-256.</summary>
+    public static ReferenceInputHash[] OriginalInputs(string root, IEnumerable<int> experiments, int processNumber) =>
+        experiments.Distinct().Order().SelectMany(e => OriginalFiles(root, e, processNumber))
+            .Select(f => new ReferenceInputHash(Path.GetFullPath(f), TraceabilityService.ComputeFileSha256(f))).ToArray();
+
+    private static IEnumerable<string> OriginalFiles(string root, int experiment, int processNumber)
+    {
+        var folder = Path.Combine(root, experiment.ToString(CultureInfo.InvariantCulture));
+        if (!Directory.Exists(folder)) throw new DirectoryNotFoundException($"Experiment {experiment} is missing under {root}.");
+        var pdata = Path.Combine(folder, "pdata", processNumber.ToString(CultureInfo.InvariantCulture));
+        return new[] { "acqus", "acqu2s", "fid", "ser" }.Select(f => Path.Combine(folder, f))
+            .Concat(Directory.Exists(pdata) ? Directory.GetFiles(pdata) : [])
+            .Where(File.Exists).Order(StringComparer.Ordinal);
     }
 }

@@ -109,6 +109,50 @@ public static class PrimeReferenceFactorTransfers
         return ReferenceFactorTransfer.CaptureContext(sample, DistributionAnalysis.Defaults(), study.Name, ct);
     }
 
+    /// <summary>
+    /// The transfer sources held by an archived file: a local TTMS archive gives its own source; a
+    /// Prime session gives one per TTMS archive it links (each pin re-hashed). A file with none is
+    /// refused, so a transferred factor is never read back as a local source.
+    /// </summary>
+    public static ReferenceFactorTransferSource[] ReadArchivedSources(string path, string actor, CancellationToken ct)
+    {
+        var full = Path.GetFullPath(path);
+        using (var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(full)))
+            if (json.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object && json.RootElement.TryGetProperty("schema", out var schema)
+                && schema.GetString() == PrimeTtmsReferenceArchive.CurrentSchema)
+            {
+                var pin = new ReferenceInputHash(full, TraceabilityService.ComputeFileSha256(full));
+                return [PrimeTtmsReferenceArchives.Source(PrimeTtmsReferenceArchives.Read(pin), pin, actor, ct)];
+            }
+        var session = System.Text.Json.JsonSerializer.Deserialize<PrimeSession>(File.ReadAllText(full), PrimeJson.Options)
+            ?? throw new InvalidDataException("Sesión vacía. / Empty session.");
+        return FromLinks(session.ReferenceSourceArchives, actor, ct, full);
+    }
+
+    /// <summary>The sources of every TTMS archive a Prime batch links, for the batch and its ramps.</summary>
+    public static ReferenceFactorTransferSource[] ReadArchivedBatchSources(string path, string actor, CancellationToken ct)
+    {
+        var full = Path.GetFullPath(path);
+        var document = System.Text.Json.JsonSerializer.Deserialize<PrimeBatchDocument>(File.ReadAllText(full), PrimeJson.Options)
+            ?? throw new InvalidDataException("Lote vacío. / Empty batch.");
+        PrimeBatchDocuments.Validate(document);
+        var links = document.ReferenceSourceArchives.Concat(document.Entries.Select(e => e.LocalReferenceSourceArchive).OfType<ReferenceInputHash>());
+        return FromLinks(links, actor, ct, full);
+    }
+
+    private static ReferenceFactorTransferSource[] FromLinks(IEnumerable<ReferenceInputHash> links, string actor, CancellationToken ct, string origin)
+    {
+        var sources = new List<ReferenceFactorTransferSource>();
+        foreach (var link in links.DistinctBy(l => (l.Path, l.Sha256)))
+        {
+            ct.ThrowIfCancellationRequested();
+            sources.Add(PrimeTtmsReferenceArchives.Source(PrimeTtmsReferenceArchives.Read(link), link, actor, ct));
+        }
+        if (sources.Count == 0)
+            throw new InvalidDataException("El archivo no enlaza ninguna revisión TTMS local archivada: " + origin + " / The file links no archived local TTMS revision.");
+        return sources.ToArray();
+    }
+
     /// <summary>Settings that take their reference factor from the confirmed transfer; local
     /// references and a reference-free decision are not combined with it.</summary>
     public static CalibrationSettings PrepareTarget(CalibrationSettings settings, ReferenceFactorTransferDecision decision)

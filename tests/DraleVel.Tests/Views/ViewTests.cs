@@ -105,7 +105,7 @@ public class ViewTests
     /// </summary>
     private static void NoBindingErrors(string where)
     {
-        var errors = Sink.Take().Where(e => !e.Contains("Value is null")).ToList();
+        var all = Sink.Take(); File.AppendAllLines("/tmp/dv/nulls.txt", all.Select(e => where + ": " + e)); var errors = all.Where(e => !e.Contains("Value is null")).ToList();
         Assert.True(errors.Count == 0, where + ":\n" + string.Join("\n", errors));
     }
 
