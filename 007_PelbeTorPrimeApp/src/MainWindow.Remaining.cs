@@ -30,6 +30,7 @@ public partial class MainWindow
             ?? throw new InvalidOperationException("Revisión de picos: no hay un máximo estrecho que abrir.");
         void capture(Window window, string name) => CaptureWindow(window, Path.Combine(folder, name));
         var width = Dialogs.Number(HalfWidth.Text);
+        // The smoke review never adds its results to the open session, so the commits are ignored.
         var window = new PeakAnalysisWindow(this, study, Signals.LocalMaximum(study, target.Ppm, Math.Max(target.FwhmPpm, .005)), width,
             ReadOptions(), PrimeJson.Clone(distributionSettings), (_, _) => { });
         window.Show();

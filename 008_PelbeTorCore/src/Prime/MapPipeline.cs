@@ -85,11 +85,16 @@ public static class MassAxis
             OutputTemperatureK = calibration.OutputTemperatureK,
             Calibration = new Dictionary<string, string> { ["Solvent"] = row?.Solvent ?? "", ["ObservedNucleus"] = row?.Nucleus ?? "" }
         };
-        bool concentration = mass.Model == "empirical" || mass.Weighings is not null;
-        if (concentration)
+        // Partial weighings do not block a DOSY-axis map; a direct C (no masses) enters as C mg per 1 mg.
+        bool concentration = mass.Model == "empirical" || mass.Weighings?.Ratio is not null;
+        if (concentration && mass.Weighings?.Ratio is null && mass.ConcentrationMassRatio > 0)
+        {
+            view.Project.Sample.SoluteMassMg = mass.ConcentrationMassRatio; view.Project.Sample.SolventMassMg = 1;
+        }
+        else if (concentration)
         {
             var weighings = ConcentrationPreparation.Require(mass, study);
-            view.Project.Sample.SoluteMassMg = weighings.SoluteMg; view.Project.Sample.SolventMassMg = weighings.SolventMg;
+            view.Project.Sample.SoluteMassMg = weighings.SoluteMg!.Value; view.Project.Sample.SolventMassMg = weighings.SolventMg!.Value;
         }
         return view.Axis(mass.Model, concentration, true);
     }
@@ -100,6 +105,14 @@ public sealed partial class PrimeMap
     /// <summary>The projected amplitude on the apparent molecular-mass axis, with its bin edges and
     /// response basis; null on a D axis.</summary>
     public DistributionMeasure? MolecularDistributionContract { get; set; }
+    /// <summary>The displayed density of the map in its current representation (original
+    /// weights, or the Gaussian model plus positive residual); null before calculation.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public DosyFieldDisplay? Display => Raw is null || Axis.Length != Raw.MeasuredD.Length ? null
+        : new DosyFieldDisplay(Raw, Axis, Field!, Field is null ? "original" : Representation);
+    /// <summary>The name of the project the map was calculated for.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string? Project => Raw?.Project?.Name;
 
     /// <summary>
     /// Rebuilds the views of the map from its unchanged raw inversion: the axis for
@@ -107,7 +120,7 @@ public sealed partial class PrimeMap
     /// band projection (<see cref="DosyProjectionFitter"/>); <paramref name="useModel"/>
     /// makes the views read the field model instead of the measured map.
     /// </summary>
-    public void RebuildView(PrimeStudy study, MassSettings mass, bool useModel, IProgress<string>? progress, CancellationToken ct)
+    public void RebuildView(PrimeStudy study, MassSettings mass, bool useModel, IProgress<string>? progress = null, CancellationToken ct = default)
     {
         Validate(study);
         var raw = Raw ?? throw new InvalidOperationException("El mapa no tiene inversión que proyectar.");
@@ -128,6 +141,11 @@ public sealed partial class PrimeMap
         }
         Options.Mass = PrimeJson.Clone(mass); Options.ModelField = useModel;
         Axis = axis; Field = field; Projection = projection; Representation = useModel ? "model" : "original"; MolecularDistributionContract = contract;
+        // On a mass axis the field is also the continuous mass field: fitted on the columns the
+        // screening kept and evaluated between them.
+        int observed = raw.Attenuation?.Columns.Count(c => c.Included) ?? raw.Ppm.Length;
+        ContinuousMassField = mode == "DOSY" || field is null ? null
+            : new PrimeMassGaussianField(observed, Math.Max(0, raw.Ppm.Length - observed), field.RelativeError) { Field = field };
     }
 }
 

@@ -29,6 +29,9 @@ public sealed class PrimeBatchEntry
     public string SessionSha256 { get; set; } = "";
     public PrimeSession? Session { get; set; }
     public ReferenceInputHash? LocalReferenceSourceArchive { get; set; }
+    /// <summary>The reviewed b encoding of this ramp, applied to its originals when the batch
+    /// reads them again; null until one is reviewed.</summary>
+    public EncodingManifest? Encoding { get; set; }
 }
 
 /// <summary>A Prime batch: the ramps to compute together, their states and the batch report.</summary>

@@ -100,3 +100,23 @@ public sealed record ConditionalDiffusionResult(string StudyFingerprint, string 
         return new ConditionalDiffusionResult(study.Fingerprint, request.Signal, request.Model, weighted / total, directory);
     }
 }
+
+/// <summary>A receiver-noise inspection of one experiment: the tail of its unapodized FID, the
+/// file it was read from and what the tail checks found. It does not approve a correction.</summary>
+public sealed record ReceiverNoiseAudit(int Experiment, double StartFraction, double Sigma, bool Verified, string Review, ReferenceInputHash Fid, DateTimeOffset CreatedUtc);
+
+public static class ReceiverNoiseDiagnostics
+{
+    /// <summary>Reads experiment <paramref name="experiment"/>'s FID under <paramref name="root"/> and
+    /// estimates the receiver noise from its tail, starting at <paramref name="startFraction"/> of its length.</summary>
+    public static ReceiverNoiseAudit Compute(string root, int experiment, double startFraction)
+    {
+        var folder = Path.Combine(root, experiment.ToString(CultureInfo.InvariantCulture));
+        var file = Path.GetFullPath(Path.Combine(folder, "fid"));
+        var sha = File.Exists(file) ? TraceabilityService.ComputeFileSha256(file) : throw new FileNotFoundException("El experimento no tiene FID.", file);
+        var fid = FlowNoiseInspection.ReadReceiverFid(folder);
+        var (sigma, verified, review) = FlowNoise.Estimate(fid, startFraction, 1);
+        if (TraceabilityService.ComputeFileSha256(file) != sha) throw new IOException("El FID cambió durante la lectura: " + file);
+        return new ReceiverNoiseAudit(experiment, startFraction, sigma, verified, review, new ReferenceInputHash(file, sha), DateTimeOffset.UtcNow);
+    }
+}

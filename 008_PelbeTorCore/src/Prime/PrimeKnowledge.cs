@@ -38,10 +38,14 @@ public static class PrimeKnowledge
             }).ToArray();
     }
 
-    /// <summary>Candidates at the signal <paramref name="ppm"/> of a projection band of the map.</summary>
-    public static PrimeCandidate[] Band(PrimeStudy study, PrimeMap? map, int band, double ppm)
+    /// <summary>Candidates at the signal <paramref name="ppm"/> of a projection band of the map; without a
+    /// selected signal, at every peak of the whole band (each structure once).</summary>
+    public static PrimeCandidate[] Band(PrimeStudy study, PrimeMap? map, int band, double? ppm)
     {
         if (map?.Projection is { } projection && (band < 0 || band >= projection.Bands.Length)) throw new ArgumentOutOfRangeException(nameof(band));
-        return AtPeak(Scan(study, false), ppm);
+        var scan = Scan(study, false);
+        if (ppm is double selected) return AtPeak(scan, selected);
+        var peaks = map?.Projection?.Bands[band].Peaks.Select(p => p.Ppm) ?? [];
+        return peaks.SelectMany(p => AtPeak(scan, p)).DistinctBy(c => c.Title).ToArray();
     }
 }

@@ -35,8 +35,32 @@ public sealed partial class PrimeMap
     }
 }
 
-/// <summary>Mass field sampled on the observed map columns and interpolated between them.</summary>
-public sealed record PrimeMassGaussianField(int ObservedColumns, int InterpolatedColumns, double RelativeError);
+/// <summary>Mass field sampled on the observed map columns and interpolated between them: the
+/// Gaussian field fitted on the apparent-mass axis (Gaussian in ppm and log10 M), evaluated at any
+/// ppm and mass.</summary>
+public sealed record PrimeMassGaussianField(int ObservedColumns, int InterpolatedColumns, double RelativeError)
+{
+    public DosyGaussianField? Field { get; init; }
+
+    /// <summary>The field density on the grid <paramref name="ppm"/> × <paramref name="log10Mass"/>.</summary>
+    public SampledMassField Sample(double[] ppm, double[] log10Mass)
+    {
+        var field = Field ?? throw new InvalidOperationException("El campo de masa guardado no conserva sus componentes; recalcule la vista.");
+        var values = new double[ppm.Length * log10Mass.Length];
+        for (int x = 0; x < ppm.Length; x++)
+            for (int y = 0; y < log10Mass.Length; y++)
+                values[x * log10Mass.Length + y] = field.Value(ppm[x], log10Mass[y]);
+        return new SampledMassField(ppm.Length, log10Mass.Length, values);
+    }
+}
+
+/// <summary>A mass field sampled on a pixel grid (column x, row y).</summary>
+public sealed class SampledMassField(int width, int height, double[] values)
+{
+    public int Width { get; } = width;
+    public int Height { get; } = height;
+    public double Value(int x, int y) => values[x * Height + y];
+}
 
 /// <summary>The diffusion distribution of one spectral region (a regularized inversion of its
 /// attenuation), with its calibration, moments and optional component separation.</summary>

@@ -145,6 +145,7 @@ public static partial class PrimeBatch
                 try
                 {
                     var study = entry.Session?.Study ?? await Task.Run(() => PrimeImport.Bruker(entry.Root, entry.Experiments, entry.ProcessNumber, entry.BinPoints, progress, ct), ct).ConfigureAwait(false);
+                    if (study.BSi.Length == 0 && entry.Encoding is { } encoding) encoding.Apply(study);
                     var entryOptions = PrimeJson.Clone(entry.Options ?? options ?? new PrimeMapOptions());
                     var map = await Task.Run(() => MapPipeline.Calculate(study, entryOptions, progress, ct), ct).ConfigureAwait(false);
                     var session = new PrimeSession { Study = study, Options = entryOptions, Map = map };

@@ -52,12 +52,13 @@ public sealed class CalibrationSettings
 /// <summary>Weighed sample preparation: solute and total mass in milligrams.</summary>
 public sealed class ConcentrationPreparation
 {
-    public double SoluteMg { get; set; }
-    public double TotalMg { get; set; }
+    /// <summary>Weighed masses, mg; null when not read or not entered (a direct ratio has none).</summary>
+    public double? SoluteMg { get; set; }
+    public double? TotalMg { get; set; }
     public string Origin { get; set; } = "";
     public string OriginalTitle { get; set; } = "";
     public int? SourceExperiment { get; set; }
-    public double SolventMg => TotalMg - SoluteMg;
+    public double? SolventMg => TotalMg - SoluteMg;
     /// <summary>Concentration as solute/(total − solute), mg/mg; null unless both masses are valid.</summary>
     public double? Ratio => SoluteMg > 0 && TotalMg > SoluteMg ? SoluteMg / SolventMg : null;
 
@@ -73,7 +74,8 @@ public sealed class ConcentrationPreparation
     }
 
     /// <summary>The first non-empty acquisition title with the first two masses it states
-    /// ("12.5 mg ... 600 mg": solute, then solute + solvent); masses stay 0 when the title has none.</summary>
+    /// ("12.5 mg ... 600 mg": solute, then solute + solvent), origin "first-ramp-title"; masses stay
+    /// null (origin "missing") when the title has no two masses.</summary>
     public static ConcentrationPreparation ReadFirstTitle(PrimeStudy study)
     {
         var row = study.Rows.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.Title));
@@ -82,8 +84,8 @@ public sealed class ConcentrationPreparation
             .Select(m => double.Parse(m.Groups[1].Value.Replace(',', '.'), CultureInfo.InvariantCulture)).ToArray();
         return new ConcentrationPreparation
         {
-            SoluteMg = masses.Length >= 2 ? masses[0] : 0, TotalMg = masses.Length >= 2 ? masses[1] : 0,
-            Origin = "title", OriginalTitle = title, SourceExperiment = row?.Experiment
+            SoluteMg = masses.Length >= 2 ? masses[0] : null, TotalMg = masses.Length >= 2 ? masses[1] : null,
+            Origin = masses.Length >= 2 ? "first-ramp-title" : "missing", OriginalTitle = title, SourceExperiment = row?.Experiment
         };
     }
 
@@ -104,7 +106,8 @@ public sealed class MassSettings
 {
     public string Model { get; set; } = "DOSY";
     public string ResponseBasis { get; set; } = "number";
-    public double? ConcentrationMassRatio { get; set; }
+    /// <summary>Concentration C (mg/mg) of the empirical model; 0 when none is set.</summary>
+    public double ConcentrationMassRatio { get; set; }
     public bool ApplicabilityReviewed { get; set; }
     public string Evidence { get; set; } = "";
     public string ViscosityConvention { get; set; } = "solvent";

@@ -53,6 +53,8 @@ public sealed class PrimeStudy
     /// <summary>The original files read at import with their SHA-256, so a report can check that
     /// the retained originals are still the ones the study was calculated from.</summary>
     public ReferenceInputHash[] Inputs { get; set; } = [];
+    /// <summary>The reviewed probe-library calibration whose b values this study carries; null otherwise.</summary>
+    public PrimeProbeLibraryCalibration? ProbeLibraryCalibration { get; set; }
 
     /// <summary>The detected maximum with the largest height in the least attenuated spectrum; null
     /// when nothing rises above the noise.</summary>

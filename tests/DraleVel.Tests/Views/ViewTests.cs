@@ -105,7 +105,7 @@ public class ViewTests
     /// </summary>
     private static void NoBindingErrors(string where)
     {
-        var all = Sink.Take(); File.AppendAllLines("/tmp/dv/nulls.txt", all.Select(e => where + ": " + e)); var errors = all.Where(e => !e.Contains("Value is null")).ToList();
+        var errors = Sink.Take().Where(e => !e.Contains("Value is null")).ToList();
         Assert.True(errors.Count == 0, where + ":\n" + string.Join("\n", errors));
     }
 
@@ -196,13 +196,20 @@ public class ViewTests
         window.Close();
     });
 
-    private static void OpenEditorsAndSave(params (string Editor, Type View)[] editors) => Ui.Run(() =>
+    private static void OpenEditorsAndSave(params (string Editor, Type View)[] editors) =>
+        OpenEditorsAndSave(editors.Select(e => (e.Editor, e.View, (Action<object>?)null)).ToArray());
+
+    /// <summary>
+    /// Opens each editor from the landing page, checks its view, opens the editor's overlays (the inner editors that
+    /// the page shows through the view locator) when asked, and saves back to the landing page.
+    /// </summary>
+    private static void OpenEditorsAndSave(params (string Editor, Type View, Action<object>? Overlays)[] editors) => Ui.Run(() =>
     {
         using var flow = new Flow();
         var window = OpenWindow(flow);
         flow.OpenLanding();
         Show<LandingView>(window);
-        foreach (var (editor, view) in editors)
+        foreach (var (editor, view, overlays) in editors)
         {
             flow.Landing.Editors.Single(e => e.LaunchKey == "editor:" + editor).OpenCommand.Execute(null);
             flow.NoError();
@@ -213,6 +220,19 @@ public class ViewTests
                 Activator.CreateInstance(view); // a view that fails to build throws here, with its reason
             Assert.True(window.GetVisualDescendants().Any(v => v.GetType() == view), view.Name + " is not shown");
             NoBindingErrors(editor);
+            if (overlays != null)
+            {
+                overlays(page);
+                Dispatcher.UIThread.RunJobs();
+                window.CaptureRenderedFrame();
+                NoBindingErrors(editor + " overlays");
+                // Each view model the overlays show comes up in its own view, not as its type name.
+                var unviewed = window.GetVisualDescendants().OfType<Avalonia.Controls.Presenters.ContentPresenter>()
+                    .Where(p => p.Content is CommunityToolkit.Mvvm.ComponentModel.ObservableObject && p.Child is TextBlock)
+                    .Select(p => p.Content!.GetType().Name).ToList();
+                Assert.True(unviewed.Count == 0, "no view for " + string.Join(", ", unviewed));
+            }
+
             flow.Save(page);
             Show<LandingView>(window);
         }
@@ -222,10 +242,24 @@ public class ViewTests
 
     [Fact]
     public void RecordEditors() => OpenEditorsAndSave(
-        ("classes", typeof(ClassesEditorView)), ("armor", typeof(ArmorEditorView)),
-        ("weapons", typeof(WeaponsEditorView)), ("magic", typeof(MagicEditorView)),
-        ("attacks", typeof(AttacksEditorView)), ("shops", typeof(ShopsEditorView)),
-        ("battles", typeof(BattlesEditorView)), ("enemies", typeof(EnemiesEditorView)));
+        ("classes", typeof(ClassesEditorView), null), ("armor", typeof(ArmorEditorView), null),
+        ("weapons", typeof(WeaponsEditorView), null), ("magic", typeof(MagicEditorView), null),
+        ("attacks", typeof(AttacksEditorView), null),
+        ("shops", typeof(ShopsEditorView), page =>
+        {
+            var shops = (ShopsEditorViewModel)page;
+            shops.OpenShopGraphicsCommand.Execute(null);
+            Assert.NotNull(shops.ActiveShopGraphics);
+        }),
+        ("battles", typeof(BattlesEditorView), page =>
+        {
+            var battles = (BattlesEditorViewModel)page;
+            battles.SelectedBattleIndex = 0;
+            battles.OpenPalette1PickerCommand.Execute(null);
+            Assert.True(battles.BattlePalettePicker.IsVisible);
+            battles.EditGraphicCommand.Execute(null);
+        }),
+        ("enemies", typeof(EnemiesEditorView), page => ((EnemiesEditorViewModel)page).SelectedEnemyIndex = 0));
 
     [Fact]
     public void TextAndSetupEditors() => OpenEditorsAndSave(
@@ -234,6 +268,32 @@ public class ViewTests
 
     [Fact]
     public void GraphicsAndMapEditors() => OpenEditorsAndSave(
-        ("graphics", typeof(GraphicsEditorView)), ("worldmap", typeof(WorldMapEditorView)),
-        ("localmaps", typeof(LocalMapsEditorView)));
+        ("graphics", typeof(GraphicsEditorView), null),
+        ("worldmap", typeof(WorldMapEditorView), page =>
+        {
+            var map = (WorldMapEditorViewModel)page;
+            map.SelectedToolIndex = 2;
+            map.OpenCustomizeToolCommand.Execute(null);
+            Assert.NotNull(map.ActiveCustomizeTool);
+            map.OpenSourceTileEditorCommand.Execute(0);
+            Assert.NotNull(map.ActiveSourceTileEditor);
+            map.OpenBackdropGraphicEditorCommand.Execute(null);
+        }),
+        ("localmaps", typeof(LocalMapsEditorView), page =>
+        {
+            var map = (LocalMapsEditorViewModel)page;
+            map.SelectTileCommand.Execute(0);
+            Assert.NotNull(map.SelectedTileProperties);
+            map.OpenSourceTileEditorCommand.Execute(0);
+            Assert.NotNull(map.ActiveSourceTileEditor);
+        }));
+
+    [Fact]
+    public void ClassGraphicEditors() => OpenEditorsAndSave(
+        ("classes", typeof(ClassesEditorView), page =>
+        {
+            var classes = (ClassesEditorViewModel)page;
+            classes.OpenMapmanGraphicEditorCommand.Execute(null);
+            Assert.NotNull(classes.ActiveMapmanGraphicEditor);
+        }));
 }

@@ -142,6 +142,136 @@ public sealed class PrimePreflightAndCalibrationTests
     }
 
     [Fact]
+    public void DiscoveryFindsTheCatalogueStandardAndOnlyAConfirmedCandidateBecomesAReference()
+    {
+        var ppm = Enumerable.Range(0, 800).Select(i => 8.0 - 8.5 * i / 799).ToArray();
+        var b = Enumerable.Range(0, 8).Select(i => 0.2e9 + i * 0.5e9).ToArray();
+        var study = new PrimeStudy
+        {
+            Name = "TTMS in CDCl3", Synthetic = true, Ppm = ppm, BSi = b, TemperatureK = 298.15,
+            Spectra = b.Select(bi => ppm.Select(x => 40 * Math.Exp(-bi * 1.2e-9) / (1 + Math.Pow((x - 0.06) / 0.004, 2)) + 60 * Math.Exp(-bi * 0.4e-9) / (1 + Math.Pow((x - 3.5) / 0.01, 2))
+                + 1e-3 * Math.Sin(x * 1e3)).ToArray()).ToArray(),
+            Rows = b.Select((_, i) => new AcquisitionRow { Experiment = 1 + i, TemperatureK = 298.15, Nucleus = "1H", Solvent = "CDCl3" }).ToArray()
+        }.Seal();
+        var calibration = new CalibrationSettings { ViscosityAtAcquisitionPas = 5.4e-4 };
+        var found = ReferenceDiscovery.Scan(study, calibration, CancellationToken.None);
+        var ttms = Assert.Single(found, c => c.CatalogueId == "ttms-lab");
+        Assert.True(ttms.FitAccepted);
+        Assert.Equal("ok", ttms.Tone);
+        Assert.Equal(1.2, ttms.MeasuredD!.Value, 0.05);
+        Assert.Equal(Calibration.ExpectedDiffusion(3.65, 298.15, 5.4e-4), ttms.ExpectedD!.Value, 1e-9);
+        Assert.Throws<InvalidOperationException>(() => ReferenceDiscovery.Confirm(study, ttms, calibration, false, null));
+        var region = ReferenceDiscovery.Confirm(study, ttms, calibration, true, null);
+        Assert.True(region.Reviewed);
+        Assert.Equal("ttms-lab", region.CatalogueId);
+        Assert.Equal(ttms.ExpectedD!.Value, region.ExpectedDAtAcquisition, 12);
+    }
+
+    [Fact]
+    public void ComponentRevisionReusesTheInversionAndMomentsNeedAMassAxisAndResponse()
+    {
+        var study = SmallStudy();
+        var d = Enumerable.Range(0, 96).Select(i => Math.Exp(Math.Log(0.05) + (Math.Log(20) - Math.Log(0.05)) * i / 95)).ToArray();
+        var weights = d.Select(x => Math.Exp(-Math.Pow(Math.Log(x / 0.3), 2) / 0.02) + 0.6 * Math.Exp(-Math.Pow(Math.Log(x / 3.0), 2) / 0.02)).ToArray();
+        var source = new RegionDistribution
+        {
+            StudyFingerprint = study.Fingerprint, Ppm = 6, HalfWidth = 0.05, MeasuredD = d, CalibratedD = d, Weights = weights,
+            Observed = new double[study.Spectra.Length], Prediction = new double[study.Spectra.Length], Summary = "source"
+        };
+        var revision = RegionComponentRevision.Create(study, source, 4, CancellationToken.None);
+        Assert.NotEqual(source.Id, revision.Id);
+        Assert.Null(source.Components);
+        Assert.Equal(weights, revision.Weights);
+        Assert.Equal(2, revision.Components!.Separation.Components.Count(c => c.Eligible && !c.Boundary));
+
+        Assert.All(PrimeArchivedResults.ComponentRows(revision, study, "en"), r => Assert.Equal("no-mass-axis", r.MissingCode));
+        revision.MassAxis = d.Select(x => 1e4 / (x * x)).ToArray();
+        revision.MassSettings.ResponseBasis = "number";
+        var rows = PrimeArchivedResults.ComponentRows(revision, study, "en").Where(r => r.HasCompleteMoments).ToArray();
+        Assert.Equal(2, rows.Length);
+        Assert.All(rows, r => Assert.True(r.Pdi >= 1 && r.Mw >= r.Mn));
+        revision.MassSettings.ResponseBasis = "unknown";
+        Assert.All(PrimeArchivedResults.ComponentRows(revision, study, "es"), r => Assert.False(r.HasCompleteMoments));
+    }
+
+    [Fact]
+    public void ReceiverNoiseIsReadFromTheFidTail()
+    {
+        var folder = Directory.CreateTempSubdirectory("prime-noise-");
+        try
+        {
+            var experiment = Directory.CreateDirectory(Path.Combine(folder.FullName, "7")).FullName;
+            File.WriteAllText(Path.Combine(experiment, "acqus"), "##TITLE= acqus\n##$TD= 4096\n##$DTYPA= 0\n##$GRPDLY= 0\n##$BYTORDA= 0\n##END=\n");
+            var random = new Random(7);
+            double Gauss() => Math.Sqrt(-2 * Math.Log(1 - random.NextDouble())) * Math.Cos(2 * Math.PI * random.NextDouble());
+            var bytes = new byte[4096 * 4];
+            for (int i = 0; i < 4096; i++)
+                System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(bytes.AsSpan(i * 4), (int)Math.Round(1e5 * Math.Exp(-i / 200.0) + 50 * Gauss()));
+            File.WriteAllBytes(Path.Combine(experiment, "fid"), bytes);
+            var audit = ReceiverNoiseDiagnostics.Compute(folder.FullName, 7, 0.75);
+            Assert.True(audit.Verified, audit.Review);
+            Assert.Equal(50.0, audit.Sigma, 5.0);
+            Assert.Equal(TraceabilityService.ComputeFileSha256(Path.Combine(experiment, "fid")), audit.Fid.Sha256);
+            Assert.Throws<ArgumentException>(() => ReceiverNoiseDiagnostics.Compute(folder.FullName, 7, 0.2));
+        }
+        finally { folder.Delete(true); }
+    }
+
+    [Fact]
+    public void ResearchKernelIsInvertedAsSupplied()
+    {
+        var axis = Enumerable.Range(0, 40).Select(i => Math.Exp(Math.Log(0.1) + (Math.Log(10) - Math.Log(0.1)) * i / 39)).ToArray();
+        var b = Enumerable.Range(0, 16).Select(i => 0.05 + i * 0.2).ToArray();
+        var kernel = b.Select(x => axis.Select(d => Math.Exp(-x * d)).ToArray()).ToArray();
+        var observed = b.Select(x => 2 * Math.Exp(-x * axis[20])).ToArray();
+        var research = new ResearchKernel { Name = "test", Evidence = "made by the test", Axis = axis, Kernel = kernel, Observed = observed };
+        var result = research.Solve(CancellationToken.None);
+        int peak = Array.IndexOf(result.Distribution, result.Distribution.Max());
+        Assert.InRange(peak, 18, 22);
+        Assert.True(result.ResidualNorm < 0.05);
+        research.Evidence = "";
+        Assert.Throws<InvalidOperationException>(() => research.Solve(CancellationToken.None));
+    }
+
+    [Fact]
+    public void AssignedMomentsUseTheContractResponseAndProductsStayOutOfTheAcquisition()
+    {
+        var contract = DistributionMeasure.FromIntegrated([1, 3], [5, 7], "M", "Da", "arbitrary-response", "number", 0);
+        var moments = PrimeDistributionContracts.AssignedMoments(contract, [1, 1], 0);
+        Assert.Equal(2, moments.Mn!.Value, 9);
+        Assert.Equal(2.5, moments.Mw!.Value, 9);
+        Assert.Throws<InvalidDataException>(() => PrimeDistributionContracts.AssignedMoments(contract, [1], 0));
+
+        var session = new PrimeSession { Study = SmallStudy() };
+        var root = Path.Combine(Path.GetTempPath(), "acquisition-" + Guid.NewGuid().ToString("N"));
+        session.FlowCorrectionFolder = Path.Combine(Path.GetTempPath(), "results");
+        PrimeResultProducts.Validate(root, session);
+        session.FlowCorrectionFolder = Path.Combine(root, "ConvectionRevisions");
+        Assert.Throws<InvalidDataException>(() => PrimeResultProducts.Validate(root, session));
+    }
+
+    [Fact]
+    public void MapSupplementsAreTheActiveMapLocalApplicationsAtAMapColumn()
+    {
+        string context = new('c', 64);
+        var b = Enumerable.Range(0, 8).Select(i => 0.2e9 + i * 0.5e9).ToArray();
+        var signal = new WorkbenchSignal(b, b.Select(x => Math.Exp(-x * 1e-9)).ToArray(), Ppm: 6.0);
+        var input = new QnmrInput(2, 1, 4, 2, 0.01, 0.9, null, true, true, true, "test protocol");
+        var review = ScientificReviewRecord.Create("qnmr", signal, new JobReview<QnmrInput, QnmrResult>(input, QuantitativeNmr.Calculate(input)), false, context)
+            .Accept("Accepted by the test reviewer.");
+        var application = ScientificReviewApplications.Append([], [review], review, context, "map-local", "Applied to the map column by the test.");
+        var map = new DosyMapResult { Ppm = [5.0, 6.0, 7.0] };
+        Assert.Equal(application.Id, Assert.Single(ScientificWorkflowAdvice.ExactMapSupplements([review], [application], context, null, map, 1)).Id);
+        Assert.Empty(ScientificWorkflowAdvice.ExactMapSupplements([review], [application], context, null, map, 0));
+        Assert.Equal(1, ScientificWorkflowAdvice.ExactMapSupplementCount([review], [application], context, null, map));
+        Assert.Equal(0, ScientificWorkflowAdvice.ExactMapSupplementCount([review], [application], new string('d', 64), null, map));
+        var facts = ScientificWorkflowAdvice.Select([review], [application], context, "en", 6.0, null);
+        Assert.Single(facts);
+        Assert.Contains("qnmr", ScientificWorkflowAdvice.Describe(facts, "en"));
+        Assert.Empty(ScientificWorkflowAdvice.Select([review], [application], context, "en", 2.0, null));
+    }
+
+    [Fact]
     public void TtmsArchiveNeedsAcknowledgementAndOriginals()
     {
         var study = SmallStudy();
