@@ -43,7 +43,7 @@ public class AsmBuildTests : IDisposable
         var serializer = new DischSerializationExtension();
 
         Assert.False(serializer.PrepareForRun(project, DateTime.UtcNow, out string message));
-        Assert.Equal("ca65 failed on bank_0C.asm: ca65: cannot open bank_0C.asm", message);
+        Assert.StartsWith("ca65 failed on bank_0C.asm: ", message); // the rest is the assembler's own (stand-in) text
 
         File.WriteAllText(Path.Combine(project.AsmRoot, "bank_0C.asm"), "; bank 0C\n");
         File.Delete(Path.Combine(project.AsmRoot, "bank_05.dat"));

@@ -7,26 +7,14 @@ using DraleVel.Types;
 namespace DraleVel.Tests.Core;
 
 /// <summary>
-/// Projects created from a made game in each built-in save format, edited, saved and reloaded;
-/// cloned and archived.
+/// Projects created from a made game in the disassembly save formats (the ROM format is the one the
+/// Features tests create through the new-project page), edited, saved and reloaded; cloned and archived.
 /// </summary>
 public class ProjectFormatTests : IDisposable
 {
     private readonly TempFolder _temp = new();
 
     public void Dispose() => _temp.Dispose();
-
-    [Fact]
-    public void RomFormat()
-    {
-        var source = TestGame.MakeRom(TestGame.NewData());
-        File.WriteAllBytes(_temp.File("game.nes"), source);
-        var (project, data) = TestGame.Create(new RomSerializationExtension(), _temp.File("game.nes"), _temp.Path);
-        Assert.Equal(source, project.Rom);
-
-        var reloaded = EditSaveAndReload(project, data);
-        Assert.Equal(source.Length, reloaded.Rom!.Length);
-    }
 
     [Fact]
     public void DischFormat()

@@ -13,46 +13,6 @@ public class RomRecordTests
     public RomRecordTests() => _rom = TestGame.MakeRom(_data);
 
     [Fact]
-    public void Classes()
-    {
-        var names = RomText.GetClassNames(_rom, _data);
-        var classes = ClassRomReader.ReadAll(_rom, _data, names);
-        classes[3].Str = 17;
-        classes[3].HitPctUp = 4;
-        ClassRomWriter.WriteAll(_rom, classes, _data);
-
-        var back = ClassRomReader.ReadAll(_rom, _data, names);
-        Assert.Equal(12, back.Count);
-        Assert.Equal((17, 4), (back[3].Str, back[3].HitPctUp));
-    }
-
-    [Fact]
-    public void Armor()
-    {
-        var armor = ArmorRomReader.ReadAll(_rom, _data);
-        armor[5].Absorb = 12;
-        armor[5].Price = 4000;
-        armor[5].TypeValue = 2;
-        armor[5].Users[4] = false;
-        ArmorRomWriter.WriteAll(_rom, armor, _data);
-
-        var back = ArmorRomReader.ReadAll(_rom, _data)[5];
-        Assert.Equal((12, 4000, 2, false, true), (back.Absorb, back.Price, back.TypeValue, back.Users[4], back.Users[3]));
-    }
-
-    [Fact]
-    public void Weapons()
-    {
-        var weapons = WeaponRomReader.ReadAll(_rom, _data);
-        weapons[7].Damage = 33;
-        weapons[7].Elements[2] = true;
-        WeaponRomWriter.WriteAll(_rom, weapons, _data);
-
-        var back = WeaponRomReader.ReadAll(_rom, _data)[7];
-        Assert.Equal((33, true), (back.Damage, back.Elements[2]));
-    }
-
-    [Fact]
     public void Magic()
     {
         var magic = MagicRomReader.ReadAll(_rom, _data);

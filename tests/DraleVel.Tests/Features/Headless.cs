@@ -2,18 +2,11 @@ using Avalonia;
 using Avalonia.Headless;
 using DraleVel.Tests.Features;
 
-// The test assembly's one headless Avalonia platform (Skia, so the view models can build their bitmaps). A headless
-// view test may replace the app type here with the program's own App.
+// The test assembly's one headless Avalonia platform: the program's own App (Views/ViewTests.cs), drawn with Skia so
+// the view models can build their bitmaps.
 [assembly: AvaloniaTestApplication(typeof(DraleVel.Tests.Views.ProgramTestApp))]
 
 namespace DraleVel.Tests.Features;
-
-public sealed class FeaturesTestApp : Application
-{
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<FeaturesTestApp>()
-        .UseSkia()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
-}
 
 /// <summary>
 /// Runs test bodies on the headless UI thread, with the user's folders (application data, documents) pointed at a

@@ -242,7 +242,13 @@ public class ViewTests
 
     [Fact]
     public void RecordEditors() => OpenEditorsAndSave(
-        ("classes", typeof(ClassesEditorView), null), ("armor", typeof(ArmorEditorView), null),
+        ("classes", typeof(ClassesEditorView), page =>
+        {
+            var classes = (ClassesEditorViewModel)page;
+            classes.OpenMapmanGraphicEditorCommand.Execute(null);
+            Assert.NotNull(classes.ActiveMapmanGraphicEditor);
+        }),
+        ("armor", typeof(ArmorEditorView), null),
         ("weapons", typeof(WeaponsEditorView), null), ("magic", typeof(MagicEditorView), null),
         ("attacks", typeof(AttacksEditorView), null),
         ("shops", typeof(ShopsEditorView), page =>
@@ -286,14 +292,5 @@ public class ViewTests
             Assert.NotNull(map.SelectedTileProperties);
             map.OpenSourceTileEditorCommand.Execute(0);
             Assert.NotNull(map.ActiveSourceTileEditor);
-        }));
-
-    [Fact]
-    public void ClassGraphicEditors() => OpenEditorsAndSave(
-        ("classes", typeof(ClassesEditorView), page =>
-        {
-            var classes = (ClassesEditorViewModel)page;
-            classes.OpenMapmanGraphicEditorCommand.Execute(null);
-            Assert.NotNull(classes.ActiveMapmanGraphicEditor);
         }));
 }

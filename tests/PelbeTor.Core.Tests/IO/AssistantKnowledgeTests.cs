@@ -35,9 +35,7 @@ public sealed class AssistantKnowledgeTests
         Assert.DoesNotContain(findings, f => f.Id == "no-spectrum");
     }
 
-    [Theory]
-    [InlineData("  Señales   Á ", "senales a")]
-    [InlineData("DIFUSIÓN\tlenta", "difusion lenta")]
-    public void Questions_are_folded_before_matching(string question, string folded) =>
-        Assert.Equal(folded, ReferenceGuidance.Normalize(question));
+    [Fact]
+    public void Questions_are_folded_before_matching() =>
+        Assert.Equal("senales a difusion", ReferenceGuidance.Normalize("  Señales   Á\tDIFUSIÓN "));
 }
