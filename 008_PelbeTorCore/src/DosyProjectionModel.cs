@@ -77,6 +77,16 @@ public sealed class DosyProjectionModel : IJsonOnDeserialized {
     /// legacy fits.
     /// </summary>
     public double[] MomentProfile(int band)=>AssignedProfiles.Length==Bands.Length?AssignedProfiles[band]:Profiles[band];
+    /// <summary>
+    /// Per bin, the bands whose assigned profile (see MomentProfile) carries positive weight there;
+    /// empty where only unassigned signal remains.
+    /// </summary>
+    [JsonIgnore]public int[][] CovarianceOwner=>Enumerable.Range(0,Axis.Length).Select(i=>Enumerable.Range(0,Bands.Length).Where(k=>MomentProfile(k)[i]>0).ToArray()).ToArray();
+    /// <summary>
+    /// Per bin, the unassigned share of the observed signal; 0 where nothing positive is observed
+    /// or the model stores no unassigned signal (legacy fits).
+    /// </summary>
+    [JsonIgnore]public double[] ResidualFraction=>Enumerable.Range(0,Axis.Length).Select(i=>Unassigned.Length==Axis.Length&&Observed[i]>0?Unassigned[i]/Observed[i]:0).ToArray();
     public double Share(int band,int bin){
         // Continuous and discrete supports may share a Q. Normalize each population separately.
         if(band<0||band>=Bands.Length||bin<0||bin>=Axis.Length)return 0;
