@@ -73,20 +73,8 @@ WHERE c.smiles = $smiles COLLATE BINARY ORDER BY d.source_table, d.source_row
         return result;
     }
 
-    public List<string> MetadataLinks(string smiles)
-    {
-        using var connection = Open(); using var command = connection.CreateCommand();
-        command.CommandText = """
-SELECT l.source_name,l.source_id,l.source_url,l.license
-FROM source_links l JOIN compounds c ON c.id=l.compound_id
-WHERE c.smiles=$key COLLATE BINARY ORDER BY l.id
-""";
-        command.Parameters.AddWithValue("$key",smiles);
-        using var reader=command.ExecuteReader();
-        var result=new List<string>();
-        while(reader.Read()) result.Add($"{reader.GetString(0)} · {reader.GetString(1)} · {reader.GetString(3)}\n{reader.GetString(2)}");
-        return result;
-    }
+    public List<string> MetadataLinks(string smiles) =>
+        SourceLinks(smiles).Select(l => $"{l.Source} · {l.Identifier} · {l.License}\n{l.Url}").ToList();
 
     public IReadOnlyList<SpectrumSourceLink> SourceLinks(string smiles)
     {
