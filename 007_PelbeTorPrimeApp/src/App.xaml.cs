@@ -95,23 +95,8 @@ public sealed partial class AutomaticPrimeZentetixReportProvider : IPrimeZenteti
 
     private static async Task RenderAsync(PrimeStudy study, PrimeMap map, string path, string language, PelbeTor.Core.ReportSpectrumAnnotations? annotations, CancellationToken ct)
     {
-        var dist = map.MolecularDistributionContract;
-        // Missing edge values become NaN so the edge arrays stay aligned with Axis.
-        byte[] bytes = await PelbeTor.DesktopUi.ReportMapRenderer.RenderAsync(null, new PelbeTor.Core.RampMapSource
-        {
-            Id = study.Fingerprint,
-            Label = $"{study.Name} · exp. {string.Join(", ", study.Rows.Select(r => r.Experiment))}",
-            Map = map.Raw,
-            Axis = map.Axis.ToArray(),
-            AxisLowerEdges = dist?.LowerEdges.Select(v => v ?? double.NaN).ToArray(),
-            AxisUpperEdges = dist?.UpperEdges.Select(v => v ?? double.NaN).ToArray(),
-            AxisMode = map.Options.Mass.Model, AxisSupportPolicy = "declared-molecular-domain",
-            AxisRecipe = new Dictionary<string, string>
-            {
-                ["calibrationJson"] = System.Text.Json.JsonSerializer.Serialize(map.Calibration, PrimeJson.Options),
-            },
-            CompatibilityKey = PrimeJson.Hash(map.Options.Mass), SourceFingerprint = PelbeTor.Core.FamilyMapCalibration.SourceFingerprint(map.Raw),
-        }, language, ct, true, 0.02, annotations, null).ConfigureAwait(false);
+        byte[] bytes = await PelbeTor.DesktopUi.ReportMapRenderer.RenderAsync(null, AutomaticPrimeRampMeanReportProvider.Source(study, map),
+            language, ct, true, 0.02, annotations, null).ConfigureAwait(false);
         await File.WriteAllBytesAsync(path, bytes, ct).ConfigureAwait(false);
     }
 }

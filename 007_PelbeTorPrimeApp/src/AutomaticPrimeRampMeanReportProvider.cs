@@ -45,8 +45,9 @@ public sealed class AutomaticPrimeRampMeanReportProvider : IPrimeRampMeanReportF
         return new ReportMapPreparation(figure, null, key, label, ids);
     }
 
-    /// <summary>One ramp's retained map as a report map source (the same fields the ZenteTix provider draws from).</summary>
-    static RampMapSource Source(PrimeStudy study, PrimeMap map)
+    /// <summary>One ramp's retained map as a report map source; the ZenteTix provider draws from it too.</summary>
+    /// <remarks>Missing edge values become NaN so the edge arrays stay aligned with Axis.</remarks>
+    internal static RampMapSource Source(PrimeStudy study, PrimeMap map)
     {
         var dist = map.MolecularDistributionContract;
         return new RampMapSource
