@@ -161,10 +161,7 @@ public partial class MainWindow : Window
             options.Solver.SupportMaxEvaluations = 100;
             options.Field.MaximumComponents = 8; options.Projection.MaximumComponents = 3;
             var map = await Task.Run(() => MapPipeline.Calculate(Study, options, new Progress<string>(), CancellationToken.None));
-            // Setting loading around SyncOptionControls keeps the option controls from firing
-            // change handlers while they are filled.
-            session.Map = map; session.Options = options; loading = true; SyncOptionControls(); loading = false;
-            Plot.Set(Study, map, true); UpdateMapUi();
+            ShowMap(map, options);
             UpdateLayout();
             Capture(Path.Combine(folder, "prime-dosy.png"));
             if (!Environment.GetCommandLineArgs().Contains("--logic-only")) Plot.ExportPng(Path.Combine(folder, "map.png"));
@@ -242,13 +239,11 @@ public partial class MainWindow : Window
             };
             var reference = await Task.Run(() => MapPipeline.Calculate(Study, referenceOptions));
             reference.RebuildView(Study, new MassSettings { Model = "ps", ApplicabilityReviewed = true, Evidence = "Conversión sintética para QA de interfaz" }, true);
-            session.Map = reference; session.Options = reference.Options; loading = true; SyncOptionControls(); loading = false;
-            Plot.Set(Study, reference, true); UpdateMapUi();
+            ShowMap(reference, reference.Options);
             Capture(Path.Combine(folder, "prime-zentetix-reference.png"));
             // Restores the first map and options so that later captures, the theme check and the
             // report export use that map, not the reference one.
-            session.Map = map; session.Options = options; loading = true; SyncOptionControls(); loading = false;
-            Plot.Set(Study, map, true); UpdateMapUi();
+            ShowMap(map, options);
             Capture(Path.Combine(folder, "prime-final.png"));
             if (!Environment.GetCommandLineArgs().Contains("--logic-only")) Plot.ExportPng(Path.Combine(folder, "map.png"));
             await SmokeThemeAsync(folder);

@@ -103,14 +103,7 @@ public partial class MainWindow : Window {
   Title="PelbeTor Prime · Scientific studio · "+typeof(MainWindow).Assembly.GetName().Version?.ToString(3);
   // SyncOptionControls runs with loading set so the option handlers do not treat the restored
   // values as user edits.
-  Plot.HoverTarget+=HoverPeakCard; Plot.BandPicked+=i=>Band.SelectedIndex=i+1; CrossPeaks.SelectionChanged+=(_,_)=>{if(CrossPeaks.SelectedItem is DosyCrossPeak p)SelectPpm(p.Ppm);}; Attenuations.MouseDoubleClick+=(_,_)=>{if(!busy&&Attenuations.SelectedItem is DosyAttenuationColumn c){SelectPpm(c.Ppm);Spectra_Click(this,new());}}; LoadPreferences(); InitializeAssistant(); loading=true; try{SyncOptionControls();}finally{loading=false;}
-  foreach(var text in new[]{DMin,DMax,PpmMin,PpmMax,Iterations,Rank,Lambda})text.TextChanged+=(_,_)=>UpdateAlgorithmRecipeInfo();
-  Gaussian.Checked+=(_,_)=>UpdateAlgorithmRecipeInfo();
-  Gaussian.Unchecked+=(_,_)=>UpdateAlgorithmRecipeInfo();
-  // Closing during an operation is refused and cancellation is requested instead. The user must
-  // close again once the work stops.
-  Closing+=(_,e)=>{if(busy || (batchManagerWindow?.IsBusy ?? false)){e.Cancel=true;cancellation?.Cancel();batchManagerWindow?.CancelOperation();Status.Text="Cancelando la operación antes de cerrar. Vuelva a cerrar cuando termine.";}};
-  Closed+=(_,_)=>{ClosePeakCard();hoverTimer.Stop();http.Dispose();};
+  Plot.HoverTarget+=HoverPeakCard; Plot.BandPicked+=i=>Band.SelectedIndex=i+1; LoadPreferences(); InitializeAssistant(); loading=true; try{SyncOptionControls();}finally{loading=false;}
   InitializeScientificConfigurationGuard();InitializeRecovery();
   // Library synchronisation is skipped when any argument contains "check" or "capture",
   // case-insensitively.
@@ -165,6 +158,10 @@ public partial class MainWindow : Window {
  /// exception without the busy bar.
  /// </summary>
  void Safe(Action action){try{if(busy){Status.Text="Espere o cancele la operación actual.";return;}action();}catch(Exception error){Status.Text=error.Message;Dialogs.Message(this,error.Message,"Prime · revise este paso",MessageBoxButton.OK,MessageBoxImage.None);}}
+ async void MapButton_Click(object sender,RoutedEventArgs e)=>await Work("Calculando mapa…",async(ct,p)=>{var options=ReadOptions(true);ShowMap(await Task.Run(()=>MapPipeline.Calculate(Study,options,p,ct),ct),options);});
+ // Setting loading around SyncOptionControls keeps the option controls from firing change
+ // handlers while they are filled.
+ void ShowMap(PrimeMap map,PrimeMapOptions options){session.Map=map;session.Options=options;loading=true;SyncOptionControls();loading=false;Plot.Set(Study,map,true);UpdateMapUi();}
  void Cancel_Click(object sender,RoutedEventArgs e){cancellation?.Cancel();Status.Text="Cancelación solicitada. Algunos motores externos terminan al llegar a su siguiente punto de control.";}
  async void Import_Click(object sender,RoutedEventArgs e){if(busy)return;OpenFolderDialog folder=new() {Title="Seleccione la adquisición Bruker (carpetas numéricas)"};if(!Dialogs.Show(folder,this).GetValueOrDefault())return;
   var ramps=RampDetector.Split(new BrukerSpectrumService().Discover(folder.FolderName)).Where(RampDetector.IsComplete).ToArray();

@@ -45,6 +45,7 @@ internal sealed class PrimeBatchWindow : PrimeWindow
         actions.Children.Add(StudioUi.Action("Añadir rampas de una carpeta…", AddFolder));
         actions.Children.Add(StudioUi.Action("Quitar entrada", Remove));
         actions.Children.Add(StudioUi.Action("Abrir resultado de la entrada", () => { var entry = Selected()!; Request(() => OpenEntryRequestedAsync?.Invoke(entry) ?? Task.CompletedTask); }));
+        actions.Children.Add(StudioUi.Action("Revisar referencia de la entrada…", () => { var entry = Selected()!; Request(() => OpenReferenceReviewAsync(entry)); }));
         actions.Children.Add(StudioUi.Action("Abrir lote…", () => Request(OpenDocumentAsync)));
         actions.Children.Add(StudioUi.Action("Guardar lote…", () => Request(SaveDocumentAsync)));
         run = StudioUi.Action("Calcular lote", () => Request(() => RunRequested?.Invoke(document) ?? Task.CompletedTask, cancellable: true), primary: true);
@@ -90,6 +91,15 @@ internal sealed class PrimeBatchWindow : PrimeWindow
         if (Selected() is { } entry) document.Entries.Remove(entry);
         if (document.SelectedEntryId is { } id && document.Entries.All(e => e.Id != id)) document.SelectedEntryId = null;
         Refresh();
+    }
+
+    /// <summary>Hands the entry's saved study, or its originals read again, with its own recipe to the reference review.</summary>
+    async Task OpenReferenceReviewAsync(PrimeBatchEntry entry)
+    {
+        var ct = operation?.Token ?? default;
+        var study = entry.Session?.Study ?? await Task.Run(() => PrimeImport.Bruker(entry.Root, entry.Experiments, entry.ProcessNumber, entry.BinPoints, null, ct), ct);
+        if (OpenReferenceReviewRequested is { } handler)
+            await handler(new PrimeReferencePreflightItem { Id = entry.Id, Display = entry.Sample + " · " + Experiments(entry.Experiments), Study = study, Options = entry.Options ?? options });
     }
 
     async Task OpenDocumentAsync()
