@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -696,10 +695,6 @@ public sealed partial class WorkspaceViewModel
     private static bool TextMatches(string? text, string? query) =>
         string.IsNullOrWhiteSpace(query)
         || query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).All(word => (text ?? "").Contains(word, StringComparison.OrdinalIgnoreCase));
-
-    /// <summary>Invariant number with the given significant digits; "—" when absent or not finite.</summary>
-    private static string NumberText(double? value, int digits) =>
-        value is { } number && double.IsFinite(number) ? number.ToString("G" + digits, CultureInfo.InvariantCulture) : "—";
 
     private static string ProtocolLabel(string protocolId) => DiffusionProtocolRegistry.Label(protocolId, PelbeTor.Core.UiText.Language);
 }

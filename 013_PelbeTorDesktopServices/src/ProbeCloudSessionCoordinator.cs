@@ -4,6 +4,14 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 
+#if PROBE_CLOUD_CLOCK_REPEAT // repeat; ProbeCloudApiClient.cs holds the copy in use
+public interface IProbeCloudClock
+{
+    DateTimeOffset UtcNow { get; }
+    Task DelayAsync(TimeSpan delay, CancellationToken cancellation);
+}
+#endif
+
 public interface IProbeCloudSessionStore
 {
     ProbeCloudSession? Load();
@@ -35,7 +43,11 @@ public sealed class ProbeCloudSessionCoordinator
         this.clock = clock ?? new SystemProbeCloudClock();
         Session = store.Load();
         // A stored session that has already expired makes construction throw.
+#if PROBE_CLOUD_VALIDATE_REQUIRE_UNEXPIRED // another version's parameter; ProbeCloudSession.Validate takes allowExpired
+        Session?.Validate(this.clock.UtcNow, requireUnexpired: true);
+#else
         Session?.Validate(this.clock.UtcNow, allowExpired: false);
+#endif
     }
 
     public Task<ProbeCloudPairing> BeginPairingAsync(string deviceName, CancellationToken cancellation = default) =>
@@ -71,7 +83,11 @@ public sealed class ProbeCloudSessionCoordinator
             var session = Session ?? throw new ProbeCloudException("researcher_reconnect", 401);
             // Expiry is not enforced here, so an expired session still reaches the server's
             // refresh call.
+#if PROBE_CLOUD_VALIDATE_REQUIRE_UNEXPIRED
+            session.Validate(clock.UtcNow, requireUnexpired: false);
+#else
             session.Validate(clock.UtcNow, allowExpired: true);
+#endif
             try
             {
                 return await client.RefreshAsync(session, cancellation).ConfigureAwait(false);

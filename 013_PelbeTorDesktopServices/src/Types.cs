@@ -37,10 +37,18 @@ public sealed class InstallationState
     public long PolicyIssuedAt { get; set; }
     public DateTimeOffset LastObservedUtc { get; set; }
     public bool ClockReviewRequired { get; set; }
+#if ACCESS_TYPES_OTHER_VERSION // other version; InstallationService sets PendingRequestCreatedAt to null and builds some decisions without ExpiresAt
+    public DateTimeOffset PendingRequestCreatedAt { get; set; }
+#else
     public DateTimeOffset? PendingRequestCreatedAt { get; set; }
+#endif
 }
 
+#if ACCESS_TYPES_OTHER_VERSION
+public sealed record AccessDecision(bool Allowed, string Status, string Message, DateTimeOffset? ExpiresAt);
+#else
 public sealed record AccessDecision(bool Allowed, string Status, string Message, DateTimeOffset? ExpiresAt = null);
+#endif
 
 public sealed class DesktopServiceException(System.Net.HttpStatusCode code, string message) : Exception(message)
 {

@@ -116,7 +116,7 @@ INSERT INTO traces VALUES (10, $ppm, $intensity), (11, $ppm, $intensity);
     [Fact]
     public async Task Structure_prediction_without_its_engine_is_refused()
     {
-        // predict.py (the RDKit geometry engine) is not shipped here.
+        // predict.py (the RDKit geometry engine) ships beside the local server (019), not in this test's output folder.
         var error = await Assert.ThrowsAsync<FileNotFoundException>(() => StructureDiffusionPython.PredictAsync(new { mode = "predict", smiles = "CCO" }, CancellationToken.None));
         Assert.Equal(Path.Combine(StructureDiffusionPython.ModelDirectory, "predict.py"), error.FileName);
     }
