@@ -383,6 +383,12 @@ public partial class MainWindow : Window
         return accepted ? dialog.Selection : null;
     }
 
+    private void OpenInternalStandardSelector(object sender, RoutedEventArgs e)
+    {
+        try { Workspace.OpenInternalStandardSelector(); }
+        catch (Exception error) { Workspace.Status = error.Message; }
+    }
+
     private void ResetSpectrum(object sender, RoutedEventArgs e) => SpectrumPlot.FitToData();
 
     private void ZoomSpectrumRectangle(object sender, RoutedEventArgs e) =>
