@@ -70,16 +70,47 @@ public class EditorTests
         page => page.Enemies[7].HpText = "999",
         (rom, data) => Assert.Equal(999, EnemyRomReader.ReadAll(rom, data)[7].Hp));
 
+    private static void RenameFirstItem(InGameTextEditorViewModel page)
+    {
+        page.SelectedContextIndex = page.ContextNames.IndexOf("Items");
+        page.SelectedTextIndex = 0;
+        page.EditText = "ROPE";
+        page.UpdateEditCommand.Execute(null);
+    }
+
     [Fact]
-    public void Text() => EditAndSave<InGameTextEditorViewModel>("text",
-        page =>
-        {
-            page.SelectedContextIndex = page.ContextNames.IndexOf("Items");
-            page.SelectedTextIndex = 0;
-            page.EditText = "ROPE";
-            page.UpdateEditCommand.Execute(null);
-        },
+    public void Text() => EditAndSave<InGameTextEditorViewModel>("text", RenameFirstItem,
         (rom, data) => Assert.Equal("ROPE", RomText.GetItemNames(rom, data)[0]));
+
+    /// <summary>A Disch project made from a disassembly zip: the renamed item goes back into asm/bank_0A.dat, which
+    /// the reloaded project's ROM is built from.</summary>
+    [Fact]
+    public void TextInDischProject() => Ui.Run(() =>
+    {
+        using var flow = new Flow();
+        var page = flow.StartNewProject();
+        page.SelectedSerializerOption = page.SerializerOptions.Single(o => o.Name == "disch");
+        byte[] rom = Flow.MakeRom();
+        string asm = flow.Temp.File("disassembly");
+        Directory.CreateDirectory(asm);
+        File.WriteAllBytes(Path.Combine(asm, "nesheader.bin"), rom[..16]);
+        File.WriteAllText(Path.Combine(asm, "nes.cfg"), "MEMORY {}\n");
+        for (int bank = 0; bank < 16; bank++)
+            if (bank is 1 or 9 or > 10) File.WriteAllText(Path.Combine(asm, $"bank_{bank:X2}.asm"), "\n");
+            else File.WriteAllBytes(Path.Combine(asm, $"bank_{bank:X2}.dat"), rom[(16 + bank * 16384)..(16 + (bank + 1) * 16384)]);
+        page.PrototypePath = flow.Temp.File("disassembly.zip");
+        System.IO.Compression.ZipFile.CreateFromDirectory(asm, page.PrototypePath);
+        page.CommitCommand.Execute(null);
+        flow.NoError();
+
+        var text = flow.OpenEditor<InGameTextEditorViewModel>("text");
+        RenameFirstItem(text);
+        flow.Save(text);
+
+        var project = ProjectFileService.LoadMetadata(ProjectFileService.GetProjectFilePath(flow.Shell.CurrentSession!.Project));
+        var data = ProjectFileService.LoadData(project);
+        Assert.Equal("ROPE", RomText.GetItemNames(ProjectFileService.ReloadRom(project, data).Rom!, data)[0]);
+    });
 
     [Fact]
     public void SpriteDialogue() => EditAndSave<SpriteDialogueEditorViewModel>("spritedialogue",
