@@ -225,6 +225,15 @@ public sealed partial class WorkspaceViewModel : ObservableObject
             PeakLibrary = PeakCatalog.Empty;
             Status = "El catálogo de picos no se pudo cargar: " + exception.Message;
         }
+        try
+        {
+            // Likewise, an empty catalogue leaves the «Patrón interno» selector without candidates.
+            InternalStandards = InternalStandardCatalog.Load(Path.Combine(AppContext.BaseDirectory, "Data", "InternalStandards"));
+        }
+        catch (Exception exception)
+        {
+            Status = "El catálogo de patrones internos no se pudo cargar: " + exception.Message;
+        }
 
         // The panel returns null when the operator cancels, and then nothing is assigned.
         IdentifyPeakCommand = new RelayCommand(() => Guard(() =>

@@ -15,15 +15,11 @@ public class InternalStandardSelectionTests
     [Fact]
     public void TheFirstSuggestedStandardCorrectsTheSampleDiffusion()
     {
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllText(Path.Combine(folder, "internal-standards.json"), """
-            {"schemaVersion": 1, "version": "test", "sources": [{"id": "lab"}],
-             "definitions": [{"id": "tms", "name": "TMS", "identity": "tetrametilsilano", "solvents": ["CDCl3"], "shiftsPpm": [0],
-               "searchRadiusPpm": 0.05, "referenceDiffusion": 2.0e-9, "referenceTemperatureKelvin": 298.15, "sourceIds": ["lab"]}]}
-            """);
-        var catalog = InternalStandardCatalog.Load(folder);
+        // The catalogue Legacy ships (Core's Resources/internal-standards.json, copied to Data/InternalStandards).
+        var catalog = InternalStandardCatalog.Load(Path.Combine(AppContext.BaseDirectory, "Data", "InternalStandards"));
         // A made-up ramp: the sample at 3.5 ppm and the standard's peak at 0 ppm, which decays 2.5
-        // times as fast; the catalogue expects the standard at 2.0e-9 m²/s.
+        // times as fast. The catalogue gives shifts only, so the chooser supplies the standard's
+        // expected 2.0e-9 m²/s, as the dialog's calibrated D does.
         var ppm = Enumerable.Range(0, 451).Select(i => -.5 + i * .01).ToArray();
         var spectra = Enumerable.Range(1, 8).Select(step => new Spectrum
         {
@@ -44,8 +40,8 @@ public class InternalStandardSelectionTests
             MeasurementTemperatureKelvin = 298.15,
             UseInternalStandard = true,
             MeasuredStandardDiffusion = Measure(chosen.Peak.Ppm).Diffusion,
-            StandardExpectedDiffusion = chosen.Definition.ReferenceDiffusion,
-            StandardExpectedTemperatureKelvin = chosen.Definition.ReferenceTemperatureKelvin,
+            StandardExpectedDiffusion = 2.0e-9,
+            StandardExpectedTemperatureKelvin = 298.15,
             StandardDefinitionId = chosen.Definition.Id,
             StandardIdentityConfirmed = true,
             MeasurementAcquisitionId = "ramp",
