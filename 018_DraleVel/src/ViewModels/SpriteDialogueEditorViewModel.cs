@@ -94,7 +94,9 @@ public partial class SpriteDialogueEditorViewModel : EditorPageViewModelBase
 			int handlerAddr = SpriteDialogueRom.GetHandlerAddr(rom, data, i);
 			// Sprites past the end of the label list get a generated name.
 			var label = i < labels.Count ? labels[i]! : $"Sprite {i}";
-			Sprites.Add(new SpriteRosterRowViewModel(i, label)
+			int graphic = SpriteGraphicAssignmentReader.Read(rom, data, i);
+			var graphicName = graphic < data.Labels.SpriteGraphic.Count ? data.Labels.SpriteGraphic[graphic] : $"Graphic {graphic}";
+			Sprites.Add(new SpriteRosterRowViewModel(i, label, new GameSpriteAssignment(graphic, graphicName))
 			{
 				IsMapped = _routinesByBankAddr.ContainsKey(handlerAddr),
 				HandlerAddr = handlerAddr,

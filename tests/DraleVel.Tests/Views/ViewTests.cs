@@ -267,6 +267,68 @@ public class ViewTests
         }),
         ("enemies", typeof(EnemiesEditorView), page => ((EnemiesEditorViewModel)page).SelectedEnemyIndex = 0));
 
+    /// <summary>Opens an editor from the landing page and returns its view, laid out.</summary>
+    private static TView OpenEditorView<TView>(Flow flow, Window window, string editor) where TView : Control
+    {
+        flow.Landing.Editors.Single(e => e.LaunchKey == "editor:" + editor).OpenCommand.Execute(null);
+        flow.NoError();
+        var view = Show<TView>(window);
+        window.UpdateLayout();
+        return view;
+    }
+
+    /// <summary>The view's shown Save button, pressed: back to the landing page.</summary>
+    private static void ClickSave(Control view, Window window)
+    {
+        window.UpdateLayout();
+        var save = view.GetVisualDescendants().OfType<Button>().Single(b => "Save".Equals(b.Content) && b.IsEffectivelyVisible);
+        save.Command!.Execute(save.CommandParameter);
+        Show<LandingView>(window);
+    }
+
+    [Fact]
+    public void ShopsPriceSavedWithSave() => Ui.Run(() =>
+    {
+        using var flow = new Flow();
+        var window = OpenWindow(flow);
+        flow.OpenLanding();
+        var view = OpenEditorView<ShopsEditorView>(flow, window, "shops");
+        // No prompt layer lies over the page until a prompt is asked for.
+        Assert.DoesNotContain(view.GetVisualDescendants().OfType<Border>(), b => b.ZIndex == 100 && b.IsEffectivelyVisible);
+        ((ShopsEditorViewModel)view.DataContext!).SelectedShopTypeIndex = 4;
+        window.UpdateLayout();
+        view.GetVisualDescendants().OfType<TextBox>().First(t => t.IsEffectivelyVisible).Text = "321";
+        NoBindingErrors("shops");
+        ClickSave(view, window);
+        var (project, data) = flow.Reload();
+        var offsets = DraleVel.Services.ShopRomService.GetOffsets(data);
+        int dataOffset = DraleVel.Services.ShopRomService.ReadDataOffset(project.Rom!,
+            DraleVel.Services.ShopRomService.GetPointerTableOffset(4, 0, offsets), offsets);
+        Assert.Equal(321, DraleVel.Services.ShopRomService.LoadValues(project.Rom!, offsets, dataOffset, true).Price);
+        window.Close();
+    });
+
+    [Fact]
+    public void SpriteDialogueAssignmentSavedWithSave() => Ui.Run(() =>
+    {
+        using var flow = new Flow();
+        var window = OpenWindow(flow);
+        flow.OpenLanding();
+        // The project's dialogue file describes one talk routine to assign.
+        File.AppendAllText(flow.Shell.CurrentSession!.Project.DialoguePath, "\n[TalkHello]\ndesc=Says hello\nbankaddr=0x9234\n");
+        var view = OpenEditorView<SpriteDialogueEditorView>(flow, window, "spritedialogue");
+        view.GetVisualDescendants().OfType<ListBox>().First().SelectedIndex = 1;
+        window.UpdateLayout();
+        view.GetVisualDescendants().OfType<ComboBox>().First().SelectedIndex = 0;
+        window.UpdateLayout();
+        Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("Graphic: ") == true && t.IsEffectivelyVisible);
+        NoBindingErrors("spritedialogue");
+        ClickSave(view, window);
+        var (project, data) = flow.Reload();
+        Assert.Equal(0x9234, DraleVel.Services.SpriteDialogueRom.GetHandlerAddr(project.Rom!, data, 1));
+        window.Close();
+    });
+
     [Fact]
     public void TextAndSetupEditors() => OpenEditorsAndSave(
         ("text", typeof(InGameTextEditorView)), ("spritedialogue", typeof(SpriteDialogueEditorView)),
