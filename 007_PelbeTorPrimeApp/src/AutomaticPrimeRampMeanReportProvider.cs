@@ -58,7 +58,7 @@ public sealed class AutomaticPrimeRampMeanReportProvider : IPrimeRampMeanReportF
             Axis = map.Axis.ToArray(),
             AxisLowerEdges = dist?.LowerEdges.Select(v => v ?? double.NaN).ToArray(),
             AxisUpperEdges = dist?.UpperEdges.Select(v => v ?? double.NaN).ToArray(),
-            AxisMode = map.Options.Mass.Model, AxisSupportPolicy = "declared-molecular-domain",
+            AxisMode = map.Options.Mass.Model, AxisSupportPolicy = map.Options.Mass.Model == "DOSY" ? "complete" : "declared-molecular-domain",
             AxisRecipe = new Dictionary<string, string> { ["calibrationJson"] = System.Text.Json.JsonSerializer.Serialize(map.Calibration, PrimeJson.Options) },
             CompatibilityKey = PrimeJson.Hash(map.Options.Mass), SourceFingerprint = FamilyMapCalibration.SourceFingerprint(map.Raw),
         };

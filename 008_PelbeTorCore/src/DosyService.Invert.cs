@@ -13,7 +13,7 @@ public sealed partial class DosyService
     /// automatic support the block is rerun on the regridded axis until the planner seals its review.
     /// Masked, reference and omitted columns keep zero weights and stay excluded.
     /// </summary>
-    private static async Task InvertScreenedAsync(DosyMapResult map, string core, IProgress<string>? progress, CancellationToken ct)
+    internal static async Task InvertScreenedAsync(DosyMapResult map, string core, IProgress<string>? progress, CancellationToken ct)
     {
         var o = map.Options; int p = map.Ppm.Length;
         map.MeasuredD = o.DiffusionAxis(); map.Weights = new double[checked(map.MeasuredD.Length * p)];

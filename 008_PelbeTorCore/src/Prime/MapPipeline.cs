@@ -2,12 +2,11 @@ namespace PelbeTor.Core;
 
 /// <summary>
 /// Prime's in-process DOSY map: the study's columns inside the solver's ppm range (binned by
-/// SpectralBinPoints, exclusions masked) are screened by Core's <see cref="DosyAttenuationScreen"/>;
-/// each continuous column is then inverted on its own with Core's native TRAIn solver
-/// (<see cref="PortableBruker2DAdapter.Solve"/>). Only the independent per-bin TRAIn
-/// ("train-per-bin") runs here; the other map algorithms need the DOSY engine of the ramp-map
-/// workflow and are refused. A map whose screening accepts no column is refused with its
-/// <see cref="MapScreeningFailure"/>.
+/// SpectralBinPoints, exclusions masked) are screened and inverted as <see cref="DosyService"/>
+/// does it, with the native C# engine (<see cref="DosyNativeRunner"/>) for every algorithm it
+/// solves, in a temporary job folder: the continuous columns with the selected algorithm, the
+/// discrete candidates with the limited method (or omitted with its reason). A map whose screening
+/// accepts no column is refused with its <see cref="MapScreeningFailure"/>.
 /// </summary>
 public static class MapPipeline
 {
@@ -16,13 +15,9 @@ public static class MapPipeline
     public static PrimeMap Calculate(PrimeStudy study, PrimeMapOptions options, IProgress<string>? progress, CancellationToken ct)
     {
         study.Validate(true); Signals.EnsureConventional(study);
-        options = PrimeJson.Clone(options); options.Validate();
+        // Prime inverts in process: its maps always run on the native C# engine.
+        options = PrimeJson.Clone(options); options.Solver.Engine = "native"; options.Validate();
         var solver = options.Solver;
-        if (!solver.IsIndependentTrain)
-            throw new InvalidOperationException($"Prime calcula en el propio programa sólo TRAIn independiente por columna (train-per-bin); '{solver.Algorithm}' necesita el motor DOSY del flujo de rampas.");
-        var settings = DistributionAnalysis.ForDosy(solver);
-        settings.InversionEngine = "native"; settings.InversionMethod = "train"; settings.InversionAxisMode = "diffusion"; settings.GridSpacing = "log";
-        settings.TrainTerminationFactor = solver.TermFac;
         var eligible = Enumerable.Range(0, study.Ppm.Length).Where(i => study.Ppm[i] >= solver.MinimumPpm && study.Ppm[i] <= solver.MaximumPpm).ToArray();
         if (eligible.Length < 2) throw new ArgumentException("El intervalo ppm elegido contiene menos de dos puntos.");
         var groups = eligible.Chunk(Math.Max(1, solver.SpectralBinPoints)).ToArray();
@@ -41,30 +36,15 @@ public static class MapPipeline
         if (continuous.Length == 0)
             throw new MapScreeningException(new MapScreeningFailure(study.Fingerprint, solver.Algorithm, raw.Ppm.Min(), raw.Ppm.Max(), study.BSi.Distinct().Count(), quality,
                 study.BSi.ToArray(), study.Spectra.Select(s => s.ToArray()).ToArray()));
-        var axis = PortableBruker2DAdapter.Axis(settings);
-        var columns = continuous.Select(j => raw.Spectra.Select(s => s[j]).ToArray()).ToArray();
-        var scales = columns.Select(c => c.Max(Math.Abs)).ToArray();
-        progress?.Report($"TRAIn nativo en {continuous.Length} columnas…");
-        var batch = PortableBruker2DAdapter.Solve(axis, raw.BValuesSi, columns.Select((c, k) => c.Select(v => v / scales[k]).ToArray()).ToArray(), settings, ct);
-        raw.MeasuredD = axis; raw.Weights = new double[checked(axis.Length * raw.Ppm.Length)];
-        double residual = 0, norm = 0;
-        for (int k = 0; k < continuous.Length; k++)
-        {
-            var fit = batch.Fits[k];
-            for (int i = 0; i < axis.Length; i++) raw.Weights[continuous[k] * axis.Length + i] = fit.Distribution[i] * scales[k];
-            for (int r = 0; r < columns[k].Length; r++) { residual += Math.Pow(fit.Prediction[r] * scales[k] - columns[k][r], 2); norm += columns[k][r] * columns[k][r]; }
-        }
-        raw.RelativeResidual = norm > 0 ? Math.Sqrt(residual / norm) : double.NaN;
-        raw.SolverStatus = batch.Fits.All(f => f.Converged) ? "converged" : $"{batch.Fits.Count(f => !f.Converged)} columnas sin convergencia";
-        raw.SolverDetails = $"{batch.Engine} · {batch.Method} · {continuous.Length} columnas";
-        raw.Attenuation = quality;
-        raw.Excluded = quality.Columns.Select(c => !c.Included).ToArray();
+        raw.Folder = Directory.CreateTempSubdirectory("prime-map-").FullName;
+        try { DosyService.InvertScreenedAsync(raw, raw.Folder, progress, ct).GetAwaiter().GetResult(); }
+        finally { Directory.Delete(raw.Folder, true); raw.Folder = ""; }
         var calibration = Calibration.Apply(study, options.Calibration, ct);
         raw.ReferenceFactor = calibration.ReferenceFactor; raw.TemperatureFactor = calibration.TemperatureFactor; raw.OutputTemperatureK = calibration.OutputTemperatureK;
         return new PrimeMap
         {
             StudyFingerprint = study.Fingerprint, Options = options, Raw = raw, Calibration = calibration, Representation = "original",
-            Axis = axis.Select(d => d * calibration.TotalFactor).ToArray()
+            Axis = raw.MeasuredD.Select(d => d * calibration.TotalFactor).ToArray()
         };
     }
 }

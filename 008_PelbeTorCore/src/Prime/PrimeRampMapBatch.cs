@@ -45,7 +45,7 @@ public static class PrimeRampMapBatch
             Map = map.Raw!, Axis = map.Axis.ToArray(),
             AxisLowerEdges = contract?.LowerEdges.Select(v => v ?? double.NaN).ToArray(),
             AxisUpperEdges = contract?.UpperEdges.Select(v => v ?? double.NaN).ToArray(),
-            AxisMode = map.Options.Mass.Model, AxisSupportPolicy = "declared-molecular-domain",
+            AxisMode = map.Options.Mass.Model, AxisSupportPolicy = map.Options.Mass.Model == "DOSY" ? "complete" : "declared-molecular-domain",
             AxisRecipe = new Dictionary<string, string> { ["calibrationJson"] = System.Text.Json.JsonSerializer.Serialize(map.Calibration, PrimeJson.Options) },
             CompatibilityKey = PrimeJson.Hash(map.Options.Mass), SourceFingerprint = FamilyMapCalibration.SourceFingerprint(map.Raw!)
         };
