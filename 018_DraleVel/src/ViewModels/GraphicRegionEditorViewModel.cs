@@ -618,7 +618,7 @@ public partial class GraphicRegionEditorViewModel : ObservableObject, IPixelPain
 			return GraphicScreenLayout.ImageLayout(_screenTiles, _attributes.Get(screen), _ownSlot, Region.TileCount);
 		}
 		// A frame strip where there are frames, otherwise a plain sheet of the tiles.
-		return Region.Frames == null
+		return Region.Frames.Count == 0
 			? ChrImageLayout.Sequential(Region.SheetColumns, (Region.TileCount + Region.SheetColumns - 1) / Region.SheetColumns)
 			: HasFramePalettes
 				? ChrImageLayout.FrameStrip(Region.Frames, f => (byte)(f.PaletteVariant ?? SelectedVariantIndex))

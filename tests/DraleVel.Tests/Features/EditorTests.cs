@@ -107,6 +107,20 @@ public class EditorTests
         page => page.RegionSet!.ActiveEditor!.PaintPixel(0, erase: false),
         (rom, data) => Assert.Contains(GraphicRegionReader.ReadBitmap(rom, data, DefaultGraphicRegions.CreateDefaults()[0]), b => b != 0));
 
+    /// <summary>A region without frames (the cursor) exports its tiles as an image that reads back.</summary>
+    [Fact]
+    public void FramelessGraphicImageRoundTrips() => Ui.Run(() =>
+    {
+        using var flow = new Flow();
+        flow.OpenLanding();
+        var set = flow.OpenEditor<GraphicsEditorViewModel>("graphics").RegionSet!;
+        set.SelectedRegion = set.Regions.Single(r => r.Key == DefaultGraphicRegions.CreateCursor().Key);
+        var transfer = set.ActiveEditor!.ImageTransfer;
+        using var file = new MemoryStream();
+        IndexedImageCodec.Write(file, transfer.BuildImage(), ImageFileFormat.Png);
+        Assert.Null(transfer.Analyze(IndexedImageCodec.Read(file.ToArray())).Error);
+    });
+
     [Fact]
     public void WorldMap() => EditAndSave<WorldMapEditorViewModel>("worldmap",
         page =>
