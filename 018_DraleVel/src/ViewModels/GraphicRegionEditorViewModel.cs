@@ -84,7 +84,7 @@ public partial class GraphicRegionEditorViewModel : ObservableObject, IPixelPain
 
 	/// <summary>Pixel width of the tile sheet.</summary>
 	public int SheetWidth => Region.SheetColumns * SheetTileSize;
-	public bool HasWindowPreview => Region.WindowPreviewLines != null;
+	public bool HasWindowPreview => Region.WindowPreviewLines.Count > 0;
 
 	/// <summary>The previewed window's text, drawn in the current colours, published by
 	/// <see cref="RefreshWindowPreview"/>.</summary>
