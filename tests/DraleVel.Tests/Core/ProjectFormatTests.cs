@@ -62,19 +62,19 @@ public class ProjectFormatTests : IDisposable
         var (project, data) = TestGame.Create(new AnomiexSerializationExtension(), AnomiexZip(), _temp.Path);
         // The project's catalog lacks two built-in records, and its source lacks bank 14.
         var catalog = AnomiexDataRecordCatalog.Parse(File.ReadAllText(project.AsmRecordsPath));
-        catalog.RemoveAll(record => record.Name is "Bank07" or "Bank0E");
+        catalog.RemoveAll(record => record.Name is "BattlePatternTableData" or "WeaponPermsOffset");
         File.WriteAllText(project.AsmRecordsPath, AnomiexDataRecordCatalog.Serialize(catalog));
         File.Delete(Path.Combine(project.AsmRoot, "b14.txt"));
 
         var report = AsmRecordsBackfill.TryBackfill(SerializationExtensionFactory.Create(project), project, data, out var error);
 
         Assert.Null(error);
-        Assert.Equal(["Bank07"], report.Added);
+        Assert.Equal(["BattlePatternTableData"], report.Added);
         var disabled = Assert.Single(report.AddedDisabled);
-        Assert.Equal("Bank0E", disabled.Name);
+        Assert.Equal("WeaponPermsOffset", disabled.Name);
         Assert.Contains("lies in no bank file", disabled.Reason);
         var after = AnomiexDataRecordCatalog.Parse(File.ReadAllText(project.AsmRecordsPath));
-        Assert.True(after.Single(record => record.Name == "Bank0E").Disabled);
+        Assert.True(after.Single(record => record.Name == "WeaponPermsOffset").Disabled);
         // Loading again finds nothing to add, and the disabled record is not read.
         Assert.True(AsmRecordsBackfill.TryBackfill(SerializationExtensionFactory.Create(project), project, data, out _).IsEmpty);
         Assert.NotNull(ProjectFileService.ReloadRom(project, data).Rom);

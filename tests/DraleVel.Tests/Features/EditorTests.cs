@@ -85,19 +85,34 @@ public class EditorTests
     /// <summary>A Disch project made from a disassembly zip: the renamed item goes back into asm/bank_0A.dat, which
     /// the reloaded project's ROM is built from.</summary>
     [Fact]
-    public void TextInDischProject() => Ui.Run(() =>
+    public void TextInDischProject() => TextInDisassemblyProject("disch", (asm, rom) =>
     {
-        using var flow = new Flow();
-        var page = flow.StartNewProject();
-        page.SelectedSerializerOption = page.SerializerOptions.Single(o => o.Name == "disch");
-        byte[] rom = Flow.MakeRom();
-        string asm = flow.Temp.File("disassembly");
-        Directory.CreateDirectory(asm);
         File.WriteAllBytes(Path.Combine(asm, "nesheader.bin"), rom[..16]);
         File.WriteAllText(Path.Combine(asm, "nes.cfg"), "MEMORY {}\n");
         for (int bank = 0; bank < 16; bank++)
             if (bank is 1 or 9 or > 10) File.WriteAllText(Path.Combine(asm, $"bank_{bank:X2}.asm"), "\n");
             else File.WriteAllBytes(Path.Combine(asm, $"bank_{bank:X2}.dat"), rom[(16 + bank * 16384)..(16 + (bank + 1) * 16384)]);
+    });
+
+    /// <summary>An Anomiex project: the renamed item goes back into the listing asm/b10.txt.</summary>
+    [Fact]
+    public void TextInAnomiexProject() => TextInDisassemblyProject("anomiex", (asm, rom) =>
+    {
+        for (int bank = 0; bank < 16; bank++)
+            File.WriteAllLines(Path.Combine(asm, $"b{bank}.txt"), Enumerable.Range(0, 1024).Select(line =>
+                $"${(bank == 15 ? 0xC000 : 0x8000) + line * 16:X4}: {BitConverter.ToString(rom, 16 + bank * 16384 + line * 16, 16).Replace('-', ' ')}"));
+    });
+
+    /// <summary>Makes the game's disassembly with <paramref name="write"/>, zips it into a new project of the format,
+    /// renames an item in the text editor, saves, and reads it back from the project reloaded from its disassembly.</summary>
+    private static void TextInDisassemblyProject(string format, Action<string, byte[]> write) => Ui.Run(() =>
+    {
+        using var flow = new Flow();
+        var page = flow.StartNewProject();
+        page.SelectedSerializerOption = page.SerializerOptions.Single(o => o.Name == format);
+        string asm = flow.Temp.File("disassembly");
+        Directory.CreateDirectory(asm);
+        write(asm, Flow.MakeRom());
         page.PrototypePath = flow.Temp.File("disassembly.zip");
         System.IO.Compression.ZipFile.CreateFromDirectory(asm, page.PrototypePath);
         page.CommitCommand.Execute(null);
