@@ -228,7 +228,7 @@ public class ViewTests
                 NoBindingErrors(editor + " overlays");
                 // Each view model the overlays show comes up in its own view, not as its type name.
                 var unviewed = window.GetVisualDescendants().OfType<Avalonia.Controls.Presenters.ContentPresenter>()
-                    .Where(p => p.Content is CommunityToolkit.Mvvm.ComponentModel.ObservableObject && p.Child is TextBlock)
+                    .Where(p => p.Content is CommunityToolkit.Mvvm.ComponentModel.ObservableObject && p.Child is TextBlock t && t.Text == p.Content.ToString())
                     .Select(p => p.Content!.GetType().Name).ToList();
                 Assert.True(unviewed.Count == 0, "no view for " + string.Join(", ", unviewed));
             }
