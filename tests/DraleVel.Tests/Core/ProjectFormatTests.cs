@@ -60,21 +60,21 @@ public class ProjectFormatTests : IDisposable
     public void AsmRecordsBackfilledOnLoad()
     {
         var (project, data) = TestGame.Create(new AnomiexSerializationExtension(), AnomiexZip(), _temp.Path);
-        // The project's catalog lacks two built-in records, and its source lacks bank 14.
+        // The project's catalog lacks two built-in records, and its source lacks bank 8.
         var catalog = AnomiexDataRecordCatalog.Parse(File.ReadAllText(project.AsmRecordsPath));
-        catalog.RemoveAll(record => record.Name is "BattlePatternTableData" or "WeaponPermsOffset");
+        catalog.RemoveAll(record => record.Name is "BattlePatternTableData" or "Bank08");
         File.WriteAllText(project.AsmRecordsPath, AnomiexDataRecordCatalog.Serialize(catalog));
-        File.Delete(Path.Combine(project.AsmRoot, "b14.txt"));
+        File.Delete(Path.Combine(project.AsmRoot, "b8.txt"));
 
         var report = AsmRecordsBackfill.TryBackfill(SerializationExtensionFactory.Create(project), project, data, out var error);
 
         Assert.Null(error);
         Assert.Equal(["BattlePatternTableData"], report.Added);
         var disabled = Assert.Single(report.AddedDisabled);
-        Assert.Equal("WeaponPermsOffset", disabled.Name);
+        Assert.Equal("Bank08", disabled.Name);
         Assert.Contains("lies in no bank file", disabled.Reason);
         var after = AnomiexDataRecordCatalog.Parse(File.ReadAllText(project.AsmRecordsPath));
-        Assert.True(after.Single(record => record.Name == "WeaponPermsOffset").Disabled);
+        Assert.True(after.Single(record => record.Name == "Bank08").Disabled);
         // Loading again finds nothing to add, and the disabled record is not read.
         Assert.True(AsmRecordsBackfill.TryBackfill(SerializationExtensionFactory.Create(project), project, data, out _).IsEmpty);
         Assert.NotNull(ProjectFileService.ReloadRom(project, data).Rom);

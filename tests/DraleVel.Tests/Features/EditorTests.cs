@@ -70,11 +70,13 @@ public class EditorTests
         page => page.Enemies[7].HpText = "999",
         (rom, data) => Assert.Equal(999, EnemyRomReader.ReadAll(rom, data)[7].Hp));
 
-    private static void RenameFirstItem(InGameTextEditorViewModel page)
+    private static void RenameFirstItem(InGameTextEditorViewModel page) => RenameFirst(page, "Items", "ROPE");
+
+    private static void RenameFirst(InGameTextEditorViewModel page, string context, string name)
     {
-        page.SelectedContextIndex = page.ContextNames.IndexOf("Items");
+        page.SelectedContextIndex = page.ContextNames.IndexOf(context);
         page.SelectedTextIndex = 0;
-        page.EditText = "ROPE";
+        page.EditText = name;
         page.UpdateEditCommand.Execute(null);
     }
 
@@ -94,7 +96,7 @@ public class EditorTests
             else File.WriteAllBytes(Path.Combine(asm, $"bank_{bank:X2}.dat"), rom[(16 + bank * 16384)..(16 + (bank + 1) * 16384)]);
     });
 
-    /// <summary>An Anomiex project: the renamed item goes back into the listing asm/b10.txt.</summary>
+    /// <summary>An Anomiex project: the renamed item goes back into the listing asm/b10.txt, a renamed enemy into b11.txt.</summary>
     [Fact]
     public void TextInAnomiexProject() => TextInDisassemblyProject("anomiex", (asm, rom) =>
     {
@@ -120,11 +122,17 @@ public class EditorTests
 
         var text = flow.OpenEditor<InGameTextEditorViewModel>("text");
         RenameFirstItem(text);
+        // Enemy names lie in bank 0B, which an Anomiex listing holds and a Disch disassembly assembles.
+        if (format == "anomiex")
+            RenameFirst(text, "Enemies", "OGRE");
         flow.Save(text);
 
         var project = ProjectFileService.LoadMetadata(ProjectFileService.GetProjectFilePath(flow.Shell.CurrentSession!.Project));
         var data = ProjectFileService.LoadData(project);
-        Assert.Equal("ROPE", RomText.GetItemNames(ProjectFileService.ReloadRom(project, data).Rom!, data)[0]);
+        byte[] rom = ProjectFileService.ReloadRom(project, data).Rom!;
+        Assert.Equal("ROPE", RomText.GetItemNames(rom, data)[0]);
+        if (format == "anomiex")
+            Assert.Equal("OGRE", RomText.GetEnemyNames(rom, data)[0]);
     });
 
     [Fact]
