@@ -251,3 +251,14 @@ public sealed class CsvImportTests : IDisposable
         Assert.Equal(path + ":3: 'fifty' is not a finite number.", error.Message);
     }
 }
+
+/// <summary>
+/// The native DOSY engine sets Math.NET's thread cap once, on its first use, and an exchange package records that cap
+/// in its numerical environment. Setting it as the test assembly loads keeps a map test that runs alongside from
+/// changing the environment between an exchange test's capture and its replay.
+/// </summary>
+static class NativeEngineEnvironment
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void SetOnce() => _ = DosyNativeRunner.Runtime;
+}
