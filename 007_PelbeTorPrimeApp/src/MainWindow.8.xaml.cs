@@ -158,7 +158,9 @@ public partial class MainWindow : Window {
  /// exception without the busy bar.
  /// </summary>
  void Safe(Action action){try{if(busy){Status.Text="Espere o cancele la operación actual.";return;}action();}catch(Exception error){Status.Text=error.Message;Dialogs.Message(this,error.Message,"Prime · revise este paso",MessageBoxButton.OK,MessageBoxImage.None);}}
- async void MapButton_Click(object sender,RoutedEventArgs e)=>await Work("Calculando mapa…",async(ct,p)=>{var options=ReadOptions(true);ShowMap(await Task.Run(()=>MapPipeline.Calculate(Study,options,p,ct),ct),options);});
+ // As every calculation of this window, the map is confirmed against the reviewed scientific configuration first.
+ async void MapButton_Click(object sender,RoutedEventArgs e){if(busy)return;PrimeMapOptions options;try{options=ReadOptions();if(!ReviewScientificConfigurationBeforeCalculation(options))return;}catch(Exception error){Status.Text=error.Message;return;}
+  await Work("Calculando mapa…",async(ct,p)=>ShowMap(await Task.Run(()=>MapPipeline.Calculate(Study,options,p,ct),ct),options));}
  // Setting loading around SyncOptionControls keeps the option controls from firing change
  // handlers while they are filled.
  void ShowMap(PrimeMap map,PrimeMapOptions options){session.Map=map;session.Options=options;loading=true;SyncOptionControls();loading=false;Plot.Set(Study,map,true);UpdateMapUi();}
