@@ -167,7 +167,7 @@ public void ApplyMolecularShape(ShapeRecommendation recommendation)
         get => showMolecularZones;
         set
         {
-            if (Set(ref showMolecularZones, value)) MarkDirty();
+            if (Set(ref showMolecularZones, value)) { MarkDirty(); Notify(nameof(MolecularZones)); }
         }
     }
 

@@ -98,7 +98,9 @@ public sealed partial class WorkspaceViewModel : ObservableObject
     private string reportLanguage = "es";
 
     public PelbeTor.Core.Analysis.MolecularZoneCatalog MolecularZoneLibrary { get; private set; } = PelbeTor.Core.Analysis.MolecularZoneCatalog.Empty;
-    public IReadOnlyList<PelbeTor.Desktop.Controls.PlotMolecularZone> MolecularZones { get; private set; } = [];
+    // The spectrum draws the zone bands only while ShowMolecularZones is on.
+    public IReadOnlyList<PelbeTor.Desktop.Controls.PlotMolecularZone> MolecularZones { get => showMolecularZones ? molecularZones : []; private set => molecularZones = value; }
+    private IReadOnlyList<PelbeTor.Desktop.Controls.PlotMolecularZone> molecularZones = [];
     private bool showMolecularZones = true;
 
     /// <summary>
