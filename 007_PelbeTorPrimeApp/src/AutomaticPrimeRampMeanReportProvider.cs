@@ -46,21 +46,6 @@ public sealed class AutomaticPrimeRampMeanReportProvider : IPrimeRampMeanReportF
     }
 
     /// <summary>One ramp's retained map as a report map source; the ZenteTix provider draws from it too.</summary>
-    /// <remarks>Missing edge values become NaN so the edge arrays stay aligned with Axis.</remarks>
-    internal static RampMapSource Source(PrimeStudy study, PrimeMap map)
-    {
-        var dist = map.MolecularDistributionContract;
-        return new RampMapSource
-        {
-            Id = study.Fingerprint,
-            Label = $"{study.Name} · exp. {string.Join(", ", study.Rows.Select(r => r.Experiment))}",
-            Map = map.Raw,
-            Axis = map.Axis.ToArray(),
-            AxisLowerEdges = dist?.LowerEdges.Select(v => v ?? double.NaN).ToArray(),
-            AxisUpperEdges = dist?.UpperEdges.Select(v => v ?? double.NaN).ToArray(),
-            AxisMode = map.Options.Mass.Model, AxisSupportPolicy = map.Options.Mass.Model == "DOSY" ? "complete" : "declared-molecular-domain",
-            AxisRecipe = new Dictionary<string, string> { ["calibrationJson"] = System.Text.Json.JsonSerializer.Serialize(map.Calibration, PrimeJson.Options) },
-            CompatibilityKey = PrimeJson.Hash(map.Options.Mass), SourceFingerprint = FamilyMapCalibration.SourceFingerprint(map.Raw),
-        };
-    }
+    internal static RampMapSource Source(PrimeStudy study, PrimeMap map) =>
+        PrimeRampMapBatch.Source(study, map, $"{study.Name} · exp. {string.Join(", ", study.Rows.Select(r => r.Experiment))}");
 }

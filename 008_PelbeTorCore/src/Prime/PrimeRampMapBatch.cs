@@ -37,11 +37,18 @@ public static class PrimeRampMapBatch
             }.Apply(study);
         }
         var map = await Task.Run(() => MapPipeline.Calculate(study, PrimeJson.Clone(recipe)!, progress, ct), ct).ConfigureAwait(false);
+        return Source(study, map, $"{study.Name} · exp. {PrimeRampMeanReport.RampId(study)}");
+    }
+
+    /// <summary>One ramp's map as a ramp-average source. A DOSY axis is averaged over its whole support; a molecular
+    /// axis over its declared domain, whose missing edge values become NaN so the edge arrays stay aligned with Axis.</summary>
+    public static RampMapSource Source(PrimeStudy study, PrimeMap map, string label)
+    {
         var contract = map.MolecularDistributionContract;
         return new RampMapSource
         {
             Id = study.Fingerprint,
-            Label = $"{study.Name} · exp. {PrimeRampMeanReport.RampId(study)}",
+            Label = label,
             Map = map.Raw!, Axis = map.Axis.ToArray(),
             AxisLowerEdges = contract?.LowerEdges.Select(v => v ?? double.NaN).ToArray(),
             AxisUpperEdges = contract?.UpperEdges.Select(v => v ?? double.NaN).ToArray(),
