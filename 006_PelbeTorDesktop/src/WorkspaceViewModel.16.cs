@@ -167,7 +167,7 @@ public void ApplyMolecularShape(ShapeRecommendation recommendation)
         get => showMolecularZones;
         set
         {
-            if (Set(ref showMolecularZones, value)) { MarkDirty(); Notify(nameof(MolecularZones)); }
+            if (Set(ref showMolecularZones, value)) MarkDirty();
         }
     }
 
@@ -232,6 +232,9 @@ public void ApplyMolecularShape(ShapeRecommendation recommendation)
         }), () => !Busy && SelectedResonance?.Model.Ppm != null && MolecularZoneLibrary.Zones.Count > 0);
         ClearMolecularFamilyCommand = new RelayCommand(() => Guard(() => LabelMolecularFamily(null)),
             () => !Busy && SelectedResonance?.Model.MolecularAssignment != null);
+        // MolecularZones follows the toggle, which LoadState sets too, so it is re-announced whenever
+        // ShowMolecularZones changes.
+        PropertyChanged += (_, e) => { if (e.PropertyName is nameof(ShowMolecularZones)) Notify(nameof(MolecularZones)); };
     }
 
     void RefreshMolecularZones()
