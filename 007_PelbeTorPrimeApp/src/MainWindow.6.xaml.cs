@@ -88,8 +88,8 @@ void OnLanguageChanged(object? sender,EventArgs e)=>RefreshResultScope();
 RefreshResultScope();PelbeTor.Core.UiText.LanguageChanged+=OnLanguageChanged;Closed+=(_,_)=>PelbeTor.Core.UiText.LanguageChanged-=OnLanguageChanged;
 #if PRIME_RESULT_SCOPE_EXPORT
 // The result-scope export below was written against another version of the session and report API
-// (PrimeScopeReportExporter, PrimeRecoveryStore, PrimeBatchProjectStore, PrimeMapReportWriter, session.Scope/ScopeRoot,
-// a record FrozenPrimeReportContext); no part defines them. Until they exist the button runs the same-revision
+// (PrimeScopeReportExporter, PrimeRecoveryStore, PrimeBatchProjectStore, PrimeMapReportWriter, session.Scope/ScopeRoot),
+// which no part defines, and a record FrozenPrimeReportContext with members this version's class lacks. Until they exist the button runs the same-revision
 // report-pair export that this version has (ExportSameRevisionReportsAsync: source choice, folder, frozen export).
 button.Click+=async(_,_)=>
 {
