@@ -17,26 +17,6 @@ public sealed class BoolToBorderThicknessConverter : IValueConverter
         => throw new NotSupportedException();
 }
 
-/// <summary>A selected region gets a thick border, an unselected one a thin one (keyed resource).</summary>
-public sealed class BoolToSelectedThicknessConverter : IValueConverter
-{
-    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => new Thickness(value is true ? 2 : 1);
-
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => throw new NotSupportedException();
-}
-
-/// <summary>A region with a validation error gets a red border, others the accent colour (keyed resource).</summary>
-public sealed class BoolToValidationBrushConverter : IValueConverter
-{
-    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => value is true ? Brushes.Red : Brushes.Gold;
-
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => throw new NotSupportedException();
-}
-
 /// <summary>True when a count is above zero (keyed resource).</summary>
 public sealed class CountToBoolConverter : IValueConverter
 {

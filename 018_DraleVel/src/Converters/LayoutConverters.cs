@@ -54,35 +54,3 @@ public sealed class TileSizeIntConverter : IValueConverter
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
         => throw new NotSupportedException();
 }
-
-/// <summary>
-/// Scales a region's span (in image pixels) to the displayed size: span × displayed size / intrinsic size. Bindings:
-/// span, intrinsic size, displayed size.
-/// </summary>
-public sealed class RegionSpanSizeConverter : IMultiValueConverter
-{
-    public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
-        => RegionScale.Scale(values);
-}
-
-/// <summary>
-/// Places a region at its scaled X offset as a left margin. Bindings: X, intrinsic width, displayed width.
-/// </summary>
-public sealed class RegionPositionMarginConverter : IMultiValueConverter
-{
-    public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
-        => new Thickness(RegionScale.Scale(values), 0, 0, 0);
-}
-
-internal static class RegionScale
-{
-    /// <summary>values[0] × values[2] / values[1]; the unscaled value while the sizes are unknown.</summary>
-    public static double Scale(IList<object?> values)
-    {
-        static double Number(object? v) => v is IConvertible ? System.Convert.ToDouble(v, CultureInfo.InvariantCulture) : 0;
-        if (values.Count < 3)
-            return 0;
-        double span = Number(values[0]), intrinsic = Number(values[1]), displayed = Number(values[2]);
-        return intrinsic > 0 && displayed > 0 ? span * displayed / intrinsic : span;
-    }
-}

@@ -46,20 +46,7 @@ public partial class GraphicRegionSetViewModel : ObservableObject
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(DisplayName), nameof(Status), nameof(IntrinsicWidth), nameof(IntrinsicHeight))]
-    [NotifyPropertyChangedFor(nameof(RegionWidth), nameof(RegionHeight))]
     private GraphicRegion? _selectedRegion;
-
-    // The shops page's graphics panel: the selected region's name and description, the preview background, and a
-    // preview the size of the region's first frame (or its tile sheet), 8 pixels a tile, drawn at that size.
-    public string DisplayName => SelectedRegion?.DisplayName ?? "";
-    public string Status => SelectedRegion?.Description ?? "";
-    public string BackgroundSummary => "Background: " + _bgDisplay.Options[_bgDisplay.SelectedOptionIndex];
-    public int IntrinsicWidth => SelectedRegion is not { } r ? 0 : (r.Frames.Count > 0 ? r.Frames[0].WidthInTiles : r.SheetColumns) * 8;
-    public int IntrinsicHeight => SelectedRegion is not { } r ? 0
-        : (r.Frames.Count > 0 ? r.Frames[0].HeightInTiles : (r.TileCount + r.SheetColumns - 1) / r.SheetColumns) * 8;
-    public int RegionWidth => IntrinsicWidth;
-    public int RegionHeight => IntrinsicHeight;
 
     [ObservableProperty]
     private GraphicRegionEditorViewModel? _activeEditor;

@@ -260,7 +260,13 @@ public partial class ShopsEditorViewModel : EditorPageViewModelBase
 
         RenamePrompt.Open("Rename Shop", ShopLabels[SelectedShopIndex], 30, newName =>
         {
-            ShopLabels[SelectedShopIndex] = newName;
+            // Replacing the selected label drops the list's selection to -1. As on a shop-type change, the flag keeps
+            // that from storing and loading, and the selection is put back.
+            int shopIndex = SelectedShopIndex;
+            _isLoadingSelection = true;
+            ShopLabels[shopIndex] = newName;
+            SelectedShopIndex = shopIndex;
+            _isLoadingSelection = false;
             _data.Labels.Shop[globalIndex] = newName;
         });
     }

@@ -45,6 +45,8 @@ public partial class SpriteDialogueEditorViewModel : EditorPageViewModelBase
 	[ObservableProperty] private DialogueElementRowViewModel? _selectedElement;
 	[ObservableProperty] private SpriteRosterRowViewModel? _selectedSprite;
 	[ObservableProperty] private int _selectedRoutineIndex = -1;
+	/// <summary>The selected sprite's graphic, drawn as Local Maps draws a sprite slot, in map 0's sprite palette.</summary>
+	[ObservableProperty] private Avalonia.Media.Imaging.Bitmap? _spritePicture;
 
 	/// <summary>
 	/// Set around code-driven changes to SelectedRoutineIndex so that OnSelectedRoutineIndexChanged
@@ -269,7 +271,16 @@ public partial class SpriteDialogueEditorViewModel : EditorPageViewModelBase
 		base.OnCommit();
 	}
 
-	partial void OnSelectedSpriteChanged(SpriteRosterRowViewModel? value) => RebuildElements();
+	partial void OnSelectedSpriteChanged(SpriteRosterRowViewModel? value)
+	{
+		RebuildElements();
+		var rom = Shell.CurrentSession!.Project.Rom!;
+		var data = Shell.CurrentSession.Data;
+		SpritePicture = value?.MappedSprite is { } sprite
+			? BitmapBuilder.CreateBitmap(LocalSpriteGraphicReader.BuildMarkerThumbnail(rom, data, sprite.NonMonsterBackgroundId,
+				LocalMapReader.LoadSpritePalette(rom, data, 0)), 16, 16)
+			: null;
+	}
 
 	partial void OnSelectedRoutineIndexChanged(int value)
 	{

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using DraleVel.Models;
 using DraleVel.ViewModels;
 
 namespace DraleVel.Views;
@@ -12,23 +11,26 @@ public partial class ShopsEditorView : UserControl
         InitializeComponent();
     }
 
+#if SHOP_GRAPHICS_HOTSPOTS_OTHER_VERSION
+    // Switched off with the hotspot markup it serves, kept in an XML comment in ShopsEditorView.2.axaml: both belong
+    // to another version, whose GraphicRegionViewModel and GraphicImageRegionRole no file defines here. The shop
+    // graphics panel is GraphicRegionSetView, where a region is picked from its list.
     /// <summary>
-    /// A hotspot's Tag is one of the open region set's regions; clicking it makes that region the
-    /// selected one. Non-Border senders or another view model leave the press unhandled, so it
+    /// Other roles, non-Border senders or another view model leave the press unhandled, so it
     /// bubbles up.
     /// </summary>
     private void ShopGraphicsHotspotPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         if (sender is not Border border ||
-            border.Tag is not GraphicRegion region ||
+            border.Tag is not GraphicRegionViewModel { Role: GraphicImageRegionRole.ShopNamePlate2Monster } region ||
             DataContext is not ShopsEditorViewModel viewModel)
         {
             return;
         }
 
-        if (viewModel.ActiveShopGraphics is { } regionSet)
-            regionSet.SelectedRegion = region;
+        viewModel.ActiveShopGraphics?.SelectRegion(region);
         // Marked handled even when ActiveShopGraphics is null.
         e.Handled = true;
     }
+#endif
 }

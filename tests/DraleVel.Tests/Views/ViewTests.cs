@@ -20,8 +20,11 @@ namespace DraleVel.Tests.Views;
 /// </summary>
 public static class ProgramTestApp
 {
-    /// <summary>The desktop lifetime App runs its start on, as StartWithClassicDesktopLifetime gives it.</summary>
-    public static readonly ClassicDesktopStyleApplicationLifetime Desktop = new();
+    /// <summary>
+    /// The desktop lifetime App runs its start on, as StartWithClassicDesktopLifetime gives it. It shuts down only when
+    /// told, so a test closing its window leaves the dispatcher running for the views of the tests after it.
+    /// </summary>
+    public static readonly ClassicDesktopStyleApplicationLifetime Desktop = new() { ShutdownMode = ShutdownMode.OnExplicitShutdown };
 
     public static AppBuilder BuildAvaloniaApp()
     {
