@@ -5,6 +5,7 @@ using Avalonia.Headless;
 using Avalonia.Logging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using DraleVel.Models;
 using DraleVel.Tests.Features;
 using DraleVel.ViewModels;
 using DraleVel.Views;
@@ -295,19 +296,48 @@ public class ViewTests
         using var flow = new Flow();
         var window = OpenWindow(flow);
         flow.OpenLanding();
+        // Clinic 0's price lies apart from the other shops' data.
+        var offsets = DraleVel.Services.ShopRomService.GetOffsets(flow.Shell.CurrentSession!.Data);
+        DraleVel.Services.RomBinary.SetLittleEndianWord(flow.Shell.CurrentSession.Project.Rom!,
+            DraleVel.Services.ShopRomService.GetPointerTableOffset(4, 0, offsets), offsets.ShopStart - offsets.ShopPtrAdd);
         var view = OpenEditorView<ShopsEditorView>(flow, window, "shops");
         // No prompt layer lies over the page until a prompt is asked for.
         Assert.DoesNotContain(view.GetVisualDescendants().OfType<Border>(), b => b.ZIndex == 100 && b.IsEffectivelyVisible);
-        ((ShopsEditorViewModel)view.DataContext!).SelectedShopTypeIndex = 4;
+        var shops = (ShopsEditorViewModel)view.DataContext!;
+        shops.SelectedShopTypeIndex = 4;
+        window.UpdateLayout();
+        // Renamed first: the shop stays selected, so the price typed next is its own.
+        shops.RenameShopLabelCommand.Execute(null);
+        shops.RenamePrompt.Text = "Cnc-Home";
+        shops.RenamePrompt.CommitCommand.Execute(null);
         window.UpdateLayout();
         view.GetVisualDescendants().OfType<TextBox>().First(t => t.IsEffectivelyVisible).Text = "321";
         NoBindingErrors("shops");
         ClickSave(view, window);
         var (project, data) = flow.Reload();
+        Assert.Equal(321, DraleVel.Services.ShopRomService.LoadValues(project.Rom!, offsets, offsets.ShopStart, true).Price);
+        Assert.Equal("Cnc-Home", data.Labels.Shop[40]);
+        window.Close();
+    });
+
+    [Fact]
+    public void ShopsItemAddedWithAddItem() => Ui.Run(() =>
+    {
+        using var flow = new Flow();
+        var window = OpenWindow(flow);
+        flow.OpenLanding();
+        var view = OpenEditorView<ShopsEditorView>(flow, window, "shops");
+        // Weapon shop 0 holds no item yet: its first slot shows Add Item alone.
+        var add = view.GetVisualDescendants().OfType<Button>().Single(b => "Add Item".Equals(b.Content) && b.IsEffectivelyVisible);
+        add.Command!.Execute(add.CommandParameter);
+        // The test game's shops point outside the standard shop block, so the boundary warning is accepted.
+        ((ShopsEditorViewModel)view.DataContext!).ConfirmPrompt.YesCommand.Execute(null);
+        ClickSave(view, window);
+        var (project, data) = flow.Reload();
         var offsets = DraleVel.Services.ShopRomService.GetOffsets(data);
         int dataOffset = DraleVel.Services.ShopRomService.ReadDataOffset(project.Rom!,
-            DraleVel.Services.ShopRomService.GetPointerTableOffset(4, 0, offsets), offsets);
-        Assert.Equal(321, DraleVel.Services.ShopRomService.LoadValues(project.Rom!, offsets, dataOffset, true).Price);
+            DraleVel.Services.ShopRomService.GetPointerTableOffset(0, 0, offsets), offsets);
+        Assert.Equal(1, DraleVel.Services.ShopRomService.LoadValues(project.Rom!, offsets, dataOffset, false).NumItems);
         window.Close();
     });
 
@@ -319,9 +349,24 @@ public class ViewTests
         flow.OpenLanding();
         // The project's dialogue file describes one talk routine to assign.
         File.AppendAllText(flow.Shell.CurrentSession!.Project.DialoguePath, "\n[TalkHello]\ndesc=Says hello\nbankaddr=0x9234\n");
+        // Sprite 1 is drawn with graphic 1, whose top-left tile is filled with colour 1.
+        var rom = flow.Shell.CurrentSession.Project.Rom!;
+        var romValues = flow.Shell.CurrentSession.Data.RomValues;
+        rom[romValues.GetOffset("MapSpritePicAssignment") + 1] = 1;
+        rom.AsSpan(romValues.GetOffset("MapSpritePatternTableOffset") + 256, 8).Fill(0xFF);
         var view = OpenEditorView<SpriteDialogueEditorView>(flow, window, "spritedialogue");
         view.GetVisualDescendants().OfType<ListBox>().First().SelectedIndex = 1;
         window.UpdateLayout();
+        // The picture shows that tile (the left half of its top row) over the page colour.
+        var preview = view.FindControl<DraleVel.Controls.GraphicRegionPreview>("SpritePreview")!;
+        // A second frame is taken: the first after the change does not show it yet.
+        Dispatcher.UIThread.RunJobs();
+        window.CaptureRenderedFrame();
+        using (var frame = window.CaptureRenderedFrame()!.Lock())
+        {
+            int Pixel(Point p) => System.Runtime.InteropServices.Marshal.ReadInt32(frame.Address + (int)p.Y * frame.RowBytes + (int)p.X * 4);
+            Assert.NotEqual(Pixel(preview.TranslatePoint(new Point(120, 8), window)!.Value), Pixel(preview.TranslatePoint(new Point(8, 8), window)!.Value));
+        }
         view.GetVisualDescendants().OfType<ComboBox>().First().SelectedIndex = 0;
         window.UpdateLayout();
         Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("Graphic: ") == true && t.IsEffectivelyVisible);
