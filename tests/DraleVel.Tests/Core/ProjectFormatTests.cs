@@ -60,9 +60,9 @@ public class ProjectFormatTests : IDisposable
     public void AsmRecordsBackfilledOnLoad()
     {
         var (project, data) = TestGame.Create(new AnomiexSerializationExtension(), AnomiexZip(), _temp.Path);
-        // The project's catalog lacks two built-in records, and its source lacks bank 8.
+        // The project's catalog lacks three built-in records, and its source lacks bank 8.
         var catalog = AnomiexDataRecordCatalog.Parse(File.ReadAllText(project.AsmRecordsPath));
-        catalog.RemoveAll(record => record.Name is "BattlePatternTableData" or "Bank08");
+        catalog.RemoveAll(record => record.Name is "BattlePatternTableData" or "Bank08" or "ChaosDrawTable");
         File.WriteAllText(project.AsmRecordsPath, AnomiexDataRecordCatalog.Serialize(catalog));
         File.Delete(Path.Combine(project.AsmRoot, "b8.txt"));
 
@@ -70,9 +70,8 @@ public class ProjectFormatTests : IDisposable
 
         Assert.Null(error);
         Assert.Equal(["BattlePatternTableData"], report.Added);
-        var disabled = Assert.Single(report.AddedDisabled);
-        Assert.Equal("Bank08", disabled.Name);
-        Assert.Contains("lies in no bank file", disabled.Reason);
+        Assert.Equal(["Bank08", "ChaosDrawTable"], report.AddedDisabled.Select(disabled => disabled.Name));
+        Assert.All(report.AddedDisabled, disabled => Assert.Contains("lies in no bank file", disabled.Reason));
         var after = AnomiexDataRecordCatalog.Parse(File.ReadAllText(project.AsmRecordsPath));
         Assert.True(after.Single(record => record.Name == "Bank08").Disabled);
         // Loading again finds nothing to add, and the disabled record is not read.

@@ -106,7 +106,8 @@ public class EditorTests
     });
 
     /// <summary>Makes the game's disassembly with <paramref name="write"/>, zips it into a new project of the format,
-    /// renames an item in the text editor, saves, and reads it back from the project reloaded from its disassembly.</summary>
+    /// renames an item in the text editor and paints a pixel of battle pattern table 9 (bank 08), saves each, and reads
+    /// them back from the project reloaded from its disassembly.</summary>
     private static void TextInDisassemblyProject(string format, Action<string, byte[]> write) => Ui.Run(() =>
     {
         using var flow = new Flow();
@@ -127,10 +128,21 @@ public class EditorTests
             RenameFirst(text, "Enemies", "OGRE");
         flow.Save(text);
 
+        var battles = flow.OpenEditor<BattlesEditorViewModel>("battles");
+        battles.SelectedBattleIndex = 0;
+        battles.SelectedBattle!.PatternTableIndex = 9;
+        battles.EditGraphicCommand.Execute(null);
+        battles.BattlePatternTableEditor.PaintPixel(0, erase: false);
+        battles.BattlePatternTableEditor.SaveCommand.Execute(null);
+        flow.Save(battles);
+        byte[] painted = BattlePatternTableGraphicReader.ReadBitmap(flow.Shell.CurrentSession!.Project.Rom, flow.Shell.CurrentSession.Data, 9);
+        Assert.NotEqual(0, painted[0]);
+
         var project = ProjectFileService.LoadMetadata(ProjectFileService.GetProjectFilePath(flow.Shell.CurrentSession!.Project));
         var data = ProjectFileService.LoadData(project);
         byte[] rom = ProjectFileService.ReloadRom(project, data).Rom!;
         Assert.Equal("ROPE", RomText.GetItemNames(rom, data)[0]);
+        Assert.Equal(painted, BattlePatternTableGraphicReader.ReadBitmap(rom, data, 9));
         if (format == "anomiex")
             Assert.Equal("OGRE", RomText.GetEnemyNames(rom, data)[0]);
     });
