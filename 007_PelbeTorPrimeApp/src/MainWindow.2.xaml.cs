@@ -97,6 +97,8 @@ public partial class MainWindow : Window
     private CoreOptions ApplyGridSelection(CoreOptions source, string id)
     {
         var options = AnalysisRunner.Clone(source);
+        // Prime computes in process only: the options validated here are the ones that run.
+        options.Engine = "native";
         if (!id.StartsWith("grid:", StringComparison.Ordinal))
         {
             options.Algorithm = DiffusionAlgorithmCatalogue.MapChoices
@@ -107,7 +109,6 @@ public partial class MainWindow : Window
         }
         var descriptor = DiffusionAlgorithmCatalogue.Get(id);
         options.Algorithm = descriptor.MapAlgorithm;
-        options.Engine = "native";
         if (descriptor.IsApiGrid)
         {
             // Grid settings are taken first from the unsaved dialog draft, then from the source

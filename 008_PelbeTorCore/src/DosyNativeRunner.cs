@@ -78,7 +78,7 @@ public static class DosyNativeRunner
         var diagnostics = JsonSerializer.SerializeToElement(fit.Diagnostics, JsonDefaults.Options);
         // Residual source in order: the signed-v2.2 result, then the value the grid or support
         // solver reported, otherwise recomputed as ||K·W − Y||_F / ||Y||_F from the kernel.
-        double residual = fit.SignedV22?.Diagnostics.RelativeResidual ?? ((o.IsApiGrid || support is not null) ? diagnostics.GetProperty("relativeResidual").GetDouble() : (DosyNativeMath.Kernel(b, d) * fit.Weights - y).FrobeniusNorm() / y.FrobeniusNorm());
+        double residual = fit.SignedV22?.Diagnostics.RelativeResidual ?? ((o.IsApiGrid || support is not null) ? diagnostics.GetProperty(o.IsApiGrid ? "relativeMapResidual" : "relativeResidual").GetDouble() : (DosyNativeMath.Kernel(b, d) * fit.Weights - y).FrobeniusNorm() / y.FrobeniusNorm());
         if (fit.SignedV22 is not null) await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(directory, "signed_v22_fit.json"), fit.SignedV22, ct);
         await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(directory, "native_diagnostics.json"), fit.Diagnostics, ct);
         if (support is not null) await TraceabilityService.WriteJsonAndHashAsync(Path.Combine(directory, "column_acceptance.json"), new { support.Rates, support.Amplitudes, support.Accepted, support.Relative, support.HeldoutRelative }, ct);

@@ -36,13 +36,16 @@ public sealed partial class DosyService
             foreach (var c in quality.Columns.Where(c => c.Route != "masked" && map.ReferenceDiagnostics.Any(row => row.TryGetValue("ChemicalShiftPpm", out var s)
                 && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var shift) && Math.Abs(map.Ppm[c.Index] - shift) <= .08)))
             { c.BeforeReferenceRoute = c.Route; c.BeforeReferenceReason = c.Reason; c.Route = "reference"; c.Reason = "reference_separate"; }
-        if (o.SupportPolicy is not null)
+        var review = o.AutomaticSupport is null ? null : AdaptiveDiffusionSupportPlanner.Start(map, quality, ct: ct);
+        // The preflight describes the D axis the block is inverted on, so it is taken again after each regrid.
+        void Preflight()
         {
+            if (o.SupportPolicy is null) return;
             map.SupportPreflight = InversionSupportPreflight.FromScreening(map, quality, ct);
             InversionSupportPreflight.Require(map.SupportPreflight);
         }
-        var review = o.AutomaticSupport is null ? null : AdaptiveDiffusionSupportPlanner.Start(map, quality, ct: ct);
         if (review is not null) AdaptiveDiffusionSupportPlanner.Apply(map, review, ct);
+        Preflight();
         int[] continuous = quality.Columns.Where(c => c.Route == "continuous").Select(c => c.Index).ToArray();
         if (continuous.Length > 0)
         {
@@ -56,7 +59,7 @@ public sealed partial class DosyService
                 string status = SolverText(solver, "status") ?? "unknown";
                 if (review is not null && AdaptiveDiffusionSupportPlanner.ObserveMap(review, map, continuous, (k, d) => weights[k * n + d], status, ct))
                 {
-                    AdaptiveDiffusionSupportPlanner.Apply(map, review, ct);
+                    AdaptiveDiffusionSupportPlanner.Apply(map, review, ct); Preflight();
                     continue;
                 }
                 for (int k = 0; k < continuous.Length; k++) Array.Copy(weights, k * n, map.Weights, continuous[k] * n, n);

@@ -44,8 +44,9 @@ public static partial class GaussianFieldDictionary
                    (end == start || !DosyGaussianField.DescriptiveGapBefore(map, end))) ++end;
             int[] indices = Enumerable.Range(start, end - start).ToArray();
             segmentColumns.Add(segments, indices);
-            double segmentLow = indices.Min(i => map.Ppm[i]);
-            double segmentHigh = indices.Max(i => map.Ppm[i]);
+            // The segment spans its cells' edges, so a one-column segment is not a zero-width support.
+            double segmentLow = indices.Min(i => map.Ppm[i] - map.WidthPpm[i] / 2);
+            double segmentHigh = indices.Max(i => map.Ppm[i] + map.WidthPpm[i] / 2);
             foreach (var part in indices.Chunk(ppmStride))
             {
                 var partArray = part.ToArray();

@@ -36,16 +36,20 @@ public static class MapPipeline
         if (continuous.Length == 0)
             throw new MapScreeningException(new MapScreeningFailure(study.Fingerprint, solver.Algorithm, raw.Ppm.Min(), raw.Ppm.Max(), study.BSi.Distinct().Count(), quality,
                 study.BSi.ToArray(), study.Spectra.Select(s => s.ToArray()).ToArray()));
+        // Calibrated before the inversion, which binds an automatic-support review to these factors.
+        var calibration = Calibration.Apply(study, options.Calibration, ct);
+        raw.ReferenceFactor = calibration.ReferenceFactor; raw.TemperatureFactor = calibration.TemperatureFactor; raw.OutputTemperatureK = calibration.OutputTemperatureK;
         raw.Folder = Directory.CreateTempSubdirectory("prime-map-").FullName;
         try { DosyService.InvertScreenedAsync(raw, raw.Folder, progress, ct).GetAwaiter().GetResult(); }
         finally { Directory.Delete(raw.Folder, true); raw.Folder = ""; }
-        var calibration = Calibration.Apply(study, options.Calibration, ct);
-        raw.ReferenceFactor = calibration.ReferenceFactor; raw.TemperatureFactor = calibration.TemperatureFactor; raw.OutputTemperatureK = calibration.OutputTemperatureK;
-        return new PrimeMap
+        var map = new PrimeMap
         {
             StudyFingerprint = study.Fingerprint, Options = options, Raw = raw, Calibration = calibration, Representation = "original",
             Axis = raw.MeasuredD.Select(d => d * calibration.TotalFactor).ToArray()
         };
+        // The map carries the view its options ask for (scale, field, projection), as one opened from a project does.
+        map.RebuildView(study, options.Mass, options.ModelField, progress, ct);
+        return map;
     }
 }
 
@@ -114,7 +118,8 @@ public sealed partial class PrimeMap
         DistributionMeasure? contract = null;
         if (mode != "DOSY")
         {
-            var order = Enumerable.Range(0, axis.Length).OrderBy(i => axis[i]).ToArray();
+            // Bins outside the molecular curve's domain (NaN mass) stay out of the contract.
+            var order = Enumerable.Range(0, axis.Length).Where(i => double.IsFinite(axis[i])).OrderBy(i => axis[i]).ToArray();
             var amplitude = raw.Projection();
             contract = DistributionMeasure.FromIntegrated(order.Select(i => axis[i]).ToArray(), order.Select(i => amplitude[i]).ToArray(), "M", "g/mol",
                 "input response × ppm", mass.ResponseBasis, 0);

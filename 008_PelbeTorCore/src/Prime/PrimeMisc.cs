@@ -165,39 +165,20 @@ public sealed record PrimeBatchItem(string Sample, string Root, string Experimen
 public static partial class PrimeBatch
 {
     /// <summary>
-    /// The ramps of a Bruker folder: runs of consecutive diffusion experiments with processed
-    /// spectra that share pulse program, Δ and temperature (±0.05 K). A run needs at least four
-    /// distinct gradient levels to count as a complete ramp.
+    /// The ramps of a Bruker folder, as the import finds them (<see cref="RampDetector"/>): runs of
+    /// consecutive diffusion experiments with processed spectra and one acquisition, each with at
+    /// least three distinct gradient magnitudes.
     /// </summary>
     public static PrimeBatchItem[] Discover(string? root, int processNumber)
     {
         if (string.IsNullOrWhiteSpace(root)) return [];
-        var experiments = new BrukerSpectrumService().Discover(root, processNumber).Where(e => e.RegisteredDiffusion && e.HasProcessedSpectrum).OrderBy(e => e.Number).ToArray();
-        var items = new List<PrimeBatchItem>(); var run = new List<NumericExperimentInfo>();
-        void Close()
+        return RampDetector.Split(new BrukerSpectrumService().Discover(root, processNumber)).Where(RampDetector.IsComplete).Select(run =>
         {
-            if (run.Select(e => e.GradientPercent).Where(g => g is not null).Distinct().Count() >= 4)
-            {
-                var first = run[0];
-                items.Add(new PrimeBatchItem(string.IsNullOrWhiteSpace(first.Title) ? Path.GetFileName(Path.GetFullPath(root!).TrimEnd(Path.DirectorySeparatorChar)) : first.Title.Split('\n')[0].Trim(),
-                    root!, PrimeBatchDocuments.FormatExperiments(run.Select(e => e.Number)), processNumber, 1, first.BigDeltaSeconds * 1000,
-                    run.Average(e => e.TemperatureK ?? double.NaN), first.PulseProgram));
-            }
-            run.Clear();
-        }
-        foreach (var e in experiments)
-        {
-            if (run.Count > 0)
-            {
-                var last = run[^1];
-                bool same = e.Number == last.Number + 1 && e.PulseProgram == last.PulseProgram && Math.Abs(e.BigDeltaSeconds - last.BigDeltaSeconds) < 1e-9
-                    && e.TemperatureK is double t && last.TemperatureK is double u && Math.Abs(t - u) <= 0.05;
-                if (!same) Close();
-            }
-            run.Add(e);
-        }
-        Close();
-        return items.ToArray();
+            var first = run[0];
+            return new PrimeBatchItem(string.IsNullOrWhiteSpace(first.Title) ? Path.GetFileName(Path.GetFullPath(root!).TrimEnd(Path.DirectorySeparatorChar)) : first.Title.Split('\n')[0].Trim(),
+                root!, PrimeBatchDocuments.FormatExperiments(run.Select(e => e.Number)), processNumber, 1, first.BigDeltaSeconds * 1000,
+                run.Average(e => e.TemperatureK ?? double.NaN), first.PulseProgram);
+        }).ToArray();
     }
 }
 

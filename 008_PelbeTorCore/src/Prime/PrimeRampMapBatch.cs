@@ -45,13 +45,15 @@ public static class PrimeRampMapBatch
     public static RampMapSource Source(PrimeStudy study, PrimeMap map, string label)
     {
         var contract = map.MolecularDistributionContract;
+        // The contract lists its bins by increasing mass; each edge is put back beside its bin of Axis.
+        var bin = map.Axis.Select(a => contract is null ? -1 : Array.IndexOf(contract.Centers, (double?)a)).ToArray();
         return new RampMapSource
         {
             Id = study.Fingerprint,
             Label = label,
             Map = map.Raw!, Axis = map.Axis.ToArray(),
-            AxisLowerEdges = contract?.LowerEdges.Select(v => v ?? double.NaN).ToArray(),
-            AxisUpperEdges = contract?.UpperEdges.Select(v => v ?? double.NaN).ToArray(),
+            AxisLowerEdges = contract is null ? null : bin.Select(k => k < 0 ? double.NaN : contract.LowerEdges[k] ?? double.NaN).ToArray(),
+            AxisUpperEdges = contract is null ? null : bin.Select(k => k < 0 ? double.NaN : contract.UpperEdges[k] ?? double.NaN).ToArray(),
             AxisMode = map.Options.Mass.Model, AxisSupportPolicy = map.Options.Mass.Model == "DOSY" ? "complete" : "declared-molecular-domain",
             AxisRecipe = new Dictionary<string, string> { ["calibrationJson"] = System.Text.Json.JsonSerializer.Serialize(map.Calibration, PrimeJson.Options) },
             CompatibilityKey = PrimeJson.Hash(map.Options.Mass), SourceFingerprint = FamilyMapCalibration.SourceFingerprint(map.Raw!)
