@@ -2,84 +2,94 @@ using PelbeTor.Core;
 
 namespace PelbeTor.Core.Tests.Prime;
 
+/// <summary>Prime's "Calcular mapa" through <see cref="MapPipeline"/> with the options the window builds for a
+/// freshly opened study, and its ramp average over the ramps of a Bruker folder.</summary>
 public class MapPipelineTests
 {
-    [Fact]
-    public void TrainPerBinMapRecoversTheSignalDAndRefusesWhatItCannotInvert()
+    /// <summary>16 b values; lines at 7.20 ppm (D 0.5, too little decay for the continuous route, so a discrete
+    /// candidate), 3.60 ppm (1.0), 5.00 ppm (3.0) and a 60:40 mix of the first two at 1.30 ppm, with a little noise.</summary>
+    private static PrimeStudy Study()
     {
-        var study = PrimeImport.Demo();
-        var options = new PrimeMapOptions();
-        options.Solver.Algorithm = "train-per-bin"; options.Solver.Engine = "native";
-        options.Solver.MinimumPpm = 6.0; options.Solver.MaximumPpm = 8.0; options.Solver.SpectralBinPoints = 4; options.Solver.Bins = 64; options.Solver.MinimumD = 0.05; options.Solver.MaximumD = 5;
-
-        var map = PrimeMap.Compute(study, options);
-        map.Validate(study);
-        var raw = map.Raw!;
-        var projection = raw.Projection();
-        double peakD = raw.MeasuredD[Array.IndexOf(projection, projection.Max())];
-        Assert.InRange(peakD, 0.55 / 1.25, 0.55 * 1.25);
-        Assert.Contains(raw.Attenuation!.Columns, c => c.Route == "continuous");
-
-        var view = PrimeJson.Clone(map);
-        view.RebuildView(study, new MassSettings { Model = "none" }, false, null, CancellationToken.None);
-        view.Validate(study);
-        Assert.NotNull(view.Projection);
-        Assert.Equal(PrimeJson.Hash(map.Raw), PrimeJson.Hash(view.Raw));
-
-        var session = new PrimeSession { Study = study, Options = options, Map = map };
-        Assert.Equal(PrimeJson.Hash(session), PrimeJson.Hash(PrimeJson.Clone(session)));
-
-        options.Solver.MinimumPpm = 8.5; options.Solver.MaximumPpm = 9.0;
-        var empty = Assert.Throws<MapScreeningException>(() => MapPipeline.Calculate(study, options));
-        Assert.Equal(study.Fingerprint, empty.Diagnostic!.StudyFingerprint);
-        Assert.NotEmpty(empty.Diagnostic.Reasons);
-    }
-
-    /// <summary>Lines at 6 and 2 ppm with D = 5e-10 and 1e-9 m²/s over 16 b values, with a little
-    /// noise; not synthetic, so it can stand as the open ramp of a ramp average.</summary>
-    private static PrimeStudy TwoComponentStudy(int seed)
-    {
-        var random = new Random(seed);
-        var ppm = Enumerable.Range(0, 200).Select(i => 8.0 - 8.0 * i / 199).ToArray();
-        var b = Enumerable.Range(0, 16).Select(i => 0.1e9 + i * 0.2e9).ToArray();
+        var random = new Random(3);
+        var ppm = Enumerable.Range(0, 150).Select(i => 9.0 - 9.0 * i / 149).ToArray();
+        var b = Enumerable.Range(0, 16).Select(i => 0.1e9 + i * 1.9e9 / 15).ToArray();
+        double Line(double x, double at) => 40 / (1 + Math.Pow((x - at) / 0.03, 2));
         return new PrimeStudy
         {
-            Name = "made by test " + seed, Root = "/made-up", Ppm = ppm, BSi = b, TemperatureK = 298.15, EncodingEvidence = "test",
-            Spectra = b.Select(bi => ppm.Select(x => 50 * Math.Exp(-bi * 0.5e-9) / (1 + Math.Pow((x - 6.0) / 0.05, 2)) + 30 * Math.Exp(-bi * 1e-9) / (1 + Math.Pow((x - 2.0) / 0.05, 2)) + 0.01 * (random.NextDouble() - 0.5)).ToArray()).ToArray(),
-            Rows = b.Select((_, i) => new AcquisitionRow { Experiment = 20 + i, TemperatureK = 298.15, Nucleus = "1H", Solvent = "CDCl3", GradientPercent = 5 + 6 * i }).ToArray()
+            Name = "made up", Root = "/made-up", Ppm = ppm, BSi = b, TemperatureK = 298.15, EncodingEvidence = "test",
+            Spectra = b.Select(bi => ppm.Select(x => Math.Exp(-bi * 0.5e-9) * Line(x, 7.2) + Math.Exp(-bi * 1e-9) * Line(x, 3.6) + Math.Exp(-bi * 3e-9) * Line(x, 5.0)
+                + (0.6 * Math.Exp(-bi * 0.5e-9) + 0.4 * Math.Exp(-bi * 1e-9)) * Line(x, 1.3) + 0.01 * (random.NextDouble() - 0.5)).ToArray()).ToArray(),
+            Rows = b.Select((_, i) => new AcquisitionRow { Experiment = 10 + i, TemperatureK = 298.15, Nucleus = "1H", Solvent = "CDCl3", GradientPercent = 5 + 6 * i }).ToArray()
         }.Seal();
     }
 
-    [Theory]
-    [InlineData("train-per-bin")]
-    [InlineData("mf-nnls256")]
-    public void TwoComponentMapGivesEachLineItsDOnTheNativeEngine(string algorithm)
+    /// <summary>The options of Prime's window for a freshly opened study (SetStudy: automatic support and the
+    /// support preflight on) read back with <paramref name="method"/> chosen as ReadOptions and ApplyGridSelection
+    /// do: every method runs in process (native), a grid method carries its grid settings.</summary>
+    private static PrimeMapOptions WindowOptions(PrimeStudy study, string method, bool automaticSupport)
     {
-        var study = TwoComponentStudy(7);
-        var options = new PrimeMapOptions();
-        options.Solver.Algorithm = algorithm; options.Solver.MaxIterations = 200; options.Field.MaximumComponents = 4; options.Projection.MaximumComponents = 2;
+        var options = new PrimeMapOptions { Solver = { AutomaticSupport = new AdaptiveDiffusionSupportOptions() } };
+        options.Mass = ConcentrationPreparation.Propose(study, options.Mass); options.Solver.SupportPolicy = new InversionSupportPolicy();
+        var solver = options.Solver; var descriptor = DiffusionAlgorithmCatalogue.Get(method);
+        solver.Engine = "native"; solver.Algorithm = descriptor.MapAlgorithm;
+        if (descriptor.IsApiGrid) solver.ApiGridSettings = new AnalysisSettings { GridSize = 256, InversionAxisMode = "diffusion", InversionEngine = "api", InversionMethod = descriptor.GridMethod! };
+        if (method == "grid:train") { solver.TrainProtocol = "shared-signed-maxabs-v1"; solver.MaxIterations = 700; } // TRAIn's standard recipe
+        if (method.StartsWith("train-mf-signed-", StringComparison.Ordinal)) solver.MfProtocol = method[9..];
+        if (!automaticSupport) solver.AutomaticSupport = null;
+        options.Solver = DiffusionAlgorithmCatalogue.WithGridGeometry(solver);
+        options.Validate();
+        return options;
+    }
 
-        var map = MapPipeline.Calculate(study, options);
+    [Theory]
+    [InlineData("grid:train", true)]
+    [InlineData("grid:tikhonov", false)]
+    [InlineData("train-mf-signed-v2", false)]
+    public void AFreshStudysMapGivesEachLineItsDAndItsView(string method, bool automaticSupport)
+    {
+        var study = Study();
+        var map = MapPipeline.Calculate(study, WindowOptions(study, method, automaticSupport));
         map.Raw!.Validate();
-        map.RebuildView(study, new MassSettings(), false);
-        var raw = map.Raw;
-        foreach (var (line, d) in new[] { (6.0, 0.5), (2.0, 1.0) })
+        Assert.NotNull(map.Field); Assert.NotNull(map.Projection);
+        var raw = map.Raw; int n = raw.MeasuredD.Length;
+        foreach (var (line, d, route) in new[] { (7.2, 0.5, "discrete"), (3.6, 1.0, "continuous"), (5.0, 3.0, "continuous") })
         {
             int column = Array.IndexOf(raw.Ppm, raw.Ppm.MinBy(p => Math.Abs(p - line)));
-            var weights = raw.Weights.Skip(column * raw.MeasuredD.Length).Take(raw.MeasuredD.Length).ToArray();
-            Assert.InRange(raw.MeasuredD[Array.IndexOf(weights, weights.Max())], d / 1.25, d * 1.25);
+            var screened = raw.Attenuation!.Columns[column];
+            Assert.Equal(route, screened.Route);
+            var weights = raw.Weights.Skip(column * n).Take(n).ToArray();
+            double found = route == "discrete" ? screened.DiscreteD[Array.IndexOf(screened.DiscreteAmplitudes, screened.DiscreteAmplitudes.Max())] : map.Axis[Array.IndexOf(weights, weights.Max())];
+            Assert.InRange(found, d * 0.9, d * 1.1);
         }
+        var view = PrimeJson.Clone(map);
+        view.RebuildView(study, view.Options.Mass, true);
+        view.Validate(study); view.Raw!.Validate();
     }
 
     [Fact]
-    public async Task TwoRampsOnTheDosyAxisAverage()
+    public async Task TheRampsOfAFolderAreFoundAndAverageOnTheDosyAxisAndThePsScale()
     {
-        var options = new PrimeMapOptions();
-        options.Solver.Algorithm = "train-per-bin"; options.Solver.Bins = 64;
-        var ramps = new List<RampMapSource>();
-        foreach (var seed in new[] { 1, 2 })
-            ramps.Add(await PrimeRampMapBatch.CalculateAsync(TwoComponentStudy(seed), options, "20:35", false, null, CancellationToken.None));
-        var average = RampMapAverage.Create(ramps);
-        Assert.Equal(2, average.Sources.Length);
+        var root = Directory.CreateTempSubdirectory("prime-ramps-").FullName;
+        try
+        {
+            // Two complete ramps of one acquisition, experiments 10–25 and 26–41.
+            var percent = Enumerable.Range(0, 16).Select(i => 5.0 + 6 * i).ToArray();
+            BrukerSeriesFolder.Write(root, [.. percent, .. percent], 256, 3e-4, 300);
+            var items = PrimeBatch.Discover(root, 1);
+            Assert.Equal(["10:25", "26:41"], items.Select(i => i.Experiments));
+            var study = PrimeImport.Bruker(root, "10:25", 1, 1, null, CancellationToken.None);
+            new EncodingManifest { StudyFingerprint = study.Fingerprint, Experiments = study.Rows.Select(r => r.Experiment).ToArray(), B = percent.Select(g => g * g * 3e5).ToArray(), Evidence = "test encoding", Reviewed = true }.Apply(study);
+            foreach (var scale in new[] { "DOSY", "ps" })
+            {
+                var options = WindowOptions(study, "grid:train", true);
+                options.Solver.MinimumPpm = 3; options.Solver.MaximumPpm = 7; options.Mass.Model = scale;
+                // The molecular curves are read at the 293 K output protocol.
+                options.Calibration.CorrectTemperature = true; options.Calibration.TemperatureLaw = "empirical-T-ratio"; options.Calibration.TargetTemperatureK = 293;
+                var ramps = new List<RampMapSource>();
+                foreach (var item in items) ramps.Add(await PrimeRampMapBatch.CalculateAsync(study, options, item.Experiments, true, null, CancellationToken.None));
+                Assert.Equal(2, RampMapAverage.Create(ramps).Sources.Length);
+            }
+        }
+        finally { Directory.Delete(root, true); }
     }
 }
