@@ -425,10 +425,11 @@ public partial class MainWindow : Window
         }
     }
 
-    private static PrimeMapOptions FreshSupportOptions() => new()
+    // A fresh study starts on TRAIn's standard recipe (the window's first method), the one automatic support serves.
+    private static PrimeMapOptions FreshSupportOptions() => PrimeAlgorithmDefaults.Map(new()
     {
         Solver = { AutomaticSupport = new AdaptiveDiffusionSupportOptions() }
-    };
+    }, "grid:train");
 
     private static PelbeTor.Core.AnalysisSettings FreshDistributionSupport()
     {

@@ -23,17 +23,18 @@ public class MapPipelineTests
         }.Seal();
     }
 
-    /// <summary>The options of Prime's window for a freshly opened study (SetStudy: automatic support and the
+    /// <summary>The options of Prime's window for a freshly opened study (SetStudy: TRAIn with automatic support and the
     /// support preflight on) read back with <paramref name="method"/> chosen as ReadOptions and ApplyGridSelection
     /// do: every method runs in process (native), a grid method carries its grid settings.</summary>
     private static PrimeMapOptions WindowOptions(PrimeStudy study, string method, bool automaticSupport)
     {
-        var options = new PrimeMapOptions { Solver = { AutomaticSupport = new AdaptiveDiffusionSupportOptions() } };
+        // TRAIn's standard recipe (700 iterations), which the window keeps when another method is chosen.
+        var options = new PrimeMapOptions { Solver = { Algorithm = "train-per-bin", MaxIterations = 700, AutomaticSupport = new AdaptiveDiffusionSupportOptions() } };
         options.Mass = ConcentrationPreparation.Propose(study, options.Mass); options.Solver.SupportPolicy = new InversionSupportPolicy();
         var solver = options.Solver; var descriptor = DiffusionAlgorithmCatalogue.Get(method);
         solver.Engine = "native"; solver.Algorithm = descriptor.MapAlgorithm;
         if (descriptor.IsApiGrid) solver.ApiGridSettings = new AnalysisSettings { GridSize = 256, InversionAxisMode = "diffusion", InversionEngine = "api", InversionMethod = descriptor.GridMethod! };
-        if (method == "grid:train") { solver.TrainProtocol = "shared-signed-maxabs-v1"; solver.MaxIterations = 700; } // TRAIn's standard recipe
+        if (method == "grid:train") solver.TrainProtocol = "shared-signed-maxabs-v1";
         if (method.StartsWith("train-mf-signed-", StringComparison.Ordinal)) solver.MfProtocol = method[9..];
         if (!automaticSupport) solver.AutomaticSupport = null;
         options.Solver = DiffusionAlgorithmCatalogue.WithGridGeometry(solver);
