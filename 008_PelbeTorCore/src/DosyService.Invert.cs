@@ -20,6 +20,7 @@ public sealed partial class DosyService
         var started = System.Diagnostics.Stopwatch.StartNew();
         if (o.IsSignedV22Mf)
         {
+            InversionSupportPreflight.RequireSupportedMapProtocol(o);
             var prepared = DosySignedV22.Prepare(map, ct);
             if (o.Engine == "native") { DosySignedV22.Calculate(map, prepared, progress, ct); return; }
             var selected = prepared.Columns.Where(c => c.Route == "continuous").Select(c => c.Index).ToArray();

@@ -444,7 +444,7 @@ public static partial class GaussianFieldDictionary
         }
         execution.ProjectedGradientRelative = projectedGradient / initialNorm;
         result.Components = selected.Select((k, j) => (atom: atoms[k], c: coefficients[j]))
-            .Where(t => t.c > initialNorm * 1e-8).Select(t => t.atom.Shape).ToArray();
+            .Where(t => t.c > initialNorm * 1e-8).Select(t => t.atom.Shape with { Amplitude = t.c * scale / t.atom.Norm }).ToArray();
         result.ActiveAtoms = result.Components.Length;
         result.SolverIterations = sweeps;
         double fitted = 0, variance = 0, templateArea = 0, mappedArea = 0, components = 0, maximum = 0, peakResidual = 0;

@@ -52,6 +52,8 @@ public class MapPipelineTests
         var map = MapPipeline.Calculate(study, WindowOptions(study, method, automaticSupport));
         map.Raw!.Validate();
         Assert.NotNull(map.Field); Assert.NotNull(map.Projection);
+        // The field's components carry the fitted amplitudes, so they reproduce the map.
+        Assert.InRange(map.Field.RelativeError, 0, 0.2);
         var raw = map.Raw; int n = raw.MeasuredD.Length;
         foreach (var (line, d, route) in new[] { (7.2, 0.5, "discrete"), (3.6, 1.0, "continuous"), (5.0, 3.0, "continuous") })
         {
@@ -65,6 +67,20 @@ public class MapPipelineTests
         var view = PrimeJson.Clone(map);
         view.RebuildView(study, view.Options.Mass, true);
         view.Validate(study); view.Raw!.Validate();
+    }
+
+    [Fact]
+    public void SignedV22IsRefusedBeforeInversionWhileTheSupportReviewIsTickedAndComputesWithoutIt()
+    {
+        var study = Study();
+        var options = WindowOptions(study, "train-mf-signed-v2.2", false);
+        var refused = Assert.Throws<InvalidOperationException>(() => MapPipeline.Calculate(study, options));
+        Assert.Contains("inversion has not started", refused.Message);
+        options.Solver.SupportPolicy = null;
+        var map = MapPipeline.Calculate(study, options); var raw = map.Raw!; int n = raw.MeasuredD.Length;
+        int column = Array.IndexOf(raw.Ppm, raw.Ppm.MinBy(p => Math.Abs(p - 3.6)));
+        var weights = raw.Weights.Skip(column * n).Take(n).ToArray();
+        Assert.InRange(map.Axis[Array.IndexOf(weights, weights.Max())], 0.9, 1.1);
     }
 
     [Fact]
