@@ -85,7 +85,6 @@ public partial class MainWindow : Window
         // regions, calibration, references, temperature and the molecular model come through from
         // the source unchanged.
         var options = PrimeAlgorithmDefaults.Map(source, tag);
-        options.Solver.Engine = "native";
         options.Validate();
         UpdateEditableOptions(options,
             "Standard algorithm values restored. Sample regions, calibration, references, temperature and molecular model are preserved.");

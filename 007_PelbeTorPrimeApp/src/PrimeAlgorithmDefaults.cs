@@ -22,6 +22,8 @@ namespace PelbeTor.Prime.App
         internal static PrimeMapOptions Map(PrimeMapOptions current, string method)
         {
             var map = PrimeJson.Clone(current); var d = new PrimeMapOptions();
+            // Prime computes in process only, so its standard options name the native engine.
+            d.Solver.Engine = "native";
             // "grid:" ids go through the catalogue; other ids map via MapChoices, with "api"
             // falling back to "train-per-bin" and unknown ids used as the algorithm name.
             if (method.StartsWith("grid:", StringComparison.Ordinal)) d.Solver = DiffusionAlgorithmCatalogue.Apply(d.Solver, method);

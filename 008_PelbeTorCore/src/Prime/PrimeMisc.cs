@@ -21,7 +21,7 @@ public static class PrimeArchiveValidation
 
 /// <summary>
 /// A named algorithm preset: the inversion, projection and field settings of a map, without what
-/// belongs to the sample (ppm range, exclusions, references, temperature, mass model).
+/// belongs to the sample (ppm range, exclusions, support review, references, temperature, mass model).
 /// </summary>
 public sealed class AlgorithmPreset
 {
@@ -36,7 +36,7 @@ public sealed class AlgorithmPreset
     public static AlgorithmPreset Capture(string name, PrimeMapOptions options)
     {
         var solver = PrimeJson.Clone(options.Solver);
-        solver.MinimumPpm = new DosyOptions().MinimumPpm; solver.MaximumPpm = new DosyOptions().MaximumPpm; solver.Exclusions = [];
+        solver.MinimumPpm = new DosyOptions().MinimumPpm; solver.MaximumPpm = new DosyOptions().MaximumPpm; solver.Exclusions = []; solver.SupportPolicy = null;
         return new AlgorithmPreset
         {
             Name = string.IsNullOrWhiteSpace(name) ? "preset" : name.Trim(), Solver = solver, Projection = PrimeJson.Clone(options.Projection),
@@ -45,13 +45,14 @@ public sealed class AlgorithmPreset
     }
 
     /// <summary>A copy of <paramref name="options"/> with this preset's algorithm settings, keeping
-    /// the sample's ppm range and exclusions; the result is validated.</summary>
+    /// the sample's ppm range, exclusions and support review; the result is validated.</summary>
     public PrimeMapOptions Apply(PrimeMapOptions options)
     {
         if (Schema != "pelbetor.prime.algorithm-preset.v1") throw new InvalidDataException($"Ajuste de algoritmo no compatible: {Schema}.");
         var result = PrimeJson.Clone(options);
         var solver = PrimeJson.Clone(Solver);
         solver.MinimumPpm = options.Solver.MinimumPpm; solver.MaximumPpm = options.Solver.MaximumPpm; solver.Exclusions = options.Solver.Exclusions.ToArray();
+        solver.SupportPolicy = options.Solver.SupportPolicy is null ? null : PrimeJson.Clone(options.Solver.SupportPolicy);
         result.Solver = solver; result.Projection = PrimeJson.Clone(Projection); result.Field = PrimeJson.Clone(Field);
         result.ModelField = ModelField; result.UseDiffusionInversionLibrary = UseDiffusionInversionLibrary;
         result.Validate();

@@ -84,6 +84,21 @@ public class MapPipelineTests
     }
 
     [Fact]
+    public void APresetLeavesTheStudysSupportReviewOutAndKeepsTheTargetsOnLoad()
+    {
+        var study = Study();
+        var reviewed = WindowOptions(study, "grid:tikhonov", false);
+        var unreviewed = PrimeJson.Clone(reviewed); unreviewed.Solver.SupportPolicy = null;
+        Assert.Equal(PrimeJson.Hash(AlgorithmPreset.Capture("p", reviewed)), PrimeJson.Hash(AlgorithmPreset.Capture("p", unreviewed)));
+        var preset = PrimeJson.Clone(AlgorithmPreset.Capture("p", reviewed));
+        var target = WindowOptions(study, "grid:train", false);
+        var loaded = preset.Apply(target);
+        Assert.Equal("tikhonov", loaded.Solver.ApiGridSettings!.InversionMethod); Assert.NotNull(loaded.Solver.SupportPolicy);
+        target.Solver.SupportPolicy = null;
+        Assert.Null(preset.Apply(target).Solver.SupportPolicy);
+    }
+
+    [Fact]
     public async Task TheRampsOfAFolderAreFoundAndAverageOnTheDosyAxisAndThePsScale()
     {
         var root = Directory.CreateTempSubdirectory("prime-ramps-").FullName;
