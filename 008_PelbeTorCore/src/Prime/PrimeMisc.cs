@@ -52,7 +52,7 @@ public sealed class AlgorithmPreset
         var result = PrimeJson.Clone(options);
         var solver = PrimeJson.Clone(Solver);
         solver.MinimumPpm = options.Solver.MinimumPpm; solver.MaximumPpm = options.Solver.MaximumPpm; solver.Exclusions = options.Solver.Exclusions.ToArray();
-        solver.SupportPolicy = options.Solver.SupportPolicy is null ? null : PrimeJson.Clone(options.Solver.SupportPolicy);
+        solver.SupportPolicy = result.Solver.SupportPolicy;
         result.Solver = solver; result.Projection = PrimeJson.Clone(Projection); result.Field = PrimeJson.Clone(Field);
         result.ModelField = ModelField; result.UseDiffusionInversionLibrary = UseDiffusionInversionLibrary;
         result.Validate();
