@@ -33,7 +33,7 @@ public static class DialogueFileService
         source.CopyTo(destination);
     }
 
-    /// Loads every [Talk NNN] routine with its script sequence. Entries without four
+    /// Loads every [Talk NNN] routine with its script sequence. Entries with fewer than four
     /// fields and marker ids missing from the registry are skipped.
     public static List<DialogueRoutine> LoadRoutines(string dialoguePath)
     {
@@ -66,8 +66,8 @@ public static class DialogueFileService
                     break;
                 }
 
-                // A comment containing '|' yields more than four fields, so that entry is skipped.
-                string[] parts = raw.Split('|');
+                // A comment containing '|' stays whole in the fourth field.
+                string[] parts = raw.Split('|', 4);
                 if (parts.Length != 4)
                 {
                     continue;
@@ -114,13 +114,16 @@ public static class DialogueFileService
         DialogueIniDocument document = DialogueIniDocument.Parse(File.ReadAllText(dialoguePath));
         foreach (DialogueRoutine routine in routines)
         {
+            int key = 0;
             for (int i = 0; i < routine.Elements.Count; i++)
             {
                 DialogueElement element = routine.Elements[i];
+                key = NextLoadableKey(document, routine.Name, key);
                 // Same four-field layout LoadRoutines reads. The offset is written as 0x-prefixed
                 // uppercase hex, e.g. 0x1A2B, which ParseHex accepts.
                 string raw = $"{element.Marker}|{FormatHex(element.RoutineOffset)}|{element.ParamIndex}|{element.Comment}";
-                document.SetValue(routine.Name, $"elem{i}", raw);
+                document.SetValue(routine.Name, $"elem{key}", raw);
+                key++;
             }
         }
 
@@ -152,4 +155,18 @@ public static class DialogueFileService
         => int.TryParse(text.Trim(), out int value) ? value : -1;
 
     private static string FormatHex(int value) => $"0x{value:X}";
+
+    private static int NextLoadableKey(DialogueIniDocument document, string section, int key)
+    {
+        for (string? raw; (raw = document.GetValue(section, $"elem{key}")) != null; key++)
+        {
+            string[] parts = raw.Split('|', 4);
+            if (parts.Length == 4 && DialogueMarkerRegistry.Markers.ContainsKey(parts[0].Trim()))
+            {
+                break;
+            }
+        }
+
+        return key;
+    }
 }

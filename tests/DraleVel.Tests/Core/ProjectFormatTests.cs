@@ -108,6 +108,20 @@ public class ProjectFormatTests : IDisposable
     }
 
     [Fact]
+    public void DialogueCommentsSavedUnderTheirOwnKeys()
+    {
+        string path = _temp.File("dialogue.ini");
+        File.WriteAllText(path, "[Talk 001]\nelem0=junk\nelem1=text|0x10|0|first\nelem2=spr|0x20|1|second\n");
+        var routines = DialogueFileService.LoadRoutines(path);
+        routines[0].Elements[1].Comment = "a|b";
+
+        DialogueFileService.SaveComments(path, routines);
+
+        Assert.Equal(["first", "a|b"], DialogueFileService.LoadRoutines(path)[0].Elements.Select(e => e.Comment));
+        Assert.Contains("elem0=junk", File.ReadAllText(path));
+    }
+
+    [Fact]
     public void DisassemblyWithoutHeaderRefused()
     {
         string zip = _temp.File("notdisch.zip");
