@@ -101,7 +101,17 @@ public sealed class DialogueIniDocument
         int sectionTail = LastLineIndexOfSection(section);
         EntryLine entry = new(section, key, value, $"{key}={value}");
         if (sectionTail < 0)
-            _lines.Add(entry);
+        {
+            if (section.Length == 0)
+            {
+                _lines.Insert(0, entry);
+            }
+            else
+            {
+                _lines.Add(new SectionLine(section, $"[{section}]"));
+                _lines.Add(entry);
+            }
+        }
         else
             _lines.Insert(sectionTail + 1, entry);
         // Inserting shifts every later line, so all stored indexes must be recomputed.
