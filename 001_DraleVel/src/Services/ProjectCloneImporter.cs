@@ -60,6 +60,16 @@ public static class ProjectCloneImporter
                 return false;
             }
 
+            // The new folder may not sit inside the folder being copied.
+            var fullSource = Path.GetFullPath(sourceFolder + Path.DirectorySeparatorChar);
+            var fullDestination = Path.GetFullPath(destination + Path.DirectorySeparatorChar);
+            var pathComparison = OperatingSystem.IsLinux() ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+            if (fullDestination.StartsWith(fullSource, pathComparison))
+            {
+                message = "Choose a parent folder outside the source project's own folder.";
+                return false;
+            }
+
             Directory.CreateDirectory(destination);
             // Copies subfolders recursively, so the folders listed in ProjectFileManifest come
             // along unchanged.
