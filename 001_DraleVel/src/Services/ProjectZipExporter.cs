@@ -14,6 +14,7 @@ public static class ProjectZipExporter
     {
         try
         {
+            if (File.Exists(destinationPath)) File.Delete(destinationPath);
             using ZipArchive archive = ZipFile.Open(destinationPath, ZipArchiveMode.Create);
 
             foreach (string relativePath in ProjectFileManifest.GetFiles(project))

@@ -108,6 +108,17 @@ public class ProjectFormatTests : IDisposable
     }
 
     [Fact]
+    public void ArchiveExportedOverPreviousOne()
+    {
+        File.WriteAllBytes(_temp.File("game.nes"), TestGame.MakeRom(TestGame.NewData()));
+        var (project, _) = TestGame.Create(new RomSerializationExtension(), _temp.File("game.nes"), _temp.Path);
+        string archive = _temp.File("Quest.hff1zip");
+
+        Assert.True(ProjectZipExporter.TryExport(project, archive, out string message), message);
+        Assert.True(ProjectZipExporter.TryExport(project, archive, out message), message);
+    }
+
+    [Fact]
     public void DialogueCommentsSavedUnderTheirOwnKeys()
     {
         string path = _temp.File("dialogue.ini");
