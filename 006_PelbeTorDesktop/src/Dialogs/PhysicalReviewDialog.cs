@@ -103,8 +103,15 @@ public sealed class PhysicalReviewDialog : Window
             // Convert.ToHexString gives uppercase hex.
             if (dialog.ShowDialog(this) == true)
             {
-                using var stream = File.OpenRead(dialog.FileName);
-                documentHash.Text = Convert.ToHexString(SHA256.HashData(stream));
+                try
+                {
+                    using var stream = File.OpenRead(dialog.FileName);
+                    documentHash.Text = Convert.ToHexString(SHA256.HashData(stream));
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    status.Text = ex.Message;
+                }
             }
         };
         stack.Children.Add(chooseDocument);
