@@ -222,8 +222,9 @@ public sealed class ProbeReferenceCalibrationDialog : Window
         if (measurement is null) return; save.IsEnabled = false;
         try
         {
-            saved = ProbeReferenceCalibration.CreateProfile(measurement, name.Text, family.Text, serial.Text, instrument.Text);
-            workspace.SaveProbeReferenceCalibration(saved, measurement);
+            var profile = ProbeReferenceCalibration.CreateProfile(measurement, name.Text, family.Text, serial.Text, instrument.Text);
+            workspace.SaveProbeReferenceCalibration(profile, measurement);
+            saved = profile;
             status.Text = workspace.Status;
             // Apply is enabled as soon as the local save succeeds, so a later cloud failure does
             // not block applying the probe.
