@@ -171,7 +171,7 @@ internal sealed class VectorDocument {
         foreach (var cmd in p.Commands) switch (cmd) {
                 case VectorText t:
                     double x = t.X;
-                    foreach (var run in Runs(t.Text, t.Font)) {
+                    foreach (var run in Runs(Normalize(t.Text), t.Font)) {
                         // Font slot follows the enum order: F1..F4 in both the PDF resources and
                         // the PostScript prolog must line up with ReportFont values plus one.
                         int font = (int)run.Font + 1;
