@@ -265,7 +265,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject
             TraceState trace = ActiveInternalReference ?? throw new ArgumentException("Elige la señal de referencia de esta rampa.");
             PrepareInternalReference(trace, force: true);
             Invalidate(); RefreshAssistance(); Status = InternalReferenceAutomationSummary;
-        }), () => ActiveReferenceAutoSelection is { SuppressedByUser: false } && !Busy);
+        }), () => ActiveReferenceAutoSelection is not null && !Busy);
         RestoreInternalReferenceCommand = new RelayCommand(() => Guard(RestoreInternalReference),
             () => !Busy && ActiveReferenceAutoSelection is { SuppressedByUser: false });
     }
