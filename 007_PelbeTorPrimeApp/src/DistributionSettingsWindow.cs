@@ -140,10 +140,10 @@ sealed class DistributionSettingsWindow : PrimeWindow
                 changes,UiText.Language,message);
     }
     /// <summary>
-    /// Standard values are rebuilt from the current input for the selected method, defaulting to
-    /// "train" when nothing is selected.
+    /// Standard values are rebuilt from the current input (or from the draft when the boxes do not
+    /// parse) for the selected method, defaulting to "train" when nothing is selected.
     /// </summary>
-    internal void RestoreStandard(){draft=PrimeAlgorithmDefaults.Distribution(Read(),method.SelectedItem?.ToString()??"train");Sync();}
+    internal void RestoreStandard(){var id=method.SelectedItem?.ToString()??"train";AnalysisSettings current;try{current=Read();}catch{current=PrimeJson.Clone(draft);current.InversionMethod=id;current.InversionEngine=id=="train"?"native":"api";current.AutomaticSupport=automaticSupport.Read(current.AutomaticSupport);current.SupportPolicy=supportCheck.IsChecked==true?current.SupportPolicy??new InversionSupportPolicy():null;}draft=PrimeAlgorithmDefaults.Distribution(current,id);Sync();}
     AnalysisSettings Read(string? id=null)
     {
         var result = PrimeJson.Clone(draft);
