@@ -61,7 +61,7 @@ internal static class FrozenPrimeReportDocument
         // tag.
         html = html.Insert(title + 5, block); File.WriteAllText(Path.Combine(output, fullHtml), html);
         var beginTag = language == "es" ? "<h2>Avisos compartidos de las fuentes</h2>" : "<h2>Shared source notices</h2>";
-        var endTag = language == "es" ? "<h2>Trazabilidad</h2>" : "<h2>Provenance</h2>";
+        var endTag = language == "es" ? "<h2>Trazabilidad y límites</h2>" : "<h2>Provenance and limitations</h2>";
         var startIndex = html.IndexOf(beginTag, StringComparison.Ordinal); var stopIndex = html.IndexOf(endTag, StringComparison.Ordinal);
         // The end heading must exist and, if the begin heading is present, come after it;
         // otherwise Remove would get a negative or misplaced range.
