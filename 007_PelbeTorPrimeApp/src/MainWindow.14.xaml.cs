@@ -59,7 +59,8 @@ public partial class MainWindow
         }
         // Runs with no cancellation token, so the dialog cannot cancel the inspection once it
         // starts.
-        await inspect(CancellationToken.None,new Progress<string>(m=>Status.Text=m));
+        try{await inspect(CancellationToken.None,new Progress<string>(m=>Status.Text=m));}
+        catch(Exception error){Status.Text="Revisión de ruido incompleta: "+error.Message;}
     }
     async void Capture(object s,RoutedEventArgs e){
         var dialog=new SaveFileDialog{Filter="Captura PNG|*.png",FileName=session.Map?.Project??"Prime"};
