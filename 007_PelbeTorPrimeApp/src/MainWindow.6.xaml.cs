@@ -135,7 +135,7 @@ if(choice.Previous)
 // are both written, so a failure partway through leaves no new prime-report.json. The map file
 // must exist before the summary is built, because the summary embeds its HTML read back from disk
 // as UTF-8 without a BOM.
-var staged=Path.Combine(path,"prime-report.json.tmp");PrimeMapReportWriter.Export(context,map);context.RegisterExportedMapPath(map);FrozenPrimeReportWriter.Export(context,map,staged,false,PrimeMapReportWriter.Html(context,map));PrimeReportWriter.ExportSummary(context,context.WithMapHtml(File.ReadAllText(map,new UTF8Encoding(false))),Path.Combine(path,"prime-summary.html"));
+var staged=Path.Combine(path,"prime-report.json.tmp");if(map!=null)PrimeMapReportWriter.Export(context,map);context.RegisterExportedMapPath(map);FrozenPrimeReportWriter.Export(context,map,staged,false,map==null?null:PrimeMapReportWriter.Html(context,map));PrimeReportWriter.ExportSummary(context,context.WithMapHtml(map==null?null:File.ReadAllText(map,new UTF8Encoding(false))),Path.Combine(path,"prime-summary.html"));
 // Overwrites any earlier prime-report.json in the same folder. This is the step that makes the
 // export pair visible.
 File.Move(staged,Path.Combine(path,"prime-report.json"),true);
