@@ -342,8 +342,12 @@ public partial class MainWindow : Window
         if(edited is null)return;
         edited.Validate();
         // Only the options are replaced. The existing map stays until the next calculation.
+        PrimeMapOptions previous=session.Options;
         session.Options=edited;
-        loading=true;SyncOptionControls();loading=false;
+        loading=true;
+        try{SyncOptionControls();}
+        catch{session.Options=previous;SyncOptionControls();throw;}
+        finally{loading=false;}
         Status.Text="Parámetros editados; el mapa anterior no ha cambiado. Pulse Calcular para aplicarlos.";
     });
     async void MassSettings_Click(object sender,RoutedEventArgs e)=>await PrepareAsync(2);
