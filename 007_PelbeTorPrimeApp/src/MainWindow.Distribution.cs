@@ -232,9 +232,7 @@ public partial class MainWindow
                 new
                 {
                     ok = true, checks = checks.Count, details = checks,
-                    experimentalValidation =
-                        !Environment.GetCommandLineArgs()
-                            .Contains("--logic-only"),
+                    experimentalValidation = false,
                     scope = "Own offscreen WPF windows, synthetic " +
                             "input, no experimental validation"
                 });
