@@ -368,8 +368,16 @@ public partial class MainWindow : Window
             try { await SelectBatchResultAsync(choice.Id); }
             catch (Exception ex) { Status.Text = ex.Message; RefreshBatchWorkspace(); }
         };
-        batchPrevious.Click += async (_, _) => await NavigateBatchAsync(-1);
-        batchNext.Click += async (_, _) => await NavigateBatchAsync(1);
+        batchPrevious.Click += async (_, _) =>
+        {
+            try { await NavigateBatchAsync(-1); }
+            catch (Exception ex) { Status.Text = ex.Message; RefreshBatchWorkspace(); }
+        };
+        batchNext.Click += async (_, _) =>
+        {
+            try { await NavigateBatchAsync(1); }
+            catch (Exception ex) { Status.Text = ex.Message; RefreshBatchWorkspace(); }
+        };
         batchManager.Click += (_, _) => OpenBatchManager();
         batchSave.Click += async (_, _) => await SaveBatchWithDialogAsync();
         batchOpen.Click += async (_, _) => await OpenBatchWithDialogAsync();
