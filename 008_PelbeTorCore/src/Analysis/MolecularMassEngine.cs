@@ -204,8 +204,8 @@ public static class MolecularMassEngine
             Evaluate(diffusion, ps, fit, catalog),
             Evaluate(diffusion, ppg, fit, catalog)
         };
-        // The concentration variant is added only when the masses would pass Resolve. Otherwise
-        // Resolve would throw and the two high-dilution results would be lost.
+        // The concentration variant is added only when the masses would pass Resolve. Other
+        // settings Resolve rejects skip the variant, so the two high-dilution results are kept.
         if (settings.SoluteMassMg is >= 0 and var solute &&
             settings.SolventMassMg is > 0 and var solvent &&
             double.IsFinite(solute) && double.IsFinite(solvent))
@@ -213,7 +213,13 @@ public static class MolecularMassEngine
             var concentration = Copy(settings);
             concentration.Method = MolecularMassMethod.ConcentrationEmpirical;
             concentration.Curve = MolecularMassCurve.Unspecified;
-            results.Add(Evaluate(diffusion, concentration, fit, catalog));
+            try
+            {
+                results.Add(Evaluate(diffusion, concentration, fit, catalog));
+            }
+            catch (ArgumentException)
+            {
+            }
         }
         return results.AsReadOnly();
     }

@@ -46,6 +46,18 @@ public class DosyRecordsAndRulesTests
         Assert.Throws<ArgumentException>(() => catalog.Profile(MolecularMassMethod.HighDilution, MolecularMassCurve.Unspecified));
     }
 
+    [Fact]
+    public void Mass_comparison_keeps_the_high_dilution_results_when_the_concentration_law_is_incomplete()
+    {
+        // Valid masses but a constant-k law without k: only the concentration variant is refused.
+        var settings = new MolecularMassSettings { Method = MolecularMassMethod.HighDilution, Curve = MolecularMassCurve.Polystyrene,
+            TemperatureKelvin = 298.15, ViscosityMilliPascalSeconds = .54, SoluteMassMg = 10, SolventMassMg = 600,
+            ConcentrationLaw = MolecularMassConcentrationLaw.Constant, ParameterSource = "test" };
+        var results = MolecularMassEngine.Comparison(new DiffusionResult { Diffusion = 5e-10 }, settings);
+        Assert.Equal(2, results.Count);
+        Assert.All(results, r => Assert.Equal(MolecularMassMethod.HighDilution, r.Method));
+    }
+
     private sealed record State(string Name, int Value);
 
     [Fact]
