@@ -129,7 +129,7 @@ public static class ResultDiagnostics
         var standardizedResiduals = points2
             .Where(p => p.StandardizedResidual is not null)
             .Select(p => Math.Abs(p.StandardizedResidual!.Value)).ToArray();
-        var maxStandardized = standardizedResiduals.Length == 0
+        double? maxStandardized = standardizedResiduals.Length == 0
             ? null : (double?)standardizedResiduals.Max();
         if (maxStandardized is > 3)
             diagnostics.Add("Hay un residuo estandarizado de magnitud > 3: inspecciona el punto. Este indicador no lo excluye automáticamente.");
