@@ -51,11 +51,13 @@ public static class ArchivedComponentCharts
   // In Create mode the archive entries cannot be listed, so the set of known parts starts empty;
   // otherwise existing entries are seeded so a part already in the package is not written twice.
   var types=contentTypes.Root!.Name.Namespace;var rels=documentRelationships.Root!.Name.Namespace;var existing=archive.Mode==ZipArchiveMode.Create?new HashSet<string>(StringComparer.Ordinal):archive.Entries.Select(e=>e.FullName).ToHashSet(StringComparer.Ordinal);int count=0;
+  var nextDocPr=document.Descendants(Wp+"docPr").Select(e=>(long?)e.Attribute("id")??0).DefaultIfEmpty(0).Max()+1;
   foreach(var payload in document.Descendants(P+"chart").ToArray())
   {
    // The identity becomes a part name and a relationship Id, so anything not shaped like Drawing's
    // output is rejected before it reaches the package.
    var id=(string?)payload.Attribute("id") ?? throw new InvalidDataException("Component chart identity missing."); if(!id.StartsWith("assignedChart_",StringComparison.Ordinal)||id.Length!=38)throw new InvalidDataException("Unexpected component chart identity.");
+   if(payload.Parent!=null)foreach(var docPr in payload.Parent.Descendants(Wp+"docPr"))docPr.SetAttributeValue("id",nextDocPr++);
    var chart=Chart(Array(payload,"axis"),Array(payload,"weights"),(string?)payload.Attribute("title"),bool.Parse((string?)payload.Attribute("lowerCensored")!),bool.Parse((string?)payload.Attribute("upperCensored")!),(string?)payload.Attribute("language")!);var relative="charts/"+id+".xml";var part="word/"+relative;
    // HashSet.Add returns false for a part already present, so duplicate payloads with the same id
    // write the chart XML only once.
