@@ -185,7 +185,8 @@ public static class ArchivedReferenceValidation
         Fit(e.FullFit,order,data.BSi,data.NormalizedSignal);
         Fit(e.SelectedFit,order.Where(i=>e.Used[i]).ToArray(),data.BSi,data.NormalizedSignal);
         // Residuals are compared exactly per row against both stored predictions.
-        for(int i=0;i<n;i++) Require(e.FullResidual[i]==data.NormalizedSignal[i]-e.FullFit.Prediction[i] &&
+        for(int i=0;i<n;i++) Require((e.FullFit.Prediction.Length==0 ? e.FullResidual[i]==null :
+                e.FullResidual[i]==data.NormalizedSignal[i]-e.FullFit.Prediction[i]) &&
             e.SelectedResidual[i]==data.NormalizedSignal[i]-e.SelectedFit.Prediction[i],
             "manual retained residuals changed.");
         AcceptedMask(e.Policy,groups,eligible,e.Used,e.SelectedFit,data.NormalizedSignal,
