@@ -78,7 +78,7 @@ public static class DosyAttenuationScreen
             ct.ThrowIfCancellationRequested();
             var c = report.Columns[j] = new DosyAttenuationColumn { Index = j, Ppm = map.Ppm[j] };
             if (UserMasked(map, j)) { c.Route = "masked"; c.Reason = "user_mask"; continue; }
-            if (sigma <= 0) { c.Reason = "noise_unavailable"; continue; }
+            if (!(sigma > 0)) { c.Reason = "noise_unavailable"; continue; }
             double[] v = y.Select(row => row[j]).ToArray(); double first = v.Length > 0 ? v[0] : 0, max = v.DefaultIfEmpty(0).Max();
             c.Snr = first / sigma; if (c.Snr < options.MinimumSnr || max <= 0) { c.Reason = "low_snr"; continue; }
             // For example, σ = 1, PointSnr = 3 and first = 200 give max(3, 6) = 6.

@@ -58,6 +58,21 @@ public class DosyRecordsAndRulesTests
         Assert.All(results, r => Assert.Equal(MolecularMassMethod.HighDilution, r.Method));
     }
 
+    [Fact]
+    public void Automatic_noise_on_a_narrow_map_marks_every_column_noise_unavailable()
+    {
+        // Ten columns are too few for the automatic noise estimate, so it is unavailable.
+        double[] b = Enumerable.Range(0, 12).Select(i => i * 4e9 / 11).ToArray();
+        var map = new DosyMapResult
+        {
+            Options = new DosyOptions(), Ppm = Enumerable.Range(0, 10).Select(j => 4.0 - j * .1).ToArray(),
+            WidthPpm = Enumerable.Repeat(.1, 10).ToArray(), Excluded = new bool[10], BValuesSi = b,
+            Spectra = b.Select(v => Enumerable.Range(0, 10).Select(j => Math.Exp(-v * 1e-9) + 1e-3 * ((j * 7 + (int)(v / 1e8)) % 5)).ToArray()).ToArray()
+        };
+        var report = DosyAttenuationScreen.Analyze(map, new DosyAttenuationOptions { NoiseMode = "automatic" });
+        Assert.All(report.Columns, c => Assert.Equal("noise_unavailable", c.Reason));
+    }
+
     private sealed record State(string Name, int Value);
 
     [Fact]
