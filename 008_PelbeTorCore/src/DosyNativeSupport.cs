@@ -360,7 +360,7 @@ public static class DosyNativeSupport
         // Spreads each rate's amplitude between the two neighbouring axis points by its fractional
         // position in log space, so the total per column is kept; rates beyond the axis ends clamp
         // to the first or last interval.
-        for(int i=0;i<m;i++){int r=Array.FindIndex(axis,x=>x>=rates[i]);r=Math.Clamp(r,1,axis.Length-1);int l=r-1;double u=Math.Clamp(Math.Log(rates[i]/axis[l])/Math.Log(axis[r]/axis[l]),0,1);for(int j=0;j<y.ColumnCount;j++)
+        for(int i=0;i<m;i++){int r=Array.FindIndex(axis,x=>x>=rates[i]);if(r<0)r=axis.Length-1;r=Math.Clamp(r,1,axis.Length-1);int l=r-1;double u=Math.Clamp(Math.Log(rates[i]/axis[l])/Math.Log(axis[r]/axis[l]),0,1);for(int j=0;j<y.ColumnCount;j++)
         {ampMatrix[l,j]+=(1-u)*amps[i][j];ampMatrix[r,j]+=u*amps[i][j];}}
         var fit=new DosyNativeFit(ampMatrix,flags.Count==0?"converged":"support_requires_review",new{backend="native-csharp",selected_algorithm=o.Algorithm,
             optimizer="bounded damped variable-projection LM; native port, not bitwise SciPy",rates,amplitudes=amps,accepted=accepted,flags,
