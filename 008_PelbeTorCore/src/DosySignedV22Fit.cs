@@ -173,7 +173,7 @@ public sealed class DosySignedV22Fit
         var relativeResidual = residualNorm / denominator;
         if (!double.IsFinite(relativeResidual) || Math.Abs(Diagnostics.RelativeResidual - relativeResidual) > tolerance / denominator) throw new InvalidDataException("Archived signed-v2.2 relative residual does not describe the selected signed observations.");
         var effective = DosySignedV22.EffectiveOptions(map.Options);
-        if (effective.Sigma is { } sigma)
+        if (effective.Sigma is { } sigma && NoiseModel is not ("heterogeneous" or "correlated"))
         {
             var ratio = Diagnostics.Residual / sigma;
             var chi = ratio * ratio;
