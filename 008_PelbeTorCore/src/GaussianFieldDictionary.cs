@@ -259,7 +259,7 @@ public static partial class GaussianFieldDictionary
             }
             // When no unused atom correlates with the residual by more than lambda plus a tiny
             // margin, adding an atom cannot lower the objective, so the greedy growth stops.
-            if (best < 0 || bestScore - lambda <  Math.Sqrt(initial) * 1e-6) { stop = "coefficient_stationary"; break; }
+            if (best < 0 || bestScore - lambda <  Math.Sqrt(initial) * 1e-6) { if (atoms.Count > 0) stop = "coefficient_stationary"; break; }
             used.Add(best); active.Add(best); coefficients.Add(0);
             for (int sweep = 0; sweep < 300; sweep++)
             {

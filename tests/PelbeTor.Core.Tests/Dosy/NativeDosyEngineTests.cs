@@ -118,6 +118,19 @@ public class NativeDosyEngineTests
         Assert.InRange(Math.Pow(10, Strongest(1.0, 1.5)), SlowD * .8, SlowD * 1.25);
     }
 
+    [Theory]
+    [InlineData("dictionary-v1")]
+    public async Task Dictionary_without_atoms_reports_unresolved_support(string protocol)
+    {
+        // Both signals diffuse slower than the axis starts, so their weight piles up at the lowest
+        // D and no interior peak above half the maximum seeds an atom.
+        var options = Options("train-per-bin"); options.MinimumD = .01; options.MaximumD = .15;
+        var map = await RunAsync(options, twoComponents: false);
+        var field = DosyFieldFitter.Fit(map, map.MeasuredD, "DOSY", new DosyFieldOptions { Protocol = protocol, MinimumPeakFraction = .5 });
+        Assert.Empty(field.Components);
+        Assert.Equal("unresolved_support_retained", field.Status);
+    }
+
     [Fact]
     public async Task Peak_and_residual_continuations_of_a_refined_field_validate()
     {
