@@ -21,7 +21,7 @@ public static partial class GaussianFieldDictionary
         // Axis points with nonpositive D have no logarithm and keep bin -1; every later neighbour
         // test walks this sorted log order, not the raw axis order.
         int[] logOrder = Enumerable.Range(0, n).Where(i => map.MeasuredD[i] > 0).OrderBy(i => Math.Log(map.MeasuredD[i])).ToArray();
-        double[] logs = logOrder.Select(i => Math.Log(map.MeasuredD[i])).ToArray();
+        double[] logs = logOrder.Select(i => Math.Log10(map.MeasuredD[i])).ToArray();
         int[] binOf = new int[n]; Array.Fill(binOf, -1);
         for (int order = 0; order < logOrder.Length; order++) binOf[logOrder[order]] = order;
         // The chunk size is rounded up so there are at most MaximumAxisPoints bins; for example,
@@ -87,7 +87,7 @@ public static partial class GaussianFieldDictionary
         // This second pass finds maxima at original resolution inside each segment, so peaks
         // merged by grouping still get centres. Observe keeps only the tallest point per grouped
         // cell.
-        foreach (var segment in segments.Values) for (int a = 0; a < segment.Length; a++) { ct.ThrowIfCancellationRequested(); for (int b = 1; b < logOrder.Length - 1; b++) { int i = segment[a], k = logOrder[b]; double center = Weight(i, k); if (center < options.MinimumPeakFraction || center <= Weight(i, logOrder[b - 1]) || center < Weight(i, logOrder[b + 1])) continue; if (a > 0 && center <= Weight(segment[a - 1], k) || a < segment.Length - 1 && center < Weight(segment[a + 1], k)) continue; Observe(columnOf[i], binIndex[k], i, k, true); } }
+        foreach (var segment in segments.Values) for (int a = 0; a < segment.Length; a++) { ct.ThrowIfCancellationRequested(); for (int b = 1; b < logOrder.Length - 1; b++) { int i = segment[a], k = logOrder[b]; double center = Weight(i, k); if (center / widths[k] / scale < options.MinimumPeakFraction || center <= Weight(i, logOrder[b - 1]) || center < Weight(i, logOrder[b + 1])) continue; if (a > 0 && center <= Weight(segment[a - 1], k) || a < segment.Length - 1 && center < Weight(segment[a + 1], k)) continue; Observe(columnOf[i], binIndex[k], i, k, true); } }
         var sources = new List<IEnumerator<DosyFieldComponent>>(); int totalTemplates = 0;
         foreach (var center in centers.Values.OrderBy(c => c.OriginalColumn).ThenBy(c => axis[c.OriginalBin]))
         {
@@ -96,7 +96,7 @@ public static partial class GaussianFieldDictionary
             var shape = ShapeV2(logOrder.Select(k => Weight(center.OriginalColumn, k)).ToArray(), logs, requestedBin, widths[center.OriginalBin]);
             // A centre whose smoothed D profile peak falls below a tenth of its raw height, or
             // below the fraction floor, is treated as a spike and dropped.
-            if (shape.Item2 < center.Height * 0.1 || shape.Item2 < options.MinimumPeakFraction) continue;
+            if (shape.Item2 < center.Height * 0.1 || shape.Item2 / widths[center.OriginalBin] / scale < options.MinimumPeakFraction) continue;
             var row = ShapeV2(segment.Select(i => Weight(i, center.OriginalBin)).ToArray(), segment.Select(i => map.Ppm[i]).ToArray(), Array.IndexOf(segment, center.OriginalColumn), map.WidthPpm[center.OriginalColumn]);
             // Widths are floored at 0.55 of a cell so that an atom never gets narrower than the
             // sampling can resolve.
@@ -122,7 +122,7 @@ public static partial class GaussianFieldDictionary
                 // skipped outside the measured range, or where the map has little weight there, so
                 // they cannot describe empty space.
                 double q = logAxis + cell * estimatedY * offset; int bestLog = Enumerable.Range(0, logs.Length).MinBy(i => Math.Abs(logs[i] - q)); if (q < logs[0] || q > logs[^1]) continue;
-                if (Weight(center.OriginalColumn, logOrder[bestLog]) < Math.Max(options.MinimumPeakFraction, center.Height * .05)) continue;
+                if (Weight(center.OriginalColumn, logOrder[bestLog]) < Math.Max(options.MinimumPeakFraction * widths[logOrder[bestLog]] * scale, center.Height * .05)) continue;
                 candidates.Add((Template(ppm, q, estimatedX, Math.Max(floorY, estimatedY * sharpness)), priority));
             }
             candidates.Add((Template(ppm, logAxis, estimatedX, Math.Max(floorY, estimatedY * .5)), .69));
@@ -189,7 +189,7 @@ public static partial class GaussianFieldDictionary
             for (int j = 0; j < atoms.Count; j++) { if (selected.Contains(j)) continue; if (j % 128 == 0) ct.ThrowIfCancellationRequested(); double c = Correlation(atoms[j], residual, cellArea); if (c > best) { bestAtom = j; best = c; } }
             // An atom must beat the ridge by a margin relative to the image norm, otherwise the
             // fit is stationary and no new atom is added.
-            if (bestAtom < 0 || best - ridge < Math.Sqrt(initial) * 1e-6) { stopReason = "coefficient_stationary"; break; }
+            if (bestAtom < 0 || best - ridge < Math.Sqrt(initial) * 1e-6) { if (atoms.Count > 0) stopReason = "coefficient_stationary"; break; }
             selected.Add(bestAtom); chosen.Add(bestAtom); coefficients.Add(0); execution.LastCoefficientsConverged = false; execution.LastCoefficientSweeps = 0;
             // This is coordinate descent over the active set only; the residual is updated
             // incrementally with each change, so it always matches the current coefficients.

@@ -120,6 +120,7 @@ public class NativeDosyEngineTests
 
     [Theory]
     [InlineData("dictionary-v1")]
+    [InlineData("dictionary-v2")]
     public async Task Dictionary_without_atoms_reports_unresolved_support(string protocol)
     {
         // Both signals diffuse slower than the axis starts, so their weight piles up at the lowest
