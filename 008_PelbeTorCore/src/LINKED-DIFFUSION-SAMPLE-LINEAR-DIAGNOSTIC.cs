@@ -112,9 +112,8 @@ public sealed record SampleDiffusionLinearSignal
         // Missing values print as a dash instead of failing.
         string N(double? v) => v?.ToString("G7", culture) ?? "—";
         string S(string v) => SampleDiffusionLinearDiagnostic.Label(v, language);
-        // Throws NullReferenceException when NonlinearComparison is null; the summary reads
-        // NonlinearComparison.MeasuredD and State without a check, so set it before calling
-        // Describe.
+        // When NonlinearComparison is null, its D prints as a dash and its state as
+        // "unassessed".
         return (es ? "Señal " : "Signal ") + (Index + 1)
             + (Ppm is null ? "" : " · δ " + Ppm.Value.ToString("G7", culture) + " ppm")
             + $": N={UsedRows}/{TotalRows}; " + (es ? "niveles b distintos=" : "distinct b levels=")
@@ -124,8 +123,8 @@ public sealed record SampleDiffusionLinearSignal
             + S(Comparison) + "; " + S(State)
             + (GuardReasons.Length == 0 ? "" : "; " + string.Join("; ", GuardReasons.Select(S)))
             + ". " + (es ? "D no lineal firmada=" : "Signed nonlinear D=")
-            + N(NonlinearComparison!.MeasuredD) + "; "
-            + S(NonlinearComparison.State) + ". "
+            + N(NonlinearComparison?.MeasuredD) + "; "
+            + S(NonlinearComparison?.State ?? "unassessed") + ". "
             + (es ? "Exclusiones: " : "Exclusions: ") + (Used.All(v => v)
                 ? (es ? "ninguna." : "none.")
                 : string.Join("; ", Reasons.Where((a, i) => !Used[i]).GroupBy(v => v)

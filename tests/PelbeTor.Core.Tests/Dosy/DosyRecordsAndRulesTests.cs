@@ -24,6 +24,13 @@ public class DosyRecordsAndRulesTests
     }
 
     [Fact]
+    public void Unassessed_linear_signal_describes_its_missing_nonlinear_comparison()
+    {
+        var text = new SampleDiffusionLinearSignal().Describe("en");
+        Assert.Contains("Signed nonlinear D=—", text);
+    }
+
+    [Fact]
     public void Signal_moments_use_the_threshold_and_stay_undefined_without_mass()
     {
         var m = SignalDistributionMoments.Calculate([1, 4, 9], [1, 1, .001]);
