@@ -29,12 +29,10 @@ public static class PortableTrainProjected {
         double s=0,c=0;foreach(double v in values){var t=s+v;c+=Math.Abs(s)>=Math.Abs(v)?s-t+v:v-t+s;s=t;}return s+c;
     }
     private static IEnumerable<double> ProductParts(double a,double b){
-        // Splits each factor by masking off the low 26 mantissa bits, so each half has at most 27
-        // significant bits and every partial product below is exact; p plus e then recovers a*b
-        // without rounding loss.
-        double p=Product(a,b),ah=BitConverter.Int64BitsToDouble(BitConverter.DoubleToInt64Bits(a)&unchecked((long)0xffffffffFC000000)),al=a-ah;
-        double bh=BitConverter.Int64BitsToDouble(BitConverter.DoubleToInt64Bits(b)&unchecked((long)0xffffffffFC000000)),bl=b-bh;
-        double e=Product(ah,bh)-p+Product(ah,bl)+Product(al,bh);e+=Product(al,bl);yield return p;yield return e;
+        // The rounding error of the product is taken from a single fused multiply-add, which
+        // rounds only once, so e is exact; p plus e then recovers a*b without rounding loss.
+        double p=Product(a,b);
+        double e=Math.FusedMultiplyAdd(a,b,-p);yield return p;yield return e;
     }
     private static double Gamma(int q)=>q*Eps/(1-q*Eps);
     private static double[] CompensatedResidual(double[][] a,double[] x,double[] y)=>
