@@ -39,10 +39,10 @@ public sealed record ProjectionPresentation(
                 if (logWidths[column] <= 0d)
                     continue;
                 var index = row * axisLength + column;
-                // Only the part of each weight above its discrete contribution counts, clipped at
-                // zero, so a negative continuous remainder never lowers the marginal.
+                // The part of each weight above its discrete contribution is clipped at zero and the
+                // discrete contribution is added back, so a negative continuous remainder never lowers the marginal.
                 var positiveContinuous = Math.Max(0d, average.Weights[index] - average.DiscreteWeights[index]);
-                density[column] += positiveContinuous * average.WidthPpm[row] / logWidths[column];
+                density[column] += (positiveContinuous + average.DiscreteWeights[index]) * average.WidthPpm[row] / logWidths[column];
             }
         }
         else
