@@ -395,6 +395,7 @@ public sealed record ReportMapCapturedAverage
         CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
+        folder = Path.TrimEndingDirectorySeparator(folder);
         using var receipt = JsonDocument.Parse(
             File.ReadAllText(Path.Combine(folder, "COMPLETED.json")));
         if (receipt.RootElement.GetProperty("schema").GetString() != Schema)
