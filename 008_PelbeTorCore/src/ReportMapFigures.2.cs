@@ -180,7 +180,7 @@ public static class ReportMapFigures {
     }
 
     // Staging sits beside the target under a hidden, GUID-suffixed name, so two exports never
-    // share it. The final File.Move is then a rename within one parent directory.
+    // share it. The final Directory.Move is then a rename within one parent directory.
     string figureRoot = newFolder;
     string parent = Path.GetDirectoryName(figureRoot)!;
     Directory.CreateDirectory(parent);
@@ -350,7 +350,7 @@ public static class ReportMapFigures {
       await transaction.ArchiveExistingAsync(Path.Combine(staging, "completion.successful"), ".stale-completion-receipt", ct);
       // Publishing happens only after the receipt exists. A figure folder without COMPLETED.json
       // is therefore never moved into place by this method.
-      File.Move(staging, figureRoot);
+      Directory.Move(staging, figureRoot);
       try {
         // If the ledger append fails, the published folder is removed and earlier content
         // restored. If that cleanup also fails, an IOException wraps the cleanup error.
@@ -422,7 +422,7 @@ public static class ReportMapFigures {
     // Parses the PNG header only to reject bytes that are not a readable PNG; the dimensions are
     // discarded.
     ZentetixReportFigures.PngDimensions(figure.PngBytes);
-    string folder = Path.GetFullPath(figure.Folder);
+    string folder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(figure.Folder));
     using JsonDocument receipt = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "COMPLETED.json")));
     if (receipt.RootElement.GetProperty("schema").GetString() != "pelbetor.report-map.v1")
       throw new InvalidDataException("Unsupported report map receipt.");
