@@ -74,7 +74,7 @@ public static class ScientificReportDocument
             table.AddBeforeSelf(new XElement(W + "p", new XElement(W + "pPr", new XElement(W + "spacing", new XAttribute(W + "before", 0), new XAttribute(W + "after", 0), new XAttribute(W + "line", 120), new XAttribute(W + "lineRule", "exact")))));
         // Figures are collected after the old owned references were removed. The references added
         // below hold no drawings, so they never count as figures.
-        var figures = body.Descendants(W + "p").Where(p => p.Descendants(W + "drawing").Any()).ToArray();
+        var figures = body.Descendants(W + "p").Where(p => p.Descendants(W + "drawing").Any() && !p.Ancestors(W + "tc").Any()).ToArray();
         // New bookmark ids continue from the highest numeric id left in the body, so they cannot
         // collide with third-party bookmarks; unparsable ids count as 0.
         int bookmarkId = body.Descendants(W + "bookmarkStart").Select(b => int.TryParse((string?)b.Attribute(W + "id"), out int id) ? id : 0).DefaultIfEmpty(0).Max();

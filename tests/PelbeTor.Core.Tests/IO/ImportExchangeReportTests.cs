@@ -142,6 +142,23 @@ public sealed class ImportExchangeReportTests : IDisposable
     }
 
     [Fact]
+    public void Report_image_inside_a_table_cell_gets_no_figure_caption_or_page_scaling()
+    {
+        XNamespace w = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+        XNamespace wp = "http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing";
+        var extent = new XElement(wp + "extent", new XAttribute("cx", 100000), new XAttribute("cy", 100000));
+        var document = new XDocument(new XElement(w + "document", new XElement(w + "body",
+            new XElement(w + "tbl", new XElement(w + "tr", new XElement(w + "tc",
+                new XElement(w + "p", new XElement(w + "r", new XElement(w + "drawing", new XElement(wp + "inline", extent))))))))));
+
+        ScientificReportDocument.Apply(document, "en");
+
+        var cell = document.Descendants(w + "tc").Single();
+        Assert.Single(cell.Elements(w + "p"));
+        Assert.Equal("100000", (string?)extent.Attribute("cx"));
+    }
+
+    [Fact]
     public void Report_language_must_be_spanish_or_english() =>
         Assert.Throws<ArgumentException>(() => new DocxReportService("fr"));
 }
