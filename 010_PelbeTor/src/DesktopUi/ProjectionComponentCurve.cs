@@ -90,7 +90,7 @@ internal sealed class ProjectionComponentCurve : FrameworkElement
             // ppm ticks run from high to low, left to right, as chemical shift is conventionally
             // drawn. Log ticks convert back from log10 to raw values.
             double raw = mode == "ppm" ? hi - fr * (hi - lo) : Math.Pow(10, lo + fr * (hi - lo));
-            Text((mda ? raw / 1000 : raw).ToString("G3", UiText.Culture), Math.Clamp(x - 20, area.Left - 9, ActualWidth - 52), area.Bottom + 4, 10, muted, 55);
+            Text((mda ? raw / 1000 : raw).ToString("G3", UiText.Culture), Math.Clamp(x - 20, area.Left - 9, Math.Max(area.Left - 9, ActualWidth - 52)), area.Bottom + 4, 10, muted, 55);
         }
         dc.PushClip(new RectangleGeometry(area));
         double Y(double v) => area.Bottom - (v - min) / (max - min) * area.Height;
