@@ -36,9 +36,8 @@ public sealed partial class ScientificWorkbenchWindow : Window
     section.Children.Add(processedExchangeSummary);
     var processedAdvancedSection = new Expander { Name = "ExchangeProcessedAdvanced", Header = L("Avanzado · replay desde originales procesados", "Advanced · replay from processed originals"), IsExpanded = false, Content = section, Margin = new(4) };
     page.Children.Add(processedAdvancedSection); DesktopUiLocalization.SetSkip(processedAdvancedSection, true);
-    // Re-applies enablement on language change; the replay button's current enabled state stands
-    // in for whether the window is idle.
-    processedLabels.Add(() => UpdateProcessedExchangeActions(processedExchangeReplay is { IsEnabled: true }));
+    // Re-applies enablement on language change; the window is idle when no operation is running.
+    processedLabels.Add(() => UpdateProcessedExchangeActions(cancellation is null));
     UiText.LanguageChanged += ProcessedExchangeLanguage;
     // Unsubscribes on close so the static language event does not keep this window alive or update
     // closed controls.
