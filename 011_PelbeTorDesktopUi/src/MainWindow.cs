@@ -233,16 +233,15 @@ public static class PngPlotExporter
             if (draw is not null) draw(context);
             else
             {
-                // The Viewbox starts at the element's offset within its parent, so the brush
-                // samples exactly the element's area rather than its parent's origin.
-                var windowOrigin = VisualTreeHelper.GetOffset(element);
+                // The Viewbox starts at the element's local origin, so the brush samples exactly
+                // the element's area rather than an area shifted by its offset within its parent.
                 // An opaque backdrop is painted first so that transparent regions of the plot take
                 // the on-screen background instead of staying clear.
                 context.DrawRectangle(Backdrop(element), null, new Rect(size));
                 var source = new VisualBrush(element)
                 {
                     AutoLayoutContent = false, Stretch = Stretch.Fill,
-                    ViewboxUnits = BrushMappingMode.Absolute, Viewbox = new Rect(new Point(windowOrigin.X, windowOrigin.Y), size),
+                    ViewboxUnits = BrushMappingMode.Absolute, Viewbox = new Rect(size),
                     ViewportUnits = BrushMappingMode.Absolute, Viewport = new Rect(size), AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top
                 };
                 context.DrawRectangle(source, null, new Rect(size));
