@@ -48,8 +48,9 @@ public sealed class NeuralDosyBoundaryPlot : FrameworkElement
         // gives margin 1.2 and a range of -0.308 to 1.144.
         double margin = Math.Max(1e-9, ymax - ymin);
         ymin -= 0.09 * margin; ymax += 0.12 * margin;
-        // With no b values Min throws, and with all b values equal span is zero, so P would divide
-        // by zero.
+        // With no b values there is nothing to place on the b axis, and with all b values equal
+        // span is zero, so P centres the points instead of dividing by zero.
+        if (b.Length == 0) return;
         double minB = b.Min(), maxB = b.Max(), span = maxB - minB;
         // Sorting the indices by b lets curves be drawn left to right even when acquisitions are
         // stored out of b order.
@@ -88,7 +89,7 @@ public sealed class NeuralDosyBoundaryPlot : FrameworkElement
         }
 
         Point P(int row, double value) => new(
-            rect.Left + rect.Width * (b[row] - minB) / span,
+            rect.Left + (span > 0 ? rect.Width * (b[row] - minB) / span : rect.Width / 2),
             rect.Bottom - rect.Height * (value - ymin) / (ymax - ymin));
 
         void Curve(double[] y, Brush brush, bool dashed)
