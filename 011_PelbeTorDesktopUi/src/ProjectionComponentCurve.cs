@@ -84,7 +84,7 @@ internal sealed class ProjectionComponentCurve : FrameworkElement
             double value = mode == "ppm" ? hi - f * (hi - lo) : Math.Pow(10, lo + f * (hi - lo));
             // The clamp keeps the edge tick labels from running past the left of the plot or off
             // the right side of the control.
-            T(((kda ? value / 1000 : value)).ToString("G3", UiText.Culture), Math.Clamp(gx - 20, area.Left - 9, ActualWidth - 52), area.Bottom + 4, 10, muted, 55);
+            T(((kda ? value / 1000 : value)).ToString("G3", UiText.Culture), Math.Clamp(gx - 20, area.Left - 9, Math.Max(area.Left - 9, ActualWidth - 52)), area.Bottom + 4, 10, muted, 55);
         }
         // Curves and the zero line are clipped to the plot area because the 4% padding is the only
         // margin and unsigned plots may hold negative values.
