@@ -196,7 +196,7 @@ public sealed partial class RampMapAveragePlot : FrameworkElement {
             var width = Math.Min(area.Width - 8, Math.Max(95, Math.Min(225, label.Length * size * .56 + 10)));
             var height = size + 6;
             var left = Math.Clamp(point.X - width - 10, area.Left + 4, area.Right - width - 4);
-            var top = Math.Clamp(point.Y - height - 8, area.Top + 4, area.Bottom - height - 4);
+            var top = Math.Clamp(point.Y - height - 8, area.Top + 4, Math.Max(area.Top + 4, area.Bottom - height - 4));
             // Candidate label slots come from beside the point, the area edges and the edges of
             // labels already placed; the free slot nearest the preferred spot wins.
             var columns = new[] { left, Math.Clamp(point.X + 10, area.Left + 4, area.Right - width - 4), area.Left + 4, area.Right - width - 4 }
