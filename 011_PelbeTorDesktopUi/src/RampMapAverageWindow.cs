@@ -264,6 +264,7 @@ public sealed partial class RampMapAverageWindow : Window
                     settingsForCurrent.MinimumDiffusion = draft.MinimumD;
                     settingsForCurrent.MaximumDiffusion = draft.MaximumD;
                     settingsForCurrent.GridSize = draft.Bins;
+                    if (draft.AutomaticSupport is null) settingsForCurrent.AutomaticSupport = null;
                 }
                 draft.Validate();
             }
@@ -389,8 +390,8 @@ public sealed partial class RampMapAverageWindow : Window
         foreach (var box in new[] { manualDMin, manualDMax, manualDBins })
             box.TextChanged += (_, _) => { if (!refreshingD && !busy && !supportDraftDirty) { supportDraftDirty = true; RefreshDiffusionSupportControls(); SetBusy(); } };
         discardManualD.Click += (_, _) => DiscardPendingDiffusionSupportEdits();
-        automaticD.Checked += (_, _) => UseAutomaticDiffusionSupport = true;
-        automaticD.Unchecked += (_, _) => UseAutomaticDiffusionSupport = false;
+        automaticD.Checked += (_, _) => { if (!refreshingD) UseAutomaticDiffusionSupport = true; };
+        automaticD.Unchecked += (_, _) => { if (!refreshingD) UseAutomaticDiffusionSupport = false; };
         // D values are parsed with the UI culture to match how they are displayed. Bin counts use
         // the invariant culture, to match how they are written. Text that cannot be parsed throws
         // out of the click handler.
