@@ -66,7 +66,7 @@ internal sealed class PointReviewPlot : FrameworkElement
         // The y range covers every value that can be drawn, and appending 0 keeps the zero line
         // inside the axis even when all values share one sign.
         var drawn = residual
-            ? f.FullResidual.Concat(f.SelectedResidual).Where(v => v is not null).Select(v => v!.Value).Append(0).ToArray()
+            ? f.FullResidual.Concat(f.SelectedResidual).Where(v => v is not null).Select(v => v!.Value).Where(double.IsFinite).Append(0).ToArray()
             : y.Concat(full).Concat(fit).Where(double.IsFinite).Append(0).ToArray();
         double xmin = x.Min(), xmax = x.Max(), ymin = drawn.Min(), ymax = drawn.Max();
         // A single b value or a flat series would give a zero span, which makes SX or SY divide by
