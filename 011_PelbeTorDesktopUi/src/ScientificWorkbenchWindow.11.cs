@@ -111,8 +111,8 @@ public sealed partial class ScientificWorkbenchWindow : System.Windows.Window
         revisions.Children.Add(SampleStudiesText("Conservar la última revisión calculada o importada", "Keep the last calculated or imported review", 16, true));
         sampleStudiesLabels.Add(() => sampleStudiesRetainReviewed.Content = L("Conservar esta revisión revisada en el proyecto", "Keep this reviewed revision in the project"));
         revisions.Children.Add(sampleStudiesRetainReviewed);
-        sampleStudiesRetainReviewed.Checked += (_, _) => SampleStudiesEdited();
-        sampleStudiesRetainReviewed.Unchecked += (_, _) => SampleStudiesEdited();
+        sampleStudiesRetainReviewed.Checked += (_, _) => UpdateSampleStudiesActions();
+        sampleStudiesRetainReviewed.Unchecked += (_, _) => UpdateSampleStudiesActions();
         var revisionsActions = new System.Windows.Controls.WrapPanel();
         revisions.Children.Add(revisionsActions);
         // Save and Export start disabled; UpdateSampleStudiesActions enables them only for a
