@@ -116,6 +116,7 @@ public sealed partial class ScientificWorkbenchWindow : Window {
     public (DataTable Table, DataGrid Grid) anchors;
     public CheckBox stationary = null!;
     public DataGrid areas = null!;
+    private (DataTable Table, double[] Ppm)? built;
     public TextBlock note = null!;
     public double[] Ppm() => [.. window.fields["overlapPpm"].Text.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).Select(Number)];
     private void Create(double[] ppm) {
@@ -126,6 +127,7 @@ public sealed partial class ScientificWorkbenchWindow : Window {
       // table always has ppm.Length + 1 columns. Calculate relies on this count to detect a stale
       // ppm axis.
       matrixPanel.Children.Clear(); matrix = window.Editable(matrixPanel, [("bSI", typeof(double)), .. ppm.Select((_, i) => ("I" + i, typeof(double)))]);
+      built = (matrix.Value.Table, ppm);
       // Grid column c shows ppm[c - 1] because column 0 is bSI; for example, column 1 is labelled
       // with the first, highest ppm.
       for (int c = 1; c < matrix.Value.Grid.Columns.Count; c++) matrix.Value.Grid.Columns[c].Header = "δ " + ppm[c - 1].ToString("G6", UiText.Culture);
@@ -145,9 +147,9 @@ public sealed partial class ScientificWorkbenchWindow : Window {
       if (matrix is null) throw new ArgumentException("Create or load the signed spectra table first.");
       var m = Committed(matrix.Value.Table, matrix.Value.Grid); var anchors = Committed(this.anchors.Table, this.anchors.Grid);
       var ppm = Ppm();
-      // If overlapPpm is edited after the table is built, the column count no longer matches and
-      // the calculation stops instead of pairing intensities with the wrong positions.
-      if (matrix.Value.Table.Columns.Count != ppm.Length + 1) throw new ArgumentException("The ppm axis changed; recreate the spectral table before calculating.");
+      // If overlapPpm is edited after the table is built, the column count or the positions no longer
+      // match and the calculation stops instead of pairing intensities with the wrong positions.
+      if (matrix.Value.Table.Columns.Count != ppm.Length + 1 || (built is { } b && b.Table == matrix.Value.Table && !ppm.SequenceEqual(b.Ppm))) throw new ArgumentException("The ppm axis changed; recreate the spectral table before calculating.");
       // ItemArray[1..] skips the bSI column, and the cast assumes every intensity cell holds a
       // double.
       var input = new OverlapInput([.. m.Select(r => Numeric(r, "bSI"))], ppm, [.. m.Select(r => r.ItemArray[1..].Cast<double>().ToArray())], [.. anchors.Select(r => Numeric(r, "MeasuredD"))], [.. anchors.Select(r => Cell(r, "IndependentEvidence"))], window.fields["overlapPreparation"].Text, stationary.IsChecked == true);
