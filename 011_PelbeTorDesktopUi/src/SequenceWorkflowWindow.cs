@@ -293,9 +293,9 @@ public sealed class SequenceWorkflowWindow : Window
         SetDocument(input with { Controls = input.Controls.Append(control).ToArray() }); controlReviewed.IsChecked = false;
     }
     /// <summary>
-    /// The selected grid row index is used as the position in the document's control array.
+    /// The selected row's position in the grid's unsorted source is used as the position in the document's control array.
     /// </summary>
-    private void RemoveControl() { var input = Capture(); var index = controls.SelectedIndex; if (index < 0 || index >= input.Controls.Length) throw new InvalidOperationException(Bi("Seleccione un control.", "Select a control.")); SetDocument(input with { Controls = input.Controls.Where((_, i) => i != index).ToArray() }); }
+    private void RemoveControl() { var input = Capture(); var index = controls.SelectedItem is { } item && controls.ItemsSource is { } source ? source.Cast<object>().ToList().IndexOf(item) : -1; if (index < 0 || index >= input.Controls.Length) throw new InvalidOperationException(Bi("Seleccione un control.", "Select a control.")); SetDocument(input with { Controls = input.Controls.Where((_, i) => i != index).ToArray() }); }
     private void ExportControlTemplate()
     {
         // The template carries the current sample conditions, a 0.05 tolerance and an unreviewed
