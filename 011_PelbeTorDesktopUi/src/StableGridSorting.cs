@@ -182,7 +182,7 @@ public static class StableGridSorting
         public DataViewRows(DataView source)
         {
             this.source=source;Reset();
-            source.ListChanged+=Changed;
+            WeakEventManager<DataView,ListChangedEventArgs>.AddHandler(source,nameof(DataView.ListChanged),Changed);
         }
         private void Reset()
         {
@@ -217,7 +217,7 @@ public static class StableGridSorting
         public void Insert(int index,object? value)=>throw new NotSupportedException();
         public void Remove(object? value)=>throw new NotSupportedException();
         public void RemoveAt(int index)=>throw new NotSupportedException();
-        public void Dispose()=>source.ListChanged-=Changed;
+        public void Dispose()=>WeakEventManager<DataView,ListChangedEventArgs>.RemoveHandler(source,nameof(DataView.ListChanged),Changed);
     }
     private readonly record struct NumberKey(double First,double? Second=null);
     private sealed class RowComparer:IComparer
