@@ -15,7 +15,7 @@ public sealed record TutorialVideoAssets(
 public sealed record TutorialCue(double Start, double End, string Text) {
     public static TutorialCue[] Parse(string text) {
         text = text.TrimStart('\uFEFF').Replace("\r", "");
-        if (!text.StartsWith("WEBVTT\n", StringComparison.Ordinal)) {
+        if (!Regex.IsMatch(text, @"^WEBVTT(?:[ \t][^\n]*)?\n")) {
             throw new InvalidDataException("Unsupported caption file.");
         }
 
