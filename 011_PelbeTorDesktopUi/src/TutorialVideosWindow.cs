@@ -181,7 +181,7 @@ public sealed partial class TutorialVideosWindow : Window
     /// Bumping the version and cancelling make any pending verification return without touching the
     /// closed window.
     /// </summary>
-    private void WindowClosed(object? sender, EventArgs e) { closed = true; selectionVersion++; verification?.Cancel(); verification?.Dispose(); timer.Stop(); media.Close(); media.Source = null; UiText.LanguageChanged -= LanguageChanged; }
+    private void WindowClosed(object? sender, EventArgs e) { closed = true; selectionVersion++; verification?.Cancel(); verification?.Dispose(); verification = null; timer.Stop(); media.Close(); media.Source = null; UiText.LanguageChanged -= LanguageChanged; }
 
     private sealed record Item(TutorialVideo Video, string Display)
     {
