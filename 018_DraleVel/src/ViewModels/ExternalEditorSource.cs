@@ -95,11 +95,9 @@ public sealed class ExternalEditorSource : IEditorSource
             return;
 
         byte[] rom = session.Project.Rom;
-        if (rom == null)
-            return;
 
         byte[] packed = result.Rom;
-        if (packed != null)
+        if (packed != null && rom != null)
         {
             // Only the overlap is copied. A shorter image leaves the rest of the ROM as is, and a
             // longer one is cut to the ROM's length.
