@@ -77,10 +77,14 @@ public partial class LocalMapsEditorViewModel : TileMapPaintingViewModelBase, IE
     /// <summary>Switches to the given map if needed, then inspects and scrolls to (x, y).</summary>
     public void GoToCell(int mapIndex, int tileX, int tileY)
     {
-        // This calls LoadMap directly rather than going through SelectMap, so the current map is
-        // not compressed into the ROM image before it is replaced.
+        // This goes through SelectMap, so the current map is compressed into the ROM image before
+        // it is replaced, or the discard prompt is shown and the jump stops here.
         if (mapIndex >= 0 && mapIndex < MapLabels.Count && mapIndex != _currentMapIndex)
-            LoadMap(mapIndex);
+        {
+            SelectMap(mapIndex);
+            if (_currentMapIndex != mapIndex)
+                return;
+        }
         HandleInspect(tileX, tileY);
         RequestScrollToTile(tileX, tileY);
     }
@@ -577,8 +581,8 @@ public partial class LocalMapsEditorViewModel : TileMapPaintingViewModelBase, IE
         SelectedMapIndex = mapIndex;
 
         _map = LocalMapReader.Decompress(rom, _data, mapIndex);
-        _currentTileset = LocalMapReader.GetAssignedTileset(rom, _data, mapIndex);
-        SelectedTilesetIndex = _currentTileset;
+        SelectedTilesetIndex = LocalMapReader.GetAssignedTileset(rom, _data, mapIndex);
+        _currentTileset = SelectedTilesetIndex;
         // This is raised by hand because assigning an equal tileset index raises nothing and skips
         // OnSelectedTilesetIndexChanged. The picker would otherwise keep showing a stale tileset
         // after a map switch to a map with the same tileset number.

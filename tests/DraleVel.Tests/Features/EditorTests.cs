@@ -206,4 +206,29 @@ public class EditorTests
             page.EndPaint();
         },
         (rom, data) => Assert.Equal(5, LocalMapReader.Decompress(rom, data, 0)[4][3]));
+
+    [Fact]
+    public void LocalMapsEditKeptOnJumpToOtherMap() => EditAndSave<LocalMapsEditorViewModel>("localmaps",
+        page =>
+        {
+            page.TilePickerSelection.SelectTile(5);
+            page.BeginPaint(3, 4);
+            page.EndPaint();
+            page.GoToCell(1, 2, 2);
+        },
+        (rom, data) => Assert.Equal(5, LocalMapReader.Decompress(rom, data, 0)[4][3]));
+
+    [Fact]
+    public void LocalMapsTilePropertiesStayInTheirTileset() => EditAndSave<LocalMapsEditorViewModel>("localmaps",
+        page =>
+        {
+            page.SelectedTileProperties!.Move = false;
+            page.SelectedMapIndex = 1;
+        },
+        (rom, data) =>
+        {
+            Assert.False(LocalTileDataReader.Read(rom, data, 0, 0).Move);
+            Assert.True(LocalTileDataReader.Read(rom, data, 1, 0).Move);
+        },
+        flow => LocalMapWriter.WriteTilesetAssignment(flow.Shell.CurrentSession!.Project.Rom!, flow.Shell.CurrentSession.Data, 1, 1));
 }
