@@ -140,9 +140,13 @@ public partial class LocalTileDataViewModel : ObservableObject
         get => Record.TcIndex;
         set
         {
-            // Order matters: the pending item and price are saved under the old TcIndex before it
-            // changes, then the fields are reloaded from the new index.
-            CommitTcFields();
+            // Order matters: while Tc is on, the pending item and price are saved under the old
+            // TcIndex before it changes, then the fields are reloaded from the new index.
+            if (Record.Tc)
+            {
+                CommitTcFields();
+            }
+
             Record.TcIndex = value;
             OnPropertyChanged(nameof(TcIndex));
             LoadTcFields();

@@ -231,4 +231,15 @@ public class EditorTests
             Assert.True(LocalTileDataReader.Read(rom, data, 1, 0).Move);
         },
         flow => LocalMapWriter.WriteTilesetAssignment(flow.Shell.CurrentSession!.Project.Rom!, flow.Shell.CurrentSession.Data, 1, 1));
+
+    [Fact]
+    public void TreasureIndexChangeWithoutTcCommitsNothing()
+    {
+        var commits = new List<(int, int, int)>();
+        var tile = new LocalTileDataViewModel(new LocalTileDataRecord(), _ => (7, 100), (i, item, price) => commits.Add((i, item, price)));
+
+        tile.TcIndex = 3;
+
+        Assert.Empty(commits);
+    }
 }
