@@ -361,6 +361,8 @@ public partial class ShopsEditorViewModel : EditorPageViewModelBase
     [RelayCommand]
     private void NewSlot()
     {
+        StoreCurrentShop();
+
         if (ShopRomService.NewSlot(_rom, _offsets!, _currentPtrTableOffset, HasPriceMode)
             == ShopRomService.ShopSlotActionResult.NotEnoughKab)
         {
