@@ -4,7 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace DraleVel.ViewModels;
 
-public sealed class SpriteDialogueEditorViewModel : ObservableObject
+public sealed partial class SpriteDialogueEditorViewModel
 {
     public IRelayCommand Reload { get; }
 
