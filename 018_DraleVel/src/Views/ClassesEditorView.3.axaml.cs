@@ -19,12 +19,6 @@ namespace DraleVel.Views;
 /// </summary>
 public partial class ClassesEditorView : UserControl
 {
-    private void MapmanSwatch_OnPointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) return;
-        if (sender is not Border { Tag: int index } || index < 0 || index >= 24) return;
-    }
-
     private void MapmanTopSwatch_OnDoubleTapped(object? sender, TappedEventArgs e)
     {
         SwapMapmanColors(sender, e);
