@@ -177,6 +177,7 @@ public partial class EnemiesEditorView : UserControl
         if (!IsFlagsTabSelected() && !forceRebuild)
         {
             VisualTabRoot.Child = null;
+            _visualSelectedId = null;
             return;
         }
 
