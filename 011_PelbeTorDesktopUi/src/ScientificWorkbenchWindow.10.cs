@@ -301,7 +301,7 @@ public sealed partial class ScientificWorkbenchWindow : Window
         var anchors = Editable(p, ("MeasuredD", typeof(double)), ("IndependentEvidence", typeof(string)));
         Field(p, "overlapPpm", L("Eje ppm descendente (separado por ;)", "Descending ppm axis (separated by ;)"));
         var matrixPanel = new StackPanel(); p.Children.Add(matrixPanel);
-        (DataTable data, DataGrid grid)? matrix = null;
+        (DataTable data, DataGrid grid)? matrix = null; double[]? matrixPpm = null;
         p.Children.Add(Action(L("Crear tabla de espectros firmados", "Create signed spectra table"), () =>
         {
             // Positions must be strictly descending with no duplicates. The first column holds
@@ -309,7 +309,7 @@ public sealed partial class ScientificWorkbenchWindow : Window
             var ppm = NumericList("overlapPpm");
             if (ppm.Length < 2 || ppm.Length > 256 || ppm.Zip(ppm.Skip(1)).Any(v => v.First <= v.Second)) throw new ArgumentException("Use 2–256 descending ppm positions in the native table; larger arrays can use the typed research contract.");
             matrixPanel.Children.Clear();
-            matrix = Editable(matrixPanel, [("bSI", typeof(double)), .. ppm.Select((_, i) => ("I" + i, typeof(double)))]);
+            matrix = Editable(matrixPanel, [("bSI", typeof(double)), .. ppm.Select((_, i) => ("I" + i, typeof(double)))]); matrixPpm = ppm;
             for (int c = 1; c < matrix.Value.grid.Columns.Count; c++) matrix.Value.grid.Columns[c].Header = "δ " + ppm[c - 1].ToString("G6", UiText.Culture);
         }));
         var linked = signal?.SpectralRegion;
@@ -325,7 +325,7 @@ public sealed partial class ScientificWorkbenchWindow : Window
                 fields["overlapPpm"].Text = string.Join(';', indices.Select(i => linked.Ppm[i].ToString("R", CultureInfo.InvariantCulture)));
                 var ppm = NumericList("overlapPpm");
                 matrixPanel.Children.Clear();
-                matrix = Editable(matrixPanel, [("bSI", typeof(double)), .. ppm.Select((_, i) => ("I" + i, typeof(double)))]);
+                matrix = Editable(matrixPanel, [("bSI", typeof(double)), .. ppm.Select((_, i) => ("I" + i, typeof(double)))]); matrixPpm = ppm;
                 for (int c = 1; c < matrix.Value.grid.Columns.Count; c++) matrix.Value.grid.Columns[c].Header = "δ " + ppm[c - 1].ToString("G6", UiText.Culture);
                 for (int r = 0; r < signal!.BSi.Length; r++) matrix.Value.data.Rows.Add(new object[] { signal.BSi[r] }.Concat(indices.Select(i => (object)linked.Spectra[r][i])).ToArray());
                 status.Text = linked.Evidence;
@@ -340,9 +340,9 @@ public sealed partial class ScientificWorkbenchWindow : Window
             if (matrix is null) throw new ArgumentException("Create or load the signed spectra table first.");
             var m = Committed(matrix.Value.data, matrix.Value.grid); var anchorRows = Committed(anchors.data, anchors.grid);
             var ppm = NumericList("overlapPpm");
-            // If overlapPpm is edited after the table is built, the column count no longer matches
-            // and the calculation stops instead of pairing intensities with the wrong positions.
-            if (matrix.Value.data.Columns.Count != ppm.Length + 1) throw new ArgumentException("The ppm axis changed; recreate the spectral table before calculating.");
+            // If overlapPpm is edited after the table is built, the column count or the positions no
+            // longer match and the calculation stops instead of pairing intensities with the wrong positions.
+            if (matrix.Value.data.Columns.Count != ppm.Length + 1 || matrixPpm is not null && !ppm.SequenceEqual(matrixPpm)) throw new ArgumentException("The ppm axis changed; recreate the spectral table before calculating.");
             var input = new OverlapInput([.. m.Select(r => Numeric(r, "bSI"))], ppm, [.. m.Select(r => SignalIntensities(ppm, r))], [.. anchorRows.Select(r => Numeric(r, "MeasuredD"))], [.. anchorRows.Select(r => Cell(r, "IndependentEvidence"))], fields["overlapPreparation"].Text, stationary.IsChecked == true);
             await Run(ct => FitOverlap(input, areas, note, ct));
         }));
