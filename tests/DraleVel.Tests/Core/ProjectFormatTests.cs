@@ -108,6 +108,31 @@ public class ProjectFormatTests : IDisposable
     }
 
     [Fact]
+    public void ArchiveExportedOverPreviousOne()
+    {
+        File.WriteAllBytes(_temp.File("game.nes"), TestGame.MakeRom(TestGame.NewData()));
+        var (project, _) = TestGame.Create(new RomSerializationExtension(), _temp.File("game.nes"), _temp.Path);
+        string archive = _temp.File("Quest.hff1zip");
+
+        Assert.True(ProjectZipExporter.TryExport(project, archive, out string message), message);
+        Assert.True(ProjectZipExporter.TryExport(project, archive, out message), message);
+    }
+
+    [Fact]
+    public void DialogueCommentsSavedUnderTheirOwnKeys()
+    {
+        string path = _temp.File("dialogue.ini");
+        File.WriteAllText(path, "[Talk 001]\nelem0=junk\nelem1=text|0x10|0|first\nelem2=spr|0x20|1|second\n");
+        var routines = DialogueFileService.LoadRoutines(path);
+        routines[0].Elements[1].Comment = "a|b";
+
+        DialogueFileService.SaveComments(path, routines);
+
+        Assert.Equal(["first", "a|b"], DialogueFileService.LoadRoutines(path)[0].Elements.Select(e => e.Comment));
+        Assert.Contains("elem0=junk", File.ReadAllText(path));
+    }
+
+    [Fact]
     public void DisassemblyWithoutHeaderRefused()
     {
         string zip = _temp.File("notdisch.zip");

@@ -24,6 +24,13 @@ public class DosyRecordsAndRulesTests
     }
 
     [Fact]
+    public void Unassessed_linear_signal_describes_its_missing_nonlinear_comparison()
+    {
+        var text = new SampleDiffusionLinearSignal().Describe("en");
+        Assert.Contains("Signed nonlinear D=—", text);
+    }
+
+    [Fact]
     public void Signal_moments_use_the_threshold_and_stay_undefined_without_mass()
     {
         var m = SignalDistributionMoments.Calculate([1, 4, 9], [1, 1, .001]);
@@ -44,6 +51,33 @@ public class DosyRecordsAndRulesTests
         Assert.Single(catalog.SourcesFor(ps));
         Assert.Equal(64, catalog.CatalogSha256.Length);
         Assert.Throws<ArgumentException>(() => catalog.Profile(MolecularMassMethod.HighDilution, MolecularMassCurve.Unspecified));
+    }
+
+    [Fact]
+    public void Mass_comparison_keeps_the_high_dilution_results_when_the_concentration_law_is_incomplete()
+    {
+        // Valid masses but a constant-k law without k: only the concentration variant is refused.
+        var settings = new MolecularMassSettings { Method = MolecularMassMethod.HighDilution, Curve = MolecularMassCurve.Polystyrene,
+            TemperatureKelvin = 298.15, ViscosityMilliPascalSeconds = .54, SoluteMassMg = 10, SolventMassMg = 600,
+            ConcentrationLaw = MolecularMassConcentrationLaw.Constant, ParameterSource = "test" };
+        var results = MolecularMassEngine.Comparison(new DiffusionResult { Diffusion = 5e-10 }, settings);
+        Assert.Equal(2, results.Count);
+        Assert.All(results, r => Assert.Equal(MolecularMassMethod.HighDilution, r.Method));
+    }
+
+    [Fact]
+    public void Automatic_noise_on_a_narrow_map_marks_every_column_noise_unavailable()
+    {
+        // Ten columns are too few for the automatic noise estimate, so it is unavailable.
+        double[] b = Enumerable.Range(0, 12).Select(i => i * 4e9 / 11).ToArray();
+        var map = new DosyMapResult
+        {
+            Options = new DosyOptions(), Ppm = Enumerable.Range(0, 10).Select(j => 4.0 - j * .1).ToArray(),
+            WidthPpm = Enumerable.Repeat(.1, 10).ToArray(), Excluded = new bool[10], BValuesSi = b,
+            Spectra = b.Select(v => Enumerable.Range(0, 10).Select(j => Math.Exp(-v * 1e-9) + 1e-3 * ((j * 7 + (int)(v / 1e8)) % 5)).ToArray()).ToArray()
+        };
+        var report = DosyAttenuationScreen.Analyze(map, new DosyAttenuationOptions { NoiseMode = "automatic" });
+        Assert.All(report.Columns, c => Assert.Equal("noise_unavailable", c.Reason));
     }
 
     private sealed record State(string Name, int Value);
