@@ -43,7 +43,7 @@ public sealed partial class WorkspaceViewModel : ObservableObject
         }
     }
 
-    // The other part (WorkspaceViewModel.16.cs) is the positional declaration; these properties
+    // The other part (WorkspaceViewModel.MolecularZones.cs) is the positional declaration; these properties
     // take its parameters of the same names.
     private sealed partial record InspectionRequest
     {
