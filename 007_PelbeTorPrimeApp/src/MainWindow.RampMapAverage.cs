@@ -125,7 +125,7 @@ namespace PelbeTor.Prime.App
             if (source.Synthetic || !Directory.Exists(source.Root)) throw new InvalidOperationException(PelbeTor.Core.UiText.Language=="es" ? "Abra una adquisición Bruker con rampas completas. La demo no se presenta como un lote experimental." : "Open a Bruker acquisition with complete ramps. The demo is not an experimental batch.");
             Signals.EnsureConventional(source); source.VerifyOriginals(); var items = PrimeBatch.Discover(source.Root, source.SourceProcessNumber);
             if (items.Length == 0) throw new InvalidOperationException(PelbeTor.Core.UiText.Language=="es" ? "No hay rampas completas en esta adquisición." : "No complete ramps were found in this acquisition.");
-            // Each ramp is calculated by MainWindow.8.cs's job factory (the RampMapJob the window
+            // Each ramp is calculated by MainWindow.RampMapJobs.cs's job factory (the RampMapJob the window
             // runs: an id, a label and the calculation callbacks), on the cloned study and options.
             var jobs = items.Select(RampMapJobs(source, options, null)).ToArray();
             // Field and projection options are cloned so the dialog cannot change the session's
