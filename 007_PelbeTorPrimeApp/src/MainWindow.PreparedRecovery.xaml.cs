@@ -14,7 +14,7 @@ public partial class MainWindow : Window
     private sealed partial record PreparedRecovery
     {
         // Backing fields of the properties below, taken from the positional parameters
-        // (MainWindow.final.cs).
+        // (MainWindow.EventsAndRecords.cs).
         private readonly PrimeBatchDocument? buj = Batch;
         private readonly string buk = BatchPath;
         private readonly string bul = BatchSha256;
