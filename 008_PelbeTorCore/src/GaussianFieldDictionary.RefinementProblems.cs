@@ -252,5 +252,5 @@ public static partial class GaussianFieldDictionary
         }
     }
     private sealed record QpCertificate(double Primal,double Dual,double Stationarity,double Complementarity,double Kkt,double[] Multipliers);
-    // QpSolution is declared once, in GaussianFieldDictionary.13.cs.
+    // QpSolution is declared once, in GaussianFieldDictionary.ObservedSupportProblem.cs.
 }

@@ -449,5 +449,5 @@ public static partial class GaussianFieldDictionary
         return true;
     }
 
-    // Column is declared once, in GaussianFieldDictionary.11.cs.
+    // Column is declared once, in GaussianFieldDictionary.Records.cs.
 }
