@@ -653,7 +653,7 @@ public sealed partial class RampMapAverageWindow : Window
             Name = "Exact average report capture"
         };
 #else
-        // The capture thread runs BilingualReportRenderer (RampMapAverageWindow.8.cs), the version of
+        // The capture thread runs BilingualReportRenderer (RampMapAverageWindow.HandlersAndHelpers.cs), the version of
         // this capture that draws the prepared average with the present plot; it shuts its
         // dispatcher down when both PNGs are done.
         var thread = new Thread(new BilingualReportRenderer { ct = ct, view = view, prepared = prepared, count = count, completion = completion }.Run)
