@@ -355,7 +355,7 @@ public sealed class DosyFieldOptions : System.Text.Json.Serialization.IJsonOnDes
     public DosyFieldResidualRefinementOptions? ResidualRefinement { get; set; }
     [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     public DosyFieldObservedSupportOptions? ObservedSupport { get; set; }
-    // Profile-walk rules read by the observed-support continuation (issue 8).
+    // Profile-walk rules read by the observed-support continuation.
     public DosyFieldFitOptions Fit { get; set; } = new();
 
     public void Validate()

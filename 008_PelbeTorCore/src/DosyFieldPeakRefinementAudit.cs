@@ -16,7 +16,7 @@ public sealed record DosyFieldPeakStep(
     double PositivePeakResidual,
     double KktResidual)
 {
-    // Per-round QP certificate that ValidatePeakRefined checks (issue 8).
+    // Per-round QP certificate that ValidatePeakRefined checks.
     public string OptimizerStopReason { get; init; } = "iteration_budget_no_certificate";
     public string? OptimizerReviewReason { get; init; }
     public double PrimalViolation { get; init; }

@@ -368,7 +368,7 @@ public static class DosyNativeSupport
             predicted_data_change=worstPredictionChange,
             excluded_indices=val.Select(i=>order[i]),
             cross_validation_misfit=(result.Prediction-y).FrobeniusNorm()/y.FrobeniusNorm(),
-            relativeResidual=(result.Prediction-y).FrobeniusNorm()/y.FrobeniusNorm(), // read by DosyNativeRunner (issue 8)
+            relativeResidual=(result.Prediction-y).FrobeniusNorm()/y.FrobeniusNorm(), // read by DosyNativeRunner
             candidates=crossValidated.Select(c=>new{rates=c.State.Z.Select(z=>Math.Exp(z)*1e-9),mode=c.Mode,heldout=c.Heldout,success=c.State.Success,stationarity=c.State.Stationarity}) });
         return new Output(fit,rates,amps,accepted,rel,worstPredictionChange);
     }

@@ -74,7 +74,7 @@ public static class ReportMapFigures {
     return digest[..length];
   }
 
-#if REPORT_MAP_EXPORT_HANDOFF // CreateAsync is from a newer version (export hand-off, Zentetix/DOSY figure styles, ~30 types this repo lacks) and nothing calls it; kept out of the build (issue 8).
+#if REPORT_MAP_EXPORT_HANDOFF // CreateAsync is from a newer version (export hand-off, Zentetix/DOSY figure styles, ~30 types this repo lacks) and nothing calls it; kept out of the build.
   /// <summary>
   /// Builds, stages, verifies and publishes one report figure folder. On any failure the staging
   /// folder is deleted and the archive transaction is rolled back. On success newFolder holds the

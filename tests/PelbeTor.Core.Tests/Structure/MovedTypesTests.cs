@@ -7,7 +7,7 @@ using PelbeTor.Prime.App;
 
 namespace PelbeTor.Core.Tests.Structure;
 
-/// <summary>Types moved into Core (issue 6), run through their own code.</summary>
+/// <summary>Types moved into Core, run through their own code.</summary>
 public class MovedTypesTests
 {
     [Fact]
