@@ -3,7 +3,7 @@ using System.Globalization;
 namespace PelbeTor.Core;
 
 /// <summary>
-/// Turns an experiment selection such as "10:32", "10:32:2" or "10,12,14" into a sorted array of
+/// Turns an experiment selection such as "10:32", "10:2:32" or "10,12,14" into a sorted array of
 /// distinct positive experiment numbers, at least three long.
 /// </summary>
 public static class ExperimentExpression

@@ -311,7 +311,7 @@ public static class ScientificReliability
             }
 
             // This uses k_B*T/(6*pi*eta) divided by the harmonic-mean D. The 1e19 combines the
-            // 1e-9 D unit with a result expressed in nanometres.
+            // 1e-9 D unit with a result expressed in ångström.
             double? temperatureViscosity = signal.TemperatureK is { } temperature
                 && signal.ViscosityPas is { } viscosity
                 ? 1.380649e-23 * temperature / (6 * Math.PI * viscosity) * 1e19 /
