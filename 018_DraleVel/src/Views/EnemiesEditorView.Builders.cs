@@ -8,7 +8,7 @@ using DraleVel.Controls;
 namespace DraleVel.Views;
 
 /// <summary>
-/// The panels and item controls the enemies view (EnemiesEditorView.2.axaml.cs) asks for by name:
+/// The panels and item controls the enemies view (EnemiesEditorView.CodeLayout.axaml.cs) asks for by name:
 /// each flag set is a wrapping row of chips that toggle one flag, and each AI slot list is a column
 /// of drop-downs, one per slot.
 /// </summary>
