@@ -12,7 +12,7 @@ public partial class ShopsEditorView : UserControl
     }
 
 #if SHOP_GRAPHICS_HOTSPOTS_OTHER_VERSION
-    // Switched off with the hotspot markup it serves, kept in an XML comment in ShopsEditorView.2.axaml: both belong
+    // Switched off with the hotspot markup it serves, kept in an XML comment in ShopsEditorView.SidebarLayout.axaml: both belong
     // to another version, whose GraphicRegionViewModel and GraphicImageRegionRole no file defines here. The shop
     // graphics panel is GraphicRegionSetView, where a region is picked from its list.
     /// <summary>
