@@ -108,6 +108,19 @@ public class ProjectFormatTests : IDisposable
     }
 
     [Fact]
+    public void CloneIntoItsOwnFolderRefused()
+    {
+        File.WriteAllBytes(_temp.File("game.nes"), TestGame.MakeRom(TestGame.NewData()));
+        var (project, _) = TestGame.Create(new RomSerializationExtension(), _temp.File("game.nes"), _temp.Path);
+        string projectFile = ProjectFileService.GetProjectFilePath(project);
+        string projectFolder = Path.GetDirectoryName(projectFile)!;
+
+        Assert.False(ProjectCloneImporter.TryClone(projectFile, "Copy", projectFolder, out _, out string message));
+        Assert.Equal("Choose a parent folder outside the source project's own folder.", message);
+        Assert.False(Directory.Exists(Path.Combine(projectFolder, "Copy")));
+    }
+
+    [Fact]
     public void ArchiveExportedOverPreviousOne()
     {
         File.WriteAllBytes(_temp.File("game.nes"), TestGame.MakeRom(TestGame.NewData()));

@@ -45,6 +45,16 @@ public class EditorTests
         page => page.Magic[4].PriceText = "1234",
         (rom, data) => Assert.Equal(1234, MagicRomReader.ReadAll(rom, data)[4].Price));
 
+    /// <summary>A spell learned out of battle as Heal 3: the range typed for it goes into Heal 3's range byte.</summary>
+    [Fact]
+    public void MagicOutOfBattleRangeInItsOwnSlot() => EditAndSave<MagicEditorViewModel>("magic",
+        page =>
+        {
+            page.Magic[4].OobComboIndex = page.OobSlotNames.ToList().IndexOf("Heal 3");
+            page.Magic[4].OobRangeMinText = "9";
+        },
+        (rom, data) => Assert.Equal((9, 0), (rom[data.RomValues.GetOffset("MgRangeMinHel3")], rom[data.RomValues.GetOffset("MgRangeMinHel2")])));
+
     [Fact]
     public void Attacks() => EditAndSave<AttacksEditorViewModel>("attacks",
         page => page.Attacks[5].DamageText = "60",
@@ -59,6 +69,24 @@ public class EditorTests
             page.RenamePrompt.CommitCommand.Execute(null);
         },
         (_, data) => Assert.Equal("Bakery", data.Labels.Shop[0]));
+
+    /// <summary>An item price typed in weapon shop 0 is kept when New Slot then gives the shop a new, empty slot.</summary>
+    [Fact]
+    public void ShopsPriceKeptOnNewSlot() => EditAndSave<ShopsEditorViewModel>("shops",
+        page =>
+        {
+            page.Items[0].PriceText = "1500";
+            page.NewSlotCommand.Execute(null);
+        },
+        (rom, data) => Assert.Equal(1500, ShopRomService.ReadItemPrice(rom, ShopRomService.GetOffsets(data), 2)),
+        // Weapon shop 0 sells item 2 (stored as 3, then the $00 that ends the list).
+        flow =>
+        {
+            var rom = flow.Shell.CurrentSession!.Project.Rom!;
+            var offsets = ShopRomService.GetOffsets(flow.Shell.CurrentSession.Data);
+            RomBinary.SetLittleEndianWord(rom, ShopRomService.GetPointerTableOffset(0, 0, offsets), offsets.ShopStart - offsets.ShopPtrAdd);
+            rom[offsets.ShopStart] = 3;
+        });
 
     [Fact]
     public void Battles() => EditAndSave<BattlesEditorViewModel>("battles",
