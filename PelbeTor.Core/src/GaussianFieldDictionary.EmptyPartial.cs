@@ -1,5 +1,0 @@
-namespace PelbeTor.Core;
-
-public static partial class GaussianFieldDictionary
-{
-}
