@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace PelbeTor.Core;
 
-// Moved from 009/src/Internal/Batch.cs with the ReferencePoint* records.
+// Moved from PelbeTor.Continuum.Batch/src/Internal/Batch.cs with the ReferencePoint* records.
 internal static class ReferenceHash
 {
     public static string Hash<T>(T value) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(value))).ToLowerInvariant();

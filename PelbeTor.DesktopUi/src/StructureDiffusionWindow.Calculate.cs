@@ -5,7 +5,7 @@ using PelbeTor.Core;
 namespace PelbeTor.DesktopUi;
 
 /// <summary>
-/// The "Calculate D" job of 010's StructureDiffusionWindow, which its other piece calls. It takes
+/// The "Calculate D" job of PelbeTor.Continuum's StructureDiffusionWindow, which its other piece calls. It takes
 /// the same path as the local server's predict-structure endpoint: a unique catalogue entry is
 /// used with its archived descriptors; any other structure gets its descriptors from the geometry
 /// engine (StructureDiffusionPython, mode "predict"); then the catalogue's model predicts D.

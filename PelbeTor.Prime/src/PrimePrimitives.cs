@@ -2,7 +2,7 @@ using System;
 
 namespace PelbeTor.Prime.App;
 
-// AcquiredYMode lives in PelbeTor.Core (005/src/Prime/App/AcquiredYMode.cs), with the scale types.
+// AcquiredYMode lives in PelbeTor.Core (PelbeTor.Continuum.Maps/src/Prime/App/AcquiredYMode.cs), with the scale types.
 
 /// <summary>
 /// Values combine bitwise; test membership with HasFlag or a mask, since Both equals Ppm | Q.

@@ -8,7 +8,7 @@ using PelbeTor.Core;
 using PelbeTor.DesktopUi;
 using Microsoft.Win32;
 
-// Built in PelbeTor.DesktopUi (namespace of the small-molecule library), where 010's and 006's structure windows open it.
+// Built in PelbeTor.DesktopUi (namespace of the small-molecule library), where PelbeTor.Continuum's and PelbeTor.Legacy's structure windows open it.
 namespace PelbeTor.DesktopUi;
 
 public sealed class CompoundSpectraWindow : Window
