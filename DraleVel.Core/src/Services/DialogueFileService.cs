@@ -66,18 +66,13 @@ public static class DialogueFileService
                     break;
                 }
 
-                // A comment containing '|' stays whole in the fourth field.
-                string[] parts = raw.Split('|', 4);
-                if (parts.Length != 4)
+                string[]? parts = LoadableFields(raw);
+                if (parts == null)
                 {
                     continue;
                 }
 
                 string marker = parts[0].Trim();
-                if (!DialogueMarkerRegistry.Markers.ContainsKey(marker))
-                {
-                    continue;
-                }
 
                 elements.Add(new DialogueElement
                 {
@@ -156,15 +151,25 @@ public static class DialogueFileService
 
     private static string FormatHex(int value) => $"0x{value:X}";
 
+    /// <summary>
+    /// The four fields of an entry LoadRoutines keeps, or null for one it skips. A comment
+    /// containing '|' stays whole in the fourth field.
+    /// </summary>
+    private static string[]? LoadableFields(string raw)
+    {
+        string[] parts = raw.Split('|', 4);
+        return parts.Length == 4 && DialogueMarkerRegistry.Markers.ContainsKey(parts[0].Trim()) ? parts : null;
+    }
+
+    /// <summary>
+    /// The first key from <paramref name="key"/> on that holds an entry LoadRoutines keeps, or the
+    /// first missing key.
+    /// </summary>
     private static int NextLoadableKey(DialogueIniDocument document, string section, int key)
     {
-        for (string? raw; (raw = document.GetValue(section, $"elem{key}")) != null; key++)
+        while (document.GetValue(section, $"elem{key}") is { } raw && LoadableFields(raw) == null)
         {
-            string[] parts = raw.Split('|', 4);
-            if (parts.Length == 4 && DialogueMarkerRegistry.Markers.ContainsKey(parts[0].Trim()))
-            {
-                break;
-            }
+            key++;
         }
 
         return key;
