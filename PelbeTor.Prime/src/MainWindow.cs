@@ -368,16 +368,8 @@ public partial class MainWindow : Window
             try { await SelectBatchResultAsync(choice.Id); }
             catch (Exception ex) { Status.Text = ex.Message; RefreshBatchWorkspace(); }
         };
-        batchPrevious.Click += async (_, _) =>
-        {
-            try { await NavigateBatchAsync(-1); }
-            catch (Exception ex) { Status.Text = ex.Message; RefreshBatchWorkspace(); }
-        };
-        batchNext.Click += async (_, _) =>
-        {
-            try { await NavigateBatchAsync(1); }
-            catch (Exception ex) { Status.Text = ex.Message; RefreshBatchWorkspace(); }
-        };
+        batchPrevious.Click += async (_, _) => await NavigateBatchAsync(-1);
+        batchNext.Click += async (_, _) => await NavigateBatchAsync(1);
         batchManager.Click += (_, _) => OpenBatchManager();
         batchSave.Click += async (_, _) => await SaveBatchWithDialogAsync();
         batchOpen.Click += async (_, _) => await OpenBatchWithDialogAsync();
@@ -445,12 +437,15 @@ public partial class MainWindow : Window
         if (busy || batchDocument is null) return;
         // Navigation walks every entry that has a session, whatever its state. Only completed
         // entries can be selected, so a step onto any other entry throws in
-        // SelectBatchResultAsync.
+        // SelectBatchResultAsync; its message is shown, as the result list does.
         var entries = batchDocument.Entries.Where(entry => entry.Session is not null).ToArray();
         int current = Array.FindIndex(entries, entry => entry.Id == batchDocument.SelectedEntryId);
         int candidate = current + step;
         if (candidate >= 0 && candidate < entries.Length)
-            await SelectBatchResultAsync(entries[candidate].Id);
+        {
+            try { await SelectBatchResultAsync(entries[candidate].Id); }
+            catch (Exception ex) { Status.Text = ex.Message; RefreshBatchWorkspace(); }
+        }
     }
 
     public async Task SelectBatchResultAsync(string id, CancellationToken ct = default)
