@@ -143,17 +143,27 @@ sealed class DistributionSettingsWindow : PrimeWindow
     /// Standard values are rebuilt from the current input (or from the draft when the boxes do not
     /// parse) for the selected method, defaulting to "train" when nothing is selected.
     /// </summary>
-    internal void RestoreStandard(){var id=method.SelectedItem?.ToString()??"train";AnalysisSettings current;try{current=Read();}catch{current=PrimeJson.Clone(draft);current.InversionMethod=id;current.InversionEngine=id=="train"?"native":"api";current.AutomaticSupport=automaticSupport.Read(current.AutomaticSupport);current.SupportPolicy=supportCheck.IsChecked==true?current.SupportPolicy??new InversionSupportPolicy():null;}draft=PrimeAlgorithmDefaults.Distribution(current,id);Sync();}
-    AnalysisSettings Read(string? id=null)
+    internal void RestoreStandard(){var id=method.SelectedItem?.ToString()??"train";AnalysisSettings current;try{current=Read();}catch{current=ReadChoices();}draft=PrimeAlgorithmDefaults.Distribution(current,id);Sync();}
+    /// <summary>
+    /// The draft with the method, engine, axis mode, automatic support and support review the
+    /// controls choose; the text boxes are not read.
+    /// </summary>
+    AnalysisSettings ReadChoices(string? id=null)
     {
         var result = PrimeJson.Clone(draft);
+        result.InversionMethod=id??method.SelectedItem?.ToString()??"train";result.InversionEngine=result.InversionMethod=="train"?"native":"api";result.InversionAxisMode="diffusion";result.AutomaticSupport=automaticSupport.Read(result.AutomaticSupport);result.SupportPolicy=supportCheck.IsChecked==true?result.SupportPolicy??new InversionSupportPolicy():null;
+        return result;
+    }
+    AnalysisSettings Read(string? id=null)
+    {
+        var result = ReadChoices(id);
         // The method, engine and axis mode are always forced here, whatever the draft held.
         // "train" maps to the "native" engine and every other method maps to "api". Clearing the
         // support check drops SupportPolicy to null, while keeping it checked reuses the existing
         // policy or creates a default. Before the boxes exist (during construction), the cloned
         // draft is returned without reading any text. Integer fields parse in invariant culture
         // and throw on empty or non-numeric text, so callers must expect exceptions.
-        result.InversionMethod=id??method.SelectedItem?.ToString()??"train";result.InversionEngine=result.InversionMethod=="train"?"native":"api";result.InversionAxisMode="diffusion";result.AutomaticSupport=automaticSupport.Read(result.AutomaticSupport);result.SupportPolicy=supportCheck.IsChecked==true?result.SupportPolicy??new InversionSupportPolicy():null;if(boxes.Count==0)return result;result.MinimumDiffusion=Dialogs.Number(boxes["min"].Text);result.MaximumDiffusion=Dialogs.Number(boxes["max"].Text);result.GridSize=int.Parse(boxes["bins"].Text,CultureInfo.InvariantCulture);result.RegularizationAlpha=Dialogs.Number(boxes["lambda"].Text);result.TrainTerminationFactor=Dialogs.Number(boxes["term"].Text);result.MaxIterations=int.Parse(boxes["iter"].Text,CultureInfo.InvariantCulture);result.MaximumGaussianComponents=int.Parse(boxes["components"].Text,CultureInfo.InvariantCulture);GaussianComponentPolicy.Validate(result.MaximumGaussianComponents);result.AlphaMode=curve.IsChecked==true?"lcurve":"manual";
+        if(boxes.Count==0)return result;result.MinimumDiffusion=Dialogs.Number(boxes["min"].Text);result.MaximumDiffusion=Dialogs.Number(boxes["max"].Text);result.GridSize=int.Parse(boxes["bins"].Text,CultureInfo.InvariantCulture);result.RegularizationAlpha=Dialogs.Number(boxes["lambda"].Text);result.TrainTerminationFactor=Dialogs.Number(boxes["term"].Text);result.MaxIterations=int.Parse(boxes["iter"].Text,CultureInfo.InvariantCulture);result.MaximumGaussianComponents=int.Parse(boxes["components"].Text,CultureInfo.InvariantCulture);GaussianComponentPolicy.Validate(result.MaximumGaussianComponents);result.AlphaMode=curve.IsChecked==true?"lcurve":"manual";
         return result;
     }
     void Sync()
