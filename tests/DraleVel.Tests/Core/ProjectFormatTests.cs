@@ -82,8 +82,7 @@ public class ProjectFormatTests : IDisposable
     [Fact]
     public void CloneAndArchive()
     {
-        File.WriteAllBytes(_temp.File("game.nes"), TestGame.MakeRom(TestGame.NewData()));
-        var (project, _) = TestGame.Create(new RomSerializationExtension(), _temp.File("game.nes"), _temp.Path);
+        Project project = NewRomProject();
         string projectFile = ProjectFileService.GetProjectFilePath(project);
 
         Assert.True(ProjectCloneImporter.TryClone(projectFile, "Copy", _temp.Path, out string? clonePath, out string message), message);
@@ -110,8 +109,7 @@ public class ProjectFormatTests : IDisposable
     [Fact]
     public void CloneIntoItsOwnFolderRefused()
     {
-        File.WriteAllBytes(_temp.File("game.nes"), TestGame.MakeRom(TestGame.NewData()));
-        var (project, _) = TestGame.Create(new RomSerializationExtension(), _temp.File("game.nes"), _temp.Path);
+        Project project = NewRomProject();
         string projectFile = ProjectFileService.GetProjectFilePath(project);
         string projectFolder = Path.GetDirectoryName(projectFile)!;
 
@@ -123,8 +121,7 @@ public class ProjectFormatTests : IDisposable
     [Fact]
     public void ArchiveExportedOverPreviousOne()
     {
-        File.WriteAllBytes(_temp.File("game.nes"), TestGame.MakeRom(TestGame.NewData()));
-        var (project, _) = TestGame.Create(new RomSerializationExtension(), _temp.File("game.nes"), _temp.Path);
+        Project project = NewRomProject();
         string archive = _temp.File("Quest.hff1zip");
 
         Assert.True(ProjectZipExporter.TryExport(project, archive, out string message), message);
@@ -158,6 +155,13 @@ public class ProjectFormatTests : IDisposable
 
     /// <summary>Edits a class's strength in bank 0, saves it through the project's serializer,
     /// and reloads the project from disk as the load page does.</summary>
+    /// <summary>A ROM project created from a fresh test ROM in the temp folder.</summary>
+    private Project NewRomProject()
+    {
+        File.WriteAllBytes(_temp.File("game.nes"), TestGame.MakeRom(TestGame.NewData()));
+        return TestGame.Create(new RomSerializationExtension(), _temp.File("game.nes"), _temp.Path).Project;
+    }
+
     private static Project EditSaveAndReload(Project project, ProjectData data)
     {
         var rom = project.Rom!;
