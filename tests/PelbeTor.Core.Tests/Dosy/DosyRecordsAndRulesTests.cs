@@ -31,6 +31,17 @@ public class DosyRecordsAndRulesTests
     }
 
     [Fact]
+    public void Resin_annotation_keeps_a_saved_peak_without_a_role_in_the_summary()
+    {
+        var summary = new CsvTable(["PeakNumber", "ChemicalShiftPpm"],
+            [new Dictionary<string, string> { ["PeakNumber"] = "1", ["ChemicalShiftPpm"] = "1.25" },
+             new Dictionary<string, string> { ["PeakNumber"] = "2", ["ChemicalShiftPpm"] = "3.5" }]);
+        var annotated = ResinScope.Annotate(summary, [new AnalysisJobPeak { Ppm = 1.25, ResinRole = null! }, new AnalysisJobPeak { Ppm = 3.5, ResinRole = "" }]);
+        Assert.All(annotated.Rows, r => Assert.Equal("1", r["IncludedInResinSummary"]));
+        Assert.All(annotated.Rows, r => Assert.Equal("", r["ResinSignalRole"]));
+    }
+
+    [Fact]
     public void Signal_moments_use_the_threshold_and_stay_undefined_without_mass()
     {
         var m = SignalDistributionMoments.Calculate([1, 4, 9], [1, 1, .001]);
