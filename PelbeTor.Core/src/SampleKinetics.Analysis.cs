@@ -190,7 +190,7 @@ public static partial class SampleKinetics
         var log = AnalyzeLog(input, b, covariance, noiseAdequate, rateDomain && chronologyAdequate && pointConventionReviewed, design, ct);
         // Any control that shows time variation takes precedence over constant-compatible ones
         // when setting stationarity.
-        string stationarity = controls.Any(c => c.TimeVariationDetected == true) ? "requires-review-nonconstant-matched-controls" : controls.Any(c => c.Status == "constant-matched-controls-conditionally-compatible-not-proof-of-stationarity") ? "constant-matched-controls-conditionally-compatible-not-proof-of-stationarity" : "unknown-no-adequate-controls-or-noise";
+        string stationarity = controls.Any(c => c.TimeVariationDetected == true) ? "requires-review-nonconstant-matched-controls" : controls.Any(c => c.Status == "conditionally-compatible-constant-response") ? "constant-matched-controls-conditionally-compatible-not-proof-of-stationarity" : "unknown-no-adequate-controls-or-noise";
         ct.ThrowIfCancellationRequested();
         return new()
         {

@@ -31,6 +31,21 @@ public class DosyRecordsAndRulesTests
     }
 
     [Fact]
+    public void Constant_sentinel_controls_with_reviewed_noise_are_reported_conditionally_compatible()
+    {
+        // The b=0 sentinels of the example hold a constant response, so the constant-response test passes.
+        var example = SampleKinetics.Example();
+        var input = example with
+        {
+            Conditions = example.Conditions with { AcquisitionOrder = [.. example.Observations.Select(o => o.ChronologicalOrder)], AcquisitionOrderEvidence = "Synthetic order fixed before generation." },
+            Observations = example.Observations.Select(o => o.ControlGroupId == "" ? o : o with { Signal = 1000 }).ToArray()
+        };
+        var result = SampleKinetics.Analyze(input);
+        Assert.Equal(true, Assert.Single(result.Controls).ConstantResponseNoiseCompatible);
+        Assert.Equal("constant-matched-controls-conditionally-compatible-not-proof-of-stationarity", result.StationarityStatus);
+    }
+
+    [Fact]
     public void Resin_annotation_keeps_a_saved_peak_without_a_role_in_the_summary()
     {
         var summary = new CsvTable(["PeakNumber", "ChemicalShiftPpm"],
