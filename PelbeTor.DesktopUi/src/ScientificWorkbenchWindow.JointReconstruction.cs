@@ -26,7 +26,7 @@ public sealed partial class ScientificWorkbenchWindow : Window
         panel.Children.Add(JointText("Piloto EXPERIMENTAL · ppm–atenuación", "EXPERIMENTAL pilot · ppm–attenuation", 21, true));
         panel.Children.Add(JointText("Misma matriz firmada, partición previa y presupuesto. Ajustes independientes frente a regularización conjunta explícita; MF opcional es un control distinto. No modifica el mapa ni los resultados aceptados.", "Same signed matrix, prior partition and budget. Independent fits versus explicit joint regularization; optional MF is a separate control. Does not modify maps or accepted results.", 13, false));
         var source = new WrapPanel(); jointCaptureButton = JointButton("JointCapture", "1 · Cargar región original vinculada", "1 · Load linked original region", CaptureJoint); source.Children.Add(jointCaptureButton);
-        source.Children.Add(JointButton("JointDemo", "Ejemplo sintético de solapamiento", "Synthetic overlap example", () => { CaptureJoint(); }));
+        source.Children.Add(JointButton("JointDemo", "Ejemplo sintético de solapamiento", "Synthetic overlap example", () => SetJointRequest(ScientificJointReconstruction.CreateSyntheticRequest("overlap"), false)));
         source.Children.Add(JointButton("JointOpen", "Abrir contrato / revisión JSON…", "Open JSON contract / review…", OpenJoint));
         panel.Children.Add(source); panel.Children.Add(jointSource); jointLanguageRefresh.Add(() => jointSource.Text = jointSource.Text);
         panel.Children.Add(jointStationary);
