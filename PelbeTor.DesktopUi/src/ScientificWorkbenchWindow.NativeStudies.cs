@@ -243,7 +243,7 @@ public sealed partial class ScientificWorkbenchWindow : Window
             // Rows are grouped by sample, preparation and control role together, so the same
             // sample listed once as control and once as evaluated becomes two fingerprints. Only
             // one evaluated preparation is allowed.
-            var samples = Committed(table.data, table.grid).GroupBy(r => (Sample: Cell(r, "Sample"), Preparation: Cell(r, "Preparation"), Control: r.Field<bool>("Control"))).ToArray();
+            var samples = Committed(table.data, table.grid).GroupBy(r => (Sample: Cell(r, "Sample"), Preparation: Cell(r, "Preparation"), Control: r.Field<bool?>("Control") == true)).ToArray();
             var tests = samples.Where(g => !g.Key.Control).ToArray(); if (tests.Length != 1) throw new ArgumentException("Exactly one evaluated sample/preparation is required.");
             // Features are ordered ordinally so every fingerprint lists names and values in the
             // same order whatever the row order in the grid.
@@ -282,9 +282,8 @@ public sealed partial class ScientificWorkbenchWindow : Window
         var note = Text("", 13, false);
         p.Children.Add(Action(L("Ajustar y comprobar calibración", "Fit and check calibration"), () =>
         {
-            // ValidationOnly is read as a non-nullable bool, so every row needs the checkbox set
-            // explicitly or this line throws.
-            var job = new FamilyCalibrationJob(fields["familyName"].Text, fields["familyConditions"].Text, Committed(table.data, table.grid).Select(r => new CalibrationSample(Cell(r, "Preparation"), Numeric(r, "D"), Numeric(r, "ReferenceMass"), r.Field<bool>("ValidationOnly"))).ToArray());
+            // An untouched ValidationOnly checkbox holds no value and counts as a training row.
+            var job = new FamilyCalibrationJob(fields["familyName"].Text, fields["familyConditions"].Text, Committed(table.data, table.grid).Select(r => new CalibrationSample(Cell(r, "Preparation"), Numeric(r, "D"), Numeric(r, "ReferenceMass"), r.Field<bool?>("ValidationOnly") == true)).ToArray());
             var result = FamilyMassCalibration.Fit(job.Family, job.Conditions, job.Samples);
             SetReviewResult("family-calibration", new JobReview<FamilyCalibrationJob, FamilyCalibration>(job, result), false);
             note.Text = string.Concat($"log10(D)={result.Slope:G8} log10(M)+{result.Intercept:G8}\n", L("Dominio D", "D domain"), $"=[{result.MinimumD:G7},{result.MaximumD:G7}] · ", L("RMSE validación log10(M)", "validation RMSE log10(M)"), $"={result.ValidationRmseLog10Mass:G7}\n", UiText.TranslateDisplay(result.Notice));
