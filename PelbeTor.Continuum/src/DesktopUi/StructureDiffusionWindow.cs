@@ -380,6 +380,7 @@ public sealed partial class StructureDiffusionWindow : Window
 
     private void Invalidate()
     {
+        pending?.Cancel();
         renderResult = null;
         outcome = null;
         result.Clear();

@@ -472,6 +472,7 @@ internal sealed class StructureDiffusionWindow : Window
 
     void Invalidate()
     {
+        pending?.Cancel();
         outcome = null;
         renderResult = null;
         result.Clear();
