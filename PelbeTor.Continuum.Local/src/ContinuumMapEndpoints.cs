@@ -107,8 +107,11 @@ internal static class ContinuumMapEndpoints
             progress = null;
             return Task.FromResult<IResult>(Results.Ok(State()));
         }, context));
-        app.MapPost("/api/maps/open", (MapProjectDocument project, HttpContext context) => Guarded(() =>
+        app.MapPost("/api/maps/open", (MapProjectDocument project, HttpContext context, bool replaceExisting = false) => Guarded(() =>
         {
+            // Opening replaces the RAM-only project just as create does, so it needs the same
+            // confirmation (?replaceExisting=true) unless the workspace already holds this document.
+            if (workspace.HasProject && !replaceExisting && workspace.Project.DocumentHash != project.DocumentHash) throw new InvalidDataException("Save the map project first and explicitly confirm replacement of this RAM-only workspace.");
             workspace.OpenJson(MapProjectCodec.Serialize(project));
             progress = null;
             return Task.FromResult<IResult>(Results.Ok(State()));

@@ -166,6 +166,23 @@ public class ServerTests(ContinuumServer server) : IClassFixture<ContinuumServer
     }
 
     [Fact]
+    public async Task OpeningAMapProjectOverAnotherNeedsTheSameConfirmationAsCreate()
+    {
+        using var client = server.Local();
+        using var zip = new ByteArrayContent(BrukerFixture.Zip());
+        zip.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
+        await Json(await client.PostAsync("/api/bruker/import?newProject=true", zip));
+        JsonNode saved = (await Json(await client.PostAsJsonAsync("/api/maps/create", new { replaceExisting = true })))["map"]!;
+        JsonNode current = (await Json(await client.PostAsJsonAsync("/api/maps/create", new { replaceExisting = true })))["map"]!;
+
+        // The RAM-only project in the workspace stays until the caller confirms its replacement.
+        await Json(await client.PostAsJsonAsync("/api/maps/open", saved), HttpStatusCode.UnprocessableEntity);
+        Assert.Equal((string)current["projectId"]!, (string)(await Json(await client.GetAsync("/api/maps/state")))["map"]!["projectId"]!);
+        JsonNode opened = await Json(await client.PostAsJsonAsync("/api/maps/open?replaceExisting=true", saved));
+        Assert.Equal((string)saved["projectId"]!, (string)opened["map"]!["projectId"]!);
+    }
+
+    [Fact]
     public async Task MoleculeCatalogueAndGeometryEngineAnswerFromTheShippedData()
     {
         using var client = server.Local();
