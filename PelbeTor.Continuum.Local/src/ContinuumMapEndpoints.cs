@@ -80,6 +80,10 @@ internal static class ContinuumMapEndpoints
         // a map job.
         object State() { var b = batch(); var p = b?.Project; return new { Map = workspace.HasProject ? workspace.Project : null, Batch = p is null ? null : new { p.ProjectId, p.ProjectName, p.ImportHash, p.DocumentHash, p.Members, RawImport = b!.HasRawImport }, Progress = progress, Busy = capacity.CurrentCount == 0 }; }
 
+        // The map project lives only in memory, so replacing it needs explicit confirmation
+        // from the caller.
+        void RequireReplacementConfirmed(bool confirmed) { if (workspace.HasProject && !confirmed) throw new InvalidDataException("Save the map project first and explicitly confirm replacement of this RAM-only workspace."); }
+
         async Task<IResult> Guarded(Func<Task<IResult>> operation, HttpContext context)
         {
             // A zero timeout never waits: a second request during a running job or import gets 429
@@ -97,9 +101,7 @@ internal static class ContinuumMapEndpoints
         app.MapGet("/api/maps/progress", () => Results.Ok(new { Progress = progress, Busy = capacity.CurrentCount == 0 }));
         app.MapPost("/api/maps/create", (MapCreateRequest request, HttpContext context) => Guarded(() =>
         {
-            // The map project lives only in memory, so replacing it needs explicit confirmation
-            // from the caller.
-            if (workspace.HasProject && !request.ReplaceExisting) throw new InvalidDataException("Save the map project first and explicitly confirm replacement of this RAM-only workspace.");
+            RequireReplacementConfirmed(request.ReplaceExisting);
             var source = batch() ?? throw new InvalidDataException("Open a Continuum batch copy first.");
             workspace.CreateFromBatch(source.Project);
             // Progress from the previous project's job would be misleading after a new project is
@@ -109,9 +111,9 @@ internal static class ContinuumMapEndpoints
         }, context));
         app.MapPost("/api/maps/open", (MapProjectDocument project, HttpContext context, bool replaceExisting = false) => Guarded(() =>
         {
-            // Opening replaces the RAM-only project just as create does, so it needs the same
-            // confirmation (?replaceExisting=true) unless the workspace already holds this document.
-            if (workspace.HasProject && !replaceExisting && workspace.Project.DocumentHash != project.DocumentHash) throw new InvalidDataException("Save the map project first and explicitly confirm replacement of this RAM-only workspace.");
+            // Opening replaces the RAM-only project just as create does (?replaceExisting=true);
+            // reopening the document the workspace already holds loses nothing.
+            RequireReplacementConfirmed(replaceExisting || (workspace.HasProject && workspace.Project.DocumentHash == project.DocumentHash));
             workspace.OpenJson(MapProjectCodec.Serialize(project));
             progress = null;
             return Task.FromResult<IResult>(Results.Ok(State()));
